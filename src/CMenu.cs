@@ -1,0 +1,2647 @@
+using System;
+using System.Collections.Generic;
+using UnityEngine;
+
+public class CMenu : ListNode
+{
+    public const int MaxVariables = 256;
+    public const int MaxFonts = 32;
+    public const int StackSize = 5;
+    private const int LoopEndMissing = -2;
+
+    public static MenuSlot[] Stack;
+    public static int ItemTotal;
+    public static int LoadCounter;
+    public static string CurrentPath;
+    public static bool Background3DActive;
+    public static int Background3DIndex;
+    public static CMenu[] Background3DOwners;
+
+    private static int stackCursor = 0;
+    public static int VariableCount = 0;
+    public static int FontCount = 0;
+    public static int DollarCount = 0;
+    public static NumberVariable[] NumericPool = ArrayExtensions.NewArray<NumberVariable>(MaxVariables, true);
+    public static TextVariable[] DollarPool = ArrayExtensions.NewArray<TextVariable>(5, true);
+    public static Dictionary<string, NumberVariable> NumericByName = new Dictionary<string, NumberVariable>();
+    public static Dictionary<string, TextVariable> DollarByName = new Dictionary<string, TextVariable>();
+    public static LoadedTextStyle[] Fonts = null;
+
+    private static readonly float[] colorParts = new float[4];
+    private static readonly string[] cornerNames = { "left x", "up y", "right x", "down y" };
+    private static readonly string[] rectNames = { "x", "y", "width", "height" };
+
+    public string MenuName;
+    public string SourcePath;
+    public MenuItem[] Items;
+    public MenuItem ItemChain;
+    public MenuItem EnterItem;
+    public MenuItem ExtraItem;
+    public Color BackgroundColor;
+    public int ItemCount;
+    public int SelectedItemIndex;
+    public ConnectionState2 Music;
+    public MenuOptions Options;
+    public int LastLoadStamp;
+    public int EnterParam;
+    public int SourceLength;
+    public float FixedHeight;
+    public float ShrinkLeft;
+    public float ShrinkRight;
+    public float SymbolScale;
+    public MenuSlot StackSlot;
+    public DateTime SourceTime;
+    public LoadedTextStyle SelectedFont;
+    public Image Background;
+    public Image GameBackground;
+    public string ScenePath;
+    public bool HidesBackground;
+    public bool IsActive;
+    public Rect BackgroundRect;
+    public MenuItem[] Slots = new MenuItem[6];
+    public CMenu[] SlotOwners = new CMenu[6];
+
+    [Flags]
+    public enum MenuLoadFlags : int
+    {
+        Reload = 1 << 0,
+        KeepItems = 1 << 1,
+        ReloadParents = 1 << 2,
+        OnlyIfChanged = 1 << 3,
+
+        Mask = Reload | ReloadParents | OnlyIfChanged,
+    }
+
+    [Flags]
+    public enum MenuOptions : int
+    {
+        BlockRant = 1 << 0,
+        Reserved = 1 << 1,
+        AllowPreview = 1 << 2,
+        RantPrevious = 1 << 3,
+        CamNoRotation = 1 << 4,
+        BackgroundSet = 1 << 5,
+        ForceRefresh = 1 << 6,
+        Rounded = 1 << 7,
+        GameBackgroundFlag = 1 << 8,
+        RunGame = 1 << 9,
+        OnlyMouseInput = 1 << 10,
+        Entered = 1 << 11,
+        SilentMode = 1 << 12,
+        Unused = 1 << 13,
+        WideScreen = 1 << 14,
+        FitScreen = 1 << 15,
+        TrialLimited = 1 << 16,
+        Background3D = 1 << 17,
+        BackgroundSpecified = 1 << 18,
+        Extra = 1 << 19,
+    }
+
+    public void LoadDefaults()
+    {
+        Background3DOwners = new CMenu[GameSystem.m_pCurrent.m_Background3D.Length];
+
+        for (int i = 0; i < 5; ++i)
+        {
+            // Builds def text such as "$1 0", so the five predefined text variables are created
+            // through the normal def path with a value of "0".
+            string text = $"${(char)('1' + i)} 0";
+            int idx = 0;
+            DollarPool[i] = GetOrCreateVariable(text, ref idx) as TextVariable;
+        }
+
+        Stack = ArrayExtensions.NewArray<MenuSlot>(GameUtils.IniConfig.enb("Menu", "MaxStacked", 35, true), false);
+    }
+
+    /// <summary>
+    /// Reuses this menu's slot if it still owns it; otherwise it scans the ring once from the last
+    /// cursor for a free slot, or one whose owner is unlinked, not active and unused since before
+    /// last frame.
+    /// </summary>
+    public void AcquireStackSlot()
+    {
+        if (StackSlot == null || StackSlot.Owner != this)
+        {
+            int start = stackCursor;
+            bool found = false;
+            MenuSlot slot;
+            do
+            {
+                slot = Stack[stackCursor];
+                if (slot.Owner == null)
+                {
+                    found = true;
+                    break;
+                }
+                if (slot.Owner.Previous == null && slot.Owner.Next == null && slot.Owner != MenuManager.ActiveMenu && slot.LastUsedFrame < GameSystem.m_NbFrame - 1L)
+                {
+                    found = true;
+                    break;
+                }
+                // The cursor wraps so the scan covers each slot exactly once and stops back at its
+                // start.
+                if (++stackCursor >= Stack.Length)
+                    stackCursor = 0;
+            }
+            while (stackCursor != start);
+
+            // If no slot qualifies, the last slot looked at is taken anyway and its owner loses
+            // it, so existing values are shared; only an error is logged.
+            if (!found)
+            {
+                Debug.LogErrorFormat("Error: not enough /Menu/MaxStacked ! (Current = {0})\n", Stack.Length);
+            }
+            StackSlot = slot;
+        }
+
+        StackSlot.Owner = this;
+        StackSlot.LastUsedFrame = GameSystem.m_NbFrame;
+    }
+
+    public void ReleaseStackSlot()
+    {
+        StackSlot.Owner = null;
+        StackSlot = null;
+    }
+
+    public override string ToString()
+    {
+        return MenuName ?? "--null--";
+    }
+
+    public CMenu()
+    {
+        Background = GameBackground = null;
+        ExtraItem = null;
+        ShrinkLeft = 0f;
+        ShrinkRight = 1280f;
+        SymbolScale = 1f;
+
+        LastLoadStamp = 0;
+    }
+
+    public void Refresh()
+    {
+        Unload();
+    }
+
+    public TemplateMode GetScreenMode()
+    {
+        if ((Options & MenuOptions.FitScreen) != 0)
+            return TemplateMode.Mode02;
+
+        if ((Options & MenuOptions.WideScreen) != 0)
+            return TemplateMode.Mode01;
+
+        return TemplateMode.Mode00;
+    }
+
+    /// <summary>
+    /// A custom hook may supply the variable first. Names starting with '$' are text variables that
+    /// are created once and updated on later defs; other names take the next pooled numeric slot
+    /// and must be unique, or Dictionary.Add throws.
+    /// </summary>
+    public VariableBase GetOrCreateVariable(string text, ref int index)
+    {
+        NumberVariable item = MenuManager.Instance.GetCustomItem(this, text, ref index);
+        if (item != null)
+            return item;
+
+        string name = GameUtils.ReadToken(text, ref index, true, false);
+        if (name.Length == 0)
+        {
+            Debug.LogWarningFormat("Warning: no name specified after keyword 'def' in menu '{0}'\n", MenuName);
+
+            return null;
+        }
+
+        if (name[0] == '$')
+        {
+            TextVariable variable = FindDollarVariable(name);
+            if (variable == null)
+            {
+                variable = new TextVariable() { Name = name };
+                variable.Entry.lu = variable.Name;
+
+                DollarByName.Add(name.ToLowerInvariant(), variable);
+                DollarCount++;
+            }
+
+            // The value is the token after the name; a missing token gives an empty value.
+            variable.Value = variable.Entry.iym = GameUtils.ReadToken(text, ref index, true, false);
+
+            return variable;
+        }
+
+        if (VariableCount >= MaxVariables)
+        {
+            Debug.LogWarningFormat(
+                "Warning: too much InitVariables defined in menu '{0}' (Max = {1:D})\n",
+                MenuName, MaxVariables
+            );
+            CAssert.Check(false, "");
+
+            return null;
+        }
+
+        item = NumericPool[VariableCount++];
+        item.Name = name;
+
+        NumericByName.Add(name.ToLowerInvariant(), item);
+
+        return item;
+    }
+
+    public static TextVariable FindDollarVariable(string text, bool exactCase = false)
+    {
+        if (exactCase == false)
+            text = text.ToLowerInvariant();
+
+        TextVariable variable;
+        if (DollarByName.TryGetValue(text, out variable))
+            return variable;
+
+        return null;
+    }
+
+    public static NumberVariable FindNumericVariable(string text, bool exactCase = false)
+    {
+        if (exactCase == false)
+            text = text.ToLowerInvariant();
+
+        NumberVariable variable;
+        if (NumericByName.TryGetValue(text, out variable))
+            return variable;
+
+        return null;
+    }
+
+    public static VariableBase FindVariable(string text)
+    {
+        text = text.ToLowerInvariant();
+        TextVariable predefined;
+        if (DollarByName.TryGetValue(text, out predefined))
+            return predefined;
+
+        NumberVariable user;
+        if (NumericByName.TryGetValue(text, out user))
+            return user;
+
+        return null;
+    }
+
+    public double ParseDouble(string text)
+    {
+        if (text.Length == 0)
+            return 0.0;
+
+        return FormulaEvaluator.EvaluateExpression(GameUtils.ExpandPathPlus(text), null);
+    }
+
+    public float ParseFloat(string text)
+    {
+        if (text.Length == 0)
+            return 0.0f;
+
+        return (float)FormulaEvaluator.EvaluateExpression(GameUtils.ExpandPathPlus(text), null);
+    }
+
+    public static Color ParseColorNumber(string text)
+    {
+        return ColorFromUInt((uint)FormulaEvaluator.EvaluateExpression(text, null));
+    }
+
+    public static Color ParseHexColor(string text)
+    {
+        if (GameUtils.TryParseHexUInt(text, out uint value, true))
+        {
+            return ColorFromUInt(value);
+        }
+
+        if (text == "0")
+        {
+            return new Color(0.0f, 0.0f, 0.0f, 0.0f);
+        }
+
+        Debug.LogWarningFormat("Warning: {0} isn't a Hex color{1}", text, MenuItem.DescribeLocation());
+
+        return Color.white;
+    }
+
+    public static Color ColorFromUInt(uint value)
+    {
+        for (int i = 0; i < 4; i++)
+        {
+            colorParts[i] = (value & 0xff) / 255f;
+            value >>= 8;
+        }
+        // The bytes are read lowest first, so with value 0xAARRGGBB the parts are B, G, R, A;
+        // swapping indexes 0 and 2 gives red from bits 16-23 and alpha from the top byte. Example:
+        // 0x80FF0000 gives red 1, green 0, blue 0, alpha about 0.5.
+        return new Color(colorParts[2], colorParts[1], colorParts[0], colorParts[3]);
+    }
+
+    public LoadedTextStyle FindFont(string name)
+    {
+        for (int i = 0; i < FontCount; i++)
+        {
+            if (Fonts[i].Key.Equals(name, StringComparison.OrdinalIgnoreCase))
+            {
+                return Fonts[i];
+            }
+        }
+
+        return null;
+    }
+
+    /// <summary>
+    /// In corner mode the third and fourth numbers are right and bottom edges, turned into a size.
+    /// For example, 100 50 300 150 gives a width of 200 and a height of 100. A missing number stops
+    /// parsing and leaves the rest unchanged.
+    /// </summary>
+    public int ParseRect(string text, int index, ref Rect rect, string keyword, string source, bool sizeMode = true)
+    {
+        for (int i = 0; i < 4; i++)
+        {
+            var token = GameUtils.ReadToken(text, ref index, true, false);
+            if (token.Length == 0)
+            {
+                Debug.LogWarningFormat(
+                    "Warning: no '{0}' specified for rectangle after '{1}' in '{2}'\n",
+                    (sizeMode ? rectNames : cornerNames)[i],
+                    keyword,
+                    source
+                );
+                break;
+            }
+
+            var num = ParseFloat(token);
+            switch (i)
+            {
+                case 0:
+                    rect.x = num;
+                    break;
+                case 1:
+                    rect.y = num;
+                    break;
+                case 2:
+                    rect.width = num;
+                    break;
+                case 3:
+                    rect.height = num;
+                    break;
+            }
+        }
+
+        if (sizeMode == false)
+        {
+            rect.width -= rect.x;
+            rect.height -= rect.y;
+        }
+
+        return index;
+    }
+
+    /// <summary>
+    /// Def creates missing variables; Add needs an existing one. A text variable only takes a new
+    /// value by Def when it already existed, which is when index was moved to num.
+    /// </summary>
+    public int ParseVariableCommand(string text, int index = 0, bool isAdd = false)
+    {
+        int num = index;
+        string name = GameUtils.ReadToken(text, ref num, true, false);
+
+        VariableBase variable = FindVariable(name);
+        if (variable == null && isAdd == false)
+        {
+            variable = GetOrCreateVariable(text, ref index);
+        }
+        else
+        {
+            index = num;
+        }
+
+        if (variable == null)
+        {
+            if (isAdd == true)
+            {
+                if (name.Length == 0)
+                {
+                    Debug.LogWarningFormat("Warning: no Variable specified after 'Add' {0}\n", MenuItem.DescribeLocation());
+                }
+                else
+                {
+                    Debug.LogWarningFormat("Warning: Variable '{0}' is not defined (in 'Add' {1})\n", name, MenuItem.DescribeLocation());
+                }
+            }
+            return index;
+        }
+
+        if (variable is TextVariable textVariable)
+        {
+            if (isAdd == false && index == num)
+            {
+                name = GameUtils.ReadToken(text, ref index, true, false);
+                textVariable.Entry.elt(name);
+            }
+
+            return index;
+        }
+
+        index = GameUtils.SkipBlanks(text, index);
+        num = index;
+        string value = GameUtils.ReadToken(text, ref index, false, false);
+        if (value.Length == 0)
+        {
+            Debug.LogWarningFormat("Warning: no Variable/Value specified after 'Add {0}' {1}\n", variable.Name, MenuItem.DescribeLocation());
+        }
+
+        string factor = GameUtils.ReadToken(text, ref index, true, false);
+        bool isExpression = false;
+        // A single trailing token that is a word, number or minus sign ending the line is taken as
+        // a multiplier; anything else makes the rest of the line one expression starting at the
+        // value. For example, "Add x 2 3" adds 6, while "Add x 2 + 3" adds 5.
+        if (factor.Length > 0)
+        {
+            char first = factor[0];
+            if ((first >= 'a' && first <= 'z') || (first >= 'A' && first <= 'Z') || (first >= '0' && first <= '9') || first == '-')
+            {
+                index = GameUtils.SkipBlanks(text, index);
+                char next = GameUtils.CharAt(text, index);
+                if (next != '\r' && next != '\n' && next != '\0')
+                {
+                    isExpression = true;
+                }
+            }
+            else
+            {
+                isExpression = true;
+            }
+        }
+
+        double result;
+        if (isExpression == false)
+        {
+            result = ParseDouble(value);
+            if (factor.Length > 0)
+            {
+                result *= ParseDouble(factor);
+            }
+        }
+        else
+        {
+            index = text.IndexOf('\n', index);
+            if (index < 0)
+            {
+                index = text.Length;
+            }
+            else if (text[index - 1] == '\r')
+            {
+                index--;
+            }
+
+            result = FormulaEvaluator.EvaluateExpression(text.Substring(num, index - num), null);
+        }
+
+        NumberVariable number = variable as NumberVariable;
+        if (isAdd == true)
+        {
+            number.Number += result;
+        }
+        else
+        {
+            number.Number = result;
+        }
+
+        return index;
+    }
+
+    /// <summary>
+    /// Follows CSS-style shorthand: one value sets all four sides, two set a pair and its copy, and
+    /// three copy the second value into the fourth. A '.' keeps that value as it was.
+    /// </summary>
+    public int ParsePadding(string text, int index, TextStyle style, string fontName)
+    {
+        int count = 0;
+
+        while (true)
+        {
+            int num = index;
+            string token = GameUtils.ReadToken(text, ref num, true, false);
+            if (token.Length == 0)
+                break;
+
+            index = num;
+            count++;
+            if (token != ".")
+            {
+                var value = ParseFloat(token);
+                switch (count)
+                {
+                    case 1:
+                        style.Effects.ivp = value;
+                        break;
+                    case 2:
+                        style.Effects.ivq = value;
+                        break;
+                    case 3:
+                        style.Effects.ivr = value;
+                        break;
+                    case 4:
+                        style.Effects.ivs = value;
+                        break;
+                }
+            }
+        }
+
+        if (count > 0)
+        {
+            if (count < 2)
+            {
+                style.Effects.ivq = style.Effects.ivp;
+            }
+
+            if (count < 3)
+            {
+                style.Effects.ivr = style.Effects.ivp;
+            }
+
+            if (count < 4)
+            {
+                style.Effects.ivs = style.Effects.ivq;
+            }
+        }
+        else
+        {
+            Debug.LogWarningFormat("Warning: no padding value specified after 'Pad' for '{0}' in menu '{1}'\n", fontName, MenuName);
+        }
+
+        return index;
+    }
+
+    public int ParseGetFullVersion(MenuLoadFlags flags, string path, int depth = 0, string source = null, int index = 0)
+    {
+        if (GameSystem.m_Trial && MenuManager.ReservedFlagD == false)
+        {
+            if (depth < 10)
+            {
+                string includePath = ModFile.ReplaceFileName(path, "GetFullVersion.def");
+                if (ParseScript(includePath, depth + 1, false, 0, 0) == 0)
+                {
+                    Debug.LogWarningFormat(
+                        "Warning: can't open include file '{0}' in menu '{1}' ?!?\n",
+                        includePath, MenuName
+                    );
+                }
+            }
+            else
+            {
+                Debug.LogWarning("Warning: too much include file depth !! (Max = 10)\n");
+            }
+
+            if (source != null && GameUtils.ReadToken(source, ref index, true, false).Length != 0)
+            {
+                MenuItem item = AddItem(flags);
+                item.ParsePosition(source, ref index, this, false, "GetFullVersion");
+                item.Display.ContentSize = Vector2.zero;
+                item.FinishDisplay(true);
+            }
+        }
+
+        return index;
+    }
+
+    /// <summary>
+    /// A negative FixedHeight means the height is read from the first value slot, so a stack slot
+    /// must be held at that moment.
+    /// </summary>
+    public float GetHeight()
+    {
+        if (FixedHeight < 0f)
+        {
+            return StackSlot.Entries[0].elo();
+        }
+        return FixedHeight;
+    }
+
+    public MenuItem AddItem(MenuLoadFlags flags)
+    {
+        MenuItem item;
+        // A fresh load builds a reverse-linked chain that Load later flips into Items. KeepItems
+        // instead reuses Items[ItemCount] in place, so the script must produce the same number of
+        // items as before.
+        if ((flags & MenuLoadFlags.KeepItems) == 0)
+        {
+            item = new MenuItem(this)
+            {
+                PreviousItem = ItemChain
+            };
+            ItemChain = item;
+
+            item.AddActionList(3);
+        }
+        else
+        {
+            item = Items[ItemCount];
+            item.ResetItem();
+        }
+
+        return item;
+    }
+
+    public int ParseIfBlock(string text, ref int index, int nextLine, bool negate = false)
+    {
+        string token = GameUtils.ReadToken(text, ref index, true, false);
+        float left = ParseFloat(token);
+        token = GameUtils.ReadToken(text, ref index, true, false);
+        bool skip;
+        if (token.Length > 0)
+        {
+            float right = ParseFloat(token);
+            // With two operands the block is kept when they are equal; with one it is kept when
+            // nonzero. Negate reverses either test for #ifnot and #elifnot.
+            skip = (left != right) ^ negate;
+        }
+        else
+        {
+            skip = (left == 0f) ^ negate;
+        }
+
+        if (skip)
+        {
+            // A false condition jumps to the next line that starts with '#'. Nested #if blocks are
+            // not counted, so an inner #endif ends the outer skip.
+            int next = text.IndexOf("\n#", index);
+            if (next >= 0)
+            {
+                index = next + 1;
+                token = GameUtils.ReadTokenLower(text, ref index, true, false);
+                if (token == "#endif" || token == "#else")
+                {
+                    // Resumes at the line after #endif or #else, so the #else branch runs when the
+                    // #if was false.
+                    return GameUtils.NextLineStart(text, next + 1);
+                }
+
+                if (token == "#elif")
+                {
+                    return ParseIfBlock(text, ref index, nextLine, false);
+                }
+
+                if (token == "#elifnot")
+                {
+                    return ParseIfBlock(text, ref index, nextLine, true);
+                }
+
+                Debug.LogWarningFormat("Warning: Unknown preprocessor command{0}", MenuItem.DescribeLocation());
+                // -1 makes ParseScript stop reading this text.
+                return -1;
+            }
+
+            Debug.LogWarningFormat("No #endif found {0}", MenuItem.DescribeLocation());
+        }
+
+        // When nothing is skipped, or no '#' line follows, parsing goes on at the next line as
+        // normal.
+        return nextLine;
+    }
+
+    public string ParsePreprocessor(string text, ref int index, ref int nextLine)
+    {
+        string token = GameUtils.ReadTokenLower(text, ref index, true, false);
+        if (token == "#if")
+        {
+            nextLine = ParseIfBlock(text, ref index, nextLine, false);
+            return null;
+        }
+
+        if (token == "#ifnot")
+        {
+            nextLine = ParseIfBlock(text, ref index, nextLine, true);
+            return null;
+        }
+
+        if (token == "#else")
+        {
+            // Reached only when the #if branch was taken: everything up to #endif is skipped, and
+            // the +1 points past the newline so the #endif line itself is read next and ignored.
+            nextLine = text.IndexOf("\n#endif", index);
+            if (nextLine >= 0)
+            {
+                nextLine++;
+                return null;
+            }
+
+            Debug.LogWarningFormat("Warning: no '#endif' after '#else' in menu {0}", MenuName);
+            return null;
+        }
+
+        if (token == "#endif")
+            return null;
+
+        return token;
+    }
+
+    public int ParseScript(string path, int depth = 0, bool isMacro = false, MenuLoadFlags flags = 0, int start = 0)
+    {
+        string text = null;
+        // The current path is restored on exit so that include files resolve relative to their own
+        // file while they are parsed.
+        string savedPath = CurrentPath;
+        if (isMacro == false)
+        {
+            string filePath = string.Empty;
+
+            // The first pass tries the script menu path, or the root path if there is none; the
+            // second pass tries the root path and runs only when a script path exists.
+            for (int i = 0; i < 2; i++)
+            {
+                if (i != 0)
+                {
+                    if (MenuManager.ScriptMenuPath == null)
+                        break;
+
+                    filePath = MenuManager.MenuRootPath;
+                }
+                else
+                {
+                    filePath = MenuManager.ScriptMenuPath ?? MenuManager.MenuRootPath;
+                }
+
+                filePath += ModFile.GetFileNameOnly(path);
+
+                text = ModFile.ReadEncryptedText(filePath, false);
+                // With encryption on, a missing file is not looked for under the second path.
+                if (ModFile.IsEncrypted && text == null)
+                {
+                    break;
+                }
+
+                if (text != null)
+                {
+                    path = filePath;
+                    break;
+                }
+            }
+
+            // An encrypted build with no readable file, or text that starts with either marker,
+            // marks the menu trial-limited and counts as loaded (1), so no open-failure warning is
+            // logged.
+            if ((ModFile.IsEncrypted && text == null) ||
+                (text != null && (GameUtils.StartsWithAt(text, "TooDc", 0) || GameUtils.StartsWithAt(text, "TooDCeX", 0))))
+            {
+                Options |= MenuOptions.TrialLimited;
+                return 1;
+            }
+
+            if (text == null)
+            {
+                return 0;
+            }
+
+            // Only the top-level file records its source path, time and length; OnlyIfChanged
+            // compares against these later.
+            if (depth == 0)
+            {
+                SourcePath = ModFile.LastLoadedPath;
+                SourceTime = ModFile.LastAccessTime;
+                SourceLength = text.Length;
+            }
+
+            text = GameUtils.StripComments(text, true, true, true, false);
+            if (text.Length == 0)
+            {
+                // A file with only comments counts as loaded.
+                return 1;
+            }
+
+            MenuItem.CurrentMenu = this;
+            MenuItem.CurrentItem = null;
+
+            CurrentPath = path;
+        }
+        else
+        {
+            text = path;
+        }
+
+        int idxLine = start;
+        while (true)
+        {
+            int num = idxLine;
+            idxLine = GameUtils.NextLineStart(text, num);
+            // The loop ends when the previous step produced a negative position, either from
+            // NextLineStart running off the text or from a preprocessor or macro returning -1.
+            if (num < 0)
+                break;
+
+            // The preprocessor may move idxLine to skip a conditional block; a null key means the
+            // line was consumed that way.
+            string key = ParsePreprocessor(text, ref num, ref idxLine);
+            if (key == null)
+            {
+                continue;
+            }
+
+            if (key.Length != 0)
+            {
+                if (key == "include")
+                {
+                    if (depth < 10)
+                    {
+                        key = GameUtils.ReadToken(text, ref num, true, false);
+                        if (key.Length > 0)
+                        {
+                            // Each include replaces path, so later includes in the same file
+                            // resolve from the last included file's path.
+                            path = ModFile.ReplaceFileName(path, key);
+
+                            if (ParseScript(path, depth + 1, false, flags, 0) == 0)
+                            {
+                                Debug.LogWarningFormat(
+                                    "Warning: can't open include file '{0}' in menu '{1}' ?!?\n",
+                                    path,
+                                    MenuName
+                                );
+                            }
+                        }
+                        else
+                        {
+                            Debug.LogWarningFormat(
+                                "Warning: no file name specified after Include in menu '{0}' ?!?\n",
+                                MenuName
+                            );
+                        }
+                    }
+                    else
+                    {
+                        Debug.LogWarning("Warning: too much include file depth !! (Max = 10)\n");
+                        CAssert.Check(false, "");
+                    }
+                }
+                else if (key == "break")
+                {
+                    Debug.LogWarningFormat("Break from '{0}'{1} [For Debugging]\n", key, MenuItem.DescribeLocation());
+                }
+                else if (key == "def")
+                {
+                    num = ParseVariableCommand(text, num, false);
+                }
+                else if (key == "add")
+                {
+                    num = ParseVariableCommand(text, num, true);
+                }
+                else if (key == "rungame")
+                {
+                    Options |= MenuOptions.RunGame;
+                }
+                else if (key == "onlyinputfrommouse")
+                {
+                    Options |= MenuOptions.OnlyMouseInput;
+                }
+                else if (key == "defaultfontjustifies")
+                {
+                    MenuManager.ReservedFlagC = true;
+                }
+                else if (key == "nevergetfullversion")
+                {
+                    MenuManager.ReservedFlagD = true;
+                }
+                else if (key == "background")
+                {
+                    if (Background != null)
+                    {
+                        Background.Release();
+                        Background = null;
+                    }
+
+                    if (GameBackground != null)
+                    {
+                        GameBackground.Release();
+                        GameBackground = null;
+                    }
+
+                    ScenePath = null;
+
+                    key = GameUtils.ReadToken(text, ref num, true, false);
+                    string lowerKey = key.ToLower();
+                    BackgroundColor = Color.white;
+
+                    if (lowerKey == "#3d")
+                    {
+                        Options |= MenuOptions.Background3D;
+                        key = GameUtils.ReadToken(text, ref num, true, false);
+                        lowerKey = key.ToLower();
+                    }
+                    else if (lowerKey == "#scene")
+                    {
+                        ScenePath = GameUtils.ReadToken(text, ref num, true, false);
+                        key = GameUtils.ReadToken(text, ref num, true, false);
+                        lowerKey = key.ToLower();
+                    }
+
+                    if (key.Length > 0)
+                    {
+                        bool hasImage = false;
+                        bool isGame = false;
+                        if (lowerKey == "#previousmenu")
+                        {
+                            HidesBackground = false;
+                            Options |= MenuOptions.BackgroundSet;
+                        }
+                        else if (lowerKey == "#game")
+                        {
+                            HidesBackground = false;
+                            Options |= MenuOptions.BackgroundSet | MenuOptions.GameBackgroundFlag;
+                            isGame = true;
+                            key = GameUtils.ReadToken(text, ref num, true, false);
+                            hasImage = key.Length != 0;
+                        }
+                        else if (lowerKey == "#none")
+                        {
+                            HidesBackground = true;
+                        }
+                        else
+                        {
+                            HidesBackground = true;
+                            hasImage = true;
+                        }
+
+                        if (hasImage)
+                        {
+                            string imageName = key;
+                            // The next token is peeked; a rectangle is parsed only when it is not
+                            // '.', which keeps the default rectangle.
+                            int idxLineSav = num;
+                            key = GameUtils.ReadToken(text, ref idxLineSav, true, false);
+                            if (key.Length > 0)
+                            {
+                                Options |= MenuOptions.BackgroundSet;
+                                if (key != ".")
+                                {
+                                    num = ParseRect(text, num, ref BackgroundRect, "Background", MenuName, true);
+                                    HidesBackground = false;
+                                }
+                                else
+                                {
+                                    num = idxLineSav;
+                                }
+
+                                key = GameUtils.ReadToken(text, ref num, true, false);
+                                if (key.Length > 0)
+                                {
+                                    if (key != ".")
+                                    {
+                                        BackgroundColor = ParseHexColor(key);
+                                    }
+
+                                    key = GameUtils.ReadToken(text, ref num, true, false);
+                                    if (key.Length > 0)
+                                    {
+                                        if (key != ".")
+                                        {
+                                            if (key.Equals("Rounded", StringComparison.OrdinalIgnoreCase))
+                                            {
+                                                Options |= MenuOptions.Rounded;
+                                            }
+                                            else
+                                            {
+                                                Debug.LogWarningFormat(
+                                                    "Warning: unknown parameter '{0}' specified after 'Background' in menu '{1}'\n",
+                                                    key, MenuName
+                                                );
+                                            }
+                                        }
+
+                                        if (isGame)
+                                        {
+                                            key = GameUtils.ReadToken(text, ref num, true, false);
+                                            if (key.Length > 0)
+                                            {
+                                                GameBackground = Image.GetOrCreate(key, true, false);
+                                            }
+                                        }
+                                    }
+                                }
+                            }
+                            else
+                            {
+                                // With no rectangle, the background fills the screen: 1280 by 720
+                                // in wide mode, else 960 by 720.
+                                BackgroundRect = new Rect(
+                                    0f,
+                                    0f,
+                                    (Options & MenuOptions.WideScreen) != 0 ? 1280f : 960f,
+                                    720f
+                                );
+                                Options |= MenuOptions.BackgroundSpecified;
+                                if (isGame == false)
+                                {
+                                    HidesBackground = true;
+                                }
+                            }
+
+                            if (imageName != ".")
+                            {
+                                Background = Image.GetOrCreate(imageName, true, (Options & MenuOptions.Background3D) != 0);
+                            }
+
+                            if ((Background != null && Background.HasRoundSize()) ||
+                                (GameBackground != null && GameBackground.HasRoundSize()))
+                            {
+                                Options |= MenuOptions.Rounded;
+                            }
+                        }
+                    }
+                    else
+                    {
+                        Debug.LogWarningFormat(
+                            "Warning: nothing specified after 'Background' in menu '{0}'\n",
+                            MenuName
+                        );
+                    }
+                }
+                else if (key == "cursorzone")
+                {
+                    num = ParseRect(text, num, ref MenuManager.MenuBounds, key, MenuName, false);
+                }
+                else if (key == "imageselected")
+                {
+                    if (MenuManager.SpareSprite != null)
+                    {
+                        Debug.LogWarningFormat(
+                            "Warning: 'ImageSelected' globally specified more than 1 time (from menu '{0}')\n",
+                            MenuName
+                        );
+                    }
+                    else
+                    {
+                        key = GameUtils.ReadToken(text, ref num, true, false);
+                        MenuManager.SpareSprite = Image.GetOrCreate(key, true, false);
+                    }
+                }
+                else if (key == "item")
+                {
+                    MenuItem item = AddItem(flags);
+                    item.Index = ItemCount;
+                    // New items take font 0's style and background, so Font lines must come before
+                    // the items they should affect.
+                    item.Display.DefaultState.CopyFrom(Fonts[0]);
+                    item.Display.CurrentState = Fonts[0].Font;
+
+                    item.Display.DefaultBackground = Fonts[0].FontPath.Length > 0 ? Image.GetOrCreate(Fonts[0].FontPath, true, false) : null;
+                    item.Display.Label = GameUtils.ReadToken(text, ref num, true, false);
+
+                    // ParseItem may consume more lines, so the outer line cursor moves to where it
+                    // stopped.
+                    idxLine = num = item.ParseItem(text, num, this);
+
+                    // The first item that has actions becomes the initial selection.
+                    if ((Slots[0] == null) && (item.ActionCount != 0))
+                    {
+                        Slots[0] = item;
+                        SelectedItemIndex = ItemCount;
+                    }
+
+                    ItemTotal++;
+                    ItemCount++;
+                    MenuManager.Instance.OnMenuChanged(this);
+                }
+                else if (key == "font")
+                {
+                    key = GameUtils.ReadToken(text, ref num, true, false);
+                    if (key.Length > 0)
+                    {
+                        LoadedTextStyle font = FindFont(key);
+                        if (font == null)
+                        {
+                            if (FontCount < MaxFonts)
+                            {
+                                font = Fonts[FontCount++];
+                            }
+                            else
+                            {
+                                Debug.LogWarningFormat(
+                                    "Warning: too much fonts defined in menu '{0}' (Max = {1:D})\n",
+                                    MenuName, MaxFonts
+                                );
+                            }
+                        }
+                        else if (key.Equals("Default", StringComparison.OrdinalIgnoreCase) == false && key.Equals("Selected", StringComparison.OrdinalIgnoreCase) == false)
+                        {
+                            Debug.LogFormat("Info: font '{0}' defined more than once in menu '{1}'\n", font.Key, MenuName);
+                        }
+
+                        if (font != null)
+                        {
+                            // A new font, or a redefined one, starts from a copy of the default.
+                            // Redefining the default itself resets it to fixed base values instead
+                            // of copying from itself.
+                            if (font != Fonts[0])
+                            {
+                                font.CopyFromStyle(Fonts[0]);
+                            }
+                            else
+                            {
+                                font.FontPath = "RectangleBlend";
+                                font.Overflow = TextStyle.OverflowMode.Shrink;
+                                font.LineHeight = 1.15f;
+                                font.Margin = 3f;
+                            }
+
+                            font.Key = key;
+                            key = GameUtils.ReadToken(text, ref num, true, false);
+                            if (key.Length > 0)
+                            {
+                                font.Font = MenuManager.GetOrCreateStyle(key);
+                                key = GameUtils.ReadToken(text, ref num, true, false);
+                                if (key.Length > 0)
+                                {
+                                    font.ids = ParseFloat(key);
+                                    key = GameUtils.ReadToken(text, ref num, true, false);
+                                    if (key.Length > 0)
+                                    {
+                                        font.BaseSize = ParseFloat(key);
+                                        key = GameUtils.ReadToken(text, ref num, true, false);
+                                        if (key.Length > 0)
+                                        {
+                                            font.ShadowColor = font.TextColor = ParseColorNumber(key);
+                                            key = GameUtils.ReadToken(text, ref num, true, false);
+                                            if (key.Length > 0)
+                                            {
+                                                var alignSet = false;
+                                                font.idx = ParseColorNumber(key);
+                                                while (true)
+                                                {
+                                                    key = GameUtils.ReadToken(text, ref num, true, false);
+                                                    if (key.Length == 0)
+                                                    {
+                                                        break;
+                                                    }
+
+                                                    var unknown = false;
+                                                    if (key.Equals("NoSymbolSelected", StringComparison.OrdinalIgnoreCase))
+                                                    {
+                                                        font.AutoSize = true;
+                                                    }
+                                                    else if (key.Equals("NoAutoShrink", StringComparison.OrdinalIgnoreCase))
+                                                    {
+                                                        font.Enabled = false;
+                                                    }
+                                                    else if (key.Equals("#NoBg", StringComparison.OrdinalIgnoreCase))
+                                                    {
+                                                        font.ShadowColor = font.idx;
+                                                        font.idx = GuiManager.es_Color_Transparent;
+                                                        font.FontPath = string.Empty;
+                                                        font.Overflow = TextStyle.OverflowMode.Scroll;
+                                                    }
+                                                    else if (key.Equals("Pad", StringComparison.OrdinalIgnoreCase))
+                                                    {
+                                                        num = ParsePadding(text, num, font, font.Key);
+                                                    }
+                                                    else if (key.Equals("ImgColor", StringComparison.OrdinalIgnoreCase))
+                                                    {
+                                                        key = GameUtils.ReadToken(text, ref num, true, false);
+                                                        font.ShadowColor = ParseColorNumber(key);
+                                                    }
+                                                    else if (key.Equals("PropWidth", StringComparison.OrdinalIgnoreCase))
+                                                    {
+                                                        font.Flags &= ~TextStyle.StyleFlags.Italic;
+                                                    }
+                                                    else if (GameUtils.StartsWithIgnoreCase(key, "FixedWidth", 0))
+                                                    {
+                                                        font.Flags |= TextStyle.StyleFlags.Italic;
+                                                        // For example, "FixedWidth12" gives a width of 12; a
+                                                        // bare "FixedWidth" leaves MaxWidth as it was.
+                                                        float width = ParseFloat(key.Substring("FixedWidth".Length));
+                                                        if (width != 0f)
+                                                        {
+                                                            font.MaxWidth = width;
+                                                        }
+                                                    }
+                                                    else if (GameUtils.StartsWithIgnoreCase(key, "AS", 0))
+                                                    {
+                                                        font.Margin = ParseFloat(key.Substring(2));
+                                                    }
+                                                    else if (GameUtils.StartsWithIgnoreCase(key, "LH", 0))
+                                                    {
+                                                        font.LineHeight = ParseFloat(key.Substring(2));
+                                                    }
+                                                    else if (GameUtils.StartsWithIgnoreCase(key, "Shadow", 0))
+                                                    {
+                                                        font.LetterSpacing = 0.085f;
+                                                        if (key.Length > 6)
+                                                        {
+                                                            // For example, "Shadow2" gives 0.085 × 2 = 0.17.
+                                                            font.LetterSpacing *= ParseFloat(key.Substring(6));
+                                                        }
+                                                    }
+                                                    else if (alignSet == false)
+                                                    {
+                                                        if (key.Equals("Center", StringComparison.OrdinalIgnoreCase))
+                                                        {
+                                                            font.TopEdge = GuiManager.TextAlign.Center;
+                                                        }
+                                                        else if (key.Equals("Left", StringComparison.OrdinalIgnoreCase))
+                                                        {
+                                                            font.TopEdge = GuiManager.TextAlign.Start2;
+                                                        }
+                                                        else if (key.Equals("Right", StringComparison.OrdinalIgnoreCase))
+                                                        {
+                                                            font.TopEdge = GuiManager.TextAlign.End;
+                                                        }
+                                                        else
+                                                        {
+                                                            unknown = true;
+                                                        }
+                                                        if (!unknown)
+                                                        {
+                                                            alignSet = true;
+                                                        }
+                                                    }
+                                                    else if (key.Equals("Center", StringComparison.OrdinalIgnoreCase))
+                                                    {
+                                                        font.BottomEdge = GuiManager.TextAlign.Center;
+                                                    }
+                                                    else if (key.Equals("Up", StringComparison.OrdinalIgnoreCase) || key.Equals("Top", StringComparison.OrdinalIgnoreCase))
+                                                    {
+                                                        font.BottomEdge = GuiManager.TextAlign.Start2;
+                                                    }
+                                                    else if (key.Equals("Down", StringComparison.OrdinalIgnoreCase) || key.Equals("Bottom", StringComparison.OrdinalIgnoreCase))
+                                                    {
+                                                        font.BottomEdge = GuiManager.TextAlign.End;
+                                                    }
+                                                    else
+                                                    {
+                                                        unknown = true;
+                                                    }
+
+                                                    // Any unrecognised word is treated as the name of a
+                                                    // background image for the font.
+                                                    if (unknown)
+                                                    {
+                                                        font.FontPath = key;
+                                                        font.Overflow = TextStyle.OverflowMode.Shrink;
+                                                    }
+                                                }
+                                            }
+                                            else
+                                            {
+                                                Debug.LogWarningFormat(
+                                                    "Warning: no background color specified for 'Font {0}' in menu '{1}'\n",
+                                                    font.Key, MenuName
+                                                );
+                                            }
+                                        }
+                                        else
+                                        {
+                                            Debug.LogWarningFormat(
+                                                "Warning: no color specified for 'Font {0}' in menu '{1}'\n",
+                                                font.Key,
+                                                MenuName
+                                            );
+                                        }
+                                    }
+                                    else
+                                    {
+                                        Debug.LogWarningFormat(
+                                            "Warning: no height specified for 'Font {0}' in menu '{1}'\n",
+                                            font.Key,
+                                            MenuName
+                                        );
+                                    }
+                                }
+                                else
+                                {
+                                    Debug.LogWarningFormat(
+                                        "Warning: no width specified for 'Font {0}' in menu '{1}'\n",
+                                        font.Key,
+                                        MenuName
+                                    );
+                                }
+                            }
+                            else
+                            {
+                                Debug.LogWarningFormat(
+                                    "Warning: no shader specified for 'Font {0}' in menu '{1}'\n",
+                                    font.Key,
+                                    MenuName
+                                );
+                            }
+
+                            // Font3D also fills a global snapshot; the Shadow flag records that it
+                            // has been set, so a second definition can be reported.
+                            if (font.Key.Equals("Font3D", StringComparison.OrdinalIgnoreCase))
+                            {
+                                if ((MenuManager.SecondarySnapshot.Flags & TextStyle.StyleFlags.Shadow) != 0)
+                                {
+                                    Debug.LogWarningFormat(
+                                        "Warning: '{0}' specified more than once (in {1})\n",
+                                        font.Key,
+                                        MenuName
+                                    );
+                                }
+                                MenuManager.NormalStyle = font.Font;
+                                MenuManager.SecondarySnapshot.CopyFrom(font);
+                                MenuManager.SecondarySnapshot.Flags |= TextStyle.StyleFlags.Shadow;
+                                MenuManager.SecondarySnapshot.Alignment = TextStyle.TextAlignment.Fill;
+                            }
+                        }
+                    }
+                    else
+                    {
+                        Debug.LogWarningFormat(
+                            "Warning: no name specified after keyword 'Font' in menu '{0}'\n",
+                            MenuName
+                        );
+                    }
+                }
+                else if (key == "fontsize")
+                {
+                    key = GameUtils.ReadToken(text, ref num, true, false);
+                    if (key.Length <= 0)
+                    {
+                        Debug.LogWarningFormat(
+                            "Warning: no name specified after keyword 'FontSize' in menu '{0}'\n",
+                            MenuName
+                        );
+                    }
+                    else
+                    {
+                        LoadedTextStyle font2 = FindFont(key);
+                        if (font2 != null)
+                        {
+                            key = GameUtils.ReadToken(text, ref num, true, false);
+                            if (key.Length == 0)
+                            {
+                                Debug.LogWarningFormat("Warning: no width specified for 'Font {0}' in menu '{1}'\n", font2.Key, MenuName);
+                            }
+                            else
+                            {
+                                font2.ids = ParseFloat(key);
+                                key = GameUtils.ReadToken(text, ref num, true, false);
+                                if (key.Length == 0)
+                                {
+                                    Debug.LogWarningFormat("Warning: no height specified for 'Font {0}' in menu '{1}'\n", font2.Key, MenuName);
+                                }
+                                else
+                                {
+                                    font2.BaseSize = ParseFloat(key);
+                                    key = GameUtils.ReadToken(text, ref num, true, false);
+                                }
+                            }
+                        }
+                        else
+                        {
+                            Debug.LogWarningFormat(
+                                "Warning: Font '{0}' specified after 'FontSize' doesn't exist in menu '{1}'\n",
+                                key, MenuName
+                            );
+                        }
+                    }
+                }
+                else if (key == "fontcolor")
+                {
+                    key = GameUtils.ReadToken(text, ref num, true, false);
+                    if (key.Length <= 0)
+                    {
+                        Debug.LogWarningFormat("Warning: no name specified after keyword 'FontColor' in menu '{0}'\n", MenuName);
+                    }
+                    else
+                    {
+                        LoadedTextStyle font3 = FindFont(key);
+                        if (font3 != null)
+                        {
+                            bool shadowSet = false;
+                            key = GameUtils.ReadToken(text, ref num, true, false);
+                            if (key != ".")
+                            {
+                                font3.TextColor = ParseColorNumber(key);
+                            }
+                            key = GameUtils.ReadToken(text, ref num, true, false);
+                            if (key.Length > 0)
+                            {
+                                if (key != ".")
+                                {
+                                    font3.idx = ParseColorNumber(key);
+                                }
+                                key = GameUtils.ReadToken(text, ref num, true, false);
+                                if (key.Length > 0)
+                                {
+                                    if (key != ".")
+                                    {
+                                        font3.ShadowColor = ParseColorNumber(key);
+                                    }
+                                    shadowSet = true;
+                                }
+                            }
+                            // With fewer than three colours given, the shadow follows the text
+                            // colour.
+                            if (shadowSet == false)
+                            {
+                                font3.ShadowColor = font3.TextColor;
+                            }
+                        }
+                        else
+                        {
+                            Debug.LogWarningFormat(
+                                "Warning: Font '{0}' specified after 'FontColor' doesn't exist in menu '{1}'\n",
+                                key, MenuName
+                            );
+                        }
+                    }
+                }
+                else if (key == "blockrant")
+                {
+                    Options |= MenuOptions.BlockRant;
+                }
+                else if (key == "rantprevious")
+                {
+                    Options |= MenuOptions.RantPrevious;
+                }
+                else if (key == "allowpreview")
+                {
+                    Options |= MenuOptions.AllowPreview;
+                }
+                else if (key == "camnorotation")
+                {
+                    Options |= MenuOptions.CamNoRotation;
+                }
+                else if (key == "getfullversion")
+                {
+                    num = ParseGetFullVersion(flags, path, depth, text, num);
+                    Options |= MenuOptions.BackgroundSet;
+                }
+                else if (key == "nogetfullversion")
+                {
+                    Options |= MenuOptions.BackgroundSet;
+                }
+                else if (key == "selectsymbolscale")
+                {
+                    key = GameUtils.ReadToken(text, ref num, true, false);
+                    SymbolScale = ParseFloat(key);
+                }
+                else if (key == "silentmode")
+                {
+                    Options |= MenuOptions.SilentMode;
+                }
+                else if (key == "shrinkto")
+                {
+                    key = GameUtils.ReadToken(text, ref num, true, false);
+                    if (key.Length > 0)
+                    {
+                        ShrinkLeft = ParseFloat(key);
+                        key = GameUtils.ReadToken(text, ref num, true, false);
+                        if (key.Length > 0)
+                        {
+                            ShrinkRight = ParseFloat(key);
+                            key = GameUtils.ReadToken(text, ref num, true, false);
+                        }
+                        else
+                        {
+                            Debug.LogWarningFormat("Warning: no RightX specified after keyword 'ShrinkTo' in menu '{0}'\n", MenuName);
+                        }
+                    }
+                    else
+                    {
+                        Debug.LogWarningFormat("Warning: no LeftX specified after keyword 'ShrinkTo' in menu '{0}'\n", MenuName);
+                    }
+                }
+                else if (key == "loopmacro")
+                {
+                    key = GameUtils.ReadToken(text, ref num, true, false);
+                    int count = (int)ParseDouble(key);
+
+                    // Every pass re-parses the same body from the line after LoopMacro; idxLine
+                    // keeps only the last pass's return value. With a count of zero or less the
+                    // body is never skipped, so it runs once as ordinary top-level lines.
+                    int loopStart = idxLine;
+                    for (int k = 0; k < count; ++k)
+                    {
+                        idxLine = ParseScript(text, depth + 1, true, 0, loopStart);
+                    }
+
+                    // The marker comes from the last pass only; -1 then ends the outer loop,
+                    // because NextLineStart is fed a negative start.
+                    if (idxLine == LoopEndMissing)
+                    {
+                        Debug.LogWarningFormat("Warning: 'LoopEnd' not found in menu '{0}' after 'LoopMacro'\n", MenuName);
+                        idxLine = -1;
+                    }
+                }
+                else if (key == "loopend")
+                {
+                    // Start is zero only for a top-level pass; macro passes begin at the line
+                    // after LoopMacro, which is never zero, so this detects a stray LoopEnd.
+                    if (start == 0)
+                    {
+                        Debug.LogWarningFormat("Warning: 'LoopEnd' without a starting 'LoopMacro' found in menu '{0}'\n", MenuName);
+                        continue;
+                    }
+
+                    // Returns the start of the line after LoopEnd, so a macro pass resumes the
+                    // outer script right after its loop body.
+                    return idxLine;
+                }
+                else if (key == "menuenterparam")
+                {
+                    key = GameUtils.ReadToken(text, ref num, true, false);
+                    if (key.Length > 0)
+                    {
+                        EnterParam = GameUtils.ParseIntFast(key, 0);
+                    }
+                    else
+                    {
+                        Debug.LogWarningFormat("Warning: no number specified after keyword 'MenuEnterParam' in menu '{0}'\n", MenuName);
+                    }
+                }
+                else if (key == "widescreen")
+                {
+                    Options |= MenuOptions.WideScreen;
+                    Options &= ~MenuOptions.FitScreen;
+                }
+                else if (key == "fullscreen")
+                {
+                    Options &= ~MenuOptions.WideScreen;
+                    Options &= ~MenuOptions.FitScreen;
+                }
+                else if (key == "fitscreen")
+                {
+                    Options &= ~MenuOptions.WideScreen;
+                    Options |= MenuOptions.FitScreen;
+                }
+                else if (key == "forcemusic")
+                {
+                    key = GameUtils.ReadToken(text, ref num, true, false);
+                    Music = (ConnectionState2)GameUtils.ParseIntFast(key, 0);
+                }
+                else
+                {
+                    Debug.LogWarningFormat(
+                        "Warning: Unknown global keyword '{0}' in menu '{1}' (line = '{2}')\n",
+                        key, MenuName, GameUtils.ReadLine(text, ref num, true, '\uFFFF', false)
+                    );
+                }
+            }
+        }
+
+        // Only the top-level file adds the default GetFullVersion include, and only if no
+        // Background, GetFullVersion or NoGetFullVersion line set BackgroundSet.
+        if (depth == 0 && (Options & MenuOptions.BackgroundSet) == 0)
+        {
+            ParseGetFullVersion(flags, path, 0, null, 0);
+        }
+
+        if (isMacro == false)
+        {
+            CurrentPath = savedPath;
+            return 1;
+        }
+
+        // A macro body that reaches the end of the text without a LoopEnd returns this marker so
+        // the LoopMacro caller can tell it apart from a real line start.
+        return LoopEndMissing;
+    }
+
+    /// <summary>
+    /// Copies the item in the source slot into the target slot and walks down the selected
+    /// submenus. Only slot 0 drives the manager's cursor and SelectedItemIndex; with update false
+    /// it only reports whether the slots differ.
+    /// </summary>
+    public bool SetSlotItem(FrameStatus slot, bool update, FrameStatus source = FrameStatus.Frame01, CMenu owner = null, bool immediate = false)
+    {
+        bool changed = false;
+        if (Slots[(int)source] == null)
+        {
+            if (Items == null)
+            {
+                return changed;
+            }
+
+            Slots[(int)source] = Items[0];
+        }
+
+        if (Slots[(int)slot] != Slots[(int)source])
+        {
+            if (update == false)
+            {
+                return false;
+            }
+
+            Slots[(int)slot] = Slots[(int)source];
+            if ((int)slot == 0)
+            {
+                SelectedItemIndex = Slots[(int)slot].Index;
+            }
+
+            changed = true;
+        }
+
+        CAssert.Check((int)slot != 0 || SelectedItemIndex == Slots[(int)slot].Index, "");
+        if (update == true)
+        {
+            SlotOwners[(int)slot] = owner;
+        }
+
+        if (Slots[(int)slot].SubMenu == null)
+        {
+            if (update == false)
+            {
+                return true;
+            }
+
+            if ((int)slot == 0)
+            {
+                MenuManager.CursorMenu = this;
+                MenuManager.CurrentItem = Slots[(int)slot];
+                MenuManager.UpdateSelection(immediate);
+            }
+
+            return changed;
+        }
+
+        return changed | Slots[(int)slot].SubMenu.SetSlotItem(slot, update, source, this, false);
+    }
+
+    public void Load(string fileName, MenuLoadFlags flags = 0)
+    {
+        if ((flags & MenuLoadFlags.Reload) != 0)
+        {
+            // LoadCounter acts as a generation: a menu already reloaded in this generation is
+            // skipped, which also stops loops between parent and submenus.
+            if (LastLoadStamp == LoadCounter)
+            {
+                return;
+            }
+
+            LastLoadStamp = LoadCounter;
+            // A reload ignores the given name and reopens the file from the stored MenuName.
+            fileName = ModFile.EnsureExtension(MenuName, ".menu");
+        }
+        else
+        {
+            MenuName = ModFile.EnsureExtension(fileName, string.Empty);
+        }
+
+        string text = MenuManager.MenuRootPath + fileName;
+
+        if ((flags & MenuLoadFlags.ReloadParents) != 0)
+        {
+            for (int i = 0; i < ItemCount; i++)
+            {
+                MenuItem item = Items[i];
+                if (item.ButtonType == MenuItem.ButtonKind.SubMenuButton && item.SubMenu != null && item.SubMenu.LastLoadStamp != LoadCounter)
+                {
+                    item.SubMenu.Load(null, flags);
+                }
+            }
+        }
+
+        if ((flags & MenuLoadFlags.OnlyIfChanged) != 0)
+        {
+            bool changed = false;
+            // The file counts as changed only when it is newer than when last loaded and still
+            // readable. The check comes after parents are reloaded, so submenus refresh even when
+            // this file has not changed.
+            if (SourcePath != null && ModFile.GetLastWriteTime(SourcePath) > SourceTime && ModFile.ReadAllText(SourcePath, false) != null)
+            {
+                changed = true;
+            }
+
+            if (!changed)
+            {
+                return;
+            }
+        }
+
+        int previousCount = ItemCount;
+
+        Options = MenuManager.ReservedFlagZ ? MenuOptions.WideScreen : 0;
+        EnterParam = 5;
+
+        // The slot is taken before parsing because font and variable commands may write slot
+        // values; it is released at the end of Load.
+        AcquireStackSlot();
+        if ((flags & MenuLoadFlags.Reload) != 0)
+        {
+            Debug.LogFormat("Reloading menu '{0}'\n", MenuName);
+            Unload();
+        }
+        else
+        {
+            Slots[3] = null;
+            StackSlot.ResetValues();
+        }
+
+        if ((flags & MenuLoadFlags.KeepItems) == 0)
+        {
+            Items = null;
+            Slots[0] = null;
+        }
+
+        ItemCount = 0;
+        SelectedFont = null;
+        HidesBackground = false;
+        FixedHeight = 0f;
+        EnterItem = null;
+        Music = ConnectionState2.Invalid;
+        MenuManager.ActiveMenu = this;
+        MenuManager.SetFocusMenu(this);
+
+        if (Fonts != null)
+        {
+            for (int j = 0; j < Fonts.Length; j++)
+            {
+                Fonts[j].Clear();
+            }
+        }
+        else
+        {
+            Fonts = ArrayExtensions.CreateMarkers(MaxFonts);
+        }
+
+        // Font 0 is the template that every later Font copies from, so its defaults must be set
+        // before the script runs.
+        var laFonts = Fonts;
+        laFonts[0].Key = "Default";
+        laFonts[0].ids = 28f;
+        laFonts[0].BaseSize = 32f;
+        // idx is first set to white by the chained assignment and then overwritten by the next
+        // line with a transparent background.
+        laFonts[0].TextColor = laFonts[0].ShadowColor = laFonts[0].idx = Color.white;
+        laFonts[0].idx = GuiManager.es_Color_Transparent;
+        laFonts[0].TopEdge = GuiManager.TextAlign.Center;
+        laFonts[0].BottomEdge = GuiManager.TextAlign.Start2;
+        laFonts[0].Font = GameSystem.m_DefaultFont;
+        laFonts[0].FontPath = "#white";
+
+        // Numeric variables are global statics, so each load clears the names and resets the
+        // pooled objects instead of allocating new ones.
+        VariableCount = 0;
+        NumericByName.Clear();
+        if (NumericPool != null)
+        {
+            for (int l = 0; l < NumericPool.Length; l++)
+            {
+                NumericPool[l].Reset();
+            }
+        }
+        else
+        {
+            NumericPool = ArrayExtensions.NewArray<NumberVariable>(MaxVariables, true);
+        }
+        // Slot 0 is the default font, so new fonts are numbered from 1.
+        FontCount = 1;
+
+        Fonts = laFonts;
+
+        if (ParseScript(text, 0, false, flags, 0) == 0)
+        {
+            Debug.LogWarningFormat(
+                "Warning: can't open menu file '{0}' ?!?\n",
+                text
+            );
+        }
+
+        // The chain was built newest-first, so it is filled from the end to restore script order.
+        // Actions are flipped the same way from LastAction.
+        if ((flags & MenuLoadFlags.KeepItems) == 0)
+        {
+            Items = new MenuItem[ItemCount];
+            MenuItem item = ItemChain;
+            int num2 = 0;
+            while (num2 < ItemCount)
+            {
+                Items[ItemCount - 1 - num2] = item;
+                item.Actions = new MenuItem.ActionEntry[item.ActionCount];
+                MenuItem.ActionEntry action = item.LastAction;
+                int num3 = 0;
+                while (num3 < item.ActionCount)
+                {
+                    item.Actions[item.ActionCount - 1 - num3] = action;
+                    num3++;
+                    action = action.NextAction;
+                }
+                num2++;
+                item = item.PreviousItem;
+            }
+        }
+        else
+        {
+            // With KeepItems, items were reset in place by index, so a changed item count would
+            // leave the old array out of step.
+            CAssert.Check(ItemCount == previousCount, "");
+            for (int i = 0; i < ItemCount; i++)
+            {
+                MenuItem item = Items[i];
+                item.Actions = new MenuItem.ActionEntry[item.ActionCount];
+                MenuItem.ActionEntry action = item.LastAction;
+                int num2 = 0;
+                while (num2 < item.ActionCount)
+                {
+                    item.Actions[item.ActionCount - 1 - num2] = action;
+                    num2++;
+                    action = action.NextAction;
+                }
+            }
+        }
+
+        for (int j = 0; j < FontCount; j++)
+        {
+            if (laFonts[j].Key.Equals("Selected", StringComparison.OrdinalIgnoreCase))
+            {
+                SelectedFont = new LoadedTextStyle(laFonts[j]);
+                break;
+            }
+        }
+
+        if ((flags & MenuLoadFlags.Reload) != 0)
+        {
+            // After a reload the old selection may point past the new item list; it falls back to
+            // the first item, or null if there are none.
+            if (Slots[0] == null || Slots[0].Index >= ItemCount)
+            {
+                Slots[0] = Items.Length != 0 ? Items[0] : null;
+            }
+
+            UpdateBackground3D(0, false);
+        }
+
+        ReleaseStackSlot();
+    }
+
+    public void Unload()
+    {
+        for (int i = 0; i < ItemCount; i++)
+        {
+            Items[i].ClearItem();
+        }
+
+        ItemCount = 0;
+        if (Background != null)
+        {
+            Background.Release();
+            Background = null;
+        }
+
+        if (GameBackground != null)
+        {
+            GameBackground.Release();
+            GameBackground = null;
+        }
+
+        if (SelectedFont != null)
+        {
+            SelectedFont.ReleaseFont();
+            SelectedFont = null;
+        }
+    }
+
+    public void UpdateBackground3D(int layer = 0, bool resetOwners = false)
+    {
+        GameObject val = GameSystem.m_pCurrent.m_Background3D[layer];
+        Camera component = GameSystem.m_pCurrent.m_CameraBackground;
+        if (layer == 0)
+        {
+            for (int i = 1; i < GameSystem.m_pCurrent.m_Background3D.Length; i++)
+            {
+                GameSystem.m_pCurrent.m_Background3D[i].SetActive(false);
+                if (resetOwners)
+                {
+                    Background3DOwners[i] = null;
+                }
+            }
+
+            if (!resetOwners && GameSystem.m_pCurrent.m_CameraMenu3D != null)
+            {
+                GameSystem.m_VisibilityCameraMenu3D.Update();
+            }
+        }
+
+        if ((Options & MenuOptions.Background3D) != 0 && val != null && component != null)
+        {
+            Image image = GetActiveBackground();
+            if (image != null)
+            {
+                GuiManager.SelectScreen(GetScreenMode());
+                Rect rect = GuiManager.ToPixelRect(BackgroundRect);
+                // Everything is scaled to the screen height, so at a distance of one a unit covers
+                // the full view height; x stays in proportion to the aspect ratio.
+                float num = 1f / Screen.height;
+                var v = rect.center;
+                v.x = (v.x / Screen.width - 0.5f) * Screen.width * num;
+                v.y = v.y * num - 0.5f;
+                rect.width *= num;
+                rect.height *= num;
+                Transform transform = val.transform;
+                // This is the forward distance at which a plane of height 1 fills the vertical
+                // field of view; 0.017453292 is π/180.
+                float num2 = 0.5f / Mathf.Tan(component.fieldOfView * 0.5f * 0.017453292f);
+                // Each higher layer sits 0.1 nearer and renders later, so stacked layers draw in
+                // order. The 1.001 scale closes gaps at the edges.
+                float distance = 10f - layer * 0.1f;
+                transform.position = component.transform.position + new Vector3(v.x, -v.y, num2) * distance;
+                v = rect.size;
+                transform.localScale = new Vector3(v.x, v.y, 1f) * distance * 1.001f;
+                Material material = val.GetComponent<MeshRenderer>().material;
+                Material material2 = image.material;
+                material.shader = material2 != null ? material2.shader : (Resources.Load("Menu/Materials/Blend") as Material).shader;
+                image.DrawWithMaterial(material, BackgroundColor, null);
+                Texture2D texture2D = image.GetTexture();
+                material.SetTexture(Image.mainTexPropertyIds[0], texture2D);
+                material.renderQueue = 1000 + layer;
+                MeshFilter component2 = val.GetComponent<MeshFilter>();
+                if (image.HasRoundSize())
+                {
+                    Mesh mesh = component2.mesh;
+                    Vector3[] array;
+                    Vector2[] array2;
+                    // The shared quad is swapped for a new nine-cell mesh once, then reused and
+                    // only given new positions on later calls.
+                    if (GameUtils.StartsWithAt(mesh.name, "Quad", 0))
+                    {
+                        mesh = new Mesh();
+                        array = new Vector3[16];
+                        array2 = new Vector2[16];
+                        // A 4×4 vertex grid makes 9 cells, each drawn as 2 triangles: 9 × 6 = 54
+                        // indices. num4 skips one extra vertex at the end of each row of three
+                        // cells.
+                        var array3 = new int[54];
+                        int i = 0;
+                        int num3 = 0;
+                        int num4 = 0;
+                        for (i = 0; i < 9; i++)
+                        {
+                            array3[num3++] = num4;
+                            array3[num3++] = num4 + 1;
+                            array3[num3++] = num4 + 4;
+                            num4++;
+                            array3[num3++] = num4;
+                            array3[num3++] = num4 + 4;
+                            array3[num3++] = num4 + 3;
+                            if ((i + 1) % 3 == 0)
+                            {
+                                num4++;
+                            }
+                        }
+
+                        num3 = 0;
+                        for (; num3 < 4; num3++)
+                        {
+                            float num5 = -0.5f + 1f * num3 / 3f;
+                            float num6 = num3 / 3f;
+                            i = 0;
+                            for (; i < 4; i++)
+                            {
+                                array[num3 * 4 + i] = new Vector3(-0.5f + 1f * i / 3f, num5, 0f);
+                                array2[num3 * 4 + i] = new Vector2(i / 3f, num6);
+                            }
+                        }
+
+                        mesh.vertices = array;
+                        mesh.uv = array2;
+                        mesh.SetIndices(array3, MeshTopology.Triangles, 0);
+                        mesh.name = "9-cell-" + layer;
+                        component2.mesh = mesh;
+                    }
+                    else
+                    {
+                        array = mesh.vertices;
+                        array2 = mesh.uv;
+                    }
+
+                    Rect rect2 = default(Rect);
+                    Rect rect3 = default(Rect);
+                    // The corner size is in screen units for the vertices and in texture fractions
+                    // for the UVs, so corners keep their size while the middle row and column
+                    // stretch.
+                    float num7 = image.roundSize * image.roundScale;
+                    float num8 = image.roundSizeV * image.roundScaleV;
+                    float num9 = image.roundSize / texture2D.width;
+                    float num10 = image.roundSizeV / texture2D.height;
+                    rect2.y = -0.5f;
+                    rect3.y = 0f;
+                    // The switch has no case 3; the fourth row and column only take the positions
+                    // left after the third step.
+                    for (int j = 0; j < 4; j++)
+                    {
+                        switch (j)
+                        {
+                            case 0:
+                                rect2.height = num8 / BackgroundRect.height;
+                                rect3.height = num10;
+                                break;
+
+                            case 1:
+                                rect2.height = 1f - 2f * num8 / BackgroundRect.height;
+                                rect3.height = 1f - 2f * num10;
+                                break;
+
+                            case 2:
+                                rect2.height = num8 / BackgroundRect.height;
+                                rect3.height = num10;
+                                break;
+                        }
+
+                        rect2.x = -0.5f;
+                        rect3.x = 0f;
+                        for (int k = 0; k < 4; k++)
+                        {
+                            switch (k)
+                            {
+                                case 0:
+                                    rect2.width = num7 / BackgroundRect.width;
+                                    rect3.width = num9;
+                                    break;
+
+                                case 1:
+                                    rect2.width = 1f - 2f * num7 / BackgroundRect.width;
+                                    rect3.width = 1f - 2f * num9;
+                                    break;
+
+                                case 2:
+                                    rect2.width = num7 / BackgroundRect.width;
+                                    rect3.width = num9;
+                                    break;
+                            }
+
+                            array[j * 4 + k] = rect2.position;
+                            array2[j * 4 + k] = rect3.position;
+                            rect2.x += rect2.width;
+                            rect3.x += rect3.width;
+                        }
+
+                        rect2.y += rect2.height;
+                        rect3.y += rect3.height;
+                    }
+
+                    mesh.vertices = array;
+                    mesh.uv = array2;
+                }
+                else
+                {
+                    component2.mesh = GameSystem.m_Quad;
+                }
+
+                val.SetActive(true);
+                component.gameObject.SetActive(true);
+                Background3DActive = true;
+                return;
+            }
+        }
+        if (Background3DActive)
+        {
+            val.SetActive(false);
+            component.gameObject.SetActive(false);
+            Background3DActive = false;
+        }
+    }
+
+    public Image GetActiveBackground()
+    {
+        if (GameBackground != null && !MenuManager.IsHoldMode)
+        {
+            return GameBackground;
+        }
+
+        return Background;
+    }
+
+    public bool Draw(Vector2 position, bool isSelected = false, bool fullDraw = true, bool skipOverlays = false)
+    {
+        MenuManager.SetFocusMenu(this);
+        if (fullDraw)
+        {
+            MenuManager.UpdateScreenMode(this, false);
+        }
+
+        float num = GuiManager.m_ShrinkLx;
+        float num2 = GuiManager.m_ShrinkRx;
+        float num3;
+        // A menu with default shrink bounds that is drawn at an x offset is not moved; any custom
+        // bounds move with the offset. The previous bounds are restored after the items.
+        if (position.x != 0f && ShrinkLeft == 0f && ShrinkRight == 1280f)
+        {
+            num3 = 0f;
+        }
+        else
+        {
+            num3 = position.x;
+        }
+        GuiManager.m_ShrinkLx = ShrinkLeft + num3;
+        GuiManager.m_ShrinkRx = ShrinkRight + num3;
+
+        if ((Options & MenuOptions.ForceRefresh) != 0)
+        {
+            Slots[3] = null;
+        }
+
+        Image background = GetActiveBackground();
+        if (background != null & fullDraw)
+        {
+            if ((Options & MenuOptions.Background3D) == 0 || !Background3DActive)
+            {
+                if ((Options & MenuOptions.GameBackgroundFlag) != 0 && (Options & MenuOptions.BackgroundSpecified) != 0 && background != GameBackground && MenuManager.CurrentScreenState != TemplateMode.Mode02)
+                {
+                    background.Draw(GuiManager.m_CurrentScreen.gwg, BackgroundColor, null, false);
+                }
+                else
+                {
+                    background.Draw(BackgroundRect, BackgroundColor, null, false);
+                }
+            }
+            else if (Background3DIndex < GameSystem.m_pCurrent.m_Background3D.Length)
+            {
+                // Each further menu drawn in the same frame takes the next 3D layer and rebuilds
+                // it when its owner changes.
+                if (Background3DIndex > 0 && this != Background3DOwners[Background3DIndex])
+                {
+                    Background3DOwners[Background3DIndex] = this;
+                    UpdateBackground3D(Background3DIndex, false);
+                }
+                else
+                {
+                    GameObject val = GameSystem.m_pCurrent.m_Background3D[Background3DIndex];
+                    if (!val.activeSelf)
+                    {
+                        GameSystem.m_pCurrent.m_Background3D[Background3DIndex].SetActive(true);
+                    }
+
+                    background.DrawWithMaterial(val.GetComponent<MeshRenderer>().material, BackgroundColor, null);
+                }
+                Background3DIndex++;
+            }
+        }
+
+        if (fullDraw && HidesBackground)
+        {
+            if (background == null || !background.HasFlag(Image.ImageFlags.Transparent))
+            {
+                MenuManager.NeedsRedraw = true;
+            }
+        }
+
+        int num4 = 0;
+        for (; num4 < ItemCount; num4++)
+        {
+            Slots[1] = Items[num4];
+            IsActive = isSelected;
+            bool flag = Items[num4] == Slots[0] & isSelected;
+            if ((MenuManager.RetryFrames > 0 && MenuManager.OverlayItem != null) & flag && Items[num4].ButtonType != MenuItem.ButtonKind.SubMenuButton)
+            {
+                // Walks back up to three items before the selected one, with hidden items not
+                // counted, and stops at the first visible-flagged one, refreshing overlay text
+                // from those that have a value source.
+                for (int l = num4 - 3, m = num4 - 1; m >= 0 && m >= l; m--)
+                {
+                    var previous = Items[m];
+                    if ((previous.ItemFlags & MenuItem.ItemFlagBits.Hidden) != 0)
+                    {
+                        l--;
+                    }
+                    else
+                    {
+                        if ((previous.ItemFlags & MenuItem.ItemFlagBits.Visible) != 0)
+                        {
+                            break;
+                        }
+
+                        if (previous.Display.HasValueSource())
+                        {
+                            MenuManager.FocusMenu = this;
+                            MenuManager.OverlayItem.GetDisplayText(previous.Display, previous);
+                            MenuEntry.SubmenuOpened = true;
+                        }
+                    }
+                }
+            }
+
+            if (!Items[num4].Draw(this, position, flag, fullDraw))
+            {
+                break;
+            }
+        }
+
+        Slots[1] = null;
+        GuiManager.m_ShrinkLx = num;
+        GuiManager.m_ShrinkRx = num2;
+        float num5 = MenuManager.GetMenuWidth();
+        // Overlays are drawn once, only by the root menu and only after every item was drawn.
+        if ((num4 == ItemCount && Previous == null) & fullDraw && !skipOverlays)
+        {
+            GuiManager.m_ShrinkLx = 0f;
+            GuiManager.m_ShrinkRx = num5;
+            if (MenuManager.IsCurrentMenuDrawn)
+            {
+                GUIStyle savedStyle = MenuManager.HeaderStyle.iei;
+                MenuManager.IsCurrentMenuDrawn = false;
+                MenuManager.HeaderStyle.CopyFrom(MenuManager.PrimarySnapshot);
+                MenuManager.HeaderStyle.iei = MenuManager.ButtonGuiStyle;
+                GuiManager.SetFont(MenuManager.HeaderStyle);
+                GuiManager.SetTextPos(MenuManager.PrimarySelection.Pos);
+                GuiManager.Print(MenuManager.PrimarySelection.String, false, false, 0f);
+                GuiManager.SetTextPos(MenuManager.SecondarySelection.Pos);
+                GuiManager.Print(MenuManager.SecondarySelection.String, false, false, 0f);
+                MenuManager.HeaderStyle.iei = savedStyle;
+            }
+
+            if (MenuManager.ReserveItem != null && !MenuManager.IsMenuPaused)
+            {
+                if (MenuManager.OverlayItem == MenuManager.ReserveItem)
+                {
+                    MenuEntry entry = MenuManager.ReserveItem.Display;
+                    bool flag2 = false;
+                    if (entry.CachedText != null)
+                    {
+                        if (entry.CachedText.Length > 0)
+                        {
+                            flag2 = true;
+                        }
+                    }
+                    else if (entry.TextSource != null)
+                    {
+                        if (entry.TextSource.iel != null || (entry.TextSource.iem[0] != null && entry.TextSource.iem[0].Length > 0))
+                        {
+                            flag2 = true;
+                        }
+                    }
+
+                    if (flag2)
+                    {
+                        Vector2 vec = new Vector2(MenuManager.MenuBounds.width * .5f, MenuManager.MenuBounds.height * .5f);
+                        entry.Offset = MenuManager.LastMousePos + vec;
+                        entry.CurrentState.CopyFrom(entry.DefaultState);
+                        entry.CurrentState.iej = entry.DefaultBackground;
+                        GuiManager.SetFont(entry.CurrentState);
+                        GuiManager.m_MaxPixelPerLine = entry.MaxLineWidth;
+                        GuiManager.WrapText(out Vector2 vecSize, (entry.Flags & MenuEntry.MenuFlags.Wrapped) != 0, entry.GetFormattedLabel());
+                        if (entry.LeftSlot != null)
+                        {
+                            entry.LeftSlot.gpu = vecSize;
+                            vecSize += entry.LeftSlot.gpt;
+                        }
+                        else
+                        {
+                            vecSize.x += entry.DefaultState.Effects.ivp;
+                            vecSize.y += entry.DefaultState.Effects.ivq;
+                        }
+
+                        Vector2 vecScale = new Vector2(1f, 1f);
+                        // A tooltip that would cross the right or bottom edge flips to the other
+                        // side of the cursor, and its padding offset is dropped on that axis.
+                        if (entry.Offset.x + vecSize.x > num5)
+                        {
+                            entry.Offset.x -= vecSize.x + vec.x;
+                            vecScale.x = 0f;
+                        }
+
+                        if (entry.Offset.y + vecSize.y > 720f)
+                        {
+                            entry.Offset.y -= vecSize.y + vec.y;
+                            vecScale.y = 0f;
+                        }
+
+                        if (entry.LeftSlot != null)
+                        {
+                            entry.Offset.x += entry.LeftSlot.gpt.x * vecScale.x;
+                            entry.Offset.y += entry.LeftSlot.gpt.y * vecScale.y;
+                        }
+                        else
+                        {
+                            entry.Offset.x += entry.DefaultState.Effects.ivp * vecScale.x;
+                            entry.Offset.y += entry.DefaultState.Effects.ivq * vecScale.y;
+                        }
+
+                        if (MenuManager.TouchTimeout < GameUtils.TotalSeconds)
+                        {
+                            MenuManager.ReserveItem.Draw(this, Vector2.zero, false, true);
+                        }
+                        GuiManager.m_MaxPixelPerLine = 0f;
+                    }
+                }
+                else if (MenuManager.OverlayItem == null)
+                {
+                    MenuManager.OverlayItem = MenuManager.ReserveItem;
+                }
+            }
+            // The shrink bounds are cleared so later overlays use the full width. The menu's own
+            // ShrinkLeft and ShrinkRight are also zeroed, which changes the offset rule above on
+            // the next draw.
+            GuiManager.m_ShrinkLx = GuiManager.m_ShrinkRx = ShrinkLeft = ShrinkRight = 0f;
+            if (MenuManager.DrawFpsItem != null)
+            {
+                MenuManager.DrawFpsItem.Draw(this, Vector2.zero, false, true);
+            }
+
+            if (MenuManager.InputTipItem != null)
+            {
+                MenuManager.InputTipItem.Draw(this, Vector2.zero, false, true);
+            }
+        }
+        return num4 == ItemCount;
+    }
+
+    public bool OnEnter(bool onlyForced = false)
+    {
+        bool result = true;
+        // The Entered flag guards against re-entry while enter actions run, and is cleared at the
+        // end.
+        if ((Options & MenuOptions.Entered) != 0)
+        {
+            return result;
+        }
+
+        Options |= MenuOptions.Entered;
+        bool savedFlag = MenuManager.ddx;
+        MenuManager.SetFocusMenu(this);
+        if (EnterItem != null)
+        {
+            Slots[1] = EnterItem;
+            MenuManager.SendMenuCommand(FrameStatus.Frame00, true, FrameStatus.Frame01, false);
+            CAssert.Check(MenuManager.CurrentItem == EnterItem, "");
+            CAssert.Check(Slots[0] == EnterItem, "");
+            SelectedItemIndex = EnterItem.Index;
+        }
+
+        MenuManager.ddx = true;
+        for (int i = 0; i < ItemCount; i++)
+        {
+            MenuItem item = Slots[1] = Items[i];
+            // Real-time items are skipped only when this is the active menu and a submenu is being
+            // left.
+            if ((item.ItemFlags & MenuItem.ItemFlagBits.RealTime) == 0 || !MenuManager.IsExitingSubMenu || this != MenuManager.ActiveMenu)
+            {
+                if (!onlyForced || (item.ItemFlags & MenuItem.ItemFlagBits.AlwaysEnter) != 0)
+                {
+                    MenuManager.Instance.OnEnter(this, item);
+                    if ((item.ItemFlags & MenuItem.ItemFlagBits.OnEnter) != 0)
+                    {
+                        result &= MenuManager.ProcessItems(item, FrameStatus.Unset, 0, MenuItem.ItemFlagBits.OnEnter | MenuItem.ItemFlagBits.ScrollOnly, null, 0);
+                    }
+
+                    if (item.ButtonType == MenuItem.ButtonKind.SubMenuButton)
+                    {
+                        item.ActionList.dmu(0.0, 3);
+                    }
+
+                    item.EvaluateActions();
+                }
+            }
+        }
+
+        Slots[1] = null;
+        MenuManager.ddx = savedFlag;
+        Options &= ~MenuOptions.Entered;
+
+        return result;
+    }
+
+    public void OnExit(bool force = false)
+    {
+        bool savedFlag = MenuManager.ddx;
+        MenuManager.SetFocusMenu(this);
+        MenuManager.ddx = true;
+        for (int i = 0; i < ItemCount; i++)
+        {
+            MenuItem item = Items[i];
+            Slots[1] = item;
+            if ((item.ItemFlags & MenuItem.ItemFlagBits.OnExitReal) == 0 | force)
+            {
+                if ((item.ItemFlags & MenuItem.ItemFlagBits.OnExit) != 0)
+                {
+                    MenuManager.ProcessItems(item, FrameStatus.Unset, 0, MenuItem.ItemFlagBits.ScrollOnly | MenuItem.ItemFlagBits.OnExit, null, 0);
+                }
+
+                if (item.ButtonType == MenuItem.ButtonKind.SubMenuButton && item.SubMenu != null && (item.ItemFlags & MenuItem.ItemFlagBits.Hidden) == 0)
+                {
+                    item.SubMenu.OnExit(force);
+                    MenuManager.SetFocusMenu(this);
+                }
+            }
+
+            // Timed items are hidden on every exit, even when their exit actions are skipped.
+            if ((item.ItemFlags & MenuItem.ItemFlagBits.Timed) != 0)
+            {
+                item.ItemFlags |= MenuItem.ItemFlagBits.Hidden;
+            }
+        }
+
+        Slots[1] = null;
+        MenuManager.ddx = savedFlag;
+        if (ScenePath != null & force)
+        {
+            GameSystem.m_pCurrent.OnSceneLoaded(ScenePath);
+        }
+    }
+
+    public bool ApplyToItems(MenuItem.ItemFlagBits flags, int param = 0, bool recurse = true, bool evaluate = true)
+    {
+        bool result = false;
+        MenuManager.AnalogInput = -1f;
+        for (int i = 0; i < ItemCount; i++)
+        {
+            MenuItem item = Items[i];
+            if (evaluate)
+            {
+                item.EvaluateActions();
+                if ((item.ItemFlags & MenuItem.ItemFlagBits.Hidden) != 0)
+                {
+                    continue;
+                }
+            }
+
+            if (item.ButtonType == MenuItem.ButtonKind.SubMenuButton)
+            {
+                if (recurse && item.SubMenu != null)
+                {
+                    item.UpdateSubMenu(false, this);
+                    item.SubMenu.ApplyToItems(flags, param, recurse, evaluate);
+                    MenuManager.SetFocusMenu(this);
+                }
+            }
+            else if ((item.ItemFlags & flags) != 0)
+            {
+                result = true;
+                if (!MenuManager.ProcessItems(item, FrameStatus.Unset, param, 0, null, 0))
+                {
+                    break;
+                }
+            }
+        }
+        return result;
+    }
+
+    public static MenuEntry FindGraphItem(string name, CMenu menu = null, MenuItem caller = null)
+    {
+        if (menu != null)
+        {
+            // Before Load finishes, Items is null and only the reverse chain exists, so the lookup
+            // walks it, finding the last item with that name first.
+            if (menu.Items == null)
+            {
+                for (MenuItem item = menu.ItemChain; item != null; item = item.PreviousItem)
+                {
+                    if (item.Display.Label.Equals(name, StringComparison.OrdinalIgnoreCase))
+                    {
+                        return item.Display;
+                    }
+                }
+            }
+            else
+            {
+                for (int i = 0; i < menu.ItemCount; i++)
+                {
+                    if (menu.Items[i].Display.Label.Equals(name, StringComparison.OrdinalIgnoreCase))
+                    {
+                        return menu.Items[i].Display;
+                    }
+                }
+            }
+        }
+
+        MenuItem found = MenuManager.FindMenuItemByName(name);
+        if (found != null)
+        {
+            return found.Display;
+        }
+
+        if (caller != null)
+        {
+            Debug.LogWarningFormat(
+                "Warning: can't find graphItem '{0}'{1}\n",
+                name,
+                MenuItem.DescribeLocation()
+            );
+        }
+
+        return null;
+    }
+
+    public MenuItem FindItem(string name, bool fallbackFirst = false, bool searchAll = false)
+    {
+        if (Items == null)
+        {
+            for (MenuItem item = ItemChain; item != null; item = item.PreviousItem)
+            {
+                if (item.Display.Label.Equals(name, StringComparison.OrdinalIgnoreCase))
+                {
+                    return item;
+                }
+            }
+        }
+        else
+        {
+            for (int i = 0; i < ItemCount; i++)
+            {
+                MenuItem item2 = Items[i];
+                if (item2.Display.Label.Equals(name, StringComparison.OrdinalIgnoreCase))
+                {
+                    return item2;
+                }
+            }
+        }
+
+        // Names not found here are looked up in the first menu; a fallback is used only in that
+        // menu.
+        if (this != MenuManager.Menus[0])
+        {
+            return MenuManager.Menus[0].FindItem(name, fallbackFirst, searchAll);
+        }
+
+        if (searchAll)
+        {
+            MenuItem item3 = MenuManager.FindMenuItemByName(name);
+            if (item3 != null)
+            {
+                return item3;
+            }
+        }
+
+        if (fallbackFirst)
+        {
+            return Items[0];
+        }
+
+        return null;
+    }
+
+    public class MenuSlot
+    {
+        public CMenu Owner;
+
+        public long LastUsedFrame = -2L;
+
+        public IniFile.CEntry[] Entries = ArrayExtensions.NewArray<IniFile.CEntry>(5, true);
+
+        public MenuSlot()
+        {
+            for (int i = 0; i < 5; i++)
+            {
+                this.Entries[i].lu = CMenu.DollarPool[i].Name;
+            }
+        }
+
+        public override string ToString()
+        {
+            if (this.Owner == null)
+            {
+                return "--null--";
+            }
+
+            return this.Owner.MenuName;
+        }
+
+        public void SetNumber(int index, double value)
+        {
+            this.Entries[index].elu(value);
+        }
+
+        public void SetString(int index, string value)
+        {
+            this.Entries[index].elt(value);
+        }
+
+        public void SetValue(int index, ScriptNode node)
+        {
+            if (node.IsText())
+            {
+                this.Entries[index].elt(node.GetString(null));
+                return;
+            }
+
+            this.Entries[index].elu(node.GetDouble());
+        }
+
+        public bool TrySetValue(int index, ScriptNode node)
+        {
+            var entry = this.Entries[index];
+            if (node.IsText())
+            {
+                var text = node.GetString(null);
+                if (entry.elm() || entry.ifm != text)
+                {
+                    entry.elt(text);
+                    return true;
+                }
+            }
+            else
+            {
+                var num = node.GetDouble();
+                if (entry.eln(false) != num)
+                {
+                    entry.elu(num);
+                    return true;
+                }
+            }
+            return false;
+        }
+
+        public void ResetValues()
+        {
+            for (int i = 0; i < 5; i++)
+            {
+                this.Entries[i].elu(0.0);
+            }
+        }
+    }
+}

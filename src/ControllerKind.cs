@@ -1,0 +1,9 @@
+public enum ControllerKind : int
+{
+	/// <summary>
+	/// Empty is 0, the default for an unset field of this type.
+	/// </summary>
+	Empty = 0,
+	Kind01 = 1,
+	Kind02 = 2,
+}

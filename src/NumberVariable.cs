@@ -1,0 +1,48 @@
+public class TextVariable : VariableBase
+{
+    /// <summary>
+    /// Value reads and writes go straight through this entry, so the variable holds no copy of its
+    /// own.
+    /// </summary>
+    public IniFile.CEntry Entry = new IniFile.CEntry();
+
+    public string Value
+    {
+        get => Entry.els("", false);
+        set => Entry.elt(value);
+    }
+
+    public override string ToString()
+    {
+        return Name ?? "--null--";
+    }
+
+    public void Apply()
+    {
+        // Commits the entry; setting Value alone does not call this.
+        Entry.elk();
+    }
+}
+
+public class NumberVariable : VariableBase
+{
+    public double Number;
+
+    public override string ToString()
+    {
+        return Name ?? "--null--";
+    }
+
+    public void Reset()
+    {
+        // Reset leaves an empty name rather than null, so ToString then returns the empty string,
+        // not "--null--".
+        Name = string.Empty;
+        Number = 0;
+    }
+}
+
+public class VariableBase
+{
+    public string Name;
+}

@@ -1,0 +1,28 @@
+/// <summary>
+/// Base for shared objects: each holder calls Retain once and Release once; reaching zero runs
+/// OnZeroReferences.
+/// </summary>
+public class RefCountedObject
+{
+    public int RefCount;
+    public RefCountedObject Retain()
+    {
+        RefCount++;
+        return this;
+    }
+    public void Release()
+    {
+        CAssert.Check(RefCount > 0, "");
+        RefCountedObject self = this;
+        int newCount = RefCount - 1;
+        self.RefCount = newCount;
+        // Only the transition to exactly zero fires the hook, so it runs once per reach.
+        if (newCount == 0)
+        {
+            OnZeroReferences();
+        }
+    }
+    public virtual void OnZeroReferences()
+    {
+    }
+}

@@ -1,0 +1,44 @@
+using System.Diagnostics;
+
+public class StopwatchTimer {
+	private Stopwatch stopwatch;
+	
+	public StopwatchTimer() {
+		stopwatch = new Stopwatch();
+	}
+	
+	public void Start(bool reset = true) {
+		if (reset) {
+			stopwatch.Reset();
+		}
+		stopwatch.Start();
+	}
+	
+	/// <summary>
+	/// Starts the shared GameUtils.DataStore timer, not this instance's stopwatch, and reports
+	/// whether this call was the one that started it.
+	/// </summary>
+	public bool TryStart() {
+		if (!GameUtils.DataStore.IsRunning()) {
+			GameUtils.DataStore.Start();
+			return true;
+		}
+		return false;
+	}
+	
+	public void Reset() {
+		stopwatch.Reset();
+	}
+	
+	public void Stop() {
+		stopwatch.Stop();
+	}
+	
+	public double ElapsedMilliseconds() {
+		return stopwatch.Elapsed.TotalMilliseconds;
+	}
+	
+	public bool IsRunning() {
+		return stopwatch.IsRunning;
+	}
+}

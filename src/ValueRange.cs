@@ -1,0 +1,9 @@
+public enum ValueRange : int
+{
+	/// <summary>
+	/// Three contiguous values from 0.
+	/// </summary>
+	Kind00 = 0,
+	Kind01 = 1,
+	Kind02 = 2,
+}
