@@ -266,8 +266,8 @@ LastTime=(LoopTimes[loopIndex]=GameUtils.GameTime);
 LoopCounts[loopIndex]++;
 if (GameUtils.IniConfig!=null)
 {
-GameUtils.IniConfig.eni("Intern",LoopNames[loopIndex],LoopCounts[loopIndex]);
-GameUtils.IniConfig.eni("Intern",LoopNames[loopIndex]+"Time",LoopTimes[loopIndex]);
+GameUtils.IniConfig.SetValue("Intern",LoopNames[loopIndex],LoopCounts[loopIndex]);
+GameUtils.IniConfig.SetValue("Intern",LoopNames[loopIndex]+"Time",LoopTimes[loopIndex]);
 }
 InLoop[(int)Name]=false;
 // Out-of-memory sets the exit mode without spending the first-failure slot or taking a screenshot.

@@ -91,8 +91,8 @@ public static class TextureScaler
             var jobData = new TextureScaleJob()
             { Scale = 0.5f, Tension = pk, SourcePixels = prevTexRaw, SourceBytes = prevTexRawd, OutputPixels = curTexRaw, OutputBytes = curTexRawd, Stride = i - 1 };
             jobData.Source.Set(tex, i - 1);
-            jobData.Source.byteByPixel = channels;
-            int jobCount = (jobData.Source.width * jobData.Source.height + (SIMD_LENGTH - 1)) / SIMD_LENGTH;
+            jobData.Source.Channels = channels;
+            int jobCount = (jobData.Source.Width * jobData.Source.Height + (SIMD_LENGTH - 1)) / SIMD_LENGTH;
             // Each level reads the previous one, so every job after the first depends on the one
             // before.
             if (i == 1)

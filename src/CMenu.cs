@@ -110,7 +110,7 @@ public class CMenu : ListNode
             DollarPool[i] = GetOrCreateVariable(text, ref idx) as TextVariable;
         }
 
-        Stack = ArrayExtensions.NewArray<MenuSlot>(GameUtils.IniConfig.enb("Menu", "MaxStacked", 35, true), false);
+        Stack = ArrayExtensions.NewArray<MenuSlot>(GameUtils.IniConfig.GetInt("Menu", "MaxStacked", 35, true), false);
     }
 
     /// <summary>
@@ -221,14 +221,14 @@ public class CMenu : ListNode
             if (variable == null)
             {
                 variable = new TextVariable() { Name = name };
-                variable.Entry.lu = variable.Name;
+                variable.Entry.m_key = variable.Name;
 
                 DollarByName.Add(name.ToLowerInvariant(), variable);
                 DollarCount++;
             }
 
             // The value is the token after the name; a missing token gives an empty value.
-            variable.Value = variable.Entry.iym = GameUtils.ReadToken(text, ref index, true, false);
+            variable.Value = variable.Entry.m_origStrValue = GameUtils.ReadToken(text, ref index, true, false);
 
             return variable;
         }
@@ -442,7 +442,7 @@ public class CMenu : ListNode
             if (isAdd == false && index == num)
             {
                 name = GameUtils.ReadToken(text, ref index, true, false);
-                textVariable.Entry.elt(name);
+                textVariable.Entry.SetValue(name);
             }
 
             return index;
@@ -539,16 +539,16 @@ public class CMenu : ListNode
                 switch (count)
                 {
                     case 1:
-                        style.Effects.ivp = value;
+                        style.Effects.Left = value;
                         break;
                     case 2:
-                        style.Effects.ivq = value;
+                        style.Effects.Bottom = value;
                         break;
                     case 3:
-                        style.Effects.ivr = value;
+                        style.Effects.Right = value;
                         break;
                     case 4:
-                        style.Effects.ivs = value;
+                        style.Effects.Top = value;
                         break;
                 }
             }
@@ -558,17 +558,17 @@ public class CMenu : ListNode
         {
             if (count < 2)
             {
-                style.Effects.ivq = style.Effects.ivp;
+                style.Effects.Bottom = style.Effects.Left;
             }
 
             if (count < 3)
             {
-                style.Effects.ivr = style.Effects.ivp;
+                style.Effects.Right = style.Effects.Left;
             }
 
             if (count < 4)
             {
-                style.Effects.ivs = style.Effects.ivq;
+                style.Effects.Top = style.Effects.Bottom;
             }
         }
         else
@@ -619,7 +619,7 @@ public class CMenu : ListNode
     {
         if (FixedHeight < 0f)
         {
-            return StackSlot.Entries[0].elo();
+            return StackSlot.Entries[0].GetValueFloat();
         }
         return FixedHeight;
     }
@@ -1157,7 +1157,7 @@ public class CMenu : ListNode
                                 key = GameUtils.ReadToken(text, ref num, true, false);
                                 if (key.Length > 0)
                                 {
-                                    font.ids = ParseFloat(key);
+                                    font.FontSize = ParseFloat(key);
                                     key = GameUtils.ReadToken(text, ref num, true, false);
                                     if (key.Length > 0)
                                     {
@@ -1378,7 +1378,7 @@ public class CMenu : ListNode
                             }
                             else
                             {
-                                font2.ids = ParseFloat(key);
+                                font2.FontSize = ParseFloat(key);
                                 key = GameUtils.ReadToken(text, ref num, true, false);
                                 if (key.Length == 0)
                                 {
@@ -1764,7 +1764,7 @@ public class CMenu : ListNode
         // before the script runs.
         var laFonts = Fonts;
         laFonts[0].Key = "Default";
-        laFonts[0].ids = 28f;
+        laFonts[0].FontSize = 28f;
         laFonts[0].BaseSize = 32f;
         // idx is first set to white by the chained assignment and then overwritten by the next
         // line with a transparent background.
@@ -2143,7 +2143,7 @@ public class CMenu : ListNode
             {
                 if ((Options & MenuOptions.GameBackgroundFlag) != 0 && (Options & MenuOptions.BackgroundSpecified) != 0 && background != GameBackground && MenuManager.CurrentScreenState != TemplateMode.Mode02)
                 {
-                    background.Draw(GuiManager.m_CurrentScreen.gwg, BackgroundColor, null, false);
+                    background.Draw(GuiManager.m_CurrentScreen.ViewRect, BackgroundColor, null, false);
                 }
                 else
                 {
@@ -2233,16 +2233,16 @@ public class CMenu : ListNode
             GuiManager.m_ShrinkRx = num5;
             if (MenuManager.IsCurrentMenuDrawn)
             {
-                GUIStyle savedStyle = MenuManager.HeaderStyle.iei;
+                GUIStyle savedStyle = MenuManager.HeaderStyle.GuiStyle;
                 MenuManager.IsCurrentMenuDrawn = false;
                 MenuManager.HeaderStyle.CopyFrom(MenuManager.PrimarySnapshot);
-                MenuManager.HeaderStyle.iei = MenuManager.ButtonGuiStyle;
+                MenuManager.HeaderStyle.GuiStyle = MenuManager.ButtonGuiStyle;
                 GuiManager.SetFont(MenuManager.HeaderStyle);
                 GuiManager.SetTextPos(MenuManager.PrimarySelection.Pos);
                 GuiManager.Print(MenuManager.PrimarySelection.String, false, false, 0f);
                 GuiManager.SetTextPos(MenuManager.SecondarySelection.Pos);
                 GuiManager.Print(MenuManager.SecondarySelection.String, false, false, 0f);
-                MenuManager.HeaderStyle.iei = savedStyle;
+                MenuManager.HeaderStyle.GuiStyle = savedStyle;
             }
 
             if (MenuManager.ReserveItem != null && !MenuManager.IsMenuPaused)
@@ -2260,7 +2260,7 @@ public class CMenu : ListNode
                     }
                     else if (entry.TextSource != null)
                     {
-                        if (entry.TextSource.iel != null || (entry.TextSource.iem[0] != null && entry.TextSource.iem[0].Length > 0))
+                        if (entry.TextSource.Code != null || (entry.TextSource.Texts[0] != null && entry.TextSource.Texts[0].Length > 0))
                         {
                             flag2 = true;
                         }
@@ -2271,19 +2271,19 @@ public class CMenu : ListNode
                         Vector2 vec = new Vector2(MenuManager.MenuBounds.width * .5f, MenuManager.MenuBounds.height * .5f);
                         entry.Offset = MenuManager.LastMousePos + vec;
                         entry.CurrentState.CopyFrom(entry.DefaultState);
-                        entry.CurrentState.iej = entry.DefaultBackground;
+                        entry.CurrentState.FontAsset = entry.DefaultBackground;
                         GuiManager.SetFont(entry.CurrentState);
                         GuiManager.m_MaxPixelPerLine = entry.MaxLineWidth;
                         GuiManager.WrapText(out Vector2 vecSize, (entry.Flags & MenuEntry.MenuFlags.Wrapped) != 0, entry.GetFormattedLabel());
                         if (entry.LeftSlot != null)
                         {
-                            entry.LeftSlot.gpu = vecSize;
-                            vecSize += entry.LeftSlot.gpt;
+                            entry.LeftSlot.Size = vecSize;
+                            vecSize += entry.LeftSlot.Padding;
                         }
                         else
                         {
-                            vecSize.x += entry.DefaultState.Effects.ivp;
-                            vecSize.y += entry.DefaultState.Effects.ivq;
+                            vecSize.x += entry.DefaultState.Effects.Left;
+                            vecSize.y += entry.DefaultState.Effects.Bottom;
                         }
 
                         Vector2 vecScale = new Vector2(1f, 1f);
@@ -2303,13 +2303,13 @@ public class CMenu : ListNode
 
                         if (entry.LeftSlot != null)
                         {
-                            entry.Offset.x += entry.LeftSlot.gpt.x * vecScale.x;
-                            entry.Offset.y += entry.LeftSlot.gpt.y * vecScale.y;
+                            entry.Offset.x += entry.LeftSlot.Padding.x * vecScale.x;
+                            entry.Offset.y += entry.LeftSlot.Padding.y * vecScale.y;
                         }
                         else
                         {
-                            entry.Offset.x += entry.DefaultState.Effects.ivp * vecScale.x;
-                            entry.Offset.y += entry.DefaultState.Effects.ivq * vecScale.y;
+                            entry.Offset.x += entry.DefaultState.Effects.Left * vecScale.x;
+                            entry.Offset.y += entry.DefaultState.Effects.Bottom * vecScale.y;
                         }
 
                         if (MenuManager.TouchTimeout < GameUtils.TotalSeconds)
@@ -2381,7 +2381,7 @@ public class CMenu : ListNode
 
                     if (item.ButtonType == MenuItem.ButtonKind.SubMenuButton)
                     {
-                        item.ActionList.dmu(0.0, 3);
+                        item.ActionList.SetNumber(0.0, 3);
                     }
 
                     item.EvaluateActions();
@@ -2577,7 +2577,7 @@ public class CMenu : ListNode
         {
             for (int i = 0; i < 5; i++)
             {
-                this.Entries[i].lu = CMenu.DollarPool[i].Name;
+                this.Entries[i].m_key = CMenu.DollarPool[i].Name;
             }
         }
 
@@ -2593,23 +2593,23 @@ public class CMenu : ListNode
 
         public void SetNumber(int index, double value)
         {
-            this.Entries[index].elu(value);
+            this.Entries[index].SetValue(value);
         }
 
         public void SetString(int index, string value)
         {
-            this.Entries[index].elt(value);
+            this.Entries[index].SetValue(value);
         }
 
         public void SetValue(int index, ScriptNode node)
         {
             if (node.IsText())
             {
-                this.Entries[index].elt(node.GetString(null));
+                this.Entries[index].SetValue(node.GetString(null));
                 return;
             }
 
-            this.Entries[index].elu(node.GetDouble());
+            this.Entries[index].SetValue(node.GetDouble());
         }
 
         public bool TrySetValue(int index, ScriptNode node)
@@ -2618,18 +2618,18 @@ public class CMenu : ListNode
             if (node.IsText())
             {
                 var text = node.GetString(null);
-                if (entry.elm() || entry.ifm != text)
+                if (entry.HasValueChanged() || entry.m_strValue != text)
                 {
-                    entry.elt(text);
+                    entry.SetValue(text);
                     return true;
                 }
             }
             else
             {
                 var num = node.GetDouble();
-                if (entry.eln(false) != num)
+                if (entry.GetValueDouble(false) != num)
                 {
-                    entry.elu(num);
+                    entry.SetValue(num);
                     return true;
                 }
             }
@@ -2640,7 +2640,7 @@ public class CMenu : ListNode
         {
             for (int i = 0; i < 5; i++)
             {
-                this.Entries[i].elu(0.0);
+                this.Entries[i].SetValue(0.0);
             }
         }
     }

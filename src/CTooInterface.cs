@@ -240,12 +240,12 @@ public class CTooInterface
 			AxisNames = new string[12];
 			for (int j = 0; j < AxisNames.Length; j++)
 			{
-				AxisNames[j] = gy.czn(index, j);
+				AxisNames[j] = KeyboardInput.JoystickAxisName(index, j);
 			}
 			break;
 		}
 		}
-		if (source != null)
+		if (parent != null)
 		{
 			ButtonValues = source.ButtonValues;
 			BaseKey = source.BaseKey;
@@ -697,7 +697,7 @@ public class CTooInterface
 				if (binding.Keys != null)
 				{
 					int held = 0;
-					while (held < binding.Keys.Length && ButtonValues[binding.Keys[held] - (int)BaseKey])
+					while (held < binding.Keys.Length && binding.Keys[held] - (int)BaseKey < ButtonValues.Length && ButtonValues[binding.Keys[held] - (int)BaseKey])
 					{
 						held++;
 					}
@@ -877,14 +877,14 @@ public class CTooInterface
 			// Keyboard button 313 is never polled and keeps its last value.
 			if (Kind != InterfaceKind.Keyboard || i != 313)
 			{
-				ButtonValues[i] = gy.cyt((KeyCode)((int)BaseKey + i));
+				ButtonValues[i] = KeyboardInput.GetKey((KeyCode)((int)BaseKey + i));
 			}
 		}
 		if (AxisValues != null)
 		{
 			for (int j = 0; j < AxisValues.Length; j++)
 			{
-				AxisValues[j] = gy.czp(AxisNames[j]);
+				AxisValues[j] = KeyboardInput.GetAxis(AxisNames[j]);
 			}
 		}
 	}

@@ -8,7 +8,7 @@ public class DefaultTextStyle : TextStyle
     {
         FontKind = ErrorCode.Error00;
         TextColor = Color.white;
-        OutlineColor = Color.black;
+        idx = Color.black;
         Alignment = TextStyle.TextAlignment.Center;
         TopEdge = GuiManager.TextAlign.Start2;
         BottomEdge = GuiManager.TextAlign.Start2;
@@ -55,7 +55,7 @@ public class TextStyle : ListNode
     public float Margin;
     public float MaxWidth;
     public StyleFlags Flags;
-    public Color OutlineColor;
+    public Color idx;
     public Color TextColor;
     public Color ShadowColor;
     public GuiManager.TextAlign TopEdge;
@@ -83,7 +83,7 @@ public class TextStyle : ListNode
         Margin = pSource.Margin;
         MaxWidth = pSource.MaxWidth;
         Flags = pSource.Flags;
-        OutlineColor = pSource.OutlineColor;
+        idx = pSource.idx;
         TextColor = pSource.TextColor;
         ShadowColor = pSource.ShadowColor;
         TopEdge = pSource.TopEdge;
@@ -232,7 +232,7 @@ public class Language
     public static void Load(string pPath, string pFilename, int pAlternate)
     {
         // Timing is only for the log line below.
-        double dTime = GameUtils.DataStore.edu();
+        double dTime = GameUtils.DataStore.ElapsedMilliseconds();
         CurrentLanguage = pFilename;
         
         // Initialize the langauge to english in all cases
@@ -250,7 +250,7 @@ public class Language
         // previous value to decide whether to reload English.
         Alternate = pAlternate;
         UnityEngine.Debug.LogFormat("TotalParseLang {0} codes = {1}ms (Alt = {2})\n", Codes.Length,
-            (GameUtils.DataStore.edu() - dTime).ToString("f1"), pAlternate);
+            (GameUtils.DataStore.ElapsedMilliseconds() - dTime).ToString("f1"), pAlternate);
 
         if (ModCodes != null && ModCodes.ItemCount > 0)
             UnityEngine.Debug.Log("Modded ParseLang : " + ModCodes.ItemCount + " new codes");
@@ -542,7 +542,7 @@ public class Language
             if (iAlternate == -1)
                 BuildIndex();
         }
-        else if (GameSystem.m_pDevMode.cmf())
+        else if (GameSystem.m_pDevMode.GetBool())
         {
             for (int code = 0; code < Codes.Length; ++code)
             {

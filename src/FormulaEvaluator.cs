@@ -261,7 +261,7 @@ public class FormulaEvaluator {
             } else if (testValue == "Rd") {
                d = UnityEngine.Random.value;
             } else if (testValue[0] == '{' && IniSettings != null) {
-               d = IniSettings.eno(testValue, 0.0);
+               d = IniSettings.GetDoubleByPath(testValue, 0.0);
             } else {
                d = ParseValue(testValue);
             }
@@ -540,7 +540,7 @@ public class FormulaEvaluator {
                      return nodeStack[int.Parse(a.Substring(2)) - 1];
                   } else {
                      string entryInfo;
-                     string[] parts = IniSettings.enl(a, out entryInfo);
+                     string[] parts = IniSettings.SplitPathWithPrefix(a, out entryInfo);
                      // Several parts, or one part starting with '$', give an entry. A single plain
                      // part is a translation key.
                      if (parts.Length >= 2 || parts.Length == 1 && parts[0][0] == '$') {
@@ -788,7 +788,7 @@ public class FormulaEvaluator {
 
       public override bool IsText() {
          Entry.ResolveVariables();
-         return !Entry.Entry.elm();
+         return !Entry.Entry.HasValueChanged();
       }
 
       /// <summary>
@@ -796,8 +796,8 @@ public class FormulaEvaluator {
       /// lookup.
       /// </summary>
       public override void Refresh() {
-         if (Entry.Entry.bzr != null) {
-            Entry.Entry = GameSystem.GetOrCreateEntry(Entry.Entry.bzr.lu, Entry.Entry.lu, Entry.GetDouble(-1), true);
+         if (Entry.Entry.m_section != null) {
+            Entry.Entry = GameSystem.GetOrCreateEntry(Entry.Entry.m_section.m_key, Entry.Entry.m_key, Entry.GetDouble(-1), true);
          }
       }
    }

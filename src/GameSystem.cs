@@ -154,7 +154,7 @@ public class GameSystem : MonoBehaviour
 		m_DefaultFont = new BigFontStyle("HugeChars");
 		m_DefaultFont.TextColor = Color.white;
 		m_DefaultFont.ShadowColor = GuiManager.MakeColor(0.0f, 0.0f, 0.0f, 0.5f);
-		m_DefaultFont.Size   = 8.0f;
+		m_DefaultFont.FontSize = 8.0f;
 		m_DefaultFont.BaseSize = 12.0f;
 		m_DefaultFont.LineHeight = 10.4f;
 		m_DefaultFont.TopEdge = GuiManager.TextAlign.Start2;
@@ -184,7 +184,7 @@ public class GameSystem : MonoBehaviour
 		canBufferInput = GameUtils.IniConfig.GetBool("Game", "ProfileStartUp", false);
 		// An empty profile name after the folder, for example from an empty ini value, falls back
 		// to "Default".
-		if(ModFile.GetFileNameOnly(m_Profile).Length == 0)
+		if(m_Profile.EndsWith("/"))
 			m_Profile += "Default";
 
 		// Non-default profiles use their own ini next to the profile folder. If that file is
@@ -196,7 +196,7 @@ public class GameSystem : MonoBehaviour
 				Debug.LogFormat("\tLoading {0}\n", m_Profile);
 			} else {
 				Debug.LogFormat("\tWarning: {0} doesn't exist\n", firstPassIni);
-				GameUtils.IniConfig.Path = firstPassIni;
+				GameUtils.IniConfig.m_sFilename = firstPassIni;
 			}
 		}
 
@@ -204,8 +204,8 @@ public class GameSystem : MonoBehaviour
 		// that will be saved.
 		SyncDefaultIni();
 
-		GameUtils.IniConfig.SetString("Game", "Profile", ModFile.GetFileNameOnly(m_Profile));
-		GameUtils.IniConfig.SetBool("Game", "ProfileStartUp", canBufferInput);
+		GameUtils.IniConfig.SetValue("Game", "Profile", ModFile.GetFileNameOnly(m_Profile));
+		GameUtils.IniConfig.SetValue("Game", "ProfileStartUp", canBufferInput);
 		// ----
 		m_pDevMode = CreateTrackedEntry("3dEngine", "DevMode");
 		m_DevModeTest = GameUtils.IniConfig.GetInt("3dEngine", "DevModeTest", 0, true);
@@ -214,14 +214,14 @@ public class GameSystem : MonoBehaviour
 		// mode is applied without changing the resolution unless it is exclusive.
 		if ((GameUtils.IniConfig.GetInt("Display", "Window", 1, true) == 0 || GameUtils.IniConfig.GetBool("3dEngine", "1stTime", true)) && Screen.fullScreenMode == FullScreenMode.FullScreenWindow)
 		{
-			GameUtils.IniConfig.SetULong("Display", "Window", 0);
+			GameUtils.IniConfig.SetValue("Display", "Window", 0);
 			ApplyScreenMode(false);
 		} else {
 			ApplyScreenMode(true);
 		}
 
 		// Set after SyncDefaultIni so the fallback ini only serves reads from here on.
-		GameUtils.IniConfig.FallbackIni = new IniFile("Specifics/Ini/GameSys.ini", true, false);
+		GameUtils.IniConfig.m_sCopyIni = new IniFile("Specifics/Ini/GameSys.ini", true, false);
 		string language = GetLanguage();
 		Debug.LogFormat("\tLanguage = {0}\n", language);
 		int alternateText = GameUtils.IniConfig.GetInt(m_AlternateTextEntry, m_AlternateTextSection, 0, true);
@@ -309,7 +309,7 @@ public class GameSystem : MonoBehaviour
 			GameUtils.DataStore.Start(true);
 			timeTicks = -1.0;
 		} else
-			timeTicks = GameUtils.DataStore.GetElapsedMs();
+			timeTicks = GameUtils.DataStore.ElapsedMilliseconds();
 
 		GameUtils.CoroutineRunner = this;
 		// uint.MaxValue + 1.0f is 2^32 as a float, so the random draw covers the whole uint range
@@ -330,19 +330,19 @@ public class GameSystem : MonoBehaviour
 		
 		m_DataFolder	= ModFile.GetPersistentDataPath();
 
-		GameUtils.IniConfig.SetString("Intern", "GameNameVersion", m_GameName);
-		GameUtils.IniConfig.SetString("Intern", "GameNameNoVersion", m_GameNameNoVersion);
-		GameUtils.IniConfig.SetString("Intern", "GameNameShort", m_GameNameShort);
-		GameUtils.IniConfig.SetString("Intern", "UserFolder", m_Profile);
-		GameUtils.IniConfig.SetString("Intern", "DataFolder", m_DataFolder);
-		GameUtils.IniConfig.SetString("Intern", "Log", GameUtils.GetConsoleLogPath());
+		GameUtils.IniConfig.SetValue("Intern", "GameNameVersion", m_GameName);
+		GameUtils.IniConfig.SetValue("Intern", "GameNameNoVersion", m_GameNameNoVersion);
+		GameUtils.IniConfig.SetValue("Intern", "GameNameShort", m_GameNameShort);
+		GameUtils.IniConfig.SetValue("Intern", "UserFolder", m_Profile);
+		GameUtils.IniConfig.SetValue("Intern", "DataFolder", m_DataFolder);
+		GameUtils.IniConfig.SetValue("Intern", "Log", GameUtils.GetConsoleLogPath());
 
-		GameUtils.IniConfig.SetNumber("Display", "Width", Screen.width);
-		GameUtils.IniConfig.SetNumber("Display", "Height", Screen.height);
+		GameUtils.IniConfig.SetValue("Display", "Width", Screen.width);
+		GameUtils.IniConfig.SetValue("Display", "Height", Screen.height);
 
 		m_LogGameplay = 0;
 		m_LogGameplay = GameUtils.IniConfig.GetInt("Game", "LogGamePlay", m_LogGameplay, true);
-		GameUtils.IniConfig.SetNumber("Display", "Window", Screen.fullScreenMode == FullScreenMode.ExclusiveFullScreen ? 0 : Screen.fullScreenMode == FullScreenMode.Windowed ? 1 : 2);
+		GameUtils.IniConfig.SetValue("Display", "Window", Screen.fullScreenMode == FullScreenMode.ExclusiveFullScreen ? 0 : Screen.fullScreenMode == FullScreenMode.Windowed ? 1 : 2);
 		if (GameUtils.IniConfig.GetBool("3dEngine", "1stTime", true))
 			MarkFirstRun();
 
@@ -361,7 +361,7 @@ public class GameSystem : MonoBehaviour
 
 		KeyboardInput.LoadDefaultIniKeys(GameUtils.IniConfig);
 		SoundManager.Initialize(16);
-		m_pFxSection = SoundManager.SoundIni.GetSection(es_FxSection, true, false);
+		m_pFxSection = SoundManager.SoundIni.GetOrigSection(es_FxSection, true, false);
 		if(m_pMenuManager == null)
 			m_pMenuManager = new MenuManager();
 
@@ -372,7 +372,7 @@ public class GameSystem : MonoBehaviour
 		if(m_MaxDayTrial == 0)
 			m_MaxDayTrial = GameUtils.IniConfig.GetInt("Game", "MaxDayTrial", 10, true);
 
-		GameUtils.IniConfig.SetBool("Intern", "PakAllSigned", !m_Modded);
+		GameUtils.IniConfig.SetValue("Intern", "PakAllSigned", !m_Modded);
 
 		if(m_Trial)
 			Debug.Log("\tTrial version\n");
@@ -400,7 +400,7 @@ public class GameSystem : MonoBehaviour
 				   GameUtils.IniConfig.GetBool("Menu", "SteamSupport", true) &&
 				   (elapsedDays >= (negRev ? 5 : 1) || elapsedDays < 0)) {
 					CheckSteamSupport();
-					GameUtils.IniConfig.SetNumber("Menu", "LastSteamCheck", newDay);
+					GameUtils.IniConfig.SetValue("Menu", "LastSteamCheck", newDay);
 				}
 			}
 		}
@@ -483,9 +483,9 @@ public class GameSystem : MonoBehaviour
 		} else
 			m_Menu = LoadResult.Failed;
 
-		GameUtils.IniConfig.SetString("Intern", "OsTag", GameUtils.GetPlatform());
-		GameUtils.IniConfig.SetNumber("Intern", "OsNum", GameUtils.GetPlatformCode());
-		GameUtils.IniConfig.SetBool("Intern", GameUtils.GetPlatform(), true);
+		GameUtils.IniConfig.SetValue("Intern", "OsTag", GameUtils.GetPlatform());
+		GameUtils.IniConfig.SetValue("Intern", "OsNum", GameUtils.GetPlatformCode());
+		GameUtils.IniConfig.SetValue("Intern", GameUtils.GetPlatform(), true);
 		ResetMenuTimer();
 
 		if(m_Background3D.Length > 0)
@@ -494,7 +494,7 @@ public class GameSystem : MonoBehaviour
 		// installed. If installing crashes, the next launch reads 2 and skips the hook.
 		int kh = GameUtils.IniConfig.GetInt("Controller", "KeyboardHook", 0, true);
 		if(kh == 0) {	// Set to 2 temporarily in case of an unsuccessful start
-			GameUtils.IniConfig.SetULong("Controller", "KeyboardHook", 2);
+			GameUtils.IniConfig.SetValue("Controller", "KeyboardHook", 2);
 			GameUtils.IniConfig.Save(null);
 		}
 		if(kh != 2)
@@ -504,7 +504,7 @@ public class GameSystem : MonoBehaviour
 		// Reached only when installing did not crash, so the entry becomes 1 and later launches
 		// install the hook without this guard.
 		if(kh == 0) {	// Set back to 1 if we can reach this line
-			GameUtils.IniConfig.SetULong("Controller", "KeyboardHook", 1);
+			GameUtils.IniConfig.SetValue("Controller", "KeyboardHook", 1);
 			GameUtils.IniConfig.Save(null);
 		}
 		m_CameraMenu3D.gameObject.SetActive(false);
@@ -534,8 +534,8 @@ public class GameSystem : MonoBehaviour
 			}
 
 			bool prevRequire = GameUtils.IniConfig.GetBool ("Menu", "NeedSteamSupport", false);
-			GameUtils.IniConfig.SetBool ("Menu", "SteamNegReview", appReview);
-			GameUtils.IniConfig.SetBool ("Menu", "NeedSteamSupport", require);
+			GameUtils.IniConfig.SetValue ("Menu", "SteamNegReview", appReview);
+			GameUtils.IniConfig.SetValue ("Menu", "NeedSteamSupport", require);
 			// Saves at once only when a pending support request has just cleared. Other changes
 			// wait for the normal save.
 			if (prevRequire && !require) GameUtils.IniConfig.Save (null);
@@ -550,7 +550,7 @@ public class GameSystem : MonoBehaviour
 			for(int i = 0; i < KeyboardInput.OldKeyNames.Length; i++)
 				if(GameUtils.IniConfig.GetString(iniSection, KeyboardInput.OldKeyNames[ i ], KeyboardInput.KeyIniStrings[ i * 2 ]).Equals(oldReplacement, StringComparison.OrdinalIgnoreCase))
 					if(bEvenIfSameName || !KeyboardInput.OldKeyNames[ i ].Equals(keyJoy, StringComparison.OrdinalIgnoreCase)) {
-						GameUtils.IniConfig.SetString(iniSection, KeyboardInput.OldKeyNames[ i ], newReplacement);
+						GameUtils.IniConfig.SetValue(iniSection, KeyboardInput.OldKeyNames[ i ], newReplacement);
 						return true;
 					}
 			return false;
@@ -573,16 +573,16 @@ public class GameSystem : MonoBehaviour
 		}
 		// Index groups decide which entries may be rebound. 4-6 search only the first 7 pairs.
 		// 8-11 search the first 12 pairs. 21 and up search from pair 21 to the end of the table.
-		// Everything else searches the first 21 pairs.
+		// Everything else searches the first 21 pairs. A shorter table is searched to its end.
 		bool lower = (int)joyKeyIndex >= 4 && (int)joyKeyIndex <= 6;
 		bool action = (int)joyKeyIndex > 6 && (int)joyKeyIndex <= 21;
 		bool oldButton = (int)joyKeyIndex >= 21;
 		bool tennisButton = (int)joyKeyIndex >= 8 && (int)joyKeyIndex <= 11;
-		ScanCodeKind key = ScanCodeKind.Mode05;
+		ScanCodeKind key = ( ScanCodeKind ) ( oldButton ? 21 : 0 );
 		bool			bChanged = false;
 
 		int jstart = oldButton ? 7 * 6 : 0;
-		int jend = lower ? 14 : tennisButton ? 24 : oldButton ? pString.Length : 7 * 6;
+		int jend = Mathf.Min(pString.Length, lower ? 14 : tennisButton ? 24 : oldButton ? pString.Length : 7 * 6);
 
 		for(int j = jstart; j < jend; j += 2) {
 			// Action buttons (7-21) never steal from entries 4-6, and non-tennis actions also
@@ -593,7 +593,7 @@ public class GameSystem : MonoBehaviour
 					// An entry equal to keyJoy is rebound only when bEvenIfSameName is set, so a
 					// key is not swapped with itself.
 					if(bEvenIfSameName || !pString[ j ].Equals(keyJoy, StringComparison.OrdinalIgnoreCase)) {
-						GameUtils.IniConfig.SetString(iniSection, pString[ j ], newReplacement);
+						GameUtils.IniConfig.SetValue(iniSection, pString[ j ], newReplacement);
 						bChanged = true;
 					}
 				}
@@ -856,7 +856,7 @@ public class GameSystem : MonoBehaviour
 		for(int i = 0; i < 4; i++) {
 			CTooInterface	joyInput = m_pAttachedInput[i + (int)ControllerAxisId.Step03];
 			String joyName = CTooInterface.UseJoysticks && joyInput.UsesJoystick
-					? joyInput.Joystick.Controller.name
+					? joyInput.Joystick.Device.name
 					: CTooInterface.JoystickCount > 0 ? pJoyName[i < pJoyName.Length ? i : 0] : null;
 			if(joyName != null) {
 				bool	touch = CTooInterface.UseJoysticks ? i < ReInput.controllers.Joysticks.Count : i < pJoyName.Length;
@@ -911,11 +911,11 @@ public class GameSystem : MonoBehaviour
 				joyName = noController;
 
 			char	idx = ( char ) ( '1' + i );
-			GameUtils.IniConfig.SetString("Intern", "JoyName" + idx, joyName);
+			GameUtils.IniConfig.SetValue("Intern", "JoyName" + idx, joyName);
 
 			// The detected type is saved as TypeUsed, while Type keeps the player's choice.
 			int userType = joyInput.DetectJoyType(GameUtils.IniConfig.GetInt(es_JoystickSection + idx, "Type", 0, true), "JoyTypeTag", "JoyTypeAuto");
-			GameUtils.IniConfig.SetNumber(es_JoystickSection + idx, "TypeUsed", userType);
+			GameUtils.IniConfig.SetValue(es_JoystickSection + idx, "TypeUsed", userType);
 		}
 
 		if(m_Initializing != InitStage.None)
@@ -1049,7 +1049,7 @@ public class GameSystem : MonoBehaviour
 	public virtual bool ApplyQualitySettings(bool bInit = false, int forcedQuality = -1)
 	{
 		if(bInit)
-			GameUtils.IniConfig.SetNumber("3dEngine", "Quality", QualitySettings.GetQualityLevel());
+			GameUtils.IniConfig.SetValue("3dEngine", "Quality", QualitySettings.GetQualityLevel());
 		else {
 			float shadowDistance = QualitySettings.shadowDistance;
 			// Changing the quality level would reset the shadow distance, so the current one is
@@ -1163,18 +1163,18 @@ public class GameSystem : MonoBehaviour
 						if(setting.UseSecondaryIni) {
 							if(current == null)
 								continue;
-							if(GameUtils.IniConfig.FallbackIni == null)
-								GameUtils.IniConfig.FallbackIni = new IniFile("Specifics/Ini/GameSys.ini", true, false);
+							if(GameUtils.IniConfig.m_sCopyIni == null)
+								GameUtils.IniConfig.m_sCopyIni = new IniFile("Specifics/Ini/GameSys.ini", true, false);
 						}
-						string	value = (setting.UseSecondaryIni ? GameUtils.IniConfig.FallbackIni : defaultIni).GetString(section, entry, null);
-						GameUtils.IniConfig.SetString(section, entry, value ?? setting.DefaultValue);
+						string	value = (setting.UseSecondaryIni ? GameUtils.IniConfig.m_sCopyIni : defaultIni).GetString(section, entry, null);
+						GameUtils.IniConfig.SetValue(section, entry, value ?? setting.DefaultValue);
 						bChanged = true;
 					}
 				}
 			}
 		}
 		// The version is written even when nothing changed, so the same upgrade never runs twice.
-		GameUtils.IniConfig.SetULong("Menu", versionKey, version);
+		GameUtils.IniConfig.SetValue("Menu", versionKey, version);
 		return bChanged;
 	}
 
@@ -1188,11 +1188,11 @@ public class GameSystem : MonoBehaviour
 	public static void SyncDefaultIni()
 	{
 		// An empty config gets a full copy of Default.ini and is reloaded.
-		if(GameUtils.IniConfig.Sections.ItemCount == 0) {
-			ModFile	writer = ModFile.CreateTextWriter(ModFile.ResolvePath(GameUtils.IniConfig.Path, true), true);
+		if(GameUtils.IniConfig.m_SectionsHeadTail.ItemCount == 0) {
+			ModFile	writer = ModFile.CreateTextWriter(ModFile.ResolvePath(GameUtils.IniConfig.m_sFilename, true), true);
 			writer.WriteStringValue(ModFile.ReadAllText("Specifics/Ini/Default.ini", false));
 			ModFile.Close(ref writer);
-			GameUtils.IniConfig.Load(GameUtils.IniConfig.Path, true, false, false);
+			GameUtils.IniConfig.Load(GameUtils.IniConfig.m_sFilename, true, false, false);
 			return;
 		}
 
@@ -1201,37 +1201,36 @@ public class GameSystem : MonoBehaviour
 
 		IniFile.CSection	section = defaultIni.FirstSection();
 		while(section != null) {
-			IniFile.CSection	current = GameUtils.IniConfig.GetSection(section.Name, false, true);
-			IniFile.CEntry		entry = section.FirstEntry;
+			IniFile.CSection	current = GameUtils.IniConfig.GetOrigSection(section.m_key, false, true);
+			IniFile.CEntry		entry = section.m_headEntry;
 			while(entry != null) {
 				// Adds only the entries missing from the config. Existing values are never
 				// overwritten.
-				if((current != null ? current.FindEntry(entry.Name, false) : null) == null) {
-					if(entry.StringValue != null)
-						GameUtils.IniConfig.SetString(section.Name, entry.Name, entry.StringValue);
+				if((current != null ? current.GetOrigEntry(entry.m_key, false) : null) == null) {
+					if(entry.m_strValue != null)
+						GameUtils.IniConfig.SetValue(section.m_key, entry.m_key, entry.m_strValue);
 					else
-						GameUtils.IniConfig.SetNumber(section.Name, entry.Name, entry.NumberValue);
+						GameUtils.IniConfig.SetValue(section.m_key, entry.m_key, entry.m_dvalue);
 					// Additions to internal sections alone do not trigger a save.
-					if(current == null || !current.IsInternal)
+					if(current == null || !current.m_Erase)
 						bChanged = true;
 				}
 				entry = entry.Next as IniFile.CEntry;
 			}
-			// Sections are walked through Previous, from the first section toward the front of the
-			// list.
-			section = section.Previous as IniFile.CSection;
+			// Sections are walked through Next, from the head to the end of the list.
+			section = section.Next as IniFile.CSection;
 		}
 		bChanged |= m_pCurrent.ApplyDefaults(defaultIni);
 		if(bChanged) {
 			GameUtils.IniConfig.Save(null);
-			GameUtils.IniConfig.Load(GameUtils.IniConfig.Path, true, false, false);
+			GameUtils.IniConfig.Load(GameUtils.IniConfig.m_sFilename, true, false, false);
 		}
 	}
 
 	//------------------------------------------------------------------------
 	public static int LoadMusicFileList(int musicId, IniFile ini)
 	{
-		IniFile.CSection	section = ini.GetSection(m_pMusicMask[musicId], false, false);
+		IniFile.CSection	section = ini.GetOrigSection(m_pMusicMask[musicId], false, false);
 
 		m_pMusicFile[musicId] = null;
 		// Two passes: the first counts files to size the array, the second fills it. A leading "+"
@@ -1240,9 +1239,9 @@ public class GameSystem : MonoBehaviour
 		for(int step = 0; step < 2; step++) {
 			int	count = 0;
 			if(section != null) {
-				for(IniFile.CEntry entry = section.FirstEntry; entry != null; entry = entry.Next as IniFile.CEntry) {
-					if(entry.StringValue != null && entry.StringValue.Length > 0) {
-						string[]	files = GameUtils.SplitOn(entry.StringValue, ',');
+				for(IniFile.CEntry entry = section.m_headEntry; entry != null; entry = entry.Next as IniFile.CEntry) {
+					if(entry.m_strValue != null && entry.m_strValue.Length > 0) {
+						string[]	files = GameUtils.SplitOn(entry.m_strValue, ',');
 						if(step == 1) {
 							string	prefix = string.Empty;
 							int		first = 0;
@@ -1296,7 +1295,7 @@ public class GameSystem : MonoBehaviour
 			if(!m_Pause)
 				m_Random.SaveState();
 			menu.AcquireStackSlot();
-			menu.StackSlot.SetTimer(0, delay);
+			menu.StackSlot.SetNumber(0, delay);
 			menu.Options |= CMenu.MenuOptions.Reserved;
 			MenuManager.SwitchToMenu(menu, MenuManager.MenuOpenFlags.DefaultFlags);
 			// Menu input is ignored for half a second after opening.
@@ -1318,8 +1317,8 @@ public class GameSystem : MonoBehaviour
 	public virtual void MarkFirstRun()
 	{
 		m_1stTimeRun = true;
-		GameUtils.IniConfig.SetBool("3dEngine", "1stTime", false);
-		GameUtils.IniConfig.SetBool("Intern", "1stLaunch", true);
+		GameUtils.IniConfig.SetValue("3dEngine", "1stTime", false);
+		GameUtils.IniConfig.SetValue("Intern", "1stLaunch", true);
 	}
 
 	//------------------------------------------------------------------------
@@ -1403,10 +1402,10 @@ public class GameSystem : MonoBehaviour
 				langToSet = i.Game;
 		}
 		if (langToSet != null && (langToSet != "English" || curSteamLang != steamLang && steamLang != null)) {
-			GameUtils.IniConfig.SetString("Menu", "SteamLang", curSteamLang);
+			GameUtils.IniConfig.SetValue("Menu", "SteamLang", curSteamLang);
 			lang = langToSet;
 		}
-		GameUtils.IniConfig.SetString("Menu", "Language", lang);
+		GameUtils.IniConfig.SetValue("Menu", "Language", lang);
 		return lang;
 	}
 
@@ -1450,16 +1449,16 @@ public class GameSystem : MonoBehaviour
 	{
 		m_Menu = LoadResult.Pending;
 
-		GameUtils.IniConfig.SetString("Intern", "GameVersion", m_GameVersion);
-		GameUtils.IniConfig.SetString("Intern", "GameUnityName", m_GameUnityName);
+		GameUtils.IniConfig.SetValue("Intern", "GameVersion", m_GameVersion);
+		GameUtils.IniConfig.SetValue("Intern", "GameUnityName", m_GameUnityName);
 
-		GameUtils.IniConfig.SetString("Intern", "GameBuild", GetBuildString());
-        GameUtils.IniConfig.SetULong("NW_Intern", "LocalGameBuild", m_GameBuild);
-        GameUtils.IniConfig.SetBool("Intern", "Trial", m_Trial);
-		GameUtils.IniConfig.SetBool("Intern", "DemoVersion", m_Trial);
+		GameUtils.IniConfig.SetValue("Intern", "GameBuild", GetBuildString());
+        GameUtils.IniConfig.SetValue("NW_Intern", "LocalGameBuild", m_GameBuild);
+        GameUtils.IniConfig.SetValue("Intern", "Trial", m_Trial);
+		GameUtils.IniConfig.SetValue("Intern", "DemoVersion", m_Trial);
 
 		m_ModIni =  new IniFile("Mod.ini", false, false);
-		GameUtils.IniConfig.SetString("Intern", "Mod", m_ModIni.GetString("Mod", "Name", "-1"));
+		GameUtils.IniConfig.SetValue("Intern", "Mod", m_ModIni.GetString("Mod", "Name", "-1"));
 		Debug.Log("\n=====> Menu init <=====\n");
 		
 		m_pBigFont = new BigFontStyle("HugeChars");
@@ -1494,13 +1493,13 @@ public class GameSystem : MonoBehaviour
 				// mode.
 				if(!showConfirm && m_1stTimeRun && ModFile.FindFilesMulti(m_DataFolder + "Profiles", "*.ini", true, false, null, ModFile.MultiFindMode2.Default, false, false).Length != 0) {
 					showConfirm = true;
-					GameUtils.IniConfig.SetNumber("Menu", "Adv", 1.0);
+					GameUtils.IniConfig.SetValue("Menu", "Adv", 1.0);
 				}
 				if(showConfirm) {
 					CMenu menuSet = MenuManager.FindMenu("Profile");
 					if(menuSet == null) {
 						menuSet = MenuManager.FindMenu("Settings");
-						GameUtils.IniConfig.SetULong("Menu", "SettingsTab", 5);
+						GameUtils.IniConfig.SetValue("Menu", "SettingsTab", 5);
 					}
 					if(menuSet != null)
 						MenuManager.SwitchToMenu(menuSet, MenuManager.MenuOpenFlags.DefaultFlags);
@@ -1546,7 +1545,7 @@ public class GameSystem : MonoBehaviour
 			GameUtils.DataStore.Stop();
 			timeTicks = 0;
 		}
-		Debug.Log("CGameInit = " + ( GameUtils.DataStore.GetElapsedMs() - timeTicks ).ToString("f1") + "ms\n");
+		Debug.Log("CGameInit = " + ( GameUtils.DataStore.ElapsedMilliseconds() - timeTicks ).ToString("f1") + "ms\n");
 	}
 
 	//-------------------------------------------------------------------------
@@ -1724,14 +1723,14 @@ public class GameSystem : MonoBehaviour
 		GameUtils.IniConfig.Save(null);
 		// With a non-default profile, the default ini still stores ProfileStartUp, so the next
 		// start reads it.
-		if(m_pIniDft != null && !m_pIniDft.Equals(ModFile.GetFileNameOnly(GameUtils.IniConfig.Path), StringComparison.OrdinalIgnoreCase)) {
+		if(m_pIniDft != null && !m_pIniDft.Equals(ModFile.GetFileNameOnly(GameUtils.IniConfig.m_sFilename), StringComparison.OrdinalIgnoreCase)) {
 			IniFile	ini = CreateIni(m_DefaultIni);
-			ini.SetNumber("Game", "ProfileStartUp", GameUtils.IniConfig.GetInt("Game", "ProfileStartUp", 0, true));
+			ini.SetValue("Game", "ProfileStartUp", GameUtils.IniConfig.GetInt("Game", "ProfileStartUp", 0, true));
 			ini.Save(null);
 		}
 		// Open HTML Instructions File
 		if(m_Trial & bShowHtmlPageOnExit) {
-			GameUtils.IniConfig.SetBool("Intern", "ShowPageOnExit", false);
+			GameUtils.IniConfig.SetValue("Intern", "ShowPageOnExit", false);
 			GameUtils.OpenPath("Doc/" + MenuManager.GetLocalizedText("Doc_Order", true, false) + ".html", true);
 		}
 		OnExit();
@@ -1851,25 +1850,25 @@ public class GameSystem : MonoBehaviour
 	//------------------------------------------------------------------------
 	public static IniFile.CEntry GetOrCreateEntry(string section, string entryName, double defaultValue = 0.0, bool create = true)
 	{
-		IniFile.CEntry	entry = GameUtils.IniConfig.FindEntry(section, entryName, create);
+		IniFile.CEntry	entry = GameUtils.IniConfig.GetEntry(section, entryName, create);
 		// A missing entry is created from the default, then replaced by the fallback ini's value
 		// when there is one. When creation fails, a detached entry is returned so callers always
 		// get non-null.
 		if(entry == null) {
-			GameUtils.IniConfig.SetNumber(section, entryName, defaultValue);
-			if(GameUtils.IniConfig.FallbackIni != null) {
-				entry = GameUtils.IniConfig.FallbackIni.FindEntry(section, entryName, create);
+			GameUtils.IniConfig.SetValue(section, entryName, defaultValue);
+			if(GameUtils.IniConfig.m_sCopyIni != null) {
+				entry = GameUtils.IniConfig.m_sCopyIni.GetEntry(section, entryName, create);
 				if(entry != null & create) {
-					if(entry.StringValue != null)
-						GameUtils.IniConfig.SetString(section, entryName, entry.StringValue);
+					if(entry.m_strValue != null)
+						GameUtils.IniConfig.SetValue(section, entryName, entry.m_strValue);
 					else
-						GameUtils.IniConfig.SetNumber(section, entryName, entry.NumberValue);
+						GameUtils.IniConfig.SetValue(section, entryName, entry.m_dvalue);
 				}
 			}
-			entry = GameUtils.IniConfig.FindEntry(section, entryName, create);
+			entry = GameUtils.IniConfig.GetEntry(section, entryName, create);
 			CAssert.Check(entry != null, "");
 			if(entry == null) {
-				Debug.LogError(string.Format("Error: can't create new entry '{0}/{1}' in {2} !?!?!\n", section, entryName, GameUtils.IniConfig.Path));
+				Debug.LogError(string.Format("Error: can't create new entry '{0}/{1}' in {2} !?!?!\n", section, entryName, GameUtils.IniConfig.m_sFilename));
 				entry = new IniFile.CEntry();
 			}
 		}
@@ -1894,19 +1893,19 @@ public class GameSystem : MonoBehaviour
 		int	forceCount = GameUtils.IniConfig.GetInt("Menu", "ForceT", 0, true);
 		if(!bForce) {
 			if(forceCount == 0)
-				GameUtils.IniConfig.SetULong("Menu", "ForceT", 1);
+				GameUtils.IniConfig.SetValue("Menu", "ForceT", 1);
 			return;
 		}
 		if(forceCount < 7) {
-			GameUtils.IniConfig.SetNumber("Menu", "ForceT", forceCount + 1);
+			GameUtils.IniConfig.SetValue("Menu", "ForceT", forceCount + 1);
 			// The seventh forced call switches to trial and resets the counter to 3. Outside the
 			// store, it also writes the user name, email and code to Key.txt, one per line.
 			if(forceCount == 6) {
 				m_ForcedTrial = true;
-				GameUtils.IniConfig.SetULong("Menu", "ForceT", 3);
+				GameUtils.IniConfig.SetValue("Menu", "ForceT", 3);
 				if(!m_Store) {
-					GameUtils.IniConfig.SetBool("Menu", "CheckNewVersion", true);
-					GameUtils.IniConfig.SetBool("Intern", "Trial", true);
+					GameUtils.IniConfig.SetValue("Menu", "CheckNewVersion", true);
+					GameUtils.IniConfig.SetValue("Intern", "Trial", true);
 					m_Trial = true;
 					TextFileStream	writer = ModFile.CreateTextWriter("Key.txt", true);
 					string			newLine = "\r\n";
@@ -1962,9 +1961,9 @@ public class GameSystem : MonoBehaviour
 	public static void EnableSteam(bool bSetAppId = false, uint appId = 0)
 	{
 		if(!bSetAppId) {
-			GameUtils.IniConfig.SetBool("Intern", "Shop", true);
-			GameUtils.IniConfig.SetBool("Intern", "Steam", true);
-			GameUtils.IniConfig.SetString("Intern", "ShopName", "Steam");
+			GameUtils.IniConfig.SetValue("Intern", "Shop", true);
+			GameUtils.IniConfig.SetValue("Intern", "Steam", true);
+			GameUtils.IniConfig.SetValue("Intern", "ShopName", "Steam");
 			NetworkHost.ClientKey = m_UserCode = "0steam";
 			CAssert.Check(m_Steam, "SetSteam() should be called by CSteamEarlyInit first !");
 		} else
@@ -2016,14 +2015,14 @@ public class GameSystem : MonoBehaviour
 	public static ModFile	m_pDemoFile			= null;
 	public static int		m_DemoRename		= -1;
 
-	public static string[]	DftJoyIniString	= {	"Up",     "AnalogAxeNeg 1",
-												"Down",   "AnalogAxePos 1",
-												"Left",   "AnalogAxeNeg 0",
-												"Right",  "AnalogAxePos 0",
-												"MenuAction",  "Button 0",
-												"MenuBack",  "Button 1",
-												"MenuLower",  "Button 2",
-												"Menu",  "Button 5"
+	public static string[]	DftJoyIniString	= {	"Up",     "AnalogAxeNeg 2",
+												"Down",   "AnalogAxePos 2",
+												"Left",   "AnalogAxeNeg 1",
+												"Right",  "AnalogAxePos 1",
+												"MenuAction",  "Button 1",
+												"MenuBack",  "Button 2",
+												"MenuLower",  "Button 3",
+												"Menu",  "Button 6"
 											  };
 	public static string[]	DftKeyIniString	= {	"Up",     "UpArrow",
 												"Down",   "DownArrow",
@@ -2137,53 +2136,53 @@ public class GameSystem : MonoBehaviour
 		{
 			if(IniValue == null)
 				return 0.0;
-			return IniValue.GetDouble(false);
+			return IniValue.GetValueDouble(false);
 		}
 
 		public float GetFloat()
 		{
 			if(IniValue == null)
 				return 0.0f;
-			return IniValue.GetFloat();
+			return IniValue.GetValueFloat();
 		}
 
 		public int GetInt()
 		{
 			if(IniValue == null)
 				return 0;
-			return IniValue.GetInt(true);
+			return IniValue.GetValueInt(true);
 		}
 
 		public bool GetBool()
 		{
 			if(IniValue == null)
 				return false;
-			return IniValue.GetBool();
+			return IniValue.GetValueBool();
 		}
 
 		public string GetString()
 		{
 			if(IniValue == null)
 				return string.Empty;
-			return IniValue.GetString("", false);
+			return IniValue.GetValueString("", false);
 		}
 
 		public void SetDouble(double value)
 		{
 			if(IniValue != null)
-				IniValue.SetDouble(value);
+				IniValue.SetValue(value);
 		}
 
 		public void SetBool(bool value)
 		{
 			if(IniValue != null)
-				IniValue.SetBool(value);
+				IniValue.SetValue(value);
 		}
 
 		public void SetString(string value)
 		{
 			if(IniValue != null)
-				IniValue.SetString(value);
+				IniValue.SetValue(value);
 		}
 	}
 

@@ -481,19 +481,19 @@ static public class GameUtils
 
 	static public Color GetMipColor (this TextureInfo ti, NativeArray<Color32> a, int x, int y, int mipmapLevel = 0)
 	{
-		return (Color) (a[(y * (ti.ids >> mipmapLevel)) + x]);
+		return (Color) (a[(y * (ti.Width >> mipmapLevel)) + x]);
 	}
 
 	static public Color GetMipColorSlice (this TextureInfo ti, NativeSlice<Color32> a, int x, int y, int mipmapLevel = 0)
 	{
-		return (Color) (a[(y * (ti.ids >> mipmapLevel)) + x]);
+		return (Color) (a[(y * (ti.Width >> mipmapLevel)) + x]);
 	}
 
 	static public Color GetColorFromByteSlice (this TextureInfo ti, NativeSlice<byte> a, int x, int y, int mipmapLevel = 0)
 	{
 		// Byte offset of the pixel in a tightly packed buffer; ids is used as the row width at mip
 		// 0 and halved once per mip level.
-		int b = ((y * (ti.ids >> mipmapLevel)) + x) * ti.Channels;
+		int b = ((y * (ti.Width >> mipmapLevel)) + x) * ti.Channels;
 		if (ti.Channels == 1)
 		{
 			float f = a[b] / 255f;
@@ -514,7 +514,7 @@ static public class GameUtils
 
 	static public Color32 GetColor32FromBytes (this TextureInfo ti, NativeArray<byte> a, int x, int y, int mipmapLevel = 0)
 	{
-		int b = ((y * (ti.ids >> mipmapLevel)) + x) * ti.Channels;
+		int b = ((y * (ti.Width >> mipmapLevel)) + x) * ti.Channels;
 		if (ti.Channels == 1)
 		{
 			byte b0 = a[b];
@@ -531,12 +531,12 @@ static public class GameUtils
 
 	static public Color32 GetPixel32Native (this TextureInfo ti, NativeArray<Color32> a, int x, int y)
 	{
-		return (a[(y * ti.ids) + x]);
+		return (a[(y * ti.Width) + x]);
 	}
 
 	static public void SetPixel32Native (this TextureInfo ti, NativeArray<Color32> a, int x, int y, Color32 v)
 	{
-		a[(y * ti.ids) + x] = v;
+		a[(y * ti.Width) + x] = v;
 	}
 
 	static public void DisposeArray<T> (ref NativeArray<T> nativeArray) where T : struct

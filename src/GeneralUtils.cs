@@ -727,7 +727,7 @@ public class MessageWriter
     public void PutString(string value) { this.Writer.Put(value); }
 }
 
-public class NetworkSession : NetworkBase, LiteNetLib.INetEventListener, LiteNetLib.INetLogger, LiteNetLib.IDeliveryEventListener
+public class NetworkSession : NetworkBase, LiteNetLib.INetEventListener, LiteNetLib.INetLogger
 {
     public static LiteNetLib.NetManager Manager;
     public static LiteNetLib.NetPeer ServerPeer;
@@ -748,7 +748,7 @@ public class NetworkSession : NetworkBase, LiteNetLib.INetEventListener, LiteNet
         // Without a connected peer, the last known address is returned with a "0-" prefix.
         if (ServerPeer == null)
             return "0-" + ServerAddress;
-        return ServerPeer.EndPoint.Address.ToString();
+        return ServerPeer.Address.ToString();
     }
     public void Initialize()
     {
@@ -843,13 +843,13 @@ public class NetworkSession : NetworkBase, LiteNetLib.INetEventListener, LiteNet
     }
     public void OnPeerConnected(NetPeer peer)
     {
-        UnityEngine.Debug.Log("[SERVER] We have new peer " + peer.EndPoint);
+        UnityEngine.Debug.Log("[SERVER] We have new peer " + peer);
         // Every new connection becomes ServerPeer, and ServerAddress keeps that address even after
         // a disconnect.
         ServerPeer = peer;
-        OnPeerAdded(peer.EndPoint.ToString(), peer);
+        OnPeerAdded(peer.ToString(), peer);
 
-        ServerAddress = ServerPeer.EndPoint.Address.ToString();
+        ServerAddress = ServerPeer.Address.ToString();
     }
     public void OnConnectionRequest(ConnectionRequest request)
     {
@@ -862,10 +862,10 @@ public class NetworkSession : NetworkBase, LiteNetLib.INetEventListener, LiteNet
     }
     public void OnPeerDisconnected(NetPeer peer, DisconnectInfo info)
     {
-        UnityEngine.Debug.Log("[SERVER] peer disconnected " + peer.EndPoint + ", info: " + info.Reason);
+        UnityEngine.Debug.Log("[SERVER] peer disconnected " + peer + ", info: " + info.Reason);
         if (peer == ServerPeer)
             ServerPeer = null;
-        OnPeerRemoved(peer.EndPoint.ToString(), peer);
+        OnPeerRemoved(peer.ToString(), peer);
     }
 
     public void OnNetworkError(System.Net.IPEndPoint endPoint, System.Net.Sockets.SocketError socketErrorCode)
@@ -910,7 +910,7 @@ public class NetworkSession : NetworkBase, LiteNetLib.INetEventListener, LiteNet
             }
         }
     }
-    public void OnNetworkReceive(NetPeer peer, NetPacketReader reader, DeliveryMethod deliveryMethod)
+    public void OnNetworkReceive(NetPeer peer, NetPacketReader reader, byte channelNumber, DeliveryMethod deliveryMethod)
     {
         int n = System.Threading.Interlocked.Increment(ref Count);
         var ptr = freeptr[n % freeptr.Length];
@@ -938,7 +938,7 @@ public class NetworkSession : NetworkBase, LiteNetLib.INetEventListener, LiteNet
     {
         var peer = iface as LiteNetLib.NetPeer;
         // This counts only unreliable-channel messages not yet sent.
-        return peer.GetUnreliableChannelPendingMessageCount();
+        return (int)typeof(LiteNetLib.LiteNetPeer).GetField("_unreliablePendingCount", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(peer);
     }
 }
 

@@ -572,7 +572,7 @@ public class GuiManager : MonoBehaviour
 		m_Active = this;
 		if (m_MainMenu)
 		{
-			Time.fixedDeltaTime = 1f / GameUtils.IniConfig.enb("Display", "Fps", 120, true);
+			Time.fixedDeltaTime = 1f / GameUtils.IniConfig.GetInt("Display", "Fps", 120, true);
 			Application.targetFrameRate = 144;
 		}
 		else
@@ -583,8 +583,8 @@ public class GuiManager : MonoBehaviour
 		{
 			// The saved alternate skin choice applies only when an alternate skin is assigned.
 			// Tertiary keeps the main skin globally and switches per call through UseAltSkin.
-			m_AltSkin = (m_AltGuiSkin != null) ? ((SkinChoice)GameUtils.IniConfig.enb("Gui", "AltSkin", (int)SkinChoice.Primary, true)) : SkinChoice.Primary;
-			m_FontScale = GameUtils.IniConfig.ene("Gui", "FontScale", 1f);
+			m_AltSkin = (m_AltGuiSkin != null) ? ((SkinChoice)GameUtils.IniConfig.GetInt("Gui", "AltSkin", (int)SkinChoice.Primary, true)) : SkinChoice.Primary;
+			m_FontScale = GameUtils.IniConfig.GetFloat("Gui", "FontScale", 1f);
 			m_GuiSkin = ((m_AltSkin == SkinChoice.Secondary) ? m_AltGuiSkin : m_MyGuiSkin);
 			m_BoxWhite = new GUIStyle(m_GuiSkin.box);
 			m_BoxWhite.normal.background = (Resources.Load("Gui/BaseUI/BoxWhite") as Texture2D);
@@ -1646,10 +1646,10 @@ public class GuiManager : MonoBehaviour
 			{
 				shader = m_pRectangleShader;
 			}
-			position.x = x - m_Font.Effects.ivp;
-			position.y = m_TextPos.y - m_Font.Effects.ivq;
-			position.width = iTextSize.x + m_Font.Effects.ivp + m_Font.Effects.ivr;
-			position.height = iTextSize.y + m_Font.Effects.ivq + m_Font.Effects.ivs;
+			position.x = x - m_Font.Effects.Left;
+			position.y = m_TextPos.y - m_Font.Effects.Bottom;
+			position.width = iTextSize.x + m_Font.Effects.Left + m_Font.Effects.Right;
+			position.height = iTextSize.y + m_Font.Effects.Bottom + m_Font.Effects.Top;
 			shader.Draw(position, m_Font.idx, (MenuEntry)null, false);
 		}
 		m_TextZone = new Rect(x, m_TextPos.y, iTextSize.x, iTextSize.y);
@@ -1759,7 +1759,7 @@ public class GuiManager : MonoBehaviour
 		{
 			return lText;
 		}
-		string inputString = gy.hgz;
+		string inputString = KeyboardInput.InputString;
 		foreach (char c in inputString)
 		{
 			switch (c)
@@ -1785,7 +1785,7 @@ public class GuiManager : MonoBehaviour
 				break;
 			}
 		}
-		gy.hgz = string.Empty;
+		KeyboardInput.InputString = string.Empty;
 		if (lStyle == null)
 		{
 			DrawNineSlice(lRect, m_TooltipBgStyle);
@@ -1899,7 +1899,7 @@ public class GuiManager : MonoBehaviour
 				UpdateFontSizes();
 				if (MenuManager.ActiveMenu != null)
 				{
-					MenuManager.ActiveMenu.dgp(0, true);
+					MenuManager.ActiveMenu.UpdateBackground3D(0, true);
 				}
 				GameSystem.m_pCurrent.OnPostLoad();
 			}

@@ -103,13 +103,13 @@ public class Image : RefCountedObject {
         if (cacheKeyed) {
             flags |= ImageFlags.CacheKeyed;
         }
-        IniFile.CSection section = imagesIni.emr(name, false, false);
+        IniFile.CSection section = imagesIni.GetOrigSection(name, false, false);
         string materialName;
         TextureWrapMode wrapMode;
         if (section == null) {
             int slash = name.LastIndexOf("/");
             while (slash != -1) {
-                section = imagesIni.emr(name.Substring(0, slash), false, false);
+                section = imagesIni.GetOrigSection(name.Substring(0, slash), false, false);
                 if (section != null) {
                     name = name.Substring(slash + 1);
                     break;
@@ -122,20 +122,20 @@ public class Image : RefCountedObject {
         }
         materialName = null;
         if (section != null) {
-            string value = section.elz("Material", null, true);
+            string value = section.GetValue("Material", null, true);
             if (value != null && value.Length > 0) {
                 materialName = value;
             }
         }
         if (section != null) {
-            roundSize = section.eme("RoundSize", 0.0f, true);
-            roundSizeV = section.eme("RoundSizeV", roundSize, true);
-            roundScale = section.eme("RoundScale", 1.0f, true);
-            roundScaleV = section.eme("RoundScaleV", roundScale, true);
-            ParseDeformVertexes(section.elz("DeformVertexes", null, true));
+            roundSize = section.GetValueFloat("RoundSize", 0.0f, true);
+            roundSizeV = section.GetValueFloat("RoundSizeV", roundSize, true);
+            roundScale = section.GetValueFloat("RoundScale", 1.0f, true);
+            roundScaleV = section.GetValueFloat("RoundScaleV", roundScale, true);
+            ParseDeformVertexes(section.GetValue("DeformVertexes", null, true));
             int stageCount = 1;
             for (int o = 2; o <= MaxTextures; ++o) {
-                if (section.elz("Texture" + o, null, true) == null) {
+                if (section.GetValue("Texture" + o, null, true) == null) {
                     break;
                 }
                 ++stageCount;
@@ -154,10 +154,10 @@ public class Image : RefCountedObject {
                 if (p > 0) {
                     key += (p + 1);
                 }
-                string value = section.elz(key, null, true);
+                string value = section.GetValue(key, null, true);
                 if (value != null && value.Length > 0) {
-                    wrapMode = ((TextureWrapMode)section.emc(key + "_Repeat", -1, true));
-                    if (value[value.Length - 1] == '/' && ImageName == section.lu) {
+                    wrapMode = ((TextureWrapMode)section.GetValueInt(key + "_Repeat", -1, true));
+                    if (value[value.Length - 1] == '/' && ImageName == section.m_key) {
                         texturePath = null;
                         stageTexturePath = value;
                     } else {
@@ -219,7 +219,7 @@ public class Image : RefCountedObject {
             if (materialName != null) {
                 Debug.LogWarningFormat("Can't load material '{0}' for Image '{1}'", materialName, ImageName);
             }
-            if (stages[0].Texture == null || ((section == null && IsSupportedFormat(stages[0].Texture.format)) || (section != null && !section.emb("Opaque", !IsSupportedFormat(stages[0].Texture.format))))) {
+            if (stages[0].Texture == null || ((section == null && IsSupportedFormat(stages[0].Texture.format)) || (section != null && !section.GetValue("Opaque", !IsSupportedFormat(stages[0].Texture.format))))) {
                 flags |= ImageFlags.Transparent;
             }
             if (stages.Length > 1 || stages[0].TcMods != null) {
@@ -236,11 +236,11 @@ public class Image : RefCountedObject {
             flags |= ImageFlags.Transparent;
         }
         if (section != null) {
-            string linked = section.elz("Before", null, true);
+            string linked = section.GetValue("Before", null, true);
             if (linked != null) {
                 beforeImage = GetOrCreate(linked, true, false);
             }
-            linked = section.elz("After", null, true);
+            linked = section.GetValue("After", null, true);
             if (linked != null) {
                 afterImage = GetOrCreate(linked, true, false);
             }
@@ -392,10 +392,10 @@ public class Image : RefCountedObject {
         stages[0].Texture = texture;
     }
     public void Draw(Rect rect, bool useFontColor = false) {
-        Draw(rect, useFontColor ? GuiManager.m_Font.idy : Color.white);
+        Draw(rect, useFontColor ? GuiManager.m_Font.ShadowColor : Color.white);
     }
     public void Draw(Rect rect, MenuEntry entry) {
-        Draw(rect, GuiManager.m_Font.idy, entry);
+        Draw(rect, GuiManager.m_Font.ShadowColor, entry);
     }
     public void DrawWithMaterial(Material mat, Color color, MenuEntry entry = null) {
         Material previous = material;
@@ -486,7 +486,7 @@ public class Image : RefCountedObject {
             }
             ApplyDeformations(rect.center);
         }
-        bool snap = !restoreMatrix && !GuiManager.m_CurrentScreen.gwf;
+        bool snap = !restoreMatrix && !GuiManager.m_CurrentScreen.IsUnscaled;
         if (nineSlice) {
             color *= 0.5f;
             DrawNineSlice(rect, color, snap);
@@ -785,7 +785,7 @@ public class Image : RefCountedObject {
                 if (stageIndex > 0) {
                     key += (stageIndex + 1);
                 }
-                ParseTcMods(imageName, section.elz(key, null, true), stageIndex);
+                ParseTcMods(imageName, section.GetValue(key, null, true), stageIndex);
             }
         }
         private void ParseColorGen(string imageName, IniFile.CSection section, int stageIndex, StageIndex channel) {
@@ -794,7 +794,7 @@ public class Image : RefCountedObject {
             if (stageIndex > 0) {
                 key += (stageIndex + 1);
             }
-            string value = section.elz(key, null, true);
+            string value = section.GetValue(key, null, true);
             if (value == null) {
                 return;
             }

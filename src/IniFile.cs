@@ -736,6 +736,7 @@ public class IniFile
 		if (!isMod)
 		{
 			m_sFilename = filename;
+			m_bMod = false;
 			Clear();
 		}
 		else

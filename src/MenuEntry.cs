@@ -108,12 +108,12 @@ public class MenuEntry
         {
         case GuiManager.TextAlign.Start2:
             {
-            padding.x = DefaultState.Effects.ivp;
+            padding.x = DefaultState.Effects.Left;
             break;
             }
         case GuiManager.TextAlign.End:
             {
-            padding.x = -DefaultState.Effects.ivr;
+            padding.x = -DefaultState.Effects.Right;
             break;
             }
         }
@@ -121,12 +121,12 @@ public class MenuEntry
         {
         case GuiManager.TextAlign.Start2:
             {
-            padding.y = DefaultState.Effects.ivq;
+            padding.y = DefaultState.Effects.Bottom;
             break;
             }
         case GuiManager.TextAlign.End:
             {
-            padding.y = -DefaultState.Effects.ivs;
+            padding.y = -DefaultState.Effects.Top;
             break;
             }
         }
@@ -173,7 +173,7 @@ public class MenuEntry
         var text = string.Empty;
         // Input slots for players are looked up at player+3. A negative player uses no prefix, and
         // a null prefix concatenates as empty.
-        var prefix = player >= 0? GameSystem.m_pAttachedInput[player+3].hcj : null;
+        var prefix = player >= 0? GameSystem.m_pAttachedInput[player+3].TypeTag : null;
         for(var i = 0; i<parts.Length; i ++)
         {
         var part = parts[i];
@@ -525,7 +525,7 @@ public class MenuEntry
         style.Font.GuiStyle = CurrentState.GuiStyle;
         if((Flags&MenuFlags.ForceStyle) != 0 || TextSource == null)
         {
-        style.Font.ids = DefaultState.ids;
+        style.Font.FontSize = DefaultState.FontSize;
         style.Font.BaseSize = DefaultState.BaseSize;
         style.Font.LineHeight = DefaultState.LineHeight;
         style.Font.Indent = DefaultState.Indent;
@@ -616,8 +616,8 @@ public class MenuEntry
         }
         if(slot == null && (Flags&MenuFlags.NoStats) == 0)
         {
-        MenuManager.ItemXrEntry.cmh(rect.xMax-origin.x);
-        MenuManager.ItemYdEntry.cmh(rect.yMax-origin.y);
+        MenuManager.ItemXrEntry.SetDouble(rect.xMax-origin.x);
+        MenuManager.ItemYdEntry.SetDouble(rect.yMax-origin.y);
         }
         if(useSpare)
         {
@@ -664,7 +664,7 @@ public class MenuEntry
         var hasText = HasTextSource();
         if(hasText || ((flags&MenuFlags.Focused) != 0 && (Background != null || (!hasText && (Flags&MenuFlags.AllowBackground) != 0))))
         {
-        var savedSize = GuiManager.m_Font.ids;
+        var savedSize = GuiManager.m_Font.FontSize;
         bool autoShrink = GuiManager.m_AutoShrinkText;
         CurrentState.Offset = LineSpacing;
         if(hasText)
@@ -681,19 +681,19 @@ public class MenuEntry
         GuiManager.SetTextPos(position);
         GuiManager.Print(GetFormattedLabel(), (Flags&MenuFlags.Wrapped) != 0, true, ExtraWidth);
         var textSize = GuiManager.m_TextZone.size;
-        MenuManager.CaretXEntry.cmh(GuiManager.m_TextPos.x-origin.x);
-        MenuManager.CaretYEntry.cmh(GuiManager.m_TextPos.y-origin.y);
+        MenuManager.CaretXEntry.SetDouble(GuiManager.m_TextPos.x-origin.x);
+        MenuManager.CaretYEntry.SetDouble(GuiManager.m_TextPos.y-origin.y);
         if(slot == null && Background == null && (Flags&MenuFlags.NoStats) == 0)
         {
-        MenuManager.ItemXrEntry.cmh(position.x+textSize.x+GuiManager.m_Font.Effects.ivr-origin.x);
-        MenuManager.ItemYdEntry.cmh(position.y+textSize.y+GuiManager.m_Font.Effects.ivs-origin.y);
+        MenuManager.ItemXrEntry.SetDouble(position.x+textSize.x+GuiManager.m_Font.Effects.Right-origin.x);
+        MenuManager.ItemYdEntry.SetDouble(position.y+textSize.y+GuiManager.m_Font.Effects.Top-origin.y);
         }
         if(image == null)
         {
-        rect.x = GuiManager.m_LastPrintLx-GuiManager.m_Font.Effects.ivp;
-        rect.xMax = GuiManager.m_LastPrintRx+GuiManager.m_Font.Effects.ivr;
-        rect.y = position.y-GuiManager.m_Font.Effects.ivq;
-        rect.yMax = position.y+textSize.y+GuiManager.m_Font.Effects.ivs;
+        rect.x = GuiManager.m_LastPrintLx-GuiManager.m_Font.Effects.Left;
+        rect.xMax = GuiManager.m_LastPrintRx+GuiManager.m_Font.Effects.Right;
+        rect.y = position.y-GuiManager.m_Font.Effects.Bottom;
+        rect.yMax = position.y+textSize.y+GuiManager.m_Font.Effects.Top;
         }
         }
         if((flags&MenuFlags.Focused) != 0)
@@ -708,7 +708,7 @@ public class MenuEntry
         GuiManager.m_AutoShrinkText = false;
         var arrowArea = (image != null || hasText) ? rect.size : Bounds.size;
         var symbolScale = menu != null ? menu.SymbolScale : 1f;
-        GuiManager.m_Font.ids = savedSize*symbolScale;
+        GuiManager.m_Font.FontSize = savedSize*symbolScale;
         GuiManager.m_Font.BaseSize *= symbolScale;
         string firstArrow;
         string secondArrow;
@@ -780,7 +780,7 @@ public class MenuEntry
         }
         }
         GuiManager.m_AutoShrinkText = autoShrink;
-        GuiManager.m_Font.ids = savedSize;
+        GuiManager.m_Font.FontSize = savedSize;
         }
         if((Flags&MenuFlags.HasSlots) != 0 && (flags&MenuFlags.Interactive) != 0)
         {
@@ -1261,7 +1261,7 @@ public class MenuEntry
         if(DefaultState.Enabled)
         {
         // ExtraWidth is the bound width minus left and right effect padding.
-        ExtraWidth = Bounds.width-(DefaultState.Effects.ivp+DefaultState.Effects.ivr);
+        ExtraWidth = Bounds.width-(DefaultState.Effects.Left+DefaultState.Effects.Right);
         }
         }
     }

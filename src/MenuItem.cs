@@ -360,12 +360,12 @@ public class MenuItem
         if (graph != null)
         {
             MenuEntry.Slot slot = new MenuEntry.Slot();
-            slot.gps = graph;
+            slot.Entry = graph;
             token = GameUtils.ReadToken(script, ref pos, true, false);
-            slot.gpt.x = menu.ParseFloat(token);
+            slot.Padding.x = menu.ParseFloat(token);
             token = GameUtils.ReadToken(script, ref pos, true, false);
             // A missing y reuses x. For example, "Bg name 2" gives 2, 2.
-            slot.gpt.y = ((token.Length <= 0) ? slot.gpt.x : menu.ParseFloat(token));
+            slot.Padding.y = ((token.Length <= 0) ? slot.Padding.x : menu.ParseFloat(token));
             return slot;
         }
         return null;
@@ -1191,9 +1191,9 @@ public class MenuItem
         if (action.Kind == ActionKind.DoNotSaveSection)
         {
             string section = action.Parameters.GetString(0);
-            if (action.Parameters.NodeCount <= 1 || GameUtils.IniConfig.emr(section, false, false) != null)
+            if (action.Parameters.NodeCount <= 1 || GameUtils.IniConfig.GetOrigSection(section, false, false) != null)
             {
-                GameUtils.IniConfig.enj(MenuManager.PassThroughKey(section), true, true);
+                GameUtils.IniConfig.GetAndOverwriteSection(MenuManager.PassThroughKey(section), true, true);
             }
         }
         // A trailing !OnEnter after any action marks both the action and the item.
@@ -2354,11 +2354,11 @@ public class MenuItem
             int nodeIndex = 4 + i;
             if (nodeIndex < this.ActionList.NodeCount)
             {
-                changed |= this.SubMenu.StackSlot.dfm(i, this.ActionList.NodeAt(nodeIndex));
+                changed |= this.SubMenu.StackSlot.TrySetValue(i, this.ActionList.NodeAt(nodeIndex));
             }
-            else if (this.SubMenu.StackSlot.gyl[i].eln(false) != 0.0)
+            else if (this.SubMenu.StackSlot.Entries[i].GetValueDouble(false) != 0.0)
             {
-                this.SubMenu.StackSlot.dfj(i, 0.0);
+                this.SubMenu.StackSlot.SetNumber(i, 0.0);
                 changed = true;
             }
         }
@@ -3451,12 +3451,12 @@ public class MenuItem
             this.Display.DefaultState.Enabled = false;
             if (this.Display.ExtraWidth != 0f)
             {
-                this.Display.ExtraWidth = Mathf.Max(0f, this.Display.ExtraWidth - (this.Display.DefaultState.Effects.ivp + this.Display.DefaultState.Effects.ivr));
+                this.Display.ExtraWidth = Mathf.Max(0f, this.Display.ExtraWidth - (this.Display.DefaultState.Effects.Left + this.Display.DefaultState.Effects.Right));
             }
         }
         else if (this.Display.Background != null && this.Display.DefaultState.Enabled)
         {
-            this.Display.ExtraWidth = this.Display.Bounds.xMax - (this.Display.DefaultState.Effects.ivp + this.Display.DefaultState.Effects.ivr);
+            this.Display.ExtraWidth = this.Display.Bounds.xMax - (this.Display.DefaultState.Effects.Left + this.Display.DefaultState.Effects.Right);
         }
         // Without explicit alignment, the "Default" font's edges are applied only when
         // ReservedFlagC is set.
@@ -3475,7 +3475,7 @@ public class MenuItem
         }
         if (this.Display.MaxLineWidth != 0f)
         {
-            this.Display.MaxLineWidth = Mathf.Max(0f, this.Display.MaxLineWidth - (this.Display.DefaultState.Effects.ivp + this.Display.DefaultState.Effects.ivr));
+            this.Display.MaxLineWidth = Mathf.Max(0f, this.Display.MaxLineWidth - (this.Display.DefaultState.Effects.Left + this.Display.DefaultState.Effects.Right));
         }
         this.FinishDisplay(layout);
         return pos;
@@ -3643,7 +3643,7 @@ public class MenuItem
     {
         MenuItem.CurrentItem = this;
         // Help items draw nothing while the help setting is 0.
-        if ((this.ItemFlags & ItemFlagBits.Help) != (ItemFlagBits)0 && MenuManager.HelpEntry.cmc() == 0.0)
+        if ((this.ItemFlags & ItemFlagBits.Help) != (ItemFlagBits)0 && MenuManager.HelpEntry.GetDouble() == 0.0)
         {
             return true;
         }
@@ -4008,11 +4008,11 @@ public class MenuItem
                     if (this.SlideKind == SlideType.BoundValue && this.Display.ValueBinding != null)
                     {
                         FormulaEvaluator.EntryNode entryNode = this.Display.ValueBinding.Value as FormulaEvaluator.EntryNode;
-                        if (entryNode != null && entryNode.Entry.Entry.bzr != null)
+                        if (entryNode != null && entryNode.Entry.Entry.m_section != null)
                         {
                             ScriptContext source = entryNode.Entry;
                             MenuItem.NameBuilder.Length = 0;
-                            MenuItem.NameBuilder += source.Entry.lu;
+                            MenuItem.NameBuilder += source.Entry.m_key;
                             int charIndex = MenuItem.NameBuilder.Length - 1;
                             // Adds index-1 digit by digit onto the trailing digits of the bound
                             // entry's name. For example, "Val00" with index 13 becomes "Val12": 2
@@ -4022,32 +4022,32 @@ public class MenuItem
                                 MenuItem.NameBuilder.m_Sb[charIndex] = (char)(MenuItem.NameBuilder.m_Sb[charIndex] + index % 10);
                                 charIndex--;
                             }
-                            IniFile.CEntry valueEntry = GameUtils.IniConfig.ems(source.Entry.bzr.lu, MenuItem.NameBuilder.ToString(), false);
+                            IniFile.CEntry valueEntry = GameUtils.IniConfig.GetEntry(source.Entry.m_section.m_key, MenuItem.NameBuilder.ToString(), false);
                             // Without a matching entry the plain number is shown. Otherwise the
                             // entry's text or number is used.
                             if (valueEntry == null)
                             {
                                 valueText += GameUtils.FormatNumber((double)ratio);
                             }
-                            else if (!valueEntry.elm() && valueEntry.ifm != null)
+                            else if (!valueEntry.HasValueChanged() && valueEntry.m_strValue != null)
                             {
                                 if (valueText == null || valueText.Length == 0)
                                 {
-                                    entry.CachedText = valueEntry.ifm;
+                                    entry.CachedText = valueEntry.m_strValue;
                                     assignText = false;
                                 }
                                 else
                                 {
-                                    valueText += valueEntry.ifm;
+                                    valueText += valueEntry.m_strValue;
                                 }
                             }
                             else if (valueText != null)
                             {
-                                valueText += GameUtils.FormatNumber(valueEntry.iyn);
+                                valueText += GameUtils.FormatNumber(valueEntry.m_dvalue);
                             }
                             else
                             {
-                                valueText = GameUtils.FormatNumber(valueEntry.iyn);
+                                valueText = GameUtils.FormatNumber(valueEntry.m_dvalue);
                             }
                             handled = true;
                         }
@@ -4211,11 +4211,11 @@ public class MenuItem
                     int actionIndex = this.CopiedActionIndex;
                     if (actionIndex != -1 && this.Actions[actionIndex].Kind == ActionKind.JoyCfg)
                     {
-                        string section = this.ActionList.Entry.bzr.lu;
+                        string section = this.ActionList.Entry.m_section.m_key;
                         // The joystick number comes from the character after the joystick section
                         // prefix, with '1' giving 0. A bare prefix gives -1.
                         int joystick = (section.Length > GameSystem.es_JoystickSection.Length) ? section[GameSystem.es_JoystickSection.Length] - '1' : -1;
-                        valueText += MenuEntry.crz(this.ActionList.Entry.els("", false), joystick);
+                        valueText += MenuEntry.GetBindingDisplayName(this.ActionList.Entry.GetValueString("", false), joystick);
                     }
                     else if (actionIndex != -1 && (this.Actions[actionIndex].Kind == ActionKind.KeyCfg || this.Actions[actionIndex].Kind == ActionKind.AnyKeyCfg))
                     {
@@ -4233,13 +4233,13 @@ public class MenuItem
                             }
                         }
                         KeyCode keyCode;
-                        if (global::gy.hgp.TryGetValue(keyName, out keyCode) && !global::gy.hgo.TryGetValue(keyCode, out keyName))
+                        if (global::KeyboardInput.KeyNameToCode.TryGetValue(keyName, out keyCode) && !global::KeyboardInput.KeyCodeToName.TryGetValue(keyCode, out keyName))
                         {
                             keyName = "<KeyNotFound>";
                         }
                         else
                         {
-                            keyName = global::gy.cyz(keyName, modifier);
+                            keyName = global::KeyboardInput.FormatKeyName(keyName, modifier);
                         }
                         valueText += keyName;
                     }
@@ -4324,7 +4324,7 @@ public class MenuItem
                     if (sent)
                     {
                         MenuManager.PendingCancel = true;
-                        MenuManager.SavedRect = MenuEntry.LastHitRect;
+                        MenuManager.ClickRect = MenuEntry.LastHitRect;
                         MenuManager.ReservedFlagT = ((this.ItemFlags & ItemFlagBits.SelectedOnEnter) != (ItemFlagBits)0);
                     }
                     // The split display's result takes priority as the pending scroll.

@@ -86,10 +86,10 @@ public class ModFile
                 // create a new mods.ini if it doesn't exist
                 if (!FileExists("Mods.ini", true))
                 {
-                    ModConfig.enf("Mod", "BasePath", "Mods");
-                    ModConfig.enf("Mod", "Load", "<All>");
+                    ModConfig.SetValue("Mod", "BasePath", "Mods");
+                    ModConfig.SetValue("Mod", "Load", "<All>");
                     // Writes a default Mods.ini that loads every mod from the Mods folder.
-                    ModConfig.emy(null);
+                    ModConfig.Save(null);
                 }
             }
             else
@@ -97,10 +97,10 @@ public class ModFile
                 ModConfig = new IniFile(modsIniCmd, true, false);
             }
 
-            string strModPath = ModConfig.emz("Mod", "BasePath", "Mods");
-			string modsIniLoad = ModConfig.emz("Mod", "Load", "<All>");
+            string strModPath = ModConfig.GetString("Mod", "BasePath", "Mods");
+			string modsIniLoad = ModConfig.GetString("Mod", "Load", "<All>");
     
-			strProfileName= ModConfig.emz("Mod","Profile", null);
+			strProfileName= ModConfig.GetString("Mod","Profile", null);
    
 			strModPath=ResolvePath(strModPath, true);
             EnsureDirectory(strModPath);
@@ -132,7 +132,7 @@ public class ModFile
                     for (int i = 0; i < SteamWorkshopManager.m_WorkshopItem.Length; ++i)
                     {
                         WorkshopItem item = SteamWorkshopManager.m_WorkshopItem[i];
-                        if (item.State == WorkshopItemState.Pending)
+                        if (item.State == WorkshopItem.WorkshopItemState.Pending)
                         {
                             ModFolders[itemIndex] = new WorkshopItem2(item.Owner+"/", false);
                             ModFolders[itemIndex++].ParentSource = item;
@@ -167,7 +167,7 @@ public class ModFile
 						{
 							for(int i=0;i<SteamWorkshopManager.m_WorkshopItem.Length;i++)
 							{
-								if(SteamWorkshopManager.m_WorkshopItem[i].State!=WorkshopItemState.Loaded)
+								if(SteamWorkshopManager.m_WorkshopItem[i].State!=WorkshopItem.WorkshopItemState.Loaded)
 								{
 									AddWorkshopMod(SteamWorkshopManager.m_WorkshopItem[i], false);
 								}
@@ -180,7 +180,7 @@ public class ModFile
                         WorkshopItem item = SteamWorkshopManager.FindItemById(strModName.Substring(strPrefix.Length));
 						if(item!=null)
 						{
-                            if (item.State != WorkshopItemState.Loaded)
+                            if (item.State != WorkshopItem.WorkshopItemState.Loaded)
 							{
 								AddWorkshopMod(item,true);
 							}
@@ -1406,7 +1406,7 @@ public class ModFile
         strFilePath = NormalizeSlashes(strFilePath);
 
         int indLastSepDot = strFilePath.LastIndexOf(strUsedExt);
-        if (indLastSepDot >= 0 && indLastSepDot == strFilePath.Length - strUsedExt.Length)
+        if (strUsedExt.Length > 0 && indLastSepDot >= 0 && indLastSepDot == strFilePath.Length - strUsedExt.Length)
             return strFilePath;
 
         // Try to see if a '/' is after the dot (=> not an extension)

@@ -653,8 +653,8 @@ public class NetworkHost : NetworkSession {
         }
         NetworkHost.ChatInput = GameSystem.CreateTrackedEntry("NW_Intern", "Chat00", 0f);
         NetworkHost.ChatInput.SetString(string.Empty);
-        GameUtils.IniConfig.enf("NW_Intern", "ChatOtherTyping", string.Empty);
-        NetworkHost.KeepAliveInterval = GameUtils.IniConfig.ene("Network", "PushThroughKA", 9f);
+        GameUtils.IniConfig.SetValue("NW_Intern", "ChatOtherTyping", string.Empty);
+        NetworkHost.KeepAliveInterval = GameUtils.IniConfig.GetFloat("Network", "PushThroughKA", 9f);
         this.Initialize();
         for (int j = 0; j < NetworkHost.HostSlots.Length; j++) {
             NetworkHost.HostSlots[j].Info = this.CreateHostInfo();
@@ -783,8 +783,8 @@ public class NetworkHost : NetworkSession {
         }
         switch (option) {
         case NetworkBase.SendOption.Default:
-            if (GameUtils.IniConfig != null && GameUtils.IniConfig.enb("NW_Intern", "Connection", 0, true) != -2) {
-                GameUtils.IniConfig.eni("NW_Intern", "HostQueryTime", GameUtils.TotalSeconds);
+            if (GameUtils.IniConfig != null && GameUtils.IniConfig.GetInt("NW_Intern", "Connection", 0, true) != -2) {
+                GameUtils.IniConfig.SetValue("NW_Intern", "HostQueryTime", GameUtils.TotalSeconds);
             }
             break;
         case NetworkBase.SendOption.Reliable: {
@@ -928,7 +928,7 @@ public class NetworkHost : NetworkSession {
         switch (header.MessageType) {
         case NetworkHost.MessageType.Delay:
             NetworkHost.Delay = message.ReadByte();
-            GameSystem.m_Random.eew(message);
+            GameSystem.m_Random.ReadState(message);
             NetworkHost.Status = NetworkHost.EStatus.Synced;
             break;
         case NetworkHost.MessageType.Command: {
@@ -940,7 +940,7 @@ public class NetworkHost : NetworkSession {
             case NetworkHost.MessageType.Chat: {
                 string text = message.ReadString();
                 NetworkHost.ChatLines[16] = ((text.Length > 0) ? (">>" + text) : string.Empty);
-                GameUtils.IniConfig.enf("NW_Intern", "ChatOtherTyping", NetworkHost.ChatLines[16]);
+                GameUtils.IniConfig.SetValue("NW_Intern", "ChatOtherTyping", NetworkHost.ChatLines[16]);
                 break;
             }
             case NetworkHost.MessageType.Command:
@@ -1108,7 +1108,7 @@ public class NetworkHost : NetworkSession {
     public static bool StartHosting(string name, bool unlisted, bool localOnly, int maxPing, NetworkHost.StatusCallback callback, object state) {
         if (NetworkHost.LocalHostInfo != null) {
             NetworkHost.LocalHostInfo.GameBuild = GameSystem.m_GameBuild;
-            NetworkHost.LocalHostInfo.ModName = GameUtils.IniConfig.emz("Intern", "Mod", "-1");
+            NetworkHost.LocalHostInfo.ModName = GameUtils.IniConfig.GetString("Intern", "Mod", "-1");
         }
         NetworkHost.SessionName = name ?? "Contoso Lobby";
         Debug.LogFormat("\tGoing to Open Port: {0}", new object[] {
@@ -1122,9 +1122,9 @@ public class NetworkHost : NetworkSession {
             }
             Debug.LogFormat("\tHosting session started on port {0} (with OverRide IP = {1})\n", new object[] {
             NetworkHost.ActivePort,
-            GameUtils.IniConfig.emz("Network", "OverrideIp", "")
+            GameUtils.IniConfig.GetString("Network", "OverrideIp", "")
         });
-            GameUtils.IniConfig.enf("NW_Intern", "Other", "...");
+            GameUtils.IniConfig.SetValue("NW_Intern", "Other", "...");
             NetworkHost.Status = NetworkHost.EStatus.Hosting;
             NetworkHost.IsHosting = true;
             NetworkHost.IsListed = !unlisted;
@@ -1187,19 +1187,19 @@ public class NetworkHost : NetworkSession {
         else {
             url = query;
         }
-        yield return WebHelper.dui(url, new WebHelper.a(NetworkHost.SetLastRequest), null, false);
+        yield return WebHelper.Get(url, new WebHelper.RequestCallback(NetworkHost.SetLastRequest), null, false);
         if (pushRoutine != null) {
             GameUtils.StopRoutine(pushRoutine);
         }
         string text = GameUtils.GetDownloadText(NetworkHost.LastRequest);
-        if (WebHelper.dug(NetworkHost.LastRequest) || string.IsNullOrEmpty(text)) {
+        if (WebHelper.HasError(NetworkHost.LastRequest) || string.IsNullOrEmpty(text)) {
             result.SetNumber(-1.0, -1);
         }
         else {
             int ping = GameUtils.ParseIntFast(text, 0);
-            GameUtils.IniConfig.eni("NW_Intern", "MgPing", (double)ping);
+            GameUtils.IniConfig.SetValue("NW_Intern", "MgPing", (double)ping);
             if (ping == -3) {
-                GameUtils.IniConfig.eni("Network", "ConnectionTest", -1.0);
+                GameUtils.IniConfig.SetValue("Network", "ConnectionTest", -1.0);
                 result.SetNumber(2.0, -1);
             }
             else if (ping >= 0 || pushPort > 0) {
@@ -1286,7 +1286,7 @@ public class NetworkHost : NetworkSession {
         lost -= NetworkHost.ByteBaseline;
         float lossPercent = (total != 0L) ? ((float)lost * 100f / (float)total) : 0f;
         for (int j = 0; j < action.Parameters.NodeCount; j++) {
-            FormulaEvaluator.EntryNode node = action.Parameters.NodeAt(j).ici as FormulaEvaluator.EntryNode;
+            FormulaEvaluator.EntryNode node = action.Parameters.NodeAt(j).Value as FormulaEvaluator.EntryNode;
             if (node != null) {
                 node.Entry.SetNumber((double)((j == 2) ? lossPercent : ((j == 0) ? NetworkHost.AveragePing : NetworkHost.EstimatedPing)), -1);
             }
@@ -1367,7 +1367,7 @@ public class NetworkHost : NetworkSession {
         }
         WriterExtensions.Start(NetworkHost.OutgoingMessage, NetworkHost.MessageType.Delay, -1);
         NetworkHost.OutgoingMessage.PutByte((byte)NetworkHost.Delay);
-        GameSystem.m_Random.eex(NetworkHost.OutgoingMessage);
+        GameSystem.m_Random.WriteStateTo(NetworkHost.OutgoingMessage);
         NetworkHost.OutgoingMessage.SendWithDelivery(CursorMode.Item00, new NetworkHost.NetworkMessage(NetworkHost.MessageType.Delay), null, false);
     }
 
@@ -1414,8 +1414,8 @@ public class NetworkHost : NetworkSession {
             yield break;
         }
         NetworkHost.LastRequestTime = GameUtils.TotalSeconds;
-        string overrideIp = (GameUtils.IniConfig != null) ? GameUtils.IniConfig.emz("Network", "OverrideIp", "") : string.Empty;
-        string tagLine = (GameUtils.IniConfig != null) ? GameUtils.IniConfig.emz("Network", "TagLine", "") : string.Empty;
+        string overrideIp = (GameUtils.IniConfig != null) ? GameUtils.IniConfig.GetString("Network", "OverrideIp", "") : string.Empty;
+        string tagLine = (GameUtils.IniConfig != null) ? GameUtils.IniConfig.GetString("Network", "TagLine", "") : string.Empty;
         if (overrideIp.Equals("-1")) {
             overrideIp = "";
         }
@@ -1555,9 +1555,9 @@ public class NetworkHost : NetworkSession {
             }
         }
         UnityWebRequest request = UnityWebRequest.Get(url);
-        yield return WebHelper.duh(request);
+        yield return WebHelper.Send(request);
         string response = request.downloadHandler.text;
-        if (WebHelper.dug(request) || string.IsNullOrEmpty(response)) {
+        if (WebHelper.HasError(request) || string.IsNullOrEmpty(response)) {
             if (callback != null) {
                 callback(false, null);
             }
@@ -1592,10 +1592,10 @@ public class NetworkHost : NetworkSession {
                             }
                             value *= 60U;
                         }
-                        GameUtils.IniConfig.enf("NW_Intern", NetworkHost.WaitStatKeys[NetworkHost.HostStatWaitIndex[k]], NetworkHost.FormatDuration((int)value));
+                        GameUtils.IniConfig.SetValue("NW_Intern", NetworkHost.WaitStatKeys[NetworkHost.HostStatWaitIndex[k]], NetworkHost.FormatDuration((int)value));
                     }
                     else {
-                        GameUtils.IniConfig.enh("NW_Intern", NetworkHost.HostStatKeys[k], value);
+                        GameUtils.IniConfig.SetValue("NW_Intern", NetworkHost.HostStatKeys[k], value);
                     }
                     if (NetworkHost.HostStatWaitIndex[waitIndex] >= -1) {
                         waitIndex++;
@@ -1607,7 +1607,7 @@ public class NetworkHost : NetworkSession {
                 token = GameUtils.ReadToken(response, ref position, true, false);
                 NetworkHost.ParseSessionId(token, true);
                 token = GameUtils.ReadToken(response, ref position, true, false);
-                GameUtils.IniConfig.eni("NW_Intern", "OppReputation", (token.Length > 0) ? ((double)GameUtils.ParseIntFast(token, 0)) : -1000.0);
+                GameUtils.IniConfig.SetValue("NW_Intern", "OppReputation", (token.Length > 0) ? ((double)GameUtils.ParseIntFast(token, 0)) : -1000.0);
             }
         }
         if (NetworkHost.ServerClientId <= 0) {
@@ -1640,7 +1640,7 @@ public class NetworkHost : NetworkSession {
             new ConnectionSettings
             {
                 Host = "ip",
-                String = GameUtils.IniConfig.emz("Network", "OverrideIp", ""),
+                String = GameUtils.IniConfig.GetString("Network", "OverrideIp", ""),
                 Mode = ValueRange.Kind02
             },
             new ConnectionSettings
@@ -1662,9 +1662,9 @@ public class NetworkHost : NetworkSession {
                 Mode = ValueRange.Kind00
             }
         };
-        yield return WebHelper.dui(NetworkHost.QueryUrl, new WebHelper.a(NetworkHost.SetLastRequest), parameters, false);
+        yield return WebHelper.Get(NetworkHost.QueryUrl, new WebHelper.RequestCallback(NetworkHost.SetLastRequest), parameters, false);
         string text = GameUtils.GetDownloadText(NetworkHost.LastRequest);
-        if (WebHelper.dug(NetworkHost.LastRequest) || text == null || !text.Contains("\nMG-on")) {
+        if (WebHelper.HasError(NetworkHost.LastRequest) || text == null || !text.Contains("\nMG-on")) {
             NetworkHost.PeerCount = -1;
         }
         else {
@@ -1729,7 +1729,7 @@ public class NetworkHost : NetworkSession {
             for (int i = 0; i < keys.Length; i++) {
                 uint value;
                 GameUtils.TryParseHexUInt(GameUtils.ReadToken(text, ref position, true, false), out value, false);
-                GameUtils.IniConfig.enh("NW_Intern", keys[i], value);
+                GameUtils.IniConfig.SetValue("NW_Intern", keys[i], value);
             }
             if (NetworkHost.ValidHostDisplay != null) {
                 NetworkHost.ValidHostDisplay.SetNumber((double)(NetworkHost.ShowValidOnly ? NetworkHost.ValidHostCount : NetworkHost.PeerCount), -1);
@@ -1984,44 +1984,44 @@ public class NetworkHost : NetworkSession {
         }
         index = NetworkHost.GetHostIndex(index, validOnly);
         NetworkHost.PeerEntry entry = NetworkHost.PeerEntries[index];
-        IniFile.CSection csection = GameUtils.IniConfig.emr(sectionName, false, false);
+        IniFile.CSection csection = GameUtils.IniConfig.GetOrigSection(sectionName, false, false);
         if (entry.IsSelf()) {
-            csection.emh("SvMaxPing", -1.0, GameUtils.IniConfig);
-            csection.emg("SvScore", entry.Score, GameUtils.IniConfig);
-            csection.emh("SvOpponentElo", (double)entry.OpponentElo, GameUtils.IniConfig);
+            csection.SetValue("SvMaxPing", -1.0, GameUtils.IniConfig);
+            csection.SetValue("SvScore", entry.Score, GameUtils.IniConfig);
+            csection.SetValue("SvOpponentElo", (double)entry.OpponentElo, GameUtils.IniConfig);
         }
         else {
             if (entry.SlotIndex != -1) {
                 NetworkHost.HostSlot slot = NetworkHost.HostSlots[entry.SlotIndex];
                 NetworkHost.HostInfo info = slot.Info;
-                csection.emh("SvGameBuild", (double)info.GameBuild, GameUtils.IniConfig);
-                csection.emi("SvFull", info.IsFull, GameUtils.IniConfig);
-                csection.emg("SvMod", info.ModName, GameUtils.IniConfig);
-                csection.emh("SvPing", (double)Mathf.Max((int)slot.Ping, 0), GameUtils.IniConfig);
+                csection.SetValue("SvGameBuild", (double)info.GameBuild, GameUtils.IniConfig);
+                csection.SetValue("SvFull", info.IsFull, GameUtils.IniConfig);
+                csection.SetValue("SvMod", info.ModName, GameUtils.IniConfig);
+                csection.SetValue("SvPing", (double)Mathf.Max((int)slot.Ping, 0), GameUtils.IniConfig);
             }
             else {
-                csection.emh("SvGameBuild", (double)GameSystem.m_GameBuild, GameUtils.IniConfig);
-                csection.emh("SvFull", 0.0, GameUtils.IniConfig);
-                csection.emh("SvMod", -1.0, GameUtils.IniConfig);
-                csection.emh("SvPing", -1.0, GameUtils.IniConfig);
+                csection.SetValue("SvGameBuild", (double)GameSystem.m_GameBuild, GameUtils.IniConfig);
+                csection.SetValue("SvFull", 0.0, GameUtils.IniConfig);
+                csection.SetValue("SvMod", -1.0, GameUtils.IniConfig);
+                csection.SetValue("SvPing", -1.0, GameUtils.IniConfig);
             }
-            csection.emg("SvName", entry.Name, GameUtils.IniConfig);
-            csection.emh("SvMaxPing", (double)entry.MaxPing, GameUtils.IniConfig);
+            csection.SetValue("SvName", entry.Name, GameUtils.IniConfig);
+            csection.SetValue("SvMaxPing", (double)entry.MaxPing, GameUtils.IniConfig);
         }
-        csection.emg("SvTagLine", (entry.TagLine.Length > 0) ? entry.TagLine : "-1", GameUtils.IniConfig);
+        csection.SetValue("SvTagLine", (entry.TagLine.Length > 0) ? entry.TagLine : "-1", GameUtils.IniConfig);
     }
 
     public static void ShowHostInfo(MenuItem.ActionEntry action) {
         int slotIndex = action.Parameters.GetInt(0);
         string sectionName = action.Parameters.GetString(1);
         if ((long)((ulong)((uint)slotIndex)) >= NetworkHost.HostSlotCount || !NetworkHost.HostSlots[slotIndex].Info.IsValid()) {
-            GameUtils.IniConfig.eni(sectionName, "GameBuild", -1.0);
+            GameUtils.IniConfig.SetValue(sectionName, "GameBuild", -1.0);
             return;
         }
         NetworkHost.HostInfo info = NetworkHost.HostSlots[slotIndex].Info;
-        GameUtils.IniConfig.enf(sectionName, "SessionName", NetworkHost.HostSlots[slotIndex].SessionName);
-        GameUtils.IniConfig.enh(sectionName, "GameBuild", info.GameBuild);
-        GameUtils.IniConfig.eng(sectionName, "Full", info.IsFull);
+        GameUtils.IniConfig.SetValue(sectionName, "SessionName", NetworkHost.HostSlots[slotIndex].SessionName);
+        GameUtils.IniConfig.SetValue(sectionName, "GameBuild", info.GameBuild);
+        GameUtils.IniConfig.SetValue(sectionName, "Full", info.IsFull);
     }
 
     public static void StartHostConnect(int index, NetworkHost.ConnectCallback callback = null, object state = null) {
@@ -2037,7 +2037,7 @@ public class NetworkHost : NetworkSession {
         NetworkHost.IsHosting = false;
         index = Mathf.Clamp(index, 0, NetworkHost.HostSlotCount - 1);
         string address = NetworkHost.HostSlots[index].Address;
-        GameUtils.IniConfig.enf("NW_Intern", "Other", "...");
+        GameUtils.IniConfig.SetValue("NW_Intern", "Other", "...");
         NetworkHost.Status = NetworkHost.EStatus.Connecting;
         yield return null;
         NetworkHost.ResetPeerState();
@@ -2141,28 +2141,28 @@ public class NetworkHost : NetworkSession {
     });
         UnityWebRequest request = UnityWebRequest.Get(url);
         if (!active) {
-            WebHelper.ipp++;
+            WebHelper.PendingRequests++;
         }
-        yield return WebHelper.duh(request);
+        yield return WebHelper.Send(request);
         if (!active) {
-            WebHelper.ipp--;
+            WebHelper.PendingRequests--;
         }
         string text = request.downloadHandler.text;
-        if (WebHelper.dug(request) || string.IsNullOrEmpty(text)) {
+        if (WebHelper.HasError(request) || string.IsNullOrEmpty(text)) {
             yield break;
         }
         if (text.IndexOf("\nMG-on") >= 0) {
             int position = 0;
             NetworkHost.ParseSessionId(GameUtils.ReadToken(text, ref position, true, false), active);
             if (GameUtils.IniConfig != null && (active || !force)) {
-                GameUtils.IniConfig.eni("NW_Intern", "SessionId", NetworkHost.SessionId);
+                GameUtils.IniConfig.SetValue("NW_Intern", "SessionId", NetworkHost.SessionId);
             }
         }
     }
 
     public static NetworkHost.EStatus GetStatus() {
         if (NetworkHost.IsHosting) {
-            GameUtils.IniConfig.enf("NW_Intern", "WaitedTime", NetworkHost.FormatDuration((int)(GameUtils.TotalSeconds - NetworkHost.HostingStartTime)));
+            GameUtils.IniConfig.SetValue("NW_Intern", "WaitedTime", NetworkHost.FormatDuration((int)(GameUtils.TotalSeconds - NetworkHost.HostingStartTime)));
         }
         return NetworkHost.Status;
     }
@@ -2184,9 +2184,9 @@ public class NetworkHost : NetworkSession {
         NetworkHost.OpponentDifficulty ^ 324508639,
         lost
     });
-        yield return WebHelper.dui(url, new WebHelper.a(NetworkHost.SetLastRequest), null, false);
+        yield return WebHelper.Get(url, new WebHelper.RequestCallback(NetworkHost.SetLastRequest), null, false);
         string text = GameUtils.GetDownloadText(NetworkHost.LastRequest);
-        if (WebHelper.dug(NetworkHost.LastRequest) || string.IsNullOrEmpty(text) || !text.Contains("\nMG-on")) {
+        if (WebHelper.HasError(NetworkHost.LastRequest) || string.IsNullOrEmpty(text) || !text.Contains("\nMG-on")) {
             result.SetBool(false, -1);
         }
         else {
@@ -2243,7 +2243,7 @@ public class NetworkHost : NetworkSession {
         NetworkHost.ChatLineTimes[1] = ((origin >= 0) ? GameUtils.GameTime : 0.0);
         for (int i = 0; i < 3; i++) {
             string field = "Chat0" + (i + 1) + "t";
-            GameUtils.IniConfig.eni("NW_Intern", MenuManager.PassThroughKey(field), NetworkHost.ChatLineTimes[i + 1]);
+            GameUtils.IniConfig.SetValue("NW_Intern", MenuManager.PassThroughKey(field), NetworkHost.ChatLineTimes[i + 1]);
         }
         DateTime now = DateTime.Now;
         NetworkHost.ChatLines[1] = string.Empty;
@@ -2295,9 +2295,9 @@ public class NetworkHost : NetworkSession {
                 Mode = ValueRange.Kind01
             }
             };
-            WebHelper.dui(NetworkHost.ChatLogUrl, null, parameters, false);
+            WebHelper.Get(NetworkHost.ChatLogUrl, null, parameters, false);
         }
-        if (origin >= 0 && GameUtils.IniConfig.ena("Network", "LogChat", true)) {
+        if (origin >= 0 && GameUtils.IniConfig.GetBool("Network", "LogChat", true)) {
             string line = string.Empty;
             if (NetworkHost.ChatLogFile == null) {
                 line = string.Format("{0:D}-{1:D2}-{2:D2}.txt", now.Year, now.Month, now.Day);
@@ -2414,12 +2414,12 @@ public class NetworkHost : NetworkSession {
 
     public static void BlockChat(bool blocked) {
         NetworkHost.IsChatBlocked = blocked;
-        GameUtils.IniConfig.eng("NW_Intern", "ChatBlocked", NetworkHost.IsChatBlocked);
+        GameUtils.IniConfig.SetValue("NW_Intern", "ChatBlocked", NetworkHost.IsChatBlocked);
     }
 
     public static void BlockOtherChat(bool blocked) {
         NetworkHost.IsOtherChatBlocked = blocked;
-        GameUtils.IniConfig.eng("NW_Intern", "OtherBlockedChat", NetworkHost.IsOtherChatBlocked);
+        GameUtils.IniConfig.SetValue("NW_Intern", "OtherBlockedChat", NetworkHost.IsOtherChatBlocked);
     }
 
     public override void OnPeerAdded(string address, object connection) {

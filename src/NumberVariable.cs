@@ -8,8 +8,8 @@ public class TextVariable : VariableBase
 
     public string Value
     {
-        get => Entry.els("", false);
-        set => Entry.elt(value);
+        get => Entry.GetValueString("", false);
+        set => Entry.SetValue(value);
     }
 
     public override string ToString()
@@ -20,7 +20,7 @@ public class TextVariable : VariableBase
     public void Apply()
     {
         // Commits the entry; setting Value alone does not call this.
-        Entry.elk();
+        Entry.Reset();
     }
 }
 

@@ -18,7 +18,7 @@ public class ScriptContext : ListNode
     {
         None = 0,
         Quoted = 4,
-        Braced = 8,
+        ico = 8,
         Slashed = 16,
     }
 
@@ -133,8 +133,8 @@ public class ScriptContext : ListNode
         // variable moves it to another entry.
         if (KeyVariable != null || ValueVariable != null)
         {
-            string s1 = KeyVariable != null ? KeyVariable.Value : Entry.bzr.lu;
-            string s2 = ValueVariable != null ? ValueVariable.Value : Entry.lu;
+            string s1 = KeyVariable != null ? KeyVariable.Value : Entry.m_section.m_key;
+            string s2 = ValueVariable != null ? ValueVariable.Value : Entry.m_key;
             CAssert.Check(s1 != null, "");
             CAssert.Check(s2 != null, "");
             // These fallbacks only come into play after a failed assert, so a missing name still
@@ -158,9 +158,9 @@ public class ScriptContext : ListNode
             // With no suffix it reads the number. With a non-empty suffix the value becomes a
             // two-digit text key, e.g. suffix "Lvl" and value 3 give "Lvl03". With an empty suffix
             // the entry's text is the key. Both key forms go through the language table.
-            return Suffix == null ? Entry.eln(false) :
-                Suffix.Length > 0 ? FormulaEvaluator.ParseValue(Language.GetText(Suffix + $"{Entry.elp(true):00}", true, FormulaEvaluator.Precision)) :
-                FormulaEvaluator.ParseValue(Language.GetText(Entry.els("", false), true, FormulaEvaluator.Precision));
+            return Suffix == null ? Entry.GetValueDouble(false) :
+                Suffix.Length > 0 ? FormulaEvaluator.ParseValue(Language.GetText(Suffix + $"{Entry.GetValueInt(true):00}", true, FormulaEvaluator.Precision)) :
+                FormulaEvaluator.ParseValue(Language.GetText(Entry.GetValueString("", false), true, FormulaEvaluator.Precision));
         }
 
         // Slot indices outside 0..NodeCount-1 read as 0 rather than failing.
@@ -176,7 +176,7 @@ public class ScriptContext : ListNode
         {
             CAssert.Check(Entry != MenuItem.DefaultEntry, "");
             ResolveVariables();
-            return (int)Entry.eln(false);
+            return (int)Entry.GetValueDouble(false);
         }
 
         if (pIdx < 0 || pIdx >= NodeCount)
@@ -210,10 +210,10 @@ public class ScriptContext : ListNode
 
         // An entry with no parent section and a two-character name is treated as a menu variable,
         // which only warns.
-        if (entry != null && entry.bzr == null && entry.lu.Length == 2)
+        if (entry != null && entry.m_section == null && entry.m_key.Length == 2)
             UnityEngine.Debug.LogWarningFormat(
                 "Action '{0}' use the Menu Variable {1} for a delayed action ; it will likely not work ! Use a standard Ini Entry instead.\n",
-                pAction, entry.lu);
+                pAction, entry.m_key);
     }
 
     public string GetString(int pIdx = -1)
@@ -225,10 +225,10 @@ public class ScriptContext : ListNode
 
             // The suffix rules match GetDouble, but here the language text itself is returned.
             if (Suffix == null)
-                return Entry.els("", false);
+                return Entry.GetValueString("", false);
 
-            return Suffix.Length > 0 ? Language.GetText(Suffix + $"{Entry.elp(true):00}", true, FormulaEvaluator.Precision) :
-                   Language.GetText(Entry.els("", false), true, FormulaEvaluator.Precision);
+            return Suffix.Length > 0 ? Language.GetText(Suffix + $"{Entry.GetValueInt(true):00}", true, FormulaEvaluator.Precision) :
+                   Language.GetText(Entry.GetValueString("", false), true, FormulaEvaluator.Precision);
         }
 
         if (pIdx < 0 || pIdx >= NodeCount)
@@ -243,7 +243,7 @@ public class ScriptContext : ListNode
         {
             EnsureWritable();
             CAssert.Check(Entry != MenuItem.DefaultEntry, "");
-            Entry.elt(pValue);
+            Entry.SetValue(pValue);
             // The entry is set and then the menu manager is told, so both the stored and the shown
             // value change.
             MenuManager.SetIniEntryValue(Entry, pValue, 0f);
@@ -277,7 +277,7 @@ public class ScriptContext : ListNode
             ResolveVariables();
             // For the bound entry this checks that it is not empty. For a slot it checks for text,
             // so a numeric slot reports false.
-            return !Entry.elm();
+            return !Entry.HasValueChanged();
         }
 
         return NodeAt(pIdx).IsText();
@@ -311,7 +311,7 @@ public class ScriptContext : ListNode
             EnsureWritable();
             CAssert.Check(Entry != MenuItem.DefaultEntry, "");
             ResolveVariables();
-            Entry.elu(pValue);
+            Entry.SetValue(pValue);
             float x = (float)pValue;
 
             MenuManager.SetIniEntryValue(Entry, null, x);
@@ -338,8 +338,8 @@ public class ScriptContext : ListNode
         if (!Writable)
         {
             Writable = true;
-            if (!Entry.bzr.iys)
-                Entry = GameSystem.GetOrCreateEntry(Entry.bzr.lu, Entry.lu, 0, Writable);
+            if (!Entry.m_section.m_IsMod)
+                Entry = GameSystem.GetOrCreateEntry(Entry.m_section.m_key, Entry.m_key, 0, Writable);
         }
     }
 

@@ -465,7 +465,7 @@ public static class SoundManager
     {
         if (SoundIni == null)
         {
-            SoundIni = new IniFile("Specifics/Ini/Sound.ini", useEncryption: true, isAbsolute: false);
+            SoundIni = new IniFile("Specifics/Ini/Sound.ini", logMissing: true, allowDuplicates: false);
             ClipCache = new Dictionary<string, Dictionary<string, ClipSet>>();
             IniCache = new Dictionary<string, IniFile>();
             Voices = new string[2][];
@@ -565,7 +565,7 @@ public static class SoundManager
             Debug.LogFormat("Change to Speaker Mode {0}: {1}", AudioConfig.speakerMode, success ? "Success" : "Failure");
             if (writeToIni)
             {
-                GameUtils.IniConfig.SetInt("Audio", "SpeakerMode", modeIndex);
+                GameUtils.IniConfig.SetValue("Audio", "SpeakerMode", modeIndex);
                 PlayMusic(GetMusicChannel().Key, CurrentMusicMode, isLooping: true, useFading: true, isForceLoading: true);
             }
         }
@@ -922,7 +922,7 @@ public static class SoundManager
     {
         if (!IniCache.TryGetValue(folder, out var value))
         {
-            IniCache[folder] = (value = new IniFile("Sounds/" + folder + "/Sound.ini", useEncryption: false, isAbsolute: false));
+            IniCache[folder] = (value = new IniFile("Sounds/" + folder + "/Sound.ini", logMissing: false, allowDuplicates: false));
         }
         return value;
     }
@@ -953,17 +953,17 @@ public static class SoundManager
             {
                 if (!IniCache.TryGetValue(folder, out ini))
                 {
-                    IniCache[folder] = (ini = new IniFile("Sounds/" + folder + "/Sound.ini", useEncryption: false, isAbsolute: false));
+                    IniCache[folder] = (ini = new IniFile("Sounds/" + folder + "/Sound.ini", logMissing: false, allowDuplicates: false));
                 }
                 // If the folder has no Sound.ini, the global one is used. When the folder does
                 // have one, the global file is set as its parent.
-                if (!ini.IsLoaded())
+                if (!ini.Good())
                 {
                     ini = SoundIni;
                 }
                 else
                 {
-                    ini.Parent = SoundIni;
+                    ini.m_sCopyIni = SoundIni;
                 }
             }
             else
@@ -978,7 +978,7 @@ public static class SoundManager
                 // If the ini has no entry for the key, the clip name defaults to group followed by
                 // key.
                 clipName = group + key;
-                IniFile.CSection section = ini.GetSection(group, false, false);
+                IniFile.CSection section = ini.GetOrigSection(group, false, false);
                 if (section != null)
                 {
                     clipName = section.GetValue(key, clipName, true);
@@ -1018,7 +1018,7 @@ public static class SoundManager
                         Debug.LogError($"Too much recursion to get AudioClip '{clipName}' (/{originalGroup}/{key}) ; Max = {redirectCount}");
                         break;
                     }
-                    section = ini.GetSection(redirect, false, false);
+                    section = ini.GetOrigSection(redirect, false, false);
                     clipName = redirect + key;
                     if (section != null)
                     {
@@ -1090,7 +1090,7 @@ public static class SoundManager
         }
         // Mod folders are searched first, in list order, then the persistent data path, and
         // finally the built-in Resources.
-        WorkshopItem2 modItem = ((ModFile.ModPaths == null) ? null : (ModFile.ModPaths.First as WorkshopItem2));
+        WorkshopItem2 modItem = ((ModFile.ModPaths == null) ? null : (ModFile.ModPaths.Head as WorkshopItem2));
         while (true)
         {
             string basePath = (modItem != null) ? modItem.FolderPath : ModFile.GetPersistentDataPath();

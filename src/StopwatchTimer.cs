@@ -18,7 +18,7 @@ public class StopwatchTimer {
 	/// Starts the shared GameUtils.DataStore timer, not this instance's stopwatch, and reports
 	/// whether this call was the one that started it.
 	/// </summary>
-	public bool TryStart() {
+	public bool EnsureStarted() {
 		if (!GameUtils.DataStore.IsRunning()) {
 			GameUtils.DataStore.Start();
 			return true;

@@ -147,7 +147,7 @@ public class WorkshopItem2 : ListNode
 			{
 				for (int l = 0; l < result.Length; l++)
 				{
-					result[l] = ModFile.EnsureExtension(result[l]);
+					result[l] = ModFile.EnsureExtension(result[l], string.Empty);
 				}
 			}
 			return result;
@@ -295,9 +295,9 @@ public class WorkshopItem2 : ListNode
 	{
 		if (DescIni != null)
 		{
-			DescIni.enf("Desc", "Name", ItemName);
-			DescIni.enh("Desc", "SteamID", ItemId.m_PublishedFileId);
-			DescIni.emy();
+			DescIni.SetValue("Desc", "Name", ItemName);
+			DescIni.SetValue("Desc", "SteamID", ItemId.m_PublishedFileId);
+			DescIni.Save();
 		}
 	}
 
@@ -329,8 +329,8 @@ public class WorkshopItem2 : ListNode
 		{
 			// The description is read only once. Missing keys default to "NoName" and an id of 0.
 			DescIni = new IniFile(FolderPath + "Desc.ini", createNew);
-			ItemName = DescIni.emz("Desc", "Name", "NoName");
-			ItemId = new PublishedFileId_t((ulong)DescIni.enc("Desc", "SteamID", 0L));
+			ItemName = DescIni.GetString("Desc", "Name", "NoName");
+			ItemId = new PublishedFileId_t((ulong)DescIni.GetLong("Desc", "SteamID", 0L));
 		}
 	}
 
