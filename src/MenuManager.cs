@@ -150,8 +150,7 @@ public partial class MenuManager
     private static PlayerRole m_PendingDirection;
     private static MenuItem m_BoundsItem;
     private static CMenu m_NavMenu;
-    // Mouse: hover (slot 2) and press (slot 4) menus of this draw, the click to run next frame.
-    private static CMenu m_HoverMenu;
+    // Mouse: the menu of the item under a live mouse (slot 4) in this draw, the click to run next frame.
     private static CMenu m_PressMenu;
     private static Vector3 m_LastMouse;
     private static bool m_HasMouse;
@@ -229,11 +228,15 @@ public partial class MenuManager
             return false;
         }
 
-        HelpEntry = GameSystem.CreateTrackedEntry("Menu", "Help", 1f);
-        ItemXrEntry = GameSystem.CreateTrackedEntry("Intern", "ItemXr");
-        ItemYdEntry = GameSystem.CreateTrackedEntry("Intern", "ItemYd");
-        CaretXEntry = GameSystem.CreateTrackedEntry("Intern", "CaretX");
-        CaretYEntry = GameSystem.CreateTrackedEntry("Intern", "CaretY");
+        // Entries the items read and write while they are drawn.
+        if (HelpEntry == null)
+        {
+            HelpEntry = GameSystem.CreateTrackedEntry("Menu", "Help", 1f);
+            ItemXrEntry = GameSystem.CreateTrackedEntry("Intern", "ItemXr");
+            ItemYdEntry = GameSystem.CreateTrackedEntry("Intern", "ItemYd");
+            CaretXEntry = GameSystem.CreateTrackedEntry("Intern", "CaretX");
+            CaretYEntry = GameSystem.CreateTrackedEntry("Intern", "CaretY");
+        }
 
         // CMenu.Load makes each menu active and focused while it parses; both are put back after.
         CMenu active = ActiveMenu;
@@ -304,7 +307,7 @@ public partial class MenuManager
         CurrentItem = OverlayItem = ReserveItem = PendingItem = null;
         ArrowUpItem = ArrowDownItem = ArrowLeftItem = ArrowRightItem = null;
         m_ClickItem = m_BoundsItem = null;
-        m_NavMenu = m_HoverMenu = m_PressMenu = null;
+        m_NavMenu = m_PressMenu = null;
         m_OpenMainMenu = false;
     }
 
@@ -662,9 +665,6 @@ public partial class MenuManager
 
         switch (slot)
         {
-        case FrameStatus.Frame02:
-            m_HoverMenu = FocusMenu;
-            break;
         case FrameStatus.Frame04:
             m_PressMenu = FocusMenu;
             break;
@@ -1066,7 +1066,7 @@ public partial class MenuManager
         AnalogInput = -1f;
         MenuEntry.SubmenuOpened = false;
         ReservedRectB = ReservedRectC = new Rect();
-        m_HoverMenu = m_PressMenu = m_NavMenu = null;
+        m_PressMenu = m_NavMenu = null;
 
         for (int i = m_DrawList.Count - 1; i >= 0; i--)
         {

@@ -79,7 +79,7 @@ namespace UnityEngine
 
 	//---------------------------------------------------------------------------
 	// Loads a local file ("file://" URL) at once; only audio clips are asked of it.
-	public class WWW : CustomYieldInstruction, IDisposable
+	public class WWW : IDisposable
 	{
 		readonly string m_Path;
 
@@ -98,8 +98,6 @@ namespace UnityEngine
 		}
 
 		public bool isDone { get { return true; } }
-
-		public override bool keepWaiting { get { return !isDone; } }
 
 		public AudioClip GetAudioClip(bool threeD, bool stream)
 		{

@@ -12,7 +12,7 @@ namespace UnityEngine
 	//---------------------------------------------------------------------------
 	public static class Application
 	{
-		public const string PersistentDataVariable = "GAMESYS_PERSISTENT_DATA";
+		const string PersistentDataVariable = "GAMESYS_PERSISTENT_DATA";
 
 		public static bool isPlaying { get { return true; } }
 		public static bool runInBackground { get; set; }

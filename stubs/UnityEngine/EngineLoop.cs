@@ -2,7 +2,7 @@
 // only in this stand-in (Unity has no such class): the host program and the tests call it to run frames.
 // It keeps the live objects, sends the messages Unity sends by name (Awake, OnEnable, Start, Update, LateUpdate,
 // OnPreRender, OnGUI, OnDisable, OnDestroy, OnApplicationQuit ...), runs coroutines and advances Time.
-// Also here: the yield instructions (Coroutine, WaitForSeconds, WaitForEndOfFrame, CustomYieldInstruction,
+// Also here: the yield instructions (Coroutine, WaitForSeconds, WaitForEndOfFrame,
 // AsyncOperation) that coroutines hand back to the loop.
 using System;
 using System.Collections;
@@ -26,16 +26,6 @@ namespace UnityEngine
 
 	public sealed class WaitForEndOfFrame : YieldInstruction
 	{
-	}
-
-	// A yield instruction that holds the coroutine while keepWaiting is true.
-	public abstract class CustomYieldInstruction : IEnumerator
-	{
-		public abstract bool keepWaiting { get; }
-
-		public object Current { get { return null; } }
-		public bool MoveNext() { return keepWaiting; }
-		public void Reset() { }
 	}
 
 	// A background operation; a coroutine that yields it resumes once isDone.
@@ -77,7 +67,7 @@ namespace UnityEngine
 		static bool s_Cloning;
 
 		// True between the start and the end of RunFrame.
-		public static bool InFrame { get; private set; }
+		internal static bool InFrame { get; private set; }
 
 		// Set by Application.Quit: the host ends its loop and calls Shutdown.
 		public static bool QuitRequested { get; set; }
@@ -529,12 +519,6 @@ namespace UnityEngine
 					c.m_WaitRoutine = (Coroutine)y;
 					if (c.m_WaitRoutine.m_Done)
 						c.m_Wait = Coroutine.Wait.NextFrame;
-				}
-				else if (y is CustomYieldInstruction)
-				{
-					CustomYieldInstruction cy = (CustomYieldInstruction)y;
-					c.m_Wait = Coroutine.Wait.Condition;
-					c.m_KeepWaiting = () => cy.keepWaiting;
 				}
 				else if (y is IEnumerator)
 				{

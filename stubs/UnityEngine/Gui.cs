@@ -163,13 +163,7 @@ namespace UnityEngine
 	{
 		public int left, right, top, bottom;
 
-		public RectOffset() { }
-		public RectOffset(int left, int right, int top, int bottom) { this.left = left; this.right = right; this.top = top; this.bottom = bottom; }
-
-		public int horizontal { get { return left + right; } }
-		public int vertical { get { return top + bottom; } }
-
-		internal RectOffset Copy() { return new RectOffset(left, right, top, bottom); }
+		internal RectOffset Copy() { return new RectOffset { left = left, right = right, top = top, bottom = bottom }; }
 	}
 
 	public class GUIStyleState
@@ -191,7 +185,6 @@ namespace UnityEngine
 		public Font font;
 		public int fontSize;
 		public TextAnchor alignment;
-		public bool wordWrap;
 		public Vector2 contentOffset;
 		public GUIStyleState normal = new GUIStyleState(), hover = new GUIStyleState(), onNormal = new GUIStyleState(), onHover = new GUIStyleState();
 		public RectOffset border = new RectOffset(), padding = new RectOffset(), overflow = new RectOffset();
@@ -204,7 +197,6 @@ namespace UnityEngine
 			font = other.font;
 			fontSize = other.fontSize;
 			alignment = other.alignment;
-			wordWrap = other.wordWrap;
 			contentOffset = other.contentOffset;
 			normal = other.normal.Copy();
 			hover = other.hover.Copy();
@@ -235,26 +227,14 @@ namespace UnityEngine
 			return new Vector2(w, lines.Length * Size * 1.2f);
 		}
 
-		// With wordWrap, a line wider than width takes as many lines as it needs.
-		public float CalcHeight(GUIContent content, float width)
-		{
-			int count = 0;
-			foreach (string l in Lines(content))
-				count += wordWrap && width > 0f ? Math.Max(1, (int)Math.Ceiling(LineWidth(l) / width)) : 1;
-			return count * Size * 1.2f;
-		}
+		// No word wrap: the width does not change the height.
+		public float CalcHeight(GUIContent content, float width) { return CalcSize(content).y; }
 
-		// Without wrapping both are the full width; with wrapping the narrowest is the longest word.
+		// No word wrap: both are the full width.
 		public void CalcMinMaxWidth(GUIContent content, out float minWidth, out float maxWidth)
 		{
 			maxWidth = CalcSize(content).x;
 			minWidth = maxWidth;
-			if (wordWrap)
-			{
-				minWidth = 0f;
-				foreach (string word in (content != null && content.text != null ? content.text : "").Split(' ', '\n', '\t'))
-					minWidth = Math.Max(minWidth, LineWidth(word));
-			}
 		}
 	}
 

@@ -88,10 +88,10 @@ namespace UnityEngine.Networking
 
 	public class UnityWebRequestAsyncOperation : AsyncOperation
 	{
-		public UnityWebRequest webRequest { get; private set; }
+		readonly UnityWebRequest m_Request;
 
-		internal UnityWebRequestAsyncOperation(UnityWebRequest request) { webRequest = request; }
+		internal UnityWebRequestAsyncOperation(UnityWebRequest request) { m_Request = request; }
 
-		public override bool isDone { get { return webRequest.isDone; } }
+		public override bool isDone { get { return m_Request.isDone; } }
 	}
 }

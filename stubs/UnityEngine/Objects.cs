@@ -18,8 +18,6 @@ namespace UnityEngine
 
 		public virtual string name { get { return m_Name; } set { m_Name = value; } }
 
-		public int GetInstanceID() { return m_InstanceId; }
-
 		// Unity's null: a destroyed object compares equal to null.
 		static bool IsNullOrDestroyed(Object o) { return ReferenceEquals(o, null) || o.m_Destroyed; }
 
@@ -114,7 +112,7 @@ namespace UnityEngine
 		public Transform transform { get { return m_Transform; } }
 		public bool activeSelf { get { return m_ActiveSelf; } }
 
-		public bool activeInHierarchy
+		internal bool activeInHierarchy
 		{
 			get
 			{
@@ -336,7 +334,7 @@ namespace UnityEngine
 			set { localRotation = m_Parent != null ? Inverse(m_Parent.rotation) * value : value; }
 		}
 
-		public Vector3 lossyScale
+		internal Vector3 lossyScale
 		{
 			get
 			{
@@ -373,7 +371,7 @@ namespace UnityEngine
 			}
 		}
 
-		public bool isActiveAndEnabled { get { return m_Enabled && !m_Destroyed && m_GameObject != null && m_GameObject.activeInHierarchy; } }
+		internal bool isActiveAndEnabled { get { return m_Enabled && !m_Destroyed && m_GameObject != null && m_GameObject.activeInHierarchy; } }
 	}
 
 	//---------------------------------------------------------------------------

@@ -272,7 +272,7 @@ namespace UnityEngine
 		{
 			Span<byte> bytes = data.Bytes;
 			if (bytes.Length < m_Data.Length)
-				throw new UnityException("LoadRawTextureData: not enough data provided (will result in overread).");
+				throw new ArgumentException("LoadRawTextureData: not enough data provided (will result in overread).");
 			bytes.Slice(0, m_Data.Length).CopyTo(m_Data);
 		}
 
@@ -312,12 +312,6 @@ namespace UnityEngine
 			Buffer.BlockCopy(data, 0, m_Data, 0, Math.Min(data.Length, m_Data.Length));
 			Apply(true, false);
 		}
-	}
-
-	//---------------------------------------------------------------------------
-	public class UnityException : Exception
-	{
-		public UnityException(string message) : base(message) { }
 	}
 
 	//---------------------------------------------------------------------------
