@@ -59,6 +59,7 @@ public class GameSystem : MonoBehaviour
 
 	public const string	m_DefaultIni = "MyGame.ini";
 	public static MenuManager	m_pMenuManager;
+	public static NetworkHost	m_pNetworkHost;
 	public GUISkin		m_MyGuiSkin;
 
 	public static Steamworks.AppId_t	m_SteamAppID;
@@ -74,7 +75,7 @@ public class GameSystem : MonoBehaviour
 	// Music
 	public static string[]		m_pMusicMask;
 	public static string[][]	m_pMusicFile;
-	public static ConnectionState2	m_CurrentMusic;
+	public static ConnectionState2	m_CurrentMusic = ConnectionState2.Unknown;
 	public static int			m_NbSound; 
 	public static int			m_NbMusic;
 	public static float			m_FxVolume;
@@ -364,6 +365,11 @@ public class GameSystem : MonoBehaviour
 		m_pFxSection = SoundManager.SoundIni.GetOrigSection(es_FxSection, true, false);
 		if(m_pMenuManager == null)
 			m_pMenuManager = new MenuManager();
+		// Network play: the interfaces are listed before ResetChat starts the NAT discovery; a modded trial gets none.
+		NetworkHost.EnsureNetworkInterfaces();
+		m_pNetworkHost = new NetworkHost();
+		if(!m_pNetworkHost.ResetChat())
+			m_pNetworkHost = null;
 
 		// read this only once for all the session
 		if(m_MaxPlayers == 0)
@@ -1617,6 +1623,14 @@ public class GameSystem : MonoBehaviour
 	//------------------------------------------------------------------------
 	public virtual void Update()
 	{
+		// The network runs with or without the focus: a connection that goes down in this flush is a lost one.
+		if(m_pNetworkHost != null) {
+			int peers = NetworkBase.ConnectionCount;
+			m_pNetworkHost.FlushMessages(true);
+			if(peers > 0 && NetworkBase.ConnectionCount == 0)
+				NetworkHost.HandleConnectionLost();
+			NetworkHost.SendHostRegistration(false, null, null);
+		}
 		if(!m_Active)
 			return;
 

@@ -740,6 +740,8 @@ public class NetworkSession : NetworkBase, LiteNetLib.INetEventListener, LiteNet
         if (IsRunning() == false)
             return;
         Manager.DisconnectAll();
+        // The local disconnect events are queued: they are delivered before Stop, which would drop them.
+        Manager.PollEvents();
         Manager.Stop();
     }
 

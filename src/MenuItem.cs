@@ -973,7 +973,7 @@ public class MenuItem
                 {
                     pos = action.Parameters.ParseInto(script, pos, this, menu, -2, false);
                 }
-                while (!ScriptContext.ParseOk);
+                while (ScriptContext.ParseOk);
                 if (action.Parameters.NodeCount == 0)
                 {
                     UnityEngine.Debug.LogWarningFormat("Warning: no parameter specified after 'SysOpen' {0}\n", new object[]

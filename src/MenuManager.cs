@@ -1733,10 +1733,4 @@ public partial class MenuManager
             ProcessItems(item, m_ConfirmSlot, m_ConfirmParam, m_ConfirmMask, null, m_ConfirmIndex);
         }
     }
-
-    // TEMP: replaced by MenuManager.Actions.cs
-    static bool RunAction(MenuItem item, MenuItem.ActionEntry action, FrameStatus slot, int param, MenuItem.ItemFlagBits mask)
-    {
-        return true;
-    }
 }

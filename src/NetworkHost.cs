@@ -655,16 +655,28 @@ public class NetworkHost : NetworkSession {
         NetworkHost.ChatInput.SetString(string.Empty);
         GameUtils.IniConfig.SetValue("NW_Intern", "ChatOtherTyping", string.Empty);
         NetworkHost.KeepAliveInterval = GameUtils.IniConfig.GetFloat("Network", "PushThroughKA", 9f);
+        NetworkHost.ServerListUrl = NetworkHost.GetServerUrl("ServerListUrl");
+        NetworkHost.QueryUrl = NetworkHost.GetServerUrl("QueryUrl");
+        NetworkHost.SessionUrl = NetworkHost.GetServerUrl("SessionUrl");
+        NetworkHost.ChatLogUrl = NetworkHost.GetServerUrl("ChatLogUrl");
         this.Initialize();
         for (int j = 0; j < NetworkHost.HostSlots.Length; j++) {
             NetworkHost.HostSlots[j].Info = this.CreateHostInfo();
         }
+        NetworkHost.LocalHostInfo = this.CreateHostInfo();
         NetworkHost.DiscoverNatDevice();
         return result;
     }
 
     public virtual NetworkHost.HostInfo CreateHostInfo() {
         return new NetworkHost.HostInfo();
+    }
+
+    // A master-server URL setting ([Network] section) is written without "http://", because "//" starts an ini
+    // comment. An empty setting leaves the URL unset.
+    private static string GetServerUrl(string key) {
+        string url = GameUtils.IniConfig.GetString("Network", key, "");
+        return (url.Length > 0) ? ("http://" + url) : null;
     }
 
     public static bool TryEndSession() {
@@ -798,7 +810,7 @@ public class NetworkHost : NetworkSession {
                     int i = 0;
                     for (; i < NetworkHost.PeerEntries.Length; i++) {
                         NetworkHost.PeerEntry entry = NetworkHost.PeerEntries[i];
-                        string entryAddress = (pass == 0) ? entry.Endpoint : NetworkHost.StripPort(entry.Endpoint);
+                        string entryAddress = (pass == 0 || entry.Endpoint == null) ? entry.Endpoint : NetworkHost.StripPort(entry.Endpoint);
                         if (entryAddress == address) {
                             peerIndex = i;
                             break;
@@ -1235,13 +1247,13 @@ public class NetworkHost : NetworkSession {
                     string ipAddress;
                     switch (i) {
                     case 1:
-                        ipAddress = "203.0.113.72";
+                        ipAddress = GameUtils.IniConfig.GetString("Network", "PushThroughIPv4", "127.0.0.1");
                         break;
                     case 2:
-                        ipAddress = "2001:db8:2:5a48::";
+                        ipAddress = GameUtils.IniConfig.GetString("Network", "PushThroughIPv6", "::1");
                         break;
                     default:
-                        ipAddress = "www.lobby-server.example";
+                        ipAddress = GameUtils.IniConfig.GetString("Network", "PushThroughHost", "localhost");
                         break;
                     }
                     bool sent = NetworkHost.OutgoingMessage.SendToAddress(ipAddress + ":" + NetworkHost.PushThroughPort, true);
@@ -2330,6 +2342,7 @@ public class NetworkHost : NetworkSession {
             }
         }
         NetworkHost.ChatLines[1] += text;
+        NetworkHost.PendingMessage = NetworkHost.ChatLines[1];
         if (send) {
             WriterExtensions.Start(NetworkHost.OutgoingMessage, NetworkHost.MessageType.Command, -1);
             NetworkHost.OutgoingMessage.PutByte(0);

@@ -368,7 +368,10 @@ public static class SoundManager
                     }
                     if (clipName.Length > 0)
                     {
-                        channel.Source.clip = LoadClip(ModFile.GetFileNameOnly(clipName), null, isLooping: false);
+                        // A clip loaded from a file is named after its full path: LoadClip takes the
+                        // part after "Sounds/" (with the sub-folder) without the extension.
+                        int soundsAt = clipName.LastIndexOf("Sounds/");
+                        channel.Source.clip = LoadClip((soundsAt >= 0) ? System.IO.Path.ChangeExtension(clipName.Substring(soundsAt + 7), null) : clipName, null, isLooping: false);
                     }
                     else
                     {
@@ -412,7 +415,6 @@ public static class SoundManager
                 channel.Source.loop = file.ReadBool();
                 if (isMusic)
                 {
-                    CurrentMusicMode = MusicMode.Ambience;
                     // Music volume is recomputed from the current settings rather than taken from
                     // the file. A near-zero volume leaves the channel inactive.
                     channel.Source.volume = GetMusicVolume();
@@ -679,7 +681,7 @@ public static class SoundManager
             fadeChannel = GetFadeChannel();
             // If the fade channel is still fading out this same track, the new one resumes from
             // that channel's volume. This avoids a dip in level.
-            if (fadeChannel.Source.clip != null && fadeChannel.Source.clip.name == text)
+            if (fadeChannel.Source.clip != null && System.IO.Path.ChangeExtension(fadeChannel.Source.clip.name, null).EndsWith(MusicFolder + text))
             {
                 volume = fadeChannel.Source.volume;
             }
@@ -1178,6 +1180,9 @@ public static class SoundManager
             AudioType.OGGVORBIS,
             AudioType.WAV
         };
+        // The [Audio] SpeakerMode setting is an index into this list.
+        SpeakerModes = new AudioSpeakerMode[6] { AudioSpeakerMode.Mono, AudioSpeakerMode.Stereo, AudioSpeakerMode.Quad, AudioSpeakerMode.Surround, AudioSpeakerMode.Mode5point1, AudioSpeakerMode.Mode7point1 };
+        AmbienceScale = 1f;
         SoundAttachment.DefaultAttachment = new SoundAttachment();
     }
 }

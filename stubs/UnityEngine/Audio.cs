@@ -125,11 +125,11 @@ namespace UnityEngine
 
 		public float time { get { return m_Time; } set { m_Time = Math.Max(0f, value); } }
 
-		// From the start; a missing or failed clip, or a disabled source, plays nothing.
+		// From the position in time (0 after Stop or at the end of the clip, else where the caller set it);
+		// a missing or failed clip, or a disabled source, plays nothing.
 		public void Play()
 		{
 			m_Paused = false;
-			m_Time = 0f;
 			if (!isActiveAndEnabled)
 			{
 				Debug.LogWarning("Can not play a disabled audio source");

@@ -16,7 +16,7 @@ namespace UnityEngine
 
 		public static bool isPlaying { get { return true; } }
 		public static bool runInBackground { get; set; }
-		public static int targetFrameRate { get; set; }
+		public static int targetFrameRate { get; set; } = -1;
 
 		public static string persistentDataPath
 		{
@@ -129,15 +129,23 @@ namespace UnityEngine
 	//---------------------------------------------------------------------------
 	public static class Screen
 	{
+		static readonly Resolution[] s_DefaultModes = { new Resolution(1280, 720, 60), new Resolution(1600, 900, 60), new Resolution(1920, 1080, 60), new Resolution(1920, 1080, 144) };
+		static int s_RefreshRate = 60;
+
 		public static int width { get; private set; } = 1280;
 		public static int height { get; private set; } = 720;
 		public static FullScreenMode fullScreenMode { get; set; } = FullScreenMode.Windowed;
+
+		// The modes of the display: there is none here, so a plain list that tests may replace (the setter is not Unity's).
+		public static Resolution[] resolutions { get; set; } = s_DefaultModes;
+		public static Resolution currentResolution { get { return new Resolution(width, height, s_RefreshRate); } }
 
 		public static void SetResolution(int width, int height, FullScreenMode fullscreenMode, int preferredRefreshRate)
 		{
 			Screen.width = width;
 			Screen.height = height;
 			fullScreenMode = fullscreenMode;
+			s_RefreshRate = preferredRefreshRate > 0 ? preferredRefreshRate : 60;
 		}
 
 		internal static void ResetState()
@@ -145,7 +153,25 @@ namespace UnityEngine
 			width = 1280;
 			height = 720;
 			fullScreenMode = FullScreenMode.Windowed;
+			resolutions = s_DefaultModes;
+			s_RefreshRate = 60;
 		}
+	}
+
+	public struct Resolution
+	{
+		public int width;
+		public int height;
+		public int refreshRate;
+
+		public Resolution(int width, int height, int refreshRate)
+		{
+			this.width = width;
+			this.height = height;
+			this.refreshRate = refreshRate;
+		}
+
+		public override string ToString() { return width + " x " + height + " @ " + refreshRate + "Hz"; }
 	}
 
 	public enum FullScreenMode { ExclusiveFullScreen, FullScreenWindow, MaximizedWindow, Windowed }

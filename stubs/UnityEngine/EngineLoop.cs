@@ -360,6 +360,7 @@ namespace UnityEngine
 			try
 			{
 				clone = CloneTree(original, null, map, pairs);
+				clone.name = original.name + "(Clone)";
 				foreach (KeyValuePair<Component, Component> p in pairs)
 					CopyFields(p.Key, p.Value, map);
 			}

@@ -131,6 +131,9 @@ namespace UnityEngine
 
 		public static int hotControl { get; set; }
 
+		// The clipboard, kept in memory.
+		public static string systemCopyBuffer { get; set; } = "";
+
 		// Ids count up within each GUI event, so a control gets the same id in every event.
 		public static int GetControlID(int hint, FocusType focus) { return ++s_NextControlId; }
 

@@ -23,6 +23,7 @@ namespace UnityEngine
 
 		//---------------------------------------------------------------------------
 		// Host and tests: holds or releases a key. GetKeyDown / GetKeyUp are true until the end of the next frame.
+		// A key that types a character adds it to inputString ('\b' for Backspace).
 		public static void SetKey(KeyCode key, bool down)
 		{
 			if (down == s_Held.Contains(key))
@@ -31,7 +32,11 @@ namespace UnityEngine
 			{
 				s_Held.Add(key);
 				s_Down.Add(key);
-				Event.QueueKey(key, true);
+				Event e = Event.QueueKey(key, true);
+				if (e.character != '\0')
+					inputString += e.character;
+				else if (key == KeyCode.Backspace)
+					inputString += '\b';
 			}
 			else
 			{
@@ -124,7 +129,7 @@ namespace UnityEngine
 		// Mouse position in GUI coordinates (origin at the top left).
 		internal static Vector2 GuiMousePosition() { return new Vector2(Input.mousePosition.x, Screen.height - Input.mousePosition.y); }
 
-		internal static void QueueKey(KeyCode key, bool down)
+		internal static Event QueueKey(KeyCode key, bool down)
 		{
 			Event e = new Event
 			{
@@ -150,6 +155,7 @@ namespace UnityEngine
 				e.keyCode = key;
 			}
 			s_Queue.Add(e);
+			return e;
 		}
 
 		static char CharacterOf(KeyCode key, bool shift)

@@ -71,7 +71,8 @@ namespace UnityEngine
 			if (IsNullOrDestroyed(original))
 				throw new ArgumentException("The Object you want to instantiate is null.");
 			Object clone = original.CloneObject();
-			clone.name = original.name + "(Clone)";
+			if (!(clone is GameObject || clone is Component))
+				clone.name = original.name + "(Clone)";
 			return clone;
 		}
 
@@ -175,10 +176,11 @@ namespace UnityEngine
 				CollectInChildren(child.gameObject, includeInactive, list);
 		}
 
-		// An active object by name, or by path "a/b/c" down the hierarchy.
+		// An active object by name, or by a path "a/b/c" of parent names ("/a/b": a is at the top).
 		public static GameObject Find(string name)
 		{
-			string[] parts = name.Split('/');
+			bool fromTop = name.StartsWith("/");
+			string[] parts = name.Trim('/').Split('/');
 			foreach (GameObject go in EngineLoop.LiveGameObjects())
 			{
 				if (!go.activeInHierarchy || go.name != parts[parts.Length - 1])
@@ -188,9 +190,9 @@ namespace UnityEngine
 				for (int i = parts.Length - 2; i >= 0 && match; i--)
 				{
 					t = t.parent;
-					match = t != null && (parts[i].Length == 0 ? t == null : t.name == parts[i]);
+					match = t != null && t.name == parts[i];
 				}
-				if (match && (!name.StartsWith("/") || t.parent == null))
+				if (match && (!fromTop || t.parent == null))
 					return go;
 			}
 			return null;

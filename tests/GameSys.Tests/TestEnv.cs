@@ -9,6 +9,8 @@ sealed class TestEnv : IDisposable
 	public readonly string Data;
 	public readonly string Persistent;
 	readonly string m_OldDir;
+	readonly TextWriter m_OldOut;
+	readonly StringWriter m_Log = new StringWriter();
 
 	public TestEnv()
 	{
@@ -18,11 +20,16 @@ sealed class TestEnv : IDisposable
 		Directory.CreateDirectory(Data);
 		Directory.CreateDirectory(Persistent);
 		m_OldDir = Directory.GetCurrentDirectory();
+		m_OldOut = Console.Out;
+		Console.SetOut(m_Log);
 		Directory.SetCurrentDirectory(Data);
 		Environment.SetEnvironmentVariable("GAMESYS_PERSISTENT_DATA", Persistent);
 		UnityEngine.EngineLoop.Reset();
 		ModFile.ModPaths = null;
 	}
+
+	// What the game logged (Debug.Log* writes to standard output) since the test began.
+	public string Log { get { return m_Log.ToString(); } }
 
 	// Writes a file under the data folder (or under the persistent folder) and returns its full path.
 	public string Write(string relativePath, string text, bool persistent = false)
@@ -41,6 +48,7 @@ sealed class TestEnv : IDisposable
 	public void Dispose()
 	{
 		UnityEngine.EngineLoop.Reset();
+		Console.SetOut(m_OldOut);
 		Directory.SetCurrentDirectory(m_OldDir);
 		Environment.SetEnvironmentVariable("GAMESYS_PERSISTENT_DATA", null);
 		try { Directory.Delete(Root, true); } catch (IOException) { }

@@ -1,0 +1,64 @@
+using Steamworks;
+using UnityEngine;
+using Xunit;
+
+// Achievements and stats go through the Steam client stand-in's callbacks; every ownership
+// question stays refused, so the trial stays the trial.
+public class SteamTests
+{
+	// As a Steam build starts it: GameSystem.EnableSteam adds SteamManager and SteamWorkshopManager.
+	static GameObject StartSteam()
+	{
+		SteamAPI.ResetStandIn();
+		GameSystem.m_Steam = false;
+		GameSystem.EnableSteam(true, 480);
+		Assert.True(SteamManager.Initialized);
+		return GameObject.Find("SteamManager");
+	}
+
+	[Fact]
+	public void AchievementSetAndStatsStoredComeBackThroughCallbacks()
+	{
+		using (TestEnv env = new TestEnv())
+		{
+			GameObject go = StartSteam();
+			SteamAchievementManager.Initialize(0, new[] { "ACH_WIN", "ACH_LOSE" }, new[] { "Kills" }, new[] { SteamAchievementManager.StatType.Integer });
+			EngineLoop.RunFrame();
+			Assert.Contains("Received stats and achievements from Steam", env.Log);
+
+			SteamAchievementManager.UnlockAchievement(EAchievement.Achievement01);
+			SteamAchievementManager.SetIntStat(EAchievementStat.Stat00, 12, true);
+			EngineLoop.RunFrame();
+			EngineLoop.RunFrame();
+
+			Assert.Contains("Achievement 'ACH_LOSE' unlocked!", env.Log);
+			bool unlocked;
+			Assert.True(SteamUserStats.GetAchievement("ACH_LOSE", out unlocked) && unlocked);
+			Assert.True(SteamUserStats.GetAchievement("ACH_WIN", out unlocked) && !unlocked);
+			int kills;
+			Assert.True(SteamUserStats.GetStat("Kills", out kills));
+			Assert.Equal(12, kills);
+			Assert.Equal(12, SteamAchievementManager.GetIntStat(EAchievementStat.Stat00));
+			UnityEngine.Object.DestroyImmediate(go);
+		}
+	}
+
+	[Fact]
+	public void OwnershipCheckStaysRefusedAndTrialStays()
+	{
+		using (TestEnv env = new TestEnv())
+		{
+			GameObject go = StartSteam();
+			bool trial = GameSystem.m_Trial;
+			SteamWorkshopManager.RequestAuthTicket();
+			EngineLoop.RunFrame();
+
+			Assert.Contains("Auth Wrong Ticket", env.Log);
+			Assert.Contains("Auth NoTicket", env.Log);
+			Assert.DoesNotContain("Auth Direct", env.Log);
+			Assert.Equal(trial, GameSystem.m_Trial);
+			Assert.True(GameSystem.m_Trial);
+			UnityEngine.Object.DestroyImmediate(go);
+		}
+	}
+}
