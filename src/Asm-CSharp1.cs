@@ -15,6 +15,9 @@ internal struct TextureScaleJob : IJobParallelFor
 [ReadOnly] public int Stride;
 [ReadOnly] public float Scale;
 [ReadOnly] public float Tension;
+// The size of the output, which the caller has allocated: the scaled size, or the next mip level.
+[ReadOnly] public int OutputWidth;
+[ReadOnly] public int OutputHeight;
 public const int ChunkSize=16*1024;
 public void Execute(int index)
 {
@@ -23,10 +26,9 @@ public void Execute(int index)
 int pixelIndex=index*ChunkSize;
 int srcWidth=Source.Width;
 int srcHeight=Source.Height;
-int dstWidth=UnityEngine.Mathf.RoundToInt(srcWidth*Scale);
-int dstHeight=UnityEngine.Mathf.RoundToInt(srcHeight*Scale);
-// A scale that rounds the output to zero width or height produces no pixels, and every chunk
-// returns here.
+int dstWidth=OutputWidth;
+int dstHeight=OutputHeight;
+// An output of zero width or height has no pixels, and every chunk returns here.
 if (dstWidth<1||dstHeight<1)
 {
 return;
@@ -53,7 +55,7 @@ fracY+=1.0f-Scale;
 // The first row may start mid-row, and the chunk's pixel budget may end before the row does.
 int endX=Unity.Mathematics.math.min(dstWidth,endIndex-pixelIndex+startX);
 int outIndex=y*dstWidth+startX;
-if (isRgb)
+if (OutputPixels.Length==0)
 {
 // RGB output is packed as 3 bytes per pixel, so the index counts bytes, not pixels.
 outIndex*=3;
@@ -146,7 +148,7 @@ fracX
 }
 Color result;
 result=CubicInterpolate(row0,row1,row2,row3,fracY);
-if (isRgb)
+if (OutputPixels.Length==0)
 {
 // Values are scaled by 255.9 so that the truncating cast still maps 1.0 to 255 and spreads the
 // range evenly across the bytes.
@@ -194,9 +196,9 @@ public void Set(Texture2D texture,int mipLevel=0)
 if (texture!=null)
 {
 IsValid=true;
-// Each mip level halves the size, so 512 at mip 2 gives 128.
-Width=texture.width>>mipLevel;
-Height=texture.height>>mipLevel;
+// Each mip level halves the size, so 512 at mip 2 gives 128; a side never goes below 1.
+Width=Mathf.Max(1,texture.width>>mipLevel);
+Height=Mathf.Max(1,texture.height>>mipLevel);
 Channels=(texture.format==TextureFormat.RGB24)?3:4;
 Format=texture.format;
 }

@@ -77,10 +77,10 @@ public static class TextureScaler
 
         for (int i = 1; i < tex.mipmapCount; ++i)
         {
-            // Pixel count of mip i; it stops once either side shifts to zero, so non-square
-            // textures lose their last levels. Example: 256x64 at i = 7 is 2x0, so the loop ends.
-            int width = (tex.width >> i) * (tex.height >> i);
-            if (width == 0) break;
+            // Pixel count of mip i, as Unity sizes it: a side never goes below 1, so 256x64 at
+            // i = 7 is 2x1.
+            int mipWidth = Mathf.Max(1, tex.width >> i), mipHeight = Mathf.Max(1, tex.height >> i);
+            int width = mipWidth * mipHeight;
 
             var curTexRaw = channels == 3 ? new NativeSlice<Color32>() :
                 new NativeSlice<Color32>(texData, totalWidth, width);
@@ -89,7 +89,7 @@ public static class TextureScaler
             totalWidth += width;
 
             var jobData = new TextureScaleJob()
-            { Scale = 0.5f, Tension = pk, SourcePixels = prevTexRaw, SourceBytes = prevTexRawd, OutputPixels = curTexRaw, OutputBytes = curTexRawd, Stride = i - 1 };
+            { Scale = 0.5f, Tension = pk, SourcePixels = prevTexRaw, SourceBytes = prevTexRawd, OutputPixels = curTexRaw, OutputBytes = curTexRawd, Stride = i - 1, OutputWidth = mipWidth, OutputHeight = mipHeight };
             jobData.Source.Set(tex, i - 1);
             jobData.Source.Channels = channels;
             int jobCount = (jobData.Source.Width * jobData.Source.Height + (SIMD_LENGTH - 1)) / SIMD_LENGTH;
@@ -136,7 +136,7 @@ public static class TextureScaler
 
         // Start the scaling job
         TextureScaleJob prevTexDesc = new TextureScaleJob()
-        { Scale = scale, Tension = k, SourcePixels = oldTextureData, OutputPixels = buf };
+        { Scale = scale, Tension = k, SourcePixels = oldTextureData, SourceBytes = tex.GetRawTextureData<byte>(), OutputPixels = buf, OutputWidth = width, OutputHeight = height };
 
         prevTexDesc.Source.Set(tex, 0);
 

@@ -285,9 +285,9 @@ public struct FixedPoint
         {
             q <<= FractionBits;
             if (q >= 0)
-                q += _right.RawValue >> 1;
+                q += MathUtils.AbsLong(_right.RawValue) >> 1;
             else
-                q -= _right.RawValue >> 1;
+                q -= MathUtils.AbsLong(_right.RawValue) >> 1;
             return new FixedPoint(q / _right.RawValue);
         }
         // Larger numerators get a smaller pre-shift, ia, to stay inside 64 bits. The remaining

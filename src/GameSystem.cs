@@ -1128,7 +1128,11 @@ public class GameSystem : MonoBehaviour
 	//------------------------------------------------------------------------
 	public static IniFile CreateIni(string iniPath = m_DefaultIni)
 	{
-		return new IniFile(iniPath, true, false);
+		// The user's settings are loaded without the mods' "_Mod" files, which would make them
+		// unsavable.
+		IniFile ini = new IniFile(null, true, false);
+		ini.Load(iniPath, true, false, false);
+		return ini;
 	}
 
 	//------------------------------------------------------------------------

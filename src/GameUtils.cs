@@ -548,15 +548,15 @@ static public class GameUtils
 	}
 
 	/// <summary>
-	/// Sums each mip level's pixels: a 4x4 texture with 3 mips gives 16 + 4 + 1 = 21. Non-square
-	/// sizes drop to zero on one axis once it shifts out.
+	/// Sums each mip level's pixels: a 4x4 texture with 3 mips gives 16 + 4 + 1 = 21. A side
+	/// never goes below 1, as Unity sizes mips: 8x2 gives 16 + 4 + 2 + 1.
 	/// </summary>
 	static public int GetTotalPixelCount (this Texture2D t)
 	{
 		int count = 0;
 		for (int m = 0; m < t.mipmapCount; m++)
 		{
-			count += (t.width >> m) * (t.height >> m);
+			count += Mathf.Max(1, t.width >> m) * Mathf.Max(1, t.height >> m);
 		}
 		return count;
 	}

@@ -106,8 +106,7 @@ public class MeshCombiner2
                 Matrix4x4 matrix = part.WorldMatrix;
                 fast = matrix;
 
-                fast = fast.inverse.transpose;
-
+                // Tangents lie in the surface: the plain matrix, not the normals' inverse transpose.
                 ConcatArray(part.mesh.vertexCount, part.mesh.tangents, tangents, ref written, fast);
             }
         }

@@ -202,13 +202,14 @@ public class Image : RefCountedObject {
             if (!HasFlag(ImageFlags.UsesWhiteTexture | ImageFlags.UsesLoadedTexture) && texture != null) {
                 Stage.TcModOp[] tcMods = stages[p].TcMods;
                 if (tcMods != null && ((int)wrapMode == (-1))) {
+                    wrapMode = TextureWrapMode.Clamp;
                     for (int w = 0; w < tcMods.Length; ++w) {
                         if (tcMods[w].Function == Stage.TcModKind.Scroll) {
                             wrapMode = TextureWrapMode.Repeat;
                             break;
                         }
                     }
-                } else {
+                } else if ((int)wrapMode == (-1)) {
                     wrapMode = TextureWrapMode.Clamp;
                 }
                 texture.wrapMode = wrapMode;
@@ -447,6 +448,7 @@ public class Image : RefCountedObject {
     }
     public void Draw(Rect rect, Color color, MenuEntry entry = null, bool nested = false) {
         Rect originalRect = rect;
+        Color originalColor = color;
         bool restoreMatrix = false;
         if (beforeImage != null) {
             if (!nested) {
@@ -512,10 +514,10 @@ public class Image : RefCountedObject {
         if (afterImage != null) {
             if (!nested) {
                 lastDrawSerial = ++drawSerialCounter;
-                afterImage.Draw(originalRect, color, entry, true);
+                afterImage.Draw(originalRect, originalColor, entry, true);
             } else if (lastDrawSerial != drawSerialCounter) {
                 lastDrawSerial = drawSerialCounter;
-                afterImage.Draw(originalRect, color, entry, true);
+                afterImage.Draw(originalRect, originalColor, entry, true);
             }
         }
     }
@@ -639,7 +641,9 @@ public class Image : RefCountedObject {
         }
     }
     public static float EvaluateWave(WaveKind wave, float phase, float frequency, float baseValue, float amplitude) {
-        float angle = (phase + shaderTime * frequency) * 2f * Mathf.PI;
+        // Wrapped into one cycle first: '%' keeps the sign, so a negative phase left the range.
+        float cycles = phase + shaderTime * frequency;
+        float angle = (cycles - Mathf.Floor(cycles)) * 2f * Mathf.PI;
         float value = 0f;
         switch (wave) {
         case WaveKind.Sin: {
@@ -984,6 +988,7 @@ public class Image : RefCountedObject {
                 string token = GameUtils.ReadToken(definition, ref pos, true, false);
                 if (token.Length == 0) {
                     Debug.LogWarningFormat("Warning: no function specified after TcMod (in '{0}' of Image '{1}')\n", definition, imageName);
+                    TcMods[j] = new TcModOp { Function = TcModKind.None };
                 } else {
                     paramCount = -1;
                     TcModOp op = TcMods[j] = new TcModOp();

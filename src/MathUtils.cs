@@ -457,20 +457,20 @@ public static class MathUtils
         if (FixedPoint.LessOrEqualInt(x, 0))
             return FixedMath.Zero;
         int exp = 0;
-        // Multiplies or divides by e until x lies in [0.735, 2), counting the steps in exp.
-        // Example: 4 becomes about 1.47 with exp=1. The ln(1+y) series below converges only in
-        // this window.
-        if (FixedPoint.Less(x, FixedPoint.FromThousandths(735)))
+        // Multiplies or divides by e until x lies in [0.607, 1.649), about e^-0.5 to e^0.5,
+        // counting the steps in exp. Example: 4 becomes about 1.47 with exp=1. The ln(1+y) series
+        // below needs about 1/(1-|y|) terms, so near 2 it would run for ever.
+        if (FixedPoint.Less(x, FixedPoint.FromThousandths(607)))
         {
             do
             {
                 exp--;
                 x = FixedPoint.Multiply(x, FixedMath.E);
-            } while (FixedPoint.Less(x, FixedPoint.FromThousandths(735)));
+            } while (FixedPoint.Less(x, FixedPoint.FromThousandths(607)));
         }
         else
         {
-            while (x.RawValue >= FixedMath.ToRaw(2))
+            while (FixedPoint.GreaterOrEqual(x, FixedPoint.FromThousandths(1649)))
             {
                 x = FixedPoint.Divide(x, FixedMath.E);
                 exp++;
@@ -519,11 +519,11 @@ public static class MathUtils
     public static FixedPoint PowFixed(FixedPoint x, FixedPoint bn)
     {
         // Zero base gives 0 for any exponent, including 0. Otherwise the result is exp(bn *
-        // ln|x|).
+        // ln|x|), negated for a negative base with an odd integer part of bn.
         if (x.RawValue == 0)
             return FixedMath.Zero;
-        if (FixedPoint.LessThanInt(x, 0) && (bn.RawValue & FixedMath.ToRaw(2)) != 0)
-            return ExpFixed(FixedPoint.Multiply(bn, LogFixed(FixedPoint.Negate(x))));
+        if (FixedPoint.LessThanInt(x, 0) && (bn.RawValue & FixedMath.ToRaw(1)) != 0)
+            return FixedPoint.Negate(ExpFixed(FixedPoint.Multiply(bn, LogFixed(FixedPoint.Negate(x)))));
         else
             return ExpFixed(FixedPoint.Multiply(bn, LogFixed(AbsFixed(x))));
     }

@@ -125,7 +125,7 @@ public class MeshCombiner : MonoBehaviour
                 continue;
             }
             array[i] = componentsInChildren[i].GetComponent<Renderer>();
-            if (array[i].enabled)
+            if (array[i] != null && array[i].enabled)
             {
                 num++;
             }
@@ -158,7 +158,8 @@ public class MeshCombiner : MonoBehaviour
                 continue;
             }
             Renderer renderer = array[j];
-            if (!renderer.enabled)
+            // A filter without a renderer draws nothing: it is left out below.
+            if (renderer != null && !renderer.enabled)
             {
                 ((Component)meshFilter).gameObject.SetActive(value: false);
                 continue;

@@ -34,7 +34,8 @@ public class ModFile
 	public static bool IsEncrypted;
 
     public static DateTime BuildDate() {
-        return new DateTime(GameUtils.BuildYear, GameUtils.BuildMonth, GameUtils.BuildRevision);
+        // A revision of 0 (no day set) counts as the first day of the month.
+        return new DateTime(GameUtils.BuildYear, GameUtils.BuildMonth, Math.Max(1, GameUtils.BuildRevision));
     }
 
     /// <summary>
@@ -573,9 +574,9 @@ public class ModFile
 		if(warnIfMissing && myTexture==null)
 		{
 			Debug.LogWarningFormat("Warning: Can't find texture '{0}'\n", strFilePath);
-			LastLoadSucceeded=false;
 			// With warnIfMissing set, a missing texture yields Unity's shared white texture
-			// instead of null.
+			// instead of null. Like an asset it is not ours, so callers unload it, never destroy it.
+			LastLoadSucceeded=true;
 			return Texture2D.whiteTexture;
 		}
 		LastLoadSucceeded=true;

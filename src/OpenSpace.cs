@@ -614,15 +614,15 @@ public class Matrix3F
 	public void SetAxisAngleMatrix(Vector3F axis, float sin, float cos)
 	{
 		float oneMinusCos = 1f - cos;
-		Elements[0][0] = oneMinusCos * axis.X * 2f + cos;
-		Elements[0][1] = oneMinusCos * axis.X * axis.X - sin * axis.Z;
-		Elements[0][2] = oneMinusCos * axis.X * axis.Z + sin * axis.X;
-		Elements[1][0] = oneMinusCos * axis.X * axis.X + sin * axis.Z;
-		Elements[1][1] = oneMinusCos * axis.X * 2f + cos;
-		Elements[1][2] = oneMinusCos * axis.X * axis.Z - sin * axis.X;
-		Elements[2][0] = oneMinusCos * axis.X * axis.Z - sin * axis.X;
-		Elements[2][1] = oneMinusCos * axis.X * axis.Z + sin * axis.X;
-		Elements[2][2] = oneMinusCos * axis.Z * 2f + cos;
+		Elements[0][0] = oneMinusCos * axis.X * axis.X + cos;
+		Elements[0][1] = oneMinusCos * axis.X * axis.Y - sin * axis.Z;
+		Elements[0][2] = oneMinusCos * axis.X * axis.Z + sin * axis.Y;
+		Elements[1][0] = oneMinusCos * axis.X * axis.Y + sin * axis.Z;
+		Elements[1][1] = oneMinusCos * axis.Y * axis.Y + cos;
+		Elements[1][2] = oneMinusCos * axis.Y * axis.Z - sin * axis.X;
+		Elements[2][0] = oneMinusCos * axis.X * axis.Z - sin * axis.Y;
+		Elements[2][1] = oneMinusCos * axis.Y * axis.Z + sin * axis.X;
+		Elements[2][2] = oneMinusCos * axis.Z * axis.Z + cos;
 	}
 
 	public Matrix3F SetRotationXyz(float x, float y, float z)
@@ -1108,15 +1108,15 @@ public class MatrixFixed
 	public void SetAxisAngleMatrix(Vector3Fixed axis, FixedPoint sin, FixedPoint cos)
 	{
 		FixedPoint oneMinusCos = FixedPoint.Subtract(FixedMath.One, cos);
-		Elements[0][0] = FixedPoint.Add(FixedPoint.MultiplyInt(FixedPoint.Multiply(oneMinusCos, axis.X), 2), cos);
-		Elements[0][1] = FixedPoint.Subtract(FixedPoint.Multiply(FixedPoint.Multiply(oneMinusCos, axis.X), axis.X), FixedPoint.Multiply(sin, axis.Z));
-		Elements[0][2] = FixedPoint.Add(FixedPoint.Multiply(FixedPoint.Multiply(oneMinusCos, axis.X), axis.Z), FixedPoint.Multiply(sin, axis.X));
-		Elements[1][0] = FixedPoint.Add(FixedPoint.Multiply(FixedPoint.Multiply(oneMinusCos, axis.X), axis.X), FixedPoint.Multiply(sin, axis.Z));
-		Elements[1][1] = FixedPoint.Add(FixedPoint.MultiplyInt(FixedPoint.Multiply(oneMinusCos, axis.X), 2), cos);
-		Elements[1][2] = FixedPoint.Subtract(FixedPoint.Multiply(FixedPoint.Multiply(oneMinusCos, axis.X), axis.Z), FixedPoint.Multiply(sin, axis.X));
-		Elements[2][0] = FixedPoint.Subtract(FixedPoint.Multiply(FixedPoint.Multiply(oneMinusCos, axis.X), axis.Z), FixedPoint.Multiply(sin, axis.X));
-		Elements[2][1] = FixedPoint.Add(FixedPoint.Multiply(FixedPoint.Multiply(oneMinusCos, axis.X), axis.Z), FixedPoint.Multiply(sin, axis.X));
-		Elements[2][2] = FixedPoint.Add(FixedPoint.MultiplyInt(FixedPoint.Multiply(oneMinusCos, axis.Z), 2), cos);
+		Elements[0][0] = FixedPoint.Add(FixedPoint.Multiply(FixedPoint.Multiply(oneMinusCos, axis.X), axis.X), cos);
+		Elements[0][1] = FixedPoint.Subtract(FixedPoint.Multiply(FixedPoint.Multiply(oneMinusCos, axis.X), axis.Y), FixedPoint.Multiply(sin, axis.Z));
+		Elements[0][2] = FixedPoint.Add(FixedPoint.Multiply(FixedPoint.Multiply(oneMinusCos, axis.X), axis.Z), FixedPoint.Multiply(sin, axis.Y));
+		Elements[1][0] = FixedPoint.Add(FixedPoint.Multiply(FixedPoint.Multiply(oneMinusCos, axis.X), axis.Y), FixedPoint.Multiply(sin, axis.Z));
+		Elements[1][1] = FixedPoint.Add(FixedPoint.Multiply(FixedPoint.Multiply(oneMinusCos, axis.Y), axis.Y), cos);
+		Elements[1][2] = FixedPoint.Subtract(FixedPoint.Multiply(FixedPoint.Multiply(oneMinusCos, axis.Y), axis.Z), FixedPoint.Multiply(sin, axis.X));
+		Elements[2][0] = FixedPoint.Subtract(FixedPoint.Multiply(FixedPoint.Multiply(oneMinusCos, axis.X), axis.Z), FixedPoint.Multiply(sin, axis.Y));
+		Elements[2][1] = FixedPoint.Add(FixedPoint.Multiply(FixedPoint.Multiply(oneMinusCos, axis.Y), axis.Z), FixedPoint.Multiply(sin, axis.X));
+		Elements[2][2] = FixedPoint.Add(FixedPoint.Multiply(FixedPoint.Multiply(oneMinusCos, axis.Z), axis.Z), cos);
 	}
 
 	public MatrixFixed SetRotationXyz(int x, int y, int z)

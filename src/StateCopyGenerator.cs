@@ -127,9 +127,9 @@ public static class StateCopyGenerator {
 			if (fieldType.IsArray) {
 				builder += string.Format("\n");
 			}
-			// Every field is assigned by reference first; arrays and copyable members then get
-			// element-wise or nested copies.
-			builder += string.Format(
+			// Plain fields are assigned; arrays and copyable members get element-wise or nested
+			// copies instead, so that Dst keeps its own arrays and sub-objects.
+			string assignment = string.Format(
 					"\t\tDst.{0} = Src.{0};\n", field.Name);
 
 			string memberName = fieldType.Name;
@@ -141,6 +141,7 @@ public static class StateCopyGenerator {
 				// non-null here.
 				if (!IsCopyableType(elementType, true) &&
 						!typeAliases.ContainsKey(elementType)) {
+					builder += assignment;
 					continue;
 				}
 				normalMem = false;
@@ -154,6 +155,7 @@ public static class StateCopyGenerator {
 
 					// Arrays nested three deep are skipped beyond the reference assignment.
 					if (item.IsArray) {
+						builder += assignment;
 						continue;
 					}
 
@@ -211,6 +213,8 @@ public static class StateCopyGenerator {
 					visited.Add(fieldType);
 					subClasses.Add(fieldType);
 				}
+			} else if (normalMem) {
+				builder += assignment;
 			}
 		}
 		builder += string.Format("\t}}\n");
@@ -269,7 +273,8 @@ public static class StateCopyGenerator {
 			if (fieldType.IsArray) {
 				System.Array objArray = fieldValue as System.Array;
 
-				if (IsCopyableType(GetInnermostElementType(fieldType), true)) {
+				if (IsCopyableType(GetInnermostElementType(fieldType), true)
+						|| typeAliases.ContainsKey(GetInnermostElementType(fieldType))) {
 					System.Type fieldItem =
 							fieldType.GetElementType();
 

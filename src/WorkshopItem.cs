@@ -22,13 +22,13 @@ public class WorkshopItem
     public PublishedFileId_t FileId;
 
     /// <summary>
-    /// This uses Steam item state flags. The item is not ready while it is downloading (0x10), or
-    /// while it is installed (4) but also needs an update (8).
+    /// This uses Steam item state flags. The item is not ready while it is not installed (4), while
+    /// it is downloading (0x10), or while it is installed but also needs an update (8).
     /// </summary>
     public bool IsReady()
     {
         uint state = SteamUGC.GetItemState(FileId);
-        if ((state & 0x10) != 0)
+        if ((state & 4u) == 0 || (state & 0x10) != 0)
         {
             return false;
         }
