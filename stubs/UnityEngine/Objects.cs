@@ -92,7 +92,6 @@ namespace UnityEngine
 		internal readonly List<Component> m_Components = new List<Component>();
 		Transform m_Transform;
 		bool m_ActiveSelf = true;
-		internal bool m_ActiveInHierarchyCached;
 		internal bool m_DontDestroyOnLoad;
 
 		public int layer;
@@ -106,7 +105,6 @@ namespace UnityEngine
 			m_Transform.m_GameObject = this;
 			m_Components.Add(m_Transform);
 			EngineLoop.Register(this);
-			m_ActiveInHierarchyCached = true;
 		}
 
 		public GameObject gameObject { get { return this; } }
