@@ -514,6 +514,7 @@ public class GameSystem : MonoBehaviour
 			GameUtils.IniConfig.Save(null);
 		}
 		m_CameraMenu3D.gameObject.SetActive(false);
+		m_Initializing = InitStage.None;
 
 		return true;
 	}

@@ -26,6 +26,7 @@ sealed class TestEnv : IDisposable
 		Environment.SetEnvironmentVariable("GAMESYS_PERSISTENT_DATA", Persistent);
 		UnityEngine.EngineLoop.Reset();
 		ModFile.ModPaths = null;
+		ModFile.ModFolders = null;
 	}
 
 	// What the game logged (Debug.Log* writes to standard output) since the test began.
