@@ -542,10 +542,10 @@ public class FormulaEvaluator {
                      string entryInfo;
                      string[] parts = IniSettings.SplitPathWithPrefix(a, out entryInfo);
                      // Several parts, or one part starting with '$', give an entry. A single plain
-                     // part is a translation key.
-                     if (parts.Length >= 2 || parts.Length == 1 && parts[0][0] == '$') {
+                     // part is a translation key. An empty one ("{}", or "{1" cut off by an operator) warns.
+                     if (parts.Length >= 2 || parts.Length == 1 && GameUtils.CharAt(parts[0], 0) == '$') {
                         result = new EntryNode(parts, entryInfo);
-                     } else if (parts.Length >= 1) {
+                     } else if (parts[0].Length > 0) {
                         result = new TextNode(parts[0]);
                      } else {
                         Debug.LogWarning("No text within {} (from '" + currentExpression + "')");

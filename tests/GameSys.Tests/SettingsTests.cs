@@ -1,4 +1,5 @@
 using System.IO;
+using UnityEngine;
 using Xunit;
 
 // The settings job: the game's ini read, changed with the setters the program uses, saved in the
@@ -52,6 +53,35 @@ public class SettingsTests
 			Assert.Equal(9, ini.GetInt("Game", "Lives", 0));
 			Assert.False(ini.Save());
 			Assert.Equal("[Game]\r\nLives = 3\r\n", File.ReadAllText(path));
+		}
+	}
+
+	// The start reads the profile that MyGame.ini names from Profiles/, merges Default.ini into it,
+	// keeps GameSys.ini as its fallback, writes the frame rate each half second and saves it on quit.
+	[Fact]
+	public void StartLoadsNamedProfileWritesFpsAndSavesProfile()
+	{
+		using (TestEnv env = new TestEnv())
+		{
+			GameStart.CopyRepoData(env);
+			env.Write("MyGame.ini", "[Game]\r\nProfile = Second\r\n", true);
+			env.Write("Profiles/Second.ini", "[Game]\r\nProfile = Second\r\nDifficulty = 2\r\n", true);
+			EngineLoop.FixedFrameTime = 1f / 60f;
+			GameStart.Run();
+			IniFile config = GameUtils.IniConfig;
+			Assert.EndsWith("Profiles/Second.ini", config.m_sFilename);
+			Assert.Equal(2, config.GetInt("Game", "Difficulty", 0));
+			Assert.Equal(1280, config.GetInt("Display", "Width", 0, false));
+			Assert.Equal(1, config.GetInt("Game", "MaxPlayers", 0, false));
+
+			for (int i = 0; i < 70; i++)
+				EngineLoop.RunFrame();
+			Assert.Equal("60.0", config.GetString("Intern", "Fps", ""));
+			GameStart.Stop();
+
+			IniFile saved = new IniFile(env.Persistent + "/Profiles/Second.ini", true, false);
+			Assert.Equal(2, saved.GetInt("Game", "Difficulty", 0));
+			Assert.Equal(4321, saved.GetInt("Network", "Port", 0));
 		}
 	}
 }
