@@ -236,7 +236,7 @@ public class ModFile
 
     /// <summary>
     /// Appends "/" and adds the folder only if no entry matches it case-insensitively. With reorder
-    /// set, an existing entry that is not already the head is moved to the tail.
+    /// set, an existing entry that is not already the head is moved to the head (searched first).
     /// </summary>
     static WorkshopItem2 AddModPath(string stringPath, string basePath = null, bool reorder = false)
     {
