@@ -61,4 +61,28 @@ public class SteamTests
 			UnityEngine.Object.DestroyImmediate(go);
 		}
 	}
+
+	// A Steam build's start: SteamAppIdValidator enables Steam only when KeyStore.txt holds the
+	// store line on a line of its own after the first.
+	[Fact]
+	public void KeyStoreStoreLineEnablesSteamAtStart()
+	{
+		foreach (bool storeLine in new[] { false, true })
+		{
+			using (TestEnv env = new TestEnv())
+			{
+				GameStart.CopyRepoData(env);
+				// No daily review check: it would ask the Steam web site.
+				env.Write("MyGame.ini", "[Menu]\r\nSteamSupport = 0\r\n", true);
+				env.Write("KeyStore.txt", storeLine ? "Keys\r\nstore.steampowered.com\r\n" : "store.steampowered.com\r\n");
+				SteamAPI.ResetStandIn();
+				GameSystem.m_Steam = false;
+				GameStart.Run();
+				Assert.Equal(storeLine, GameSystem.m_Steam);
+				Assert.Equal(storeLine, SteamManager.Initialized);
+				Assert.True(GameSystem.m_Trial);
+				GameStart.Stop();
+			}
+		}
+	}
 }
