@@ -2070,6 +2070,11 @@ public class NetworkHost : NetworkSession {
                     outcome = 0;
                     break;
                 case NetworkBase.ConnectionStatus.Connected:
+                    // Joined once the session has taken the peer in (its connect event comes with the next poll):
+                    // until then there is no peer to send to and a message to the host is lost.
+                    if (NetworkSession.ServerPeer != connection) {
+                        break;
+                    }
                     NetworkHost.Status = NetworkHost.EStatus.Joined;
                     outcome = 1;
                     break;
