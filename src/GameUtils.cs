@@ -491,7 +491,7 @@ static public class GameUtils
 
 	static public Color GetColorFromByteSlice (this TextureInfo ti, NativeSlice<byte> a, int x, int y, int mipmapLevel = 0)
 	{
-		// Byte offset of the pixel in a tightly packed buffer; ids is used as the row width at mip
+		// Byte offset of the pixel in a tightly packed buffer; Width is used as the row width at mip
 		// 0 and halved once per mip level.
 		int b = ((y * (ti.Width >> mipmapLevel)) + x) * ti.Channels;
 		if (ti.Channels == 1)

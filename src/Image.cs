@@ -641,7 +641,7 @@ public class Image : RefCountedObject {
         }
     }
     public static float EvaluateWave(WaveKind wave, float phase, float frequency, float baseValue, float amplitude) {
-        // Wrapped into one cycle first: '%' keeps the sign, so a negative phase left the range.
+        // Wrapped into one cycle first: '%' below keeps the sign, so a negative phase would leave the range.
         float cycles = phase + shaderTime * frequency;
         float angle = (cycles - Mathf.Floor(cycles)) * 2f * Mathf.PI;
         float value = 0f;

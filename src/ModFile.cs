@@ -34,8 +34,7 @@ public class ModFile
 	public static bool IsEncrypted;
 
     public static DateTime BuildDate() {
-        // A revision of 0 (no day set) counts as the first day of the month.
-        return new DateTime(GameUtils.BuildYear, GameUtils.BuildMonth, Math.Max(1, GameUtils.BuildRevision));
+        return new DateTime(GameUtils.BuildYear, GameUtils.BuildMonth, GameUtils.BuildRevision);
     }
 
     /// <summary>

@@ -1,7 +1,7 @@
 // Stand-in for Rewired (the input system plug-in): ReInput, Joystick, controller events, templates and extensions.
 // A joystick is a device this build lacks, so the joystick list starts empty. A host or test attaches one with the
 // stand-in-only calls ReInput.AttachJoystick / ReInput.DetachJoystick (which raise the connect / disconnect events)
-// and drives it with Joystick.SetButton / Joystick.SetAxis, and optionally Joystick.SetTemplate / SetExtension.
+// and drives it with Joystick.SetButton / Joystick.SetAxis. Such a device has no template and no extension.
 using System;
 using System.Collections.Generic;
 using UnityEngine;
@@ -30,7 +30,7 @@ namespace Rewired
 		}
 	}
 
-	/// <summary>A joystick: named buttons and axes whose values the host or a test sets.</summary>
+	/// <summary>A joystick: buttons and axes whose values the host or a test sets.</summary>
 	public class Joystick
 	{
 		/// <summary>One axis of the device; value in -1..1.</summary>
@@ -41,12 +41,9 @@ namespace Rewired
 
 		private readonly bool[] m_Buttons;
 		private readonly List<Axis> m_Axes;
-		private IControllerTemplate m_Template;
-		private readonly List<object> m_Extensions = new List<object>();
 
 		public string name { get; private set; }
 		public int id { get; internal set; }
-		public ControllerType type { get { return ControllerType.Joystick; } }
 		public int buttonCount { get { return m_Buttons.Length; } }
 		public int axisCount { get { return m_Axes.Count; } }
 		public IList<Axis> Axes { get; private set; }
@@ -68,23 +65,15 @@ namespace Rewired
 			return index >= 0 && index < m_Buttons.Length && m_Buttons[index];
 		}
 
-		public float GetAxis(int index)
-		{
-			return index >= 0 && index < m_Axes.Count ? m_Axes[index].value : 0f;
-		}
-
-		/// <summary>The template the device maps to, or null when it has none of that kind.</summary>
+		/// <summary>The template the device maps to: none here, so null.</summary>
 		public T GetTemplate<T>() where T : IControllerTemplate
 		{
-			return m_Template is T ? (T)m_Template : default(T);
+			return default(T);
 		}
 
-		/// <summary>The extension of that kind the device offers, or null.</summary>
+		/// <summary>The extension of that kind the device offers: none here, so null.</summary>
 		public T GetExtension<T>() where T : class
 		{
-			foreach (object ext in m_Extensions)
-				if (ext is T)
-					return (T)ext;
 			return null;
 		}
 
@@ -98,18 +87,6 @@ namespace Rewired
 		public void SetAxis(int index, float value)
 		{
 			m_Axes[index].value = Math.Max(-1f, Math.Min(1f, value));
-		}
-
-		/// <summary>Stand-in only: gives the device a template (e.g. an IGamepadLayoutMain the test implements).</summary>
-		public void SetTemplate(IControllerTemplate template)
-		{
-			m_Template = template;
-		}
-
-		/// <summary>Stand-in only: gives the device an extension (e.g. an IDualShock4Extension).</summary>
-		public void AddExtension(object extension)
-		{
-			m_Extensions.Add(extension);
 		}
 	}
 
@@ -137,7 +114,6 @@ namespace Rewired
 
 		public static ControllerHelper controllers { get; private set; } = new ControllerHelper();
 		public static ConfigVars configuration { get; private set; } = new ConfigVars();
-		public static bool isReady { get { return true; } }
 
 		public static event Action<ControllerStatusChangedEventArgs> ControllerConnectedEvent;
 		public static event Action<ControllerStatusChangedEventArgs> ControllerDisconnectedEvent;

@@ -106,7 +106,7 @@ namespace Steamworks
 
 	//-------------------------------------------------------------------------
 	/// <summary>Receives every callback of type T while the object is alive (the caller keeps a reference).</summary>
-	public sealed class Callback<T> : IDisposable where T : struct
+	public sealed class Callback<T> where T : struct
 	{
 		public delegate void DispatchDelegate(T param);
 
@@ -120,11 +120,6 @@ namespace Steamworks
 			lock (s_Live)
 				s_Live.Add(new WeakReference<Callback<T>>(callback));
 			return callback;
-		}
-
-		public void Dispose()
-		{
-			m_Func = null;
 		}
 
 		internal static void Dispatch(T data)
@@ -149,7 +144,7 @@ namespace Steamworks
 
 	//-------------------------------------------------------------------------
 	/// <summary>Receives the result of one asynchronous call, named with Set.</summary>
-	public sealed class CallResult<T> : IDisposable where T : struct
+	public sealed class CallResult<T> where T : struct
 	{
 		public delegate void APIDispatchDelegate(T param, bool bIOFailure);
 
@@ -173,14 +168,6 @@ namespace Steamworks
 			m_hAPICall = hAPICall;
 			if (hAPICall != SteamAPICall_t.Invalid)
 				CallResultRegistry.Add(hAPICall, this);
-		}
-
-		public void Dispose()
-		{
-			if (m_hAPICall != SteamAPICall_t.Invalid)
-				CallResultRegistry.Remove(m_hAPICall);
-			m_hAPICall = SteamAPICall_t.Invalid;
-			m_Func = null;
 		}
 
 		internal void Complete(SteamAPICall_t call, T data)

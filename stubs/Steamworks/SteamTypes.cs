@@ -47,7 +47,6 @@ namespace Steamworks
 
 	public struct AppId_t : IEquatable<AppId_t>
 	{
-		public static readonly AppId_t Invalid = new AppId_t(0);
 		public uint m_AppId;
 
 		public AppId_t(uint value) { m_AppId = value; }
@@ -55,8 +54,6 @@ namespace Steamworks
 		public bool Equals(AppId_t other) { return m_AppId == other.m_AppId; }
 		public override bool Equals(object other) { return other is AppId_t && Equals((AppId_t)other); }
 		public override int GetHashCode() { return m_AppId.GetHashCode(); }
-		public static bool operator ==(AppId_t x, AppId_t y) { return x.m_AppId == y.m_AppId; }
-		public static bool operator !=(AppId_t x, AppId_t y) { return x.m_AppId != y.m_AppId; }
 	}
 
 	/// <summary>A game id; for a plain app it is the app id itself.</summary>
@@ -83,8 +80,6 @@ namespace Steamworks
 		public bool Equals(CSteamID other) { return m_SteamID == other.m_SteamID; }
 		public override bool Equals(object other) { return other is CSteamID && Equals((CSteamID)other); }
 		public override int GetHashCode() { return m_SteamID.GetHashCode(); }
-		public static bool operator ==(CSteamID x, CSteamID y) { return x.m_SteamID == y.m_SteamID; }
-		public static bool operator !=(CSteamID x, CSteamID y) { return x.m_SteamID != y.m_SteamID; }
 	}
 
 	public struct HAuthTicket
@@ -98,7 +93,6 @@ namespace Steamworks
 
 	public struct PublishedFileId_t : IEquatable<PublishedFileId_t>
 	{
-		public static readonly PublishedFileId_t Invalid = new PublishedFileId_t(0);
 		public ulong m_PublishedFileId;
 
 		public PublishedFileId_t(ulong value) { m_PublishedFileId = value; }
@@ -120,8 +114,6 @@ namespace Steamworks
 		public bool Equals(UGCQueryHandle_t other) { return m_UGCQueryHandle == other.m_UGCQueryHandle; }
 		public override bool Equals(object other) { return other is UGCQueryHandle_t && Equals((UGCQueryHandle_t)other); }
 		public override int GetHashCode() { return m_UGCQueryHandle.GetHashCode(); }
-		public static bool operator ==(UGCQueryHandle_t x, UGCQueryHandle_t y) { return x.m_UGCQueryHandle == y.m_UGCQueryHandle; }
-		public static bool operator !=(UGCQueryHandle_t x, UGCQueryHandle_t y) { return x.m_UGCQueryHandle != y.m_UGCQueryHandle; }
 	}
 
 	/// <summary>Handle of an asynchronous call whose result a CallResult receives.</summary>

@@ -79,7 +79,7 @@ namespace UnityEngine
 
 	//---------------------------------------------------------------------------
 	// Loads a local file ("file://" URL) at once; only audio clips are asked of it.
-	public class WWW : IDisposable
+	public class WWW
 	{
 		readonly string m_Path;
 
@@ -103,8 +103,6 @@ namespace UnityEngine
 		{
 			return AudioClip.FromFile(m_Path, stream ? AudioClipLoadType.Streaming : AudioClipLoadType.DecompressOnLoad);
 		}
-
-		public void Dispose() { }
 	}
 
 	//---------------------------------------------------------------------------

@@ -9,26 +9,12 @@ using System.Runtime.InteropServices;
 
 namespace Unity.Collections
 {
-	public enum Allocator { Invalid, None, Temp, TempJob, Persistent }
-
 	//---------------------------------------------------------------------------
 	public struct NativeArray<T> : IDisposable where T : struct
 	{
 		internal byte[] m_Buffer;
 		internal int m_Offset;
 		int m_Length;
-
-		public NativeArray(int length, Allocator allocator)
-		{
-			m_Buffer = new byte[length * Unsafe.SizeOf<T>()];
-			m_Offset = 0;
-			m_Length = length;
-		}
-
-		public NativeArray(T[] array, Allocator allocator) : this(array.Length, allocator)
-		{
-			MemoryMarshal.AsBytes(array.AsSpan()).CopyTo(m_Buffer);
-		}
 
 		// A view over bytes owned by someone else (a texture's pixel data).
 		internal NativeArray(byte[] buffer, int offset, int length)

@@ -11,7 +11,6 @@ namespace UnityEngine
 	{
 		static readonly HashSet<KeyCode> s_Held = new HashSet<KeyCode>();
 		static readonly HashSet<KeyCode> s_Down = new HashSet<KeyCode>();
-		static readonly HashSet<KeyCode> s_Up = new HashSet<KeyCode>();
 		static readonly List<KeyCode> s_ReleaseAfterFrame = new List<KeyCode>();
 		static readonly Dictionary<string, float> s_Axes = new Dictionary<string, float>();
 
@@ -22,7 +21,7 @@ namespace UnityEngine
 		public static string inputString { get; set; } = "";
 
 		//---------------------------------------------------------------------------
-		// Host and tests: holds or releases a key. GetKeyDown / GetKeyUp are true until the end of the next frame.
+		// Host and tests: holds or releases a key. GetKeyDown is true until the end of the next frame.
 		// A key that types a character adds it to inputString ('\b' for Backspace).
 		public static void SetKey(KeyCode key, bool down)
 		{
@@ -41,7 +40,6 @@ namespace UnityEngine
 			else
 			{
 				s_Held.Remove(key);
-				s_Up.Add(key);
 				Event.QueueKey(key, false);
 			}
 		}
@@ -60,7 +58,6 @@ namespace UnityEngine
 		//---------------------------------------------------------------------------
 		public static bool GetKey(KeyCode key) { return s_Held.Contains(key); }
 		public static bool GetKeyDown(KeyCode key) { return s_Down.Contains(key); }
-		public static bool GetKeyUp(KeyCode key) { return s_Up.Contains(key); }
 
 		public static float GetAxis(string axisName)
 		{
@@ -78,16 +75,14 @@ namespace UnityEngine
 			s_Axes.Clear();
 			s_Held.Clear();
 			s_Down.Clear();
-			s_Up.Clear();
 		}
 
 		internal static bool IsHeld(KeyCode key) { return s_Held.Contains(key); }
 
-		// End of a frame: down/up flags and the typed text are spent; pressed keys are released.
+		// End of a frame: down flags and the typed text are spent; pressed keys are released.
 		internal static void EndFrame()
 		{
 			s_Down.Clear();
-			s_Up.Clear();
 			inputString = "";
 			KeyCode[] release = s_ReleaseAfterFrame.ToArray();
 			s_ReleaseAfterFrame.Clear();
@@ -99,7 +94,6 @@ namespace UnityEngine
 		{
 			s_Held.Clear();
 			s_Down.Clear();
-			s_Up.Clear();
 			s_ReleaseAfterFrame.Clear();
 			s_Axes.Clear();
 			mousePosition = Vector3.zero;

@@ -82,7 +82,6 @@ namespace UnityEngine.Networking
 	{
 		internal volatile byte[] m_Data = new byte[0];
 
-		public byte[] data { get { return m_Data; } }
 		public string text { get { return System.Text.Encoding.UTF8.GetString(m_Data); } }
 	}
 

@@ -107,7 +107,6 @@ namespace UnityEngine
 			EngineLoop.Register(this);
 		}
 
-		public GameObject gameObject { get { return this; } }
 		public Transform transform { get { return m_Transform; } }
 		public bool activeSelf { get { return m_ActiveSelf; } }
 
@@ -228,9 +227,7 @@ namespace UnityEngine
 		}
 
 		public T GetComponent<T>() { return m_GameObject.GetComponent<T>(); }
-		public Component GetComponent(Type type) { return m_GameObject.GetComponent(type); }
 		public T[] GetComponentsInChildren<T>() { return m_GameObject.GetComponentsInChildren<T>(false); }
-		public T[] GetComponentsInChildren<T>(bool includeInactive) { return m_GameObject.GetComponentsInChildren<T>(includeInactive); }
 
 		internal override void DestroyNow()
 		{
@@ -252,7 +249,7 @@ namespace UnityEngine
 	}
 
 	//---------------------------------------------------------------------------
-	public class Transform : Component, IEnumerable
+	public class Transform : Component
 	{
 		internal readonly List<Transform> m_Children = new List<Transform>();
 		Transform m_Parent;
@@ -267,7 +264,7 @@ namespace UnityEngine
 			set { SetParent(value, true); }
 		}
 
-		public Transform root
+		internal Transform root
 		{
 			get
 			{
@@ -281,8 +278,6 @@ namespace UnityEngine
 		public int childCount { get { return m_Children.Count; } }
 
 		public Transform GetChild(int index) { return m_Children[index]; }
-
-		public IEnumerator GetEnumerator() { return m_Children.ToArray().GetEnumerator(); }
 
 		public void SetParent(Transform parent, bool worldPositionStays)
 		{
