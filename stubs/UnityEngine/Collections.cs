@@ -34,17 +34,24 @@ namespace Unity.Collections
 			set { MemoryMarshal.Write(Slot(index), in value); }
 		}
 
-		Span<byte> Slot(int index)
-		{
-			if ((uint)index >= (uint)m_Length)
-				throw new IndexOutOfRangeException("Index " + index + " is out of range of '" + m_Length + "' Length.");
-			int size = Unsafe.SizeOf<T>();
-			return new Span<byte>(m_Buffer, m_Offset + index * size, size);
-		}
+		Span<byte> Slot(int index) { return NativeElement.Slot<T>(m_Buffer, m_Offset, m_Length, index); }
 
 		internal Span<byte> Bytes { get { return new Span<byte>(m_Buffer, m_Offset, m_Length * Unsafe.SizeOf<T>()); } }
 
 		public void Dispose() { m_Buffer = null; m_Length = 0; }
+	}
+
+	//---------------------------------------------------------------------------
+	// The bytes of element index of a T array stored at offset in buffer (NativeArray and NativeSlice).
+	static class NativeElement
+	{
+		public static Span<byte> Slot<T>(byte[] buffer, int offset, int length, int index) where T : struct
+		{
+			if ((uint)index >= (uint)length)
+				throw new IndexOutOfRangeException("Index " + index + " is out of range of '" + length + "' Length.");
+			int size = Unsafe.SizeOf<T>();
+			return new Span<byte>(buffer, offset + index * size, size);
+		}
 	}
 
 	//---------------------------------------------------------------------------
@@ -74,13 +81,7 @@ namespace Unity.Collections
 			set { MemoryMarshal.Write(Slot(index), in value); }
 		}
 
-		Span<byte> Slot(int index)
-		{
-			if ((uint)index >= (uint)m_Length)
-				throw new IndexOutOfRangeException("Index " + index + " is out of range of '" + m_Length + "' Length.");
-			int size = Unsafe.SizeOf<T>();
-			return new Span<byte>(m_Buffer, m_Offset + index * size, size);
-		}
+		Span<byte> Slot(int index) { return NativeElement.Slot<T>(m_Buffer, m_Offset, m_Length, index); }
 	}
 
 	[AttributeUsage(AttributeTargets.Field | AttributeTargets.Parameter)]
