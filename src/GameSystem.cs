@@ -1636,6 +1636,11 @@ public class GameSystem : MonoBehaviour
 				NetworkHost.HandleConnectionLost();
 			NetworkHost.SendHostRegistration(false, null, null);
 		}
+		// A screenshot asked for off the main thread runs here.
+		if(m_DoScreenShot) {
+			m_DoScreenShot = false;
+			StartCoroutine(CaptureScreenshotRoutine(m_ScreenShotFileName, m_ScreenShotForCrashLog));
+		}
 		if(!m_Active)
 			return;
 

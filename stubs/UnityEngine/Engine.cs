@@ -230,23 +230,23 @@ namespace UnityEngine
 	}
 
 	//---------------------------------------------------------------------------
-	// Writes to standard output; warnings and errors carry a prefix.
+	// Writes to standard output, each message as given.
 	public static class Debug
 	{
 		static readonly object s_Lock = new object();
 
-		static void Write(string prefix, object message)
+		static void Write(object message)
 		{
 			lock (s_Lock)
-				Console.Out.WriteLine(prefix + (message != null ? message.ToString() : "Null"));
+				Console.Out.WriteLine(message != null ? message.ToString() : "Null");
 		}
 
-		public static void Log(object message) { Write("", message); }
-		public static void LogWarning(object message) { Write("Warning: ", message); }
-		public static void LogError(object message) { Write("Error: ", message); }
-		public static void LogFormat(string format, params object[] args) { Write("", string.Format(format, args)); }
-		public static void LogWarningFormat(string format, params object[] args) { Write("Warning: ", string.Format(format, args)); }
-		public static void LogErrorFormat(string format, params object[] args) { Write("Error: ", string.Format(format, args)); }
+		public static void Log(object message) { Write(message); }
+		public static void LogWarning(object message) { Write(message); }
+		public static void LogError(object message) { Write(message); }
+		public static void LogFormat(string format, params object[] args) { Write(string.Format(format, args)); }
+		public static void LogWarningFormat(string format, params object[] args) { Write(string.Format(format, args)); }
+		public static void LogErrorFormat(string format, params object[] args) { Write(string.Format(format, args)); }
 	}
 }
 

@@ -58,6 +58,25 @@ public class StartTests
 			Assert.Equal(1, saved.GetInt("Intern", "Trial", 0));
 		}
 	}
+
+	// A screenshot asked for off the main thread is taken by the main loop.
+	[Fact]
+	public void ScreenshotAskedOffTheMainThreadIsTakenByTheMainLoop()
+	{
+		using (TestEnv env = new TestEnv())
+		{
+			GameStart.CopyRepoData(env);
+			GameStart.Run();
+			string file = Path.Combine(env.Persistent, "shot.jpg");
+			GameSystem.m_OnAnotherThread = true;
+			GameSystem.m_pCurrent.CaptureScreenshot(file);
+			GameSystem.m_OnAnotherThread = false;
+			for (int i = 0; i < 3; i++)
+				EngineLoop.RunFrame();
+			GameStart.Stop();
+			Assert.True(File.Exists(file), env.Log);
+		}
+	}
 }
 
 // The start in this process, as the host's Main does it: its own BuildScene, one frame (Start),
