@@ -1,6 +1,7 @@
 // Stand-in for part of the Unity engine: audio (AudioClip, AudioSource, AudioListener, AudioSettings) and WWW,
-// which the code uses to load sound files. Nothing is played or decoded: a clip is a named object whose load
-// state says whether its file was found, with its length read from the header of a WAV file (0 otherwise).
+// which the code uses to load sound files. Nothing is played: a clip is a named object whose load state says
+// whether its file was found, with its length read from the header of a WAV file, or by NVorbis from an Ogg
+// Vorbis file (0 otherwise).
 // A playing source advances its time with the frame loop and stops by itself at the end of a non-looping clip.
 using System;
 using System.Collections.Generic;
@@ -32,11 +33,25 @@ namespace UnityEngine
 			if (File.Exists(path))
 			{
 				clip.loadState = AudioDataLoadState.Loaded;
-				clip.length = WavLength(path);
+				clip.length = path.EndsWith(".ogg", StringComparison.OrdinalIgnoreCase) ? OggLength(path) : WavLength(path);
 			}
 			else
 				clip.loadState = AudioDataLoadState.Failed;
 			return clip;
+		}
+
+		// Seconds of sound in an Ogg Vorbis file, as NVorbis reads them.
+		static float OggLength(string path)
+		{
+			try
+			{
+				using (NVorbis.VorbisReader reader = new NVorbis.VorbisReader(path))
+					return (float)reader.TotalTime.TotalSeconds;
+			}
+			catch (Exception e) when (e is IOException || e is ArgumentException)
+			{
+				return 0f;
+			}
 		}
 
 		// Seconds of sound in a RIFF/WAVE file: the size of the "data" chunk over the byte rate of the "fmt " chunk.

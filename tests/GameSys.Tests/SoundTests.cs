@@ -111,6 +111,32 @@ public class SoundTests
 		}
 	}
 
+	// An .ogg effect (looked for before .wav) frees its channel once its 0.3 s have passed, so sixteen
+	// plays in a row leave a later sound a channel.
+	[Fact]
+	public void OggEffectFreesItsChannelAtItsEnd()
+	{
+		using (TestEnv env = new TestEnv())
+		{
+			env.Write("Specifics/Ini/Sound.ini", "[SoundFxAc]\r\nBoom = Blast\r\n");
+			Directory.CreateDirectory(Path.Combine(env.Persistent, "Sounds"));
+			File.Copy(Path.Combine(Path.GetDirectoryName(typeof(SoundTests).Assembly.Location), "Data", "Short.ogg"), Path.Combine(env.Persistent, "Sounds", "Blast.ogg"));
+			StartSound("");
+
+			for (int i = 0; i < 16; i++)
+				GameSystem.PlayFxSound("Boom");
+			RunFrames(1);
+			Assert.Equal(16, Array.FindAll(SoundManager.Channels, c => c.Source.isPlaying).Length);
+			Assert.EndsWith("/Sounds/Blast.ogg", SoundManager.Channels[15].Source.clip.name);
+			Assert.Equal(0.3, SoundManager.Channels[15].Source.clip.length, 2);
+			RunFrames(3);
+			Assert.All(SoundManager.Channels, c => Assert.False(c.Source.isPlaying));
+			GameSystem.PlayFxSound("Boom");
+			RunFrames(1);
+			Assert.True(SoundManager.Channels[0].Source.isPlaying);
+		}
+	}
+
 	[Fact]
 	public void MusicCategoryStartsAFileAndAnotherAfterItEnds()
 	{
