@@ -5,11 +5,13 @@
 //
 // Usage: dotnet run --project host -- <data folder>
 //   <KeyCode name>  presses that key for one frame (DownArrow, UpArrow, Return, Escape ...)
-//   empty line      prints the texts the menus drew in the last frame
+//   mouse X Y       moves the pointer to X, Y in GUI coordinates (then Mouse0 clicks there)
+//   empty line      prints the texts the menus drew in the last frame, each with where it was drawn
 //   quit            quits (so does the end of standard input)
 using System;
 using System.Collections.Concurrent;
 using System.Diagnostics;
+using System.Globalization;
 using System.IO;
 using System.Threading;
 using UnityEngine;
@@ -32,7 +34,7 @@ internal static class Program
 
 		BuildScene();
 
-		Console.WriteLine("Host: type a key name (DownArrow, UpArrow, Return, Escape ...) to press it, an empty line to print the menu texts, quit to leave.");
+		Console.WriteLine("Host: type a key name (DownArrow, UpArrow, Return, Escape ...) to press it, mouse X Y to move the pointer, an empty line to print the menu texts, quit to leave.");
 		// Ctrl+C quits as the end of input does, so the game still saves its settings.
 		Console.CancelKeyPress += delegate(object sender, ConsoleCancelEventArgs e) {
 			e.Cancel = true;
@@ -121,13 +123,15 @@ internal static class Program
 	{
 		GUISkin skin = new GUISkin();
 		skin.name = "GameSkin";
+		// GuiManager reads a font style's fontSize as a scale of the size a menu font gives (0 keeps it),
+		// and a box style's as its border scale in hundredths.
 		skin.customStyles = new GUIStyle[] {
-			CreateStyle("HugeChars", 32),
-			CreateStyle("BigFont", 24),
-			CreateStyle("NormalFont", 16),
-			CreateStyle("SmallFont", 12),
-			CreateStyle("DialogBg", 16),
-			CreateStyle("TooltipBg", 12)
+			CreateStyle("HugeChars", 0),
+			CreateStyle("BigFont", 0),
+			CreateStyle("NormalFont", 0),
+			CreateStyle("SmallFont", 0),
+			CreateStyle("DialogBg", 100),
+			CreateStyle("TooltipBg", 100)
 		};
 		return skin;
 	}
@@ -175,15 +179,25 @@ internal static class Program
 		line = line.Trim();
 		if(line.Length == 0) {
 			Console.WriteLine("--- Texts drawn in the last frame ---");
-			foreach(string text in GUI.DrawnTexts)
-				Console.WriteLine(text);
+			// Each text with the centre of where it was drawn, in GUI coordinates.
+			for(int i = 0; i < GUI.DrawnTexts.Count; i++)
+				Console.WriteLine("{0}  ({1:0}, {2:0})", GUI.DrawnTexts[i], GUI.DrawnPositions[i].x, GUI.DrawnPositions[i].y);
 			Console.WriteLine("---");
+			return;
+		}
+		string[] words = line.Split(' ', StringSplitOptions.RemoveEmptyEntries);
+		float x, y;
+		if(words.Length == 3 && words[0].Equals("mouse", StringComparison.OrdinalIgnoreCase)
+			&& float.TryParse(words[1], NumberStyles.Float, CultureInfo.InvariantCulture, out x)
+			&& float.TryParse(words[2], NumberStyles.Float, CultureInfo.InvariantCulture, out y)) {
+			// GUI coordinates have their origin at the top left, the mouse's at the bottom left.
+			Input.mousePosition = new Vector3(x, Screen.height - y, 0f);
 			return;
 		}
 		KeyCode key;
 		if(Enum.TryParse(line, true, out key) && !char.IsDigit(line[0]))
 			Input.PressKey(key);
 		else
-			Console.WriteLine("Unknown key name '{0}': type a KeyCode name (DownArrow, Return, Escape ...), an empty line, or quit", line);
+			Console.WriteLine("Unknown key name '{0}': type a KeyCode name (DownArrow, Return, Escape ...), mouse X Y, an empty line, or quit", line);
 	}
 }

@@ -637,9 +637,9 @@ public class GuiManager : MonoBehaviour
 		{
 			m_ScaleX = (m_ScaleY = (float)Screen.width / 1280f);
 			m_AddY = ((float)Screen.height - (float)Screen.width * 9f / 16f) * 0.5f;
-			// Only AliasMode01 adds a horizontal inset of one eighth of the screen width, e.g. 160
-			// px at 1280.
-			m_AddX = ((lMode != TemplateMode.AliasMode01) ? 0f : ((float)Screen.width * 0.25f * 0.5f));
+			// Only the 4:3 mode (Mode00) adds a horizontal inset of one eighth of the screen width, e.g. 160
+			// px at 1280, which centres its 960 units.
+			m_AddX = ((lMode != TemplateMode.Mode00) ? 0f : ((float)Screen.width * 0.25f * 0.5f));
 		}
 		else
 		{

@@ -1,6 +1,7 @@
 // Stand-in for part of the Unity engine: the immediate-mode GUI (GUI, GUIUtility, GUIStyle, GUIStyleState, GUISkin,
 // GUIContent, RectOffset). Nothing is drawn. The texts that GUI calls draw in the Repaint pass of the current frame
-// are kept in GUI.DrawnTexts (a member Unity does not have) so that the host can print them.
+// are kept in GUI.DrawnTexts, with where they were drawn in GUI.DrawnPositions (members Unity does not have), so
+// that the host can print them.
 // Text metrics follow a fixed rule: a line is (characters x font size x 0.5) wide and (font size x 1.2) high,
 // font size 0 counting as 14.
 using System;
@@ -15,8 +16,10 @@ namespace UnityEngine
 		static GUISkin s_DefaultSkin;
 		static readonly List<Vector2> s_Groups = new List<Vector2>();
 
-		// The texts drawn in this frame's Repaint pass (cleared when the frame's OnGUI pass begins).
+		// The texts drawn in this frame's Repaint pass (cleared when the frame's OnGUI pass begins), and the
+		// centre of the rect of each in GUI coordinates.
 		public static List<string> DrawnTexts { get; } = new List<string>();
+		public static List<Vector2> DrawnPositions { get; } = new List<Vector2>();
 
 		public static Matrix4x4 matrix { get; set; } = Matrix4x4.identity;
 		public static Color color { get; set; } = Color.white;
@@ -30,7 +33,11 @@ namespace UnityEngine
 			set { s_Skin = value; }
 		}
 
-		internal static void BeginFrame() { DrawnTexts.Clear(); }
+		internal static void BeginFrame()
+		{
+			DrawnTexts.Clear();
+			DrawnPositions.Clear();
+		}
 
 		// Before each OnGUI call, as Unity does: default matrix, colours and skin, no open group.
 		internal static void BeginEvent()
@@ -46,6 +53,7 @@ namespace UnityEngine
 		internal static void ResetState()
 		{
 			DrawnTexts.Clear();
+			DrawnPositions.Clear();
 			BeginEvent();
 			tooltip = "";
 			GUIUtility.hotControl = 0;
@@ -53,10 +61,13 @@ namespace UnityEngine
 
 		static bool IsRepaint { get { return Event.current == null || Event.current.type == EventType.Repaint; } }
 
-		static void Draw(string text)
+		static void Draw(string text, Rect position = default(Rect))
 		{
 			if (IsRepaint && !string.IsNullOrEmpty(text))
+			{
 				DrawnTexts.Add(text);
+				DrawnPositions.Add(matrix.MultiplyPoint3x4(position.center + GroupOffset));
+			}
 		}
 
 		// The offset of the open groups (GUI coordinates are relative to the innermost group).
@@ -71,10 +82,10 @@ namespace UnityEngine
 			}
 		}
 
-		public static void Label(Rect position, string text, GUIStyle style) { Draw(text); }
+		public static void Label(Rect position, string text, GUIStyle style) { Draw(text, position); }
 
-		public static void Box(Rect position, string text) { Draw(text); }
-		public static void Box(Rect position, string text, GUIStyle style) { Draw(text); }
+		public static void Box(Rect position, string text) { Draw(text, position); }
+		public static void Box(Rect position, string text, GUIStyle style) { Draw(text, position); }
 
 		public static void DrawTexture(Rect position, Texture image) { }
 		public static void DrawTexture(Rect position, Texture image, ScaleMode scaleMode, bool alphaBlend) { }
