@@ -148,6 +148,8 @@ public class MenuManager
     private static readonly Dictionary<string, BigFontStyle> m_Styles = new Dictionary<string, BigFontStyle>(StringComparer.OrdinalIgnoreCase);
     private static readonly List<CMenu> m_DrawList = new List<CMenu>();
     private static readonly Dictionary<IniFile.CEntry, IniFile.CEntry> m_PendingEdits = new Dictionary<IniFile.CEntry, IniFile.CEntry>();
+    // The menu open when the first of the pending edits was made: leaving it puts them back.
+    private static CMenu m_PendingMenu;
     private static CMenu m_DollarMenu;
     private static bool m_OpenMainMenu;
     // Arrow navigation: asked by RunMenuProcess, done during the next draw of the head menu.
@@ -553,6 +555,11 @@ public class MenuManager
     {
         CMenu menu = ActiveMenu;
         menu.OnExit(true);
+        // Left without Apply: the !Apply changes made in it are put back.
+        if (menu == m_PendingMenu && m_PendingEdits.Count > 0)
+        {
+            RevertPendingEdits();
+        }
         // An exit action may have opened another menu over this one, which then stays active.
         if (ActiveMenu == menu)
         {
@@ -580,6 +587,10 @@ public class MenuManager
         bool savedExiting = IsExitingSubMenu;
         IsExitingSubMenu = back;
         SetFocusMenu(menu);
+        if (menu.Music != ConnectionState2.Invalid && menu.Music != GameSystem.m_CurrentMusic)
+        {
+            GameSystem.PlayMusic(menu.Music);
+        }
         bool result = menu.OnEnter(false);
         IsExitingSubMenu = savedExiting;
 
@@ -1412,6 +1423,10 @@ public class MenuManager
     /// </summary>
     public static void KeepPendingEdit(IniFile.CEntry entry)
     {
+        if (m_PendingEdits.Count == 0)
+        {
+            m_PendingMenu = ActiveMenu;
+        }
         if (!m_PendingEdits.ContainsKey(entry))
         {
             IniFile.CEntry saved = new IniFile.CEntry();
@@ -1474,6 +1489,8 @@ public class MenuManager
         MenuItem.ItemFlagBits filter = mask & (MenuItem.ItemFlagBits.OnEnter | MenuItem.ItemFlagBits.OnExit | MenuItem.ItemFlagBits.RenderOnly);
         CMenu active = ActiveMenu;
         int savedAction = MenuItem.CurrentAction;
+        MenuItem savedItem = MenuItem.CurrentItem;
+        MenuItem.CurrentItem = item;
         bool result = true;
         for (int i = firstAction; i < item.Actions.Length && result; i++)
         {
@@ -1550,6 +1567,7 @@ public class MenuManager
             }
         }
         MenuItem.CurrentAction = savedAction;
+        MenuItem.CurrentItem = savedItem;
 
         if (savedArgs != null)
         {

@@ -698,6 +698,10 @@ public static class SoundManager
         {
             Debug.LogWarningFormat("Couldn't load music '{0}'", text);
         }
+        else
+        {
+            Debug.LogFormat("Playing music '{0}'", channel.Source.clip.name);
+        }
         channel.Source.time = 0f;
         channel.Source.volume = (useFading ? volume : targetVolume);
         channel.Source.loop = isLooping;

@@ -105,7 +105,8 @@ public class InputTests
 	}
 
 	// A pad plugged in after the start is bound by the connect event to the first joystick slot,
-	// named in the ini, and its button reads through that slot ([JoyN1] MenuAction = Button 1).
+	// named in the ini, shown in the MessageGeneric menu, and its button reads through that slot
+	// ([JoyN1] MenuAction = Button 1).
 	[Fact]
 	public void PadPluggedAfterStartIsBoundAndReads()
 	{
@@ -115,10 +116,14 @@ public class InputTests
 			GameStart.Run();
 			try
 			{
+				// Past the trial menu: the message opens over the main menu only.
+				Press(KeyCode.Return);
+				EngineLoop.RunFrame();
 				Rewired.Joystick pad = new Rewired.Joystick("Pad", 16, 6);
 				Rewired.ReInput.AttachJoystick(pad);
 				Assert.Contains("Info: the controller 'Pad' was just connected", env.Log);
 				Assert.Equal("Pad", GameUtils.IniConfig.GetString("Intern", "JoyName1", ""));
+				Assert.Equal("MessageGeneric", MenuManager.ActiveMenu.MenuName);
 
 				pad.SetButton(0, true);
 				EngineLoop.RunFrame();

@@ -12,12 +12,13 @@ public class MenuTests
 	// The test's text codes, added to the repository's English texts.
 	const string Texts = "\nT_Apply Apply\nT_Save Save\nT_Restore Restore\nT_Key Up key: {0}\nT_Speed Speed: {0}\nT_Out Out: {0}\nT_Register Register\n";
 
-	// The repository's settings and texts, the test's menus instead of the repository's; then the
-	// start, up to the main menu, with frames of 0.1 s.
+	// The repository's settings and texts, the test's menus (if any) instead of the repository's;
+	// then the start, up to the main menu, with frames of 0.1 s.
 	static void Start(TestEnv env, params string[] menus)
 	{
 		GameStart.CopyRepoData(env);
-		Directory.Delete(Path.Combine(env.Data, "Menu"), true);
+		if (menus.Length > 0)
+			Directory.Delete(Path.Combine(env.Data, "Menu"), true);
 		for (int i = 0; i + 1 < menus.Length; i += 2)
 			env.Write("Menu/" + menus[i] + ".menu", "WideScreen\nBackground #none\nNoGetFullVersion\n" + menus[i + 1]);
 		File.AppendAllText(Path.Combine(env.Data, "Text/lang_English.Txt"), Texts);
@@ -48,14 +49,14 @@ public class MenuTests
 			+ (actions.Length > 0 ? "OnAction\n{\n" + string.Join("\n", actions) + "\n}\n" : "") + "}\n";
 	}
 
-	// The arrows up or down to the item, then Return.
-	static void Activate(string label)
+	// The arrows up or down to the item, then Return (or the key given).
+	static void Activate(string label, KeyCode key = KeyCode.Return)
 	{
 		MenuItem target = MenuManager.ActiveMenu.FindItem(label, false, false);
 		for (int i = 0; i < 10 && MenuManager.CurrentItem != target; i++)
 			Press(target.Index < MenuManager.CurrentItem.Index ? KeyCode.UpArrow : KeyCode.DownArrow);
 		Assert.Same(target, MenuManager.CurrentItem);
-		Press(KeyCode.Return);
+		Press(key);
 	}
 
 	static string Ini(string section, string key)
@@ -104,17 +105,19 @@ public class MenuTests
 		}
 	}
 
-	// A Menu action naming no menu: its warning, and the actions after it still run.
+	// A Menu action naming no menu: its warning names the item that ran it (not the last one
+	// drawn), and the actions after it still run.
 	[Fact]
 	public void MissingMenuWarnsAndNextActionsRun()
 	{
 		using (TestEnv env = new TestEnv())
 		{
-			Start(env, "Main", Item("Options", "Main_Options", 300, "Menu NoSuchMenu", "Log @After the missing menu"));
+			Start(env, "Main", Item("Options", "Main_Options", 300, "Menu NoSuchMenu", "Log @After the missing menu") + Item("Back", "Opt_Back", 360));
 			try
 			{
 				Press(KeyCode.Return);
 				Assert.Contains("Warning: can't find menu 'NoSuchMenu'", env.Log);
+				Assert.Contains("CurrentItem = 0-Options ;", env.Log);
 				Assert.Contains("After the missing menu", env.Log);
 				Assert.Equal("Main", MenuManager.ActiveMenu.MenuName);
 			}
@@ -237,6 +240,37 @@ public class MenuTests
 		}
 	}
 
+	// A !Apply change is put back when its menu is left without Apply, and kept once applied.
+	[Fact]
+	public void ApplyChangeRevertedOnLeavingKeptWhenApplied()
+	{
+		using (TestEnv env = new TestEnv())
+		{
+			Start(env, "Main", Item("Video", "Main_Options", 300, "Menu Video"),
+				"Video", Item("Hard", "Opt_Hard", 300, "SetCfg /Game/Difficulty 2 !Apply") + Item("Apply", "T_Apply", 360, "Apply") + Item("Back", "Opt_Back", 420, "MenuBack"));
+			try
+			{
+				Press(KeyCode.Return);
+				Activate("Hard");
+				Assert.Equal("2", Ini("Game", "Difficulty"));
+				Press(KeyCode.Escape);
+				Assert.Equal("Main", MenuManager.ActiveMenu.MenuName);
+				Assert.Equal("0", Ini("Game", "Difficulty"));
+
+				Press(KeyCode.Return);
+				Activate("Hard");
+				Activate("Apply");
+				Press(KeyCode.Escape);
+				Assert.Equal("Main", MenuManager.ActiveMenu.MenuName);
+				Assert.Equal("2", Ini("Game", "Difficulty"));
+			}
+			finally
+			{
+				GameStart.Stop();
+			}
+		}
+	}
+
 	//---------------------------------------------------------------------------
 	// Bindings, registration, formats
 	//---------------------------------------------------------------------------
@@ -268,6 +302,40 @@ public class MenuTests
 				Press(KeyCode.Escape);
 				Assert.Equal("X", Ini("KeysN1", "Up"));
 				Assert.Contains("Up key: X", GUI.DrawnTexts);
+			}
+			finally
+			{
+				GameStart.Stop();
+			}
+		}
+	}
+
+	// The shipped Options menu: its key item prompts, binds F5 as the select key, which then
+	// selects; its joystick item binds the button pressed on joystick 1.
+	[Fact]
+	public void OptionsRebindSelectKeyAndJoystickButton()
+	{
+		using (TestEnv env = new TestEnv())
+		{
+			Start(env);
+			try
+			{
+				Press(KeyCode.Return);
+				Activate("Options");
+				Assert.Contains("Select key: LeftAlt", GUI.DrawnTexts);
+				Activate("MenuKey");
+				Assert.Contains("Press a key (Escape: keep the old one)", GUI.DrawnTexts);
+				Press(KeyCode.F5);
+				Assert.Equal("F5", Ini("KeysN1", "MenuAction"));
+				Assert.Contains("Select key: F5", GUI.DrawnTexts);
+				Frames(3);
+				Activate("Easy", KeyCode.F5);
+				Assert.Equal("1", Ini("Game", "Difficulty"));
+
+				Activate("MenuButton");
+				Assert.Contains("Press a joystick button (Escape: keep the old one)", GUI.DrawnTexts);
+				Press(KeyCode.Joystick1Button2);
+				Assert.Equal("Button 3", Ini("JoyN1", "MenuAction"));
 			}
 			finally
 			{

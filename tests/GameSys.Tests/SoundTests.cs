@@ -152,6 +152,29 @@ public class SoundTests
 		}
 	}
 
+	// The shipped main menu plays the [Menu] music (ForceMusic) when it is entered.
+	[Fact]
+	public void MainMenuPlaysMenuMusic()
+	{
+		using (TestEnv env = new TestEnv())
+		{
+			GameStart.CopyRepoData(env);
+			env.Write("Specifics/Ini/Music.ini", "[Menu]\r\nList = Theme\r\n");
+			WriteWav("Music/Theme.wav", 1f);
+			GameStart.Run();
+			try
+			{
+				Assert.Equal(ConnectionState2.State03, GameSystem.m_CurrentMusic);
+				Assert.EndsWith("/Music/Theme.wav", SoundManager.GetMusicChannel().Source.clip.name);
+				Assert.True(SoundManager.IsMusicPlaying());
+			}
+			finally
+			{
+				GameStart.Stop();
+			}
+		}
+	}
+
 	[Fact]
 	public void MissingSoundFilesAreReported()
 	{
