@@ -1041,10 +1041,15 @@ public class MenuManager
             return false;
         }
 
-        // OnGUI runs for several events per frame; the menus are drawn once, on Repaint.
+        // OnGUI runs for several events per frame; the menus are drawn once, on Repaint. The text edit
+        // takes its keys from the other events.
         Event current = Event.current;
         if (current != null && current.type != EventType.Repaint)
         {
+            if (EditLabel != null)
+            {
+                DrawTextEdit();
+            }
             return true;
         }
 
@@ -3538,8 +3543,15 @@ public class MenuManager
             break;
         case MenuItem.ActionKind.AddChatMessage:
             // Run each frame (OnRender) while the chat is open: it edits the line in the item ChatTyping of the menu HudChat
-            // and sends it once validated.
+            // and sends it once validated. An edit ended without a line (Escape) ends the chat and leaves its menu.
+            bool ended = EditFinished && string.IsNullOrEmpty(EditText);
             NetworkHost.SetChatTyping(true);
+            if (ended)
+            {
+                NetworkHost.SetChatTyping(false);
+                MenuBack();
+                return false;
+            }
             break;
         case MenuItem.ActionKind.CheckNewBuild:
             // 1 when a host found on the network runs a later build than this one.

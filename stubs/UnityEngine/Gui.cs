@@ -80,10 +80,25 @@ namespace UnityEngine
 		public static void DrawTexture(Rect position, Texture image, ScaleMode scaleMode, bool alphaBlend) { }
 		public static void DrawTextureWithTexCoords(Rect position, Texture image, Rect texCoords) { }
 
-		// No keyboard focus here: the text comes back unchanged.
-		public static string TextField(Rect position, string text) { Draw(text); return text; }
-		public static string TextField(Rect position, string text, int maxLength) { Draw(text); return text; }
-		public static string TextField(Rect position, string text, GUIStyle style) { Draw(text); return text; }
+		public static string TextField(Rect position, string text) { return EditField(text, -1); }
+		public static string TextField(Rect position, string text, int maxLength) { return EditField(text, maxLength); }
+		public static string TextField(Rect position, string text, GUIStyle style) { return EditField(text, -1); }
+
+		// A single-line field edited by the KeyDown events of the current Event, as Unity's: a typed character is
+		// added (none past maxLength, -1 for no limit; no line break or tab), Backspace deletes one. No keyboard
+		// focus is kept here: the one field shown takes the keys, its caret at the end of the text.
+		static string EditField(string text, int maxLength)
+		{
+			Draw(text);
+			Event e = Event.current;
+			if (e == null || e.type != EventType.KeyDown)
+				return text;
+			if (e.keyCode == KeyCode.Backspace)
+				return text.Length > 0 ? text.Substring(0, text.Length - 1) : text;
+			if (e.character != '\0' && e.character != '\n' && e.character != '\t' && (maxLength < 0 || text.Length < maxLength))
+				return text + e.character;
+			return text;
+		}
 
 		// A mouse release over a cell selects it.
 		public static int SelectionGrid(Rect position, int selected, string[] texts, int xCount, GUIStyle style)

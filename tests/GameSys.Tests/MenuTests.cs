@@ -237,6 +237,36 @@ public class MenuTests
 		}
 	}
 
+	// TextCfg: the keys typed edit the text (Backspace deletes one), Return writes it to the ini,
+	// Escape keeps the old text.
+	[Fact]
+	public void TextCfgTypedTextIsKeptOnReturnAndDroppedOnEscape()
+	{
+		using (TestEnv env = new TestEnv())
+		{
+			Start(env, "Main", Item("Tag", "Opt_TagLine /Network/TagLine", 300, "TextCfg /Network/TagLine"));
+			try
+			{
+				foreach (KeyCode key in new[] { KeyCode.Return, KeyCode.H, KeyCode.I, KeyCode.Backspace, KeyCode.J })
+					Press(key);
+				Assert.Contains("hj", GUI.DrawnTexts);
+				Press(KeyCode.Return);
+				Assert.Equal("hj", Ini("Network", "TagLine"));
+				Assert.Contains("Tag line: hj", GUI.DrawnTexts);
+
+				Press(KeyCode.Return);
+				Press(KeyCode.X);
+				Press(KeyCode.Escape);
+				Assert.Equal("hj", Ini("Network", "TagLine"));
+				Assert.Contains("Tag line: hj", GUI.DrawnTexts);
+			}
+			finally
+			{
+				GameStart.Stop();
+			}
+		}
+	}
+
 	//---------------------------------------------------------------------------
 	// Bindings, registration, formats
 	//---------------------------------------------------------------------------
