@@ -102,6 +102,8 @@ internal static class Program
 		Light menuLight = new GameObject("MenuLight").AddComponent<Light>();
 		GameObject rewiredInputManager = new GameObject("Rewired Input Manager");
 
+		// The game's build number: found hosts of another build are hidden.
+		GameSystem.m_GameBuild = 1;
 		// The game system, its inspector fields set before it wakes, as a scene loads.
 		GameObject game = new GameObject("GameSystem");
 		game.SetActive(false);

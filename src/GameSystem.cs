@@ -1721,6 +1721,8 @@ public class GameSystem : MonoBehaviour
 			m_KeyboardHook.Dispose();
 			m_KeyboardHook = null;
 		}
+		// The network ends: the master server hears the session's end, the peer the socket closing.
+		NetworkHost.ResetNetwork();
 		Application.runInBackground = true;
 		if (m_DifficultyLevel >= 0) SteamAchievementManager.SetIntStat(EAchievementStat.Stat02, m_DifficultyLevel, true);
 		if (m_Difficulty3dLevel >= 0) SteamAchievementManager.SetIntStat(EAchievementStat.Stat03, m_Difficulty3dLevel, true);

@@ -2053,6 +2053,8 @@ public class NetworkHost : NetworkSession {
         NetworkHost.Status = NetworkHost.EStatus.Connecting;
         yield return null;
         NetworkHost.ResetPeerState();
+        // A closed session stopped the socket: it runs again on this game's port.
+        NetworkHost.BindHostPort();
         object connection = NetworkSession.Connect(address);
         if (connection != null) {
             Debug.LogFormat("\tTrying to connect to host '{0}'\n", new object[] {
