@@ -104,7 +104,8 @@ internal static class Program
 		Light menuLight = new GameObject("MenuLight").AddComponent<Light>();
 		GameObject rewiredInputManager = new GameObject("Rewired Input Manager");
 
-		// The game's build number: found hosts of another build are hidden.
+		// The game's build number: listed hosts of another build are left out of the valid count, and
+		// CheckNewBuild flags a later one.
 		GameSystem.m_GameBuild = 1;
 		// The game system, its inspector fields set before it wakes, as a scene loads.
 		GameObject game = new GameObject("GameSystem");

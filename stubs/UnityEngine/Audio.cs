@@ -1,7 +1,7 @@
 // Stand-in for part of the Unity engine: audio (AudioClip, AudioSource, AudioListener, AudioSettings) and WWW,
-// which the code uses to load sound files. Nothing is played: a clip is a named object whose load state says
-// whether its file was found, with its length read from the header of a WAV file, or by NVorbis from an Ogg
-// Vorbis file (0 otherwise).
+// which the code uses to load sound files. Nothing is played: a clip is a named object with its length read
+// from the header of a WAV file, or by NVorbis from an Ogg Vorbis file; a missing file, or one in which no
+// sound can be read (no length), loads as failed.
 // A playing source advances its time with the frame loop and stops by itself at the end of a non-looping clip.
 using System;
 using System.Collections.Generic;
@@ -31,12 +31,8 @@ namespace UnityEngine
 		{
 			AudioClip clip = new AudioClip { loadType = loadType, name = Path.GetFileNameWithoutExtension(path) };
 			if (File.Exists(path))
-			{
-				clip.loadState = AudioDataLoadState.Loaded;
 				clip.length = path.EndsWith(".ogg", StringComparison.OrdinalIgnoreCase) ? OggLength(path) : WavLength(path);
-			}
-			else
-				clip.loadState = AudioDataLoadState.Failed;
+			clip.loadState = clip.length > 0f ? AudioDataLoadState.Loaded : AudioDataLoadState.Failed;
 			return clip;
 		}
 

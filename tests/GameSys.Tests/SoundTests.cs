@@ -137,6 +137,35 @@ public class SoundTests
 		}
 	}
 
+	// A file in which no sound can be read (an .ogg of its headers alone, a .wav of text) loads as
+	// failed: the game warns, goes on to the next extension and plays nothing, so no channel is held.
+	[Fact]
+	public void UnreadableEffectHoldsNoChannel()
+	{
+		using (TestEnv env = new TestEnv())
+		{
+			env.Write("Specifics/Ini/Sound.ini", "[SoundFxAc]\r\nBoom = Blast\r\nCheer = Short\r\n");
+			string sounds = Path.Combine(env.Persistent, "Sounds");
+			string data = Path.Combine(Path.GetDirectoryName(typeof(SoundTests).Assembly.Location), "Data");
+			Directory.CreateDirectory(sounds);
+			File.Copy(Path.Combine(data, "HeadersOnly.ogg"), Path.Combine(sounds, "Blast.ogg"));
+			File.WriteAllText(Path.Combine(sounds, "Blast.wav"), "not a sound");
+			File.Copy(Path.Combine(data, "Short.ogg"), Path.Combine(sounds, "Short.ogg"));
+			StartSound("");
+
+			for (int i = 0; i < 16; i++)
+				GameSystem.PlayFxSound("Boom");
+			RunFrames(1);
+			Assert.Contains("/Sounds/Blast.ogg but couldn't load it!", env.Log);
+			Assert.Contains("/Sounds/Blast.wav but couldn't load it!", env.Log);
+			Assert.All(SoundManager.Channels, c => Assert.False(c.Source.isPlaying));
+			GameSystem.PlayFxSound("Cheer");
+			RunFrames(1);
+			Assert.EndsWith("/Sounds/Short.ogg", SoundManager.Channels[0].Source.clip.name);
+			Assert.True(SoundManager.Channels[0].Source.isPlaying);
+		}
+	}
+
 	[Fact]
 	public void MusicCategoryStartsAFileAndAnotherAfterItEnds()
 	{
