@@ -145,8 +145,7 @@ public struct FixedPoint
 
     public void SetFromHundredths(int range)
     {
-        this = new FixedPoint(FixedMath.ToRaw(range) + 50L);
-        this = FixedPoint.Multiply(this, FixedMath.Hundredth);
+        RawValue = (FixedMath.ToRaw(range) + 50L) / 100L;
     }
 
     public static FixedPoint FromFloat(float range)

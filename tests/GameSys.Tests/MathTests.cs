@@ -28,13 +28,14 @@ public class MathTests
 	}
 
 //----------------------------------------------------------------------------
-	// Decimal text read into 32.32 (1.5 is 0x1_8000_0000), exact products and quotients of
-	// binary fractions, and the two roundings to integers.
+	// Decimal text and hundredths read into 32.32 (1.5 is 0x1_8000_0000), exact products and
+	// quotients of binary fractions, and the two roundings to integers.
 	[Fact]
 	public void FixedPointParsesAndComputesExactly()
 	{
 		Assert.Equal(0x180000000L, Fx("1.5").RawValue);
 		Assert.Equal(-1.25, Fx("-1.25").ToDouble());
+		Assert.Equal(FixedPoint.OneUnit, FixedPoint.FromHundredths(100).RawValue);
 		Assert.Equal(-3.375, FixedPoint.Multiply(Fx("1.5"), Fx("-2.25")).ToDouble());
 		Assert.Equal(3.5, FixedPoint.Divide(new FixedPoint(7), new FixedPoint(2)).ToDouble());
 		Assert.Equal(-0.375, FixedPoint.Divide(Fx("1.5"), new FixedPoint(-4)).ToDouble());
