@@ -329,7 +329,7 @@ public struct FixedPoint
 
     public override bool Equals(object obj)
     {
-        return AreEqual(this, (FixedPoint)obj);
+        return obj is FixedPoint && AreEqual(this, (FixedPoint)obj);
     }
 
     public override int GetHashCode()

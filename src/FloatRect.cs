@@ -129,10 +129,9 @@ public class FloatRect {
 	}
 	
 	/// <summary>
-	/// Reference hash, unlike the value-based Equals, so equal rectangles may hash differently in
-	/// hashed collections.
+	/// Hashes the edges, as Equals compares them, so equal rectangles hash alike.
 	/// </summary>
 	public override int GetHashCode() {
-		return base.GetHashCode();
+		return HashCode.Combine(Left, Bottom, Right, Top);
 	}
 }

@@ -148,7 +148,7 @@ public class Vector3F
 
 	public override int GetHashCode()
 	{
-		return base.GetHashCode();
+		return HashCode.Combine(X, Y, Z);
 	}
 
 	/// <summary>
@@ -357,7 +357,7 @@ public class Vector3Value
 
 	public override int GetHashCode()
 	{
-		return base.GetHashCode();
+		return HashCode.Combine(X, Y, Z);
 	}
 
 	public static Vector3Value Negate(Vector3Value vector)
@@ -808,7 +808,7 @@ public struct Vector3Fixed
 
 	public override bool Equals(object obj)
 	{
-		return IsEqual(this, (Vector3Fixed)obj);
+		return obj is Vector3Fixed && IsEqual(this, (Vector3Fixed)obj);
 	}
 
 	public override int GetHashCode()

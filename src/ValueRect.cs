@@ -169,10 +169,9 @@ public class ValueRect {
 	}
 	
 	/// <summary>
-	/// Reference hash although Equals compares values, so keying hashed collections by ValueRect is
-	/// inconsistent.
+	/// Hashes the edges, as Equals compares them, so equal rectangles hash alike.
 	/// </summary>
 	public override int GetHashCode() {
-		return base.GetHashCode();
+		return HashCode.Combine(Left, Bottom, Right, Top);
 	}
 }

@@ -158,7 +158,8 @@ public class MathTests
 		Assert.Equal(new float[] { 0.6f, 0f, 1.8f }, new float[] { c.X, c.Y, c.Z }, new FloatTolerance(1e-6f));
 	}
 
-	// Rectangles, float and fixed: intersection and union, and half-open containment.
+	// Rectangles, float and fixed: intersection and union, half-open containment, and a copy
+	// found as a key.
 	[Fact]
 	public void RectanglesIntersectUniteAndContain()
 	{
@@ -169,6 +170,7 @@ public class MathTests
 		Assert.True(a.Contains(0f, 0f));
 		Assert.False(a.Contains(10f, 0f));
 		Assert.False(FloatRect.IsValid(new FloatRect(a).IntersectWith(new FloatRect(11f, 0f, 12f, 1f))));
+		Assert.Contains(new FloatRect(a), new System.Collections.Generic.HashSet<FloatRect> { a });
 
 		ValueRect f = new ValueRect(new FixedPoint(0), new FixedPoint(0), new FixedPoint(10), new FixedPoint(5));
 		ValueRect g = new ValueRect(new FixedPoint(5), new FixedPoint(-5), new FixedPoint(20), new FixedPoint(2));
