@@ -31,6 +31,6 @@ void Update()
         ax[i] = Mathf.Sin(t * m_Speed[i] + m_Offset[i]) * m_MaxRotation[i];
 
     // The sway angles are applied on top of the rotation captured in Start, in that local frame.
-    transform.localRotation = Quaternion.Euler(ax) * m_InitialRotation;
+    transform.localRotation = m_InitialRotation * Quaternion.Euler(ax);
 }
 }

@@ -212,7 +212,8 @@ public class GraphicsTests
 	}
 
 	// A seat swaying from the moment it is enabled: after a quarter period, sin = 1, so the full
-	// 30 degrees about X is put before the rotation the seat had at Start (90 degrees about Y).
+	// 30 degrees about X turns the seat about its own X axis, after the rotation it had at Start
+	// (90 degrees about Y).
 	[Fact]
 	public void SeatSwayRotatesFromItsStartRotation()
 	{
@@ -228,8 +229,8 @@ public class GraphicsTests
 			GameUtils.TotalSeconds = 100.0 + Math.PI / 2.0;
 			EngineLoop.RunFrame();
 
-			// (sin 15, 0, 0, cos 15) * (0, sin 45, 0, cos 45)
-			AssertQuaternion(0.18301f, 0.68301f, 0.18301f, 0.68301f, seat.transform.localRotation);
+			// (0, sin 45, 0, cos 45) * (sin 15, 0, 0, cos 15)
+			AssertQuaternion(0.18301f, 0.68301f, -0.18301f, 0.68301f, seat.transform.localRotation);
 		}
 	}
 
