@@ -149,6 +149,9 @@ public class MeshCombiner : MonoBehaviour
         Matrix4x4 worldToLocalMatrix = go.transform.worldToLocalMatrix;
         Dictionary<Material, NodeList> dictionary = new Dictionary<Material, NodeList>();
         int num2 = 0;
+        // Objects removed at once go after the loop, so that the mesh-bearing descendants of a
+        // combined child are still there when their turn comes.
+        List<GameObject> destroyLater = new List<GameObject>();
         for (int j = 0; j < componentsInChildren.Length; j++)
         {
             MeshFilter meshFilter = componentsInChildren[j];
@@ -171,10 +174,9 @@ public class MeshCombiner : MonoBehaviour
                 // Transforms into go's local space, so the result still lines up under go's
                 // transform.
                 part.WorldMatrix = worldToLocalMatrix * ((Component)meshFilter).transform.localToWorldMatrix;
-                Vector3 localScale = ((Component)meshFilter).transform.localScale;
-                // A negative scale product mirrors the mesh, so the triangle winding has to be
-                // flipped to keep faces pointing outward.
-                part.FlipWinding = (localScale.x * localScale.y * localScale.z < 0f);
+                // A placement mirrored by its own scale or a parent's has a negative determinant,
+                // so the triangle winding has to be flipped to keep faces pointing outward.
+                part.FlipWinding = (part.WorldMatrix.determinant < 0f);
                 Material[] array2 = (part.Materials = renderer.sharedMaterials);
                 for (int k = 0; k < array2.Length; k++)
                 {
@@ -198,14 +200,14 @@ public class MeshCombiner : MonoBehaviour
                 if (destroyAfterOptimized)
                 {
                     // A deferred Destroy is used only during play with combineOnStart; otherwise
-                    // the object is removed immediately.
+                    // the object is removed immediately once every part is gathered.
                     if (Application.isPlaying && combineOnStart)
                     {
                         Object.Destroy(renderer.gameObject);
                     }
                     else
                     {
-                        Object.DestroyImmediate(renderer.gameObject);
+                        destroyLater.Add(renderer.gameObject);
                     }
                 }
                 else if (m_DesactivateCombinedGameObject)
@@ -213,6 +215,11 @@ public class MeshCombiner : MonoBehaviour
                     ((Component)renderer).gameObject.SetActive(value: false);
                 }
             }
+        }
+        // Descendants come after their parents in the list: removed first.
+        for (int d = destroyLater.Count - 1; d >= 0; d--)
+        {
+            Object.DestroyImmediate(destroyLater[d]);
         }
         // Builds one multi-material mesh only when every part fits 16-bit indices (under 65536
         // vertices). Otherwise it builds one child object per material, or reuses go itself when

@@ -154,6 +154,47 @@ public class GraphicsTests
 		}
 	}
 
+	// A quad under a parent mirrored on X: each of its triangles is turned back in the combined mesh.
+	[Fact]
+	public void CombineNowFlipsFacesMirroredByAParent()
+	{
+		using (TestEnv env = new TestEnv())
+		{
+			GameObject parent = new GameObject("Stand");
+			GameObject mirror = new GameObject("Mirror");
+			mirror.transform.SetParent(parent.transform, false);
+			mirror.transform.localScale = new Vector3(-1f, 1f, 1f);
+			Child(mirror, "Q", Quad("q", true), NamedMaterial("A"), NamedMaterial("B"));
+
+			parent.AddComponent<MeshCombiner>().CombineSelf();
+
+			Mesh combined = parent.GetComponent<MeshFilter>().sharedMesh;
+			Assert.Equal(new int[] { 0, 2, 1 }, combined.GetTriangles(0));
+			Assert.Equal(new int[] { 0, 3, 2 }, combined.GetTriangles(1));
+		}
+	}
+
+	// Combined objects destroyed afterwards: a seat's back, a child of the seat, is combined
+	// too before both go.
+	[Fact]
+	public void CombineNowDestroysCombinedChildrenWithTheirDescendants()
+	{
+		using (TestEnv env = new TestEnv())
+		{
+			Material a = NamedMaterial("A");
+			GameObject parent = new GameObject("Row");
+			GameObject seat = Child(parent, "Seat", Quad("seat"), a);
+			Child(seat, "Back", Quad("back"), a).transform.localPosition = new Vector3(0f, 0f, 1f);
+			MeshCombiner combiner = parent.AddComponent<MeshCombiner>();
+			combiner.destroyAfterOptimized = true;
+
+			combiner.CombineSelf();
+
+			Assert.Equal(8, parent.GetComponent<MeshFilter>().sharedMesh.vertexCount);
+			Assert.Equal(0, parent.transform.childCount);
+		}
+	}
+
 	// "Combine Now on Children": each child group is combined on its own, and the combiner turns
 	// itself off.
 	[Fact]
