@@ -55,6 +55,18 @@ public class HoverHighlight : MonoBehaviour
 
     public void Capture()
     {
+        // A new capture first puts the originals of the last one back and frees its copies.
+        if (m_Renderer != null)
+        {
+            for (int i = 0; i < m_Renderer.Length; i++)
+            {
+                if (m_Renderer[i].Renderer != null)
+                {
+                    m_Renderer[i].Renderer.materials = m_Renderer[i].OriginalMaterials;
+                }
+            }
+            OnDestroy();
+        }
         Renderer[] componentsInChildren = GetComponentsInChildren<Renderer>();
         m_Renderer = ArrayExtensions.NewArray<RendererState>(componentsInChildren.Length, true);
         for (int i = 0; i < m_Renderer.Length; i++)

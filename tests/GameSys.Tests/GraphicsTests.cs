@@ -334,6 +334,34 @@ public class GraphicsTests
 		}
 	}
 
+	// Captured again while highlighted, as after a change of renderers: the originals are put
+	// back first and the old copies freed, so turning it off shows the colour untinted.
+	[Fact]
+	public void HoverHighlightCapturesAgainFromTheOriginals()
+	{
+		using (TestEnv env = new TestEnv())
+		{
+			Material paint = NamedMaterial("Paint");
+			paint.color = Color.white;
+			GameObject board = new GameObject("Board");
+			Renderer renderer = board.AddComponent<MeshRenderer>();
+			renderer.sharedMaterials = new Material[] { paint };
+			HoverHighlight highlight = board.AddComponent<HoverHighlight>();
+			EngineLoop.FixedFrameTime = (float)(Math.PI / 10.0);
+			highlight.EnableHighlight();
+			EngineLoop.RunFrame();
+			EngineLoop.RunFrame();
+			Material copy = renderer.sharedMaterials[0];
+			Assert.Equal(0.75f, copy.color.r, 3);
+
+			highlight.Capture();
+			highlight.DisableHighlight();
+
+			Assert.Equal(1f, renderer.sharedMaterials[0].color.r, 5);
+			Assert.False(copy);
+		}
+	}
+
 	// The game system as seen by the hooks: it counts what it is asked to do.
 	class RecordingGame : GameSystem
 	{
