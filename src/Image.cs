@@ -261,6 +261,14 @@ public class Image : RefCountedObject {
             }
             stages = null;
         }
+        if (beforeImage != null) {
+            beforeImage.Release();
+            beforeImage = null;
+        }
+        if (afterImage != null) {
+            afterImage.Release();
+            afterImage = null;
+        }
         string key = ImageName;
         if (HasFlag(ImageFlags.CacheKeyed)) {
             key += CacheKeySuffix;
