@@ -154,6 +154,47 @@ public class GraphicsTests
 		}
 	}
 
+	// A quad under a parent mirrored on X: each of its triangles is turned back in the combined mesh.
+	[Fact]
+	public void CombineNowFlipsFacesMirroredByAParent()
+	{
+		using (TestEnv env = new TestEnv())
+		{
+			GameObject parent = new GameObject("Stand");
+			GameObject mirror = new GameObject("Mirror");
+			mirror.transform.SetParent(parent.transform, false);
+			mirror.transform.localScale = new Vector3(-1f, 1f, 1f);
+			Child(mirror, "Q", Quad("q", true), NamedMaterial("A"), NamedMaterial("B"));
+
+			parent.AddComponent<MeshCombiner>().CombineSelf();
+
+			Mesh combined = parent.GetComponent<MeshFilter>().sharedMesh;
+			Assert.Equal(new int[] { 0, 2, 1 }, combined.GetTriangles(0));
+			Assert.Equal(new int[] { 0, 3, 2 }, combined.GetTriangles(1));
+		}
+	}
+
+	// Combined objects destroyed afterwards: a seat's back, a child of the seat, is combined
+	// too before both go.
+	[Fact]
+	public void CombineNowDestroysCombinedChildrenWithTheirDescendants()
+	{
+		using (TestEnv env = new TestEnv())
+		{
+			Material a = NamedMaterial("A");
+			GameObject parent = new GameObject("Row");
+			GameObject seat = Child(parent, "Seat", Quad("seat"), a);
+			Child(seat, "Back", Quad("back"), a).transform.localPosition = new Vector3(0f, 0f, 1f);
+			MeshCombiner combiner = parent.AddComponent<MeshCombiner>();
+			combiner.destroyAfterOptimized = true;
+
+			combiner.CombineSelf();
+
+			Assert.Equal(8, parent.GetComponent<MeshFilter>().sharedMesh.vertexCount);
+			Assert.Equal(0, parent.transform.childCount);
+		}
+	}
+
 	// "Combine Now on Children": each child group is combined on its own, and the combiner turns
 	// itself off.
 	[Fact]
@@ -212,7 +253,8 @@ public class GraphicsTests
 	}
 
 	// A seat swaying from the moment it is enabled: after a quarter period, sin = 1, so the full
-	// 30 degrees about X is put before the rotation the seat had at Start (90 degrees about Y).
+	// 30 degrees about X turns the seat about its own X axis, after the rotation it had at Start
+	// (90 degrees about Y).
 	[Fact]
 	public void SeatSwayRotatesFromItsStartRotation()
 	{
@@ -228,8 +270,8 @@ public class GraphicsTests
 			GameUtils.TotalSeconds = 100.0 + Math.PI / 2.0;
 			EngineLoop.RunFrame();
 
-			// (sin 15, 0, 0, cos 15) * (0, sin 45, 0, cos 45)
-			AssertQuaternion(0.18301f, 0.68301f, 0.18301f, 0.68301f, seat.transform.localRotation);
+			// (0, sin 45, 0, cos 45) * (sin 15, 0, 0, cos 15)
+			AssertQuaternion(0.18301f, 0.68301f, -0.18301f, 0.68301f, seat.transform.localRotation);
 		}
 	}
 
@@ -289,6 +331,34 @@ public class GraphicsTests
 			highlight.DisableHighlight();
 			Assert.Equal(1f, renderer.sharedMaterials[0].color.r, 5);
 			Assert.False(highlight.enabled);
+		}
+	}
+
+	// Captured again while highlighted, as after a change of renderers: the originals are put
+	// back first and the old copies freed, so turning it off shows the colour untinted.
+	[Fact]
+	public void HoverHighlightCapturesAgainFromTheOriginals()
+	{
+		using (TestEnv env = new TestEnv())
+		{
+			Material paint = NamedMaterial("Paint");
+			paint.color = Color.white;
+			GameObject board = new GameObject("Board");
+			Renderer renderer = board.AddComponent<MeshRenderer>();
+			renderer.sharedMaterials = new Material[] { paint };
+			HoverHighlight highlight = board.AddComponent<HoverHighlight>();
+			EngineLoop.FixedFrameTime = (float)(Math.PI / 10.0);
+			highlight.EnableHighlight();
+			EngineLoop.RunFrame();
+			EngineLoop.RunFrame();
+			Material copy = renderer.sharedMaterials[0];
+			Assert.Equal(0.75f, copy.color.r, 3);
+
+			highlight.Capture();
+			highlight.DisableHighlight();
+
+			Assert.Equal(1f, renderer.sharedMaterials[0].color.r, 5);
+			Assert.False(copy);
 		}
 	}
 
