@@ -1749,8 +1749,8 @@ public class NetworkHost : NetworkSession {
             if (callback != null) {
                 callback(NetworkHost.PeerCount - NetworkHost.SelfEntryCount);
             }
-            NetworkHost.ServerListCoroutine = null;
         }
+        NetworkHost.ServerListCoroutine = null;
     }
 
     public static void StopServerList() {
@@ -1917,7 +1917,7 @@ public class NetworkHost : NetworkSession {
             if (GameUtils.CharAt(address, 0) == ':') {
                 address = "0" + address;
             }
-            NetworkHost.UseIPv6 = (NetworkHost.DefaultPort >= 0 || GameUtils.CountChar(address, ':', 0, -1) == 1 || address.Contains("]:"));
+            NetworkHost.UseIPv6 = (port >= 0 || GameUtils.CountChar(address, ':', 0, -1) == 1 || address.Contains("]:"));
             NetworkHost.BindHostPort();
         }
         WriterExtensions.Start(NetworkHost.OutgoingMessage, NetworkBase.SendOption.Default);
