@@ -91,7 +91,7 @@ public class ListNode
         {
         }
         node.ClearForward();
-        Next = null;
+        node.Next = null;
     }
 
     public ListNode FindLast()

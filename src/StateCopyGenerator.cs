@@ -159,7 +159,7 @@ public static class StateCopyGenerator {
 						continue;
 					}
 
-					if (fieldItem.Name != "String") {
+					if (fieldItem.Name != "String" && !IsCopyableType(item)) {
 						builder += string.Format(
 								"\t\tfor (int j = 0; j < Dst.{0}.Length; " +
 								"++j)\n\t\t{{\n" +
@@ -182,7 +182,7 @@ public static class StateCopyGenerator {
 					}
 					fieldType = item;
 				} else {
-					if (memberName != "String") {
+					if (memberName != "String" && !IsCopyableType(fieldItem)) {
 						builder += string.Format(
 								"\t\tArray.Copy(Src.{0}, " +
 								"Dst.{0}, Dst.{0}.Length);\n",
@@ -287,11 +287,11 @@ public static class StateCopyGenerator {
 
 						bool isArrayLast = IsCopyableType(item);
 						if (fieldItem.Name != "String") {
-							for (int j = 0; j < objArray.Length; ++j) {
+							for (int j = 0; objArray != null && j < objArray.Length; ++j) {
 								System.Array myArray =
 										objArray.GetValue(j) as System.Array;
 
-								for (int i = 0; i < myArray.Length; ++i) {
+								for (int i = 0; myArray != null && i < myArray.Length; ++i) {
 									if (isArrayLast) {
 										CollectFieldValues(myArray.GetValue(i), list,
 												ref index, isSave, path, j);
@@ -306,7 +306,7 @@ public static class StateCopyGenerator {
 						if (fieldName != "String") {
 							bool isArrayLast =
 									IsCopyableType(fieldType);
-							for (int i = 0; i < objArray.Length; ++i) {
+							for (int i = 0; objArray != null && i < objArray.Length; ++i) {
 								if (isArrayLast) {
 									CollectFieldValues(objArray.GetValue(i), list,
 											ref index, isSave, path, i);
