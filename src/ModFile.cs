@@ -652,7 +652,8 @@ public class ModFile
 	}
 	~ModFile()
 	{
-		Close();
+		// A flush that fails here (its stream already finalized, a full disk) would end the process.
+		try { Close(); } catch { }
     }
     /// <summary>
     /// The writer is flushed before its stream closes, so buffered data reaches the file. The

@@ -16,7 +16,8 @@ public class TextFileStream : ModFile
 	}
 	~TextFileStream()
 	{
-		Close();
+		// A flush that fails here (its stream already finalized, a full disk) would end the process.
+		try { Close(); } catch { }
 	}
 
 	/// <summary>
