@@ -909,6 +909,8 @@ public class NetworkSession : NetworkBase, LiteNetLib.INetEventListener, LiteNet
                 if (!HandleUnconnected(ptr))
                     ptr.Free();
             }
+            else
+                reader.Recycle();
         }
     }
     public void OnNetworkReceive(NetPeer peer, NetPacketReader reader, byte channelNumber, DeliveryMethod deliveryMethod)
@@ -925,6 +927,8 @@ public class NetworkSession : NetworkBase, LiteNetLib.INetEventListener, LiteNet
                 if (!HandlePacket(ptr))
                     ptr.Free();
             }
+            else
+                reader.Recycle();
         }
     }
     public void OnMessageDelivered(NetPeer peer, object userData)
