@@ -165,9 +165,9 @@ public class LocalizedText : ListNode
             string str_a1 = Texts[i];
             int codeStart = str_a1.IndexOf("[>");
 
-            // A slot with no reference ends the scan, so later slots are not resolved either.
+            // A slot with no reference is kept as it is, and the next slot is still resolved.
             if (codeStart < 0)
-                break;
+                continue;
 
             string str = string.Empty;
             int txtIdx = 0;

@@ -1410,7 +1410,8 @@ public class GuiManager : MonoBehaviour
 	{
 		GUIStyle textStyle = MeasureText(lText, lX, lY, lBindH, lBindV, lBox, lMargin);
 		lMaxWidth = ScaleXIfScaled(lMaxWidth);
-		if (m_TextZone.width > lMaxWidth)
+		bool squeezed = m_TextZone.width > lMaxWidth;
+		if (squeezed)
 		{
 			m_TextMatBak = GUI.matrix;
 			GUIUtility.ScaleAroundPivot(new Vector2(lMaxWidth / m_TextZone.width, 1f), new Vector2(ProjectX(lX), ProjectY(lY)));
@@ -1437,7 +1438,7 @@ public class GuiManager : MonoBehaviour
 			DrawTextShadow(lText, textStyle);
 		}
 		GUI.Label(m_TextZone, lText, textStyle);
-		if (m_TextZone.width > lMaxWidth)
+		if (squeezed)
 		{
 			GUI.matrix = m_TextMatBak;
 		}

@@ -1,7 +1,10 @@
+using System.Reflection;
+using UnityEngine;
 using Xunit;
 
-// Text wrapping as the menus' help texts use it: breaks at the last space before the column,
-// cuts a word with no space with a hyphen, keeps a space before punctuation and skips markup.
+// Text wrapping as the menus' help texts use it (breaks at the last space before the column,
+// cuts a word with no space with a hyphen, keeps a space before punctuation and skips markup),
+// the texts of the language files, and text drawn by the GUI helpers.
 public class TextTests
 {
 	[Fact]
@@ -15,5 +18,55 @@ public class TextTests
 		CStringBuilder builder = new CStringBuilder(16);
 		Assert.Null("one two three".WrapText(8, builder));
 		Assert.Equal("one two\nthree", builder.ToString());
+	}
+
+	// A reference in the alternative slot only ("[:a|b]" gives slot 0 "a", slot 1 "b") is
+	// resolved too.
+	[Fact]
+	public void ReferenceInTheAlternativeSlotOnlyIsResolved()
+	{
+		using (TestEnv env = new TestEnv())
+		{
+			env.Write("Text/lang_English.Txt", "Opt_Back Back\nAlt_Back [:Go|[>Opt_Back]]\n");
+			try
+			{
+				ForgetTexts();
+				MenuManager.SetLanguage("English", 0, "Text");
+				Assert.Equal("Back", MenuManager.GetLocalizedText("Alt_Back", false, true));
+			}
+			finally
+			{
+				ForgetTexts();
+			}
+		}
+	}
+
+	// The texts are read once per process: the next start reads its own.
+	static void ForgetTexts()
+	{
+		Language.Codes = null;
+		typeof(Language).GetField("CodeIndex", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
+	}
+
+	// Boxed text wider than its maximum width by less than the two margins is squeezed while it
+	// is drawn, and the GUI matrix is as before once it is drawn.
+	[Fact]
+	public void SqueezedBoxedTextRestoresTheGuiMatrix()
+	{
+		using (TestEnv env = new TestEnv())
+		{
+			GameStart.CopyRepoData(env);
+			GameStart.Run();
+			try
+			{
+				float width = GuiManager.Text("Continue", 640f, 360f, lBox: true).width;
+				GuiManager.Text("Continue", 640f, 360f, lBox: true, lMaxWidth: width + 5f);
+				Assert.Equal(Matrix4x4.identity, GUI.matrix);
+			}
+			finally
+			{
+				GameStart.Stop();
+			}
+		}
 	}
 }
