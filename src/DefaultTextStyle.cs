@@ -544,11 +544,12 @@ public class Language
         }
         else if (GameSystem.m_pDevMode.GetBool())
         {
-            for (int code = 0; code < Codes.Length; ++code)
+            // Codes[0] is the "Unknown Code!" placeholder, which no file holds.
+            for (int code = 1; code < Codes.Length; ++code)
             {
-                // This compares array references, so it only reports codes whose Texts are still
-                // the same array as DefaultTexts.
-                if (Codes[code].Texts == Codes[code].DefaultTexts)
+                // Reset copied the English strings themselves, so a code that this file did not
+                // set still holds the same string as DefaultTexts.
+                if (ReferenceEquals(Codes[code].Texts[0], Codes[code].DefaultTexts[0]))
                     UnityEngine.Debug.Log("Info: TextCode '" + Codes[code].Code +
                                             "' is only in EnglishText\n");
             }
@@ -556,7 +557,7 @@ public class Language
             {
                 for (LocalizedText n = ModCodes.Head as LocalizedText; n != null; n = n.Next as LocalizedText)
                 {
-                    if (n.Texts == n.DefaultTexts)
+                    if (ReferenceEquals(n.Texts[0], n.DefaultTexts[0]))
                         UnityEngine.Debug.Log("Info: Modded TextCode '" + n.Code +
                                               "' is only in EnglishText\n");
                 }

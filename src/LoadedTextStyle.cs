@@ -71,7 +71,7 @@ public class BigFontStyle : DefaultTextStyle
             try
             {
                 // An unknown style name falls back to the default "BigFont" style after a warning.
-                GuiStyle = GuiManager.m_GuiSkin.GetStyle(pStyle);
+                GuiStyle = GuiManager.m_GuiSkin.FindStyle(pStyle) ?? throw new ArgumentException(pStyle);
             }
             catch
             {

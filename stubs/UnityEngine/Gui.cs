@@ -281,8 +281,8 @@ namespace UnityEngine
 		// The skin's own named styles (the host fills them as the scene's skin would hold them).
 		public GUIStyle[] customStyles = new GUIStyle[0];
 
-		// By name, case-insensitive; an unknown name gives GUIStyle.none with a warning, as Unity does.
-		public GUIStyle GetStyle(string styleName)
+		// By name, case-insensitive; an unknown name gives null, as Unity does.
+		public GUIStyle FindStyle(string styleName)
 		{
 			foreach (GUIStyle s in new[] { box, button, label, textField, textArea, toggle })
 				if (s != null && string.Equals(s.name, styleName, StringComparison.OrdinalIgnoreCase))
@@ -290,6 +290,15 @@ namespace UnityEngine
 			foreach (GUIStyle s in customStyles)
 				if (s != null && string.Equals(s.name, styleName, StringComparison.OrdinalIgnoreCase))
 					return s;
+			return null;
+		}
+
+		// As FindStyle, but an unknown name gives GUIStyle.none with a warning, as Unity does.
+		public GUIStyle GetStyle(string styleName)
+		{
+			GUIStyle style = FindStyle(styleName);
+			if (style != null)
+				return style;
 			Debug.LogWarning("Unable to find style '" + styleName + "' in skin '" + name + "' " + (Event.current != null ? Event.current.type.ToString() : "<called outside OnGUI>"));
 			return GUIStyle.none;
 		}
