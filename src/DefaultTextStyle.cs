@@ -203,8 +203,9 @@ public class LocalizedText : ListNode
             int first = i;
             if (TextCode != null)
             {
-                // Make sure the next Alternative(s) is also referenced from it
-                while (i < (LanguageCount - 1) && ReferenceEquals(TextCode.Texts[i], TextCode.Texts[i + 1]))
+                // Make sure the next Alternative(s) is also referenced from it, when it holds the
+                // same text as this slot
+                while (i < (LanguageCount - 1) && ReferenceEquals(str_a1, Texts[i + 1]) && ReferenceEquals(TextCode.Texts[i], TextCode.Texts[i + 1]))
                 {
                     ++i; // Skip next Alternative
                     Texts[i] = str;

@@ -25,14 +25,28 @@ public class TextTests
 	[Fact]
 	public void ReferenceInTheAlternativeSlotOnlyIsResolved()
 	{
+		Assert.Equal("Back", AlternativeText("Alt_Back [:Go|[>Opt_Back]]"));
+	}
+
+	// A text with a per-slot option and a reference keeps its own option in each slot.
+	[Fact]
+	public void ReferenceKeepsTheAlternativeSlotsOwnOption()
+	{
+		Assert.Equal("Press the A button for Back", AlternativeText("Alt_Back Press [:A|the A button] for [>Opt_Back]"));
+	}
+
+	// The alternative slot of Alt_Back, its line read with Opt_Back's. The texts are read once
+	// per process: they are read again here, and the next start reads its own.
+	static string AlternativeText(string line)
+	{
 		using (TestEnv env = new TestEnv())
 		{
-			env.Write("Text/lang_English.Txt", "Opt_Back Back\nAlt_Back [:Go|[>Opt_Back]]\n");
+			env.Write("Text/lang_English.Txt", "Opt_Back Back\n" + line + "\n");
 			try
 			{
 				ForgetTexts();
 				MenuManager.SetLanguage("English", 0, "Text");
-				Assert.Equal("Back", MenuManager.GetLocalizedText("Alt_Back", false, true));
+				return MenuManager.GetLocalizedText("Alt_Back", false, true);
 			}
 			finally
 			{
@@ -41,7 +55,6 @@ public class TextTests
 		}
 	}
 
-	// The texts are read once per process: the next start reads its own.
 	static void ForgetTexts()
 	{
 		Language.Codes = null;
