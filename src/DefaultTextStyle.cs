@@ -165,9 +165,9 @@ public class LocalizedText : ListNode
             string str_a1 = Texts[i];
             int codeStart = str_a1.IndexOf("[>");
 
-            // A slot with no reference ends the scan, so later slots are not resolved either.
+            // A slot with no reference is kept as it is, and the next slot is still resolved.
             if (codeStart < 0)
-                break;
+                continue;
 
             string str = string.Empty;
             int txtIdx = 0;
@@ -203,8 +203,9 @@ public class LocalizedText : ListNode
             int first = i;
             if (TextCode != null)
             {
-                // Make sure the next Alternative(s) is also referenced from it
-                while (i < (LanguageCount - 1) && ReferenceEquals(TextCode.Texts[i], TextCode.Texts[i + 1]))
+                // Make sure the next Alternative(s) is also referenced from it, when it holds the
+                // same text as this slot
+                while (i < (LanguageCount - 1) && ReferenceEquals(str_a1, Texts[i + 1]) && ReferenceEquals(TextCode.Texts[i], TextCode.Texts[i + 1]))
                 {
                     ++i; // Skip next Alternative
                     Texts[i] = str;
@@ -544,11 +545,12 @@ public class Language
         }
         else if (GameSystem.m_pDevMode.GetBool())
         {
-            for (int code = 0; code < Codes.Length; ++code)
+            // Codes[0] is the "Unknown Code!" placeholder, which no file holds.
+            for (int code = 1; code < Codes.Length; ++code)
             {
-                // This compares array references, so it only reports codes whose Texts are still
-                // the same array as DefaultTexts.
-                if (Codes[code].Texts == Codes[code].DefaultTexts)
+                // Reset copied the English strings themselves, so a code that this file did not
+                // set still holds the same string as DefaultTexts.
+                if (ReferenceEquals(Codes[code].Texts[0], Codes[code].DefaultTexts[0]))
                     UnityEngine.Debug.Log("Info: TextCode '" + Codes[code].Code +
                                             "' is only in EnglishText\n");
             }
@@ -556,7 +558,7 @@ public class Language
             {
                 for (LocalizedText n = ModCodes.Head as LocalizedText; n != null; n = n.Next as LocalizedText)
                 {
-                    if (n.Texts == n.DefaultTexts)
+                    if (ReferenceEquals(n.Texts[0], n.DefaultTexts[0]))
                         UnityEngine.Debug.Log("Info: Modded TextCode '" + n.Code +
                                               "' is only in EnglishText\n");
                 }
