@@ -53,7 +53,7 @@ public class FormulaEvaluator {
    public static double Evaluate(string a, Dictionary<string, double> b, IniFile c = null) {
       Variables = b;
       IniSettings = c ?? GameUtils.IniConfig;
-      return EvaluateExpression(a);
+      return EvaluateExpression(a, c);
    }
 
    /// <summary>
@@ -122,8 +122,22 @@ public class FormulaEvaluator {
                   string innerString = a.Substring(start, ind - 1 - start);
                   if (funcName.Length > 0) {
                      if (buildingTree) {
-                        // Arguments are split on every ',' in the group's text.
-                        string[] funcParameters = innerString.Split(new char[] { ',' });
+                        // Arguments are split on each ',' of the group's text outside nested
+                        // parentheses, so an argument may itself be a call with several arguments.
+                        List<string> argList = new List<string>();
+                        int argStart = 0, argDepth = 0;
+                        for (int k = 0; k < innerString.Length; k++) {
+                           if (innerString[k] == '(') {
+                              argDepth++;
+                           } else if (innerString[k] == ')') {
+                              argDepth--;
+                           } else if (innerString[k] == ',' && argDepth == 0) {
+                              argList.Add(innerString.Substring(argStart, k - argStart));
+                              argStart = k + 1;
+                           }
+                        }
+                        argList.Add(innerString.Substring(argStart));
+                        string[] funcParameters = argList.ToArray();
                         FunctionNode funcToAdd = null;
                         switch (funcName.ToLowerInvariant()) {
                            case "min":
@@ -198,7 +212,7 @@ public class FormulaEvaluator {
             } while (ind < a.Length);
             
             // A '(' with no matching ')' treats the rest of the text as one group.
-            if (!closed && ind - 1 - start > 0) b.Append(ParseParentheses(a.Substring(start, ind - 1 - start)));
+            if (!closed && ind - start > 0) b.Append(ParseParentheses(a.Substring(start, ind - start)));
             indStart = a.IndexOf('(', ind);
          } while (indStart >= 0);
          if (a.Length - ind > 0) b.Append(a.Substring(ind, a.Length - ind));
@@ -239,6 +253,12 @@ public class FormulaEvaluator {
          // "-3".
          if (b == 11 && i > 0) {
             string testCheck = c[i - 1].Trim();
+            // A negative group result spliced after "-" gives "5--3", whose empty middle piece
+            // is the sign of the piece after it, so it is joined to that piece as "-3".
+            if (testCheck.Length == 0 && i > 1) {
+               i--;
+               c[i] = c[i] + "-" + c[i + 1];
+            }
             for (int j = b + 1; j < operators.Length; j++) {
                if (GameUtils.EndsWithAt(testCheck, operators[j])) {
                   i--;
@@ -342,14 +362,14 @@ public class FormulaEvaluator {
    }
 
    /// <summary>
-   /// Text starting with a non-digit is looked up in Variables when they are set. A missing name
-   /// gives 0, and the warning is left out for names with the "TV_" prefix. Otherwise "0x" text is
-   /// read as unsigned hex and anything else as a double. A failed parse gives 0.
+   /// Text starting with neither a digit nor '-' is looked up in Variables when they are set. A
+   /// missing name gives 0, and the warning is left out for names with the "TV_" prefix. Otherwise
+   /// "0x" text is read as unsigned hex and anything else as a double. A failed parse gives 0.
    /// </summary>
    public static double ParseValue(string a) {
       // Callers pass only non-empty, trimmed text.
       char chr = a[0];
-      if ((chr < '0' || chr > '9') && Variables != null) {
+      if ((chr < '0' || chr > '9') && chr != '-' && Variables != null) {
          double d;
          if (!Variables.TryGetValue(a, out d)) {
             if (!GameUtils.StartsWithAt(a, "TV_", 0)) Debug.LogWarning("Eval: Couldn't find '" + a + "' in dictionary (from '" + currentExpression + "')");
@@ -712,6 +732,11 @@ public class FormulaEvaluator {
       /// Text counts as 0 in numeric use.
       /// </summary>
       public override double Value() => 0.0;
+
+      /// <summary>
+      /// Not a number, so a node over text is not folded into a constant.
+      /// </summary>
+      public override ResultType GetResultType() => ResultType.None;
 
       public override void Invert() {
          Debug.LogError("Can't Invert this value");

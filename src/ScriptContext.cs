@@ -243,6 +243,7 @@ public class ScriptContext : ListNode
         {
             EnsureWritable();
             CAssert.Check(Entry != MenuItem.DefaultEntry, "");
+            ResolveVariables();
             Entry.SetValue(pValue);
             // The entry is set and then the menu manager is told, so both the stored and the shown
             // value change.
