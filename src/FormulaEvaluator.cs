@@ -96,7 +96,8 @@ public class FormulaEvaluator {
             int start = indStart + 1;
             int depth = 0;
             bool closed = false;
-            do {
+            // A '(' that ends the text leaves nothing to read.
+            while (ind < a.Length) {
                char chr = a[ind++];
                if (chr == '(') {
                   // Tracks nesting, so only the ')' that matches the opening '(' closes the group.
@@ -209,7 +210,7 @@ public class FormulaEvaluator {
                   closed = true;
                   break;
                }
-            } while (ind < a.Length);
+            }
             
             // A '(' with no matching ')' treats the rest of the text as one group.
             if (!closed && ind - start > 0) b.Append(ParseParentheses(a.Substring(start, ind - start)));

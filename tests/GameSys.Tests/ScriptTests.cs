@@ -80,7 +80,7 @@ public class ScriptTests
 		}
 	}
 
-	// Evaluate reads the settings file given, and a variable times a negative group.
+	// Evaluate reads the settings file given, a variable times a negative group; a '(' at the end.
 	[Fact]
 	public void EvaluateUsesGivenSettingsAndNegativeOperands()
 	{
@@ -91,6 +91,7 @@ public class ScriptTests
 			{
 				Assert.Equal(5.0, FormulaEvaluator.Evaluate("{Game.Lives}+1", null, ini));
 				Assert.Equal(-6.0, FormulaEvaluator.Evaluate("x*(0-3)", new Dictionary<string, double> { { "x", 2.0 } }));
+				Assert.Equal(0.0, FormulaEvaluator.EvaluateExpression("2*("));
 			}
 			finally
 			{
