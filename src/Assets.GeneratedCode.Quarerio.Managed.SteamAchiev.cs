@@ -403,7 +403,7 @@ public static class SteamAchievementManager
                 m_bStatsValid = true;
 
                 // load achievements
-                foreach (AchievementEntry ach in m_Achievement)
+                foreach (AchievementEntry ach in m_Achievement ?? new AchievementEntry[0])
                 {
                     if (SteamUserStats.GetAchievement(ach.ApiName.ToString(), out ach.Unlocked))
                     {
@@ -417,7 +417,7 @@ public static class SteamAchievementManager
                 }
 
                 //load stats
-                for (int iStat = 0; iStat < m_Stat.Length; ++iStat)
+                for (int iStat = 0; m_Stat != null && iStat < m_Stat.Length; ++iStat)
                 {
                     StatEntry stat = m_Stat[iStat];
                     switch (stat.Kind)

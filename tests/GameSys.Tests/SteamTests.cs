@@ -1,3 +1,4 @@
+using System.Reflection;
 using Steamworks;
 using UnityEngine;
 using Xunit;
@@ -39,6 +40,25 @@ public class SteamTests
 			Assert.True(SteamUserStats.GetStat("Kills", out kills));
 			Assert.Equal(12, kills);
 			Assert.Equal(12, SteamAchievementManager.GetIntStat(EAchievementStat.Stat00));
+			UnityEngine.Object.DestroyImmediate(go);
+		}
+	}
+
+	// With no achievement names the stats still load, and an old StatsVersion is repaired.
+	[Fact]
+	public void StatsWithoutAchievementsLoadAndRepairVersion()
+	{
+		using (TestEnv env = new TestEnv())
+		{
+			GameObject go = StartSteam();
+			// As in a fresh process: no achievements left by an earlier Initialize.
+			typeof(SteamAchievementManager).GetField("m_Achievement", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
+			int repairedFrom = -1;
+			SteamAchievementManager.Initialize(2, null, new[] { "StatsVersion" }, new[] { SteamAchievementManager.StatType.Integer }, version => repairedFrom = version);
+			EngineLoop.RunFrame();
+
+			Assert.Equal(0, repairedFrom);
+			Assert.Equal(2, SteamAchievementManager.GetIntStat(EAchievementStat.Stat00));
 			UnityEngine.Object.DestroyImmediate(go);
 		}
 	}
