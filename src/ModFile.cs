@@ -1009,9 +1009,8 @@ public class ModFile
         bool foundMultiFiles = false;
         // Relative names are needed so that the same file in different folders compares equal.
         bool removeBaseDir = AddBarOnFolder;
-        if (AddBarOnFolder==true)
+        if (AddBarOnFolder==true && ModPaths != null)
         {
-            // ModPaths must be non-null on this path.
             WorkshopItem2 bp = ModPaths.Head as WorkshopItem2;
             while (bp != null)
             {
@@ -1081,7 +1080,7 @@ public class ModFile
             }
             totalCountWithoutDups += basePathEntryUsed.Length;
         }
-        if (AddBarOnFolder)
+        if (AddBarOnFolder && ModPaths != null)
         {
             WorkshopItem2 bp = ModPaths.Head as WorkshopItem2;
             while (bp != null)
@@ -1108,7 +1107,7 @@ public class ModFile
         {
             addCount = appendUnusedEntries(outFiles, addCount, thisDirFiles, thisDirFilesAdded);
         }
-        if (AddBarOnFolder)
+        if (AddBarOnFolder && ModPaths != null)
         {
             WorkshopItem2 bp = ModPaths.Head as WorkshopItem2;
             while (bp != null)
@@ -1124,7 +1123,7 @@ public class ModFile
         CAssert.Check(addCount == outFiles.Length, "");
 
         // reset to null the Mods dir list
-        if (AddBarOnFolder)
+        if (AddBarOnFolder && ModPaths != null)
         {
             // These per-call scratch arrays are cleared so the next search starts clean.
             WorkshopItem2 bp = ModPaths.Head as WorkshopItem2;

@@ -94,6 +94,18 @@ public class ModTests
 		}
 	}
 
+	// "-ModsIni #None#" skips the mod setup and leaves ModPaths unset, as in a fresh test: a search
+	// over the folder and the mods then lists the folder alone.
+	[Fact]
+	public void SearchWithModsSkippedListsFolder()
+	{
+		using (TestEnv env = new TestEnv())
+		{
+			env.Write("Profiles/Court.ini", "", true);
+			Assert.Equal(new[] { "Court.ini" }, ModFile.FindFilesMulti("Profiles", "*.ini", true, false, null, ModFile.MultiFindMode2.Default, false, false));
+		}
+	}
+
 	[Fact]
 	public void ModMenuInitFunctionRunsAtMenuStart()
 	{
