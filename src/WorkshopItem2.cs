@@ -177,6 +177,10 @@ public class WorkshopItem2 : ListNode
 					}
 					if (pattern[patternPos] == '?')
 					{
+						if (namePos >= name.Length)
+						{
+							return false;
+						}
 						namePos++;
 						patternPos++;
 					}
@@ -217,6 +221,10 @@ public class WorkshopItem2 : ListNode
 					{
 						namePos += segmentEnd - patternPos;
 						patternPos = segmentEnd;
+					}
+					else
+					{
+						return false;
 					}
 				}
 				if (patternPos >= pattern.Length && namePos >= name.Length)

@@ -106,6 +106,18 @@ public class ModTests
 		}
 	}
 
+	// A bundle's asset names (lower case, as the engine gives them) filtered by a '?' pattern.
+	[Fact]
+	public void BundleAssetsMatchSingleCharWildcard()
+	{
+		using (TestEnv env = new TestEnv())
+		{
+			WorkshopItem2.AssetBundleEntry bundle = new WorkshopItem2.AssetBundleEntry("Anims", false);
+			bundle.AssetNames = new[] { "anims/walk", "anims/walk1", "anims/walk12" };
+			Assert.Equal(new[] { "walk1" }, ModFile.FindFilesInBundle(bundle, "Anims", "walk?"));
+		}
+	}
+
 	[Fact]
 	public void ModMenuInitFunctionRunsAtMenuStart()
 	{
