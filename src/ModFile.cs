@@ -1265,6 +1265,7 @@ public class ModFile
 		inFile = ResolvePath(inFile, AddBarOnFolder);
 		ModFile bak = ModFile.CreateWriteFile(inFile+".gz");
 		ModFile.CompressStreamToFile(inFile,bak,false);
+		bak.Close();
 	}
 
 	public static byte[] CompressToBytes(string inFile, bool AddBarOnFolder = true, int initialSize = 1024) {
@@ -1287,13 +1288,13 @@ public class ModFile
         long inputLength = compressedFile.Length;
 		long outputLength = 0;
 
-		// Disposing the GZipStream also closes bak's stream. MemoryStream.ToArray still works
-		// after that.
-		using (GZipStream zipStream = new GZipStream(bak.BaseStream, CompressionMode.Compress))
+		// bak's stream stays open, so its length is read once the GZipStream has written its
+		// end; the caller closes bak.
+		using (GZipStream zipStream = new GZipStream(bak.BaseStream, CompressionMode.Compress, true))
 		{
 			StreamExtensions.CopyStreamTo(compressedFile, zipStream, -1);
-			outputLength = bak.GetLength();
 		}
+		outputLength = bak.GetLength();
 		compressedFile.Close();
         
 		// Sizes are rounded to the nearest KB. For example, 1535 bytes shows as 1 and 1536 as 2.
