@@ -112,7 +112,7 @@ public class ModFile
             if ((modNames != null && modNames.Length > 0) || workshopItemCount > 0)
             {
                 int localCount = modNames != null ? modNames.Length : 0;
-                // Sized for all workshop items, but only the Pending ones are filled in below.
+                // workshopItemCount counts the Pending workshop items, the ones filled in below.
                 ModFolders = new WorkshopItem2[workshopItemCount + localCount];
 
                 // add the mods from the BasePath
