@@ -112,7 +112,7 @@ public class ModFile
             if ((modNames != null && modNames.Length > 0) || workshopItemCount > 0)
             {
                 int localCount = modNames != null ? modNames.Length : 0;
-                // Sized for all workshop items, but only the Pending ones are filled in below.
+                // workshopItemCount counts the Pending workshop items, the ones filled in below.
                 ModFolders = new WorkshopItem2[workshopItemCount + localCount];
 
                 // add the mods from the BasePath
@@ -1010,9 +1010,8 @@ public class ModFile
         bool foundMultiFiles = false;
         // Relative names are needed so that the same file in different folders compares equal.
         bool removeBaseDir = AddBarOnFolder;
-        if (AddBarOnFolder==true)
+        if (AddBarOnFolder==true && ModPaths != null)
         {
-            // ModPaths must be non-null on this path.
             WorkshopItem2 bp = ModPaths.Head as WorkshopItem2;
             while (bp != null)
             {
@@ -1082,7 +1081,7 @@ public class ModFile
             }
             totalCountWithoutDups += basePathEntryUsed.Length;
         }
-        if (AddBarOnFolder)
+        if (AddBarOnFolder && ModPaths != null)
         {
             WorkshopItem2 bp = ModPaths.Head as WorkshopItem2;
             while (bp != null)
@@ -1109,7 +1108,7 @@ public class ModFile
         {
             addCount = appendUnusedEntries(outFiles, addCount, thisDirFiles, thisDirFilesAdded);
         }
-        if (AddBarOnFolder)
+        if (AddBarOnFolder && ModPaths != null)
         {
             WorkshopItem2 bp = ModPaths.Head as WorkshopItem2;
             while (bp != null)
@@ -1125,7 +1124,7 @@ public class ModFile
         CAssert.Check(addCount == outFiles.Length, "");
 
         // reset to null the Mods dir list
-        if (AddBarOnFolder)
+        if (AddBarOnFolder && ModPaths != null)
         {
             // These per-call scratch arrays are cleared so the next search starts clean.
             WorkshopItem2 bp = ModPaths.Head as WorkshopItem2;
@@ -1267,6 +1266,7 @@ public class ModFile
 		inFile = ResolvePath(inFile, AddBarOnFolder);
 		ModFile bak = ModFile.CreateWriteFile(inFile+".gz");
 		ModFile.CompressStreamToFile(inFile,bak,false);
+		bak.Close();
 	}
 
 	public static byte[] CompressToBytes(string inFile, bool AddBarOnFolder = true, int initialSize = 1024) {
@@ -1289,13 +1289,13 @@ public class ModFile
         long inputLength = compressedFile.Length;
 		long outputLength = 0;
 
-		// Disposing the GZipStream also closes bak's stream. MemoryStream.ToArray still works
-		// after that.
-		using (GZipStream zipStream = new GZipStream(bak.BaseStream, CompressionMode.Compress))
+		// bak's stream stays open, so its length is read once the GZipStream has written its
+		// end; the caller closes bak.
+		using (GZipStream zipStream = new GZipStream(bak.BaseStream, CompressionMode.Compress, true))
 		{
 			StreamExtensions.CopyStreamTo(compressedFile, zipStream, -1);
-			outputLength = bak.GetLength();
 		}
+		outputLength = bak.GetLength();
 		compressedFile.Close();
         
 		// Sizes are rounded to the nearest KB. For example, 1535 bytes shows as 1 and 1536 as 2.

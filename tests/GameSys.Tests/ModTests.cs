@@ -94,6 +94,30 @@ public class ModTests
 		}
 	}
 
+	// "-ModsIni #None#" skips the mod setup and leaves ModPaths unset, as in a fresh test: a search
+	// over the folder and the mods then lists the folder alone.
+	[Fact]
+	public void SearchWithModsSkippedListsFolder()
+	{
+		using (TestEnv env = new TestEnv())
+		{
+			env.Write("Profiles/Court.ini", "", true);
+			Assert.Equal(new[] { "Court.ini" }, ModFile.FindFilesMulti("Profiles", "*.ini", true, false, null, ModFile.MultiFindMode2.Default, false, false));
+		}
+	}
+
+	// A bundle's asset names (lower case, as the engine gives them) filtered by a '?' pattern.
+	[Fact]
+	public void BundleAssetsMatchSingleCharWildcard()
+	{
+		using (TestEnv env = new TestEnv())
+		{
+			WorkshopItem2.AssetBundleEntry bundle = new WorkshopItem2.AssetBundleEntry("Anims", false);
+			bundle.AssetNames = new[] { "anims/walk", "anims/walk1", "anims/walk12" };
+			Assert.Equal(new[] { "walk1" }, ModFile.FindFilesInBundle(bundle, "Anims", "walk?"));
+		}
+	}
+
 	[Fact]
 	public void ModMenuInitFunctionRunsAtMenuStart()
 	{
