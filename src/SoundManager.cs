@@ -92,12 +92,12 @@ public static class SoundManager
         public IEnumerator PlayDeferred(bool immediate)
         {
             // The loop waits at least one frame. It keeps waiting until the download finishes and
-            // the clip reaches either Loaded or Failed.
+            // the clip, unless it was taken away meanwhile, reaches either Loaded or Failed.
             do
             {
                 yield return null;
             }
-            while ((PendingWww != null && !PendingWww.isDone) || (Source.clip.loadState != AudioDataLoadState.Loaded && Source.clip.loadState != AudioDataLoadState.Failed));
+            while ((PendingWww != null && !PendingWww.isDone) || (Source.clip != null && Source.clip.loadState != AudioDataLoadState.Loaded && Source.clip.loadState != AudioDataLoadState.Failed));
             if (PendingWww != null)
             {
                 // PendingWww is cleared first, so the call to Play below takes the direct path
@@ -740,7 +740,7 @@ public static class SoundManager
         while (true)
         {
             to.volume += Time.unscaledDeltaTime * toStep;
-            if (!(to.volume > 1f))
+            if (!(to.volume >= 1f))
             {
                 from.volume += Time.unscaledDeltaTime * fromStep;
                 yield return null;

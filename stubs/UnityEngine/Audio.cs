@@ -119,11 +119,12 @@ namespace UnityEngine
 	//---------------------------------------------------------------------------
 	public class AudioSource : Behaviour
 	{
-		float m_Time;
+		float m_Time, m_Volume = 1f;
 		bool m_Playing, m_Paused;
 
 		public AudioClip clip;
-		public float volume = 1f;
+		// Kept between 0 and 1, as Unity keeps it.
+		public float volume { get { return m_Volume; } set { m_Volume = Mathf.Clamp01(value); } }
 		public float pitch = 1f;
 		public bool loop;
 		public int priority = 128;

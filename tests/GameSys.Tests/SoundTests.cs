@@ -277,6 +277,25 @@ public class SoundTests
 		}
 	}
 
+	// A speaker mode chosen while music plays restarts it with a crossfade: once the fade is over
+	// the music is at its volume and the old source has stopped.
+	[Fact]
+	public void SpeakerModeChangeCrossfadesMusic()
+	{
+		using (TestEnv env = new TestEnv())
+		{
+			env.Write("Specifics/Ini/Music.ini", "[Game]\r\nList = Theme\r\n");
+			WriteWav("Music/Theme.wav", 10f);
+			StartSound("[Sound]\r\nMusicOn = 1\r\nMusicVolume = 0.5\r\n");
+			GameSystem.PlayMusic(ConnectionState2.State00);
+			SoundManager.SetSpeakerMode(2);
+			RunFrames(40);
+			Assert.True(SoundManager.IsMusicPlaying());
+			Assert.Equal(0.5, SoundManager.GetMusicChannel().Source.volume, 3);
+			Assert.False(SoundManager.GetFadeChannel().Source.isPlaying);
+		}
+	}
+
 	[Fact]
 	public void SavedSoundStateIsRestored()
 	{
