@@ -466,8 +466,9 @@ public class IniFile
 				else
 				{
 					// A key without '=' gets an empty value. In a mod file it is also removed from
-					// the lookup map, which hides the key.
-					pos = NextLine(pos);
+					// the lookup map, which hides the key. pos - 1 puts the character just read, which
+					// may be the newline, back into the newline search.
+					pos = NextLine(pos - 1);
 					entry.m_strValue = string.Empty;
 					if (isMod)
 						section.m_Entries.Remove(entry.m_key);

@@ -56,6 +56,22 @@ public class SettingsTests
 		}
 	}
 
+	// A key with no '=' gets an empty value; the line after it is read (line ends of one character,
+	// and a last line with no line end).
+	[Fact]
+	public void KeyWithoutEqualsKeepsTheNextLine()
+	{
+		using (TestEnv env = new TestEnv())
+		{
+			env.Write("MyGame.ini", "[Game]\nFlag\nLives = 3\nHidden\n[Display]\nWidth = 800\nLast", true);
+			IniFile ini = new IniFile("MyGame.ini", true, false);
+			Assert.Equal("", ini.GetString("Game", "Flag", null));
+			Assert.Equal(3, ini.GetInt("Game", "Lives", 0));
+			Assert.Equal(800, ini.GetInt("Display", "Width", 0));
+			Assert.Equal("", ini.GetString("Display", "Last", null));
+		}
+	}
+
 	// The start reads the profile that MyGame.ini names from Profiles/, merges Default.ini into it,
 	// keeps GameSys.ini as its fallback, writes the frame rate each half second and saves it on quit.
 	[Fact]
