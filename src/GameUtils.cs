@@ -813,7 +813,7 @@ static public class GameUtils
 	{
 		Texture2D result = new Texture2D(tex.width, tex.height, format, tex.mipmapCount, linear);
 		result.SetPixels(tex.GetPixels());
-		result.Apply(makeNoLongerReadable, updateImmediately);
+		result.Apply(updateImmediately, makeNoLongerReadable);
 		return result;
 	}
 
@@ -1367,10 +1367,10 @@ static public class GameUtils
 			}
 			else
 			{
-				// Setting bit 0x20 folds upper case to lower. Any letter up to 'z' passes, so "g"
-				// adds 16 rather than failing. More than 16 digits shift high digits out.
+				// Setting bit 0x20 folds upper case to lower. More than 16 digits shift high digits
+				// out.
 				c |= 0x20;
-				if (c >= 'a' && c <= 'z')
+				if (c >= 'a' && c <= 'f')
 				{
 					v <<= 4;
 					v += (c - 'a') + 10;
@@ -1396,8 +1396,8 @@ static public class GameUtils
 
 		if (negative)
 		{
-			// A lone "-" returns 0; with a non-zero index a trailing "-" reads past the end.
-			if (s.Length == 1)
+			// A lone "-" returns 0.
+			if (s.Length == index + 1)
 				return 0;
 			++index;
 		}
@@ -1437,7 +1437,7 @@ static public class GameUtils
 
 		if (negative)
 		{
-			if (s.Length == 1)
+			if (s.Length == index + 1)
 				return 0;
 			++index;
 		}
@@ -1485,7 +1485,7 @@ static public class GameUtils
 
 		if (negative)
 		{
-			if (s.Length == 1)
+			if (s.Length == index + 1)
 				return 0;
 			++index;
 		}
@@ -1507,10 +1507,9 @@ static public class GameUtils
 				if (c > 9)
 					break;
 
-				// Each fractional digit is one tenth of the last: "2.25" adds 0.2 then 0.05. The
-				// float constant adds rounding error to every step.
+				// Each fractional digit is one tenth of the last: "2.25" adds 0.2 then 0.05.
 				if (power != 0)
-					power *= 0.1f;
+					power *= 0.1;
 
 				if (power == 0)
 				{
@@ -2206,25 +2205,33 @@ static public class GameUtils
 			object value = srcPropertyInfo.GetValue(source, null);
 			dstPropertyInfo.SetValue(destination, value, null);
 		}
-		else
+		else if (dstValue != null)
 		{
-			GameUtils.CopyMembersFiltered(dstPropertyInfo, destination, "", forPresentAndParentClasses);
+			GameUtils.CopyMembersFiltered(srcValue, dstValue, "", forPresentAndParentClasses);
+			dstPropertyInfo.SetValue(destination, dstValue, null);
 		}
 	}
 
 	static void InterpreteArray (object source, object destination, BindingFlags forPresentAndParentClasses, PropertyInfo dstPropertyInfo, PropertyInfo srcPropertyInfo, object srcValue)
 	{
-		// The new array matches the source length; every element is a fresh instance filled by
-		// member copy, so element types must be constructible.
+		// The new array matches the source length. Strings and values of the source's own element
+		// type are copied as they are; any other element is a fresh instance filled by member copy,
+		// so those element types must be constructible.
 		int dstArrayLength = (int) srcValue.GetType().InvokeMember("Length", BindingFlags.GetProperty, null, srcValue, null);
 		System.Array dstArray = System.Array.CreateInstance(dstPropertyInfo.PropertyType.GetElementType(), dstArrayLength);
 		System.Array srcArray = (System.Array) srcPropertyInfo.GetValue(source, null);
+		Type elementType = dstPropertyInfo.PropertyType.GetElementType();
+		bool copyAsIs = (elementType.IsValueType || elementType == typeof(string)) && elementType == srcPropertyInfo.PropertyType.GetElementType();
 
 		for (int i = 0; i < srcArray.Length; i++)
 		{
 			object srcv = srcArray.GetValue(i);
-			object dstv = System.Activator.CreateInstance(dstPropertyInfo.PropertyType.GetElementType());
-			GameUtils.CopyMembersFiltered(srcv, dstv, "", forPresentAndParentClasses);
+			object dstv = srcv;
+			if (!copyAsIs)
+			{
+				dstv = System.Activator.CreateInstance(dstPropertyInfo.PropertyType.GetElementType());
+				GameUtils.CopyMembersFiltered(srcv, dstv, "", forPresentAndParentClasses);
+			}
 			dstArray.SetValue(dstv, i);
 		}
 		dstPropertyInfo.SetValue(destination, dstArray, null);

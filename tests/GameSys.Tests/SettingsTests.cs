@@ -100,4 +100,38 @@ public class SettingsTests
 			Assert.Equal(4321, saved.GetInt("Network", "Port", 0));
 		}
 	}
+
+	// General helpers: member copy between objects, and a texture clone.
+	public struct Pair { public int A; public int B; }
+	public struct Triple { public int A; public int B; public int C; }
+	public class CopySource { public Pair Size { get; set; } public int[] Counts { get; set; } public string[] Names { get; set; } }
+	public class CopyTarget { public Triple Size { get; set; } public string Name { get; set; } = "Keep"; public int[] Counts { get; set; } public string[] Names { get; set; } }
+
+	// A value of another type gets the source's members of the same names; the rest stays.
+	[Fact]
+	public void CopyMembersFillsValueOfAnotherType()
+	{
+		CopyTarget target = new CopyTarget { Size = new Triple { C = 7 } };
+		GameUtils.CopyMembers(new CopySource { Size = new Pair { A = 1, B = 2 } }, target);
+		Assert.Equal("Keep", target.Name);
+		Assert.Equal(new Triple { A = 1, B = 2, C = 7 }, target.Size);
+	}
+
+	[Fact]
+	public void CopyMembersCopiesNumberAndTextArrays()
+	{
+		CopyTarget target = new CopyTarget();
+		GameUtils.CopyMembers(new CopySource { Counts = new[] { 1, 2 }, Names = new[] { "a", null } }, target);
+		Assert.Equal(new[] { 1, 2 }, target.Counts);
+		Assert.Equal(new[] { "a", null }, target.Names);
+	}
+
+	// A clone that stays readable has its mipmaps built from its pixels.
+	[Fact]
+	public void ClonedTextureHasItsMipmaps()
+	{
+		Texture2D texture = new Texture2D(4, 4).FillColor(new Color32(255, 0, 0, 255));
+		Texture2D clone = texture.CloneTexture(TextureFormat.RGBA32, false);
+		Assert.Equal(1f, clone.GetPixels(1)[0].r);
+	}
 }
