@@ -1643,7 +1643,7 @@ public class CMenu : ListNode
             SlotOwners[(int)slot] = owner;
         }
 
-        if (Slots[(int)slot].SubMenu == null)
+        if (Slots[(int)slot].SubMenu == null || Slots[(int)slot].SubMenu.ItemCount == 0)
         {
             if (update == false)
             {
@@ -1736,6 +1736,7 @@ public class CMenu : ListNode
         if ((flags & MenuLoadFlags.KeepItems) == 0)
         {
             Items = null;
+            ItemChain = null;
             Slots[0] = null;
         }
 

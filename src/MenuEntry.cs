@@ -825,7 +825,10 @@ public class MenuEntry
         {
         slotFlags |= MenuFlags.Focused;
         }
+        var savedDirection = Direction;
+        Direction = PlayerRole.Role00;
         upEntry.Draw(menu, upPos, slotFlags);
+        Direction = savedDirection;
         }
         if((Flags&MenuFlags.HasRightSlot) != 0)
         {
@@ -833,7 +836,7 @@ public class MenuEntry
         GuiManager.SetFont(downEntry.CurrentState);
         downEntry.Layout();
         slotRect = downEntry.Bounds;
-        slotRect.position = downPos+downEntry.Offset;
+        slotRect.position += downPos+downEntry.Offset;
         if(slotRect.Contains(MenuManager.LastMousePos) || (inside && ((Flags&MenuFlags.HasLeftSlot) == 0 || MenuManager.LastMousePos.y>rect.y+rect.height*0.5f)))
         {
         MenuManager.ReservedRectC = slotRect;
@@ -847,7 +850,10 @@ public class MenuEntry
         {
         slotFlags &= ~MenuFlags.Focused;
         }
+        var savedDirection = Direction;
+        Direction = PlayerRole.Role00;
         downEntry.Draw(menu, downPos, slotFlags);
+        Direction = savedDirection;
         }
         }
         else

@@ -2554,7 +2554,7 @@ public class MenuItem
                     // Stores how many actions the following OnAction block added, so the condition
                     // knows its span.
                     action.Parameters.SetNumber(this.ActionCount - countBefore, -2);
-                    if ((this.ItemFlags & ItemFlagBits.RenderOnly) != (ItemFlagBits)0)
+                    if ((action.Flags & ItemFlagBits.RenderOnly) != (ItemFlagBits)0)
                     {
                         for (action = this.LastAction; action != lastBefore; action = action.NextAction)
                         {
@@ -3046,7 +3046,7 @@ public class MenuItem
                     // Life is given in seconds and stored in milliseconds. For example, 1.5
                     // becomes 1500.
                     this.LifeTicks = Mathf.FloorToInt(menu.ParseFloat(keyword) * 1000f);
-                    if (keyword == null)
+                    if (keyword.Length == 0)
                     {
                         UnityEngine.Debug.LogWarningFormat("Warning: missing time after 'life' {0}\n", new object[]
                         {

@@ -128,6 +128,128 @@ public class MenuTests
 		}
 	}
 
+	// A menu going back to an item (SelectedOnEnter) whose sub-menu defines no items: the cursor
+	// is on that item, and nothing fails.
+	[Fact]
+	public void BackToMenuSelectingSubMenuWithoutItems()
+	{
+		using (TestEnv env = new TestEnv())
+		{
+			Start(env, "Main", "Item Inner\n{\nSubMenu Empty\nSelectedOnEnter\nPos 640 300 Center\n}\n" + Item("Options", "Main_Options", 400, "Menu Options"),
+				"Empty", "", "Options", Item("Back", "Opt_Back", 400, "MenuBack"));
+			try
+			{
+				Activate("Options");
+				Assert.Equal("Options", MenuManager.ActiveMenu.MenuName);
+				Press(KeyCode.Return);
+				Assert.Equal("Main", MenuManager.ActiveMenu.MenuName);
+				Assert.Equal("Inner", MenuManager.CurrentItem.Display.Label);
+				Assert.DoesNotContain("Exception", env.Log);
+			}
+			finally
+			{
+				GameStart.Stop();
+			}
+		}
+	}
+
+	// A vertical slider with arrow buttons above and below it (the graph items ArrowUp and ArrowDown
+	// of a menu never opened), between two items.
+	static readonly string[] VerticalSlider = { "Main", Item("A", "Main_Network", 300, "Log @A")
+		+ "Item Level\n{\nText Opt_Current /Game/Difficulty\nPos 640 400 Center\nVertical\nArrow\nOnAction\n{\nSlideCfg /Game/Difficulty 0 10 10\n}\n}\n"
+		+ Item("B", "Main_Options", 520, "Log @B"),
+		"Arrows", "Item ArrowUp\n{\nText Opt_Back\nPos 0 0 Center Center\nImage #white 200 20\n}\nItem ArrowDown\n{\nText Opt_Back\nPos 0 0 Center Center\nImage #white 200 20\n}\n" };
+
+	// The pointer right of the bottom arrow, off every item: the selection markers stay by the
+	// cursor item, the arrow is not taken as pointed at.
+	[Fact]
+	public void VerticalSliderBottomArrowTakesPointerOnlyWhereDrawn()
+	{
+		using (TestEnv env = new TestEnv())
+		{
+			Start(env, VerticalSlider);
+			try
+			{
+				Input.mousePosition = new Vector3(900, Screen.height - 435, 0);
+				Frames(3);
+				Assert.Equal("A", MenuManager.CurrentItem.Display.Label);
+				Assert.Equal(GUI.DrawnPositions[GUI.DrawnTexts.IndexOf("Network")].y, GUI.DrawnPositions[GUI.DrawnTexts.IndexOf(">")].y);
+			}
+			finally
+			{
+				GameStart.Stop();
+			}
+		}
+	}
+
+	// Down from the vertical slider, with the pointer on its upper half, moves to the item below:
+	// its own bottom arrow is no target of the arrow keys.
+	[Fact]
+	public void VerticalSliderArrowsAreNoTargetsOfArrowKeys()
+	{
+		using (TestEnv env = new TestEnv())
+		{
+			Start(env, VerticalSlider);
+			try
+			{
+				Input.mousePosition = new Vector3(640, Screen.height - 400, 0);
+				Frames(3);
+				Assert.Equal("Level", MenuManager.CurrentItem.Display.Label);
+				Press(KeyCode.DownArrow);
+				Assert.Equal("B", MenuManager.CurrentItem.Display.Label);
+			}
+			finally
+			{
+				GameStart.Stop();
+			}
+		}
+	}
+
+	//---------------------------------------------------------------------------
+	// Actions as parsed
+	//---------------------------------------------------------------------------
+
+	// An OnRender block, then a plain OnActionIf block: the conditional actions run when the item
+	// is activated, not while it is drawn.
+	[Fact]
+	public void OnActionIfAfterOnRenderRunsOnActivation()
+	{
+		using (TestEnv env = new TestEnv())
+		{
+			Start(env, "Main", "Item Go\n{\nText Main_Network\nPos 640 300 Center\nOnRender\n{\nSetCfg /Test/Drawn 1\n}\nOnActionIf /Test/Drawn 1\n{\nLog @Condition met\n}\n}\n");
+			try
+			{
+				Assert.DoesNotContain("Condition met", env.Log);
+				Press(KeyCode.Return);
+				Assert.Contains("Condition met", env.Log);
+			}
+			finally
+			{
+				GameStart.Stop();
+			}
+		}
+	}
+
+	// SysOpen opens the path made of all its parts; with none, the menu loads with a warning.
+	[Fact]
+	public void SysOpenJoinsItsPartsAndWarnsWithoutAny()
+	{
+		using (TestEnv env = new TestEnv())
+		{
+			Start(env, "Main", Item("Doc", "Main_Network", 300, "SysOpen @Doc/My @Page.html") + Item("None", "Main_Options", 360, "SysOpen"));
+			try
+			{
+				Assert.Contains("Warning: no parameter specified after 'SysOpen'", env.Log);
+				Press(KeyCode.Return);
+				Assert.Contains("/Doc/My Page.html", env.Log);
+			}
+			finally
+			{
+				GameStart.Stop();
+			}
+		}
+	}
+
 	//---------------------------------------------------------------------------
 	// Settings actions
 	//---------------------------------------------------------------------------
