@@ -721,9 +721,9 @@ public class CMenu : ListNode
             return null;
         }
 
-        if (token == "#else")
+        if (token == "#else" || token == "#elif" || token == "#elifnot")
         {
-            // Reached only when the #if branch was taken: everything up to #endif is skipped, and
+            // Reached only when a branch before was taken: everything up to #endif is skipped, and
             // the +1 points past the newline so the #endif line itself is read next and ignored.
             nextLine = text.IndexOf("\n#endif", index);
             if (nextLine >= 0)
@@ -2325,10 +2325,8 @@ public class CMenu : ListNode
                     MenuManager.OverlayItem = MenuManager.ReserveItem;
                 }
             }
-            // The shrink bounds are cleared so later overlays use the full width. The menu's own
-            // ShrinkLeft and ShrinkRight are also zeroed, which changes the offset rule above on
-            // the next draw.
-            GuiManager.m_ShrinkLx = GuiManager.m_ShrinkRx = ShrinkLeft = ShrinkRight = 0f;
+            // The shrink bounds are cleared so later overlays use the full width.
+            GuiManager.m_ShrinkLx = GuiManager.m_ShrinkRx = 0f;
             if (MenuManager.DrawFpsItem != null)
             {
                 MenuManager.DrawFpsItem.Draw(this, Vector2.zero, false, true);

@@ -205,9 +205,47 @@ public class MenuTests
 		}
 	}
 
+	// A text running past the right edge of the screen is squeezed into it, on every frame.
+	[Fact]
+	public void TextPastScreenEdgeSqueezedEveryFrame()
+	{
+		using (TestEnv env = new TestEnv())
+		{
+			Start(env, "Main", "Item Long\n{\nText PressButton\nPos 1000 300 Left\nOnAction\n{\nLog @Long\n}\n}\n");
+			try
+			{
+				// Drawn from x = 1000, its centre is left of the middle of 1000..1280.
+				Assert.InRange(GUI.DrawnPositions[GUI.DrawnTexts.IndexOf("Press a joystick button (Escape: keep the old one)")].x, 1000f, 1140f);
+			}
+			finally
+			{
+				GameStart.Stop();
+			}
+		}
+	}
+
 	//---------------------------------------------------------------------------
 	// Actions as parsed
 	//---------------------------------------------------------------------------
+
+	// #if, #elif, #endif: only the first branch whose condition holds is read.
+	[Fact]
+	public void OnlyFirstTrueBranchOfIfElifIsRead()
+	{
+		using (TestEnv env = new TestEnv())
+		{
+			Start(env, "Main", "#if 1\n" + Item("A", "Main_Network", 300) + "#elif 1\n" + Item("B", "Main_Options", 360) + "#endif\n");
+			try
+			{
+				Assert.Contains("Network", GUI.DrawnTexts);
+				Assert.DoesNotContain("Options", GUI.DrawnTexts);
+			}
+			finally
+			{
+				GameStart.Stop();
+			}
+		}
+	}
 
 	// An OnRender block, then a plain OnActionIf block: the conditional actions run when the item
 	// is activated, not while it is drawn.
