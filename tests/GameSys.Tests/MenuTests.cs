@@ -14,7 +14,7 @@ public class MenuTests
 
 	// The repository's settings and texts, the test's menus (if any) instead of the repository's;
 	// then the start, up to the main menu, with frames of 0.1 s.
-	static void Start(TestEnv env, params string[] menus)
+	internal static void Start(TestEnv env, params string[] menus)
 	{
 		GameStart.CopyRepoData(env);
 		if (menus.Length > 0)
@@ -36,14 +36,14 @@ public class MenuTests
 			EngineLoop.RunFrame();
 	}
 
-	static void Press(KeyCode key)
+	internal static void Press(KeyCode key)
 	{
 		Input.PressKey(key);
 		Frames(3);
 	}
 
 	// An item block: its text (code and arguments), its place, its actions.
-	static string Item(string label, string text, int y, params string[] actions)
+	internal static string Item(string label, string text, int y, params string[] actions)
 	{
 		return "Item " + label + "\n{\nText " + text + "\nPos 640 " + y + " Center\n"
 			+ (actions.Length > 0 ? "OnAction\n{\n" + string.Join("\n", actions) + "\n}\n" : "") + "}\n";
@@ -59,7 +59,7 @@ public class MenuTests
 		Press(key);
 	}
 
-	static string Ini(string section, string key)
+	internal static string Ini(string section, string key)
 	{
 		return GameUtils.IniConfig.GetString(section, key, "");
 	}

@@ -1,6 +1,4 @@
 using System.Collections.Generic;
-using System.IO;
-using System.Reflection;
 using UnityEngine;
 using Xunit;
 
@@ -8,33 +6,6 @@ using Xunit;
 // formulas to the ini, a setting bound through a variable, and the evaluator's public entries.
 public class ScriptTests
 {
-	// The repository's settings and texts with one test menu, then the start up to that menu.
-	static void Start(TestEnv env, string menu)
-	{
-		GameStart.CopyRepoData(env);
-		Directory.Delete(Path.Combine(env.Data, "Menu"), true);
-		env.Write("Menu/Main.menu", "WideScreen\nBackground #none\nNoGetFullVersion\n" + menu);
-		File.AppendAllText(Path.Combine(env.Data, "Text/lang_English.Txt"), "\nT_Run Run\n");
-		Language.Codes = null;
-		typeof(Language).GetField("CodeIndex", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
-		EngineLoop.FixedFrameTime = 0.1f;
-		GameStart.Run();
-		for (int i = 0; i < 5; i++)
-			EngineLoop.RunFrame();
-	}
-
-	static void Press(KeyCode key)
-	{
-		Input.PressKey(key);
-		for (int i = 0; i < 3; i++)
-			EngineLoop.RunFrame();
-	}
-
-	static string Ini(string section, string key)
-	{
-		return GameUtils.IniConfig.GetString(section, key, "");
-	}
-
 	// Text joined by ':' stays text, a function call may be an argument of another, and a group's
 	// negative result may be subtracted.
 	[Fact]
@@ -42,14 +13,14 @@ public class ScriptTests
 	{
 		using (TestEnv env = new TestEnv())
 		{
-			Start(env, "Def n 5-(0-3)\nItem Run\n{\nText T_Run\nPos 640 300 Center\nOnAction\n{\n"
-				+ "SetCfg /Test/Cat Lvl : A\nSetCfg /Test/Fn max(1,min(2,3))\nSetCfg /Test/Def n\n}\n}\n");
+			MenuTests.Start(env, "Main", "Def n 5-(0-3)\n" + MenuTests.Item("Run", "T_Apply", 300,
+				"SetCfg /Test/Cat Lvl : A", "SetCfg /Test/Fn max(1,min(2,3))", "SetCfg /Test/Def n"));
 			try
 			{
-				Press(KeyCode.Return);
-				Assert.Equal("LvlA", Ini("Test", "Cat"));
-				Assert.Equal("2", Ini("Test", "Fn"));
-				Assert.Equal("8", Ini("Test", "Def"));
+				MenuTests.Press(KeyCode.Return);
+				Assert.Equal("LvlA", MenuTests.Ini("Test", "Cat"));
+				Assert.Equal("2", MenuTests.Ini("Test", "Fn"));
+				Assert.Equal("8", MenuTests.Ini("Test", "Def"));
 			}
 			finally
 			{
@@ -65,13 +36,13 @@ public class ScriptTests
 	{
 		using (TestEnv env = new TestEnv())
 		{
-			Start(env, "Def $S Alpha\nItem Run\n{\nText T_Run\nPos 640 300 Center\n}\n");
+			MenuTests.Start(env, "Main", "Def $S Alpha\n" + MenuTests.Item("Run", "T_Apply", 300));
 			try
 			{
 				ScriptContext context = new ScriptContext(new[] { "$S", "Name" }, null, true);
 				context.KeyVariable.Value = "Beta";
 				context.SetString("x");
-				Assert.Equal("x", Ini("Beta", "Name"));
+				Assert.Equal("x", MenuTests.Ini("Beta", "Name"));
 			}
 			finally
 			{
