@@ -1010,7 +1010,9 @@ public class ModFile
         bool foundMultiFiles = false;
         // Relative names are needed so that the same file in different folders compares equal.
         bool removeBaseDir = AddBarOnFolder;
-        if (AddBarOnFolder==true && ModPaths != null)
+        // The mods' folders are searched too, unless the mod setup was skipped and left ModPaths unset.
+        bool searchMods = AddBarOnFolder && ModPaths != null;
+        if (searchMods)
         {
             WorkshopItem2 bp = ModPaths.Head as WorkshopItem2;
             while (bp != null)
@@ -1081,7 +1083,7 @@ public class ModFile
             }
             totalCountWithoutDups += basePathEntryUsed.Length;
         }
-        if (AddBarOnFolder && ModPaths != null)
+        if (searchMods)
         {
             WorkshopItem2 bp = ModPaths.Head as WorkshopItem2;
             while (bp != null)
@@ -1108,7 +1110,7 @@ public class ModFile
         {
             addCount = appendUnusedEntries(outFiles, addCount, thisDirFiles, thisDirFilesAdded);
         }
-        if (AddBarOnFolder && ModPaths != null)
+        if (searchMods)
         {
             WorkshopItem2 bp = ModPaths.Head as WorkshopItem2;
             while (bp != null)
@@ -1124,7 +1126,7 @@ public class ModFile
         CAssert.Check(addCount == outFiles.Length, "");
 
         // reset to null the Mods dir list
-        if (AddBarOnFolder && ModPaths != null)
+        if (searchMods)
         {
             // These per-call scratch arrays are cleared so the next search starts clean.
             WorkshopItem2 bp = ModPaths.Head as WorkshopItem2;
