@@ -40,7 +40,7 @@ public class CMenu : ListNode
     public Color BackgroundColor;
     public int ItemCount;
     public int SelectedItemIndex;
-    public ConnectionState2 Music;
+    public MusicCategory Music;
     public MenuOptions Options;
     public int LastLoadStamp;
     public int EnterParam;
@@ -1573,7 +1573,7 @@ public class CMenu : ListNode
                 else if (key == "forcemusic")
                 {
                     key = GameUtils.ReadToken(text, ref num, true, false);
-                    Music = (ConnectionState2)GameUtils.ParseIntFast(key, 0);
+                    Music = (MusicCategory)GameUtils.ParseIntFast(key, 0);
                 }
                 else
                 {
@@ -1745,7 +1745,7 @@ public class CMenu : ListNode
         HidesBackground = false;
         FixedHeight = 0f;
         EnterItem = null;
-        Music = ConnectionState2.Invalid;
+        Music = MusicCategory.Invalid;
         MenuManager.ActiveMenu = this;
         MenuManager.SetFocusMenu(this);
 

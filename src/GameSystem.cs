@@ -75,7 +75,7 @@ public class GameSystem : MonoBehaviour
 	// Music
 	public static string[]		m_pMusicMask;
 	public static string[][]	m_pMusicFile;
-	public static ConnectionState2	m_CurrentMusic = ConnectionState2.Unknown;
+	public static MusicCategory	m_CurrentMusic = MusicCategory.Unknown;
 	public static int			m_NbSound; 
 	public static int			m_NbMusic;
 	public static float			m_FxVolume;
@@ -989,7 +989,7 @@ public class GameSystem : MonoBehaviour
 		// requested track.
 		if(m_MusicOn ^ before) {
 			if(m_MusicOn) {
-				if(m_CurrentMusic != ConnectionState2.Unknown)
+				if(m_CurrentMusic != MusicCategory.Unknown)
 					PlayMusic(m_CurrentMusic, m_MusicLoop);
 			} else
 				StopMusic();
@@ -1122,7 +1122,7 @@ public class GameSystem : MonoBehaviour
 		}
 
 		// Only non-looping music is restarted. RestartMusic ignores looping tracks.
-		if(m_MusicOn && m_CurrentMusic != ConnectionState2.Unknown && !SoundManager.IsMusicPlaying())
+		if(m_MusicOn && m_CurrentMusic != MusicCategory.Unknown && !SoundManager.IsMusicPlaying())
 			RestartMusic(m_CurrentMusic);
 	}
 
@@ -1837,7 +1837,7 @@ public class GameSystem : MonoBehaviour
 	}
 
 	//-------------------------------------------------------------------------
-	public static bool PlayMusic(ConnectionState2 music, bool loop = true)
+	public static bool PlayMusic(MusicCategory music, bool loop = true)
 	{
 		// The request is stored even when music is off, so turning music on can replay it.
 		m_CurrentMusic = music;
@@ -1862,7 +1862,7 @@ public class GameSystem : MonoBehaviour
 	}
 
 	//-------------------------------------------------------------------------
-	public static void RestartMusic(ConnectionState2 music)
+	public static void RestartMusic(MusicCategory music)
 	{
 		if(!m_MusicLoop)
 			PlayMusic(music, false);

@@ -587,7 +587,7 @@ public class MenuManager
         bool savedExiting = IsExitingSubMenu;
         IsExitingSubMenu = back;
         SetFocusMenu(menu);
-        if (menu.Music != ConnectionState2.Invalid && menu.Music != GameSystem.m_CurrentMusic)
+        if (menu.Music != MusicCategory.Invalid && menu.Music != GameSystem.m_CurrentMusic)
         {
             GameSystem.PlayMusic(menu.Music);
         }

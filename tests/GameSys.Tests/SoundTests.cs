@@ -31,7 +31,7 @@ public class SoundTests
 		GameSystem.m_pMusicMask = GameSystem.g_pDefaultMusicFolder;
 		GameSystem.m_pMusicFile = new string[5][];
 		GameSystem.m_MusicOn = false;
-		GameSystem.m_CurrentMusic = ConnectionState2.Unknown;
+		GameSystem.m_CurrentMusic = MusicCategory.Unknown;
 		GameSystem.InitSound();
 	}
 
@@ -66,7 +66,7 @@ public class SoundTests
 		for (int i = 0; i < count; i++)
 		{
 			EngineLoop.RunFrame();
-			if (GameSystem.m_MusicOn && GameSystem.m_CurrentMusic != ConnectionState2.Unknown && !SoundManager.IsMusicPlaying())
+			if (GameSystem.m_MusicOn && GameSystem.m_CurrentMusic != MusicCategory.Unknown && !SoundManager.IsMusicPlaying())
 				GameSystem.RestartMusic(GameSystem.m_CurrentMusic);
 		}
 	}
@@ -176,7 +176,7 @@ public class SoundTests
 			WriteWav("Music/Win/Fanfare.wav", 0.25f);
 			WriteWav("Music/Win/Cheer.wav", 0.25f);
 			StartSound("[Sound]\r\nMusicOn = 1\r\nMusicVolume = 0.5\r\nAmbienceVol = 0.3\r\n");
-			Assert.True(GameSystem.PlayMusic(ConnectionState2.State01, false));
+			Assert.True(GameSystem.PlayMusic(MusicCategory.State01, false));
 			AudioSource music = SoundManager.GetMusicChannel().Source;
 			AudioClip first = music.clip;
 			Assert.Equal("Ambience", music.name);
@@ -191,7 +191,7 @@ public class SoundTests
 			Assert.True(music.isPlaying);
 
 			// A looped track plays on past its end; music off stops it.
-			GameSystem.PlayMusic(ConnectionState2.State03);
+			GameSystem.PlayMusic(MusicCategory.State03);
 			AudioClip theme = music.clip;
 			RunFrames(5);
 			Assert.Same(theme, music.clip);
@@ -219,7 +219,7 @@ public class SoundTests
 			GameStart.Run();
 			try
 			{
-				Assert.Equal(ConnectionState2.State03, GameSystem.m_CurrentMusic);
+				Assert.Equal(MusicCategory.State03, GameSystem.m_CurrentMusic);
 				Assert.EndsWith("/Music/Theme.wav", SoundManager.GetMusicChannel().Source.clip.name);
 				Assert.True(SoundManager.IsMusicPlaying());
 			}
@@ -250,7 +250,7 @@ public class SoundTests
 			Assert.DoesNotContain("Quiet", env.Log);
 			Assert.All(SoundManager.Channels, c => Assert.False(c.IsActive()));
 
-			GameSystem.PlayMusic(ConnectionState2.State02);
+			GameSystem.PlayMusic(MusicCategory.State02);
 			Assert.Contains("Warning: can't find AudioClip Music/Gone", env.Log);
 			Assert.Contains("Couldn't load music 'Gone'", env.Log);
 			Assert.False(SoundManager.IsMusicPlaying());
@@ -287,7 +287,7 @@ public class SoundTests
 			env.Write("Specifics/Ini/Music.ini", "[Game]\r\nList = Theme\r\n");
 			WriteWav("Music/Theme.wav", 10f);
 			StartSound("[Sound]\r\nMusicOn = 1\r\nMusicVolume = 0.5\r\n");
-			GameSystem.PlayMusic(ConnectionState2.State00);
+			GameSystem.PlayMusic(MusicCategory.State00);
 			SoundManager.SetSpeakerMode(2);
 			RunFrames(40);
 			Assert.True(SoundManager.IsMusicPlaying());
@@ -307,7 +307,7 @@ public class SoundTests
 			WriteWav("Music/Theme.wav", 2f);
 			StartSound("[Sound]\r\nMusicOn = 1\r\nMusicVolume = 0.5\r\n");
 			GameSystem.PlayFxSound("Cheer", subPath: "Crowd");
-			GameSystem.PlayMusic(ConnectionState2.State00);
+			GameSystem.PlayMusic(MusicCategory.State00);
 			RunFrames(3);
 			string save = Path.Combine(env.Persistent, "Sound.sav");
 			ModFile file = ModFile.CreateWriteFile(save);

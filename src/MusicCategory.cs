@@ -1,4 +1,8 @@
-public enum ConnectionState2 : int
+/// <summary>
+/// Selects a music playlist: by default State00 to State04 are the sections [Game] [Win] [Lost] [Menu]
+/// [Menu_Ingame] of Music.ini (GameSystem.g_pDefaultMusicFolder).
+/// </summary>
+public enum MusicCategory : int
 {
 	/// <summary>
 	/// Invalid and Unknown are negative so checks for zero or above select only the real states.
