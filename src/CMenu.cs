@@ -2351,7 +2351,7 @@ public class CMenu : ListNode
         }
 
         Options |= MenuOptions.Entered;
-        bool savedFlag = MenuManager.ddx;
+        bool savedFlag = MenuManager.IsRunningEnterExit;
         MenuManager.SetFocusMenu(this);
         if (EnterItem != null)
         {
@@ -2362,7 +2362,7 @@ public class CMenu : ListNode
             SelectedItemIndex = EnterItem.Index;
         }
 
-        MenuManager.ddx = true;
+        MenuManager.IsRunningEnterExit = true;
         for (int i = 0; i < ItemCount; i++)
         {
             MenuItem item = Slots[1] = Items[i];
@@ -2389,7 +2389,7 @@ public class CMenu : ListNode
         }
 
         Slots[1] = null;
-        MenuManager.ddx = savedFlag;
+        MenuManager.IsRunningEnterExit = savedFlag;
         Options &= ~MenuOptions.Entered;
 
         return result;
@@ -2397,9 +2397,9 @@ public class CMenu : ListNode
 
     public void OnExit(bool force = false)
     {
-        bool savedFlag = MenuManager.ddx;
+        bool savedFlag = MenuManager.IsRunningEnterExit;
         MenuManager.SetFocusMenu(this);
-        MenuManager.ddx = true;
+        MenuManager.IsRunningEnterExit = true;
         for (int i = 0; i < ItemCount; i++)
         {
             MenuItem item = Items[i];
@@ -2426,7 +2426,7 @@ public class CMenu : ListNode
         }
 
         Slots[1] = null;
-        MenuManager.ddx = savedFlag;
+        MenuManager.IsRunningEnterExit = savedFlag;
         if (ScenePath != null & force)
         {
             GameSystem.m_pCurrent.OnSceneLoaded(ScenePath);

@@ -68,7 +68,8 @@ public class MenuManager
     public static bool IsExitingSubMenu;
     public static bool IsMenuSwitching;
     public static bool SkipFrame;
-    public static bool ddx;
+    // Set by CMenu while the enter or exit actions of a menu's items run.
+    public static bool IsRunningEnterExit;
     public static float SavedTimeScale;
     public static object[] FunctionArgs = new object[5];
 
