@@ -901,7 +901,7 @@ public class CMenu : ListNode
                 }
                 else if (key == "defaultfontjustifies")
                 {
-                    MenuManager.ReservedFlagC = true;
+                    MenuManager.DefaultFontJustifies = true;
                 }
                 else if (key == "nevergetfullversion")
                 {

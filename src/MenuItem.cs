@@ -445,7 +445,7 @@ public class MenuItem
                             });
                         }
                     }
-                    else if (!alignSet && MenuManager.ReservedFlagC)
+                    else if (!alignSet && MenuManager.DefaultFontJustifies)
                     {
                         LoadedTextStyle defaultFont = menu.FindFont("Default");
                         if (defaultFont != null)
@@ -3459,8 +3459,8 @@ public class MenuItem
             this.Display.ExtraWidth = this.Display.Bounds.xMax - (this.Display.DefaultState.Effects.Left + this.Display.DefaultState.Effects.Right);
         }
         // Without explicit alignment, the "Default" font's edges are applied only when
-        // ReservedFlagC is set.
-        if (!alignSet && MenuManager.ReservedFlagC)
+        // DefaultFontJustifies is set.
+        if (!alignSet && MenuManager.DefaultFontJustifies)
         {
             LoadedTextStyle defaultFont = menu.FindFont("Default");
             if (defaultFont != null)

@@ -131,7 +131,7 @@ public class MenuManager
 
     //------------------------------------------------------------------------
     // Script flags
-    public static bool ReservedFlagC;
+    public static bool DefaultFontJustifies;
     public static bool ReservedFlagD;
     public static bool ReservedFlagZ;
 
