@@ -1716,7 +1716,7 @@ public class CMenu : ListNode
 
         int previousCount = ItemCount;
 
-        Options = MenuManager.ReservedFlagZ ? MenuOptions.WideScreen : 0;
+        Options = MenuManager.DefaultWideScreen ? MenuOptions.WideScreen : 0;
         EnterParam = 5;
 
         // The slot is taken before parsing because font and variable commands may write slot

@@ -133,7 +133,7 @@ public class MenuManager
     // Script flags
     public static bool DefaultFontJustifies;
     public static bool ReservedFlagD;
-    public static bool ReservedFlagZ;
+    public static bool DefaultWideScreen;
 
     //------------------------------------------------------------------------
     // Text edit
