@@ -4292,7 +4292,7 @@ public class MenuItem
                 {
                     activate = false;
                 }
-                else if (menu.IsActive && menu.Slots[0] == linked && !MenuManager.ReservedFlagT)
+                else if (menu.IsActive && menu.Slots[0] == linked && !MenuManager.PressedViaLink)
                 {
                     // The click rectangle is widened by half the menu size on each side. A mouse
                     // still inside it does not re-activate the linked item.
@@ -4325,7 +4325,7 @@ public class MenuItem
                     {
                         MenuManager.PendingCancel = true;
                         MenuManager.ClickRect = MenuEntry.LastHitRect;
-                        MenuManager.ReservedFlagT = ((this.ItemFlags & ItemFlagBits.SelectedOnEnter) != (ItemFlagBits)0);
+                        MenuManager.PressedViaLink = ((this.ItemFlags & ItemFlagBits.SelectedOnEnter) != (ItemFlagBits)0);
                     }
                     // The split display's result takes priority as the pending scroll.
                     if (splitResult != 0)

@@ -83,7 +83,7 @@ public class MenuManager
     public static bool PendingCancel;
     public static bool ResetRequested;
     public static Rect ClickRect;
-    public static bool ReservedFlagT;
+    public static bool PressedViaLink;
     public static Rect ReservedRectB;
     public static Rect ReservedRectC;
     public static bool IsTopMenuRendered;
