@@ -818,7 +818,7 @@ public class MenuEntry
         // inherited from the left.
         if(slotRect.Contains(MenuManager.LastMousePos) || (inside && ((Flags&MenuFlags.HasRightSlot) == 0 || MenuManager.LastMousePos.y<rect.y+rect.height*0.5f)))
         {
-        MenuManager.ReservedRectB = slotRect;
+        MenuManager.DecreaseArrowRect = slotRect;
         slotFlags |= MenuFlags.Focused;
         }
         else if(!inside && (flags&MenuFlags.Focused) != 0)
@@ -839,7 +839,7 @@ public class MenuEntry
         slotRect.position += downPos+downEntry.Offset;
         if(slotRect.Contains(MenuManager.LastMousePos) || (inside && ((Flags&MenuFlags.HasLeftSlot) == 0 || MenuManager.LastMousePos.y>rect.y+rect.height*0.5f)))
         {
-        MenuManager.ReservedRectC = slotRect;
+        MenuManager.IncreaseArrowRect = slotRect;
         slotFlags |= MenuFlags.Focused;
         }
         else if(!inside && (flags&MenuFlags.Focused) != 0)
@@ -885,7 +885,7 @@ public class MenuEntry
         slotRect.position += leftPos+leftEntry.Offset;
         if(slotRect.Contains(MenuManager.LastMousePos) || (inside && ((Flags&MenuFlags.HasRightSlot) == 0 || MenuManager.LastMousePos.x<rect.x+rect.width*0.5f)))
         {
-        MenuManager.ReservedRectB = slotRect;
+        MenuManager.DecreaseArrowRect = slotRect;
         slotFlags |= MenuFlags.Focused;
         }
         else if(!inside && (flags&MenuFlags.Focused) != 0)
@@ -908,7 +908,7 @@ public class MenuEntry
         slotRect.position += rightPos+rightEntry.Offset;
         if(slotRect.Contains(MenuManager.LastMousePos) || (inside && ((Flags&MenuFlags.HasLeftSlot) == 0 || MenuManager.LastMousePos.x>rect.x+rect.width*0.5f)))
         {
-        MenuManager.ReservedRectC = slotRect;
+        MenuManager.IncreaseArrowRect = slotRect;
         slotFlags |= MenuFlags.Focused;
         }
         else if(!inside && (flags&MenuFlags.Focused) != 0)

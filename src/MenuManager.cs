@@ -84,8 +84,8 @@ public class MenuManager
     public static bool ResetRequested;
     public static Rect ClickRect;
     public static bool PressedViaLink;
-    public static Rect ReservedRectB;
-    public static Rect ReservedRectC;
+    public static Rect DecreaseArrowRect;
+    public static Rect IncreaseArrowRect;
     public static bool IsTopMenuRendered;
     public static double LastActionTime;
     public static bool InputLocked;
@@ -1086,7 +1086,7 @@ public class MenuManager
         NeedsRedraw = false;
         AnalogInput = -1f;
         MenuEntry.SubmenuOpened = false;
-        ReservedRectB = ReservedRectC = new Rect();
+        DecreaseArrowRect = IncreaseArrowRect = new Rect();
         m_PressMenu = m_NavMenu = null;
 
         for (int i = m_DrawList.Count - 1; i >= 0; i--)
@@ -1159,11 +1159,11 @@ public class MenuManager
             {
                 m_ClickItem = pressed;
                 m_ClickAnalog = AnalogInput;
-                if (ReservedRectB.Contains(LastMousePos))
+                if (DecreaseArrowRect.Contains(LastMousePos))
                 {
                     m_ClickParam = -1;
                 }
-                else if (ReservedRectC.Contains(LastMousePos))
+                else if (IncreaseArrowRect.Contains(LastMousePos))
                 {
                     m_ClickParam = 1;
                 }
