@@ -2232,18 +2232,18 @@ public class CMenu : ListNode
         {
             GuiManager.m_ShrinkLx = 0f;
             GuiManager.m_ShrinkRx = num5;
-            if (MenuManager.IsCurrentMenuDrawn)
+            if (MenuManager.SelectionArrowsPending)
             {
-                GUIStyle savedStyle = MenuManager.HeaderStyle.GuiStyle;
-                MenuManager.IsCurrentMenuDrawn = false;
-                MenuManager.HeaderStyle.CopyFrom(MenuManager.PrimarySnapshot);
-                MenuManager.HeaderStyle.GuiStyle = MenuManager.ButtonGuiStyle;
-                GuiManager.SetFont(MenuManager.HeaderStyle);
+                GUIStyle savedStyle = MenuManager.SelectionArrowFont.GuiStyle;
+                MenuManager.SelectionArrowsPending = false;
+                MenuManager.SelectionArrowFont.CopyFrom(MenuManager.SelectionArrowState);
+                MenuManager.SelectionArrowFont.GuiStyle = MenuManager.SelectionArrowGuiStyle;
+                GuiManager.SetFont(MenuManager.SelectionArrowFont);
                 GuiManager.SetTextPos(MenuManager.PrimarySelection.Pos);
                 GuiManager.Print(MenuManager.PrimarySelection.String, false, false, 0f);
                 GuiManager.SetTextPos(MenuManager.SecondarySelection.Pos);
                 GuiManager.Print(MenuManager.SecondarySelection.String, false, false, 0f);
-                MenuManager.HeaderStyle.GuiStyle = savedStyle;
+                MenuManager.SelectionArrowFont.GuiStyle = savedStyle;
             }
 
             if (MenuManager.ReserveItem != null && !MenuManager.IsMenuPaused)

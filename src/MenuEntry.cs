@@ -769,12 +769,12 @@ public class MenuEntry
         MenuManager.SecondarySelection.Pos.x = startX+arrowArea.x+bounce;
         MenuManager.SecondarySelection.Pos.y = MenuManager.PrimarySelection.Pos.y;
         }
-        MenuManager.IsCurrentMenuDrawn = true;
+        MenuManager.SelectionArrowsPending = true;
         MenuManager.PrimarySelection.String = firstArrow;
         MenuManager.SecondarySelection.String = secondArrow;
-        MenuManager.HeaderStyle = GuiManager.m_Font;
-        MenuManager.PrimarySnapshot.CopyFrom(GuiManager.m_Font);
-        MenuManager.ButtonGuiStyle = CurrentState.GuiStyle;
+        MenuManager.SelectionArrowFont = GuiManager.m_Font;
+        MenuManager.SelectionArrowState.CopyFrom(GuiManager.m_Font);
+        MenuManager.SelectionArrowGuiStyle = CurrentState.GuiStyle;
         GuiManager.m_Font.BaseSize = savedBaseSize;
         }
         }

@@ -3769,7 +3769,7 @@ public class MenuItem
                 this.ItemFlags |= ItemFlagBits.Hidden;
                 return true;
             }
-            MenuManager.IsCurrentMenuDrawn = false;
+            MenuManager.SelectionArrowsPending = false;
         }
         if ((this.ItemFlags & ItemFlagBits.RenderOnly) != (ItemFlagBits)0 && !MenuManager.ProcessItems(this, FrameStatus.Unset, 0, (ItemFlagBits.ScrollOnly | ItemFlagBits.RenderOnly), null, 0))
         {

@@ -104,12 +104,13 @@ public class MenuManager
     public static Image SpareSprite;
     public static BigFontStyle NormalStyle;
     public static TextStyle SecondarySnapshot = new TextStyle();
-    public static BigFontStyle HeaderStyle;
-    public static TextStyle PrimarySnapshot = new TextStyle();
-    public static GUIStyle ButtonGuiStyle;
+    // The selection arrows: placed by the selected entry's draw, drawn by the root menu after its items.
+    public static BigFontStyle SelectionArrowFont;
+    public static TextStyle SelectionArrowState = new TextStyle();
+    public static GUIStyle SelectionArrowGuiStyle;
     public static SelectionArrow PrimarySelection = new SelectionArrow();
     public static SelectionArrow SecondarySelection = new SelectionArrow();
-    public static bool IsCurrentMenuDrawn;
+    public static bool SelectionArrowsPending;
     public static string ArrowUp = "^";
     public static string ArrowDown = "v";
     public static string ArrowLeft = "<";
