@@ -1333,7 +1333,7 @@ public class CMenu : ListNode
                             // has been set, so a second definition can be reported.
                             if (font.Key.Equals("Font3D", StringComparison.OrdinalIgnoreCase))
                             {
-                                if ((MenuManager.SecondarySnapshot.Flags & TextStyle.StyleFlags.Shadow) != 0)
+                                if ((MenuManager.Font3DState.Flags & TextStyle.StyleFlags.Shadow) != 0)
                                 {
                                     Debug.LogWarningFormat(
                                         "Warning: '{0}' specified more than once (in {1})\n",
@@ -1341,10 +1341,10 @@ public class CMenu : ListNode
                                         MenuName
                                     );
                                 }
-                                MenuManager.NormalStyle = font.Font;
-                                MenuManager.SecondarySnapshot.CopyFrom(font);
-                                MenuManager.SecondarySnapshot.Flags |= TextStyle.StyleFlags.Shadow;
-                                MenuManager.SecondarySnapshot.Alignment = TextStyle.TextAlignment.Fill;
+                                MenuManager.Font3DFont = font.Font;
+                                MenuManager.Font3DState.CopyFrom(font);
+                                MenuManager.Font3DState.Flags |= TextStyle.StyleFlags.Shadow;
+                                MenuManager.Font3DState.Alignment = TextStyle.TextAlignment.Fill;
                             }
                         }
                     }

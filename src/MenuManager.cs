@@ -102,8 +102,8 @@ public class MenuManager
     public static int RetryFrames;
     public static double LastRefreshTime;
     public static Image SpareSprite;
-    public static BigFontStyle NormalStyle;
-    public static TextStyle SecondarySnapshot = new TextStyle();
+    public static BigFontStyle Font3DFont;
+    public static TextStyle Font3DState = new TextStyle();
     // The selection arrows: placed by the selected entry's draw, drawn by the root menu after its items.
     public static BigFontStyle SelectionArrowFont;
     public static TextStyle SelectionArrowState = new TextStyle();
