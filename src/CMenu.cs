@@ -1067,7 +1067,7 @@ public class CMenu : ListNode
                 }
                 else if (key == "imageselected")
                 {
-                    if (MenuManager.SpareSprite != null)
+                    if (MenuManager.SelectedImage != null)
                     {
                         Debug.LogWarningFormat(
                             "Warning: 'ImageSelected' globally specified more than 1 time (from menu '{0}')\n",
@@ -1077,7 +1077,7 @@ public class CMenu : ListNode
                     else
                     {
                         key = GameUtils.ReadToken(text, ref num, true, false);
-                        MenuManager.SpareSprite = Image.GetOrCreate(key, true, false);
+                        MenuManager.SelectedImage = Image.GetOrCreate(key, true, false);
                     }
                 }
                 else if (key == "item")

@@ -486,7 +486,7 @@ public class MenuEntry
     {
         var origin = position;
         var restoreStyle = false;
-        var useSpare = false;
+        var useSelectedImage = false;
         var result = 0;
         var slotResult = 0;
         Image image = null;
@@ -595,10 +595,10 @@ public class MenuEntry
         {
         image = HoverBackground;
         }
-        else if((Flags&MenuFlags.AllowBackground) == 0 && MenuManager.SpareSprite != null && (Flags&MenuFlags.HasBackground) == 0)
+        else if((Flags&MenuFlags.AllowBackground) == 0 && MenuManager.SelectedImage != null && (Flags&MenuFlags.HasBackground) == 0)
         {
-        useSpare = true;
-        image = MenuManager.SpareSprite;
+        useSelectedImage = true;
+        image = MenuManager.SelectedImage;
         // This is inside a branch that requires HasBackground to be clear, so the copy never runs.
         if((Flags&MenuFlags.HasBackground) != 0)
         {
@@ -619,11 +619,11 @@ public class MenuEntry
         MenuManager.ItemXrEntry.SetDouble(rect.xMax-origin.x);
         MenuManager.ItemYdEntry.SetDouble(rect.yMax-origin.y);
         }
-        if(useSpare)
+        if(useSelectedImage)
         {
-        // The shared spare sprite's texture is cleared right after drawing so that it holds no
+        // The shared selected image's texture is cleared right after drawing so that it holds no
         // reference to this background.
-        MenuManager.SpareSprite.SetTexture(null);
+        MenuManager.SelectedImage.SetTexture(null);
         }
         // Negative sizes are normalised so that hit tests and arrow layout use a positive
         // rectangle.
@@ -698,7 +698,7 @@ public class MenuEntry
         }
         if((flags&MenuFlags.Focused) != 0)
         {
-        if(hasText || (useSpare == false || ((flags&MenuFlags.Inverted) != 0)))
+        if(hasText || (useSelectedImage == false || ((flags&MenuFlags.Inverted) != 0)))
         {
         if(RightSlot == null && (Flags&MenuFlags.Unshrinkable) == 0)
         {

@@ -101,7 +101,7 @@ public class MenuManager
     public static bool NeedsRedraw;
     public static int RetryFrames;
     public static double LastRefreshTime;
-    public static Image SpareSprite;
+    public static Image SelectedImage;
     public static BigFontStyle Font3DFont;
     public static TextStyle Font3DState = new TextStyle();
     // The selection arrows: placed by the selected entry's draw, drawn by the root menu after its items.
@@ -305,10 +305,10 @@ public class MenuManager
         }
         Menus.Clear();
 
-        if (SpareSprite != null)
+        if (SelectedImage != null)
         {
-            SpareSprite.Release();
-            SpareSprite = null;
+            SelectedImage.Release();
+            SelectedImage = null;
         }
 
         FocusMenu = CursorMenu = m_DollarMenu = null;
