@@ -2246,11 +2246,11 @@ public class CMenu : ListNode
                 MenuManager.SelectionArrowFont.GuiStyle = savedStyle;
             }
 
-            if (MenuManager.ReserveItem != null && !MenuManager.IsMenuPaused)
+            if (MenuManager.TooltipItem != null && !MenuManager.IsMenuPaused)
             {
-                if (MenuManager.OverlayItem == MenuManager.ReserveItem)
+                if (MenuManager.OverlayItem == MenuManager.TooltipItem)
                 {
-                    MenuEntry entry = MenuManager.ReserveItem.Display;
+                    MenuEntry entry = MenuManager.TooltipItem.Display;
                     bool flag2 = false;
                     if (entry.CachedText != null)
                     {
@@ -2315,14 +2315,14 @@ public class CMenu : ListNode
 
                         if (MenuManager.TouchTimeout < GameUtils.TotalSeconds)
                         {
-                            MenuManager.ReserveItem.Draw(this, Vector2.zero, false, true);
+                            MenuManager.TooltipItem.Draw(this, Vector2.zero, false, true);
                         }
                         GuiManager.m_MaxPixelPerLine = 0f;
                     }
                 }
                 else if (MenuManager.OverlayItem == null)
                 {
-                    MenuManager.OverlayItem = MenuManager.ReserveItem;
+                    MenuManager.OverlayItem = MenuManager.TooltipItem;
                 }
             }
             // The shrink bounds are cleared so later overlays use the full width.

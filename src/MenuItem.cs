@@ -2596,7 +2596,7 @@ public class MenuItem
                     this.ItemFlags |= ItemFlagBits.HelpBox;
                     if (this.Display.Label.Equals("Tooltip", StringComparison.OrdinalIgnoreCase))
                     {
-                        MenuManager.ReserveItem = this;
+                        MenuManager.TooltipItem = this;
                     }
                 }
                 else if (keyword == "add")

@@ -122,7 +122,7 @@ public class MenuManager
     public static MenuItem DrawFpsItem;
     public static MenuItem InputTipItem;
     public static MenuItem OverlayItem;
-    public static MenuItem ReserveItem;
+    public static MenuItem TooltipItem;
     public static MenuItem PendingItem;
     public static GameSystem.CIniEntry HelpEntry;
     public static GameSystem.CIniEntry ItemXrEntry;
@@ -312,7 +312,7 @@ public class MenuManager
         }
 
         FocusMenu = CursorMenu = m_DollarMenu = null;
-        CurrentItem = OverlayItem = ReserveItem = PendingItem = null;
+        CurrentItem = OverlayItem = TooltipItem = PendingItem = null;
         ArrowUpItem = ArrowDownItem = ArrowLeftItem = ArrowRightItem = null;
         m_ClickItem = m_BoundsItem = null;
         m_NavMenu = m_PressMenu = null;
