@@ -2313,7 +2313,7 @@ public class CMenu : ListNode
                             entry.Offset.y += entry.DefaultState.Effects.Bottom * vecScale.y;
                         }
 
-                        if (MenuManager.TouchTimeout < GameUtils.TotalSeconds)
+                        if (MenuManager.TooltipShowTime < GameUtils.TotalSeconds)
                         {
                             MenuManager.TooltipItem.Draw(this, Vector2.zero, false, true);
                         }

@@ -89,7 +89,7 @@ public class MenuManager
     public static bool IsTopMenuRendered;
     public static double LastActionTime;
     public static bool InputLocked;
-    public static double TouchTimeout;
+    public static double TooltipShowTime;
     public static bool DevModeRequested;
     public static CursorState CursorMode = CursorState.Visible;
     public static bool IsMenuPaused;
@@ -699,7 +699,7 @@ public class MenuManager
     public static void UpdateSelection(bool immediate)
     {
         PendingItem = CurrentItem;
-        TouchTimeout = GameUtils.TotalSeconds + HoverDelay;
+        TooltipShowTime = GameUtils.TotalSeconds + HoverDelay;
     }
 
     //------------------------------------------------------------------------
@@ -1180,7 +1180,7 @@ public class MenuManager
         if (ResetRequested)
         {
             ResetRequested = false;
-            TouchTimeout = GameUtils.TotalSeconds + HoverDelay;
+            TooltipShowTime = GameUtils.TotalSeconds + HoverDelay;
         }
 
         if (RetryFrames > 0)
