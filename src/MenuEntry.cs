@@ -1106,7 +1106,7 @@ public class MenuEntry
         if(inside)
         {
         LastHitRect = rect;
-        if(!MenuManager.RefreshLayout)
+        if(!MenuManager.MouseActive)
         {
         hit = -2;
         if(HasValueSource() && MenuManager.OverlayItem != null && (flags&MenuFlags.Interactive) == 0 && (Flags&MenuFlags.HoverCallback) != 0)

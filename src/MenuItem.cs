@@ -4351,7 +4351,7 @@ public class MenuItem
             MenuManager.OverlayItem.GetDisplayText(this.Display, null);
             MenuEntry.SubmenuOpened = true;
         }
-        if ((this.ItemFlags & ItemFlagBits.HelpBox) != (ItemFlagBits)0 && MenuManager.RefreshLayout && !MenuEntry.SubmenuOpened)
+        if ((this.ItemFlags & ItemFlagBits.HelpBox) != (ItemFlagBits)0 && MenuManager.MouseActive && !MenuEntry.SubmenuOpened)
         {
             this.ClearHover();
         }

@@ -78,7 +78,7 @@ public class MenuManager
     public static Vector2 LastMousePos;
     public static float AnalogInput = -1f;
     public static Rect MenuBounds;
-    public static bool RefreshLayout;
+    public static bool MouseActive;
     public static int PendingScroll;
     public static bool PendingCancel;
     public static bool ResetRequested;
@@ -893,7 +893,7 @@ public class MenuManager
         bool clicked = IsPressed(ButtonAction, true);
         bool action = keys && (IsPressed(ButtonAction, false) || IsPressed(ButtonMenu, false));
         bool back = IsPressed(ButtonBack, true) || (keys && IsPressed(ButtonBack, false));
-        RefreshLayout = moved || clicked;
+        MouseActive = moved || clicked;
         m_MouseClick = clicked;
 
         if (m_ConfirmItem != null)
@@ -1116,7 +1116,7 @@ public class MenuManager
             AfterDraw();
         }
         MenuEntry.Direction = PlayerRole.Role00;
-        RefreshLayout = false;
+        MouseActive = false;
 
         if (EditLabel != null)
         {
@@ -1148,7 +1148,7 @@ public class MenuManager
             }
         }
 
-        if (RefreshLayout && m_PressMenu != null && m_PressMenu.Slots[4] != null)
+        if (MouseActive && m_PressMenu != null && m_PressMenu.Slots[4] != null)
         {
             MenuItem pressed = m_PressMenu.Slots[4];
             if (PendingCancel || pressed != CurrentItem)
