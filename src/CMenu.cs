@@ -901,7 +901,7 @@ public class CMenu : ListNode
                 }
                 else if (key == "defaultfontjustifies")
                 {
-                    MenuManager.ReservedFlagC = true;
+                    MenuManager.DefaultFontJustifies = true;
                 }
                 else if (key == "nevergetfullversion")
                 {
@@ -1067,7 +1067,7 @@ public class CMenu : ListNode
                 }
                 else if (key == "imageselected")
                 {
-                    if (MenuManager.SpareSprite != null)
+                    if (MenuManager.SelectedImage != null)
                     {
                         Debug.LogWarningFormat(
                             "Warning: 'ImageSelected' globally specified more than 1 time (from menu '{0}')\n",
@@ -1077,7 +1077,7 @@ public class CMenu : ListNode
                     else
                     {
                         key = GameUtils.ReadToken(text, ref num, true, false);
-                        MenuManager.SpareSprite = Image.GetOrCreate(key, true, false);
+                        MenuManager.SelectedImage = Image.GetOrCreate(key, true, false);
                     }
                 }
                 else if (key == "item")
@@ -1333,7 +1333,7 @@ public class CMenu : ListNode
                             // has been set, so a second definition can be reported.
                             if (font.Key.Equals("Font3D", StringComparison.OrdinalIgnoreCase))
                             {
-                                if ((MenuManager.SecondarySnapshot.Flags & TextStyle.StyleFlags.Shadow) != 0)
+                                if ((MenuManager.Font3DState.Flags & TextStyle.StyleFlags.Shadow) != 0)
                                 {
                                     Debug.LogWarningFormat(
                                         "Warning: '{0}' specified more than once (in {1})\n",
@@ -1341,10 +1341,10 @@ public class CMenu : ListNode
                                         MenuName
                                     );
                                 }
-                                MenuManager.NormalStyle = font.Font;
-                                MenuManager.SecondarySnapshot.CopyFrom(font);
-                                MenuManager.SecondarySnapshot.Flags |= TextStyle.StyleFlags.Shadow;
-                                MenuManager.SecondarySnapshot.Alignment = TextStyle.TextAlignment.Fill;
+                                MenuManager.Font3DFont = font.Font;
+                                MenuManager.Font3DState.CopyFrom(font);
+                                MenuManager.Font3DState.Flags |= TextStyle.StyleFlags.Shadow;
+                                MenuManager.Font3DState.Alignment = TextStyle.TextAlignment.Fill;
                             }
                         }
                     }
@@ -1716,7 +1716,7 @@ public class CMenu : ListNode
 
         int previousCount = ItemCount;
 
-        Options = MenuManager.ReservedFlagZ ? MenuOptions.WideScreen : 0;
+        Options = MenuManager.DefaultWideScreen ? MenuOptions.WideScreen : 0;
         EnterParam = 5;
 
         // The slot is taken before parsing because font and variable commands may write slot
@@ -2232,25 +2232,25 @@ public class CMenu : ListNode
         {
             GuiManager.m_ShrinkLx = 0f;
             GuiManager.m_ShrinkRx = num5;
-            if (MenuManager.IsCurrentMenuDrawn)
+            if (MenuManager.SelectionArrowsPending)
             {
-                GUIStyle savedStyle = MenuManager.HeaderStyle.GuiStyle;
-                MenuManager.IsCurrentMenuDrawn = false;
-                MenuManager.HeaderStyle.CopyFrom(MenuManager.PrimarySnapshot);
-                MenuManager.HeaderStyle.GuiStyle = MenuManager.ButtonGuiStyle;
-                GuiManager.SetFont(MenuManager.HeaderStyle);
+                GUIStyle savedStyle = MenuManager.SelectionArrowFont.GuiStyle;
+                MenuManager.SelectionArrowsPending = false;
+                MenuManager.SelectionArrowFont.CopyFrom(MenuManager.SelectionArrowState);
+                MenuManager.SelectionArrowFont.GuiStyle = MenuManager.SelectionArrowGuiStyle;
+                GuiManager.SetFont(MenuManager.SelectionArrowFont);
                 GuiManager.SetTextPos(MenuManager.PrimarySelection.Pos);
                 GuiManager.Print(MenuManager.PrimarySelection.String, false, false, 0f);
                 GuiManager.SetTextPos(MenuManager.SecondarySelection.Pos);
                 GuiManager.Print(MenuManager.SecondarySelection.String, false, false, 0f);
-                MenuManager.HeaderStyle.GuiStyle = savedStyle;
+                MenuManager.SelectionArrowFont.GuiStyle = savedStyle;
             }
 
-            if (MenuManager.ReserveItem != null && !MenuManager.IsMenuPaused)
+            if (MenuManager.TooltipItem != null && !MenuManager.IsMenuPaused)
             {
-                if (MenuManager.OverlayItem == MenuManager.ReserveItem)
+                if (MenuManager.OverlayItem == MenuManager.TooltipItem)
                 {
-                    MenuEntry entry = MenuManager.ReserveItem.Display;
+                    MenuEntry entry = MenuManager.TooltipItem.Display;
                     bool flag2 = false;
                     if (entry.CachedText != null)
                     {
@@ -2313,16 +2313,16 @@ public class CMenu : ListNode
                             entry.Offset.y += entry.DefaultState.Effects.Bottom * vecScale.y;
                         }
 
-                        if (MenuManager.TouchTimeout < GameUtils.TotalSeconds)
+                        if (MenuManager.TooltipShowTime < GameUtils.TotalSeconds)
                         {
-                            MenuManager.ReserveItem.Draw(this, Vector2.zero, false, true);
+                            MenuManager.TooltipItem.Draw(this, Vector2.zero, false, true);
                         }
                         GuiManager.m_MaxPixelPerLine = 0f;
                     }
                 }
                 else if (MenuManager.OverlayItem == null)
                 {
-                    MenuManager.OverlayItem = MenuManager.ReserveItem;
+                    MenuManager.OverlayItem = MenuManager.TooltipItem;
                 }
             }
             // The shrink bounds are cleared so later overlays use the full width.
@@ -2351,7 +2351,7 @@ public class CMenu : ListNode
         }
 
         Options |= MenuOptions.Entered;
-        bool savedFlag = MenuManager.ddx;
+        bool savedFlag = MenuManager.IsRunningEnterExit;
         MenuManager.SetFocusMenu(this);
         if (EnterItem != null)
         {
@@ -2362,7 +2362,7 @@ public class CMenu : ListNode
             SelectedItemIndex = EnterItem.Index;
         }
 
-        MenuManager.ddx = true;
+        MenuManager.IsRunningEnterExit = true;
         for (int i = 0; i < ItemCount; i++)
         {
             MenuItem item = Slots[1] = Items[i];
@@ -2389,7 +2389,7 @@ public class CMenu : ListNode
         }
 
         Slots[1] = null;
-        MenuManager.ddx = savedFlag;
+        MenuManager.IsRunningEnterExit = savedFlag;
         Options &= ~MenuOptions.Entered;
 
         return result;
@@ -2397,9 +2397,9 @@ public class CMenu : ListNode
 
     public void OnExit(bool force = false)
     {
-        bool savedFlag = MenuManager.ddx;
+        bool savedFlag = MenuManager.IsRunningEnterExit;
         MenuManager.SetFocusMenu(this);
-        MenuManager.ddx = true;
+        MenuManager.IsRunningEnterExit = true;
         for (int i = 0; i < ItemCount; i++)
         {
             MenuItem item = Items[i];
@@ -2426,7 +2426,7 @@ public class CMenu : ListNode
         }
 
         Slots[1] = null;
-        MenuManager.ddx = savedFlag;
+        MenuManager.IsRunningEnterExit = savedFlag;
         if (ScenePath != null & force)
         {
             GameSystem.m_pCurrent.OnSceneLoaded(ScenePath);

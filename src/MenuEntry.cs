@@ -486,7 +486,7 @@ public class MenuEntry
     {
         var origin = position;
         var restoreStyle = false;
-        var useSpare = false;
+        var useSelectedImage = false;
         var result = 0;
         var slotResult = 0;
         Image image = null;
@@ -595,10 +595,10 @@ public class MenuEntry
         {
         image = HoverBackground;
         }
-        else if((Flags&MenuFlags.AllowBackground) == 0 && MenuManager.SpareSprite != null && (Flags&MenuFlags.HasBackground) == 0)
+        else if((Flags&MenuFlags.AllowBackground) == 0 && MenuManager.SelectedImage != null && (Flags&MenuFlags.HasBackground) == 0)
         {
-        useSpare = true;
-        image = MenuManager.SpareSprite;
+        useSelectedImage = true;
+        image = MenuManager.SelectedImage;
         // This is inside a branch that requires HasBackground to be clear, so the copy never runs.
         if((Flags&MenuFlags.HasBackground) != 0)
         {
@@ -619,11 +619,11 @@ public class MenuEntry
         MenuManager.ItemXrEntry.SetDouble(rect.xMax-origin.x);
         MenuManager.ItemYdEntry.SetDouble(rect.yMax-origin.y);
         }
-        if(useSpare)
+        if(useSelectedImage)
         {
-        // The shared spare sprite's texture is cleared right after drawing so that it holds no
+        // The shared selected image's texture is cleared right after drawing so that it holds no
         // reference to this background.
-        MenuManager.SpareSprite.SetTexture(null);
+        MenuManager.SelectedImage.SetTexture(null);
         }
         // Negative sizes are normalised so that hit tests and arrow layout use a positive
         // rectangle.
@@ -698,7 +698,7 @@ public class MenuEntry
         }
         if((flags&MenuFlags.Focused) != 0)
         {
-        if(hasText || (useSpare == false || ((flags&MenuFlags.Inverted) != 0)))
+        if(hasText || (useSelectedImage == false || ((flags&MenuFlags.Inverted) != 0)))
         {
         if(RightSlot == null && (Flags&MenuFlags.Unshrinkable) == 0)
         {
@@ -769,12 +769,12 @@ public class MenuEntry
         MenuManager.SecondarySelection.Pos.x = startX+arrowArea.x+bounce;
         MenuManager.SecondarySelection.Pos.y = MenuManager.PrimarySelection.Pos.y;
         }
-        MenuManager.IsCurrentMenuDrawn = true;
+        MenuManager.SelectionArrowsPending = true;
         MenuManager.PrimarySelection.String = firstArrow;
         MenuManager.SecondarySelection.String = secondArrow;
-        MenuManager.HeaderStyle = GuiManager.m_Font;
-        MenuManager.PrimarySnapshot.CopyFrom(GuiManager.m_Font);
-        MenuManager.ButtonGuiStyle = CurrentState.GuiStyle;
+        MenuManager.SelectionArrowFont = GuiManager.m_Font;
+        MenuManager.SelectionArrowState.CopyFrom(GuiManager.m_Font);
+        MenuManager.SelectionArrowGuiStyle = CurrentState.GuiStyle;
         GuiManager.m_Font.BaseSize = savedBaseSize;
         }
         }
@@ -818,7 +818,7 @@ public class MenuEntry
         // inherited from the left.
         if(slotRect.Contains(MenuManager.LastMousePos) || (inside && ((Flags&MenuFlags.HasRightSlot) == 0 || MenuManager.LastMousePos.y<rect.y+rect.height*0.5f)))
         {
-        MenuManager.ReservedRectB = slotRect;
+        MenuManager.DecreaseArrowRect = slotRect;
         slotFlags |= MenuFlags.Focused;
         }
         else if(!inside && (flags&MenuFlags.Focused) != 0)
@@ -839,7 +839,7 @@ public class MenuEntry
         slotRect.position += downPos+downEntry.Offset;
         if(slotRect.Contains(MenuManager.LastMousePos) || (inside && ((Flags&MenuFlags.HasLeftSlot) == 0 || MenuManager.LastMousePos.y>rect.y+rect.height*0.5f)))
         {
-        MenuManager.ReservedRectC = slotRect;
+        MenuManager.IncreaseArrowRect = slotRect;
         slotFlags |= MenuFlags.Focused;
         }
         else if(!inside && (flags&MenuFlags.Focused) != 0)
@@ -885,7 +885,7 @@ public class MenuEntry
         slotRect.position += leftPos+leftEntry.Offset;
         if(slotRect.Contains(MenuManager.LastMousePos) || (inside && ((Flags&MenuFlags.HasRightSlot) == 0 || MenuManager.LastMousePos.x<rect.x+rect.width*0.5f)))
         {
-        MenuManager.ReservedRectB = slotRect;
+        MenuManager.DecreaseArrowRect = slotRect;
         slotFlags |= MenuFlags.Focused;
         }
         else if(!inside && (flags&MenuFlags.Focused) != 0)
@@ -908,7 +908,7 @@ public class MenuEntry
         slotRect.position += rightPos+rightEntry.Offset;
         if(slotRect.Contains(MenuManager.LastMousePos) || (inside && ((Flags&MenuFlags.HasLeftSlot) == 0 || MenuManager.LastMousePos.x>rect.x+rect.width*0.5f)))
         {
-        MenuManager.ReservedRectC = slotRect;
+        MenuManager.IncreaseArrowRect = slotRect;
         slotFlags |= MenuFlags.Focused;
         }
         else if(!inside && (flags&MenuFlags.Focused) != 0)
@@ -1106,7 +1106,7 @@ public class MenuEntry
         if(inside)
         {
         LastHitRect = rect;
-        if(!MenuManager.RefreshLayout)
+        if(!MenuManager.MouseActive)
         {
         hit = -2;
         if(HasValueSource() && MenuManager.OverlayItem != null && (flags&MenuFlags.Interactive) == 0 && (Flags&MenuFlags.HoverCallback) != 0)

@@ -445,7 +445,7 @@ public class MenuItem
                             });
                         }
                     }
-                    else if (!alignSet && MenuManager.ReservedFlagC)
+                    else if (!alignSet && MenuManager.DefaultFontJustifies)
                     {
                         LoadedTextStyle defaultFont = menu.FindFont("Default");
                         if (defaultFont != null)
@@ -2596,7 +2596,7 @@ public class MenuItem
                     this.ItemFlags |= ItemFlagBits.HelpBox;
                     if (this.Display.Label.Equals("Tooltip", StringComparison.OrdinalIgnoreCase))
                     {
-                        MenuManager.ReserveItem = this;
+                        MenuManager.TooltipItem = this;
                     }
                 }
                 else if (keyword == "add")
@@ -3459,8 +3459,8 @@ public class MenuItem
             this.Display.ExtraWidth = this.Display.Bounds.xMax - (this.Display.DefaultState.Effects.Left + this.Display.DefaultState.Effects.Right);
         }
         // Without explicit alignment, the "Default" font's edges are applied only when
-        // ReservedFlagC is set.
-        if (!alignSet && MenuManager.ReservedFlagC)
+        // DefaultFontJustifies is set.
+        if (!alignSet && MenuManager.DefaultFontJustifies)
         {
             LoadedTextStyle defaultFont = menu.FindFont("Default");
             if (defaultFont != null)
@@ -3769,7 +3769,7 @@ public class MenuItem
                 this.ItemFlags |= ItemFlagBits.Hidden;
                 return true;
             }
-            MenuManager.IsCurrentMenuDrawn = false;
+            MenuManager.SelectionArrowsPending = false;
         }
         if ((this.ItemFlags & ItemFlagBits.RenderOnly) != (ItemFlagBits)0 && !MenuManager.ProcessItems(this, FrameStatus.Unset, 0, (ItemFlagBits.ScrollOnly | ItemFlagBits.RenderOnly), null, 0))
         {
@@ -4292,7 +4292,7 @@ public class MenuItem
                 {
                     activate = false;
                 }
-                else if (menu.IsActive && menu.Slots[0] == linked && !MenuManager.ReservedFlagT)
+                else if (menu.IsActive && menu.Slots[0] == linked && !MenuManager.PressedViaLink)
                 {
                     // The click rectangle is widened by half the menu size on each side. A mouse
                     // still inside it does not re-activate the linked item.
@@ -4325,7 +4325,7 @@ public class MenuItem
                     {
                         MenuManager.PendingCancel = true;
                         MenuManager.ClickRect = MenuEntry.LastHitRect;
-                        MenuManager.ReservedFlagT = ((this.ItemFlags & ItemFlagBits.SelectedOnEnter) != (ItemFlagBits)0);
+                        MenuManager.PressedViaLink = ((this.ItemFlags & ItemFlagBits.SelectedOnEnter) != (ItemFlagBits)0);
                     }
                     // The split display's result takes priority as the pending scroll.
                     if (splitResult != 0)
@@ -4351,7 +4351,7 @@ public class MenuItem
             MenuManager.OverlayItem.GetDisplayText(this.Display, null);
             MenuEntry.SubmenuOpened = true;
         }
-        if ((this.ItemFlags & ItemFlagBits.HelpBox) != (ItemFlagBits)0 && MenuManager.RefreshLayout && !MenuEntry.SubmenuOpened)
+        if ((this.ItemFlags & ItemFlagBits.HelpBox) != (ItemFlagBits)0 && MenuManager.MouseActive && !MenuEntry.SubmenuOpened)
         {
             this.ClearHover();
         }

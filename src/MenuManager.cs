@@ -68,7 +68,8 @@ public class MenuManager
     public static bool IsExitingSubMenu;
     public static bool IsMenuSwitching;
     public static bool SkipFrame;
-    public static bool ddx;
+    // Set by CMenu while the enter or exit actions of a menu's items run.
+    public static bool IsRunningEnterExit;
     public static float SavedTimeScale;
     public static object[] FunctionArgs = new object[5];
 
@@ -77,18 +78,18 @@ public class MenuManager
     public static Vector2 LastMousePos;
     public static float AnalogInput = -1f;
     public static Rect MenuBounds;
-    public static bool RefreshLayout;
+    public static bool MouseActive;
     public static int PendingScroll;
     public static bool PendingCancel;
     public static bool ResetRequested;
     public static Rect ClickRect;
-    public static bool ReservedFlagT;
-    public static Rect ReservedRectB;
-    public static Rect ReservedRectC;
+    public static bool PressedViaLink;
+    public static Rect DecreaseArrowRect;
+    public static Rect IncreaseArrowRect;
     public static bool IsTopMenuRendered;
     public static double LastActionTime;
     public static bool InputLocked;
-    public static double TouchTimeout;
+    public static double TooltipShowTime;
     public static bool DevModeRequested;
     public static CursorState CursorMode = CursorState.Visible;
     public static bool IsMenuPaused;
@@ -100,15 +101,16 @@ public class MenuManager
     public static bool NeedsRedraw;
     public static int RetryFrames;
     public static double LastRefreshTime;
-    public static Image SpareSprite;
-    public static BigFontStyle NormalStyle;
-    public static TextStyle SecondarySnapshot = new TextStyle();
-    public static BigFontStyle HeaderStyle;
-    public static TextStyle PrimarySnapshot = new TextStyle();
-    public static GUIStyle ButtonGuiStyle;
+    public static Image SelectedImage;
+    public static BigFontStyle Font3DFont;
+    public static TextStyle Font3DState = new TextStyle();
+    // The selection arrows: placed by the selected entry's draw, drawn by the root menu after its items.
+    public static BigFontStyle SelectionArrowFont;
+    public static TextStyle SelectionArrowState = new TextStyle();
+    public static GUIStyle SelectionArrowGuiStyle;
     public static SelectionArrow PrimarySelection = new SelectionArrow();
     public static SelectionArrow SecondarySelection = new SelectionArrow();
-    public static bool IsCurrentMenuDrawn;
+    public static bool SelectionArrowsPending;
     public static string ArrowUp = "^";
     public static string ArrowDown = "v";
     public static string ArrowLeft = "<";
@@ -120,7 +122,7 @@ public class MenuManager
     public static MenuItem DrawFpsItem;
     public static MenuItem InputTipItem;
     public static MenuItem OverlayItem;
-    public static MenuItem ReserveItem;
+    public static MenuItem TooltipItem;
     public static MenuItem PendingItem;
     public static GameSystem.CIniEntry HelpEntry;
     public static GameSystem.CIniEntry ItemXrEntry;
@@ -130,9 +132,9 @@ public class MenuManager
 
     //------------------------------------------------------------------------
     // Script flags
-    public static bool ReservedFlagC;
+    public static bool DefaultFontJustifies;
     public static bool ReservedFlagD;
-    public static bool ReservedFlagZ;
+    public static bool DefaultWideScreen;
 
     //------------------------------------------------------------------------
     // Text edit
@@ -303,14 +305,14 @@ public class MenuManager
         }
         Menus.Clear();
 
-        if (SpareSprite != null)
+        if (SelectedImage != null)
         {
-            SpareSprite.Release();
-            SpareSprite = null;
+            SelectedImage.Release();
+            SelectedImage = null;
         }
 
         FocusMenu = CursorMenu = m_DollarMenu = null;
-        CurrentItem = OverlayItem = ReserveItem = PendingItem = null;
+        CurrentItem = OverlayItem = TooltipItem = PendingItem = null;
         ArrowUpItem = ArrowDownItem = ArrowLeftItem = ArrowRightItem = null;
         m_ClickItem = m_BoundsItem = null;
         m_NavMenu = m_PressMenu = null;
@@ -697,7 +699,7 @@ public class MenuManager
     public static void UpdateSelection(bool immediate)
     {
         PendingItem = CurrentItem;
-        TouchTimeout = GameUtils.TotalSeconds + HoverDelay;
+        TooltipShowTime = GameUtils.TotalSeconds + HoverDelay;
     }
 
     //------------------------------------------------------------------------
@@ -891,7 +893,7 @@ public class MenuManager
         bool clicked = IsPressed(ButtonAction, true);
         bool action = keys && (IsPressed(ButtonAction, false) || IsPressed(ButtonMenu, false));
         bool back = IsPressed(ButtonBack, true) || (keys && IsPressed(ButtonBack, false));
-        RefreshLayout = moved || clicked;
+        MouseActive = moved || clicked;
         m_MouseClick = clicked;
 
         if (m_ConfirmItem != null)
@@ -1085,7 +1087,7 @@ public class MenuManager
         NeedsRedraw = false;
         AnalogInput = -1f;
         MenuEntry.SubmenuOpened = false;
-        ReservedRectB = ReservedRectC = new Rect();
+        DecreaseArrowRect = IncreaseArrowRect = new Rect();
         m_PressMenu = m_NavMenu = null;
 
         for (int i = m_DrawList.Count - 1; i >= 0; i--)
@@ -1114,7 +1116,7 @@ public class MenuManager
             AfterDraw();
         }
         MenuEntry.Direction = PlayerRole.Role00;
-        RefreshLayout = false;
+        MouseActive = false;
 
         if (EditLabel != null)
         {
@@ -1146,7 +1148,7 @@ public class MenuManager
             }
         }
 
-        if (RefreshLayout && m_PressMenu != null && m_PressMenu.Slots[4] != null)
+        if (MouseActive && m_PressMenu != null && m_PressMenu.Slots[4] != null)
         {
             MenuItem pressed = m_PressMenu.Slots[4];
             if (PendingCancel || pressed != CurrentItem)
@@ -1158,11 +1160,11 @@ public class MenuManager
             {
                 m_ClickItem = pressed;
                 m_ClickAnalog = AnalogInput;
-                if (ReservedRectB.Contains(LastMousePos))
+                if (DecreaseArrowRect.Contains(LastMousePos))
                 {
                     m_ClickParam = -1;
                 }
-                else if (ReservedRectC.Contains(LastMousePos))
+                else if (IncreaseArrowRect.Contains(LastMousePos))
                 {
                     m_ClickParam = 1;
                 }
@@ -1178,7 +1180,7 @@ public class MenuManager
         if (ResetRequested)
         {
             ResetRequested = false;
-            TouchTimeout = GameUtils.TotalSeconds + HoverDelay;
+            TooltipShowTime = GameUtils.TotalSeconds + HoverDelay;
         }
 
         if (RetryFrames > 0)
