@@ -633,26 +633,25 @@ public class MessageWriter
 
     /// <summary>
     /// MaxPeers == 2 means a single counterpart: everything goes to ServerPeer and target is
-    /// ignored. Otherwise a null target sends to all connected peers. The protocol value is cast
-    /// through byte into DeliveryMethod, so its numbering must match.
+    /// ignored. Otherwise a null target sends to all connected peers.
     /// </summary>
-    public void Send2(CursorMode protocol, object target = null, bool updateAfter = false)
+    public void Send2(DeliveryMethod protocol, object target = null, bool updateAfter = false)
     {
         Prepare();
         if (NetworkBase.MaxPeers == 2)
         {
             if (NetworkSession.ServerPeer != null)
             {
-                NetworkSession.ServerPeer.Send(this.Writer, (DeliveryMethod)(byte)protocol);
+                NetworkSession.ServerPeer.Send(this.Writer, protocol);
             }
         }
         else if (target == null)
         {
-            NetworkSession.Manager.SendToAll(this.Writer, (DeliveryMethod)(byte)protocol);
+            NetworkSession.Manager.SendToAll(this.Writer, protocol);
         }
         else
         {
-            (target as LiteNetLib.NetPeer).Send(this.Writer, (DeliveryMethod)(byte)protocol);
+            (target as LiteNetLib.NetPeer).Send(this.Writer, protocol);
         }
 
         // TriggerUpdate asks the manager to flush now instead of waiting for its next update
@@ -661,12 +660,12 @@ public class MessageWriter
             NetworkSession.Manager.TriggerUpdate();
     }
 
-    public void SendWithDelivery(CursorMode protocol, object entity, object target = null, bool updateAfter = false)
+    public void SendWithDelivery(DeliveryMethod protocol, object entity, object target = null, bool updateAfter = false)
     {
         Prepare();
         if (NetworkBase.MaxPeers == 2 && NetworkSession.ServerPeer != null)
         {
-            NetworkSession.ServerPeer.SendWithDeliveryEvent(this.Writer, 0, (DeliveryMethod)(byte)protocol, entity);
+            NetworkSession.ServerPeer.SendWithDeliveryEvent(this.Writer, 0, protocol, entity);
         }
         else if (target == null)
         {
@@ -675,7 +674,7 @@ public class MessageWriter
         }
         else
         {
-            (target as LiteNetLib.NetPeer).SendWithDeliveryEvent(this.Writer, 0, (DeliveryMethod)(byte)protocol, entity);
+            (target as LiteNetLib.NetPeer).SendWithDeliveryEvent(this.Writer, 0, protocol, entity);
         }
         if (updateAfter)
             NetworkSession.Manager.TriggerUpdate();
