@@ -1814,7 +1814,7 @@ public class GameSystem : MonoBehaviour
 	}
 
 	//-------------------------------------------------------------------------
-	public static int PlaySound(StickPosition sound, bool allowDuplicate = true, int priority = 0, int pan = 0, int delay = 0, float volume = 1.0f, int channel = -1, string subPath = null)
+	public static int PlaySound(SoundId sound, bool allowDuplicate = true, int priority = 0, int pan = 0, int delay = 0, float volume = 1.0f, int channel = -1, string subPath = null)
 	{
 		// The first four sounds are menu sounds and also use the menu volume.
 		if((int)sound < 4)

@@ -2072,13 +2072,13 @@ public class MenuManager
             }
             else if (parameters.GetInt(0) >= 0 && parameters.GetInt(0) < GameSystem.soundNames.Length)
             {
-                GameSystem.PlaySound((StickPosition)parameters.GetInt(0), true, 0, pan, 0, volume);
+                GameSystem.PlaySound((SoundId)parameters.GetInt(0), true, 0, pan, 0, volume);
             }
             return true;
         }
         case MenuItem.ActionKind.BuzzSound:
             // Sound 3 of GameSystem.soundNames, "MenuBuzz".
-            GameSystem.PlaySound(StickPosition.Level03);
+            GameSystem.PlaySound(SoundId.Level03);
             return true;
         case MenuItem.ActionKind.Pause:
             GameSystem.m_pCurrent.SetPaused(!GameSystem.m_Pause);

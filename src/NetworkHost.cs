@@ -2274,7 +2274,7 @@ public class NetworkHost : NetworkSession {
             NetworkHost.ChatLineIsSystem[1] = true;
         }
         else if (origin > 0) {
-            GameSystem.PlaySound(StickPosition.Level00, false, 0, 0, 0, 1f, -1, null);
+            GameSystem.PlaySound(SoundId.Level00, false, 0, 0, 0, 1f, -1, null);
         }
         if (origin >= 0) {
             NetworkHost.ChatLines[1] += "> ";

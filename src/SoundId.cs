@@ -1,4 +1,4 @@
-public enum StickPosition : int
+public enum SoundId : int
 {
 	/// <summary>
 	/// None is -1, outside the 0 to 4 range, so it works as a no-value marker.
