@@ -270,7 +270,7 @@ public class MenuEntry
         var inDirection = false;
         switch(Direction)
         {
-        case PlayerRole.Role01:
+        case MenuDirection.Role01:
             {
             // Each 1-pixel margin keeps an element that only touches the focused bounds from
             // counting as being in the pressed direction. The candidate must lie past both the
@@ -278,12 +278,12 @@ public class MenuEntry
             inDirection = rect.yMin<ParentBounds.yMin-1f && rect.center.y<ParentBounds.center.y-1f;
             break;
             }
-        case PlayerRole.Role03:
+        case MenuDirection.Role03:
             {
             inDirection = rect.yMax>ParentBounds.yMax+1f && rect.center.y>ParentBounds.center.y+1f;
             break;
             }
-        case PlayerRole.Role04:
+        case MenuDirection.Role04:
             {
             inDirection = rect.xMin<ParentBounds.xMin-1f && rect.center.x<ParentBounds.center.x-1f;
             break;
@@ -306,7 +306,7 @@ public class MenuEntry
         float edge;
         switch(Direction)
         {
-        case PlayerRole.Role01:
+        case MenuDirection.Role01:
             {
             from = new Vector2(ParentBounds.center.x, ParentBounds.yMin);
             // Target x is the candidate's nearest horizontal edge, or the focus centre when the
@@ -315,14 +315,14 @@ public class MenuEntry
             to = new Vector2(edge, rect.yMax);
             break;
             }
-        case PlayerRole.Role03:
+        case MenuDirection.Role03:
             {
             from = new Vector2(ParentBounds.center.x, ParentBounds.yMax);
             edge = rect.xMax<ParentBounds.center.x ? rect.xMax : rect.xMin>ParentBounds.center.x ? rect.xMin : ParentBounds.center.x;
             to = new Vector2(edge, rect.yMin);
             break;
             }
-        case PlayerRole.Role04:
+        case MenuDirection.Role04:
             {
             from = new Vector2(ParentBounds.xMin, ParentBounds.center.y);
             edge = rect.yMax<ParentBounds.center.y ? rect.yMax : rect.yMin>ParentBounds.center.y ? rect.yMin : ParentBounds.center.y;
@@ -355,8 +355,8 @@ public class MenuEntry
         var delta = to-from;
         switch(Direction)
         {
-        case PlayerRole.Role01:
-        case PlayerRole.Role03:
+        case MenuDirection.Role01:
+        case MenuDirection.Role03:
             {
             // Vertical moves weight sideways offset by 0.475. Horizontal moves weight vertical
             // offset by 1.5. The lowest score wins.
@@ -394,7 +394,7 @@ public class MenuEntry
         {
         switch(Direction)
         {
-        case PlayerRole.Role01:
+        case MenuDirection.Role01:
             {
             // Blocking flags are paired with directions as the code stands: Role01 with
             // LeftBlocked, Role03 with RightBlocked, Role04 with UpBlocked, and the default with
@@ -405,7 +405,7 @@ public class MenuEntry
             }
             break;
             }
-        case PlayerRole.Role03:
+        case MenuDirection.Role03:
             {
             if((Flags&MenuFlags.RightBlocked) != 0 && to.y>from.y+0.5f)
             {
@@ -413,7 +413,7 @@ public class MenuEntry
             }
             break;
             }
-        case PlayerRole.Role04:
+        case MenuDirection.Role04:
             {
             if((Flags&MenuFlags.UpBlocked) != 0 && to.x<from.x-0.5f)
             {
@@ -442,7 +442,7 @@ public class MenuEntry
         {
         switch(Direction)
         {
-        case PlayerRole.Role01:
+        case MenuDirection.Role01:
             {
             if((other.Flags&MenuFlags.LeftBlocked) != 0)
             {
@@ -451,7 +451,7 @@ public class MenuEntry
             }
             break;
             }
-        case PlayerRole.Role03:
+        case MenuDirection.Role03:
             {
             if((other.Flags&MenuFlags.RightBlocked) != 0)
             {
@@ -460,7 +460,7 @@ public class MenuEntry
             }
             break;
             }
-        case PlayerRole.Role04:
+        case MenuDirection.Role04:
             {
             if((other.Flags&MenuFlags.UpBlocked) != 0)
             {
@@ -826,7 +826,7 @@ public class MenuEntry
         slotFlags |= MenuFlags.Focused;
         }
         var savedDirection = Direction;
-        Direction = PlayerRole.Role00;
+        Direction = MenuDirection.Role00;
         upEntry.Draw(menu, upPos, slotFlags);
         Direction = savedDirection;
         }
@@ -851,7 +851,7 @@ public class MenuEntry
         slotFlags &= ~MenuFlags.Focused;
         }
         var savedDirection = Direction;
-        Direction = PlayerRole.Role00;
+        Direction = MenuDirection.Role00;
         downEntry.Draw(menu, downPos, slotFlags);
         Direction = savedDirection;
         }
@@ -895,7 +895,7 @@ public class MenuEntry
         var savedDirection = Direction;
         // Direction is a static shared by all entries. It is set to Role00 during arrow drawing so
         // the arrows never run neighbour search, then restored.
-        Direction = PlayerRole.Role00;
+        Direction = MenuDirection.Role00;
         leftEntry.Draw(menu, leftPos, slotFlags);
         Direction = savedDirection;
         }
@@ -920,7 +920,7 @@ public class MenuEntry
         slotFlags &= ~MenuFlags.Focused;
         }
         var savedDirection = Direction;
-        Direction = PlayerRole.Role00;
+        Direction = MenuDirection.Role00;
         rightEntry.Draw(menu, rightPos, slotFlags);
         Direction = savedDirection;
         }
@@ -952,7 +952,7 @@ public class MenuEntry
         HasParentBounds = true;
         }
         }
-        else if(Direction != PlayerRole.Role00 && MenuManager.IsTopMenuRendered && (flags&MenuFlags.Interactive) != 0)
+        else if(Direction != MenuDirection.Role00 && MenuManager.IsTopMenuRendered && (flags&MenuFlags.Interactive) != 0)
         {
         TrySelectNeighbour(rect);
         }
@@ -1340,7 +1340,7 @@ public class MenuEntry
 
     public string[] LabelCache;
 
-    public static PlayerRole Direction;
+    public static MenuDirection Direction;
 
     public static Rect SelectedBounds = new Rect();
 

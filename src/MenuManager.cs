@@ -153,7 +153,7 @@ public class MenuManager
     private static CMenu m_DollarMenu;
     private static bool m_OpenMainMenu;
     // Arrow navigation: asked by RunMenuProcess, done during the next draw of the head menu.
-    private static PlayerRole m_PendingDirection;
+    private static MenuDirection m_PendingDirection;
     private static MenuItem m_BoundsItem;
     private static CMenu m_NavMenu;
     // Mouse: the menu of the item under a live mouse (slot 4) in this draw, the click to run next frame.
@@ -627,7 +627,7 @@ public class MenuManager
         PendingItem = null;
         m_ClickItem = null;
         m_BoundsItem = null;
-        m_PendingDirection = PlayerRole.Role00;
+        m_PendingDirection = MenuDirection.Role00;
     }
 
     //------------------------------------------------------------------------
@@ -938,34 +938,34 @@ public class MenuManager
             return ActiveMenu != null;
         }
 
-        PlayerRole direction = PlayerRole.Role00;
+        MenuDirection direction = MenuDirection.Role00;
         if (keys)
         {
             if (IsPressed(ButtonUp, false))
             {
-                direction = PlayerRole.Role01;
+                direction = MenuDirection.Role01;
             }
             else if (IsPressed(ButtonRight, false))
             {
-                direction = PlayerRole.Role02;
+                direction = MenuDirection.Role02;
             }
             else if (IsPressed(ButtonDown, false))
             {
-                direction = PlayerRole.Role03;
+                direction = MenuDirection.Role03;
             }
             else if (IsPressed(ButtonLeft, false))
             {
-                direction = PlayerRole.Role04;
+                direction = MenuDirection.Role04;
             }
         }
 
-        if (direction != PlayerRole.Role00)
+        if (direction != MenuDirection.Role00)
         {
             // Left and right change a slider instead of moving the cursor.
-            if ((direction == PlayerRole.Role02 || direction == PlayerRole.Role04) && IsSelectable(item) && (item.ItemFlags & MenuItem.ItemFlagBits.ButtonRequired) != 0)
+            if ((direction == MenuDirection.Role02 || direction == MenuDirection.Role04) && IsSelectable(item) && (item.ItemFlags & MenuItem.ItemFlagBits.ButtonRequired) != 0)
             {
                 AnalogInput = -1f;
-                ProcessItems(item, FrameStatus.Frame00, direction == PlayerRole.Role02 ? 1 : -1, 0, null, 0);
+                ProcessItems(item, FrameStatus.Frame00, direction == MenuDirection.Role02 ? 1 : -1, 0, null, 0);
             }
             else
             {
@@ -1095,7 +1095,7 @@ public class MenuManager
             if (top)
             {
                 // The neighbour search needs the bounds of the selected item from the last draw.
-                MenuEntry.Direction = (m_PendingDirection != PlayerRole.Role00 && m_BoundsItem != null && m_BoundsItem == CurrentItem) ? m_PendingDirection : PlayerRole.Role00;
+                MenuEntry.Direction = (m_PendingDirection != MenuDirection.Role00 && m_BoundsItem != null && m_BoundsItem == CurrentItem) ? m_PendingDirection : MenuDirection.Role00;
                 MenuEntry.SelectedEntry = null;
                 MenuEntry.HasParentBounds = false;
             }
@@ -1113,7 +1113,7 @@ public class MenuManager
         {
             AfterDraw();
         }
-        MenuEntry.Direction = PlayerRole.Role00;
+        MenuEntry.Direction = MenuDirection.Role00;
         RefreshLayout = false;
 
         if (EditLabel != null)
@@ -1137,9 +1137,9 @@ public class MenuManager
     {
         // The item drawn as selected in this draw: its bounds serve the next neighbour search.
         m_BoundsItem = CurrentItem;
-        if (MenuEntry.Direction != PlayerRole.Role00)
+        if (MenuEntry.Direction != MenuDirection.Role00)
         {
-            m_PendingDirection = PlayerRole.Role00;
+            m_PendingDirection = MenuDirection.Role00;
             if (MenuEntry.SelectedEntry != null && m_NavMenu != null && m_NavMenu.Slots[5] != null)
             {
                 SelectItem(m_NavMenu, m_NavMenu.Slots[5]);

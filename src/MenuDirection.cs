@@ -1,4 +1,4 @@
-public enum PlayerRole : int
+public enum MenuDirection : int
 {
 	/// <summary>
 	/// Five contiguous values starting at 0.
