@@ -1283,7 +1283,7 @@ public class GameSystem : MonoBehaviour
 	//------------------------------------------------------------------------
 	public virtual bool IsLocalPlayerInput(int player = 0)
 	{
-		if(m_DemoMode == HatDirection.Phase02)
+		if(m_DemoMode == DemoMode.Phase02)
 			return false;
 		// Only the first m_NbPlayer players are checked, whatever the player argument is.
 		for(int i = 0; i < m_NbPlayer; i++) {
@@ -1479,7 +1479,7 @@ public class GameSystem : MonoBehaviour
 		// Init Menu
 		if(m_pMenuManager.LoadMenus(m_pCurrent.m_MenuPath, "None")) {
 			if(bFrom_1stPassInit) {
-				m_DemoMode = HatDirection.Phase00;
+				m_DemoMode = DemoMode.Phase00;
 				m_Menu = LoadResult.Succeeded;
 
 				MenuManager.RunMenuProcess();
@@ -2031,7 +2031,7 @@ public class GameSystem : MonoBehaviour
 	public static long		m_NbFrame			= 0;
 	public static int		m_NbPlayer			= 1;
 	public static CTooInterface[]	m_pAttachedInput = new CTooInterface[es_MaxAttachedInterface];
-	public static HatDirection	m_DemoMode		= HatDirection.Phase00;
+	public static DemoMode	m_DemoMode		= DemoMode.Phase00;
 	public static bool		m_Trial				= true;
 	public static bool		m_ForcedTrial		= false;
 	public static bool		m_LoadingScreen43	= true;

@@ -1,4 +1,4 @@
-public enum HatDirection : int
+public enum DemoMode : int
 {
 	/// <summary>
 	/// Four contiguous values from 0, usable as an index into a four-element table.
