@@ -4,7 +4,7 @@ public class SoundAttachment
 {
     public static SoundAttachment DefaultAttachment;
 
-    public ControllerKind Kind;
+    public AttachmentKind Kind;
 
     public GameObject Anchor;
 
@@ -22,14 +22,14 @@ public class SoundAttachment
     public bool Load(ModFile file)
     {
         bool result = true;
-        Kind = (ControllerKind)file.ReadByteValue();
+        Kind = (AttachmentKind)file.ReadByteValue();
         Anchor = null;
         return result;
     }
 
     public SoundAttachment()
     {
-        Kind = ControllerKind.Empty;
+        Kind = AttachmentKind.Empty;
         Anchor = null;
     }
 
@@ -46,7 +46,7 @@ public class SoundAttachment
         else
         {
             Anchor = null;
-            Kind = ControllerKind.Empty;
+            Kind = AttachmentKind.Empty;
         }
     }
 }

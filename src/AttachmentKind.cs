@@ -1,4 +1,4 @@
-public enum ControllerKind : int
+public enum AttachmentKind : int
 {
 	/// <summary>
 	/// Empty is 0, the default for an unset field of this type.
