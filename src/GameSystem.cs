@@ -569,12 +569,12 @@ public class GameSystem : MonoBehaviour
 	public static bool SetBindingValue(string iniSection, string keyJoy, string oldReplacement, string newReplacement, string[] pString = null, bool bEvenIfSameName = false)
 	{
 		// keyJoy not found in pString leaves the index at Mode05.
-		ScanCodeKind	joyKeyIndex = ScanCodeKind.Mode05;
+		GameButton	joyKeyIndex = GameButton.Mode05;
 		if(pString == null)
 			pString = m_pJoyIniString;
 		for(int i = 0; i < pString.Length; i += 2) {
 			if(pString[ i ] == keyJoy) {
-				joyKeyIndex = ( ScanCodeKind ) ( i / 2 );
+				joyKeyIndex = ( GameButton ) ( i / 2 );
 				break;
 			}
 		}
@@ -585,7 +585,7 @@ public class GameSystem : MonoBehaviour
 		bool action = (int)joyKeyIndex > 6 && (int)joyKeyIndex <= 21;
 		bool oldButton = (int)joyKeyIndex >= 21;
 		bool tennisButton = (int)joyKeyIndex >= 8 && (int)joyKeyIndex <= 11;
-		ScanCodeKind key = ( ScanCodeKind ) ( oldButton ? 21 : 0 );
+		GameButton key = ( GameButton ) ( oldButton ? 21 : 0 );
 		bool			bChanged = false;
 
 		int jstart = oldButton ? 7 * 6 : 0;
@@ -611,12 +611,12 @@ public class GameSystem : MonoBehaviour
 	}
 
 	//----------------------------------------------------------------------------
-	public virtual InputSlot.BindingOptions ButtonInfo(ScanCodeKind button)
+	public virtual InputSlot.BindingOptions ButtonInfo(GameButton button)
 	{
 		InputSlot.BindingOptions	def = 0;
 
 		CAssert.Check(false, "CGameTe. should be called instead !");
-		if(button == ScanCodeKind.Mode07 || button == ScanCodeKind.Mode04)
+		if(button == GameButton.Mode07 || button == GameButton.Mode04)
 			def |= InputSlot.BindingOptions.Exclusive;
 
 		// The first four buttons, the directions, toggle.
@@ -627,7 +627,7 @@ public class GameSystem : MonoBehaviour
 	}
 
 	//----------------------------------------------------------------------------
-	public virtual int GetButtonExtra(ScanCodeKind button)
+	public virtual int GetButtonExtra(GameButton button)
 	{
 		CAssert.Check(false, "CGameTe. should be called instead !");
 		return 0;
@@ -668,10 +668,10 @@ public class GameSystem : MonoBehaviour
 		switch (input) {
 		case ControllerAxisId.Step00:
 			// Mouse
-			pInputCI.SetAxisBinding(0, "Mouse Y", true, ButtonInfo(ScanCodeKind.Mode05), 0);
-			pInputCI.SetAxisBinding(1, "Mouse Y", false, ButtonInfo(ScanCodeKind.Mode06), 0);
-			pInputCI.SetAxisBinding(2, "Mouse X", true, ButtonInfo(ScanCodeKind.Mode07), 0);
-			pInputCI.SetAxisBinding(3, "Mouse X", false, ButtonInfo(ScanCodeKind.Mode04), 0);
+			pInputCI.SetAxisBinding(0, "Mouse Y", true, ButtonInfo(GameButton.Mode05), 0);
+			pInputCI.SetAxisBinding(1, "Mouse Y", false, ButtonInfo(GameButton.Mode06), 0);
+			pInputCI.SetAxisBinding(2, "Mouse X", true, ButtonInfo(GameButton.Mode07), 0);
+			pInputCI.SetAxisBinding(3, "Mouse X", false, ButtonInfo(GameButton.Mode04), 0);
 
 			int	count = 0;
 			// Maps four mouse buttons to entries 4-7, skipping button index 2. Entries 4-7
@@ -679,14 +679,14 @@ public class GameSystem : MonoBehaviour
 			for(int i = 0; i < 4; i++, count++) {
 				if(count == 2)	// skip the right-mouse button
 					count++;
-				ScanCodeKind	entry = ( ScanCodeKind ) ( 4 + i );
+				GameButton	entry = ( GameButton ) ( 4 + i );
 				pInputCI.SetBinding(( int ) entry, new InputBinding(count), ButtonInfo(entry) | InputSlot.BindingOptions.Exclusive, 0);
 			}
 			// Three more bindings start right after the game's button count, using mouse buttons
 			// 0-2.
 			int	around = GetButtonCount();
 			for(int i = 0; i < 3; i++) {
-				ScanCodeKind	entry = ( ScanCodeKind ) ( around + i );
+				GameButton	entry = ( GameButton ) ( around + i );
 				pInputCI.SetBinding(( int ) entry, new InputBinding(i), ButtonInfo(entry) | InputSlot.BindingOptions.Exclusive, 0);
 			}
 			break;
@@ -730,7 +730,7 @@ public class GameSystem : MonoBehaviour
 						}
 					}
 				}
-				pInputCI.SetBinding(gKey, button, ButtonInfo((ScanCodeKind)gKey), GetButtonExtra((ScanCodeKind)gKey));
+				pInputCI.SetBinding(gKey, button, ButtonInfo((GameButton)gKey), GetButtonExtra((GameButton)gKey));
 			}
 			break;
 		case ControllerAxisId.Step03:
@@ -788,7 +788,7 @@ public class GameSystem : MonoBehaviour
 							button.Axes = new int[axisIndex];
 					}
 				}
-				pInputCI.SetBinding(gjoyKey, button, ButtonInfo((ScanCodeKind)gjoyKey), GetButtonExtra((ScanCodeKind)gjoyKey));
+				pInputCI.SetBinding(gjoyKey, button, ButtonInfo((GameButton)gjoyKey), GetButtonExtra((GameButton)gjoyKey));
 			}
 			break;
 		}

@@ -1,4 +1,4 @@
-public enum ScanCodeKind : int
+public enum GameButton : int
 {
 	/// <summary>
 	/// Values repeat, so Mode00 equals Mode09 at 4; name lookups from a value may return either.
