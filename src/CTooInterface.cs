@@ -161,7 +161,7 @@ public class CTooInterface
 
 	public InterfaceKind Kind;
 
-	public ControllerAxisId Layout;
+	public InputInterfaceId Layout;
 
 	public bool NeedsRetry;
 
@@ -173,7 +173,7 @@ public class CTooInterface
 
 	public float Sensitivity = 0.5f;
 
-	public CTooInterface(ControllerAxisId layout, int bindingCount = 14, int stateCount = 1, CTooInterface source = null)
+	public CTooInterface(InputInterfaceId layout, int bindingCount = 14, int stateCount = 1, CTooInterface source = null)
 	{
 		Layout = layout;
 		Bindings = new InputSlot[bindingCount];

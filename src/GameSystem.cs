@@ -418,13 +418,13 @@ public class GameSystem : MonoBehaviour
 		// interface limit.
 		for(int i = 0; i < m_pAttachedInput.Length; i++) {
 			CTooInterface	parent = null;
-			ControllerAxisId	input = ( ControllerAxisId ) i;
+			InputInterfaceId	input = ( InputInterfaceId ) i;
 
-			if(input == ControllerAxisId.Step02)
+			if(input == InputInterfaceId.Step02)
 				parent = m_pAttachedInput[ 1 ];
 			else
-			if(input > ControllerAxisId.Step03 && i < es_MaxAttachedInterface && (i - (int)ControllerAxisId.Step03) >= pJoyName.Length) {
-				parent = m_pAttachedInput[(int)ControllerAxisId.Step03];
+			if(input > InputInterfaceId.Step03 && i < es_MaxAttachedInterface && (i - (int)InputInterfaceId.Step03) >= pJoyName.Length) {
+				parent = m_pAttachedInput[(int)InputInterfaceId.Step03];
 			}
 
 			m_pAttachedInput[i]	= new CTooInterface(input, m_NbInputButtons, 2, parent);
@@ -640,20 +640,20 @@ public class GameSystem : MonoBehaviour
 	}
 
 	//----------------------------------------------------------------------------
-	public static string GetInputSection(ControllerAxisId input)
+	public static string GetInputSection(InputInterfaceId input)
 	{
 		switch(input) {
-			case ControllerAxisId.Step00:
+			case InputInterfaceId.Step00:
 				return "Mouse";
-			case ControllerAxisId.Step01:
-			case ControllerAxisId.Step02:
+			case InputInterfaceId.Step01:
+			case InputInterfaceId.Step02:
 				// Step01 and Step02 become es_KeyboardSection plus '1' or '2'.
 				return es_KeyboardSection + ( char ) ( '1' + (int)input - 1 );
-			case ControllerAxisId.Step03:
+			case InputInterfaceId.Step03:
 			default: {
 					// Joystick slots are numbered from 1: Step03 gives es_JoystickSection + "1",
 					// the next slot "2", and so on.
-					int	index = ( int ) input - ( int ) ControllerAxisId.Step03;
+					int	index = ( int ) input - ( int ) InputInterfaceId.Step03;
 					return es_JoystickSection + ( char ) ( '1' + index );
 				}
 		}
@@ -661,12 +661,12 @@ public class GameSystem : MonoBehaviour
 
 	//----------------------------------------------------------------------------
 	// Loads the ini input config into an interface
-	private void LoadInputConfig(CTooInterface pInputCI, ControllerAxisId input)
+	private void LoadInputConfig(CTooInterface pInputCI, InputInterfaceId input)
 	{
 		string		iniCfgName = GetInputSection(input);
 
 		switch (input) {
-		case ControllerAxisId.Step00:
+		case InputInterfaceId.Step00:
 			// Mouse
 			pInputCI.SetAxisBinding(0, "Mouse Y", true, ButtonInfo(GameButton.Mode05), 0);
 			pInputCI.SetAxisBinding(1, "Mouse Y", false, ButtonInfo(GameButton.Mode06), 0);
@@ -690,8 +690,8 @@ public class GameSystem : MonoBehaviour
 				pInputCI.SetBinding(( int ) entry, new InputBinding(i), ButtonInfo(entry) | InputSlot.BindingOptions.Exclusive, 0);
 			}
 			break;
-		case ControllerAxisId.Step01:
-		case ControllerAxisId.Step02:
+		case InputInterfaceId.Step01:
+		case InputInterfaceId.Step02:
 			// Keyboard
 			int	gKey;
 			for(gKey = 0; gKey < m_NbInputButtons; gKey++) {
@@ -733,7 +733,7 @@ public class GameSystem : MonoBehaviour
 				pInputCI.SetBinding(gKey, button, ButtonInfo((GameButton)gKey), GetButtonExtra((GameButton)gKey));
 			}
 			break;
-		case ControllerAxisId.Step03:
+		case InputInterfaceId.Step03:
 		default:
 			pInputCI.IsActive = true;
 			for(int gjoyKey = 0; gjoyKey < m_NbInputButtons; gjoyKey++) {
@@ -800,9 +800,9 @@ public class GameSystem : MonoBehaviour
 	{
 		// Only joystick slots are touched. A negative value reads each JoyNX section, where ini
 		// percentages become fractions: 35 gives 0.35.
-		for(ControllerAxisId joy = ControllerAxisId.Step03; (int)joy < es_MaxAttachedInterface; joy++) {
+		for(InputInterfaceId joy = InputInterfaceId.Step03; (int)joy < es_MaxAttachedInterface; joy++) {
 			if(value < 0) {
-				string	sec = "Joy" + ( ( ( int ) joy - ( int ) ControllerAxisId.Step03 ) + 1 ) + "X";
+				string	sec = "Joy" + ( ( ( int ) joy - ( int ) InputInterfaceId.Step03 ) + 1 ) + "X";
 				m_pAttachedInput[ ( int ) joy ].DeadZone = GameUtils.IniConfig.GetFloat(sec, "DeadZone", 35.0f) * 0.01f;
 				m_pAttachedInput[ ( int ) joy ].Sensitivity = GameUtils.IniConfig.GetFloat(sec, "AimDeadZone", 50.0f) * 0.01f;
 			}
@@ -821,12 +821,12 @@ public class GameSystem : MonoBehaviour
 			return;
 
 		string[] pJoyName = UnityEngine.Input.GetJoystickNames();
-		for(ControllerAxisId joy = ControllerAxisId.Step03; (int)joy < es_MaxAttachedInterface; joy++) {
+		for(InputInterfaceId joy = InputInterfaceId.Step03; (int)joy < es_MaxAttachedInterface; joy++) {
 			CTooInterface	parent = null;
 			// Recomputes inheritance, so joystick slots with no device keep following the first
 			// joystick.
-			if(joy > ControllerAxisId.Step03 && ( int ) joy - ( int ) ControllerAxisId.Step03 >= pJoyName.Length) {
-				parent = m_pAttachedInput[ ( int ) ControllerAxisId.Step03 ];
+			if(joy > InputInterfaceId.Step03 && ( int ) joy - ( int ) InputInterfaceId.Step03 >= pJoyName.Length) {
+				parent = m_pAttachedInput[ ( int ) InputInterfaceId.Step03 ];
 			}
 			m_pAttachedInput[ ( int ) joy ].InheritFrom(parent);
 			m_pAttachedInput[ ( int ) joy ].UpdateBindings();
@@ -861,7 +861,7 @@ public class GameSystem : MonoBehaviour
 		string		noController		= MenuManager.GetLocalizedText("NoController", true, false);
 
 		for(int i = 0; i < 4; i++) {
-			CTooInterface	joyInput = m_pAttachedInput[i + (int)ControllerAxisId.Step03];
+			CTooInterface	joyInput = m_pAttachedInput[i + (int)InputInterfaceId.Step03];
 			String joyName = CTooInterface.UseJoysticks && joyInput.UsesJoystick
 					? joyInput.Joystick.Device.name
 					: CTooInterface.JoystickCount > 0 ? pJoyName[i < pJoyName.Length ? i : 0] : null;
@@ -934,7 +934,7 @@ public class GameSystem : MonoBehaviour
 	{
 		if(!m_CanInitInterface)
 			return;
-		for(ControllerAxisId i = ControllerAxisId.Step00; (int)i < es_MaxAttachedInterface; i++)
+		for(InputInterfaceId i = InputInterfaceId.Step00; (int)i < es_MaxAttachedInterface; i++)
 			LoadInputConfig(m_pAttachedInput[( int ) i], i);
 
 		for(int p = 0; p < m_pInput.Length; p++) {
@@ -1115,7 +1115,7 @@ public class GameSystem : MonoBehaviour
 			return;
 
 		KeyboardInput.BeginCheckInput();
-		for(ControllerAxisId i = ControllerAxisId.Step00; (int)i < es_MaxAttachedInterface; i++) {
+		for(InputInterfaceId i = InputInterfaceId.Step00; (int)i < es_MaxAttachedInterface; i++) {
 			CTooInterface	ci = m_pAttachedInput[( int ) i];
 			if(ci.IsActive)
 				ci.Evaluate();

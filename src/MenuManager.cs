@@ -989,7 +989,7 @@ public class MenuManager
             return false;
         }
 
-        int first = mouse ? 0 : (int)ControllerAxisId.Step01;
+        int first = mouse ? 0 : (int)InputInterfaceId.Step01;
         int last = mouse ? 1 : inputs.Length;
         for (int i = first; i < last; i++)
         {
@@ -3028,9 +3028,9 @@ public class MenuManager
     private static void SetDefaultShortcuts()
     {
         string[] keys = GameSystem.m_pKeyIniString;
-        for (int slot = (int)ControllerAxisId.Step01; slot <= (int)ControllerAxisId.Step02; slot++)
+        for (int slot = (int)InputInterfaceId.Step01; slot <= (int)InputInterfaceId.Step02; slot++)
         {
-            string section = GameSystem.GetInputSection((ControllerAxisId)slot);
+            string section = GameSystem.GetInputSection((InputInterfaceId)slot);
             for (int i = 0; i + 1 < keys.Length; i += 2)
             {
                 GameUtils.IniConfig.SetValue(section, keys[i], keys[i + 1]);
@@ -3045,8 +3045,8 @@ public class MenuManager
     /// </summary>
     private static string GetShortcutText(string button, int input)
     {
-        ControllerAxisId slot = (ControllerAxisId)Mathf.Clamp(input, (int)ControllerAxisId.Step01, GameSystem.es_MaxAttachedInterface - 1);
-        bool joystick = slot >= ControllerAxisId.Step03;
+        InputInterfaceId slot = (InputInterfaceId)Mathf.Clamp(input, (int)InputInterfaceId.Step01, GameSystem.es_MaxAttachedInterface - 1);
+        bool joystick = slot >= InputInterfaceId.Step03;
         string[] table = joystick ? GameSystem.m_pJoyIniString : GameSystem.m_pKeyIniString;
         string binding = string.Empty;
         for (int i = 0; i + 1 < table.Length; i += 2)
@@ -3060,7 +3060,7 @@ public class MenuManager
         binding = GameUtils.IniConfig.GetString(GameSystem.GetInputSection(slot), button, binding);
         if (joystick)
         {
-            return MenuEntry.GetBindingDisplayName(binding, GameSystem.m_pAttachedInput[(int)slot] != null ? (int)slot - (int)ControllerAxisId.Step03 : -1);
+            return MenuEntry.GetBindingDisplayName(binding, GameSystem.m_pAttachedInput[(int)slot] != null ? (int)slot - (int)InputInterfaceId.Step03 : -1);
         }
         return KeyboardInput.FormatKeyName(binding, 0);
     }
@@ -3214,10 +3214,10 @@ public class MenuManager
             return;
         }
 
-        for (int slot = (int)ControllerAxisId.Step03; slot < GameSystem.m_pAttachedInput.Length; slot++)
+        for (int slot = (int)InputInterfaceId.Step03; slot < GameSystem.m_pAttachedInput.Length; slot++)
         {
             CTooInterface input = GameSystem.m_pAttachedInput[slot];
-            if (input == null || (m_CaptureJoystick >= 0 && slot - (int)ControllerAxisId.Step03 != m_CaptureJoystick))
+            if (input == null || (m_CaptureJoystick >= 0 && slot - (int)InputInterfaceId.Step03 != m_CaptureJoystick))
             {
                 continue;
             }

@@ -1,4 +1,4 @@
-public enum ControllerAxisId : int
+public enum InputInterfaceId : int
 {
 	/// <summary>
 	/// Values run contiguously from 0 to 8, so they can serve as indices.
