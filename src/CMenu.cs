@@ -1170,7 +1170,7 @@ public class CMenu : ListNode
                                             if (key.Length > 0)
                                             {
                                                 var alignSet = false;
-                                                font.idx = ParseColorNumber(key);
+                                                font.BackgroundColor = ParseColorNumber(key);
                                                 while (true)
                                                 {
                                                     key = GameUtils.ReadToken(text, ref num, true, false);
@@ -1190,8 +1190,8 @@ public class CMenu : ListNode
                                                     }
                                                     else if (key.Equals("#NoBg", StringComparison.OrdinalIgnoreCase))
                                                     {
-                                                        font.ShadowColor = font.idx;
-                                                        font.idx = GuiManager.es_Color_Transparent;
+                                                        font.ShadowColor = font.BackgroundColor;
+                                                        font.BackgroundColor = GuiManager.es_Color_Transparent;
                                                         font.FontPath = string.Empty;
                                                         font.Overflow = TextStyle.OverflowMode.Scroll;
                                                     }
@@ -1423,7 +1423,7 @@ public class CMenu : ListNode
                             {
                                 if (key != ".")
                                 {
-                                    font3.idx = ParseColorNumber(key);
+                                    font3.BackgroundColor = ParseColorNumber(key);
                                 }
                                 key = GameUtils.ReadToken(text, ref num, true, false);
                                 if (key.Length > 0)
@@ -1767,10 +1767,10 @@ public class CMenu : ListNode
         laFonts[0].Key = "Default";
         laFonts[0].FontSize = 28f;
         laFonts[0].BaseSize = 32f;
-        // idx is first set to white by the chained assignment and then overwritten by the next
-        // line with a transparent background.
-        laFonts[0].TextColor = laFonts[0].ShadowColor = laFonts[0].idx = Color.white;
-        laFonts[0].idx = GuiManager.es_Color_Transparent;
+        // BackgroundColor is first set to white by the chained assignment, then overwritten by the
+        // next line with a transparent background.
+        laFonts[0].TextColor = laFonts[0].ShadowColor = laFonts[0].BackgroundColor = Color.white;
+        laFonts[0].BackgroundColor = GuiManager.es_Color_Transparent;
         laFonts[0].TopEdge = GuiManager.TextAlign.Center;
         laFonts[0].BottomEdge = GuiManager.TextAlign.Start2;
         laFonts[0].Font = GameSystem.m_DefaultFont;

@@ -8,7 +8,7 @@ public class DefaultTextStyle : TextStyle
     {
         FontKind = ErrorCode.Error00;
         TextColor = Color.white;
-        idx = Color.black;
+        BackgroundColor = Color.black;
         Alignment = TextStyle.TextAlignment.Center;
         TopEdge = GuiManager.TextAlign.Start2;
         BottomEdge = GuiManager.TextAlign.Start2;
@@ -55,7 +55,7 @@ public class TextStyle : ListNode
     public float Margin;
     public float MaxWidth;
     public StyleFlags Flags;
-    public Color idx;
+    public Color BackgroundColor;
     public Color TextColor;
     public Color ShadowColor;
     public GuiManager.TextAlign TopEdge;
@@ -83,7 +83,7 @@ public class TextStyle : ListNode
         Margin = pSource.Margin;
         MaxWidth = pSource.MaxWidth;
         Flags = pSource.Flags;
-        idx = pSource.idx;
+        BackgroundColor = pSource.BackgroundColor;
         TextColor = pSource.TextColor;
         ShadowColor = pSource.ShadowColor;
         TopEdge = pSource.TopEdge;

@@ -1627,7 +1627,7 @@ public class GuiManager : MonoBehaviour
 		m_LastPrintRx = x + iTextSize.x;
 		Rect position = default(Rect);
 		// A background with zero alpha or the Scroll overflow mode draws no panel.
-		bool flag2 = m_Font.idx.a > 0f && m_Font.Overflow != TextStyle.OverflowMode.Scroll;
+		bool flag2 = m_Font.BackgroundColor.a > 0f && m_Font.Overflow != TextStyle.OverflowMode.Scroll;
 		if (flag2)
 		{
 			Image shader;
@@ -1639,7 +1639,7 @@ public class GuiManager : MonoBehaviour
 			{
 				shader = m_pCircleShader;
 			}
-			else if (m_Font.idx.a < 1f)
+			else if (m_Font.BackgroundColor.a < 1f)
 			{
 				shader = m_pRectBlendShader;
 			}
@@ -1651,7 +1651,7 @@ public class GuiManager : MonoBehaviour
 			position.y = m_TextPos.y - m_Font.Effects.Bottom;
 			position.width = iTextSize.x + m_Font.Effects.Left + m_Font.Effects.Right;
 			position.height = iTextSize.y + m_Font.Effects.Bottom + m_Font.Effects.Top;
-			shader.Draw(position, m_Font.idx, (MenuEntry)null, false);
+			shader.Draw(position, m_Font.BackgroundColor, (MenuEntry)null, false);
 		}
 		m_TextZone = new Rect(x, m_TextPos.y, iTextSize.x, iTextSize.y);
 		// A positive letter spacing here draws a black drop shadow at 70% of the text alpha,

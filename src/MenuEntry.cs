@@ -574,10 +574,10 @@ public class MenuEntry
         // any alpha change.
         savedAlpha = DefaultState.TextColor.a;
         savedFontAlpha = GuiManager.m_Font.TextColor.a;
-        savedOutlineAlpha = GuiManager.m_Font.idx.a;
+        savedOutlineAlpha = GuiManager.m_Font.BackgroundColor.a;
         GuiManager.m_Font.TextColor.a *= fade;
         DefaultState.TextColor.a *= fade;
-        GuiManager.m_Font.idx.a *= fade;
+        GuiManager.m_Font.BackgroundColor.a *= fade;
         }
         }
         var rect = Bounds;
@@ -728,7 +728,7 @@ public class MenuEntry
         GuiManager.MeasureWrappedText(out firstSize, firstArrow);
         var arrowHeight = firstSize.y;
         var startY = rect.y;
-        GuiManager.m_Font.idx = GuiManager.es_Color_Transparent;
+        GuiManager.m_Font.BackgroundColor = GuiManager.es_Color_Transparent;
         // The arrows bounce with sin(10t)+1.5, ranging from 0.5 to 2.5 times a fifth of the arrow
         // size. The rectangle is grown by the maximum, 2.5 times, so the hit area does not move.
         var bounce = arrowHeight*0.2f*(Mathf.Sin((float)(GameUtils.GameTime*10d))+1.5f);
@@ -757,7 +757,7 @@ public class MenuEntry
         GuiManager.MeasureWrappedText(out arrowSize, firstArrow);
         var arrowWidth = arrowSize.x;
         var startX = rect.x;
-        GuiManager.m_Font.idx = GuiManager.es_Color_Transparent;
+        GuiManager.m_Font.BackgroundColor = GuiManager.es_Color_Transparent;
         // The horizontal arrows bounce by a quarter of the arrow width instead of a fifth.
         var bounce = arrowWidth*0.25f*(Mathf.Sin((float)GameUtils.GameTime*10f)+1.5f);
         var maxBounce = arrowWidth*0.25f*2.5f;
@@ -961,7 +961,7 @@ public class MenuEntry
         {
         DefaultState.TextColor.a = savedAlpha;
         GuiManager.m_Font.TextColor.a = savedFontAlpha;
-        GuiManager.m_Font.idx.a = savedOutlineAlpha;
+        GuiManager.m_Font.BackgroundColor.a = savedOutlineAlpha;
         }
         if(restoreStyle)
         {

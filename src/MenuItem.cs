@@ -2743,7 +2743,7 @@ public class MenuItem
                         {
                             if (keyword != ".")
                             {
-                                style.idx = CMenu.ParseColorNumber(keyword);
+                                style.BackgroundColor = CMenu.ParseColorNumber(keyword);
                             }
                             keyword = GameUtils.ReadToken(script, ref pos, true, false);
                             if (keyword.Length > 0)

@@ -2103,7 +2103,7 @@ public class MenuManager
             style.TextColor = parameters.NodeAt(0).Value.ToColor();
             if (parameters.NodeCount > 1)
             {
-                style.idx = parameters.NodeAt(1).Value.ToColor();
+                style.BackgroundColor = parameters.NodeAt(1).Value.ToColor();
             }
             style.ShadowColor = parameters.NodeCount > 2 ? parameters.NodeAt(2).Value.ToColor() : style.TextColor;
             return true;
