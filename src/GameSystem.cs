@@ -418,13 +418,13 @@ public class GameSystem : MonoBehaviour
 		// interface limit.
 		for(int i = 0; i < m_pAttachedInput.Length; i++) {
 			CTooInterface	parent = null;
-			ControllerAxisId	input = ( ControllerAxisId ) i;
+			InputInterfaceId	input = ( InputInterfaceId ) i;
 
-			if(input == ControllerAxisId.Step02)
+			if(input == InputInterfaceId.Step02)
 				parent = m_pAttachedInput[ 1 ];
 			else
-			if(input > ControllerAxisId.Step03 && i < es_MaxAttachedInterface && (i - (int)ControllerAxisId.Step03) >= pJoyName.Length) {
-				parent = m_pAttachedInput[(int)ControllerAxisId.Step03];
+			if(input > InputInterfaceId.Step03 && i < es_MaxAttachedInterface && (i - (int)InputInterfaceId.Step03) >= pJoyName.Length) {
+				parent = m_pAttachedInput[(int)InputInterfaceId.Step03];
 			}
 
 			m_pAttachedInput[i]	= new CTooInterface(input, m_NbInputButtons, 2, parent);
@@ -569,12 +569,12 @@ public class GameSystem : MonoBehaviour
 	public static bool SetBindingValue(string iniSection, string keyJoy, string oldReplacement, string newReplacement, string[] pString = null, bool bEvenIfSameName = false)
 	{
 		// keyJoy not found in pString leaves the index at Mode05.
-		ScanCodeKind	joyKeyIndex = ScanCodeKind.Mode05;
+		GameButton	joyKeyIndex = GameButton.Mode05;
 		if(pString == null)
 			pString = m_pJoyIniString;
 		for(int i = 0; i < pString.Length; i += 2) {
 			if(pString[ i ] == keyJoy) {
-				joyKeyIndex = ( ScanCodeKind ) ( i / 2 );
+				joyKeyIndex = ( GameButton ) ( i / 2 );
 				break;
 			}
 		}
@@ -585,7 +585,7 @@ public class GameSystem : MonoBehaviour
 		bool action = (int)joyKeyIndex > 6 && (int)joyKeyIndex <= 21;
 		bool oldButton = (int)joyKeyIndex >= 21;
 		bool tennisButton = (int)joyKeyIndex >= 8 && (int)joyKeyIndex <= 11;
-		ScanCodeKind key = ( ScanCodeKind ) ( oldButton ? 21 : 0 );
+		GameButton key = ( GameButton ) ( oldButton ? 21 : 0 );
 		bool			bChanged = false;
 
 		int jstart = oldButton ? 7 * 6 : 0;
@@ -611,12 +611,12 @@ public class GameSystem : MonoBehaviour
 	}
 
 	//----------------------------------------------------------------------------
-	public virtual InputSlot.BindingOptions ButtonInfo(ScanCodeKind button)
+	public virtual InputSlot.BindingOptions ButtonInfo(GameButton button)
 	{
 		InputSlot.BindingOptions	def = 0;
 
 		CAssert.Check(false, "CGameTe. should be called instead !");
-		if(button == ScanCodeKind.Mode07 || button == ScanCodeKind.Mode04)
+		if(button == GameButton.Mode07 || button == GameButton.Mode04)
 			def |= InputSlot.BindingOptions.Exclusive;
 
 		// The first four buttons, the directions, toggle.
@@ -627,7 +627,7 @@ public class GameSystem : MonoBehaviour
 	}
 
 	//----------------------------------------------------------------------------
-	public virtual int GetButtonExtra(ScanCodeKind button)
+	public virtual int GetButtonExtra(GameButton button)
 	{
 		CAssert.Check(false, "CGameTe. should be called instead !");
 		return 0;
@@ -640,20 +640,20 @@ public class GameSystem : MonoBehaviour
 	}
 
 	//----------------------------------------------------------------------------
-	public static string GetInputSection(ControllerAxisId input)
+	public static string GetInputSection(InputInterfaceId input)
 	{
 		switch(input) {
-			case ControllerAxisId.Step00:
+			case InputInterfaceId.Step00:
 				return "Mouse";
-			case ControllerAxisId.Step01:
-			case ControllerAxisId.Step02:
+			case InputInterfaceId.Step01:
+			case InputInterfaceId.Step02:
 				// Step01 and Step02 become es_KeyboardSection plus '1' or '2'.
 				return es_KeyboardSection + ( char ) ( '1' + (int)input - 1 );
-			case ControllerAxisId.Step03:
+			case InputInterfaceId.Step03:
 			default: {
 					// Joystick slots are numbered from 1: Step03 gives es_JoystickSection + "1",
 					// the next slot "2", and so on.
-					int	index = ( int ) input - ( int ) ControllerAxisId.Step03;
+					int	index = ( int ) input - ( int ) InputInterfaceId.Step03;
 					return es_JoystickSection + ( char ) ( '1' + index );
 				}
 		}
@@ -661,17 +661,17 @@ public class GameSystem : MonoBehaviour
 
 	//----------------------------------------------------------------------------
 	// Loads the ini input config into an interface
-	private void LoadInputConfig(CTooInterface pInputCI, ControllerAxisId input)
+	private void LoadInputConfig(CTooInterface pInputCI, InputInterfaceId input)
 	{
 		string		iniCfgName = GetInputSection(input);
 
 		switch (input) {
-		case ControllerAxisId.Step00:
+		case InputInterfaceId.Step00:
 			// Mouse
-			pInputCI.SetAxisBinding(0, "Mouse Y", true, ButtonInfo(ScanCodeKind.Mode05), 0);
-			pInputCI.SetAxisBinding(1, "Mouse Y", false, ButtonInfo(ScanCodeKind.Mode06), 0);
-			pInputCI.SetAxisBinding(2, "Mouse X", true, ButtonInfo(ScanCodeKind.Mode07), 0);
-			pInputCI.SetAxisBinding(3, "Mouse X", false, ButtonInfo(ScanCodeKind.Mode04), 0);
+			pInputCI.SetAxisBinding(0, "Mouse Y", true, ButtonInfo(GameButton.Mode05), 0);
+			pInputCI.SetAxisBinding(1, "Mouse Y", false, ButtonInfo(GameButton.Mode06), 0);
+			pInputCI.SetAxisBinding(2, "Mouse X", true, ButtonInfo(GameButton.Mode07), 0);
+			pInputCI.SetAxisBinding(3, "Mouse X", false, ButtonInfo(GameButton.Mode04), 0);
 
 			int	count = 0;
 			// Maps four mouse buttons to entries 4-7, skipping button index 2. Entries 4-7
@@ -679,19 +679,19 @@ public class GameSystem : MonoBehaviour
 			for(int i = 0; i < 4; i++, count++) {
 				if(count == 2)	// skip the right-mouse button
 					count++;
-				ScanCodeKind	entry = ( ScanCodeKind ) ( 4 + i );
+				GameButton	entry = ( GameButton ) ( 4 + i );
 				pInputCI.SetBinding(( int ) entry, new InputBinding(count), ButtonInfo(entry) | InputSlot.BindingOptions.Exclusive, 0);
 			}
 			// Three more bindings start right after the game's button count, using mouse buttons
 			// 0-2.
 			int	around = GetButtonCount();
 			for(int i = 0; i < 3; i++) {
-				ScanCodeKind	entry = ( ScanCodeKind ) ( around + i );
+				GameButton	entry = ( GameButton ) ( around + i );
 				pInputCI.SetBinding(( int ) entry, new InputBinding(i), ButtonInfo(entry) | InputSlot.BindingOptions.Exclusive, 0);
 			}
 			break;
-		case ControllerAxisId.Step01:
-		case ControllerAxisId.Step02:
+		case InputInterfaceId.Step01:
+		case InputInterfaceId.Step02:
 			// Keyboard
 			int	gKey;
 			for(gKey = 0; gKey < m_NbInputButtons; gKey++) {
@@ -730,10 +730,10 @@ public class GameSystem : MonoBehaviour
 						}
 					}
 				}
-				pInputCI.SetBinding(gKey, button, ButtonInfo((ScanCodeKind)gKey), GetButtonExtra((ScanCodeKind)gKey));
+				pInputCI.SetBinding(gKey, button, ButtonInfo((GameButton)gKey), GetButtonExtra((GameButton)gKey));
 			}
 			break;
-		case ControllerAxisId.Step03:
+		case InputInterfaceId.Step03:
 		default:
 			pInputCI.IsActive = true;
 			for(int gjoyKey = 0; gjoyKey < m_NbInputButtons; gjoyKey++) {
@@ -788,7 +788,7 @@ public class GameSystem : MonoBehaviour
 							button.Axes = new int[axisIndex];
 					}
 				}
-				pInputCI.SetBinding(gjoyKey, button, ButtonInfo((ScanCodeKind)gjoyKey), GetButtonExtra((ScanCodeKind)gjoyKey));
+				pInputCI.SetBinding(gjoyKey, button, ButtonInfo((GameButton)gjoyKey), GetButtonExtra((GameButton)gjoyKey));
 			}
 			break;
 		}
@@ -800,9 +800,9 @@ public class GameSystem : MonoBehaviour
 	{
 		// Only joystick slots are touched. A negative value reads each JoyNX section, where ini
 		// percentages become fractions: 35 gives 0.35.
-		for(ControllerAxisId joy = ControllerAxisId.Step03; (int)joy < es_MaxAttachedInterface; joy++) {
+		for(InputInterfaceId joy = InputInterfaceId.Step03; (int)joy < es_MaxAttachedInterface; joy++) {
 			if(value < 0) {
-				string	sec = "Joy" + ( ( ( int ) joy - ( int ) ControllerAxisId.Step03 ) + 1 ) + "X";
+				string	sec = "Joy" + ( ( ( int ) joy - ( int ) InputInterfaceId.Step03 ) + 1 ) + "X";
 				m_pAttachedInput[ ( int ) joy ].DeadZone = GameUtils.IniConfig.GetFloat(sec, "DeadZone", 35.0f) * 0.01f;
 				m_pAttachedInput[ ( int ) joy ].Sensitivity = GameUtils.IniConfig.GetFloat(sec, "AimDeadZone", 50.0f) * 0.01f;
 			}
@@ -821,12 +821,12 @@ public class GameSystem : MonoBehaviour
 			return;
 
 		string[] pJoyName = UnityEngine.Input.GetJoystickNames();
-		for(ControllerAxisId joy = ControllerAxisId.Step03; (int)joy < es_MaxAttachedInterface; joy++) {
+		for(InputInterfaceId joy = InputInterfaceId.Step03; (int)joy < es_MaxAttachedInterface; joy++) {
 			CTooInterface	parent = null;
 			// Recomputes inheritance, so joystick slots with no device keep following the first
 			// joystick.
-			if(joy > ControllerAxisId.Step03 && ( int ) joy - ( int ) ControllerAxisId.Step03 >= pJoyName.Length) {
-				parent = m_pAttachedInput[ ( int ) ControllerAxisId.Step03 ];
+			if(joy > InputInterfaceId.Step03 && ( int ) joy - ( int ) InputInterfaceId.Step03 >= pJoyName.Length) {
+				parent = m_pAttachedInput[ ( int ) InputInterfaceId.Step03 ];
 			}
 			m_pAttachedInput[ ( int ) joy ].InheritFrom(parent);
 			m_pAttachedInput[ ( int ) joy ].UpdateBindings();
@@ -861,7 +861,7 @@ public class GameSystem : MonoBehaviour
 		string		noController		= MenuManager.GetLocalizedText("NoController", true, false);
 
 		for(int i = 0; i < 4; i++) {
-			CTooInterface	joyInput = m_pAttachedInput[i + (int)ControllerAxisId.Step03];
+			CTooInterface	joyInput = m_pAttachedInput[i + (int)InputInterfaceId.Step03];
 			String joyName = CTooInterface.UseJoysticks && joyInput.UsesJoystick
 					? joyInput.Joystick.Device.name
 					: CTooInterface.JoystickCount > 0 ? pJoyName[i < pJoyName.Length ? i : 0] : null;
@@ -934,7 +934,7 @@ public class GameSystem : MonoBehaviour
 	{
 		if(!m_CanInitInterface)
 			return;
-		for(ControllerAxisId i = ControllerAxisId.Step00; (int)i < es_MaxAttachedInterface; i++)
+		for(InputInterfaceId i = InputInterfaceId.Step00; (int)i < es_MaxAttachedInterface; i++)
 			LoadInputConfig(m_pAttachedInput[( int ) i], i);
 
 		for(int p = 0; p < m_pInput.Length; p++) {
@@ -1115,7 +1115,7 @@ public class GameSystem : MonoBehaviour
 			return;
 
 		KeyboardInput.BeginCheckInput();
-		for(ControllerAxisId i = ControllerAxisId.Step00; (int)i < es_MaxAttachedInterface; i++) {
+		for(InputInterfaceId i = InputInterfaceId.Step00; (int)i < es_MaxAttachedInterface; i++) {
 			CTooInterface	ci = m_pAttachedInput[( int ) i];
 			if(ci.IsActive)
 				ci.Evaluate();
@@ -1283,7 +1283,7 @@ public class GameSystem : MonoBehaviour
 	//------------------------------------------------------------------------
 	public virtual bool IsLocalPlayerInput(int player = 0)
 	{
-		if(m_DemoMode == HatDirection.Phase02)
+		if(m_DemoMode == DemoMode.Phase02)
 			return false;
 		// Only the first m_NbPlayer players are checked, whatever the player argument is.
 		for(int i = 0; i < m_NbPlayer; i++) {
@@ -1479,7 +1479,7 @@ public class GameSystem : MonoBehaviour
 		// Init Menu
 		if(m_pMenuManager.LoadMenus(m_pCurrent.m_MenuPath, "None")) {
 			if(bFrom_1stPassInit) {
-				m_DemoMode = HatDirection.Phase00;
+				m_DemoMode = DemoMode.Phase00;
 				m_Menu = LoadResult.Succeeded;
 
 				MenuManager.RunMenuProcess();
@@ -1814,7 +1814,7 @@ public class GameSystem : MonoBehaviour
 	}
 
 	//-------------------------------------------------------------------------
-	public static int PlaySound(StickPosition sound, bool allowDuplicate = true, int priority = 0, int pan = 0, int delay = 0, float volume = 1.0f, int channel = -1, string subPath = null)
+	public static int PlaySound(SoundId sound, bool allowDuplicate = true, int priority = 0, int pan = 0, int delay = 0, float volume = 1.0f, int channel = -1, string subPath = null)
 	{
 		// The first four sounds are menu sounds and also use the menu volume.
 		if((int)sound < 4)
@@ -2031,7 +2031,7 @@ public class GameSystem : MonoBehaviour
 	public static long		m_NbFrame			= 0;
 	public static int		m_NbPlayer			= 1;
 	public static CTooInterface[]	m_pAttachedInput = new CTooInterface[es_MaxAttachedInterface];
-	public static HatDirection	m_DemoMode		= HatDirection.Phase00;
+	public static DemoMode	m_DemoMode		= DemoMode.Phase00;
 	public static bool		m_Trial				= true;
 	public static bool		m_ForcedTrial		= false;
 	public static bool		m_LoadingScreen43	= true;

@@ -155,7 +155,7 @@ public class MenuManager
     private static CMenu m_DollarMenu;
     private static bool m_OpenMainMenu;
     // Arrow navigation: asked by RunMenuProcess, done during the next draw of the head menu.
-    private static PlayerRole m_PendingDirection;
+    private static MenuDirection m_PendingDirection;
     private static MenuItem m_BoundsItem;
     private static CMenu m_NavMenu;
     // Mouse: the menu of the item under a live mouse (slot 4) in this draw, the click to run next frame.
@@ -629,7 +629,7 @@ public class MenuManager
         PendingItem = null;
         m_ClickItem = null;
         m_BoundsItem = null;
-        m_PendingDirection = PlayerRole.Role00;
+        m_PendingDirection = MenuDirection.Role00;
     }
 
     //------------------------------------------------------------------------
@@ -940,34 +940,34 @@ public class MenuManager
             return ActiveMenu != null;
         }
 
-        PlayerRole direction = PlayerRole.Role00;
+        MenuDirection direction = MenuDirection.Role00;
         if (keys)
         {
             if (IsPressed(ButtonUp, false))
             {
-                direction = PlayerRole.Role01;
+                direction = MenuDirection.Role01;
             }
             else if (IsPressed(ButtonRight, false))
             {
-                direction = PlayerRole.Role02;
+                direction = MenuDirection.Role02;
             }
             else if (IsPressed(ButtonDown, false))
             {
-                direction = PlayerRole.Role03;
+                direction = MenuDirection.Role03;
             }
             else if (IsPressed(ButtonLeft, false))
             {
-                direction = PlayerRole.Role04;
+                direction = MenuDirection.Role04;
             }
         }
 
-        if (direction != PlayerRole.Role00)
+        if (direction != MenuDirection.Role00)
         {
             // Left and right change a slider instead of moving the cursor.
-            if ((direction == PlayerRole.Role02 || direction == PlayerRole.Role04) && IsSelectable(item) && (item.ItemFlags & MenuItem.ItemFlagBits.ButtonRequired) != 0)
+            if ((direction == MenuDirection.Role02 || direction == MenuDirection.Role04) && IsSelectable(item) && (item.ItemFlags & MenuItem.ItemFlagBits.ButtonRequired) != 0)
             {
                 AnalogInput = -1f;
-                ProcessItems(item, FrameStatus.Frame00, direction == PlayerRole.Role02 ? 1 : -1, 0, null, 0);
+                ProcessItems(item, FrameStatus.Frame00, direction == MenuDirection.Role02 ? 1 : -1, 0, null, 0);
             }
             else
             {
@@ -991,7 +991,7 @@ public class MenuManager
             return false;
         }
 
-        int first = mouse ? 0 : (int)ControllerAxisId.Step01;
+        int first = mouse ? 0 : (int)InputInterfaceId.Step01;
         int last = mouse ? 1 : inputs.Length;
         for (int i = first; i < last; i++)
         {
@@ -1097,7 +1097,7 @@ public class MenuManager
             if (top)
             {
                 // The neighbour search needs the bounds of the selected item from the last draw.
-                MenuEntry.Direction = (m_PendingDirection != PlayerRole.Role00 && m_BoundsItem != null && m_BoundsItem == CurrentItem) ? m_PendingDirection : PlayerRole.Role00;
+                MenuEntry.Direction = (m_PendingDirection != MenuDirection.Role00 && m_BoundsItem != null && m_BoundsItem == CurrentItem) ? m_PendingDirection : MenuDirection.Role00;
                 MenuEntry.SelectedEntry = null;
                 MenuEntry.HasParentBounds = false;
             }
@@ -1115,7 +1115,7 @@ public class MenuManager
         {
             AfterDraw();
         }
-        MenuEntry.Direction = PlayerRole.Role00;
+        MenuEntry.Direction = MenuDirection.Role00;
         MouseActive = false;
 
         if (EditLabel != null)
@@ -1139,9 +1139,9 @@ public class MenuManager
     {
         // The item drawn as selected in this draw: its bounds serve the next neighbour search.
         m_BoundsItem = CurrentItem;
-        if (MenuEntry.Direction != PlayerRole.Role00)
+        if (MenuEntry.Direction != MenuDirection.Role00)
         {
-            m_PendingDirection = PlayerRole.Role00;
+            m_PendingDirection = MenuDirection.Role00;
             if (MenuEntry.SelectedEntry != null && m_NavMenu != null && m_NavMenu.Slots[5] != null)
             {
                 SelectItem(m_NavMenu, m_NavMenu.Slots[5]);
@@ -2074,13 +2074,13 @@ public class MenuManager
             }
             else if (parameters.GetInt(0) >= 0 && parameters.GetInt(0) < GameSystem.soundNames.Length)
             {
-                GameSystem.PlaySound((StickPosition)parameters.GetInt(0), true, 0, pan, 0, volume);
+                GameSystem.PlaySound((SoundId)parameters.GetInt(0), true, 0, pan, 0, volume);
             }
             return true;
         }
         case MenuItem.ActionKind.BuzzSound:
             // Sound 3 of GameSystem.soundNames, "MenuBuzz".
-            GameSystem.PlaySound(StickPosition.Level03);
+            GameSystem.PlaySound(SoundId.Level03);
             return true;
         case MenuItem.ActionKind.Pause:
             GameSystem.m_pCurrent.SetPaused(!GameSystem.m_Pause);
@@ -2105,7 +2105,7 @@ public class MenuManager
             style.TextColor = parameters.NodeAt(0).Value.ToColor();
             if (parameters.NodeCount > 1)
             {
-                style.idx = parameters.NodeAt(1).Value.ToColor();
+                style.BackgroundColor = parameters.NodeAt(1).Value.ToColor();
             }
             style.ShadowColor = parameters.NodeCount > 2 ? parameters.NodeAt(2).Value.ToColor() : style.TextColor;
             return true;
@@ -3030,9 +3030,9 @@ public class MenuManager
     private static void SetDefaultShortcuts()
     {
         string[] keys = GameSystem.m_pKeyIniString;
-        for (int slot = (int)ControllerAxisId.Step01; slot <= (int)ControllerAxisId.Step02; slot++)
+        for (int slot = (int)InputInterfaceId.Step01; slot <= (int)InputInterfaceId.Step02; slot++)
         {
-            string section = GameSystem.GetInputSection((ControllerAxisId)slot);
+            string section = GameSystem.GetInputSection((InputInterfaceId)slot);
             for (int i = 0; i + 1 < keys.Length; i += 2)
             {
                 GameUtils.IniConfig.SetValue(section, keys[i], keys[i + 1]);
@@ -3047,8 +3047,8 @@ public class MenuManager
     /// </summary>
     private static string GetShortcutText(string button, int input)
     {
-        ControllerAxisId slot = (ControllerAxisId)Mathf.Clamp(input, (int)ControllerAxisId.Step01, GameSystem.es_MaxAttachedInterface - 1);
-        bool joystick = slot >= ControllerAxisId.Step03;
+        InputInterfaceId slot = (InputInterfaceId)Mathf.Clamp(input, (int)InputInterfaceId.Step01, GameSystem.es_MaxAttachedInterface - 1);
+        bool joystick = slot >= InputInterfaceId.Step03;
         string[] table = joystick ? GameSystem.m_pJoyIniString : GameSystem.m_pKeyIniString;
         string binding = string.Empty;
         for (int i = 0; i + 1 < table.Length; i += 2)
@@ -3062,7 +3062,7 @@ public class MenuManager
         binding = GameUtils.IniConfig.GetString(GameSystem.GetInputSection(slot), button, binding);
         if (joystick)
         {
-            return MenuEntry.GetBindingDisplayName(binding, GameSystem.m_pAttachedInput[(int)slot] != null ? (int)slot - (int)ControllerAxisId.Step03 : -1);
+            return MenuEntry.GetBindingDisplayName(binding, GameSystem.m_pAttachedInput[(int)slot] != null ? (int)slot - (int)InputInterfaceId.Step03 : -1);
         }
         return KeyboardInput.FormatKeyName(binding, 0);
     }
@@ -3216,10 +3216,10 @@ public class MenuManager
             return;
         }
 
-        for (int slot = (int)ControllerAxisId.Step03; slot < GameSystem.m_pAttachedInput.Length; slot++)
+        for (int slot = (int)InputInterfaceId.Step03; slot < GameSystem.m_pAttachedInput.Length; slot++)
         {
             CTooInterface input = GameSystem.m_pAttachedInput[slot];
-            if (input == null || (m_CaptureJoystick >= 0 && slot - (int)ControllerAxisId.Step03 != m_CaptureJoystick))
+            if (input == null || (m_CaptureJoystick >= 0 && slot - (int)InputInterfaceId.Step03 != m_CaptureJoystick))
             {
                 continue;
             }
