@@ -86,16 +86,12 @@ namespace Unity.Collections
 
 	[AttributeUsage(AttributeTargets.Field | AttributeTargets.Parameter)]
 	public sealed class ReadOnlyAttribute : Attribute { }
-
-	[AttributeUsage(AttributeTargets.Field)]
-	public sealed class NativeDisableContainerSafetyRestrictionAttribute : Attribute { }
 }
 
 namespace Unity.Collections.LowLevel.Unsafe
 {
-	// The code names only this namespace; the attribute is one of its members in Unity.
 	[AttributeUsage(AttributeTargets.Field)]
-	public sealed class NativeDisableUnsafePtrRestrictionAttribute : Attribute { }
+	public sealed class NativeDisableContainerSafetyRestrictionAttribute : Attribute { }
 }
 
 namespace Unity.Jobs
