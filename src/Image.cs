@@ -751,7 +751,7 @@ public class Image : RefCountedObject {
         Rotate,
         Skew,
     }
-    public enum StageIndex {
+    public enum ColorChannel {
         Rgb,
         Red,
         Green,
@@ -790,8 +790,8 @@ public class Image : RefCountedObject {
             Texture = texture;
             TexturePath = texturePath;
             if (section != null) {
-                for (StageIndex j = StageIndex.Rgb; j < StageIndex.Count; j = j + 1) {
-                    ParseColorGen(imageName, section, stageIndex, j);
+                for (ColorChannel channel = ColorChannel.Rgb; channel < ColorChannel.Count; channel = channel + 1) {
+                    ParseColorGen(imageName, section, stageIndex, channel);
                 }
                 string key = "TcMod";
                 if (stageIndex > 0) {
@@ -800,7 +800,7 @@ public class Image : RefCountedObject {
                 ParseTcMods(imageName, section.GetValue(key, null, true), stageIndex);
             }
         }
-        private void ParseColorGen(string imageName, IniFile.CSection section, int stageIndex, StageIndex channel) {
+        private void ParseColorGen(string imageName, IniFile.CSection section, int stageIndex, ColorChannel channel) {
             string genName = colorGenKeys[(int)channel];
             string key = genName;
             if (stageIndex > 0) {
@@ -817,7 +817,7 @@ public class Image : RefCountedObject {
                 return;
             }
             if (Passes == null) {
-                Passes = new StageState[(int)StageIndex.Count];
+                Passes = new StageState[(int)ColorChannel.Count];
             }
             StageState state = Passes[(int)channel] = new StageState();
             int paramCount = -1;
@@ -840,11 +840,11 @@ public class Image : RefCountedObject {
             }
             if (o == colorGenEntries.Length) {
                 Debug.LogWarningFormat("Warning: '{0}' is not a recognized {1} func (in Stage {2:D} of Image '{3}')\n", token, genName, stageIndex + 1, imageName);
-            } else if (state.Function == StageFuncKind.Prev && channel != StageIndex.Rgb) {
+            } else if (state.Function == StageFuncKind.Prev && channel != ColorChannel.Rgb) {
                 Debug.LogWarningFormat("Warning: '{0}' function can't be used with {1} (in Stage {2:D} of Image '{3}')\n", colorGenEntries[o].Name, genName, stageIndex + 1, imageName);
                 paramCount = -1;
             }
-            if (state.Function == StageFuncKind.Fixed && channel == StageIndex.Rgb) {
+            if (state.Function == StageFuncKind.Fixed && channel == ColorChannel.Rgb) {
                 token = GameUtils.ReadToken(value, ref pos, true, false);
                 state.FixedColor = CMenu.ParseHexColor(token);
                 return;
@@ -905,10 +905,10 @@ public class Image : RefCountedObject {
                     }
                 }
             }
-            for (StageIndex m = StageIndex.Red; m <= StageIndex.Blue; ++m) {
-                state = Passes[(int)m];
+            for (ColorChannel channel = ColorChannel.Red; channel <= ColorChannel.Blue; ++channel) {
+                state = Passes[(int)channel];
                 if (state != null) {
-                    int n = (int)m - 1;
+                    int n = (int)channel - 1;
                     switch (state.Function) {
                     case StageFuncKind.Identity: {
                             color[n] = 1f;
