@@ -421,16 +421,16 @@ public class Image : RefCountedObject {
         entityColor = color;
         if (material != null) {
             color = color.gamma;
-            stages[0].ApplyRgbAlpha(ref color);
-            stages[0].ApplyAlphaPass(ref color);
+            stages[0].ApplyRgbGen(ref color);
+            stages[0].ApplyAlphaGen(ref color);
             Matrix4x4 texMatrix = Matrix4x4.zero;
             stages[0].GetTcModMatrix(0, ref texMatrix);
             Color stageColor = color;
             for (int k = 1; k < stages.Length; ++k) {
                 prevStageColor = stageColor;
                 stageColor = Color.white;
-                stages[k].ApplyRgbAlpha(ref stageColor);
-                stages[k].ApplyAlphaPass(ref stageColor);
+                stages[k].ApplyRgbGen(ref stageColor);
+                stages[k].ApplyAlphaGen(ref stageColor);
                 material.SetTexture(mainTexPropertyIds[k], stages[k].Texture);
                 material.SetColor(colorPropertyIds[k], stageColor.gamma);
                 stages[k].GetTcModMatrix(k, ref texMatrix);
@@ -447,8 +447,8 @@ public class Image : RefCountedObject {
                 material.SetMatrix("_TextureMatrix", texMatrix);
             }
         } else {
-            stages[0].ApplyRgbAlpha(ref color);
-            stages[0].ApplyAlphaPass(ref color);
+            stages[0].ApplyRgbGen(ref color);
+            stages[0].ApplyAlphaGen(ref color);
             Matrix4x4 texMatrix = Matrix4x4.zero;
             stages[0].GetTcModMatrix(0, ref texMatrix);
             defaultMaterial.SetMatrix("_TextureMatrix", texMatrix);
@@ -861,7 +861,7 @@ public class Image : RefCountedObject {
                 }
             }
         }
-        public void ApplyRgbAlpha(ref Color color) {
+        public void ApplyRgbGen(ref Color color) {
             if (Passes == null) {
                 return;
             }
@@ -941,7 +941,7 @@ public class Image : RefCountedObject {
                 }
             }
         }
-        public void ApplyAlphaPass(ref Color color) {
+        public void ApplyAlphaGen(ref Color color) {
             if (Passes == null) {
                 return;
             }
