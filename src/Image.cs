@@ -784,7 +784,7 @@ public class Image : RefCountedObject {
     public class Stage {
         public Texture2D Texture;
         public string TexturePath;
-        public StageState[] Passes;
+        public ColorGen[] ColorGens;
         public TcModOp[] TcMods;
         public Stage(string imageName, string texturePath, Texture2D texture, IniFile.CSection section, int stageIndex = 0) {
             Texture = texture;
@@ -816,10 +816,10 @@ public class Image : RefCountedObject {
                 Debug.LogWarningFormat("Warning: no func specified after {0} (in Stage {1:D} of Image '{2}')\n", genName, stageIndex + 1, imageName);
                 return;
             }
-            if (Passes == null) {
-                Passes = new StageState[(int)ColorChannel.Count];
+            if (ColorGens == null) {
+                ColorGens = new ColorGen[(int)ColorChannel.Count];
             }
-            StageState state = Passes[(int)channel] = new StageState();
+            ColorGen state = ColorGens[(int)channel] = new ColorGen();
             int paramCount = -1;
             int o;
             for (o = 0; o < colorGenEntries.Length; ++o) {
@@ -862,10 +862,10 @@ public class Image : RefCountedObject {
             }
         }
         public void ApplyRgbGen(ref Color color) {
-            if (Passes == null) {
+            if (ColorGens == null) {
                 return;
             }
-            StageState state = Passes[0];
+            ColorGen state = ColorGens[(int)ColorChannel.Rgb];
             if (state != null) {
                 switch (state.Function) {
                 case StageFuncKind.Identity: {
@@ -906,7 +906,7 @@ public class Image : RefCountedObject {
                 }
             }
             for (ColorChannel channel = ColorChannel.Red; channel <= ColorChannel.Blue; ++channel) {
-                state = Passes[(int)channel];
+                state = ColorGens[(int)channel];
                 if (state != null) {
                     int n = (int)channel - 1;
                     switch (state.Function) {
@@ -942,10 +942,10 @@ public class Image : RefCountedObject {
             }
         }
         public void ApplyAlphaGen(ref Color color) {
-            if (Passes == null) {
+            if (ColorGens == null) {
                 return;
             }
-            StageState state = Passes[4];
+            ColorGen state = ColorGens[(int)ColorChannel.Alpha];
             if (state == null) {
                 return;
             }
@@ -1165,7 +1165,7 @@ public class Image : RefCountedObject {
             Reserved,
             None,
         }
-        public class StageState {
+        public class ColorGen {
             public StageFuncKind Function;
             public WaveKind WaveFunc;
             public float[] Params;
