@@ -421,16 +421,16 @@ public class Image : RefCountedObject {
         entityColor = color;
         if (material != null) {
             color = color.gamma;
-            stages[0].ApplyRgbAlpha(ref color);
-            stages[0].ApplyAlphaPass(ref color);
+            stages[0].ApplyRgbGen(ref color);
+            stages[0].ApplyAlphaGen(ref color);
             Matrix4x4 texMatrix = Matrix4x4.zero;
             stages[0].GetTcModMatrix(0, ref texMatrix);
             Color stageColor = color;
             for (int k = 1; k < stages.Length; ++k) {
                 prevStageColor = stageColor;
                 stageColor = Color.white;
-                stages[k].ApplyRgbAlpha(ref stageColor);
-                stages[k].ApplyAlphaPass(ref stageColor);
+                stages[k].ApplyRgbGen(ref stageColor);
+                stages[k].ApplyAlphaGen(ref stageColor);
                 material.SetTexture(mainTexPropertyIds[k], stages[k].Texture);
                 material.SetColor(colorPropertyIds[k], stageColor.gamma);
                 stages[k].GetTcModMatrix(k, ref texMatrix);
@@ -447,8 +447,8 @@ public class Image : RefCountedObject {
                 material.SetMatrix("_TextureMatrix", texMatrix);
             }
         } else {
-            stages[0].ApplyRgbAlpha(ref color);
-            stages[0].ApplyAlphaPass(ref color);
+            stages[0].ApplyRgbGen(ref color);
+            stages[0].ApplyAlphaGen(ref color);
             Matrix4x4 texMatrix = Matrix4x4.zero;
             stages[0].GetTcModMatrix(0, ref texMatrix);
             defaultMaterial.SetMatrix("_TextureMatrix", texMatrix);
@@ -751,7 +751,7 @@ public class Image : RefCountedObject {
         Rotate,
         Skew,
     }
-    public enum StageIndex {
+    public enum ColorChannel {
         Rgb,
         Red,
         Green,
@@ -784,14 +784,14 @@ public class Image : RefCountedObject {
     public class Stage {
         public Texture2D Texture;
         public string TexturePath;
-        public StageState[] Passes;
+        public ColorGen[] ColorGens;
         public TcModOp[] TcMods;
         public Stage(string imageName, string texturePath, Texture2D texture, IniFile.CSection section, int stageIndex = 0) {
             Texture = texture;
             TexturePath = texturePath;
             if (section != null) {
-                for (StageIndex j = StageIndex.Rgb; j < StageIndex.Count; j = j + 1) {
-                    ParseColorGen(imageName, section, stageIndex, j);
+                for (ColorChannel channel = ColorChannel.Rgb; channel < ColorChannel.Count; channel = channel + 1) {
+                    ParseColorGen(imageName, section, stageIndex, channel);
                 }
                 string key = "TcMod";
                 if (stageIndex > 0) {
@@ -800,7 +800,7 @@ public class Image : RefCountedObject {
                 ParseTcMods(imageName, section.GetValue(key, null, true), stageIndex);
             }
         }
-        private void ParseColorGen(string imageName, IniFile.CSection section, int stageIndex, StageIndex channel) {
+        private void ParseColorGen(string imageName, IniFile.CSection section, int stageIndex, ColorChannel channel) {
             string genName = colorGenKeys[(int)channel];
             string key = genName;
             if (stageIndex > 0) {
@@ -816,10 +816,10 @@ public class Image : RefCountedObject {
                 Debug.LogWarningFormat("Warning: no func specified after {0} (in Stage {1:D} of Image '{2}')\n", genName, stageIndex + 1, imageName);
                 return;
             }
-            if (Passes == null) {
-                Passes = new StageState[(int)StageIndex.Count];
+            if (ColorGens == null) {
+                ColorGens = new ColorGen[(int)ColorChannel.Count];
             }
-            StageState state = Passes[(int)channel] = new StageState();
+            ColorGen state = ColorGens[(int)channel] = new ColorGen();
             int paramCount = -1;
             int o;
             for (o = 0; o < colorGenEntries.Length; ++o) {
@@ -840,11 +840,11 @@ public class Image : RefCountedObject {
             }
             if (o == colorGenEntries.Length) {
                 Debug.LogWarningFormat("Warning: '{0}' is not a recognized {1} func (in Stage {2:D} of Image '{3}')\n", token, genName, stageIndex + 1, imageName);
-            } else if (state.Function == StageFuncKind.Prev && channel != StageIndex.Rgb) {
+            } else if (state.Function == StageFuncKind.Prev && channel != ColorChannel.Rgb) {
                 Debug.LogWarningFormat("Warning: '{0}' function can't be used with {1} (in Stage {2:D} of Image '{3}')\n", colorGenEntries[o].Name, genName, stageIndex + 1, imageName);
                 paramCount = -1;
             }
-            if (state.Function == StageFuncKind.Fixed && channel == StageIndex.Rgb) {
+            if (state.Function == StageFuncKind.Fixed && channel == ColorChannel.Rgb) {
                 token = GameUtils.ReadToken(value, ref pos, true, false);
                 state.FixedColor = CMenu.ParseHexColor(token);
                 return;
@@ -861,11 +861,11 @@ public class Image : RefCountedObject {
                 }
             }
         }
-        public void ApplyRgbAlpha(ref Color color) {
-            if (Passes == null) {
+        public void ApplyRgbGen(ref Color color) {
+            if (ColorGens == null) {
                 return;
             }
-            StageState state = Passes[0];
+            ColorGen state = ColorGens[(int)ColorChannel.Rgb];
             if (state != null) {
                 switch (state.Function) {
                 case StageFuncKind.Identity: {
@@ -905,10 +905,10 @@ public class Image : RefCountedObject {
                     }
                 }
             }
-            for (StageIndex m = StageIndex.Red; m <= StageIndex.Blue; ++m) {
-                state = Passes[(int)m];
+            for (ColorChannel channel = ColorChannel.Red; channel <= ColorChannel.Blue; ++channel) {
+                state = ColorGens[(int)channel];
                 if (state != null) {
-                    int n = (int)m - 1;
+                    int n = (int)channel - 1;
                     switch (state.Function) {
                     case StageFuncKind.Identity: {
                             color[n] = 1f;
@@ -941,11 +941,11 @@ public class Image : RefCountedObject {
                 }
             }
         }
-        public void ApplyAlphaPass(ref Color color) {
-            if (Passes == null) {
+        public void ApplyAlphaGen(ref Color color) {
+            if (ColorGens == null) {
                 return;
             }
-            StageState state = Passes[4];
+            ColorGen state = ColorGens[(int)ColorChannel.Alpha];
             if (state == null) {
                 return;
             }
@@ -1165,7 +1165,7 @@ public class Image : RefCountedObject {
             Reserved,
             None,
         }
-        public class StageState {
+        public class ColorGen {
             public StageFuncKind Function;
             public WaveKind WaveFunc;
             public float[] Params;
