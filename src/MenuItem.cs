@@ -1421,7 +1421,7 @@ public class MenuItem
             // caller.
             if (text.Equals("!Or", StringComparison.OrdinalIgnoreCase))
             {
-                context.Flags |= ScriptContext.ParseFlags.ico;
+                context.Flags |= ScriptContext.ParseFlags.Or;
             }
             else if (i >= 2)
             {
@@ -2245,7 +2245,7 @@ public class MenuItem
                 {
                     showState = inRange;
                 }
-                else if ((context.Flags & ScriptContext.ParseFlags.ico) != (ScriptContext.ParseFlags)0)
+                else if ((context.Flags & ScriptContext.ParseFlags.Or) != (ScriptContext.ParseFlags)0)
                 {
                     showState |= inRange;
                 }
@@ -2274,7 +2274,7 @@ public class MenuItem
                 {
                     selectState = inRange;
                 }
-                else if ((context.Flags & ScriptContext.ParseFlags.ico) != (ScriptContext.ParseFlags)0)
+                else if ((context.Flags & ScriptContext.ParseFlags.Or) != (ScriptContext.ParseFlags)0)
                 {
                     selectState |= inRange;
                 }

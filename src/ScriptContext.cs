@@ -18,7 +18,7 @@ public class ScriptContext : ListNode
     {
         None = 0,
         Quoted = 4,
-        ico = 8,
+        Or = 8,
         Slashed = 16,
     }
 
