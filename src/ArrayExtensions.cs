@@ -65,7 +65,7 @@ public static class ArrayExtensions
     public static T[] NewArray<T>(int d1, bool b = true) where T : new()
     {
         // Runs on every call before the allocation; the flag b has no effect here.
-        GameUtils.DataStore.ElapsedMilliseconds();
+        GameUtils.LoadTimer.ElapsedMilliseconds();
         T[] array = new T[d1];
         for (int i = 0; i < d1; i++)
         {

@@ -233,7 +233,7 @@ public class Language
     public static void Load(string pPath, string pFilename, int pAlternate)
     {
         // Timing is only for the log line below.
-        double dTime = GameUtils.DataStore.ElapsedMilliseconds();
+        double dTime = GameUtils.LoadTimer.ElapsedMilliseconds();
         CurrentLanguage = pFilename;
         
         // Initialize the langauge to english in all cases
@@ -251,7 +251,7 @@ public class Language
         // previous value to decide whether to reload English.
         Alternate = pAlternate;
         UnityEngine.Debug.LogFormat("TotalParseLang {0} codes = {1}ms (Alt = {2})\n", Codes.Length,
-            (GameUtils.DataStore.ElapsedMilliseconds() - dTime).ToString("f1"), pAlternate);
+            (GameUtils.LoadTimer.ElapsedMilliseconds() - dTime).ToString("f1"), pAlternate);
 
         if (ModCodes != null && ModCodes.ItemCount > 0)
             UnityEngine.Debug.Log("Modded ParseLang : " + ModCodes.ItemCount + " new codes");

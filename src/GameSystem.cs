@@ -132,7 +132,7 @@ public class GameSystem : MonoBehaviour
 //----------------------------------------------------------------------------
 	public void LoadSettings(string iniPath = m_DefaultIni)
 	{
-		bool	bWasStarted = GameUtils.DataStore.EnsureStarted();
+		bool	bWasStarted = GameUtils.LoadTimer.EnsureStarted();
 
 		if(m_pCurrent == null)
 			m_pCurrent 	= this;
@@ -236,7 +236,7 @@ public class GameSystem : MonoBehaviour
 		ApplyQualitySettings(true);
 
 		if(bWasStarted)
-			GameUtils.DataStore.Stop();
+			GameUtils.LoadTimer.Stop();
 
 		CTooInterface.UseJoysticks = GameUtils.IniConfig.GetBool("Controller", "Rewired", true);
 		if(!CTooInterface.UseJoysticks)
@@ -304,13 +304,13 @@ public class GameSystem : MonoBehaviour
 
 		double	timeTicks;
 
-		// When DataStore was not running, timeTicks = -1 tells InitMenus to stop it and measure
+		// When LoadTimer was not running, timeTicks = -1 tells InitMenus to stop it and measure
 		// from zero.
-		if(!GameUtils.DataStore.IsRunning()) {
-			GameUtils.DataStore.Start(true);
+		if(!GameUtils.LoadTimer.IsRunning()) {
+			GameUtils.LoadTimer.Start(true);
 			timeTicks = -1.0;
 		} else
-			timeTicks = GameUtils.DataStore.ElapsedMilliseconds();
+			timeTicks = GameUtils.LoadTimer.ElapsedMilliseconds();
 
 		GameUtils.CoroutineRunner = this;
 		// uint.MaxValue + 1.0f is 2^32 as a float, so the random draw covers the whole uint range
@@ -1550,13 +1550,13 @@ public class GameSystem : MonoBehaviour
 			}
 		}
 
-		// A negative timeTicks means DataStore was started by InitializeGame, so it is stopped and
+		// A negative timeTicks means LoadTimer was started by InitializeGame, so it is stopped and
 		// the time is measured from zero.
 		if(timeTicks < 0) {
-			GameUtils.DataStore.Stop();
+			GameUtils.LoadTimer.Stop();
 			timeTicks = 0;
 		}
-		Debug.Log("CGameInit = " + ( GameUtils.DataStore.ElapsedMilliseconds() - timeTicks ).ToString("f1") + "ms\n");
+		Debug.Log("CGameInit = " + ( GameUtils.LoadTimer.ElapsedMilliseconds() - timeTicks ).ToString("f1") + "ms\n");
 	}
 
 	//-------------------------------------------------------------------------

@@ -2250,7 +2250,7 @@ static public class GameUtils
 	static public int BuildMonth = 12;
 	static public int BuildRevision = 0;
 
-	static public StopwatchTimer DataStore = new StopwatchTimer();
+	static public StopwatchTimer LoadTimer = new StopwatchTimer();
 
 	static public string[] NameList = null;
 	static public string[] SecondaryNameList = null;

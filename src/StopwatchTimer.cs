@@ -15,12 +15,12 @@ public class StopwatchTimer {
 	}
 	
 	/// <summary>
-	/// Starts the shared GameUtils.DataStore timer, not this instance's stopwatch, and reports
+	/// Starts the shared GameUtils.LoadTimer timer, not this instance's stopwatch, and reports
 	/// whether this call was the one that started it.
 	/// </summary>
 	public bool EnsureStarted() {
-		if (!GameUtils.DataStore.IsRunning()) {
-			GameUtils.DataStore.Start();
+		if (!GameUtils.LoadTimer.IsRunning()) {
+			GameUtils.LoadTimer.Start();
 			return true;
 		}
 		return false;
