@@ -321,7 +321,7 @@ public class GameSystem : MonoBehaviour
 		GameUtils.UniqueId = (uint) GameUtils.RandomUpTo(uint.MaxValue + 1.0f);
 		m_FpsEntry	= CreateTrackedEntry("Intern", "Fps");
 
-		GameUtils.IsInitialized = GameUtils.IniConfig.GetBool("3dEngine", "InBrowser", false);
+		GameUtils.InBrowser = GameUtils.IniConfig.GetBool("3dEngine", "InBrowser", false);
 		DataPrivacyHelper.SetDeviceStatsEnabled(GameUtils.IniConfig.GetBool("Game", "Analytics", false));
 
 		ForceTrial(false);

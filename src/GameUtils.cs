@@ -16,7 +16,7 @@ static public class GameUtils
 
 	static public MonoBehaviour CoroutineRunner;
 	static public IniFile IniConfig;
-	static public bool IsInitialized;
+	static public bool InBrowser;
 	static public uint UniqueId;
 
 	static public Coroutine StartRoutine (IEnumerator coroutine)
