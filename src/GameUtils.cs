@@ -2248,7 +2248,7 @@ static public class GameUtils
 
 	static public int BuildYear = 2018;
 	static public int BuildMonth = 12;
-	static public int BuildRevision = 0;
+	static public int BuildDay = 0;
 
 	static public StopwatchTimer LoadTimer = new StopwatchTimer();
 

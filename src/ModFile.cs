@@ -34,7 +34,7 @@ public class ModFile
 	public static bool IsEncrypted;
 
     public static DateTime BuildDate() {
-        return new DateTime(GameUtils.BuildYear, GameUtils.BuildMonth, GameUtils.BuildRevision);
+        return new DateTime(GameUtils.BuildYear, GameUtils.BuildMonth, GameUtils.BuildDay);
     }
 
     /// <summary>
