@@ -286,17 +286,16 @@ static public class GameUtils
 	}
 
 	/// <summary>
-	/// Holds one hundred thousand despite the name; values from 100000 up print with no decimals to
-	/// avoid exponent notation.
+	/// Values from 100000 up print with no decimals to avoid exponent notation.
 	/// </summary>
-	const float kMillion = 100000f;
+	const float kHundredThousand = 100000f;
 	const string k0digits = "F0";
 	const string kDefaultFormat = "G";
 
 	static public string FormatNumber (double value)
 	{
 		// to avoid exponential format 1.0E+005
-		return value.ToString(value >= kMillion ? k0digits : kDefaultFormat);
+		return value.ToString(value >= kHundredThousand ? k0digits : kDefaultFormat);
 	}
 
 	static public void Crash()
