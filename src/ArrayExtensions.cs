@@ -342,7 +342,7 @@ public static class ArrayExtensions
         }
     }
 
-    public static LocalizedText[] CreateSlots(int a)
+    public static LocalizedText[] CreateLocalizedTexts(int a)
     {
         LocalizedText[] array = new LocalizedText[a];
         for (int i = 0; i < a; i++)
@@ -362,7 +362,7 @@ public static class ArrayExtensions
         return array;
     }
 
-    public static LoadedTextStyle[] CreateMarkers(int a)
+    public static LoadedTextStyle[] CreateTextStyles(int a)
     {
         LoadedTextStyle[] array = new LoadedTextStyle[a];
         for (int i = 0; i < a; i++)
@@ -372,7 +372,7 @@ public static class ArrayExtensions
         return array;
     }
 
-    public static MenuEntry[] CreateCells(int a)
+    public static MenuEntry[] CreateMenuEntries(int a)
     {
         MenuEntry[] array = new MenuEntry[a];
         for (int i = 0; i < a; i++)
@@ -382,7 +382,7 @@ public static class ArrayExtensions
         return array;
     }
 
-    public static GuiManager.ScreenConfig[] CreateFrames(int a)
+    public static GuiManager.ScreenConfig[] CreateScreenConfigs(int a)
     {
         GuiManager.ScreenConfig[] array = new GuiManager.ScreenConfig[a];
         for (int i = 0; i < a; i++)
@@ -392,7 +392,7 @@ public static class ArrayExtensions
         return array;
     }
 
-    public static ObjectCache.CacheEntry[] CreateTiles(int a)
+    public static ObjectCache.CacheEntry[] CreateCacheEntries(int a)
     {
         ObjectCache.CacheEntry[] array = new ObjectCache.CacheEntry[a];
         for (int i = 0; i < a; i++)

@@ -1758,7 +1758,7 @@ public class CMenu : ListNode
         }
         else
         {
-            Fonts = ArrayExtensions.CreateMarkers(MaxFonts);
+            Fonts = ArrayExtensions.CreateTextStyles(MaxFonts);
         }
 
         // Font 0 is the template that every later Font copies from, so its defaults must be set

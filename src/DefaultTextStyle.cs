@@ -333,7 +333,7 @@ public class Language
 
             if (!wereBothModified)
             {
-                Codes = ArrayExtensions.CreateSlots(lineCount);
+                Codes = ArrayExtensions.CreateLocalizedTexts(lineCount);
                 for (int i = 0; i < lineCount; ++i)
                     Codes[i].AllocateTexts();
 

@@ -247,7 +247,7 @@ public class GuiManager : MonoBehaviour
 
 	public static bool m_MouseDownOnGui = false;
 
-	public static readonly ScreenConfig[] m_ScreenConfig = ArrayExtensions.CreateFrames(3);
+	public static readonly ScreenConfig[] m_ScreenConfig = ArrayExtensions.CreateScreenConfigs(3);
 
 	public static Texture2D[][] m_Hud = null;
 

@@ -19,7 +19,7 @@ public class ObjectCache
 
 	public ObjectCache(int size = 6)
 	{
-		Entries = ArrayExtensions.CreateTiles(size);
+		Entries = ArrayExtensions.CreateCacheEntries(size);
 	}
 
 	public void Release()
