@@ -571,7 +571,7 @@ public class Language
             // code, earlier mods in the list win.
             pFilename += "_Mod"; //needed to load lang_Eng_Mod.txt instead of lang_Eng.txt ..
             string file = pPath + "/lang_" + pFilename + ".Txt";
-            for (WorkshopItem2 mod = ModFile.ModPaths.GetLast() as WorkshopItem2; mod != null; mod = mod.Previous as WorkshopItem2)
+            for (ModFolder mod = ModFile.ModPaths.GetLast() as ModFolder; mod != null; mod = mod.Previous as ModFolder)
             {
                 if (ModFile.FileExists(mod.FolderPath + file, false))
                 {

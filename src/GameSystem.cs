@@ -1531,7 +1531,7 @@ public class GameSystem : MonoBehaviour
 
 			// Mod init items run from the last mod back to the first.
 			if(ModFile.ModPaths != null) {
-				WorkshopItem2 m = ModFile.ModPaths.GetLast() as WorkshopItem2;
+				ModFolder m = ModFile.ModPaths.GetLast() as ModFolder;
 				while(m != null) {
 					string modIniPath = m.FolderPath + "/Mod.ini";
 					if(ModFile.FileExists(modIniPath, false)) {
@@ -1545,7 +1545,7 @@ public class GameSystem : MonoBehaviour
 								Debug.LogWarningFormat("Warning: cannot find item '{0}' to init menus of Mod '{1}'\n", InitModFunction, ModFile.GetFileNameOnly(m.FolderPath));
 						}
 					}
-					m = m.Previous as WorkshopItem2;
+					m = m.Previous as ModFolder;
 				}
 			}
 		}
@@ -1734,10 +1734,10 @@ public class GameSystem : MonoBehaviour
 
 		SaveUsageTime();
 		SteamAchievementManager.StoreStats();
-		WorkshopItem2 item = ModFile.ModPaths != null ? ModFile.ModPaths.Head as WorkshopItem2 : null;
+		ModFolder item = ModFile.ModPaths != null ? ModFile.ModPaths.Head as ModFolder : null;
 		while(item != null) {
 			item.SaveDescription();
-			item = item.Next as WorkshopItem2;
+			item = item.Next as ModFolder;
 		}
 
 		m_Quitted = true;

@@ -705,7 +705,7 @@ public class IniFile
 			if (ModFile.ModPaths != null)
 			{
 				string modFilename = ModFile.AppendModSuffix(filename);
-				WorkshopItem2 folder = ModFile.ModPaths.GetLast() as WorkshopItem2;
+				ModFolder folder = ModFile.ModPaths.GetLast() as ModFolder;
 				while (folder != null)
 				{
 					string Mod = folder.FolderPath + modFilename;
@@ -713,7 +713,7 @@ public class IniFile
 					{
 						Load(Mod, true, true, allowDuplicates);
 					}
-					folder = folder.Previous as WorkshopItem2;
+					folder = folder.Previous as ModFolder;
 				}
 			}
 		}

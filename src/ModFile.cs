@@ -113,14 +113,14 @@ public class ModFile
             {
                 int localCount = modNames != null ? modNames.Length : 0;
                 // workshopItemCount counts the Pending workshop items, the ones filled in below.
-                ModFolders = new WorkshopItem2[workshopItemCount + localCount];
+                ModFolders = new ModFolder[workshopItemCount + localCount];
 
                 // add the mods from the BasePath
                 if (modNames != null)
                 {
                     for (int i = 0; i < modNames.Length; ++i)
                     {
-                        ModFolders[i] = new WorkshopItem2(modNames[i]+"/", false);
+                        ModFolders[i] = new ModFolder(modNames[i]+"/", false);
                     }
                 }
 
@@ -134,7 +134,7 @@ public class ModFile
                         WorkshopItem item = SteamWorkshopManager.m_WorkshopItem[i];
                         if (item.State == WorkshopItem.WorkshopItemState.Pending)
                         {
-                            ModFolders[itemIndex] = new WorkshopItem2(item.Owner+"/", false);
+                            ModFolders[itemIndex] = new ModFolder(item.Owner+"/", false);
                             ModFolders[itemIndex++].ParentSource = item;
                         }
                     }
@@ -203,11 +203,11 @@ public class ModFile
 		if(ModPaths!=null)
 		{
 			// load the bundles of every mod path
-			WorkshopItem2 bp = ModPaths.Head as WorkshopItem2;
+			ModFolder bp = ModPaths.Head as ModFolder;
 			while(bp!=null)
 			{
 				bp.LoadBundles();
-				bp = bp.Next as WorkshopItem2;
+				bp = bp.Next as ModFolder;
 			}
 		}
 
@@ -229,7 +229,7 @@ public class ModFile
             WorkshopModQueue.Add(item);
             return;
         }
-        WorkshopItem2 bp = AddModPath(item.Owner, null, reorder);
+        ModFolder bp = AddModPath(item.Owner, null, reorder);
         bp.ParentSource = item;
     }
 
@@ -237,7 +237,7 @@ public class ModFile
     /// Appends "/" and adds the folder only if no entry matches it case-insensitively. With reorder
     /// set, an existing entry that is not already the head is moved to the head (searched first).
     /// </summary>
-    static WorkshopItem2 AddModPath(string stringPath, string basePath = null, bool reorder = false)
+    static ModFolder AddModPath(string stringPath, string basePath = null, bool reorder = false)
     {
         string cleanPath = stringPath + "/";
 
@@ -246,17 +246,17 @@ public class ModFile
             cleanPath = basePath + cleanPath;
         }
 
-        WorkshopItem2 bp = ModPaths.Head as WorkshopItem2;
+        ModFolder bp = ModPaths.Head as ModFolder;
         while (bp != null) {
             if (string.Compare(bp.FolderPath, cleanPath, true) == 0)
             {
                 break;
             }
-            bp = bp.Next as WorkshopItem2;
+            bp = bp.Next as ModFolder;
         }
         if (bp == null)
         {
-            bp = new WorkshopItem2(cleanPath, true);
+            bp = new ModFolder(cleanPath, true);
             ModPaths.Add(bp);
             UnityEngine.Debug.LogFormat("Mod Path added : {0}", cleanPath);
         }
@@ -280,7 +280,7 @@ public class ModFile
                     {
                         if (j != i - 1)
                         {
-                            GameUtils.Swap<WorkshopItem2>(ref ModFolders[j + 1], ref ModFolders[i]);
+                            GameUtils.Swap<ModFolder>(ref ModFolders[j + 1], ref ModFolders[i]);
                         }
                         break;
                     }
@@ -310,7 +310,7 @@ public class ModFile
         UnityEngine.Object[] loadedObj = Resources.LoadAll(strPath, typeof(Texture2D));
 
         if (IsAbsolutePath(strPath) && ModPaths != null) {
-            WorkshopItem2 bp = ModPaths.Head as WorkshopItem2;
+            ModFolder bp = ModPaths.Head as ModFolder;
 
             while (bp != null) {
                 string fullPath = bp.FolderPath + strPath;
@@ -365,7 +365,7 @@ public class ModFile
                     }
                 } // end of loop on extensions
 
-                bp = bp.Next as WorkshopItem2;
+                bp = bp.Next as ModFolder;
             }
         }
 
@@ -532,7 +532,7 @@ public class ModFile
 
         if (ModPaths != null && IsAbsolutePath(strFilePath))
 		{
-			WorkshopItem2 bp = ModPaths.Head as WorkshopItem2;
+			ModFolder bp = ModPaths.Head as ModFolder;
 
 			while(bp!=null)
 			{
@@ -542,7 +542,7 @@ public class ModFile
 					LastLoadSucceeded=false;
 					return myTexture;
 				}
-				bp = bp.Next as WorkshopItem2;
+				bp = bp.Next as ModFolder;
 			}
 		}
 
@@ -589,7 +589,7 @@ public class ModFile
         return (strExt.Length>0?strPath.Substring(0,strPath.Length-strExt.Length):strPath)+"_Mod"+strExt;
 	}
 
-	public static void SetBundleFromSource(WorkshopItem2.AssetBundleEntry baseBundle, bool externalBundle)
+	public static void SetBundleFromSource(ModFolder.AssetBundleEntry baseBundle, bool externalBundle)
 	{
 		SetAssetBundle(baseBundle.Bundle,externalBundle);
 	}
@@ -750,7 +750,7 @@ public class ModFile
 
         if (inSystem && ModPaths != null)
         {
-            WorkshopItem2 bp = ModPaths.Head as WorkshopItem2;
+            ModFolder bp = ModPaths.Head as ModFolder;
 
             while (bp != null)
             {
@@ -759,7 +759,7 @@ public class ModFile
                 if (FileExists(testPath, true))
                     return testPath;
 
-                bp = bp.Next as WorkshopItem2;
+                bp = bp.Next as ModFolder;
             }
         }
         return null;
@@ -795,14 +795,14 @@ public class ModFile
 
             // Mod folders are searched only when allowFolderShare is set.
             if ((LastFileInfo == null || LastFileInfo.Exists == false) && inSystem && allowFolderShare && ModPaths != null) {
-                WorkshopItem2 bp = ModPaths.Head as WorkshopItem2;
+                ModFolder bp = ModPaths.Head as ModFolder;
 
                 while (bp != null) {
                     LastFileInfo = TryGetFileInfo(bp.FolderPath + strFilePath);
                     if (LastFileInfo != null && LastFileInfo.Exists) {
                         break;
                     }
-                    bp = bp.Next as WorkshopItem2;
+                    bp = bp.Next as ModFolder;
                 }
             }
         }
@@ -978,7 +978,7 @@ public class ModFile
         return filesList;
     }
 
-    public static string[] FindFilesInBundle(WorkshopItem2.AssetBundleEntry bundle, string strDirPath, string filter = "*.*", bool AddBarOnFolder = true, bool recursive = false, MultiFindMode2 multiSeq = MultiFindMode2.Default, bool removeExtension = false)
+    public static string[] FindFilesInBundle(ModFolder.AssetBundleEntry bundle, string strDirPath, string filter = "*.*", bool AddBarOnFolder = true, bool recursive = false, MultiFindMode2 multiSeq = MultiFindMode2.Default, bool removeExtension = false)
     {
         if (GameUtils.CharAt(strDirPath, 0) == '/' || (GameUtils.CharAt(strDirPath, 1) == ':'))
         {
@@ -1014,7 +1014,7 @@ public class ModFile
         bool searchMods = AddBarOnFolder && ModPaths != null;
         if (searchMods)
         {
-            WorkshopItem2 bp = ModPaths.Head as WorkshopItem2;
+            ModFolder bp = ModPaths.Head as ModFolder;
             while (bp != null)
             {
                 bp.ItemTags=findDirectories? FindDirectories(bp.FolderPath + strDirPath, filter, AddBarOnFolder, recursive, removeBaseDir):
@@ -1025,7 +1025,7 @@ public class ModFile
                     bp.EnabledFlags = new bool[bp.ItemTags.Length];
                     foundMultiFiles = true;
                 }
-                bp = bp.Next as WorkshopItem2;
+                bp = bp.Next as ModFolder;
             }
         }
 
@@ -1085,7 +1085,7 @@ public class ModFile
         }
         if (searchMods)
         {
-            WorkshopItem2 bp = ModPaths.Head as WorkshopItem2;
+            ModFolder bp = ModPaths.Head as ModFolder;
             while (bp != null)
             {
                 if (bp.ItemKeys != null)
@@ -1093,7 +1093,7 @@ public class ModFile
                     foundCount += filterUsedFileEntries(bp.ItemKeys, m_UsedFilesInDir, bp.EnabledFlags);
                     totalCountWithoutDups += bp.ItemKeys.Length;
                 }
-                bp = bp.Next as WorkshopItem2;
+                bp = bp.Next as ModFolder;
             }
         }
 
@@ -1112,14 +1112,14 @@ public class ModFile
         }
         if (searchMods)
         {
-            WorkshopItem2 bp = ModPaths.Head as WorkshopItem2;
+            ModFolder bp = ModPaths.Head as ModFolder;
             while (bp != null)
             {
                 if (bp.ItemTags != null)
                 {
                     addCount = appendUnusedEntries(outFiles, addCount, bp.ItemTags, bp.EnabledFlags);
                 }
-                bp = bp.Next as WorkshopItem2;
+                bp = bp.Next as ModFolder;
             }
         }
         // The count of appended names must match the size computed above.
@@ -1129,14 +1129,14 @@ public class ModFile
         if (searchMods)
         {
             // These per-call scratch arrays are cleared so the next search starts clean.
-            WorkshopItem2 bp = ModPaths.Head as WorkshopItem2;
+            ModFolder bp = ModPaths.Head as ModFolder;
             while (bp != null)
             {
                 bp.ItemTags = null;
                 bp.ItemKeys = null;
                 bp.EnabledFlags = null;
 
-                bp = bp.Next as WorkshopItem2;
+                bp = bp.Next as ModFolder;
             }
         }
 
@@ -2052,7 +2052,7 @@ public class ModFile
     #endregion
 
     public static NodeList ModPaths = null;
-    public static WorkshopItem2[] ModFolders = null;
+    public static ModFolder[] ModFolders = null;
 
 	/// <summary>
 	/// The order sets priority: for the same base name, .jpg is tried before .png and .tga.

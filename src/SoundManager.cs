@@ -1096,7 +1096,7 @@ public static class SoundManager
         }
         // Mod folders are searched first, in list order, then the persistent data path, and
         // finally the built-in Resources.
-        WorkshopItem2 modItem = ((ModFile.ModPaths == null) ? null : (ModFile.ModPaths.Head as WorkshopItem2));
+        ModFolder modItem = ((ModFile.ModPaths == null) ? null : (ModFile.ModPaths.Head as ModFolder));
         while (true)
         {
             string basePath = (modItem != null) ? modItem.FolderPath : ModFile.GetPersistentDataPath();
@@ -1127,7 +1127,7 @@ public static class SoundManager
             {
                 break;
             }
-            modItem = modItem.Next as WorkshopItem2;
+            modItem = modItem.Next as ModFolder;
         }
         AudioClip resourceClip = Resources.Load(path) as AudioClip;
         if (resourceClip == null && warnIfMissing)

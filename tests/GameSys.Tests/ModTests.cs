@@ -112,7 +112,7 @@ public class ModTests
 	{
 		using (TestEnv env = new TestEnv())
 		{
-			WorkshopItem2.AssetBundleEntry bundle = new WorkshopItem2.AssetBundleEntry("Anims", false);
+			ModFolder.AssetBundleEntry bundle = new ModFolder.AssetBundleEntry("Anims", false);
 			bundle.AssetNames = new[] { "anims/walk", "anims/walk1", "anims/walk12" };
 			Assert.Equal(new[] { "walk1" }, ModFile.FindFilesInBundle(bundle, "Anims", "walk?"));
 		}
@@ -192,7 +192,7 @@ public class ModTests
 				ModFile.InitializeMods();
 				Steamworks.SteamAPI.RunCallbacks();
 
-				WorkshopItem2 mod = ModFile.ModPaths.Head as WorkshopItem2;
+				ModFolder mod = ModFile.ModPaths.Head as ModFolder;
 				Assert.Equal(1, ModFile.ModPaths.ItemCount);
 				Assert.Equal(Path.GetFullPath(Path.Combine(workshop, "2000000001")) + "/", mod.FolderPath);
 				Assert.Equal("Steam->Court Pack", mod.GetResolvedPath("Steam->"));

@@ -2,7 +2,12 @@ using System;
 using Steamworks;
 using UnityEngine;
 
-public class WorkshopItem2 : ListNode
+/// <summary>
+/// One mod folder (FolderPath ends with '/'): a node of ModFile.ModPaths, searched for game files and
+/// bundles, or an entry of ModFile.ModFolders, the list of every mod found. A workshop item's install
+/// folder keeps that item in ParentSource.
+/// </summary>
+public class ModFolder : ListNode
 {
 	public enum BundleState
 	{
@@ -260,7 +265,7 @@ public class WorkshopItem2 : ListNode
 
 	public AssetBundleEntry[][] BundlesByFolder = new AssetBundleEntry[BundleFolders.Length][];
 
-	public WorkshopItem2(string folderPath, bool autoScan = true)
+	public ModFolder(string folderPath, bool autoScan = true)
 	{
 		FolderPath = folderPath;
 		AutoScan = autoScan;
