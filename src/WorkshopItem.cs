@@ -22,17 +22,17 @@ public class WorkshopItem
     public PublishedFileId_t FileId;
 
     /// <summary>
-    /// This uses Steam item state flags. The item is not ready while it is not installed (4), while
-    /// it is downloading (0x10), or while it is installed but also needs an update (8).
+    /// This uses Steam item state flags. The item is not ready while it is not installed, while
+    /// it is downloading, or while it is installed but also needs an update.
     /// </summary>
     public bool IsReady()
     {
         uint state = SteamUGC.GetItemState(FileId);
-        if ((state & 4u) == 0 || (state & 0x10) != 0)
+        if ((state & (uint)EItemState.k_EItemStateInstalled) == 0 || (state & (uint)EItemState.k_EItemStateDownloading) != 0)
         {
             return false;
         }
-        if ((state & 4u) != 0 && (state & 8u) != 0)
+        if ((state & (uint)EItemState.k_EItemStateInstalled) != 0 && (state & (uint)EItemState.k_EItemStateNeedsUpdate) != 0)
         {
             return false;
         }
@@ -41,7 +41,6 @@ public class WorkshopItem
 
     public bool IsInstalled()
     {
-        // Flag 4 is Steam's installed bit.
-        return (SteamUGC.GetItemState(FileId) & 4u) != 0;
+        return (SteamUGC.GetItemState(FileId) & (uint)EItemState.k_EItemStateInstalled) != 0;
     }
 }
