@@ -134,7 +134,7 @@ public class ModFile
                         WorkshopItem item = SteamWorkshopManager.m_WorkshopItem[i];
                         if (item.State == WorkshopItem.WorkshopItemState.Pending)
                         {
-                            ModFolders[itemIndex] = new ModFolder(item.Owner+"/", false);
+                            ModFolders[itemIndex] = new ModFolder(item.InstallFolder+"/", false);
                             ModFolders[itemIndex++].ParentSource = item;
                         }
                     }
@@ -229,7 +229,7 @@ public class ModFile
             WorkshopModQueue.Add(item);
             return;
         }
-        ModFolder bp = AddModPath(item.Owner, null, reorder);
+        ModFolder bp = AddModPath(item.InstallFolder, null, reorder);
         bp.ParentSource = item;
     }
 

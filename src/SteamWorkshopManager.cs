@@ -127,17 +127,17 @@ public class SteamWorkshopManager : MonoBehaviour
             m_WorkshopItem[i] = new WorkshopItem() { FileId = fileIds[i] };
             ulong a;
             uint b;
-            // Owner receives the install folder, capped at 1024 characters; it may be null for
+            // The install folder is capped at 1024 characters; it may be null for
             // items not yet on disk.
-            SteamUGC.GetItemInstallInfo(fileIds[i], out a, out m_WorkshopItem[i].Owner, 1024, out b);
-            if (m_WorkshopItem[i].Owner != null)
+            SteamUGC.GetItemInstallInfo(fileIds[i], out a, out m_WorkshopItem[i].InstallFolder, 1024, out b);
+            if (m_WorkshopItem[i].InstallFolder != null)
             {
                 // Backslashes become forward slashes so the path can be joined with "/Desc.ini" on
                 // every platform.
-                m_WorkshopItem[i].Owner = m_WorkshopItem[i].Owner.Replace('\\', '/');
+                m_WorkshopItem[i].InstallFolder = m_WorkshopItem[i].InstallFolder.Replace('\\', '/');
                 if (m_WorkshopItem[i].IsInstalled())
                 {
-                    if (ModFile.FileExists(m_WorkshopItem[i].Owner + "/Desc.ini", true))
+                    if (ModFile.FileExists(m_WorkshopItem[i].InstallFolder + "/Desc.ini", true))
                     {
                         m_WorkshopItem[i].State = WorkshopItem.WorkshopItemState.Pending;
                         resNone++;

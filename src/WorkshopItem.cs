@@ -15,7 +15,7 @@ public class WorkshopItem
 
     public string Tags;
 
-    public string Owner;
+    public string InstallFolder;
 
     public WorkshopItemState State;
 
