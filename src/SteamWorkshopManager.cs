@@ -184,8 +184,7 @@ public class SteamWorkshopManager : MonoBehaviour
             if (SteamUGC.GetQueryUGCResult(pCallback.m_handle, i, out itemInfo))
             {
                 m_WorkshopItem[i].Title = itemInfo.m_rgchTitle;
-                // The item description is stored as FolderPath.
-                m_WorkshopItem[i].FolderPath = itemInfo.m_rgchDescription;
+                m_WorkshopItem[i].Description = itemInfo.m_rgchDescription;
                 var tags = SteamUGC.GetQueryUGCNumKeyValueTags(pCallback.m_handle, i);
                 for (uint tt = 0; tt < tags; tt++)
                 {

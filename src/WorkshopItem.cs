@@ -11,7 +11,7 @@ public class WorkshopItem
 
     public string Title;
 
-    public string FolderPath;
+    public string Description;
 
     public string Tags;
 
