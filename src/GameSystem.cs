@@ -1502,7 +1502,7 @@ public class GameSystem : MonoBehaviour
 				}
 				// On a first run that finds existing profiles, the profile menu opens in advanced
 				// mode.
-				if(!showConfirm && m_1stTimeRun && ModFile.FindFilesMulti(m_DataFolder + "Profiles", "*.ini", true, false, null, ModFile.MultiFindMode2.Default, false, false).Length != 0) {
+				if(!showConfirm && m_1stTimeRun && ModFile.FindFilesMulti(m_DataFolder + "Profiles", "*.ini", true, false, null, ModFile.MultiFindSequence.Default, false, false).Length != 0) {
 					showConfirm = true;
 					GameUtils.IniConfig.SetValue("Menu", "Adv", 1.0);
 				}

@@ -213,7 +213,7 @@ public class MenuManager
         AddMenuFiles(files, ModFile.FindFiles(MenuRootPath, "*.menu", false, false, true, false));
         if (ModFile.ModPaths != null)
         {
-            AddMenuFiles(files, ModFile.FindFilesMulti(MenuRootPath, "*.menu", true, false, null, ModFile.MultiFindMode2.Default, false, false));
+            AddMenuFiles(files, ModFile.FindFilesMulti(MenuRootPath, "*.menu", true, false, null, ModFile.MultiFindSequence.Default, false, false));
         }
         else
         {

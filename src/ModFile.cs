@@ -978,7 +978,7 @@ public class ModFile
         return filesList;
     }
 
-    public static string[] FindFilesInBundle(ModFolder.AssetBundleEntry bundle, string strDirPath, string filter = "*.*", bool AddBarOnFolder = true, bool recursive = false, MultiFindMode2 multiSeq = MultiFindMode2.Default, bool removeExtension = false)
+    public static string[] FindFilesInBundle(ModFolder.AssetBundleEntry bundle, string strDirPath, string filter = "*.*", bool AddBarOnFolder = true, bool recursive = false, MultiFindSequence multiSeq = MultiFindSequence.Default, bool removeExtension = false)
     {
         if (GameUtils.CharAt(strDirPath, 0) == '/' || (GameUtils.CharAt(strDirPath, 1) == ':'))
         {
@@ -994,7 +994,7 @@ public class ModFile
     /// dropping names already seen (compared in lower case). Seen names carry over between calls
     /// while the mode is Append or Merge, and are cleared on Default or Reset.
     /// </summary>
-    public static string[] FindFilesMulti(string strDirPath, string filter = "*.*", bool AddBarOnFolder = true, bool recursive = false, string[] otherFiles=null, MultiFindMode2 multiSeq = MultiFindMode2.Default, bool removeExtension = false, bool findDirectories=false)
+    public static string[] FindFilesMulti(string strDirPath, string filter = "*.*", bool AddBarOnFolder = true, bool recursive = false, string[] otherFiles=null, MultiFindSequence multiSeq = MultiFindSequence.Default, bool removeExtension = false, bool findDirectories=false)
 	{
         if (GameUtils.CharAt(strDirPath, 0) == '/' || (GameUtils.CharAt(strDirPath, 1) == ':'))
         {
@@ -1002,8 +1002,8 @@ public class ModFile
         }
 
         // A sequence must start from Default and only continue from Append or Merge.
-        CAssert.Check(multiSeq <= MultiFindMode2.Append && MultiFindMode == MultiFindMode2.Default ||
-            MultiFindMode == MultiFindMode2.Append || MultiFindMode == MultiFindMode2.Merge, "Wrong MultiFind sequencing");
+        CAssert.Check(multiSeq <= MultiFindSequence.Append && MultiFindMode == MultiFindSequence.Default ||
+            MultiFindMode == MultiFindSequence.Append || MultiFindMode == MultiFindSequence.Merge, "Wrong MultiFind sequencing");
 
         MultiFindMode = multiSeq;
 
@@ -1047,7 +1047,7 @@ public class ModFile
         bool[] thisDirFilesAdded = thisDirFiles != null ? new bool[thisDirFiles.Length] : null;
 
         // Only Default and Append record the incoming otherFiles as used.
-        if (multiSeq <= MultiFindMode2.Append)
+        if (multiSeq <= MultiFindSequence.Append)
         {
             otherFiles = GameUtils.LowerCopy(otherFiles);
             if (otherFiles != null)
@@ -1140,10 +1140,10 @@ public class ModFile
             }
         }
 
-        if (multiSeq == MultiFindMode2.Default || multiSeq == MultiFindMode2.Reset)
+        if (multiSeq == MultiFindSequence.Default || multiSeq == MultiFindSequence.Reset)
         {
             m_UsedFilesInDir.Clear();
-            MultiFindMode = MultiFindMode2.Default;
+            MultiFindMode = MultiFindSequence.Default;
         }
 
         return outFiles;
@@ -2060,13 +2060,13 @@ public class ModFile
 	public static readonly string[] TextureExtensions = { ".jpg", ".png", ".tga"};
 	private static NodeList m_TexsDictionaryLinkedList = new NodeList();
     private static readonly string[] m_EmptyArray = new string[0];
-    public static MultiFindMode2 MultiFindMode = MultiFindMode2.Default;
+    public static MultiFindSequence MultiFindMode = MultiFindSequence.Default;
 
     public class TextureCacheEntry : ListNode {
         public string CacheKey;
         public Texture2D CachedTexture;
     }
-    public enum MultiFindMode2
+    public enum MultiFindSequence
     {
         Default = 0,
         Append = 1,

@@ -63,10 +63,10 @@ public class ModFolder : ListNode
 			string[] result = null;
 			if (searchAssetsFolder)
 			{
-				if (ModFile.MultiFindMode == ModFile.MultiFindMode2.Default)
+				if (ModFile.MultiFindMode == ModFile.MultiFindSequence.Default)
 				{
 					folder = "Assets/" + folder;
-					result = ModFile.FindFilesMulti(folder, pattern, false, recursive, null, ModFile.MultiFindMode2.Default, ensureExtension, false);
+					result = ModFile.FindFilesMulti(folder, pattern, false, recursive, null, ModFile.MultiFindSequence.Default, ensureExtension, false);
 				}
 				else
 				{

@@ -102,7 +102,7 @@ public class ModTests
 		using (TestEnv env = new TestEnv())
 		{
 			env.Write("Profiles/Court.ini", "", true);
-			Assert.Equal(new[] { "Court.ini" }, ModFile.FindFilesMulti("Profiles", "*.ini", true, false, null, ModFile.MultiFindMode2.Default, false, false));
+			Assert.Equal(new[] { "Court.ini" }, ModFile.FindFilesMulti("Profiles", "*.ini", true, false, null, ModFile.MultiFindSequence.Default, false, false));
 		}
 	}
 
