@@ -1017,12 +1017,12 @@ public class ModFile
             ModFolder bp = ModPaths.Head as ModFolder;
             while (bp != null)
             {
-                bp.ItemTags=findDirectories? FindDirectories(bp.FolderPath + strDirPath, filter, AddBarOnFolder, recursive, removeBaseDir):
+                bp.FoundFiles=findDirectories? FindDirectories(bp.FolderPath + strDirPath, filter, AddBarOnFolder, recursive, removeBaseDir):
                    FindFiles(bp.FolderPath + strDirPath, filter, AddBarOnFolder, recursive, removeBaseDir, removeExtension);
-                if (bp.ItemTags != null && bp.ItemTags.Length > 0)
+                if (bp.FoundFiles != null && bp.FoundFiles.Length > 0)
                 {
-                    bp.ItemKeys = GameUtils.LowerCopy(bp.ItemTags);
-                    bp.EnabledFlags = new bool[bp.ItemTags.Length];
+                    bp.FoundFilesLower = GameUtils.LowerCopy(bp.FoundFiles);
+                    bp.FoundDuplicates = new bool[bp.FoundFiles.Length];
                     foundMultiFiles = true;
                 }
                 bp = bp.Next as ModFolder;
@@ -1088,10 +1088,10 @@ public class ModFile
             ModFolder bp = ModPaths.Head as ModFolder;
             while (bp != null)
             {
-                if (bp.ItemKeys != null)
+                if (bp.FoundFilesLower != null)
                 {
-                    foundCount += filterUsedFileEntries(bp.ItemKeys, m_UsedFilesInDir, bp.EnabledFlags);
-                    totalCountWithoutDups += bp.ItemKeys.Length;
+                    foundCount += filterUsedFileEntries(bp.FoundFilesLower, m_UsedFilesInDir, bp.FoundDuplicates);
+                    totalCountWithoutDups += bp.FoundFilesLower.Length;
                 }
                 bp = bp.Next as ModFolder;
             }
@@ -1115,9 +1115,9 @@ public class ModFile
             ModFolder bp = ModPaths.Head as ModFolder;
             while (bp != null)
             {
-                if (bp.ItemTags != null)
+                if (bp.FoundFiles != null)
                 {
-                    addCount = appendUnusedEntries(outFiles, addCount, bp.ItemTags, bp.EnabledFlags);
+                    addCount = appendUnusedEntries(outFiles, addCount, bp.FoundFiles, bp.FoundDuplicates);
                 }
                 bp = bp.Next as ModFolder;
             }
@@ -1132,9 +1132,9 @@ public class ModFile
             ModFolder bp = ModPaths.Head as ModFolder;
             while (bp != null)
             {
-                bp.ItemTags = null;
-                bp.ItemKeys = null;
-                bp.EnabledFlags = null;
+                bp.FoundFiles = null;
+                bp.FoundFilesLower = null;
+                bp.FoundDuplicates = null;
 
                 bp = bp.Next as ModFolder;
             }

@@ -257,11 +257,11 @@ public class ModFolder : ListNode
 
 	public bool AutoScan;
 
-	public string[] ItemTags;
+	public string[] FoundFiles;
 
-	public string[] ItemKeys;
+	public string[] FoundFilesLower;
 
-	public bool[] EnabledFlags;
+	public bool[] FoundDuplicates;
 
 	public AssetBundleEntry[][] BundlesByFolder = new AssetBundleEntry[BundleFolders.Length][];
 
