@@ -186,7 +186,7 @@ public class Image : RefCountedObject {
                 } else {
                     texturePath = ArtPath + texturePath;
                     texture = ModFile.LoadTexture(texturePath, true, false, true, false);
-                    if (ModFile.LastLoadSucceeded) {
+                    if (ModFile.LastTextureIsAsset) {
                         flags |= ImageFlags.UsesLoadedTexture;
                     }
                 }

@@ -23,7 +23,11 @@ public class ModFile
 	System.DateTime m_DateTime;
 	private const string kStrTexAreadyLoaded = "#Modded#";
 
-	public static bool LastLoadSucceeded;
+	/// <summary>
+	/// Whether LoadTexture's last result is an asset (Resources, bundle, Unity's white texture), which
+	/// is unloaded, not destroyed; false for a texture made here from a file.
+	/// </summary>
+	public static bool LastTextureIsAsset;
 	public static bool LastFileFound;
 	public static FileInfo LastFileInfo;
 	public static string LastLoadedPath;
@@ -509,10 +513,10 @@ public class ModFile
         return null;
 	}
 
-	public static Texture2D LoadTextureWithStatus(string strFilePath, out bool TheBool, bool warnIfMissing=false, bool UseMipmaps=false, bool MarkNonReadable=true,bool IsLinear=false)
+	public static Texture2D LoadTextureWithStatus(string strFilePath, out bool isAsset, bool warnIfMissing=false, bool UseMipmaps=false, bool MarkNonReadable=true,bool IsLinear=false)
 	{
         Texture2D tex = LoadTexture(strFilePath, warnIfMissing, UseMipmaps, MarkNonReadable, IsLinear);
-        TheBool = LastLoadSucceeded;
+        isAsset = LastTextureIsAsset;
         return tex;
     }
 
@@ -526,7 +530,7 @@ public class ModFile
 		Texture2D myTexture = LoadTextureFromFile(strFilePath, UseMipmaps, MarkNonReadable, IsLinear);
 		if(myTexture!=null)
 		{
-			LastLoadSucceeded=false;
+			LastTextureIsAsset=false;
 			return myTexture;
 		}
 
@@ -539,7 +543,7 @@ public class ModFile
 				myTexture = LoadTextureFromFile(bp.FolderPath + strFilePath, UseMipmaps, MarkNonReadable, IsLinear);
 				if(myTexture!=null)
 				{
-					LastLoadSucceeded=false;
+					LastTextureIsAsset=false;
 					return myTexture;
 				}
 				bp = bp.Next as ModFolder;
@@ -575,10 +579,10 @@ public class ModFile
 			Debug.LogWarningFormat("Warning: Can't find texture '{0}'\n", strFilePath);
 			// With warnIfMissing set, a missing texture yields Unity's shared white texture
 			// instead of null. Like an asset it is not ours, so callers unload it, never destroy it.
-			LastLoadSucceeded=true;
+			LastTextureIsAsset=true;
 			return Texture2D.whiteTexture;
 		}
-		LastLoadSucceeded=true;
+		LastTextureIsAsset=true;
 		return myTexture;
 	}
 

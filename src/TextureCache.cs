@@ -59,7 +59,7 @@ public class TextureCache
 		// The old texture is freed with its stored Pinned flag before the slot is reused.
 		GameUtils.Free(ref target.Texture, target.Pinned);
 		target.Texture = ModFile.LoadTexture(name, isReadBack, false, true, false);
-		target.Pinned = ModFile.LastLoadSucceeded;
+		target.Pinned = ModFile.LastTextureIsAsset;
 		target.Key = name;
 		target.LastUsed = ++AccessCounter;
 		return target.Texture;
