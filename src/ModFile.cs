@@ -824,7 +824,7 @@ public class ModFile
 					TextFileStream textFile = new TextFileStream();
 					if(Mode==FileAccess.ReadWrite || Mode==FileAccess.Read)
 					{
-						textFile.Reader2 = new StreamReader(f);
+						textFile.TextReader = new StreamReader(f);
 					}
 					if(Mode==FileAccess.ReadWrite || Mode==FileAccess.Write)
 					{
@@ -876,7 +876,7 @@ public class ModFile
 				if(isTextFile) {
 					file = new TextFileStream();
 					file.m_Size = textAsset.text.Length;
-					(file as TextFileStream).Reader2 = new StringReader(textAsset.text);
+					(file as TextFileStream).TextReader = new StringReader(textAsset.text);
 				} else {
 					file = new ModFile();
 					file.m_Size = textAsset.bytes.Length;

@@ -1,17 +1,17 @@
 using UnityEngine;
 
 /// <summary>
-/// Text-mode mod file: reads through Reader2 and writes through Writer, either of which may be
+/// Text-mode mod file: reads through TextReader and writes through Writer, either of which may be
 /// null.
 /// </summary>
 public class TextFileStream : ModFile
 {
-	public System.IO.TextReader Reader2;
+	public System.IO.TextReader TextReader;
 	public System.IO.TextWriter Writer;
 
 	public TextFileStream()
 	{
-		Reader2 = null;
+		TextReader = null;
 		Writer = null;
 	}
 	~TextFileStream()
@@ -34,11 +34,11 @@ public class TextFileStream : ModFile
 			Writer = null;
 		}
 
-		if (Reader2 != null)
+		if (TextReader != null)
 		{
-			Reader2.Close();
-			Reader2.Dispose();
-			Reader2 = null;
+			TextReader.Close();
+			TextReader.Dispose();
+			TextReader = null;
 		}
 
 		base.Close();
@@ -52,11 +52,11 @@ public class TextFileStream : ModFile
 	}
 	public override string ReadExtraString()
 	{
-		return Reader2.ReadLine();
+		return TextReader.ReadLine();
 	}
 	public string ReadAll()
 	{
-		return Reader2.ReadToEnd();
+		return TextReader.ReadToEnd();
 	}
 
 	public override void WriteByteValue(byte _byte)
