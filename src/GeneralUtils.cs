@@ -636,7 +636,7 @@ public class MessageWriter
     /// ignored. Otherwise a null target sends to all connected peers. The protocol value is cast
     /// through byte into DeliveryMethod, so its numbering must match.
     /// </summary>
-    public void Send2(CursorMode protocol, object target = null, bool updateAfter = false)
+    public void Send(CursorMode protocol, object target = null, bool updateAfter = false)
     {
         Prepare();
         if (NetworkBase.MaxPeers == 2)

@@ -924,7 +924,7 @@ public class NetworkHost : NetworkSession {
             if (header.Attempt < 1) {
                 lock (NetworkHost.HostMessage) {
                     WriterExtensions.Start(NetworkHost.HostMessage, NetworkHost.MessageType.Probe, header.Attempt + 1);
-                    NetworkHost.HostMessage.Send2(CursorMode.Item04, null, true);
+                    NetworkHost.HostMessage.Send(CursorMode.Item04, null, true);
                 }
                 return false;
             }
@@ -1304,7 +1304,7 @@ public class NetworkHost : NetworkSession {
             }
         }
         WriterExtensions.Start(NetworkHost.OutgoingMessage, NetworkHost.MessageType.Probe, 0);
-        NetworkHost.OutgoingMessage.Send2(CursorMode.Item04, null, true);
+        NetworkHost.OutgoingMessage.Send(CursorMode.Item04, null, true);
     }
 
     public static void RecordPingSample(int ping) {
@@ -2228,7 +2228,7 @@ public class NetworkHost : NetworkSession {
             WriterExtensions.Start(NetworkHost.OutgoingMessage, NetworkHost.MessageType.Command, -1);
             NetworkHost.OutgoingMessage.PutByte(3);
             NetworkHost.OutgoingMessage.PutBool(NetworkHost.IsChatBlocked);
-            NetworkHost.OutgoingMessage.Send2(CursorMode.Item02, null, false);
+            NetworkHost.OutgoingMessage.Send(CursorMode.Item02, null, false);
             preset = 40 + GameUtils.ToInt(NetworkHost.IsChatBlocked);
             toggledBlock = true;
         }
@@ -2239,7 +2239,7 @@ public class NetworkHost : NetworkSession {
                 WriterExtensions.Start(NetworkHost.OutgoingMessage, NetworkHost.MessageType.Command, -1);
                 NetworkHost.OutgoingMessage.PutByte(1);
                 NetworkHost.OutgoingMessage.PutByte((byte)preset);
-                NetworkHost.OutgoingMessage.Send2(CursorMode.Item02, null, false);
+                NetworkHost.OutgoingMessage.Send(CursorMode.Item02, null, false);
             }
             return true;
         }
@@ -2354,7 +2354,7 @@ public class NetworkHost : NetworkSession {
             WriterExtensions.Start(NetworkHost.OutgoingMessage, NetworkHost.MessageType.Command, -1);
             NetworkHost.OutgoingMessage.PutByte(0);
             NetworkHost.OutgoingMessage.PutString(text);
-            NetworkHost.OutgoingMessage.Send2(CursorMode.Item02, null, false);
+            NetworkHost.OutgoingMessage.Send(CursorMode.Item02, null, false);
         }
         else {
             NetworkHost.ChatLines[16] = string.Empty;
@@ -2418,7 +2418,7 @@ public class NetworkHost : NetworkSession {
                 WriterExtensions.Start(NetworkHost.OutgoingMessage, NetworkHost.MessageType.Command, -1);
                 NetworkHost.OutgoingMessage.PutByte(2);
                 NetworkHost.OutgoingMessage.PutString(NetworkHost.ChatLines[0]);
-                NetworkHost.OutgoingMessage.Send2(CursorMode.Item02, null, false);
+                NetworkHost.OutgoingMessage.Send(CursorMode.Item02, null, false);
             }
             NetworkHost.ChatInput.SetString(NetworkHost.ChatLines[0]);
         }
