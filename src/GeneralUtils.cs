@@ -614,8 +614,8 @@ public class NetworkMessage : ListNode
     public sbyte ReadSByte() { return this.Reader.GetSByte(); }
     public bool ReadBool() { return this.Reader.GetBool(); }
     public string ReadString() { return this.Reader.GetString(); }
-    public byte PeekByte2() { return this.Reader.PeekByte(); }
-    public ushort PeekUShort2() { return this.Reader.PeekUShort(); }
+    public byte PeekByte() { return this.Reader.PeekByte(); }
+    public ushort PeekUShort() { return this.Reader.PeekUShort(); }
 }
 
 public class MessageWriter

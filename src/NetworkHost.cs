@@ -918,7 +918,7 @@ public class NetworkHost : NetworkSession {
     }
 
     public override bool HandlePacket(global::NetworkMessage message) {
-        NetworkHost.PacketHeader header = new NetworkHost.PacketHeader(message.PeekUShort2());
+        NetworkHost.PacketHeader header = new NetworkHost.PacketHeader(message.PeekUShort());
         if (header.MessageType == NetworkHost.MessageType.Probe && NetworkHost.Status != NetworkHost.EStatus.Synced) {
             message.ReceivedTime = GameUtils.TimeMillis();
             if (header.Attempt < 1) {
