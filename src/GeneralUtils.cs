@@ -4,7 +4,7 @@ using System.Net;
 using System.Net.Sockets;
 using LiteNetLib;
 
-public class MeshCombiner2
+public class CombinedMeshBuilder
 {
     public static Mesh CreateCombinedMesh(NodeList parts, string meshName = "Mesh", Material[] materials = null)
     {

@@ -155,7 +155,7 @@ public class MeshCombiner : MonoBehaviour
         for (int j = 0; j < componentsInChildren.Length; j++)
         {
             MeshFilter meshFilter = componentsInChildren[j];
-            MeshCombiner2.MeshPart part = new MeshCombiner2.MeshPart();
+            CombinedMeshBuilder.MeshPart part = new CombinedMeshBuilder.MeshPart();
             if (((Component)meshFilter).gameObject == go)
             {
                 continue;
@@ -184,7 +184,7 @@ public class MeshCombiner : MonoBehaviour
                     {
                         // Each extra material slot gets its own part copy, because one node cannot
                         // be in two lists.
-                        part = new MeshCombiner2.MeshPart(part);
+                        part = new CombinedMeshBuilder.MeshPart(part);
                     }
                     // Clamps to the last submesh when the renderer has more materials than the
                     // mesh has submeshes.
@@ -250,11 +250,11 @@ public class MeshCombiner : MonoBehaviour
             // instances.
             if (Application.isPlaying)
             {
-                meshFilter2.mesh = MeshCombiner2.CreateCombinedMesh(combined, ((Object)go).name, array3);
+                meshFilter2.mesh = CombinedMeshBuilder.CreateCombinedMesh(combined, ((Object)go).name, array3);
             }
             else
             {
-                meshFilter2.sharedMesh = MeshCombiner2.CreateCombinedMesh(combined, ((Object)go).name, array3);
+                meshFilter2.sharedMesh = CombinedMeshBuilder.CreateCombinedMesh(combined, ((Object)go).name, array3);
             }
             Renderer component3 = go.GetComponent<Renderer>();
             component3.materials = array3;
@@ -283,11 +283,11 @@ public class MeshCombiner : MonoBehaviour
                 }
                 if (Application.isPlaying)
                 {
-                    meshFilter3.mesh = MeshCombiner2.CreateCombinedMesh(value3, "Mesh", null);
+                    meshFilter3.mesh = CombinedMeshBuilder.CreateCombinedMesh(value3, "Mesh", null);
                 }
                 else
                 {
-                    meshFilter3.sharedMesh = MeshCombiner2.CreateCombinedMesh(value3, "Mesh", null);
+                    meshFilter3.sharedMesh = CombinedMeshBuilder.CreateCombinedMesh(value3, "Mesh", null);
                 }
                 Renderer component4 = go.GetComponent<Renderer>();
                 component4.material = item2.Key;
@@ -312,11 +312,11 @@ public class MeshCombiner : MonoBehaviour
             MeshFilter meshFilter4 = gameObject.AddComponent<MeshFilter>();
             if (Application.isPlaying)
             {
-                meshFilter4.mesh = MeshCombiner2.CreateCombinedMesh(value3, ((Object)key2).name, null);
+                meshFilter4.mesh = CombinedMeshBuilder.CreateCombinedMesh(value3, ((Object)key2).name, null);
             }
             else
             {
-                meshFilter4.sharedMesh = MeshCombiner2.CreateCombinedMesh(value3, ((Object)key2).name, null);
+                meshFilter4.sharedMesh = CombinedMeshBuilder.CreateCombinedMesh(value3, ((Object)key2).name, null);
             }
             ApplyRendererSettings(gameObject.GetComponent<Renderer>());
             if (addMeshCollider)

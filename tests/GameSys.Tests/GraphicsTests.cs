@@ -117,7 +117,7 @@ public class GraphicsTests
 	}
 
 	// "Combine Now" with two materials: one mesh with a submesh per material, built by
-	// MeshCombiner2; tangents follow the scaled surface, and a filter without a renderer is left out.
+	// CombinedMeshBuilder; tangents follow the scaled surface, and a filter without a renderer is left out.
 	[Fact]
 	public void CombineNowMergesSubmeshesPerMaterial()
 	{
