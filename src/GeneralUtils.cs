@@ -947,14 +947,18 @@ public class NetworkSession : NetworkBase, LiteNetLib.INetEventListener, LiteNet
     }
 }
 
-public class ConnectionSettings
+/// <summary>
+/// One parameter of a master-server query (WebHelper.Get, NetworkHost.AppendQueryParam): Name=value, the
+/// value being Number or Text as Mode says.
+/// </summary>
+public class QueryParameter
 {
-    public string Host;
-    public int Port;
-    public string String;
+    public string Name;
+    public int Number;
+    public string Text;
     public ValueRange Mode;
 
-    public ConnectionSettings()
+    public QueryParameter()
     {
     }
 }

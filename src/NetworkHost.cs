@@ -1391,13 +1391,13 @@ public class NetworkHost : NetworkSession {
         return string.Format("{0}:{1:00}:{2:00}", seconds / 3600, seconds / 60 % 60, seconds % 60);
     }
 
-    public static string AppendQueryParam(string url, ConnectionSettings setting, bool isFirst) {
+    public static string AppendQueryParam(string url, QueryParameter setting, bool isFirst) {
         url += ((!isFirst) ? '&' : '?').ToString();
-        string value = (setting.Mode == ValueRange.Kind02) ? GameUtils.EscapeUrl(setting.String) : setting.Port.ToString(NetworkHost.NumberFormats[(int)setting.Mode]);
-        return url + string.Format("{0}={1}", setting.Host, value);
+        string value = (setting.Mode == ValueRange.Kind02) ? GameUtils.EscapeUrl(setting.Text) : setting.Number.ToString(NetworkHost.NumberFormats[(int)setting.Mode]);
+        return url + string.Format("{0}={1}", setting.Name, value);
     }
 
-    public static void SendHostRegistration(bool force = false, NetworkHost.StatusCallback callback = null, ConnectionSettings[] extraParams = null) {
+    public static void SendHostRegistration(bool force = false, NetworkHost.StatusCallback callback = null, QueryParameter[] extraParams = null) {
         if (NetworkHost.Status == NetworkHost.EStatus.Hosting) {
             NetworkHost.SendPushThroughPings(false, true);
         }
@@ -1410,7 +1410,7 @@ public class NetworkHost : NetworkSession {
         GameUtils.StartRoutine(NetworkHost.HostRegistrationRoutine(force, callback, extraParams));
     }
 
-    private static IEnumerator HostRegistrationRoutine(bool force = false, NetworkHost.StatusCallback callback = null, ConnectionSettings[] extraParams = null) {
+    private static IEnumerator HostRegistrationRoutine(bool force = false, NetworkHost.StatusCallback callback = null, QueryParameter[] extraParams = null) {
         int state = (NetworkHost.Status == NetworkHost.EStatus.Synced || NetworkHost.Status == NetworkHost.EStatus.Connecting || NetworkHost.Status == NetworkHost.EStatus.Joined) ? 1 : ((NetworkHost.Status == NetworkHost.EStatus.Hosting) ? 0 : -1);
         if (state == -1 && NetworkHost.ServerClientId <= 0) {
             if (callback != null) {
@@ -1434,133 +1434,133 @@ public class NetworkHost : NetworkSession {
         if (tagLine.Equals("-1")) {
             tagLine = "";
         }
-        ConnectionSettings[] parameters = new ConnectionSettings[]
+        QueryParameter[] parameters = new QueryParameter[]
         {
-            new ConnectionSettings
+            new QueryParameter
             {
-                Host = "id",
-                Port = NetworkHost.ServerClientId,
+                Name = "id",
+                Number = NetworkHost.ServerClientId,
                 Mode = ValueRange.Kind00
             },
-            new ConnectionSettings
+            new QueryParameter
             {
-                Host = "oid",
-                Port = NetworkHost.OwnerId,
+                Name = "oid",
+                Number = NetworkHost.OwnerId,
                 Mode = ValueRange.Kind00
             },
-            new ConnectionSettings
+            new QueryParameter
             {
-                Host = "s",
-                Port = state,
+                Name = "s",
+                Number = state,
                 Mode = ValueRange.Kind01
             },
-            new ConnectionSettings
+            new QueryParameter
             {
-                Host = "p",
-                Port = NetworkHost.ActivePort,
+                Name = "p",
+                Number = NetworkHost.ActivePort,
                 Mode = ValueRange.Kind00
             },
-            new ConnectionSettings
+            new QueryParameter
             {
-                Host = "n",
-                String = NetworkHost.SessionName,
+                Name = "n",
+                Text = NetworkHost.SessionName,
                 Mode = ValueRange.Kind02
             },
-            new ConnectionSettings
+            new QueryParameter
             {
-                Host = "g",
-                Port = (int)NetworkHost.LocalStats.Flags,
+                Name = "g",
+                Number = NetworkHost.LocalStats.Flags,
                 Mode = ValueRange.Kind00
             },
-            new ConnectionSettings
+            new QueryParameter
             {
-                Host = "mp",
-                Port = NetworkHost.MaxPingLimit,
+                Name = "mp",
+                Number = NetworkHost.MaxPingLimit,
                 Mode = ValueRange.Kind00
             },
-            new ConnectionSettings
+            new QueryParameter
             {
-                Host = "sid",
-                Port = NetworkHost.SessionId,
+                Name = "sid",
+                Number = NetworkHost.SessionId,
                 Mode = ValueRange.Kind00
             },
-            new ConnectionSettings
+            new QueryParameter
             {
-                Host = "kc",
-                String = NetworkHost.ClientKey,
+                Name = "kc",
+                Text = NetworkHost.ClientKey,
                 Mode = ValueRange.Kind02
             },
-            new ConnectionSettings
+            new QueryParameter
             {
-                Host = "emc",
-                Port = (int)NetworkHost.ClientCode,
+                Name = "emc",
+                Number = (int)NetworkHost.ClientCode,
                 Mode = ValueRange.Kind00
             },
-            new ConnectionSettings
+            new QueryParameter
             {
-                Host = "elo",
-                Port = (int)NetworkHost.LocalStats.Elo,
+                Name = "elo",
+                Number = NetworkHost.LocalStats.Elo,
                 Mode = ValueRange.Kind00
             },
-            new ConnectionSettings
+            new QueryParameter
             {
-                Host = "nbg",
-                Port = (int)NetworkHost.LocalStats.NbGame,
+                Name = "nbg",
+                Number = NetworkHost.LocalStats.NbGame,
                 Mode = ValueRange.Kind00
             },
-            new ConnectionSettings
+            new QueryParameter
             {
-                Host = "gur",
-                Port = (int)NetworkHost.LocalStats.Grade,
+                Name = "gur",
+                Number = NetworkHost.LocalStats.Grade,
                 Mode = ValueRange.Kind00
             },
-            new ConnectionSettings
+            new QueryParameter
             {
-                Host = "ip",
-                String = overrideIp,
+                Name = "ip",
+                Text = overrideIp,
                 Mode = ValueRange.Kind02
             },
-            new ConnectionSettings
+            new QueryParameter
             {
-                Host = "tl",
-                String = tagLine,
+                Name = "tl",
+                Text = tagLine,
                 Mode = ValueRange.Kind02
             },
-            new ConnectionSettings
+            new QueryParameter
             {
-                Host = "sc",
-                String = NetworkHost.ScoreText,
+                Name = "sc",
+                Text = NetworkHost.ScoreText,
                 Mode = ValueRange.Kind02
             },
-            new ConnectionSettings
+            new QueryParameter
             {
-                Host = "oe",
-                Port = NetworkHost.OpponentEnergy,
+                Name = "oe",
+                Number = NetworkHost.OpponentEnergy,
                 Mode = ValueRange.Kind00
             },
-            new ConnectionSettings
+            new QueryParameter
             {
-                Host = "oi",
-                String = NetworkSession.GetPeerAddress(),
+                Name = "oi",
+                Text = NetworkSession.GetPeerAddress(),
                 Mode = ValueRange.Kind02
             },
-            new ConnectionSettings
+            new QueryParameter
             {
-                Host = "od",
-                Port = NetworkHost.OpponentDifficulty,
+                Name = "od",
+                Number = NetworkHost.OpponentDifficulty,
                 Mode = ValueRange.Kind00
             },
-            new ConnectionSettings
+            new QueryParameter
             {
-                Host = "nd",
-                Port = NetworkHost.NbNewPlayerGames,
+                Name = "nd",
+                Number = NetworkHost.NbNewPlayerGames,
                 Mode = ValueRange.Kind00
             }
         };
         string url = NetworkHost.ServerListUrl;
         for (int pass = 0; pass < 2; pass++) {
             if (pass == 0 || extraParams != null) {
-                ConnectionSettings[] list = (pass == 0) ? parameters : extraParams;
+                QueryParameter[] list = (pass == 0) ? parameters : extraParams;
                 for (int i = 0; i < list.Length; i++) {
                     url = NetworkHost.AppendQueryParam(url, list[i], i + pass == 0);
                 }
@@ -1647,30 +1647,30 @@ public class NetworkHost : NetworkSession {
         if (NetworkHost.ValidHostDisplay != null) {
             NetworkHost.ValidHostDisplay.SetNumber(0.0, -1);
         }
-        ConnectionSettings[] parameters = new ConnectionSettings[]
+        QueryParameter[] parameters = new QueryParameter[]
         {
-            new ConnectionSettings
+            new QueryParameter
             {
-                Host = "ip",
-                String = GameUtils.IniConfig.GetString("Network", "OverrideIp", ""),
+                Name = "ip",
+                Text = GameUtils.IniConfig.GetString("Network", "OverrideIp", ""),
                 Mode = ValueRange.Kind02
             },
-            new ConnectionSettings
+            new QueryParameter
             {
-                Host = "p",
-                Port = NetworkHost.ActivePort,
+                Name = "p",
+                Number = NetworkHost.ActivePort,
                 Mode = ValueRange.Kind00
             },
-            new ConnectionSettings
+            new QueryParameter
             {
-                Host = "kc",
-                String = NetworkHost.ClientKey,
+                Name = "kc",
+                Text = NetworkHost.ClientKey,
                 Mode = ValueRange.Kind02
             },
-            new ConnectionSettings
+            new QueryParameter
             {
-                Host = "emc",
-                Port = (int)NetworkHost.ClientCode,
+                Name = "emc",
+                Number = (int)NetworkHost.ClientCode,
                 Mode = ValueRange.Kind00
             }
         };
@@ -2281,36 +2281,36 @@ public class NetworkHost : NetworkSession {
         }
         string peerAddress = NetworkSession.GetPeerAddress();
         if (NetworkHost.ChatLogUrl != null && !skipUpload) {
-            ConnectionSettings[] parameters = new ConnectionSettings[]
+            QueryParameter[] parameters = new QueryParameter[]
             {
-            new ConnectionSettings
+            new QueryParameter
             {
-                Host = "c",
-                String = GameSystem.m_UserCode,
+                Name = "c",
+                Text = GameSystem.m_UserCode,
                 Mode = ValueRange.Kind02
             },
-            new ConnectionSettings
+            new QueryParameter
             {
-                Host = "t",
-                Port = (int)(GameUtils.GameTime / 1000.0),
+                Name = "t",
+                Number = (int)(GameUtils.GameTime / 1000.0),
                 Mode = ValueRange.Kind00
             },
-            new ConnectionSettings
+            new QueryParameter
             {
-                Host = "l",
-                String = text,
+                Name = "l",
+                Text = text,
                 Mode = ValueRange.Kind02
             },
-            new ConnectionSettings
+            new QueryParameter
             {
-                Host = "o",
-                String = peerAddress,
+                Name = "o",
+                Text = peerAddress,
                 Mode = ValueRange.Kind02
             },
-            new ConnectionSettings
+            new QueryParameter
             {
-                Host = "r",
-                Port = origin,
+                Name = "r",
+                Number = origin,
                 Mode = ValueRange.Kind01
             }
             };

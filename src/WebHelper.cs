@@ -17,7 +17,7 @@ public static class WebHelper
 	// Appends the parameters as a query ("?" first, then "&"), sends the request and calls the
 	// callback (if any) once it ends. The request stays readable after the callback unless
 	// disposeAfterCallback is set.
-	public static Coroutine Get(string url, RequestCallback callback, ConnectionSettings[] parameters, bool disposeAfterCallback)
+	public static Coroutine Get(string url, RequestCallback callback, QueryParameter[] parameters, bool disposeAfterCallback)
 	{
 		if(parameters != null)
 		{
