@@ -949,14 +949,15 @@ public class NetworkSession : NetworkBase, LiteNetLib.INetEventListener, LiteNet
 
 /// <summary>
 /// One parameter of a master-server query (WebHelper.Get, NetworkHost.AppendQueryParam): Name=value, the
-/// value being Number or Text as Mode says.
+/// value being Number or Text as Format says.
 /// </summary>
 public class QueryParameter
 {
     public string Name;
     public int Number;
     public string Text;
-    public ValueRange Mode;
+    // Kind00 writes Number in hexadecimal, Kind01 in decimal, Kind02 writes Text escaped for a URL.
+    public QueryValueFormat Format;
 
     public QueryParameter()
     {

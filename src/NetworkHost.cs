@@ -1393,7 +1393,7 @@ public class NetworkHost : NetworkSession {
 
     public static string AppendQueryParam(string url, QueryParameter setting, bool isFirst) {
         url += ((!isFirst) ? '&' : '?').ToString();
-        string value = (setting.Mode == ValueRange.Kind02) ? GameUtils.EscapeUrl(setting.Text) : setting.Number.ToString(NetworkHost.NumberFormats[(int)setting.Mode]);
+        string value = (setting.Format == QueryValueFormat.Kind02) ? GameUtils.EscapeUrl(setting.Text) : setting.Number.ToString(NetworkHost.NumberFormats[(int)setting.Format]);
         return url + string.Format("{0}={1}", setting.Name, value);
     }
 
@@ -1440,121 +1440,121 @@ public class NetworkHost : NetworkSession {
             {
                 Name = "id",
                 Number = NetworkHost.ServerClientId,
-                Mode = ValueRange.Kind00
+                Format = QueryValueFormat.Kind00
             },
             new QueryParameter
             {
                 Name = "oid",
                 Number = NetworkHost.OwnerId,
-                Mode = ValueRange.Kind00
+                Format = QueryValueFormat.Kind00
             },
             new QueryParameter
             {
                 Name = "s",
                 Number = state,
-                Mode = ValueRange.Kind01
+                Format = QueryValueFormat.Kind01
             },
             new QueryParameter
             {
                 Name = "p",
                 Number = NetworkHost.ActivePort,
-                Mode = ValueRange.Kind00
+                Format = QueryValueFormat.Kind00
             },
             new QueryParameter
             {
                 Name = "n",
                 Text = NetworkHost.SessionName,
-                Mode = ValueRange.Kind02
+                Format = QueryValueFormat.Kind02
             },
             new QueryParameter
             {
                 Name = "g",
                 Number = NetworkHost.LocalStats.Flags,
-                Mode = ValueRange.Kind00
+                Format = QueryValueFormat.Kind00
             },
             new QueryParameter
             {
                 Name = "mp",
                 Number = NetworkHost.MaxPingLimit,
-                Mode = ValueRange.Kind00
+                Format = QueryValueFormat.Kind00
             },
             new QueryParameter
             {
                 Name = "sid",
                 Number = NetworkHost.SessionId,
-                Mode = ValueRange.Kind00
+                Format = QueryValueFormat.Kind00
             },
             new QueryParameter
             {
                 Name = "kc",
                 Text = NetworkHost.ClientKey,
-                Mode = ValueRange.Kind02
+                Format = QueryValueFormat.Kind02
             },
             new QueryParameter
             {
                 Name = "emc",
                 Number = (int)NetworkHost.ClientCode,
-                Mode = ValueRange.Kind00
+                Format = QueryValueFormat.Kind00
             },
             new QueryParameter
             {
                 Name = "elo",
                 Number = NetworkHost.LocalStats.Elo,
-                Mode = ValueRange.Kind00
+                Format = QueryValueFormat.Kind00
             },
             new QueryParameter
             {
                 Name = "nbg",
                 Number = NetworkHost.LocalStats.NbGame,
-                Mode = ValueRange.Kind00
+                Format = QueryValueFormat.Kind00
             },
             new QueryParameter
             {
                 Name = "gur",
                 Number = NetworkHost.LocalStats.Grade,
-                Mode = ValueRange.Kind00
+                Format = QueryValueFormat.Kind00
             },
             new QueryParameter
             {
                 Name = "ip",
                 Text = overrideIp,
-                Mode = ValueRange.Kind02
+                Format = QueryValueFormat.Kind02
             },
             new QueryParameter
             {
                 Name = "tl",
                 Text = tagLine,
-                Mode = ValueRange.Kind02
+                Format = QueryValueFormat.Kind02
             },
             new QueryParameter
             {
                 Name = "sc",
                 Text = NetworkHost.ScoreText,
-                Mode = ValueRange.Kind02
+                Format = QueryValueFormat.Kind02
             },
             new QueryParameter
             {
                 Name = "oe",
                 Number = NetworkHost.OpponentEnergy,
-                Mode = ValueRange.Kind00
+                Format = QueryValueFormat.Kind00
             },
             new QueryParameter
             {
                 Name = "oi",
                 Text = NetworkSession.GetPeerAddress(),
-                Mode = ValueRange.Kind02
+                Format = QueryValueFormat.Kind02
             },
             new QueryParameter
             {
                 Name = "od",
                 Number = NetworkHost.OpponentDifficulty,
-                Mode = ValueRange.Kind00
+                Format = QueryValueFormat.Kind00
             },
             new QueryParameter
             {
                 Name = "nd",
                 Number = NetworkHost.NbNewPlayerGames,
-                Mode = ValueRange.Kind00
+                Format = QueryValueFormat.Kind00
             }
         };
         string url = NetworkHost.ServerListUrl;
@@ -1653,25 +1653,25 @@ public class NetworkHost : NetworkSession {
             {
                 Name = "ip",
                 Text = GameUtils.IniConfig.GetString("Network", "OverrideIp", ""),
-                Mode = ValueRange.Kind02
+                Format = QueryValueFormat.Kind02
             },
             new QueryParameter
             {
                 Name = "p",
                 Number = NetworkHost.ActivePort,
-                Mode = ValueRange.Kind00
+                Format = QueryValueFormat.Kind00
             },
             new QueryParameter
             {
                 Name = "kc",
                 Text = NetworkHost.ClientKey,
-                Mode = ValueRange.Kind02
+                Format = QueryValueFormat.Kind02
             },
             new QueryParameter
             {
                 Name = "emc",
                 Number = (int)NetworkHost.ClientCode,
-                Mode = ValueRange.Kind00
+                Format = QueryValueFormat.Kind00
             }
         };
         yield return WebHelper.Get(NetworkHost.QueryUrl, new WebHelper.RequestCallback(NetworkHost.SetLastRequest), parameters, false);
@@ -2287,31 +2287,31 @@ public class NetworkHost : NetworkSession {
             {
                 Name = "c",
                 Text = GameSystem.m_UserCode,
-                Mode = ValueRange.Kind02
+                Format = QueryValueFormat.Kind02
             },
             new QueryParameter
             {
                 Name = "t",
                 Number = (int)(GameUtils.GameTime / 1000.0),
-                Mode = ValueRange.Kind00
+                Format = QueryValueFormat.Kind00
             },
             new QueryParameter
             {
                 Name = "l",
                 Text = text,
-                Mode = ValueRange.Kind02
+                Format = QueryValueFormat.Kind02
             },
             new QueryParameter
             {
                 Name = "o",
                 Text = peerAddress,
-                Mode = ValueRange.Kind02
+                Format = QueryValueFormat.Kind02
             },
             new QueryParameter
             {
                 Name = "r",
                 Number = origin,
-                Mode = ValueRange.Kind01
+                Format = QueryValueFormat.Kind01
             }
             };
             WebHelper.Get(NetworkHost.ChatLogUrl, null, parameters, false);

@@ -1,4 +1,4 @@
-public enum ValueRange : int
+public enum QueryValueFormat : int
 {
 	/// <summary>
 	/// Three contiguous values from 0.
