@@ -4,7 +4,7 @@ using System.Net;
 using System.Net.Sockets;
 using LiteNetLib;
 
-public class MeshCombiner2
+public class CombinedMeshBuilder
 {
     public static Mesh CreateCombinedMesh(NodeList parts, string meshName = "Mesh", Material[] materials = null)
     {
@@ -614,8 +614,8 @@ public class NetworkMessage : ListNode
     public sbyte ReadSByte() { return this.Reader.GetSByte(); }
     public bool ReadBool() { return this.Reader.GetBool(); }
     public string ReadString() { return this.Reader.GetString(); }
-    public byte PeekByte2() { return this.Reader.PeekByte(); }
-    public ushort PeekUShort2() { return this.Reader.PeekUShort(); }
+    public byte PeekByte() { return this.Reader.PeekByte(); }
+    public ushort PeekUShort() { return this.Reader.PeekUShort(); }
 }
 
 public class MessageWriter
@@ -635,7 +635,7 @@ public class MessageWriter
     /// MaxPeers == 2 means a single counterpart: everything goes to ServerPeer and target is
     /// ignored. Otherwise a null target sends to all connected peers.
     /// </summary>
-    public void Send2(DeliveryMethod protocol, object target = null, bool updateAfter = false)
+    public void Send(DeliveryMethod protocol, object target = null, bool updateAfter = false)
     {
         Prepare();
         if (NetworkBase.MaxPeers == 2)
@@ -946,14 +946,19 @@ public class NetworkSession : NetworkBase, LiteNetLib.INetEventListener, LiteNet
     }
 }
 
-public class ConnectionSettings
+/// <summary>
+/// One parameter of a master-server query (WebHelper.Get, NetworkHost.AppendQueryParam): Name=value, the
+/// value being Number or Text as Format says.
+/// </summary>
+public class QueryParameter
 {
-    public string Host;
-    public int Port;
-    public string String;
-    public ValueRange Mode;
+    public string Name;
+    public int Number;
+    public string Text;
+    // Kind00 writes Number in hexadecimal, Kind01 in decimal, Kind02 writes Text escaped for a URL.
+    public QueryValueFormat Format;
 
-    public ConnectionSettings()
+    public QueryParameter()
     {
     }
 }

@@ -23,7 +23,11 @@ public class ModFile
 	System.DateTime m_DateTime;
 	private const string kStrTexAreadyLoaded = "#Modded#";
 
-	public static bool LastLoadSucceeded;
+	/// <summary>
+	/// Whether LoadTexture's last result is an asset (Resources, bundle, Unity's white texture), which
+	/// is unloaded, not destroyed; false for a texture made here from a file.
+	/// </summary>
+	public static bool LastTextureIsAsset;
 	public static bool LastFileFound;
 	public static FileInfo LastFileInfo;
 	public static string LastLoadedPath;
@@ -113,14 +117,14 @@ public class ModFile
             {
                 int localCount = modNames != null ? modNames.Length : 0;
                 // workshopItemCount counts the Pending workshop items, the ones filled in below.
-                ModFolders = new WorkshopItem2[workshopItemCount + localCount];
+                ModFolders = new ModFolder[workshopItemCount + localCount];
 
                 // add the mods from the BasePath
                 if (modNames != null)
                 {
                     for (int i = 0; i < modNames.Length; ++i)
                     {
-                        ModFolders[i] = new WorkshopItem2(modNames[i]+"/", false);
+                        ModFolders[i] = new ModFolder(modNames[i]+"/", false);
                     }
                 }
 
@@ -134,7 +138,7 @@ public class ModFile
                         WorkshopItem item = SteamWorkshopManager.m_WorkshopItem[i];
                         if (item.State == WorkshopItem.WorkshopItemState.Pending)
                         {
-                            ModFolders[itemIndex] = new WorkshopItem2(item.Owner+"/", false);
+                            ModFolders[itemIndex] = new ModFolder(item.InstallFolder+"/", false);
                             ModFolders[itemIndex++].ParentSource = item;
                         }
                     }
@@ -203,11 +207,11 @@ public class ModFile
 		if(ModPaths!=null)
 		{
 			// load the bundles of every mod path
-			WorkshopItem2 bp = ModPaths.Head as WorkshopItem2;
+			ModFolder bp = ModPaths.Head as ModFolder;
 			while(bp!=null)
 			{
 				bp.LoadBundles();
-				bp = bp.Next as WorkshopItem2;
+				bp = bp.Next as ModFolder;
 			}
 		}
 
@@ -229,7 +233,7 @@ public class ModFile
             WorkshopModQueue.Add(item);
             return;
         }
-        WorkshopItem2 bp = AddModPath(item.Owner, null, reorder);
+        ModFolder bp = AddModPath(item.InstallFolder, null, reorder);
         bp.ParentSource = item;
     }
 
@@ -237,7 +241,7 @@ public class ModFile
     /// Appends "/" and adds the folder only if no entry matches it case-insensitively. With reorder
     /// set, an existing entry that is not already the head is moved to the head (searched first).
     /// </summary>
-    static WorkshopItem2 AddModPath(string stringPath, string basePath = null, bool reorder = false)
+    static ModFolder AddModPath(string stringPath, string basePath = null, bool reorder = false)
     {
         string cleanPath = stringPath + "/";
 
@@ -246,17 +250,17 @@ public class ModFile
             cleanPath = basePath + cleanPath;
         }
 
-        WorkshopItem2 bp = ModPaths.Head as WorkshopItem2;
+        ModFolder bp = ModPaths.Head as ModFolder;
         while (bp != null) {
             if (string.Compare(bp.FolderPath, cleanPath, true) == 0)
             {
                 break;
             }
-            bp = bp.Next as WorkshopItem2;
+            bp = bp.Next as ModFolder;
         }
         if (bp == null)
         {
-            bp = new WorkshopItem2(cleanPath, true);
+            bp = new ModFolder(cleanPath, true);
             ModPaths.Add(bp);
             UnityEngine.Debug.LogFormat("Mod Path added : {0}", cleanPath);
         }
@@ -280,7 +284,7 @@ public class ModFile
                     {
                         if (j != i - 1)
                         {
-                            GameUtils.Swap<WorkshopItem2>(ref ModFolders[j + 1], ref ModFolders[i]);
+                            GameUtils.Swap<ModFolder>(ref ModFolders[j + 1], ref ModFolders[i]);
                         }
                         break;
                     }
@@ -310,7 +314,7 @@ public class ModFile
         UnityEngine.Object[] loadedObj = Resources.LoadAll(strPath, typeof(Texture2D));
 
         if (IsAbsolutePath(strPath) && ModPaths != null) {
-            WorkshopItem2 bp = ModPaths.Head as WorkshopItem2;
+            ModFolder bp = ModPaths.Head as ModFolder;
 
             while (bp != null) {
                 string fullPath = bp.FolderPath + strPath;
@@ -365,7 +369,7 @@ public class ModFile
                     }
                 } // end of loop on extensions
 
-                bp = bp.Next as WorkshopItem2;
+                bp = bp.Next as ModFolder;
             }
         }
 
@@ -509,10 +513,10 @@ public class ModFile
         return null;
 	}
 
-	public static Texture2D LoadTextureWithStatus(string strFilePath, out bool TheBool, bool warnIfMissing=false, bool UseMipmaps=false, bool MarkNonReadable=true,bool IsLinear=false)
+	public static Texture2D LoadTextureWithStatus(string strFilePath, out bool isAsset, bool warnIfMissing=false, bool UseMipmaps=false, bool MarkNonReadable=true,bool IsLinear=false)
 	{
         Texture2D tex = LoadTexture(strFilePath, warnIfMissing, UseMipmaps, MarkNonReadable, IsLinear);
-        TheBool = LastLoadSucceeded;
+        isAsset = LastTextureIsAsset;
         return tex;
     }
 
@@ -526,23 +530,23 @@ public class ModFile
 		Texture2D myTexture = LoadTextureFromFile(strFilePath, UseMipmaps, MarkNonReadable, IsLinear);
 		if(myTexture!=null)
 		{
-			LastLoadSucceeded=false;
+			LastTextureIsAsset=false;
 			return myTexture;
 		}
 
         if (ModPaths != null && IsAbsolutePath(strFilePath))
 		{
-			WorkshopItem2 bp = ModPaths.Head as WorkshopItem2;
+			ModFolder bp = ModPaths.Head as ModFolder;
 
 			while(bp!=null)
 			{
 				myTexture = LoadTextureFromFile(bp.FolderPath + strFilePath, UseMipmaps, MarkNonReadable, IsLinear);
 				if(myTexture!=null)
 				{
-					LastLoadSucceeded=false;
+					LastTextureIsAsset=false;
 					return myTexture;
 				}
-				bp = bp.Next as WorkshopItem2;
+				bp = bp.Next as ModFolder;
 			}
 		}
 
@@ -575,10 +579,10 @@ public class ModFile
 			Debug.LogWarningFormat("Warning: Can't find texture '{0}'\n", strFilePath);
 			// With warnIfMissing set, a missing texture yields Unity's shared white texture
 			// instead of null. Like an asset it is not ours, so callers unload it, never destroy it.
-			LastLoadSucceeded=true;
+			LastTextureIsAsset=true;
 			return Texture2D.whiteTexture;
 		}
-		LastLoadSucceeded=true;
+		LastTextureIsAsset=true;
 		return myTexture;
 	}
 
@@ -589,7 +593,7 @@ public class ModFile
         return (strExt.Length>0?strPath.Substring(0,strPath.Length-strExt.Length):strPath)+"_Mod"+strExt;
 	}
 
-	public static void SetBundleFromSource(WorkshopItem2.AssetBundleEntry baseBundle, bool externalBundle)
+	public static void SetBundleFromSource(ModFolder.AssetBundleEntry baseBundle, bool externalBundle)
 	{
 		SetAssetBundle(baseBundle.Bundle,externalBundle);
 	}
@@ -750,7 +754,7 @@ public class ModFile
 
         if (inSystem && ModPaths != null)
         {
-            WorkshopItem2 bp = ModPaths.Head as WorkshopItem2;
+            ModFolder bp = ModPaths.Head as ModFolder;
 
             while (bp != null)
             {
@@ -759,7 +763,7 @@ public class ModFile
                 if (FileExists(testPath, true))
                     return testPath;
 
-                bp = bp.Next as WorkshopItem2;
+                bp = bp.Next as ModFolder;
             }
         }
         return null;
@@ -795,14 +799,14 @@ public class ModFile
 
             // Mod folders are searched only when allowFolderShare is set.
             if ((LastFileInfo == null || LastFileInfo.Exists == false) && inSystem && allowFolderShare && ModPaths != null) {
-                WorkshopItem2 bp = ModPaths.Head as WorkshopItem2;
+                ModFolder bp = ModPaths.Head as ModFolder;
 
                 while (bp != null) {
                     LastFileInfo = TryGetFileInfo(bp.FolderPath + strFilePath);
                     if (LastFileInfo != null && LastFileInfo.Exists) {
                         break;
                     }
-                    bp = bp.Next as WorkshopItem2;
+                    bp = bp.Next as ModFolder;
                 }
             }
         }
@@ -820,7 +824,7 @@ public class ModFile
 					TextFileStream textFile = new TextFileStream();
 					if(Mode==FileAccess.ReadWrite || Mode==FileAccess.Read)
 					{
-						textFile.Reader2 = new StreamReader(f);
+						textFile.TextReader = new StreamReader(f);
 					}
 					if(Mode==FileAccess.ReadWrite || Mode==FileAccess.Write)
 					{
@@ -872,7 +876,7 @@ public class ModFile
 				if(isTextFile) {
 					file = new TextFileStream();
 					file.m_Size = textAsset.text.Length;
-					(file as TextFileStream).Reader2 = new StringReader(textAsset.text);
+					(file as TextFileStream).TextReader = new StringReader(textAsset.text);
 				} else {
 					file = new ModFile();
 					file.m_Size = textAsset.bytes.Length;
@@ -978,7 +982,7 @@ public class ModFile
         return filesList;
     }
 
-    public static string[] FindFilesInBundle(WorkshopItem2.AssetBundleEntry bundle, string strDirPath, string filter = "*.*", bool AddBarOnFolder = true, bool recursive = false, MultiFindMode2 multiSeq = MultiFindMode2.Default, bool removeExtension = false)
+    public static string[] FindFilesInBundle(ModFolder.AssetBundleEntry bundle, string strDirPath, string filter = "*.*", bool AddBarOnFolder = true, bool recursive = false, MultiFindSequence multiSeq = MultiFindSequence.Default, bool removeExtension = false)
     {
         if (GameUtils.CharAt(strDirPath, 0) == '/' || (GameUtils.CharAt(strDirPath, 1) == ':'))
         {
@@ -994,7 +998,7 @@ public class ModFile
     /// dropping names already seen (compared in lower case). Seen names carry over between calls
     /// while the mode is Append or Merge, and are cleared on Default or Reset.
     /// </summary>
-    public static string[] FindFilesMulti(string strDirPath, string filter = "*.*", bool AddBarOnFolder = true, bool recursive = false, string[] otherFiles=null, MultiFindMode2 multiSeq = MultiFindMode2.Default, bool removeExtension = false, bool findDirectories=false)
+    public static string[] FindFilesMulti(string strDirPath, string filter = "*.*", bool AddBarOnFolder = true, bool recursive = false, string[] otherFiles=null, MultiFindSequence multiSeq = MultiFindSequence.Default, bool removeExtension = false, bool findDirectories=false)
 	{
         if (GameUtils.CharAt(strDirPath, 0) == '/' || (GameUtils.CharAt(strDirPath, 1) == ':'))
         {
@@ -1002,8 +1006,8 @@ public class ModFile
         }
 
         // A sequence must start from Default and only continue from Append or Merge.
-        CAssert.Check(multiSeq <= MultiFindMode2.Append && MultiFindMode == MultiFindMode2.Default ||
-            MultiFindMode == MultiFindMode2.Append || MultiFindMode == MultiFindMode2.Merge, "Wrong MultiFind sequencing");
+        CAssert.Check(multiSeq <= MultiFindSequence.Append && MultiFindMode == MultiFindSequence.Default ||
+            MultiFindMode == MultiFindSequence.Append || MultiFindMode == MultiFindSequence.Merge, "Wrong MultiFind sequencing");
 
         MultiFindMode = multiSeq;
 
@@ -1014,18 +1018,18 @@ public class ModFile
         bool searchMods = AddBarOnFolder && ModPaths != null;
         if (searchMods)
         {
-            WorkshopItem2 bp = ModPaths.Head as WorkshopItem2;
+            ModFolder bp = ModPaths.Head as ModFolder;
             while (bp != null)
             {
-                bp.ItemTags=findDirectories? FindDirectories(bp.FolderPath + strDirPath, filter, AddBarOnFolder, recursive, removeBaseDir):
+                bp.FoundFiles=findDirectories? FindDirectories(bp.FolderPath + strDirPath, filter, AddBarOnFolder, recursive, removeBaseDir):
                    FindFiles(bp.FolderPath + strDirPath, filter, AddBarOnFolder, recursive, removeBaseDir, removeExtension);
-                if (bp.ItemTags != null && bp.ItemTags.Length > 0)
+                if (bp.FoundFiles != null && bp.FoundFiles.Length > 0)
                 {
-                    bp.ItemKeys = GameUtils.LowerCopy(bp.ItemTags);
-                    bp.EnabledFlags = new bool[bp.ItemTags.Length];
+                    bp.FoundFilesLower = GameUtils.LowerCopy(bp.FoundFiles);
+                    bp.FoundDuplicates = new bool[bp.FoundFiles.Length];
                     foundMultiFiles = true;
                 }
-                bp = bp.Next as WorkshopItem2;
+                bp = bp.Next as ModFolder;
             }
         }
 
@@ -1047,7 +1051,7 @@ public class ModFile
         bool[] thisDirFilesAdded = thisDirFiles != null ? new bool[thisDirFiles.Length] : null;
 
         // Only Default and Append record the incoming otherFiles as used.
-        if (multiSeq <= MultiFindMode2.Append)
+        if (multiSeq <= MultiFindSequence.Append)
         {
             otherFiles = GameUtils.LowerCopy(otherFiles);
             if (otherFiles != null)
@@ -1085,15 +1089,15 @@ public class ModFile
         }
         if (searchMods)
         {
-            WorkshopItem2 bp = ModPaths.Head as WorkshopItem2;
+            ModFolder bp = ModPaths.Head as ModFolder;
             while (bp != null)
             {
-                if (bp.ItemKeys != null)
+                if (bp.FoundFilesLower != null)
                 {
-                    foundCount += filterUsedFileEntries(bp.ItemKeys, m_UsedFilesInDir, bp.EnabledFlags);
-                    totalCountWithoutDups += bp.ItemKeys.Length;
+                    foundCount += filterUsedFileEntries(bp.FoundFilesLower, m_UsedFilesInDir, bp.FoundDuplicates);
+                    totalCountWithoutDups += bp.FoundFilesLower.Length;
                 }
-                bp = bp.Next as WorkshopItem2;
+                bp = bp.Next as ModFolder;
             }
         }
 
@@ -1112,14 +1116,14 @@ public class ModFile
         }
         if (searchMods)
         {
-            WorkshopItem2 bp = ModPaths.Head as WorkshopItem2;
+            ModFolder bp = ModPaths.Head as ModFolder;
             while (bp != null)
             {
-                if (bp.ItemTags != null)
+                if (bp.FoundFiles != null)
                 {
-                    addCount = appendUnusedEntries(outFiles, addCount, bp.ItemTags, bp.EnabledFlags);
+                    addCount = appendUnusedEntries(outFiles, addCount, bp.FoundFiles, bp.FoundDuplicates);
                 }
-                bp = bp.Next as WorkshopItem2;
+                bp = bp.Next as ModFolder;
             }
         }
         // The count of appended names must match the size computed above.
@@ -1129,21 +1133,21 @@ public class ModFile
         if (searchMods)
         {
             // These per-call scratch arrays are cleared so the next search starts clean.
-            WorkshopItem2 bp = ModPaths.Head as WorkshopItem2;
+            ModFolder bp = ModPaths.Head as ModFolder;
             while (bp != null)
             {
-                bp.ItemTags = null;
-                bp.ItemKeys = null;
-                bp.EnabledFlags = null;
+                bp.FoundFiles = null;
+                bp.FoundFilesLower = null;
+                bp.FoundDuplicates = null;
 
-                bp = bp.Next as WorkshopItem2;
+                bp = bp.Next as ModFolder;
             }
         }
 
-        if (multiSeq == MultiFindMode2.Default || multiSeq == MultiFindMode2.Reset)
+        if (multiSeq == MultiFindSequence.Default || multiSeq == MultiFindSequence.Reset)
         {
             m_UsedFilesInDir.Clear();
-            MultiFindMode = MultiFindMode2.Default;
+            MultiFindMode = MultiFindSequence.Default;
         }
 
         return outFiles;
@@ -2052,7 +2056,7 @@ public class ModFile
     #endregion
 
     public static NodeList ModPaths = null;
-    public static WorkshopItem2[] ModFolders = null;
+    public static ModFolder[] ModFolders = null;
 
 	/// <summary>
 	/// The order sets priority: for the same base name, .jpg is tried before .png and .tga.
@@ -2060,13 +2064,13 @@ public class ModFile
 	public static readonly string[] TextureExtensions = { ".jpg", ".png", ".tga"};
 	private static NodeList m_TexsDictionaryLinkedList = new NodeList();
     private static readonly string[] m_EmptyArray = new string[0];
-    public static MultiFindMode2 MultiFindMode = MultiFindMode2.Default;
+    public static MultiFindSequence MultiFindMode = MultiFindSequence.Default;
 
     public class TextureCacheEntry : ListNode {
         public string CacheKey;
         public Texture2D CachedTexture;
     }
-    public enum MultiFindMode2
+    public enum MultiFindSequence
     {
         Default = 0,
         Append = 1,

@@ -918,13 +918,13 @@ public class NetworkHost : NetworkSession {
     }
 
     public override bool HandlePacket(global::NetworkMessage message) {
-        NetworkHost.PacketHeader header = new NetworkHost.PacketHeader(message.PeekUShort2());
+        NetworkHost.PacketHeader header = new NetworkHost.PacketHeader(message.PeekUShort());
         if (header.MessageType == NetworkHost.MessageType.Probe && NetworkHost.Status != NetworkHost.EStatus.Synced) {
             message.ReceivedTime = GameUtils.TimeMillis();
             if (header.Attempt < 1) {
                 lock (NetworkHost.HostMessage) {
                     WriterExtensions.Start(NetworkHost.HostMessage, NetworkHost.MessageType.Probe, header.Attempt + 1);
-                    NetworkHost.HostMessage.Send2(LiteNetLib.DeliveryMethod.Unreliable, null, true);
+                    NetworkHost.HostMessage.Send(LiteNetLib.DeliveryMethod.Unreliable, null, true);
                 }
                 return false;
             }
@@ -1304,7 +1304,7 @@ public class NetworkHost : NetworkSession {
             }
         }
         WriterExtensions.Start(NetworkHost.OutgoingMessage, NetworkHost.MessageType.Probe, 0);
-        NetworkHost.OutgoingMessage.Send2(LiteNetLib.DeliveryMethod.Unreliable, null, true);
+        NetworkHost.OutgoingMessage.Send(LiteNetLib.DeliveryMethod.Unreliable, null, true);
     }
 
     public static void RecordPingSample(int ping) {
@@ -1391,13 +1391,13 @@ public class NetworkHost : NetworkSession {
         return string.Format("{0}:{1:00}:{2:00}", seconds / 3600, seconds / 60 % 60, seconds % 60);
     }
 
-    public static string AppendQueryParam(string url, ConnectionSettings setting, bool isFirst) {
+    public static string AppendQueryParam(string url, QueryParameter setting, bool isFirst) {
         url += ((!isFirst) ? '&' : '?').ToString();
-        string value = (setting.Mode == ValueRange.Kind02) ? GameUtils.EscapeUrl(setting.String) : setting.Port.ToString(NetworkHost.NumberFormats[(int)setting.Mode]);
-        return url + string.Format("{0}={1}", setting.Host, value);
+        string value = (setting.Format == QueryValueFormat.Kind02) ? GameUtils.EscapeUrl(setting.Text) : setting.Number.ToString(NetworkHost.NumberFormats[(int)setting.Format]);
+        return url + string.Format("{0}={1}", setting.Name, value);
     }
 
-    public static void SendHostRegistration(bool force = false, NetworkHost.StatusCallback callback = null, ConnectionSettings[] extraParams = null) {
+    public static void SendHostRegistration(bool force = false, NetworkHost.StatusCallback callback = null, QueryParameter[] extraParams = null) {
         if (NetworkHost.Status == NetworkHost.EStatus.Hosting) {
             NetworkHost.SendPushThroughPings(false, true);
         }
@@ -1410,7 +1410,7 @@ public class NetworkHost : NetworkSession {
         GameUtils.StartRoutine(NetworkHost.HostRegistrationRoutine(force, callback, extraParams));
     }
 
-    private static IEnumerator HostRegistrationRoutine(bool force = false, NetworkHost.StatusCallback callback = null, ConnectionSettings[] extraParams = null) {
+    private static IEnumerator HostRegistrationRoutine(bool force = false, NetworkHost.StatusCallback callback = null, QueryParameter[] extraParams = null) {
         int state = (NetworkHost.Status == NetworkHost.EStatus.Synced || NetworkHost.Status == NetworkHost.EStatus.Connecting || NetworkHost.Status == NetworkHost.EStatus.Joined) ? 1 : ((NetworkHost.Status == NetworkHost.EStatus.Hosting) ? 0 : -1);
         if (state == -1 && NetworkHost.ServerClientId <= 0) {
             if (callback != null) {
@@ -1434,133 +1434,133 @@ public class NetworkHost : NetworkSession {
         if (tagLine.Equals("-1")) {
             tagLine = "";
         }
-        ConnectionSettings[] parameters = new ConnectionSettings[]
+        QueryParameter[] parameters = new QueryParameter[]
         {
-            new ConnectionSettings
+            new QueryParameter
             {
-                Host = "id",
-                Port = NetworkHost.ServerClientId,
-                Mode = ValueRange.Kind00
+                Name = "id",
+                Number = NetworkHost.ServerClientId,
+                Format = QueryValueFormat.Kind00
             },
-            new ConnectionSettings
+            new QueryParameter
             {
-                Host = "oid",
-                Port = NetworkHost.OwnerId,
-                Mode = ValueRange.Kind00
+                Name = "oid",
+                Number = NetworkHost.OwnerId,
+                Format = QueryValueFormat.Kind00
             },
-            new ConnectionSettings
+            new QueryParameter
             {
-                Host = "s",
-                Port = state,
-                Mode = ValueRange.Kind01
+                Name = "s",
+                Number = state,
+                Format = QueryValueFormat.Kind01
             },
-            new ConnectionSettings
+            new QueryParameter
             {
-                Host = "p",
-                Port = NetworkHost.ActivePort,
-                Mode = ValueRange.Kind00
+                Name = "p",
+                Number = NetworkHost.ActivePort,
+                Format = QueryValueFormat.Kind00
             },
-            new ConnectionSettings
+            new QueryParameter
             {
-                Host = "n",
-                String = NetworkHost.SessionName,
-                Mode = ValueRange.Kind02
+                Name = "n",
+                Text = NetworkHost.SessionName,
+                Format = QueryValueFormat.Kind02
             },
-            new ConnectionSettings
+            new QueryParameter
             {
-                Host = "g",
-                Port = (int)NetworkHost.LocalStats.Flags,
-                Mode = ValueRange.Kind00
+                Name = "g",
+                Number = NetworkHost.LocalStats.Flags,
+                Format = QueryValueFormat.Kind00
             },
-            new ConnectionSettings
+            new QueryParameter
             {
-                Host = "mp",
-                Port = NetworkHost.MaxPingLimit,
-                Mode = ValueRange.Kind00
+                Name = "mp",
+                Number = NetworkHost.MaxPingLimit,
+                Format = QueryValueFormat.Kind00
             },
-            new ConnectionSettings
+            new QueryParameter
             {
-                Host = "sid",
-                Port = NetworkHost.SessionId,
-                Mode = ValueRange.Kind00
+                Name = "sid",
+                Number = NetworkHost.SessionId,
+                Format = QueryValueFormat.Kind00
             },
-            new ConnectionSettings
+            new QueryParameter
             {
-                Host = "kc",
-                String = NetworkHost.ClientKey,
-                Mode = ValueRange.Kind02
+                Name = "kc",
+                Text = NetworkHost.ClientKey,
+                Format = QueryValueFormat.Kind02
             },
-            new ConnectionSettings
+            new QueryParameter
             {
-                Host = "emc",
-                Port = (int)NetworkHost.ClientCode,
-                Mode = ValueRange.Kind00
+                Name = "emc",
+                Number = (int)NetworkHost.ClientCode,
+                Format = QueryValueFormat.Kind00
             },
-            new ConnectionSettings
+            new QueryParameter
             {
-                Host = "elo",
-                Port = (int)NetworkHost.LocalStats.Elo,
-                Mode = ValueRange.Kind00
+                Name = "elo",
+                Number = NetworkHost.LocalStats.Elo,
+                Format = QueryValueFormat.Kind00
             },
-            new ConnectionSettings
+            new QueryParameter
             {
-                Host = "nbg",
-                Port = (int)NetworkHost.LocalStats.NbGame,
-                Mode = ValueRange.Kind00
+                Name = "nbg",
+                Number = NetworkHost.LocalStats.NbGame,
+                Format = QueryValueFormat.Kind00
             },
-            new ConnectionSettings
+            new QueryParameter
             {
-                Host = "gur",
-                Port = (int)NetworkHost.LocalStats.Grade,
-                Mode = ValueRange.Kind00
+                Name = "gur",
+                Number = NetworkHost.LocalStats.Grade,
+                Format = QueryValueFormat.Kind00
             },
-            new ConnectionSettings
+            new QueryParameter
             {
-                Host = "ip",
-                String = overrideIp,
-                Mode = ValueRange.Kind02
+                Name = "ip",
+                Text = overrideIp,
+                Format = QueryValueFormat.Kind02
             },
-            new ConnectionSettings
+            new QueryParameter
             {
-                Host = "tl",
-                String = tagLine,
-                Mode = ValueRange.Kind02
+                Name = "tl",
+                Text = tagLine,
+                Format = QueryValueFormat.Kind02
             },
-            new ConnectionSettings
+            new QueryParameter
             {
-                Host = "sc",
-                String = NetworkHost.ScoreText,
-                Mode = ValueRange.Kind02
+                Name = "sc",
+                Text = NetworkHost.ScoreText,
+                Format = QueryValueFormat.Kind02
             },
-            new ConnectionSettings
+            new QueryParameter
             {
-                Host = "oe",
-                Port = NetworkHost.OpponentEnergy,
-                Mode = ValueRange.Kind00
+                Name = "oe",
+                Number = NetworkHost.OpponentEnergy,
+                Format = QueryValueFormat.Kind00
             },
-            new ConnectionSettings
+            new QueryParameter
             {
-                Host = "oi",
-                String = NetworkSession.GetPeerAddress(),
-                Mode = ValueRange.Kind02
+                Name = "oi",
+                Text = NetworkSession.GetPeerAddress(),
+                Format = QueryValueFormat.Kind02
             },
-            new ConnectionSettings
+            new QueryParameter
             {
-                Host = "od",
-                Port = NetworkHost.OpponentDifficulty,
-                Mode = ValueRange.Kind00
+                Name = "od",
+                Number = NetworkHost.OpponentDifficulty,
+                Format = QueryValueFormat.Kind00
             },
-            new ConnectionSettings
+            new QueryParameter
             {
-                Host = "nd",
-                Port = NetworkHost.NbNewPlayerGames,
-                Mode = ValueRange.Kind00
+                Name = "nd",
+                Number = NetworkHost.NbNewPlayerGames,
+                Format = QueryValueFormat.Kind00
             }
         };
         string url = NetworkHost.ServerListUrl;
         for (int pass = 0; pass < 2; pass++) {
             if (pass == 0 || extraParams != null) {
-                ConnectionSettings[] list = (pass == 0) ? parameters : extraParams;
+                QueryParameter[] list = (pass == 0) ? parameters : extraParams;
                 for (int i = 0; i < list.Length; i++) {
                     url = NetworkHost.AppendQueryParam(url, list[i], i + pass == 0);
                 }
@@ -1647,31 +1647,31 @@ public class NetworkHost : NetworkSession {
         if (NetworkHost.ValidHostDisplay != null) {
             NetworkHost.ValidHostDisplay.SetNumber(0.0, -1);
         }
-        ConnectionSettings[] parameters = new ConnectionSettings[]
+        QueryParameter[] parameters = new QueryParameter[]
         {
-            new ConnectionSettings
+            new QueryParameter
             {
-                Host = "ip",
-                String = GameUtils.IniConfig.GetString("Network", "OverrideIp", ""),
-                Mode = ValueRange.Kind02
+                Name = "ip",
+                Text = GameUtils.IniConfig.GetString("Network", "OverrideIp", ""),
+                Format = QueryValueFormat.Kind02
             },
-            new ConnectionSettings
+            new QueryParameter
             {
-                Host = "p",
-                Port = NetworkHost.ActivePort,
-                Mode = ValueRange.Kind00
+                Name = "p",
+                Number = NetworkHost.ActivePort,
+                Format = QueryValueFormat.Kind00
             },
-            new ConnectionSettings
+            new QueryParameter
             {
-                Host = "kc",
-                String = NetworkHost.ClientKey,
-                Mode = ValueRange.Kind02
+                Name = "kc",
+                Text = NetworkHost.ClientKey,
+                Format = QueryValueFormat.Kind02
             },
-            new ConnectionSettings
+            new QueryParameter
             {
-                Host = "emc",
-                Port = (int)NetworkHost.ClientCode,
-                Mode = ValueRange.Kind00
+                Name = "emc",
+                Number = (int)NetworkHost.ClientCode,
+                Format = QueryValueFormat.Kind00
             }
         };
         yield return WebHelper.Get(NetworkHost.QueryUrl, new WebHelper.RequestCallback(NetworkHost.SetLastRequest), parameters, false);
@@ -2228,7 +2228,7 @@ public class NetworkHost : NetworkSession {
             WriterExtensions.Start(NetworkHost.OutgoingMessage, NetworkHost.MessageType.Command, -1);
             NetworkHost.OutgoingMessage.PutByte(3);
             NetworkHost.OutgoingMessage.PutBool(NetworkHost.IsChatBlocked);
-            NetworkHost.OutgoingMessage.Send2(LiteNetLib.DeliveryMethod.ReliableOrdered, null, false);
+            NetworkHost.OutgoingMessage.Send(LiteNetLib.DeliveryMethod.ReliableOrdered, null, false);
             preset = 40 + GameUtils.ToInt(NetworkHost.IsChatBlocked);
             toggledBlock = true;
         }
@@ -2239,7 +2239,7 @@ public class NetworkHost : NetworkSession {
                 WriterExtensions.Start(NetworkHost.OutgoingMessage, NetworkHost.MessageType.Command, -1);
                 NetworkHost.OutgoingMessage.PutByte(1);
                 NetworkHost.OutgoingMessage.PutByte((byte)preset);
-                NetworkHost.OutgoingMessage.Send2(LiteNetLib.DeliveryMethod.ReliableOrdered, null, false);
+                NetworkHost.OutgoingMessage.Send(LiteNetLib.DeliveryMethod.ReliableOrdered, null, false);
             }
             return true;
         }
@@ -2281,37 +2281,37 @@ public class NetworkHost : NetworkSession {
         }
         string peerAddress = NetworkSession.GetPeerAddress();
         if (NetworkHost.ChatLogUrl != null && !skipUpload) {
-            ConnectionSettings[] parameters = new ConnectionSettings[]
+            QueryParameter[] parameters = new QueryParameter[]
             {
-            new ConnectionSettings
+            new QueryParameter
             {
-                Host = "c",
-                String = GameSystem.m_UserCode,
-                Mode = ValueRange.Kind02
+                Name = "c",
+                Text = GameSystem.m_UserCode,
+                Format = QueryValueFormat.Kind02
             },
-            new ConnectionSettings
+            new QueryParameter
             {
-                Host = "t",
-                Port = (int)(GameUtils.GameTime / 1000.0),
-                Mode = ValueRange.Kind00
+                Name = "t",
+                Number = (int)(GameUtils.GameTime / 1000.0),
+                Format = QueryValueFormat.Kind00
             },
-            new ConnectionSettings
+            new QueryParameter
             {
-                Host = "l",
-                String = text,
-                Mode = ValueRange.Kind02
+                Name = "l",
+                Text = text,
+                Format = QueryValueFormat.Kind02
             },
-            new ConnectionSettings
+            new QueryParameter
             {
-                Host = "o",
-                String = peerAddress,
-                Mode = ValueRange.Kind02
+                Name = "o",
+                Text = peerAddress,
+                Format = QueryValueFormat.Kind02
             },
-            new ConnectionSettings
+            new QueryParameter
             {
-                Host = "r",
-                Port = origin,
-                Mode = ValueRange.Kind01
+                Name = "r",
+                Number = origin,
+                Format = QueryValueFormat.Kind01
             }
             };
             WebHelper.Get(NetworkHost.ChatLogUrl, null, parameters, false);
@@ -2354,7 +2354,7 @@ public class NetworkHost : NetworkSession {
             WriterExtensions.Start(NetworkHost.OutgoingMessage, NetworkHost.MessageType.Command, -1);
             NetworkHost.OutgoingMessage.PutByte(0);
             NetworkHost.OutgoingMessage.PutString(text);
-            NetworkHost.OutgoingMessage.Send2(LiteNetLib.DeliveryMethod.ReliableOrdered, null, false);
+            NetworkHost.OutgoingMessage.Send(LiteNetLib.DeliveryMethod.ReliableOrdered, null, false);
         }
         else {
             NetworkHost.ChatLines[16] = string.Empty;
@@ -2418,7 +2418,7 @@ public class NetworkHost : NetworkSession {
                 WriterExtensions.Start(NetworkHost.OutgoingMessage, NetworkHost.MessageType.Command, -1);
                 NetworkHost.OutgoingMessage.PutByte(2);
                 NetworkHost.OutgoingMessage.PutString(NetworkHost.ChatLines[0]);
-                NetworkHost.OutgoingMessage.Send2(LiteNetLib.DeliveryMethod.ReliableOrdered, null, false);
+                NetworkHost.OutgoingMessage.Send(LiteNetLib.DeliveryMethod.ReliableOrdered, null, false);
             }
             NetworkHost.ChatInput.SetString(NetworkHost.ChatLines[0]);
         }

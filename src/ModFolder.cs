@@ -2,7 +2,12 @@ using System;
 using Steamworks;
 using UnityEngine;
 
-public class WorkshopItem2 : ListNode
+/// <summary>
+/// One mod folder (FolderPath ends with '/'): a node of ModFile.ModPaths, searched for game files and
+/// bundles, or an entry of ModFile.ModFolders, the list of every mod found. A workshop item's install
+/// folder keeps that item in ParentSource.
+/// </summary>
+public class ModFolder : ListNode
 {
 	public enum BundleState
 	{
@@ -58,10 +63,10 @@ public class WorkshopItem2 : ListNode
 			string[] result = null;
 			if (searchAssetsFolder)
 			{
-				if (ModFile.MultiFindMode == ModFile.MultiFindMode2.Default)
+				if (ModFile.MultiFindMode == ModFile.MultiFindSequence.Default)
 				{
 					folder = "Assets/" + folder;
-					result = ModFile.FindFilesMulti(folder, pattern, false, recursive, null, ModFile.MultiFindMode2.Default, ensureExtension, false);
+					result = ModFile.FindFilesMulti(folder, pattern, false, recursive, null, ModFile.MultiFindSequence.Default, ensureExtension, false);
 				}
 				else
 				{
@@ -252,15 +257,15 @@ public class WorkshopItem2 : ListNode
 
 	public bool AutoScan;
 
-	public string[] ItemTags;
+	public string[] FoundFiles;
 
-	public string[] ItemKeys;
+	public string[] FoundFilesLower;
 
-	public bool[] EnabledFlags;
+	public bool[] FoundDuplicates;
 
 	public AssetBundleEntry[][] BundlesByFolder = new AssetBundleEntry[BundleFolders.Length][];
 
-	public WorkshopItem2(string folderPath, bool autoScan = true)
+	public ModFolder(string folderPath, bool autoScan = true)
 	{
 		FolderPath = folderPath;
 		AutoScan = autoScan;
