@@ -4320,10 +4320,10 @@ public class MenuItem
                 if (splitResult != -2 && entryResult != -2)
                 {
                     bool sent = MenuManager.SendMenuCommand(FrameStatus.Frame04, true, FrameStatus.Frame01, false);
-                    MenuManager.ResetRequested = true;
+                    MenuManager.HoverHit = true;
                     if (sent)
                     {
-                        MenuManager.PendingCancel = true;
+                        MenuManager.PressChanged = true;
                         MenuManager.ClickRect = MenuEntry.LastHitRect;
                         MenuManager.PressedViaLink = ((this.ItemFlags & ItemFlagBits.SelectedOnEnter) != (ItemFlagBits)0);
                     }

@@ -80,8 +80,8 @@ public class MenuManager
     public static Rect MenuBounds;
     public static bool MouseActive;
     public static int PendingScroll;
-    public static bool PendingCancel;
-    public static bool ResetRequested;
+    public static bool PressChanged;
+    public static bool HoverHit;
     public static Rect ClickRect;
     public static bool PressedViaLink;
     public static Rect DecreaseArrowRect;
@@ -1151,7 +1151,7 @@ public class MenuManager
         if (MouseActive && m_PressMenu != null && m_PressMenu.Slots[4] != null)
         {
             MenuItem pressed = m_PressMenu.Slots[4];
-            if (PendingCancel || pressed != CurrentItem)
+            if (PressChanged || pressed != CurrentItem)
             {
                 SelectItem(m_PressMenu, pressed);
             }
@@ -1175,11 +1175,11 @@ public class MenuManager
             }
         }
         m_MouseClick = false;
-        PendingCancel = false;
+        PressChanged = false;
 
-        if (ResetRequested)
+        if (HoverHit)
         {
-            ResetRequested = false;
+            HoverHit = false;
             TooltipShowTime = GameUtils.TotalSeconds + HoverDelay;
         }
 
