@@ -2211,7 +2211,7 @@ public class CMenu : ListNode
                         {
                             MenuManager.FocusMenu = this;
                             MenuManager.OverlayItem.GetDisplayText(previous.Display, previous);
-                            MenuEntry.SubmenuOpened = true;
+                            MenuEntry.HelpTextSet = true;
                         }
                     }
                 }

@@ -1112,7 +1112,7 @@ public class MenuEntry
         if(HasValueSource() && MenuManager.OverlayItem != null && (flags&MenuFlags.Interactive) == 0 && (Flags&MenuFlags.HoverCallback) != 0)
         {
         MenuManager.OverlayItem.GetDisplayText(this, null);
-        SubmenuOpened = true;
+        HelpTextSet = true;
         }
         }
         else
@@ -1122,14 +1122,14 @@ public class MenuEntry
         if((flags&MenuFlags.Interactive) != 0 || (Flags&MenuFlags.HoverCallback) != 0)
         {
         MenuManager.OverlayItem.GetDisplayText(this, null);
-        SubmenuOpened = true;
+        HelpTextSet = true;
         }
-        else if((flags&MenuFlags.Interactive) != 0 && MenuManager.OverlayItem != null && !SubmenuOpened)
+        else if((flags&MenuFlags.Interactive) != 0 && MenuManager.OverlayItem != null && !HelpTextSet)
         {
         MenuManager.OverlayItem.ClearHover();
         }
         }
-        else if((flags&MenuFlags.Interactive) != 0 && MenuManager.OverlayItem != null && !SubmenuOpened)
+        else if((flags&MenuFlags.Interactive) != 0 && MenuManager.OverlayItem != null && !HelpTextSet)
         {
         MenuManager.OverlayItem.ClearHover();
         }
@@ -1274,7 +1274,7 @@ public class MenuEntry
 
     public static float ScaleFactor;
 
-    public static bool SubmenuOpened;
+    public static bool HelpTextSet;
 
     public static MenuEntry ActiveEntry;
 

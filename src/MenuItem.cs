@@ -4349,9 +4349,9 @@ public class MenuItem
         if ((this.ItemFlags & ItemFlagBits.DefaultHelp) != (ItemFlagBits)0 && this.Display.HasValueSource() && MenuManager.OverlayItem != null && MenuManager.OverlayItem.Display.TextSource == null)
         {
             MenuManager.OverlayItem.GetDisplayText(this.Display, null);
-            MenuEntry.SubmenuOpened = true;
+            MenuEntry.HelpTextSet = true;
         }
-        if ((this.ItemFlags & ItemFlagBits.HelpBox) != (ItemFlagBits)0 && MenuManager.MouseActive && !MenuEntry.SubmenuOpened)
+        if ((this.ItemFlags & ItemFlagBits.HelpBox) != (ItemFlagBits)0 && MenuManager.MouseActive && !MenuEntry.HelpTextSet)
         {
             this.ClearHover();
         }
@@ -4366,7 +4366,7 @@ public class MenuItem
         if (this == MenuManager.PendingItem && entry.HasValueSource() && MenuManager.OverlayItem != null && ((drawFlags & MenuEntry.MenuFlags.Interactive) != (MenuEntry.MenuFlags)0 || (this.Display.Flags & MenuEntry.MenuFlags.HoverCallback) != (MenuEntry.MenuFlags)0))
         {
             MenuManager.OverlayItem.GetDisplayText(entry, null);
-            MenuEntry.SubmenuOpened = true;
+            MenuEntry.HelpTextSet = true;
         }
         return true;
     }

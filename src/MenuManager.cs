@@ -1086,7 +1086,7 @@ public class MenuManager
         CMenu.Background3DIndex = 0;
         NeedsRedraw = false;
         AnalogInput = -1f;
-        MenuEntry.SubmenuOpened = false;
+        MenuEntry.HelpTextSet = false;
         DecreaseArrowRect = IncreaseArrowRect = new Rect();
         m_PressMenu = m_NavMenu = null;
 
