@@ -2188,7 +2188,7 @@ public class CMenu : ListNode
             Slots[1] = Items[num4];
             IsActive = isSelected;
             bool flag = Items[num4] == Slots[0] & isSelected;
-            if ((MenuManager.RetryFrames > 0 && MenuManager.OverlayItem != null) & flag && Items[num4].ButtonType != MenuItem.ButtonKind.SubMenuButton)
+            if ((MenuManager.RetryFrames > 0 && MenuManager.HelpBoxItem != null) & flag && Items[num4].ButtonType != MenuItem.ButtonKind.SubMenuButton)
             {
                 // Walks back up to three items before the selected one, with hidden items not
                 // counted, and stops at the first visible-flagged one, refreshing overlay text
@@ -2210,7 +2210,7 @@ public class CMenu : ListNode
                         if (previous.Display.HasValueSource())
                         {
                             MenuManager.FocusMenu = this;
-                            MenuManager.OverlayItem.GetDisplayText(previous.Display, previous);
+                            MenuManager.HelpBoxItem.GetDisplayText(previous.Display, previous);
                             MenuEntry.HelpTextSet = true;
                         }
                     }
@@ -2248,7 +2248,7 @@ public class CMenu : ListNode
 
             if (MenuManager.TooltipItem != null && !MenuManager.IsMenuPaused)
             {
-                if (MenuManager.OverlayItem == MenuManager.TooltipItem)
+                if (MenuManager.HelpBoxItem == MenuManager.TooltipItem)
                 {
                     MenuEntry entry = MenuManager.TooltipItem.Display;
                     bool flag2 = false;
@@ -2320,9 +2320,9 @@ public class CMenu : ListNode
                         GuiManager.m_MaxPixelPerLine = 0f;
                     }
                 }
-                else if (MenuManager.OverlayItem == null)
+                else if (MenuManager.HelpBoxItem == null)
                 {
-                    MenuManager.OverlayItem = MenuManager.TooltipItem;
+                    MenuManager.HelpBoxItem = MenuManager.TooltipItem;
                 }
             }
             // The shrink bounds are cleared so later overlays use the full width.

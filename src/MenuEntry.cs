@@ -1109,29 +1109,29 @@ public class MenuEntry
         if(!MenuManager.MouseActive)
         {
         hit = -2;
-        if(HasValueSource() && MenuManager.OverlayItem != null && (flags&MenuFlags.Interactive) == 0 && (Flags&MenuFlags.HoverCallback) != 0)
+        if(HasValueSource() && MenuManager.HelpBoxItem != null && (flags&MenuFlags.Interactive) == 0 && (Flags&MenuFlags.HoverCallback) != 0)
         {
-        MenuManager.OverlayItem.GetDisplayText(this, null);
+        MenuManager.HelpBoxItem.GetDisplayText(this, null);
         HelpTextSet = true;
         }
         }
         else
         {
-        if(HasValueSource() && MenuManager.OverlayItem != null)
+        if(HasValueSource() && MenuManager.HelpBoxItem != null)
         {
         if((flags&MenuFlags.Interactive) != 0 || (Flags&MenuFlags.HoverCallback) != 0)
         {
-        MenuManager.OverlayItem.GetDisplayText(this, null);
+        MenuManager.HelpBoxItem.GetDisplayText(this, null);
         HelpTextSet = true;
         }
-        else if((flags&MenuFlags.Interactive) != 0 && MenuManager.OverlayItem != null && !HelpTextSet)
+        else if((flags&MenuFlags.Interactive) != 0 && MenuManager.HelpBoxItem != null && !HelpTextSet)
         {
-        MenuManager.OverlayItem.ClearHover();
+        MenuManager.HelpBoxItem.ClearHover();
         }
         }
-        else if((flags&MenuFlags.Interactive) != 0 && MenuManager.OverlayItem != null && !HelpTextSet)
+        else if((flags&MenuFlags.Interactive) != 0 && MenuManager.HelpBoxItem != null && !HelpTextSet)
         {
-        MenuManager.OverlayItem.ClearHover();
+        MenuManager.HelpBoxItem.ClearHover();
         }
         if((Flags&MenuFlags.Vertical) != 0)
         {

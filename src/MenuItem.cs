@@ -3656,7 +3656,7 @@ public class MenuItem
         string valueText = null;
         if ((this.ItemFlags & ItemFlagBits.HelpBox) != (ItemFlagBits)0)
         {
-            MenuManager.OverlayItem = this;
+            MenuManager.HelpBoxItem = this;
             // A HelpBox without its own text borrows the menu's default help item display for one
             // draw, then restores it.
             if (this.Display.TextSource == null && menu.ExtraItem != null && render)
@@ -4346,9 +4346,9 @@ public class MenuItem
         // Draw may overwrite the text and format, so both are restored for the next frame.
         this.Display.TextSource = savedText;
         this.Display.CachedText = savedFormat;
-        if ((this.ItemFlags & ItemFlagBits.DefaultHelp) != (ItemFlagBits)0 && this.Display.HasValueSource() && MenuManager.OverlayItem != null && MenuManager.OverlayItem.Display.TextSource == null)
+        if ((this.ItemFlags & ItemFlagBits.DefaultHelp) != (ItemFlagBits)0 && this.Display.HasValueSource() && MenuManager.HelpBoxItem != null && MenuManager.HelpBoxItem.Display.TextSource == null)
         {
-            MenuManager.OverlayItem.GetDisplayText(this.Display, null);
+            MenuManager.HelpBoxItem.GetDisplayText(this.Display, null);
             MenuEntry.HelpTextSet = true;
         }
         if ((this.ItemFlags & ItemFlagBits.HelpBox) != (ItemFlagBits)0 && MenuManager.MouseActive && !MenuEntry.HelpTextSet)
@@ -4363,9 +4363,9 @@ public class MenuItem
         }
         // Help text for the pending item is shown only when it is interactive or flagged to show
         // while unselectable.
-        if (this == MenuManager.PendingItem && entry.HasValueSource() && MenuManager.OverlayItem != null && ((drawFlags & MenuEntry.MenuFlags.Interactive) != (MenuEntry.MenuFlags)0 || (this.Display.Flags & MenuEntry.MenuFlags.HoverCallback) != (MenuEntry.MenuFlags)0))
+        if (this == MenuManager.PendingItem && entry.HasValueSource() && MenuManager.HelpBoxItem != null && ((drawFlags & MenuEntry.MenuFlags.Interactive) != (MenuEntry.MenuFlags)0 || (this.Display.Flags & MenuEntry.MenuFlags.HoverCallback) != (MenuEntry.MenuFlags)0))
         {
-            MenuManager.OverlayItem.GetDisplayText(entry, null);
+            MenuManager.HelpBoxItem.GetDisplayText(entry, null);
             MenuEntry.HelpTextSet = true;
         }
         return true;

@@ -121,7 +121,7 @@ public class MenuManager
     public static MenuItem ArrowRightItem;
     public static MenuItem DrawFpsItem;
     public static MenuItem InputTipItem;
-    public static MenuItem OverlayItem;
+    public static MenuItem HelpBoxItem;
     public static MenuItem TooltipItem;
     public static MenuItem PendingItem;
     public static GameSystem.CIniEntry HelpEntry;
@@ -312,7 +312,7 @@ public class MenuManager
         }
 
         FocusMenu = CursorMenu = m_DollarMenu = null;
-        CurrentItem = OverlayItem = TooltipItem = PendingItem = null;
+        CurrentItem = HelpBoxItem = TooltipItem = PendingItem = null;
         ArrowUpItem = ArrowDownItem = ArrowLeftItem = ArrowRightItem = null;
         m_ClickItem = m_BoundsItem = null;
         m_NavMenu = m_PressMenu = null;
@@ -625,7 +625,7 @@ public class MenuManager
     //------------------------------------------------------------------------
     private static void ResetMenuState()
     {
-        OverlayItem = null;
+        HelpBoxItem = null;
         PendingItem = null;
         m_ClickItem = null;
         m_BoundsItem = null;
@@ -2139,9 +2139,9 @@ public class MenuManager
             return true;
         }
         case MenuItem.ActionKind.ResetHelpText:
-            if (OverlayItem != null)
+            if (HelpBoxItem != null)
             {
-                OverlayItem.ClearHover();
+                HelpBoxItem.ClearHover();
             }
             UpdateSelection(true);
             return true;
