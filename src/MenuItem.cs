@@ -2284,11 +2284,11 @@ public class MenuItem
                 }
             }
         }
-        // Items holding an Apply action stay hidden until the root item has Apply set. If there is
-        // no other show condition, they are then shown.
+        // Items holding an Apply action stay hidden until PendingEditsItem has Apply set (edits are
+        // pending). If there is no other show condition, they are then shown.
         if ((this.ItemFlags & ItemFlagBits.Apply) != (ItemFlagBits)0)
         {
-            if ((MenuManager.RootItem.ItemFlags & ItemFlagBits.Apply) == (ItemFlagBits)0)
+            if ((MenuManager.PendingEditsItem.ItemFlags & ItemFlagBits.Apply) == (ItemFlagBits)0)
             {
                 showState = 0;
             }

@@ -64,7 +64,7 @@ public class MenuManager
     public static CMenu FocusMenu;
     public static CMenu CursorMenu;
     public static MenuItem CurrentItem;
-    public static MenuItem RootItem = new MenuItem(null);
+    public static MenuItem PendingEditsItem = new MenuItem(null);
     public static bool IsExitingSubMenu;
     public static bool IsMenuSwitching;
     public static bool SkipFrame;
@@ -1440,14 +1440,14 @@ public class MenuManager
             saved.CopyValue(entry);
             m_PendingEdits.Add(entry, saved);
         }
-        RootItem.ItemFlags |= MenuItem.ItemFlagBits.Apply;
+        PendingEditsItem.ItemFlags |= MenuItem.ItemFlagBits.Apply;
     }
 
     //------------------------------------------------------------------------
     public static void CommitPendingEdits()
     {
         m_PendingEdits.Clear();
-        RootItem.ItemFlags &= ~MenuItem.ItemFlagBits.Apply;
+        PendingEditsItem.ItemFlags &= ~MenuItem.ItemFlagBits.Apply;
     }
 
     //------------------------------------------------------------------------
@@ -1462,7 +1462,7 @@ public class MenuManager
             edit.Key.CopyValue(edit.Value);
         }
         m_PendingEdits.Clear();
-        RootItem.ItemFlags &= ~MenuItem.ItemFlagBits.Apply;
+        PendingEditsItem.ItemFlags &= ~MenuItem.ItemFlagBits.Apply;
         if (EditLabel != null)
         {
             ResetEditState();
