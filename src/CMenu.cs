@@ -2178,7 +2178,7 @@ public class CMenu : ListNode
         {
             if (background == null || !background.HasFlag(Image.ImageFlags.Transparent))
             {
-                MenuManager.NeedsRedraw = true;
+                MenuManager.ScreenCovered = true;
             }
         }
 

@@ -98,7 +98,7 @@ public class MenuManager
     //------------------------------------------------------------------------
     // Rendering
     public static TemplateMode CurrentScreenState;
-    public static bool NeedsRedraw;
+    public static bool ScreenCovered;
     public static int RetryFrames;
     public static double LastRefreshTime;
     public static Image SelectedImage;
@@ -1084,7 +1084,7 @@ public class MenuManager
         }
 
         CMenu.Background3DIndex = 0;
-        NeedsRedraw = false;
+        ScreenCovered = false;
         AnalogInput = -1f;
         MenuEntry.HelpTextSet = false;
         DecreaseArrowRect = IncreaseArrowRect = new Rect();
