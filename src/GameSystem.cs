@@ -1685,7 +1685,7 @@ public class GameSystem : MonoBehaviour
 
 		if(hasFocus) {
 
-			MenuManager.DevModeRequested = true;
+			MenuManager.MenuReloadRequested = true;
 
 			if(hasTimeScaleSave) 
 				UnityEngine.Time.timeScale = timeScaleSaveFocus;

@@ -90,7 +90,7 @@ public class MenuManager
     public static double LastActionTime;
     public static bool InputLocked;
     public static double TooltipShowTime;
-    public static bool DevModeRequested;
+    public static bool MenuReloadRequested;
     public static CursorState CursorMode = CursorState.Visible;
     public static bool IsMenuPaused;
     public static bool IsHoldMode;
@@ -848,9 +848,9 @@ public class MenuManager
             }
         }
 
-        if (DevModeRequested)
+        if (MenuReloadRequested)
         {
-            DevModeRequested = false;
+            MenuReloadRequested = false;
             if (GameSystem.m_pDevMode != null && GameSystem.m_pDevMode.GetBool())
             {
                 ReloadChangedMenus();
