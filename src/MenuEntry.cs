@@ -514,9 +514,10 @@ public class MenuEntry
         // right slot exists, and NoSubmenu stops it reapplying focused styling.
         slotResult = slotEntry.Draw(menu, position, ((RightSlot != null ? (flags&MenuFlags.Focused) : 0)|MenuFlags.NoSubmenu));
         }
-        var style = OwnerMenu != null ? OwnerMenu : (menu != null ? menu.SelectedFont : null);
-        // Focused styling copies the owner or menu font and swaps in this state's GUI style only
-        // for the SetFont call. The original GUI style is then restored on the shared font.
+        var style = SelectedFont != null ? SelectedFont : (menu != null ? menu.SelectedFont : null);
+        // Focused styling copies the entry's or the menu's selected font and swaps in this state's
+        // GUI style only for the SetFont call. The original GUI style is then restored on the
+        // shared font.
         if((flags&MenuFlags.Focused) != 0 && style != null && (Flags&(MenuFlags.Disabled|MenuFlags.CustomStyle)) == 0 && (flags&MenuFlags.NoSubmenu) == 0)
         {
         style.Font.CopyFrom(style);
@@ -1304,7 +1305,7 @@ public class MenuEntry
 
     public BigFontStyle CurrentState;
 
-    public LoadedTextStyle OwnerMenu;
+    public LoadedTextStyle SelectedFont;
 
     public Image DefaultBackground;
 

@@ -2689,11 +2689,11 @@ public class MenuItem
                         LoadedTextStyle selectedFont = menu.FindFont(keyword);
                         if (selectedFont != null)
                         {
-                            if (this.Display.OwnerMenu != null && this.Display.OwnerMenu.FontAsset != null)
+                            if (this.Display.SelectedFont != null && this.Display.SelectedFont.FontAsset != null)
                             {
-                                this.Display.OwnerMenu.FontAsset.Release();
+                                this.Display.SelectedFont.FontAsset.Release();
                             }
-                            this.Display.OwnerMenu = new LoadedTextStyle(selectedFont);
+                            this.Display.SelectedFont = new LoadedTextStyle(selectedFont);
                         }
                         else
                         {
@@ -2718,9 +2718,9 @@ public class MenuItem
                     TextStyle style = this.Display.DefaultState;
                     if (keyword.Equals("#selected", StringComparison.OrdinalIgnoreCase))
                     {
-                        if (this.Display.OwnerMenu != null)
+                        if (this.Display.SelectedFont != null)
                         {
-                            style = this.Display.OwnerMenu;
+                            style = this.Display.SelectedFont;
                         }
                         else
                         {
