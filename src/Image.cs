@@ -416,7 +416,7 @@ public class Image : RefCountedObject {
     public void PrepareShaderState(ref Color color, MenuEntry entry = null) {
         shaderTime = (float)(GameUtils.GameTime % 900d);
         if (entry != null) {
-            shaderTime += entry.LineSpacing;
+            shaderTime += entry.ShaderTimeOffset;
         }
         entityColor = color;
         if (material != null) {

@@ -667,7 +667,7 @@ public class MenuEntry
         {
         var savedSize = GuiManager.m_Font.FontSize;
         bool autoShrink = GuiManager.m_AutoShrinkText;
-        CurrentState.Offset = LineSpacing;
+        CurrentState.Offset = ShaderTimeOffset;
         if(hasText)
         {
         GuiManager.m_MaxPixelPerLine = MaxLineWidth;
@@ -1319,7 +1319,7 @@ public class MenuEntry
 
     public ScriptNode[] SizeBindings;
 
-    public float LineSpacing;
+    public float ShaderTimeOffset;
 
     public Slot LeftSlot;
 

@@ -2775,7 +2775,7 @@ public class MenuItem
                     keyword = GameUtils.ReadToken(script, ref pos, true, false);
                     if (keyword.Length > 0)
                     {
-                        this.Display.LineSpacing = menu.ParseFloat(keyword);
+                        this.Display.ShaderTimeOffset = menu.ParseFloat(keyword);
                     }
                     else
                     {
@@ -3527,7 +3527,7 @@ public class MenuItem
         this.Display.Bounds.width = (this.Display.Bounds.height = 0f);
         this.Display.ValueBinding = (this.Display.SecondaryBinding = null);
         this.Display.CachedText = (this.Display.AlternateText = null);
-        this.Display.LineSpacing = 0f;
+        this.Display.ShaderTimeOffset = 0f;
         this.Display.MaxLineWidth = (this.Display.ExtraWidth = (this.Display.Rotation = 0f));
         this.Display.ContentSize = (this.Display.Bounds.position = Vector2.zero);
         this.SubMenu = null;
