@@ -36,7 +36,7 @@ public class CMenu : ListNode
     public MenuItem[] Items;
     public MenuItem ItemChain;
     public MenuItem EnterItem;
-    public MenuItem ExtraItem;
+    public MenuItem DefaultHelpItem;
     public Color BackgroundColor;
     public int ItemCount;
     public int SelectedItemIndex;
@@ -172,7 +172,7 @@ public class CMenu : ListNode
     public CMenu()
     {
         Background = GameBackground = null;
-        ExtraItem = null;
+        DefaultHelpItem = null;
         ShrinkLeft = 0f;
         ShrinkRight = 1280f;
         SymbolScale = 1f;

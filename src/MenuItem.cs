@@ -2588,7 +2588,7 @@ public class MenuItem
                 else if (keyword == "defaulthelpmessage")
                 {
                     this.ItemFlags |= ItemFlagBits.DefaultHelp;
-                    menu.ExtraItem = this;
+                    menu.DefaultHelpItem = this;
                 }
                 else if (keyword == "helpbox")
                 {
@@ -3659,9 +3659,9 @@ public class MenuItem
             MenuManager.HelpBoxItem = this;
             // A HelpBox without its own text borrows the menu's default help item display for one
             // draw, then restores it.
-            if (this.Display.TextSource == null && menu.ExtraItem != null && render)
+            if (this.Display.TextSource == null && menu.DefaultHelpItem != null && render)
             {
-                entry = menu.ExtraItem.Display;
+                entry = menu.DefaultHelpItem.Display;
                 MenuItem.HelpDisplayBackup.CopyFrom(entry);
                 entry.CopyFrom(this.Display);
                 entry.Draw(menu, position, MenuEntry.MenuFlags.Bordered);
@@ -3695,7 +3695,7 @@ public class MenuItem
                     {
                         return false;
                     }
-                    this.SubMenu.ExtraItem = menu.ExtraItem;
+                    this.SubMenu.DefaultHelpItem = menu.DefaultHelpItem;
                     this.Display.UpdateBindings();
                     // The screen mode is switched for the submenu only while rendering, and
                     // restored for the parent right after.
