@@ -222,7 +222,7 @@ public class MenuItem
     }
     public static StackNode ActionListBuilder = null;
     public static StackNode SecondaryListBuilder = null;
-    public static int TotalItemCount;
+    public static int TotalActionCount;
     public ButtonKind ButtonType;
     public ButtonKind SavedButtonType;
     public ScriptContext ActionList;
@@ -2393,13 +2393,13 @@ public class MenuItem
     }
 
     /// <summary>
-    /// Pushes the new action at the head of the chain. It also bumps the global TotalItemCount
+    /// Pushes the new action at the head of the chain. It also bumps the global TotalActionCount
     /// shared by all items.
     /// </summary>
     public ActionEntry AddAction()
     {
         this.ActionCount++;
-        MenuItem.TotalItemCount++;
+        MenuItem.TotalActionCount++;
         ActionEntry action = new ActionEntry();
         action.NextAction = this.LastAction;
         this.LastAction = action;
