@@ -58,6 +58,8 @@ public class CMenu : ListNode
     public bool HidesBackground;
     public bool IsActive;
     public Rect BackgroundRect;
+    // Indexed by ItemSlot: 0 the cursor item, 1 the item being processed, 2 the item under the
+    // mouse, 3 the back handler, 4 the item pressed with the mouse, 5 the arrow-key target.
     public MenuItem[] Slots = new MenuItem[6];
     public CMenu[] SlotOwners = new CMenu[6];
 
@@ -1608,7 +1610,7 @@ public class CMenu : ListNode
     /// submenus. Only slot 0 drives the manager's cursor and SelectedItemIndex; with update false
     /// it only reports whether the slots differ.
     /// </summary>
-    public bool SetSlotItem(FrameStatus slot, bool update, FrameStatus source = FrameStatus.Frame01, CMenu owner = null, bool immediate = false)
+    public bool SetSlotItem(ItemSlot slot, bool update, ItemSlot source = ItemSlot.Frame01, CMenu owner = null, bool immediate = false)
     {
         bool changed = false;
         if (Slots[(int)source] == null)
@@ -2356,7 +2358,7 @@ public class CMenu : ListNode
         if (EnterItem != null)
         {
             Slots[1] = EnterItem;
-            MenuManager.SendMenuCommand(FrameStatus.Frame00, true, FrameStatus.Frame01, false);
+            MenuManager.SendMenuCommand(ItemSlot.Frame00, true, ItemSlot.Frame01, false);
             CAssert.Check(MenuManager.CurrentItem == EnterItem, "");
             CAssert.Check(Slots[0] == EnterItem, "");
             SelectedItemIndex = EnterItem.Index;
@@ -2375,7 +2377,7 @@ public class CMenu : ListNode
                     MenuManager.Instance.OnEnter(this, item);
                     if ((item.ItemFlags & MenuItem.ItemFlagBits.OnEnter) != 0)
                     {
-                        result &= MenuManager.ProcessItems(item, FrameStatus.Unset, 0, MenuItem.ItemFlagBits.OnEnter | MenuItem.ItemFlagBits.ScrollOnly, null, 0);
+                        result &= MenuManager.ProcessItems(item, ItemSlot.Unset, 0, MenuItem.ItemFlagBits.OnEnter | MenuItem.ItemFlagBits.ScrollOnly, null, 0);
                     }
 
                     if (item.ButtonType == MenuItem.ButtonKind.SubMenuButton)
@@ -2408,7 +2410,7 @@ public class CMenu : ListNode
             {
                 if ((item.ItemFlags & MenuItem.ItemFlagBits.OnExit) != 0)
                 {
-                    MenuManager.ProcessItems(item, FrameStatus.Unset, 0, MenuItem.ItemFlagBits.ScrollOnly | MenuItem.ItemFlagBits.OnExit, null, 0);
+                    MenuManager.ProcessItems(item, ItemSlot.Unset, 0, MenuItem.ItemFlagBits.ScrollOnly | MenuItem.ItemFlagBits.OnExit, null, 0);
                 }
 
                 if (item.ButtonType == MenuItem.ButtonKind.SubMenuButton && item.SubMenu != null && (item.ItemFlags & MenuItem.ItemFlagBits.Hidden) == 0)
@@ -2461,7 +2463,7 @@ public class CMenu : ListNode
             else if ((item.ItemFlags & flags) != 0)
             {
                 result = true;
-                if (!MenuManager.ProcessItems(item, FrameStatus.Unset, param, 0, null, 0))
+                if (!MenuManager.ProcessItems(item, ItemSlot.Unset, param, 0, null, 0))
                 {
                     break;
                 }

@@ -1540,7 +1540,7 @@ public class GameSystem : MonoBehaviour
 						if(InitModFunction != null) {
 							MenuItem modFct = MenuManager.FindMenuItemByName(InitModFunction);
 							if(modFct != null)
-								MenuManager.ProcessItems(modFct, FrameStatus.Unset, 0, MenuItem.ItemFlagBits.ScrollOnly, null, 0);
+								MenuManager.ProcessItems(modFct, ItemSlot.Unset, 0, MenuItem.ItemFlagBits.ScrollOnly, null, 0);
 							else
 								Debug.LogWarningFormat("Warning: cannot find item '{0}' to init menus of Mod '{1}'\n", InitModFunction, ModFile.GetFileNameOnly(m.FolderPath));
 						}

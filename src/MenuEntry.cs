@@ -258,7 +258,7 @@ public class MenuEntry
 
     public void RegisterSelection(Rect rect, Vector2 point, float score)
     {
-        MenuManager.SendMenuCommand(FrameStatus.Frame05, true, FrameStatus.Frame01, false);
+        MenuManager.SendMenuCommand(ItemSlot.Frame05, true, ItemSlot.Frame01, false);
         SelectedEntry = this;
         SelectedBounds = rect;
         SelectedPoint = point;
@@ -1098,7 +1098,7 @@ public class MenuEntry
         var inside = rect.Contains(MenuManager.LastMousePos);
         if(!inside)
         {
-        var highlight = MenuItem.CurrentItem.GetConnectedObject(FrameStatus.Unset, true);
+        var highlight = MenuItem.CurrentItem.GetConnectedObject(ItemSlot.Unset, true);
         if(highlight != null)
         {
         inside = highlight.m_MouseIn;

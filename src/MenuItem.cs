@@ -3601,13 +3601,13 @@ public class MenuItem
         return this.Display.UpdateText(source, item);
     }
 
-    public HoverHighlight GetConnectedObject(FrameStatus status = FrameStatus.Unset, bool updateTarget = true)
+    public HoverHighlight GetConnectedObject(ItemSlot status = ItemSlot.Unset, bool updateTarget = true)
     {
         if (this.SceneObject == null)
         {
             return null;
         }
-        if (status != FrameStatus.Unset)
+        if (status != ItemSlot.Unset)
         {
             MenuManager.GetTargetItem(status, true);
         }
@@ -3771,7 +3771,7 @@ public class MenuItem
             }
             MenuManager.SelectionArrowsPending = false;
         }
-        if ((this.ItemFlags & ItemFlagBits.RenderOnly) != (ItemFlagBits)0 && !MenuManager.ProcessItems(this, FrameStatus.Unset, 0, (ItemFlagBits.ScrollOnly | ItemFlagBits.RenderOnly), null, 0))
+        if ((this.ItemFlags & ItemFlagBits.RenderOnly) != (ItemFlagBits)0 && !MenuManager.ProcessItems(this, ItemSlot.Unset, 0, (ItemFlagBits.ScrollOnly | ItemFlagBits.RenderOnly), null, 0))
         {
             return false;
         }
@@ -4315,11 +4315,11 @@ public class MenuItem
             }
             if (activate)
             {
-                MenuManager.SendMenuCommand(FrameStatus.Frame02, true, FrameStatus.Frame01, false);
+                MenuManager.SendMenuCommand(ItemSlot.Frame02, true, ItemSlot.Frame01, false);
                 // A result of -2 from either draw sends only the first command.
                 if (splitResult != -2 && entryResult != -2)
                 {
-                    bool sent = MenuManager.SendMenuCommand(FrameStatus.Frame04, true, FrameStatus.Frame01, false);
+                    bool sent = MenuManager.SendMenuCommand(ItemSlot.Frame04, true, ItemSlot.Frame01, false);
                     MenuManager.HoverHit = true;
                     if (sent)
                     {

@@ -175,7 +175,7 @@ public class MenuManager
     // ConfirmBox: the actions of m_ConfirmItem resume from m_ConfirmIndex once confirmed.
     private static MenuItem m_ConfirmItem;
     private static int m_ConfirmIndex;
-    private static FrameStatus m_ConfirmSlot;
+    private static ItemSlot m_ConfirmSlot;
     private static int m_ConfirmParam;
     private static MenuItem.ItemFlagBits m_ConfirmMask;
     private static string m_ConfirmText;
@@ -618,7 +618,7 @@ public class MenuManager
                 menu.Slots[0] = menu.Items[0];
             }
             menu.SelectedItemIndex = menu.Slots[0].Index;
-            SendMenuCommand(FrameStatus.Frame00, true, FrameStatus.Frame00, true);
+            SendMenuCommand(ItemSlot.Frame00, true, ItemSlot.Frame00, true);
         }
     }
 
@@ -673,7 +673,7 @@ public class MenuManager
     }
 
     //------------------------------------------------------------------------
-    public static bool SendMenuCommand(FrameStatus slot, bool update, FrameStatus source, bool immediate)
+    public static bool SendMenuCommand(ItemSlot slot, bool update, ItemSlot source, bool immediate)
     {
         if (FocusMenu == null)
         {
@@ -682,10 +682,10 @@ public class MenuManager
 
         switch (slot)
         {
-        case FrameStatus.Frame04:
+        case ItemSlot.Frame04:
             m_PressMenu = FocusMenu;
             break;
-        case FrameStatus.Frame05:
+        case ItemSlot.Frame05:
             m_NavMenu = FocusMenu;
             break;
         }
@@ -738,10 +738,10 @@ public class MenuManager
     /// Resolves the slot from the focus menu down through its sub-menu items. With focus, the
     /// menu owning the result becomes the focus.
     /// </summary>
-    public static MenuItem GetTargetItem(FrameStatus slot, bool focus)
+    public static MenuItem GetTargetItem(ItemSlot slot, bool focus)
     {
         CMenu menu = FocusMenu;
-        if (menu == null || slot == FrameStatus.Unset)
+        if (menu == null || slot == ItemSlot.Unset)
         {
             return null;
         }
@@ -910,19 +910,19 @@ public class MenuManager
             if (IsSelectable(clickedItem))
             {
                 AnalogInput = m_ClickAnalog;
-                ProcessItems(clickedItem, FrameStatus.Frame00, m_ClickParam, 0, null, 0);
+                ProcessItems(clickedItem, ItemSlot.Frame00, m_ClickParam, 0, null, 0);
                 return ActiveMenu != null;
             }
         }
 
         SetFocusMenu(ActiveMenu);
-        MenuItem item = GetTargetItem(FrameStatus.Frame00, true);
+        MenuItem item = GetTargetItem(ItemSlot.Frame00, true);
         if (action)
         {
             if (IsSelectable(item))
             {
                 AnalogInput = -1f;
-                ProcessItems(item, FrameStatus.Frame00, 0, 0, null, 0);
+                ProcessItems(item, ItemSlot.Frame00, 0, 0, null, 0);
             }
             return ActiveMenu != null;
         }
@@ -931,11 +931,11 @@ public class MenuManager
         {
             // Slot 3 holds the menu's back handler, the first visible MenuBack item.
             SetFocusMenu(ActiveMenu);
-            MenuItem handler = GetTargetItem(FrameStatus.Frame03, true);
+            MenuItem handler = GetTargetItem(ItemSlot.Frame03, true);
             if (handler != null)
             {
                 AnalogInput = -1f;
-                ProcessItems(handler, FrameStatus.Frame03, 0, 0, null, 0);
+                ProcessItems(handler, ItemSlot.Frame03, 0, 0, null, 0);
             }
             return ActiveMenu != null;
         }
@@ -967,7 +967,7 @@ public class MenuManager
             if ((direction == PlayerRole.Role02 || direction == PlayerRole.Role04) && IsSelectable(item) && (item.ItemFlags & MenuItem.ItemFlagBits.ButtonRequired) != 0)
             {
                 AnalogInput = -1f;
-                ProcessItems(item, FrameStatus.Frame00, direction == PlayerRole.Role02 ? 1 : -1, 0, null, 0);
+                ProcessItems(item, ItemSlot.Frame00, direction == PlayerRole.Role02 ? 1 : -1, 0, null, 0);
             }
             else
             {
@@ -1480,7 +1480,7 @@ public class MenuManager
     /// the actions run. Returns false when the caller must stop: the menus changed, an action
     /// stopped the list, or a confirmation is awaited.
     /// </summary>
-    public static bool ProcessItems(MenuItem item, FrameStatus slot, int param, MenuItem.ItemFlagBits mask, ScriptContext args, int firstAction)
+    public static bool ProcessItems(MenuItem item, ItemSlot slot, int param, MenuItem.ItemFlagBits mask, ScriptContext args, int firstAction)
     {
         if (item == null || item.Actions == null)
         {
@@ -1634,7 +1634,7 @@ public class MenuManager
             }
             holder.Payload = target;
         }
-        return ProcessItems(target, FrameStatus.Unset, param, mask & ~(MenuItem.ItemFlagBits.OnEnter | MenuItem.ItemFlagBits.OnExit | MenuItem.ItemFlagBits.RenderOnly), parameters, 0);
+        return ProcessItems(target, ItemSlot.Unset, param, mask & ~(MenuItem.ItemFlagBits.OnEnter | MenuItem.ItemFlagBits.OnExit | MenuItem.ItemFlagBits.RenderOnly), parameters, 0);
     }
 
     //------------------------------------------------------------------------
@@ -1776,7 +1776,7 @@ public class MenuManager
     private static MenuItem m_CaptureItem;
     private static MenuItem.ActionEntry m_CaptureAction;
     private static int m_CaptureNext;
-    private static FrameStatus m_CaptureSlot;
+    private static ItemSlot m_CaptureSlot;
     private static int m_CaptureParam;
     private static MenuItem.ItemFlagBits m_CaptureMask;
     private static int m_CaptureCount;
@@ -1796,7 +1796,7 @@ public class MenuManager
     /// half of the item clicked, 0 for a plain activation); AnalogInput, when 0..1, is where the
     /// mouse clicked along a slider. Returns false when the remaining actions must not run now.
     /// </summary>
-    static bool RunAction(MenuItem item, MenuItem.ActionEntry action, FrameStatus slot, int param, MenuItem.ItemFlagBits mask)
+    static bool RunAction(MenuItem item, MenuItem.ActionEntry action, ItemSlot slot, int param, MenuItem.ItemFlagBits mask)
     {
         ScriptContext parameters = action.Parameters;
         switch (action.Kind)
@@ -3075,7 +3075,7 @@ public class MenuManager
     /// AnyKeyCfg, which takes any key); KeyCfg refuses GameSystem.m_pKeyForbidList. The actions
     /// after it run once the input is bound.
     /// </summary>
-    private static bool BeginCapture(MenuItem item, MenuItem.ActionEntry action, FrameStatus slot, int param, MenuItem.ItemFlagBits mask)
+    private static bool BeginCapture(MenuItem item, MenuItem.ActionEntry action, ItemSlot slot, int param, MenuItem.ItemFlagBits mask)
     {
         if (GameUtils.CoroutineRunner == null)
         {
@@ -3385,7 +3385,7 @@ public class MenuManager
     }
 
     //------------------------------------------------------------------------
-    private static IEnumerator ResumeAfterRender(MenuItem item, int nextAction, FrameStatus slot, int param, MenuItem.ItemFlagBits mask)
+    private static IEnumerator ResumeAfterRender(MenuItem item, int nextAction, ItemSlot slot, int param, MenuItem.ItemFlagBits mask)
     {
         yield return new WaitForEndOfFrame();
         if (ActiveMenu != null)
@@ -3495,7 +3495,7 @@ public class MenuManager
     /// below (hosting, joining). Nothing runs while the network is off (refused to a modded trial).
     /// Returns false to stop the remaining actions.
     /// </summary>
-    static bool RunNetworkAction(MenuItem item, MenuItem.ActionEntry action, FrameStatus slot, int param, MenuItem.ItemFlagBits mask)
+    static bool RunNetworkAction(MenuItem item, MenuItem.ActionEntry action, ItemSlot slot, int param, MenuItem.ItemFlagBits mask)
     {
         if (NetworkSession.Manager == null)
         {

@@ -1,7 +1,7 @@
-public enum FrameStatus : int
+public enum ItemSlot : int
 {
 	/// <summary>
-	/// Unset is -1 so it never collides with a real frame index.
+	/// Unset is -1 so it never collides with a real slot index.
 	/// </summary>
 	Unset = -1,
 	Frame00 = 0,
