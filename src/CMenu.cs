@@ -187,15 +187,15 @@ public class CMenu : ListNode
         Unload();
     }
 
-    public TemplateMode GetScreenMode()
+    public ScreenMode GetScreenMode()
     {
         if ((Options & MenuOptions.FitScreen) != 0)
-            return TemplateMode.Mode02;
+            return ScreenMode.Mode02;
 
         if ((Options & MenuOptions.WideScreen) != 0)
-            return TemplateMode.Mode01;
+            return ScreenMode.Mode01;
 
-        return TemplateMode.Mode00;
+        return ScreenMode.Mode00;
     }
 
     /// <summary>
@@ -2144,7 +2144,7 @@ public class CMenu : ListNode
         {
             if ((Options & MenuOptions.Background3D) == 0 || !Background3DActive)
             {
-                if ((Options & MenuOptions.GameBackgroundFlag) != 0 && (Options & MenuOptions.BackgroundSpecified) != 0 && background != GameBackground && MenuManager.CurrentScreenState != TemplateMode.Mode02)
+                if ((Options & MenuOptions.GameBackgroundFlag) != 0 && (Options & MenuOptions.BackgroundSpecified) != 0 && background != GameBackground && MenuManager.CurrentScreenState != ScreenMode.Mode02)
                 {
                     background.Draw(GuiManager.m_CurrentScreen.ViewRect, BackgroundColor, null, false);
                 }

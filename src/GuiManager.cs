@@ -559,7 +559,7 @@ public class GuiManager : MonoBehaviour
 			m_GuiSkin = GameSystem.m_pCurrent.m_MyGuiSkin;
 			m_Label = m_GuiSkin.GetStyle("Label");
 			m_CurrentScreen = m_ScreenConfig[1];
-			ComputeScreenLayout(TemplateMode.Mode01);
+			ComputeScreenLayout(ScreenMode.Mode01);
 		}
 	}
 
@@ -620,11 +620,11 @@ public class GuiManager : MonoBehaviour
 	/// or InitRenderState. The virtual layout is 1280x720 (16:9), scaled uniformly and centered
 	/// with AddX/AddY bars.
 	/// </summary>
-	public static void ComputeScreenLayout(TemplateMode lMode)
+	public static void ComputeScreenLayout(ScreenMode lMode)
 	{
 		m_CurrentScreen.IsInitialized = true;
 		m_Ratio = (float)Screen.width / (float)Screen.height;
-		if (lMode == TemplateMode.Mode02)
+		if (lMode == ScreenMode.Mode02)
 		{
 			// Fits the height at 16:9 and centers horizontally. At 1920x1080: scale 1.5, AddX 0.
 			// At 1280x1024: scale about 1.42, and AddX is negative (about -270), so the virtual
@@ -639,12 +639,12 @@ public class GuiManager : MonoBehaviour
 			m_AddY = ((float)Screen.height - (float)Screen.width * 9f / 16f) * 0.5f;
 			// Only the 4:3 mode (Mode00) adds a horizontal inset of one eighth of the screen width, e.g. 160
 			// px at 1280, which centres its 960 units.
-			m_AddX = ((lMode != TemplateMode.Mode00) ? 0f : ((float)Screen.width * 0.25f * 0.5f));
+			m_AddX = ((lMode != ScreenMode.Mode00) ? 0f : ((float)Screen.width * 0.25f * 0.5f));
 		}
 		else
 		{
 			m_ScaleX = (m_ScaleY = (float)Screen.height / 720f);
-			m_AddX = ((float)Screen.width - ((lMode == TemplateMode.Mode01) ? ((float)Screen.height * 16f / 9f) : ((float)Screen.height * 4f / 3f))) * 0.5f;
+			m_AddX = ((float)Screen.width - ((lMode == ScreenMode.Mode01) ? ((float)Screen.height * 16f / 9f) : ((float)Screen.height * 4f / 3f))) * 0.5f;
 			m_AddY = 0f;
 		}
 		// The matrix maps virtual to screen pixels. Its inverse turns the mouse position into
@@ -905,10 +905,10 @@ public class GuiManager : MonoBehaviour
 	}
 
 	/// <summary>
-	/// Indexes m_ScreenConfig by mode, so the TemplateMode value must stay below 3. Layouts are
+	/// Indexes m_ScreenConfig by mode, so the ScreenMode value must stay below 3. Layouts are
 	/// computed lazily and recomputed after OnPreRender marks them uninitialized on a resize.
 	/// </summary>
-	public static ScreenConfig SelectScreen(TemplateMode lMode)
+	public static ScreenConfig SelectScreen(ScreenMode lMode)
 	{
 		m_CurrentScreen = m_ScreenConfig[(int)lMode];
 		if (!m_CurrentScreen.IsInitialized)
@@ -1953,7 +1953,7 @@ public class GuiManager : MonoBehaviour
 		GUI.EndScrollView();
 	}
 
-	public static void BeginScreen(TemplateMode lMode)
+	public static void BeginScreen(ScreenMode lMode)
 	{
 		SelectScreen(lMode);
 		GUI.skin = m_GuiSkin;

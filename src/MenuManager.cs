@@ -97,7 +97,7 @@ public class MenuManager
 
     //------------------------------------------------------------------------
     // Rendering
-    public static TemplateMode CurrentScreenState;
+    public static ScreenMode CurrentScreenState;
     public static bool ScreenCovered;
     public static int RetryFrames;
     public static double LastRefreshTime;
@@ -1195,7 +1195,7 @@ public class MenuManager
     /// </summary>
     public static void UpdateScreenMode(CMenu menu, bool force)
     {
-        TemplateMode mode = menu.GetScreenMode();
+        ScreenMode mode = menu.GetScreenMode();
         if (!force && mode == CurrentScreenState && GuiManager.m_CurrentScreen == GuiManager.m_ScreenConfig[(int)mode])
         {
             return;

@@ -1,4 +1,7 @@
-public enum TemplateMode : int
+/// <summary>
+/// Virtual screen of a menu: Mode00 FullScreen (4:3), Mode01 WideScreen (16:9), Mode02 FitScreen.
+/// </summary>
+public enum ScreenMode : int
 {
 	Mode00 = 0,
 	Mode01 = 1,
