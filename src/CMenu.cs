@@ -22,7 +22,7 @@ public class CMenu : ListNode
     public static int FontCount = 0;
     public static int DollarCount = 0;
     public static NumberVariable[] NumericPool = ArrayExtensions.NewArray<NumberVariable>(MaxVariables, true);
-    public static TextVariable[] DollarPool = ArrayExtensions.NewArray<TextVariable>(5, true);
+    public static TextVariable[] DollarPool = ArrayExtensions.NewArray<TextVariable>(StackSize, true);
     public static Dictionary<string, NumberVariable> NumericByName = new Dictionary<string, NumberVariable>();
     public static Dictionary<string, TextVariable> DollarByName = new Dictionary<string, TextVariable>();
     public static LoadedTextStyle[] Fonts = null;
@@ -103,7 +103,7 @@ public class CMenu : ListNode
     {
         Background3DOwners = new CMenu[GameSystem.m_pCurrent.m_Background3D.Length];
 
-        for (int i = 0; i < 5; ++i)
+        for (int i = 0; i < StackSize; ++i)
         {
             // Builds def text such as "$1 0", so the five predefined text variables are created
             // through the normal def path with a value of "0".
@@ -1719,7 +1719,7 @@ public class CMenu : ListNode
         int previousCount = ItemCount;
 
         Options = MenuManager.DefaultWideScreen ? MenuOptions.WideScreen : 0;
-        EnterParam = 5;
+        EnterParam = StackSize;
 
         // The slot is taken before parsing because font and variable commands may write slot
         // values; it is released at the end of Load.
@@ -2572,11 +2572,11 @@ public class CMenu : ListNode
 
         public long LastUsedFrame = -2L;
 
-        public IniFile.CEntry[] Entries = ArrayExtensions.NewArray<IniFile.CEntry>(5, true);
+        public IniFile.CEntry[] Entries = ArrayExtensions.NewArray<IniFile.CEntry>(StackSize, true);
 
         public MenuSlot()
         {
-            for (int i = 0; i < 5; i++)
+            for (int i = 0; i < StackSize; i++)
             {
                 this.Entries[i].m_key = CMenu.DollarPool[i].Name;
             }
@@ -2639,7 +2639,7 @@ public class CMenu : ListNode
 
         public void ResetValues()
         {
-            for (int i = 0; i < 5; i++)
+            for (int i = 0; i < StackSize; i++)
             {
                 this.Entries[i].SetValue(0.0);
             }

@@ -1370,7 +1370,7 @@ public class MenuItem
             CAssert.Check(this.ActionList.NodeCount == 4, "");
             // Up to five further values are parsed as submenu enter parameters, which land in node
             // 4 onward.
-            for (int i = 0; ScriptContext.ParseOk && i < 5; i++)
+            for (int i = 0; ScriptContext.ParseOk && i < CMenu.StackSize; i++)
             {
                 pos = this.ActionList.ParseInto(script, pos, this, menu, -2, false);
             }
