@@ -176,7 +176,7 @@ public class CMenu : ListNode
         Background = GameBackground = null;
         DefaultHelpItem = null;
         ShrinkLeft = 0f;
-        ShrinkRight = 1280f;
+        ShrinkRight = GuiManager.LayoutConstants.ReferenceWidth;
         SymbolScale = 1f;
 
         LastLoadStamp = 0;
@@ -1033,8 +1033,8 @@ public class CMenu : ListNode
                                 BackgroundRect = new Rect(
                                     0f,
                                     0f,
-                                    (Options & MenuOptions.WideScreen) != 0 ? 1280f : 960f,
-                                    720f
+                                    (Options & MenuOptions.WideScreen) != 0 ? GuiManager.LayoutConstants.ReferenceWidth : 960f,
+                                    GuiManager.LayoutConstants.ReferenceHeight
                                 );
                                 Options |= MenuOptions.BackgroundSpecified;
                                 if (isGame == false)
@@ -2123,7 +2123,7 @@ public class CMenu : ListNode
         float num3;
         // A menu with default shrink bounds that is drawn at an x offset is not moved; any custom
         // bounds move with the offset. The previous bounds are restored after the items.
-        if (position.x != 0f && ShrinkLeft == 0f && ShrinkRight == 1280f)
+        if (position.x != 0f && ShrinkLeft == 0f && ShrinkRight == GuiManager.LayoutConstants.ReferenceWidth)
         {
             num3 = 0f;
         }
@@ -2298,7 +2298,7 @@ public class CMenu : ListNode
                             vecScale.x = 0f;
                         }
 
-                        if (entry.Offset.y + vecSize.y > 720f)
+                        if (entry.Offset.y + vecSize.y > GuiManager.LayoutConstants.ReferenceHeight)
                         {
                             entry.Offset.y -= vecSize.y + vec.y;
                             vecScale.y = 0f;
