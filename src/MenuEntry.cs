@@ -673,7 +673,7 @@ public class MenuEntry
         GuiManager.m_MaxPixelPerLine = MaxLineWidth;
         // The edited label is drawn transparent while its colour and position are handed to the
         // edit overlay.
-        if((object)this == MenuManager.EditLabel)
+        if(this == MenuManager.EditLabel)
         {
         MenuManager.EditColor = GuiManager.m_Font.TextColor;
         MenuManager.EditOffset = position;

@@ -3379,18 +3379,18 @@ public class MenuItem
                     {
                         int count = copied.Parameters.NodeCount;
                         float number = copied.Parameters.GetFloat(0);
-                        this.ActionList.SetNumber((double)number, 0);
-                        this.ActionList.SetNumber((double)number, 1);
+                        this.ActionList.SetNumber(number, 0);
+                        this.ActionList.SetNumber(number, 1);
                         for (int i = 1; i < count; i++)
                         {
                             number = (float)copied.Parameters.GetDouble(i);
                             if (number < this.ActionList.GetDouble(0))
                             {
-                                this.ActionList.SetNumber((double)number, 0);
+                                this.ActionList.SetNumber(number, 0);
                             }
                             else if (number > this.ActionList.GetDouble(1))
                             {
-                                this.ActionList.SetNumber((double)number, 1);
+                                this.ActionList.SetNumber(number, 1);
                             }
                         }
                     }
@@ -3994,7 +3994,7 @@ public class MenuItem
                             {
                                 index = Mathf.RoundToInt(step * MenuEntry.ScaleFactor);
                             }
-                            if (index < 0 || ((float)index > step && !integer))
+                            if (index < 0 || (index > step && !integer))
                             {
                                 index = 0;
                             }
@@ -4027,7 +4027,7 @@ public class MenuItem
                             // entry's text or number is used.
                             if (valueEntry == null)
                             {
-                                valueText += GameUtils.FormatNumber((double)ratio);
+                                valueText += GameUtils.FormatNumber(ratio);
                             }
                             else if (!valueEntry.HasValueChanged() && valueEntry.m_strValue != null)
                             {
@@ -4140,7 +4140,7 @@ public class MenuItem
                             // 2 becomes "Opt07".
                             if (MenuItem.NameBuilder.m_Sb[length - 1] >= '0' && MenuItem.NameBuilder.m_Sb[length - 1] <= '9')
                             {
-                                index += (int)(MenuItem.NameBuilder.m_Sb[length - 1] - '0') + ((int)MenuItem.NameBuilder.m_Sb[length - 2] - 48) * 10;
+                                index += (MenuItem.NameBuilder.m_Sb[length - 1] - '0') + (MenuItem.NameBuilder.m_Sb[length - 2] - '0') * 10;
                                 MenuItem.NameBuilder.Length -= 2;
                             }
                             // A hundreds digit is written only when the index reaches 100, so
@@ -4159,11 +4159,11 @@ public class MenuItem
                                 {
                                     if (valueText != null)
                                     {
-                                        valueText += GameUtils.FormatNumber((double)ratio);
+                                        valueText += GameUtils.FormatNumber(ratio);
                                     }
                                     else
                                     {
-                                        valueText = GameUtils.FormatNumber((double)ratio);
+                                        valueText = GameUtils.FormatNumber(ratio);
                                     }
                                     localized = valueText;
                                 }
@@ -4176,11 +4176,11 @@ public class MenuItem
                             {
                                 if (valueText != null)
                                 {
-                                    valueText += GameUtils.FormatNumber((double)ratio);
+                                    valueText += GameUtils.FormatNumber(ratio);
                                 }
                                 else
                                 {
-                                    valueText = GameUtils.FormatNumber((double)ratio);
+                                    valueText = GameUtils.FormatNumber(ratio);
                                 }
                             }
                             else if (entry.ValueBinding != null)
@@ -4229,7 +4229,7 @@ public class MenuItem
                             if (last >= '0' && last <= '5')
                             {
                                 keyName = keyName.Substring(0, keyName.Length - 2);
-                                modifier = (int)(last - '0');
+                                modifier = last - '0';
                             }
                         }
                         KeyCode keyCode;
