@@ -1765,18 +1765,17 @@ public class CMenu : ListNode
 
         // Font 0 is the template that every later Font copies from, so its defaults must be set
         // before the script runs.
-        var laFonts = Fonts;
-        laFonts[0].Key = "Default";
-        laFonts[0].FontSize = 28f;
-        laFonts[0].BaseSize = 32f;
+        Fonts[0].Key = "Default";
+        Fonts[0].FontSize = 28f;
+        Fonts[0].BaseSize = 32f;
         // idx is first set to white by the chained assignment and then overwritten by the next
         // line with a transparent background.
-        laFonts[0].TextColor = laFonts[0].ShadowColor = laFonts[0].idx = Color.white;
-        laFonts[0].idx = GuiManager.es_Color_Transparent;
-        laFonts[0].TopEdge = GuiManager.TextAlign.Center;
-        laFonts[0].BottomEdge = GuiManager.TextAlign.Start2;
-        laFonts[0].Font = GameSystem.m_DefaultFont;
-        laFonts[0].FontPath = "#white";
+        Fonts[0].TextColor = Fonts[0].ShadowColor = Fonts[0].idx = Color.white;
+        Fonts[0].idx = GuiManager.es_Color_Transparent;
+        Fonts[0].TopEdge = GuiManager.TextAlign.Center;
+        Fonts[0].BottomEdge = GuiManager.TextAlign.Start2;
+        Fonts[0].Font = GameSystem.m_DefaultFont;
+        Fonts[0].FontPath = "#white";
 
         // Numeric variables are global statics, so each load clears the names and resets the
         // pooled objects instead of allocating new ones.
@@ -1795,8 +1794,6 @@ public class CMenu : ListNode
         }
         // Slot 0 is the default font, so new fonts are numbered from 1.
         FontCount = 1;
-
-        Fonts = laFonts;
 
         if (ParseScript(text, 0, false, flags, 0) == 0)
         {
@@ -1851,9 +1848,9 @@ public class CMenu : ListNode
 
         for (int j = 0; j < FontCount; j++)
         {
-            if (laFonts[j].Key.Equals("Selected", StringComparison.OrdinalIgnoreCase))
+            if (Fonts[j].Key.Equals("Selected", StringComparison.OrdinalIgnoreCase))
             {
-                SelectedFont = new LoadedTextStyle(laFonts[j]);
+                SelectedFont = new LoadedTextStyle(Fonts[j]);
                 break;
             }
         }

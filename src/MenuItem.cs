@@ -1307,12 +1307,12 @@ public class MenuItem
         string text = GameUtils.ReadToken(script, ref pos, true, false);
         if (text.Length > 0)
         {
-            string[] array;
+            string[] parts;
             if (text[0] != '{')
             {
                 if (text[0] != '/')
                 {
-                    array = new string[]
+                    parts = new string[]
                     {
                         text
                     };
@@ -1321,14 +1321,13 @@ public class MenuItem
                 {
                     // A leading '/' gives "/Section/Entry", and braces give "{Section.Entry}". One
                     // or two parts are accepted.
-                    array = GameUtils.SplitOn(text.Substring(1), '/');
+                    parts = GameUtils.SplitOn(text.Substring(1), '/');
                 }
             }
             else
             {
-                array = GameUtils.GetBracedParts(text);
+                parts = GameUtils.GetBracedParts(text);
             }
-            string[] parts = array;
             if (parts == null || parts.Length < 1 || parts.Length > 2)
             {
                 UnityEngine.Debug.LogWarningFormat("Warning: '{0}' is not a Cfg format {1} (it should be '$<VarName>' or '/<Section>/<Entry> or {{<Section>.<Entry>}}'\n", new object[]
