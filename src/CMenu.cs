@@ -22,7 +22,7 @@ public class CMenu : ListNode
     public static int FontCount = 0;
     public static int DollarCount = 0;
     public static NumberVariable[] NumericPool = ArrayExtensions.NewArray<NumberVariable>(MaxVariables, true);
-    public static TextVariable[] DollarPool = ArrayExtensions.NewArray<TextVariable>(5, true);
+    public static TextVariable[] DollarPool = ArrayExtensions.NewArray<TextVariable>(StackSize, true);
     public static Dictionary<string, NumberVariable> NumericByName = new Dictionary<string, NumberVariable>();
     public static Dictionary<string, TextVariable> DollarByName = new Dictionary<string, TextVariable>();
     public static LoadedTextStyle[] Fonts = null;
@@ -36,7 +36,7 @@ public class CMenu : ListNode
     public MenuItem[] Items;
     public MenuItem ItemChain;
     public MenuItem EnterItem;
-    public MenuItem ExtraItem;
+    public MenuItem DefaultHelpItem;
     public Color BackgroundColor;
     public int ItemCount;
     public int SelectedItemIndex;
@@ -58,6 +58,8 @@ public class CMenu : ListNode
     public bool HidesBackground;
     public bool IsActive;
     public Rect BackgroundRect;
+    // Indexed by ItemSlot: 0 the cursor item, 1 the item being processed, 2 the item under the
+    // mouse, 3 the back handler, 4 the item pressed with the mouse, 5 the arrow-key target.
     public MenuItem[] Slots = new MenuItem[6];
     public CMenu[] SlotOwners = new CMenu[6];
 
@@ -101,7 +103,7 @@ public class CMenu : ListNode
     {
         Background3DOwners = new CMenu[GameSystem.m_pCurrent.m_Background3D.Length];
 
-        for (int i = 0; i < 5; ++i)
+        for (int i = 0; i < StackSize; ++i)
         {
             // Builds def text such as "$1 0", so the five predefined text variables are created
             // through the normal def path with a value of "0".
@@ -172,9 +174,9 @@ public class CMenu : ListNode
     public CMenu()
     {
         Background = GameBackground = null;
-        ExtraItem = null;
+        DefaultHelpItem = null;
         ShrinkLeft = 0f;
-        ShrinkRight = 1280f;
+        ShrinkRight = GuiManager.LayoutConstants.ReferenceWidth;
         SymbolScale = 1f;
 
         LastLoadStamp = 0;
@@ -185,15 +187,15 @@ public class CMenu : ListNode
         Unload();
     }
 
-    public TemplateMode GetScreenMode()
+    public ScreenMode GetScreenMode()
     {
         if ((Options & MenuOptions.FitScreen) != 0)
-            return TemplateMode.Mode02;
+            return ScreenMode.Mode02;
 
         if ((Options & MenuOptions.WideScreen) != 0)
-            return TemplateMode.Mode01;
+            return ScreenMode.Mode01;
 
-        return TemplateMode.Mode00;
+        return ScreenMode.Mode00;
     }
 
     /// <summary>
@@ -1031,8 +1033,8 @@ public class CMenu : ListNode
                                 BackgroundRect = new Rect(
                                     0f,
                                     0f,
-                                    (Options & MenuOptions.WideScreen) != 0 ? 1280f : 960f,
-                                    720f
+                                    (Options & MenuOptions.WideScreen) != 0 ? GuiManager.LayoutConstants.ReferenceWidth : 960f,
+                                    GuiManager.LayoutConstants.ReferenceHeight
                                 );
                                 Options |= MenuOptions.BackgroundSpecified;
                                 if (isGame == false)
@@ -1608,7 +1610,7 @@ public class CMenu : ListNode
     /// submenus. Only slot 0 drives the manager's cursor and SelectedItemIndex; with update false
     /// it only reports whether the slots differ.
     /// </summary>
-    public bool SetSlotItem(FrameStatus slot, bool update, FrameStatus source = FrameStatus.Frame01, CMenu owner = null, bool immediate = false)
+    public bool SetSlotItem(ItemSlot slot, bool update, ItemSlot source = ItemSlot.Frame01, CMenu owner = null, bool immediate = false)
     {
         bool changed = false;
         if (Slots[(int)source] == null)
@@ -1717,7 +1719,7 @@ public class CMenu : ListNode
         int previousCount = ItemCount;
 
         Options = MenuManager.DefaultWideScreen ? MenuOptions.WideScreen : 0;
-        EnterParam = 5;
+        EnterParam = StackSize;
 
         // The slot is taken before parsing because font and variable commands may write slot
         // values; it is released at the end of Load.
@@ -1763,18 +1765,17 @@ public class CMenu : ListNode
 
         // Font 0 is the template that every later Font copies from, so its defaults must be set
         // before the script runs.
-        var laFonts = Fonts;
-        laFonts[0].Key = "Default";
-        laFonts[0].FontSize = 28f;
-        laFonts[0].BaseSize = 32f;
+        Fonts[0].Key = "Default";
+        Fonts[0].FontSize = 28f;
+        Fonts[0].BaseSize = 32f;
         // BackgroundColor is first set to white by the chained assignment, then overwritten by the
         // next line with a transparent background.
-        laFonts[0].TextColor = laFonts[0].ShadowColor = laFonts[0].BackgroundColor = Color.white;
-        laFonts[0].BackgroundColor = GuiManager.es_Color_Transparent;
-        laFonts[0].TopEdge = GuiManager.TextAlign.Center;
-        laFonts[0].BottomEdge = GuiManager.TextAlign.Start2;
-        laFonts[0].Font = GameSystem.m_DefaultFont;
-        laFonts[0].FontPath = "#white";
+        Fonts[0].TextColor = Fonts[0].ShadowColor = Fonts[0].BackgroundColor = Color.white;
+        Fonts[0].BackgroundColor = GuiManager.es_Color_Transparent;
+        Fonts[0].TopEdge = GuiManager.TextAlign.Center;
+        Fonts[0].BottomEdge = GuiManager.TextAlign.Start2;
+        Fonts[0].Font = GameSystem.m_DefaultFont;
+        Fonts[0].FontPath = "#white";
 
         // Numeric variables are global statics, so each load clears the names and resets the
         // pooled objects instead of allocating new ones.
@@ -1793,8 +1794,6 @@ public class CMenu : ListNode
         }
         // Slot 0 is the default font, so new fonts are numbered from 1.
         FontCount = 1;
-
-        Fonts = laFonts;
 
         if (ParseScript(text, 0, false, flags, 0) == 0)
         {
@@ -1849,9 +1848,9 @@ public class CMenu : ListNode
 
         for (int j = 0; j < FontCount; j++)
         {
-            if (laFonts[j].Key.Equals("Selected", StringComparison.OrdinalIgnoreCase))
+            if (Fonts[j].Key.Equals("Selected", StringComparison.OrdinalIgnoreCase))
             {
-                SelectedFont = new LoadedTextStyle(laFonts[j]);
+                SelectedFont = new LoadedTextStyle(Fonts[j]);
                 break;
             }
         }
@@ -2121,7 +2120,7 @@ public class CMenu : ListNode
         float num3;
         // A menu with default shrink bounds that is drawn at an x offset is not moved; any custom
         // bounds move with the offset. The previous bounds are restored after the items.
-        if (position.x != 0f && ShrinkLeft == 0f && ShrinkRight == 1280f)
+        if (position.x != 0f && ShrinkLeft == 0f && ShrinkRight == GuiManager.LayoutConstants.ReferenceWidth)
         {
             num3 = 0f;
         }
@@ -2142,7 +2141,7 @@ public class CMenu : ListNode
         {
             if ((Options & MenuOptions.Background3D) == 0 || !Background3DActive)
             {
-                if ((Options & MenuOptions.GameBackgroundFlag) != 0 && (Options & MenuOptions.BackgroundSpecified) != 0 && background != GameBackground && MenuManager.CurrentScreenState != TemplateMode.Mode02)
+                if ((Options & MenuOptions.GameBackgroundFlag) != 0 && (Options & MenuOptions.BackgroundSpecified) != 0 && background != GameBackground && MenuManager.CurrentScreenState != ScreenMode.Mode02)
                 {
                     background.Draw(GuiManager.m_CurrentScreen.ViewRect, BackgroundColor, null, false);
                 }
@@ -2178,7 +2177,7 @@ public class CMenu : ListNode
         {
             if (background == null || !background.HasFlag(Image.ImageFlags.Transparent))
             {
-                MenuManager.NeedsRedraw = true;
+                MenuManager.ScreenCovered = true;
             }
         }
 
@@ -2188,7 +2187,7 @@ public class CMenu : ListNode
             Slots[1] = Items[num4];
             IsActive = isSelected;
             bool flag = Items[num4] == Slots[0] & isSelected;
-            if ((MenuManager.RetryFrames > 0 && MenuManager.OverlayItem != null) & flag && Items[num4].ButtonType != MenuItem.ButtonKind.SubMenuButton)
+            if ((MenuManager.RetryFrames > 0 && MenuManager.HelpBoxItem != null) & flag && Items[num4].ButtonType != MenuItem.ButtonKind.SubMenuButton)
             {
                 // Walks back up to three items before the selected one, with hidden items not
                 // counted, and stops at the first visible-flagged one, refreshing overlay text
@@ -2210,8 +2209,8 @@ public class CMenu : ListNode
                         if (previous.Display.HasValueSource())
                         {
                             MenuManager.FocusMenu = this;
-                            MenuManager.OverlayItem.GetDisplayText(previous.Display, previous);
-                            MenuEntry.SubmenuOpened = true;
+                            MenuManager.HelpBoxItem.GetDisplayText(previous.Display, previous);
+                            MenuEntry.HelpTextSet = true;
                         }
                     }
                 }
@@ -2248,7 +2247,7 @@ public class CMenu : ListNode
 
             if (MenuManager.TooltipItem != null && !MenuManager.IsMenuPaused)
             {
-                if (MenuManager.OverlayItem == MenuManager.TooltipItem)
+                if (MenuManager.HelpBoxItem == MenuManager.TooltipItem)
                 {
                     MenuEntry entry = MenuManager.TooltipItem.Display;
                     bool flag2 = false;
@@ -2296,7 +2295,7 @@ public class CMenu : ListNode
                             vecScale.x = 0f;
                         }
 
-                        if (entry.Offset.y + vecSize.y > 720f)
+                        if (entry.Offset.y + vecSize.y > GuiManager.LayoutConstants.ReferenceHeight)
                         {
                             entry.Offset.y -= vecSize.y + vec.y;
                             vecScale.y = 0f;
@@ -2320,9 +2319,9 @@ public class CMenu : ListNode
                         GuiManager.m_MaxPixelPerLine = 0f;
                     }
                 }
-                else if (MenuManager.OverlayItem == null)
+                else if (MenuManager.HelpBoxItem == null)
                 {
-                    MenuManager.OverlayItem = MenuManager.TooltipItem;
+                    MenuManager.HelpBoxItem = MenuManager.TooltipItem;
                 }
             }
             // The shrink bounds are cleared so later overlays use the full width.
@@ -2356,7 +2355,7 @@ public class CMenu : ListNode
         if (EnterItem != null)
         {
             Slots[1] = EnterItem;
-            MenuManager.SendMenuCommand(FrameStatus.Frame00, true, FrameStatus.Frame01, false);
+            MenuManager.SendMenuCommand(ItemSlot.Frame00, true, ItemSlot.Frame01, false);
             CAssert.Check(MenuManager.CurrentItem == EnterItem, "");
             CAssert.Check(Slots[0] == EnterItem, "");
             SelectedItemIndex = EnterItem.Index;
@@ -2375,7 +2374,7 @@ public class CMenu : ListNode
                     MenuManager.Instance.OnEnter(this, item);
                     if ((item.ItemFlags & MenuItem.ItemFlagBits.OnEnter) != 0)
                     {
-                        result &= MenuManager.ProcessItems(item, FrameStatus.Unset, 0, MenuItem.ItemFlagBits.OnEnter | MenuItem.ItemFlagBits.ScrollOnly, null, 0);
+                        result &= MenuManager.ProcessItems(item, ItemSlot.Unset, 0, MenuItem.ItemFlagBits.OnEnter | MenuItem.ItemFlagBits.ScrollOnly, null, 0);
                     }
 
                     if (item.ButtonType == MenuItem.ButtonKind.SubMenuButton)
@@ -2408,7 +2407,7 @@ public class CMenu : ListNode
             {
                 if ((item.ItemFlags & MenuItem.ItemFlagBits.OnExit) != 0)
                 {
-                    MenuManager.ProcessItems(item, FrameStatus.Unset, 0, MenuItem.ItemFlagBits.ScrollOnly | MenuItem.ItemFlagBits.OnExit, null, 0);
+                    MenuManager.ProcessItems(item, ItemSlot.Unset, 0, MenuItem.ItemFlagBits.ScrollOnly | MenuItem.ItemFlagBits.OnExit, null, 0);
                 }
 
                 if (item.ButtonType == MenuItem.ButtonKind.SubMenuButton && item.SubMenu != null && (item.ItemFlags & MenuItem.ItemFlagBits.Hidden) == 0)
@@ -2461,7 +2460,7 @@ public class CMenu : ListNode
             else if ((item.ItemFlags & flags) != 0)
             {
                 result = true;
-                if (!MenuManager.ProcessItems(item, FrameStatus.Unset, param, 0, null, 0))
+                if (!MenuManager.ProcessItems(item, ItemSlot.Unset, param, 0, null, 0))
                 {
                     break;
                 }
@@ -2570,11 +2569,11 @@ public class CMenu : ListNode
 
         public long LastUsedFrame = -2L;
 
-        public IniFile.CEntry[] Entries = ArrayExtensions.NewArray<IniFile.CEntry>(5, true);
+        public IniFile.CEntry[] Entries = ArrayExtensions.NewArray<IniFile.CEntry>(StackSize, true);
 
         public MenuSlot()
         {
-            for (int i = 0; i < 5; i++)
+            for (int i = 0; i < StackSize; i++)
             {
                 this.Entries[i].m_key = CMenu.DollarPool[i].Name;
             }
@@ -2637,7 +2636,7 @@ public class CMenu : ListNode
 
         public void ResetValues()
         {
-            for (int i = 0; i < 5; i++)
+            for (int i = 0; i < StackSize; i++)
             {
                 this.Entries[i].SetValue(0.0);
             }

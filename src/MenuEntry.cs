@@ -258,7 +258,7 @@ public class MenuEntry
 
     public void RegisterSelection(Rect rect, Vector2 point, float score)
     {
-        MenuManager.SendMenuCommand(FrameStatus.Frame05, true, FrameStatus.Frame01, false);
+        MenuManager.SendMenuCommand(ItemSlot.Frame05, true, ItemSlot.Frame01, false);
         SelectedEntry = this;
         SelectedBounds = rect;
         SelectedPoint = point;
@@ -514,9 +514,10 @@ public class MenuEntry
         // right slot exists, and NoSubmenu stops it reapplying focused styling.
         slotResult = slotEntry.Draw(menu, position, ((RightSlot != null ? (flags&MenuFlags.Focused) : 0)|MenuFlags.NoSubmenu));
         }
-        var style = OwnerMenu != null ? OwnerMenu : (menu != null ? menu.SelectedFont : null);
-        // Focused styling copies the owner or menu font and swaps in this state's GUI style only
-        // for the SetFont call. The original GUI style is then restored on the shared font.
+        var style = SelectedFont != null ? SelectedFont : (menu != null ? menu.SelectedFont : null);
+        // Focused styling copies the entry's or the menu's selected font and swaps in this state's
+        // GUI style only for the SetFont call. The original GUI style is then restored on the
+        // shared font.
         if((flags&MenuFlags.Focused) != 0 && style != null && (Flags&(MenuFlags.Disabled|MenuFlags.CustomStyle)) == 0 && (flags&MenuFlags.NoSubmenu) == 0)
         {
         style.Font.CopyFrom(style);
@@ -666,13 +667,13 @@ public class MenuEntry
         {
         var savedSize = GuiManager.m_Font.FontSize;
         bool autoShrink = GuiManager.m_AutoShrinkText;
-        CurrentState.Offset = LineSpacing;
+        CurrentState.Offset = ShaderTimeOffset;
         if(hasText)
         {
         GuiManager.m_MaxPixelPerLine = MaxLineWidth;
         // The edited label is drawn transparent while its colour and position are handed to the
         // edit overlay.
-        if((object)this == MenuManager.EditLabel)
+        if(this == MenuManager.EditLabel)
         {
         MenuManager.EditColor = GuiManager.m_Font.TextColor;
         MenuManager.EditOffset = position;
@@ -1097,7 +1098,7 @@ public class MenuEntry
         var inside = rect.Contains(MenuManager.LastMousePos);
         if(!inside)
         {
-        var highlight = MenuItem.CurrentItem.GetConnectedObject(FrameStatus.Unset, true);
+        var highlight = MenuItem.CurrentItem.GetConnectedObject(ItemSlot.Unset, true);
         if(highlight != null)
         {
         inside = highlight.m_MouseIn;
@@ -1109,29 +1110,29 @@ public class MenuEntry
         if(!MenuManager.MouseActive)
         {
         hit = -2;
-        if(HasValueSource() && MenuManager.OverlayItem != null && (flags&MenuFlags.Interactive) == 0 && (Flags&MenuFlags.HoverCallback) != 0)
+        if(HasValueSource() && MenuManager.HelpBoxItem != null && (flags&MenuFlags.Interactive) == 0 && (Flags&MenuFlags.HoverCallback) != 0)
         {
-        MenuManager.OverlayItem.GetDisplayText(this, null);
-        SubmenuOpened = true;
+        MenuManager.HelpBoxItem.GetDisplayText(this, null);
+        HelpTextSet = true;
         }
         }
         else
         {
-        if(HasValueSource() && MenuManager.OverlayItem != null)
+        if(HasValueSource() && MenuManager.HelpBoxItem != null)
         {
         if((flags&MenuFlags.Interactive) != 0 || (Flags&MenuFlags.HoverCallback) != 0)
         {
-        MenuManager.OverlayItem.GetDisplayText(this, null);
-        SubmenuOpened = true;
+        MenuManager.HelpBoxItem.GetDisplayText(this, null);
+        HelpTextSet = true;
         }
-        else if((flags&MenuFlags.Interactive) != 0 && MenuManager.OverlayItem != null && !SubmenuOpened)
+        else if((flags&MenuFlags.Interactive) != 0 && MenuManager.HelpBoxItem != null && !HelpTextSet)
         {
-        MenuManager.OverlayItem.ClearHover();
+        MenuManager.HelpBoxItem.ClearHover();
         }
         }
-        else if((flags&MenuFlags.Interactive) != 0 && MenuManager.OverlayItem != null && !SubmenuOpened)
+        else if((flags&MenuFlags.Interactive) != 0 && MenuManager.HelpBoxItem != null && !HelpTextSet)
         {
-        MenuManager.OverlayItem.ClearHover();
+        MenuManager.HelpBoxItem.ClearHover();
         }
         if((Flags&MenuFlags.Vertical) != 0)
         {
@@ -1274,7 +1275,7 @@ public class MenuEntry
 
     public static float ScaleFactor;
 
-    public static bool SubmenuOpened;
+    public static bool HelpTextSet;
 
     public static MenuEntry ActiveEntry;
 
@@ -1304,7 +1305,7 @@ public class MenuEntry
 
     public BigFontStyle CurrentState;
 
-    public LoadedTextStyle OwnerMenu;
+    public LoadedTextStyle SelectedFont;
 
     public Image DefaultBackground;
 
@@ -1318,7 +1319,7 @@ public class MenuEntry
 
     public ScriptNode[] SizeBindings;
 
-    public float LineSpacing;
+    public float ShaderTimeOffset;
 
     public Slot LeftSlot;
 

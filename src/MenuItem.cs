@@ -222,7 +222,7 @@ public class MenuItem
     }
     public static StackNode ActionListBuilder = null;
     public static StackNode SecondaryListBuilder = null;
-    public static int TotalItemCount;
+    public static int TotalActionCount;
     public ButtonKind ButtonType;
     public ButtonKind SavedButtonType;
     public ScriptContext ActionList;
@@ -1307,12 +1307,12 @@ public class MenuItem
         string text = GameUtils.ReadToken(script, ref pos, true, false);
         if (text.Length > 0)
         {
-            string[] array;
+            string[] parts;
             if (text[0] != '{')
             {
                 if (text[0] != '/')
                 {
-                    array = new string[]
+                    parts = new string[]
                     {
                         text
                     };
@@ -1321,14 +1321,13 @@ public class MenuItem
                 {
                     // A leading '/' gives "/Section/Entry", and braces give "{Section.Entry}". One
                     // or two parts are accepted.
-                    array = GameUtils.SplitOn(text.Substring(1), '/');
+                    parts = GameUtils.SplitOn(text.Substring(1), '/');
                 }
             }
             else
             {
-                array = GameUtils.GetBracedParts(text);
+                parts = GameUtils.GetBracedParts(text);
             }
-            string[] parts = array;
             if (parts == null || parts.Length < 1 || parts.Length > 2)
             {
                 UnityEngine.Debug.LogWarningFormat("Warning: '{0}' is not a Cfg format {1} (it should be '$<VarName>' or '/<Section>/<Entry> or {{<Section>.<Entry>}}'\n", new object[]
@@ -1370,7 +1369,7 @@ public class MenuItem
             CAssert.Check(this.ActionList.NodeCount == 4, "");
             // Up to five further values are parsed as submenu enter parameters, which land in node
             // 4 onward.
-            for (int i = 0; ScriptContext.ParseOk && i < 5; i++)
+            for (int i = 0; ScriptContext.ParseOk && i < CMenu.StackSize; i++)
             {
                 pos = this.ActionList.ParseInto(script, pos, this, menu, -2, false);
             }
@@ -2284,11 +2283,11 @@ public class MenuItem
                 }
             }
         }
-        // Items holding an Apply action stay hidden until the root item has Apply set. If there is
-        // no other show condition, they are then shown.
+        // Items holding an Apply action stay hidden until PendingEditsItem has Apply set (edits are
+        // pending). If there is no other show condition, they are then shown.
         if ((this.ItemFlags & ItemFlagBits.Apply) != (ItemFlagBits)0)
         {
-            if ((MenuManager.RootItem.ItemFlags & ItemFlagBits.Apply) == (ItemFlagBits)0)
+            if ((MenuManager.PendingEditsItem.ItemFlags & ItemFlagBits.Apply) == (ItemFlagBits)0)
             {
                 showState = 0;
             }
@@ -2393,13 +2392,13 @@ public class MenuItem
     }
 
     /// <summary>
-    /// Pushes the new action at the head of the chain. It also bumps the global TotalItemCount
+    /// Pushes the new action at the head of the chain. It also bumps the global TotalActionCount
     /// shared by all items.
     /// </summary>
     public ActionEntry AddAction()
     {
         this.ActionCount++;
-        MenuItem.TotalItemCount++;
+        MenuItem.TotalActionCount++;
         ActionEntry action = new ActionEntry();
         action.NextAction = this.LastAction;
         this.LastAction = action;
@@ -2588,7 +2587,7 @@ public class MenuItem
                 else if (keyword == "defaulthelpmessage")
                 {
                     this.ItemFlags |= ItemFlagBits.DefaultHelp;
-                    menu.ExtraItem = this;
+                    menu.DefaultHelpItem = this;
                 }
                 else if (keyword == "helpbox")
                 {
@@ -2689,11 +2688,11 @@ public class MenuItem
                         LoadedTextStyle selectedFont = menu.FindFont(keyword);
                         if (selectedFont != null)
                         {
-                            if (this.Display.OwnerMenu != null && this.Display.OwnerMenu.FontAsset != null)
+                            if (this.Display.SelectedFont != null && this.Display.SelectedFont.FontAsset != null)
                             {
-                                this.Display.OwnerMenu.FontAsset.Release();
+                                this.Display.SelectedFont.FontAsset.Release();
                             }
-                            this.Display.OwnerMenu = new LoadedTextStyle(selectedFont);
+                            this.Display.SelectedFont = new LoadedTextStyle(selectedFont);
                         }
                         else
                         {
@@ -2718,9 +2717,9 @@ public class MenuItem
                     TextStyle style = this.Display.DefaultState;
                     if (keyword.Equals("#selected", StringComparison.OrdinalIgnoreCase))
                     {
-                        if (this.Display.OwnerMenu != null)
+                        if (this.Display.SelectedFont != null)
                         {
-                            style = this.Display.OwnerMenu;
+                            style = this.Display.SelectedFont;
                         }
                         else
                         {
@@ -2775,7 +2774,7 @@ public class MenuItem
                     keyword = GameUtils.ReadToken(script, ref pos, true, false);
                     if (keyword.Length > 0)
                     {
-                        this.Display.LineSpacing = menu.ParseFloat(keyword);
+                        this.Display.ShaderTimeOffset = menu.ParseFloat(keyword);
                     }
                     else
                     {
@@ -3379,18 +3378,18 @@ public class MenuItem
                     {
                         int count = copied.Parameters.NodeCount;
                         float number = copied.Parameters.GetFloat(0);
-                        this.ActionList.SetNumber((double)number, 0);
-                        this.ActionList.SetNumber((double)number, 1);
+                        this.ActionList.SetNumber(number, 0);
+                        this.ActionList.SetNumber(number, 1);
                         for (int i = 1; i < count; i++)
                         {
                             number = (float)copied.Parameters.GetDouble(i);
                             if (number < this.ActionList.GetDouble(0))
                             {
-                                this.ActionList.SetNumber((double)number, 0);
+                                this.ActionList.SetNumber(number, 0);
                             }
                             else if (number > this.ActionList.GetDouble(1))
                             {
-                                this.ActionList.SetNumber((double)number, 1);
+                                this.ActionList.SetNumber(number, 1);
                             }
                         }
                     }
@@ -3527,7 +3526,7 @@ public class MenuItem
         this.Display.Bounds.width = (this.Display.Bounds.height = 0f);
         this.Display.ValueBinding = (this.Display.SecondaryBinding = null);
         this.Display.CachedText = (this.Display.AlternateText = null);
-        this.Display.LineSpacing = 0f;
+        this.Display.ShaderTimeOffset = 0f;
         this.Display.MaxLineWidth = (this.Display.ExtraWidth = (this.Display.Rotation = 0f));
         this.Display.ContentSize = (this.Display.Bounds.position = Vector2.zero);
         this.SubMenu = null;
@@ -3601,13 +3600,13 @@ public class MenuItem
         return this.Display.UpdateText(source, item);
     }
 
-    public HoverHighlight GetConnectedObject(FrameStatus status = FrameStatus.Unset, bool updateTarget = true)
+    public HoverHighlight GetConnectedObject(ItemSlot status = ItemSlot.Unset, bool updateTarget = true)
     {
         if (this.SceneObject == null)
         {
             return null;
         }
-        if (status != FrameStatus.Unset)
+        if (status != ItemSlot.Unset)
         {
             MenuManager.GetTargetItem(status, true);
         }
@@ -3656,12 +3655,12 @@ public class MenuItem
         string valueText = null;
         if ((this.ItemFlags & ItemFlagBits.HelpBox) != (ItemFlagBits)0)
         {
-            MenuManager.OverlayItem = this;
+            MenuManager.HelpBoxItem = this;
             // A HelpBox without its own text borrows the menu's default help item display for one
             // draw, then restores it.
-            if (this.Display.TextSource == null && menu.ExtraItem != null && render)
+            if (this.Display.TextSource == null && menu.DefaultHelpItem != null && render)
             {
-                entry = menu.ExtraItem.Display;
+                entry = menu.DefaultHelpItem.Display;
                 MenuItem.HelpDisplayBackup.CopyFrom(entry);
                 entry.CopyFrom(this.Display);
                 entry.Draw(menu, position, MenuEntry.MenuFlags.Bordered);
@@ -3695,7 +3694,7 @@ public class MenuItem
                     {
                         return false;
                     }
-                    this.SubMenu.ExtraItem = menu.ExtraItem;
+                    this.SubMenu.DefaultHelpItem = menu.DefaultHelpItem;
                     this.Display.UpdateBindings();
                     // The screen mode is switched for the submenu only while rendering, and
                     // restored for the parent right after.
@@ -3771,7 +3770,7 @@ public class MenuItem
             }
             MenuManager.SelectionArrowsPending = false;
         }
-        if ((this.ItemFlags & ItemFlagBits.RenderOnly) != (ItemFlagBits)0 && !MenuManager.ProcessItems(this, FrameStatus.Unset, 0, (ItemFlagBits.ScrollOnly | ItemFlagBits.RenderOnly), null, 0))
+        if ((this.ItemFlags & ItemFlagBits.RenderOnly) != (ItemFlagBits)0 && !MenuManager.ProcessItems(this, ItemSlot.Unset, 0, (ItemFlagBits.ScrollOnly | ItemFlagBits.RenderOnly), null, 0))
         {
             return false;
         }
@@ -3994,7 +3993,7 @@ public class MenuItem
                             {
                                 index = Mathf.RoundToInt(step * MenuEntry.ScaleFactor);
                             }
-                            if (index < 0 || ((float)index > step && !integer))
+                            if (index < 0 || (index > step && !integer))
                             {
                                 index = 0;
                             }
@@ -4027,7 +4026,7 @@ public class MenuItem
                             // entry's text or number is used.
                             if (valueEntry == null)
                             {
-                                valueText += GameUtils.FormatNumber((double)ratio);
+                                valueText += GameUtils.FormatNumber(ratio);
                             }
                             else if (!valueEntry.HasValueChanged() && valueEntry.m_strValue != null)
                             {
@@ -4140,7 +4139,7 @@ public class MenuItem
                             // 2 becomes "Opt07".
                             if (MenuItem.NameBuilder.m_Sb[length - 1] >= '0' && MenuItem.NameBuilder.m_Sb[length - 1] <= '9')
                             {
-                                index += (int)(MenuItem.NameBuilder.m_Sb[length - 1] - '0') + ((int)MenuItem.NameBuilder.m_Sb[length - 2] - 48) * 10;
+                                index += (MenuItem.NameBuilder.m_Sb[length - 1] - '0') + (MenuItem.NameBuilder.m_Sb[length - 2] - '0') * 10;
                                 MenuItem.NameBuilder.Length -= 2;
                             }
                             // A hundreds digit is written only when the index reaches 100, so
@@ -4159,11 +4158,11 @@ public class MenuItem
                                 {
                                     if (valueText != null)
                                     {
-                                        valueText += GameUtils.FormatNumber((double)ratio);
+                                        valueText += GameUtils.FormatNumber(ratio);
                                     }
                                     else
                                     {
-                                        valueText = GameUtils.FormatNumber((double)ratio);
+                                        valueText = GameUtils.FormatNumber(ratio);
                                     }
                                     localized = valueText;
                                 }
@@ -4176,11 +4175,11 @@ public class MenuItem
                             {
                                 if (valueText != null)
                                 {
-                                    valueText += GameUtils.FormatNumber((double)ratio);
+                                    valueText += GameUtils.FormatNumber(ratio);
                                 }
                                 else
                                 {
-                                    valueText = GameUtils.FormatNumber((double)ratio);
+                                    valueText = GameUtils.FormatNumber(ratio);
                                 }
                             }
                             else if (entry.ValueBinding != null)
@@ -4229,7 +4228,7 @@ public class MenuItem
                             if (last >= '0' && last <= '5')
                             {
                                 keyName = keyName.Substring(0, keyName.Length - 2);
-                                modifier = (int)(last - '0');
+                                modifier = last - '0';
                             }
                         }
                         KeyCode keyCode;
@@ -4315,15 +4314,15 @@ public class MenuItem
             }
             if (activate)
             {
-                MenuManager.SendMenuCommand(FrameStatus.Frame02, true, FrameStatus.Frame01, false);
+                MenuManager.SendMenuCommand(ItemSlot.Frame02, true, ItemSlot.Frame01, false);
                 // A result of -2 from either draw sends only the first command.
                 if (splitResult != -2 && entryResult != -2)
                 {
-                    bool sent = MenuManager.SendMenuCommand(FrameStatus.Frame04, true, FrameStatus.Frame01, false);
-                    MenuManager.ResetRequested = true;
+                    bool sent = MenuManager.SendMenuCommand(ItemSlot.Frame04, true, ItemSlot.Frame01, false);
+                    MenuManager.HoverHit = true;
                     if (sent)
                     {
-                        MenuManager.PendingCancel = true;
+                        MenuManager.PressChanged = true;
                         MenuManager.ClickRect = MenuEntry.LastHitRect;
                         MenuManager.PressedViaLink = ((this.ItemFlags & ItemFlagBits.SelectedOnEnter) != (ItemFlagBits)0);
                     }
@@ -4346,12 +4345,12 @@ public class MenuItem
         // Draw may overwrite the text and format, so both are restored for the next frame.
         this.Display.TextSource = savedText;
         this.Display.CachedText = savedFormat;
-        if ((this.ItemFlags & ItemFlagBits.DefaultHelp) != (ItemFlagBits)0 && this.Display.HasValueSource() && MenuManager.OverlayItem != null && MenuManager.OverlayItem.Display.TextSource == null)
+        if ((this.ItemFlags & ItemFlagBits.DefaultHelp) != (ItemFlagBits)0 && this.Display.HasValueSource() && MenuManager.HelpBoxItem != null && MenuManager.HelpBoxItem.Display.TextSource == null)
         {
-            MenuManager.OverlayItem.GetDisplayText(this.Display, null);
-            MenuEntry.SubmenuOpened = true;
+            MenuManager.HelpBoxItem.GetDisplayText(this.Display, null);
+            MenuEntry.HelpTextSet = true;
         }
-        if ((this.ItemFlags & ItemFlagBits.HelpBox) != (ItemFlagBits)0 && MenuManager.MouseActive && !MenuEntry.SubmenuOpened)
+        if ((this.ItemFlags & ItemFlagBits.HelpBox) != (ItemFlagBits)0 && MenuManager.MouseActive && !MenuEntry.HelpTextSet)
         {
             this.ClearHover();
         }
@@ -4363,10 +4362,10 @@ public class MenuItem
         }
         // Help text for the pending item is shown only when it is interactive or flagged to show
         // while unselectable.
-        if (this == MenuManager.PendingItem && entry.HasValueSource() && MenuManager.OverlayItem != null && ((drawFlags & MenuEntry.MenuFlags.Interactive) != (MenuEntry.MenuFlags)0 || (this.Display.Flags & MenuEntry.MenuFlags.HoverCallback) != (MenuEntry.MenuFlags)0))
+        if (this == MenuManager.PendingItem && entry.HasValueSource() && MenuManager.HelpBoxItem != null && ((drawFlags & MenuEntry.MenuFlags.Interactive) != (MenuEntry.MenuFlags)0 || (this.Display.Flags & MenuEntry.MenuFlags.HoverCallback) != (MenuEntry.MenuFlags)0))
         {
-            MenuManager.OverlayItem.GetDisplayText(entry, null);
-            MenuEntry.SubmenuOpened = true;
+            MenuManager.HelpBoxItem.GetDisplayText(entry, null);
+            MenuEntry.HelpTextSet = true;
         }
         return true;
     }
