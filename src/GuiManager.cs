@@ -181,27 +181,27 @@ public class GuiManager : MonoBehaviour
 	}
 
 	/// <summary>
-	/// User adjustment for a customizable area. Offset moves it, Scale2 scales it, and a disabled
+	/// User adjustment for a customizable area. Offset moves it, Scale scales it, and a disabled
 	/// entry hides it. Position records where it was last drawn.
 	/// </summary>
 	public class CustomizeEntry
 	{
 		public Vector2 Position;
 		public Vector2 Offset;
-		public float Scale2;
+		public float Scale;
 		public bool Enabled;
 		public bool Touched;
 
 		public CustomizeEntry()
 		{
-			Scale2 = 1f;
+			Scale = 1f;
 			Enabled = true;
 		}
 
 		public CustomizeEntry(Vector2 lShift, float lScale = 1f, bool lShouldUseShift = true)
 		{
 			Offset = lShift;
-			Scale2 = lScale;
+			Scale = lScale;
 			Enabled = lShouldUseShift;
 		}
 
@@ -210,7 +210,7 @@ public class GuiManager : MonoBehaviour
 		/// </summary>
 		public bool IsCustomized()
 		{
-			return !Enabled || !Mathf.Approximately(Scale2, 1f) || !Mathf.Approximately(Offset.x, 0f) || !Mathf.Approximately(Offset.y, 0f);
+			return !Enabled || !Mathf.Approximately(Scale, 1f) || !Mathf.Approximately(Offset.x, 0f) || !Mathf.Approximately(Offset.y, 0f);
 		}
 	}
 
@@ -965,7 +965,7 @@ public class GuiManager : MonoBehaviour
 				{
 					return false;
 				}
-				lScale *= value.Scale2;
+				lScale *= value.Scale;
 			}
 			else
 			{
