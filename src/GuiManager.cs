@@ -265,7 +265,7 @@ public class GuiManager : MonoBehaviour
 
 	public static string m_ToolTip = null;
 
-	public static string[] m_HudFile = new string[92]
+	public static string[] m_HudFile = new string[(int)HudIcon.Count]
 	{
 		"Cell", "PadArrowTurnLeft", "PadArrowUp", "PadArrowTurnRight", "PadArrowLeft", "PadArrowDown", "PadArrowRight", "AttackStop", "Attack", "SelectAll",
 		"HealthPotion", "ManaPotion", "Inventory", "TalentTree", "ChatLog", "Map", "Close", "MissingIcon", "Menu", "Crash",
@@ -279,11 +279,11 @@ public class GuiManager : MonoBehaviour
 		"Incompatible", "MainCharacter"
 	};
 
-	public static string[] m_CursorFile = new string[5] { "Default", "TargetToon", "TargetToonNA", "Attack", "Forbidden" };
+	public static string[] m_CursorFile = new string[(int)CursorType.Count] { "Default", "TargetToon", "TargetToonNA", "Attack", "Forbidden" };
 
-	public static bool[] m_CursorCentered = new bool[5] { false, true, true, false, false };
+	public static bool[] m_CursorCentered = new bool[(int)CursorType.Count] { false, true, true, false, false };
 
-	public static string[] m_ButtonStateExt = new string[4] { "", "_H", "_A", "_D" };
+	public static string[] m_ButtonStateExt = new string[(int)ButtonState.Count] { "", "_H", "_A", "_D" };
 
 	public static Rect m_TextZone = default(Rect);
 
@@ -487,22 +487,22 @@ public class GuiManager : MonoBehaviour
 
 	public static string WrapColorTag(string lString, bool lGood = true)
 	{
-		return (lGood ? "<color=#60ff60ff>" : "<color=#ff3030ff>") + lString + "</color>";
+		return (lGood ? es_GoodColorTag : es_BadColorTag) + lString + es_ColorTagClose;
 	}
 
 	public static string WrapHexColor(string lString, string lColor)
 	{
-		return "<color=#" + lColor + ">" + lString + "</color>";
+		return "<color=#" + lColor + ">" + lString + es_ColorTagClose;
 	}
 
 	public static string WrapBold(string lString)
 	{
-		return "<b>" + lString + "</b>";
+		return es_BoldTag + lString + es_BoldTagClose;
 	}
 
 	public static string WrapItalic(string lString)
 	{
-		return "<i>" + lString + "</i>";
+		return es_ItalicTag + lString + es_ItalicTagClose;
 	}
 
 	/// <summary>
@@ -515,19 +515,19 @@ public class GuiManager : MonoBehaviour
 		{
 			return;
 		}
-		m_Hud = new Texture2D[92][];
+		m_Hud = new Texture2D[(int)HudIcon.Count][];
 		m_CharSelectDic = new Dictionary<string, Texture2D>();
-		CAssert.Check(m_HudFile.Length == 92, "Incorrect number of Filenames for HUD Icons");
-		for (int i = 0; i < 92; i++)
+		CAssert.Check(m_HudFile.Length == (int)HudIcon.Count, "Incorrect number of Filenames for HUD Icons");
+		for (int i = 0; i < (int)HudIcon.Count; i++)
 		{
-			m_Hud[i] = new Texture2D[4];
-			for (int j = 0; j < 4; j++)
+			m_Hud[i] = new Texture2D[(int)ButtonState.Count];
+			for (int j = 0; j < (int)ButtonState.Count; j++)
 			{
 				m_Hud[i][j] = LoadTexture("Gui/BaseUI/" + m_HudFile[i] + m_ButtonStateExt[j], j == 0);
 			}
 		}
-		m_CursorList = new Texture2D[5];
-		for (int k = 0; k < 5; k++)
+		m_CursorList = new Texture2D[(int)CursorType.Count];
+		for (int k = 0; k < (int)CursorType.Count; k++)
 		{
 			m_CursorList[k] = LoadTexture("Cursors/" + m_CursorFile[k]);
 		}
@@ -629,13 +629,13 @@ public class GuiManager : MonoBehaviour
 			// Fits the height at 16:9 and centers horizontally. At 1920x1080: scale 1.5, AddX 0.
 			// At 1280x1024: scale about 1.42, and AddX is negative (about -270), so the virtual
 			// area overflows both sides.
-			m_ScaleX = (m_ScaleY = (float)Screen.height / 720f);
+			m_ScaleX = (m_ScaleY = (float)Screen.height / LayoutConstants.ReferenceHeight);
 			m_AddX = ((float)Screen.width - (float)Screen.height * 16f / 9f) * 0.5f;
 			m_AddY = 0f;
 		}
 		else if (m_Ratio <= 1.7777778f)
 		{
-			m_ScaleX = (m_ScaleY = (float)Screen.width / 1280f);
+			m_ScaleX = (m_ScaleY = (float)Screen.width / LayoutConstants.ReferenceWidth);
 			m_AddY = ((float)Screen.height - (float)Screen.width * 9f / 16f) * 0.5f;
 			// Only the 4:3 mode (Mode00) adds a horizontal inset of one eighth of the screen width, e.g. 160
 			// px at 1280, which centres its 960 units.
@@ -643,7 +643,7 @@ public class GuiManager : MonoBehaviour
 		}
 		else
 		{
-			m_ScaleX = (m_ScaleY = (float)Screen.height / 720f);
+			m_ScaleX = (m_ScaleY = (float)Screen.height / LayoutConstants.ReferenceHeight);
 			m_AddX = ((float)Screen.width - ((lMode == TemplateMode.Mode01) ? ((float)Screen.height * 16f / 9f) : ((float)Screen.height * 4f / 3f))) * 0.5f;
 			m_AddY = 0f;
 		}
@@ -1324,7 +1324,7 @@ public class GuiManager : MonoBehaviour
 	{
 		if (lScale == 0f)
 		{
-			lScale = 12f;
+			lScale = es_DefaultFontSize;
 		}
 		float size = lScale * m_LocalScale;
 		if (lFont == JoinStage.Count)
@@ -1985,7 +1985,7 @@ public class GuiManager : MonoBehaviour
 	public static Rect DrawTooltip(string lString, float lX, float lY, float lMinHeight = 0f, TextAlign lBindH = TextAlign.End, TextAlign lBindV = TextAlign.End, bool lDrawText = true)
 	{
 		Rect result = default(Rect);
-		SetLabelFont(12f * m_TooltipFontSizeScale, m_ToolTipFont);
+		SetLabelFont(es_DefaultFontSize * m_TooltipFontSizeScale, m_ToolTipFont);
 		Vector2 v = TextSize(m_Label, new GUIContent(lString));
 		if (lMinHeight > 0f)
 		{
