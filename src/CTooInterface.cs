@@ -874,8 +874,8 @@ public class CTooInterface
 		int count = ButtonValues.Length;
 		for (int i = 0; i < count; i++)
 		{
-			// Keyboard button 313 is never polled and keeps its last value.
-			if (Kind != InterfaceKind.Keyboard || i != 313)
+			// The keyboard's AltGr key is never polled and keeps its last value.
+			if (Kind != InterfaceKind.Keyboard || i != (int)KeyCode.AltGr)
 			{
 				ButtonValues[i] = KeyboardInput.GetKey((KeyCode)((int)BaseKey + i));
 			}
