@@ -1584,7 +1584,7 @@ public class GuiManager : MonoBehaviour
 	/// </summary>
 	public static void Print(string iText, Vector2 iTextSize, bool iTranslate = false, bool iDrawText = true, float iMaxWidthInPixel = 0f)
 	{
-		bool flag = false;
+		bool squeezed = false;
 		if (iTranslate)
 		{
 			iText = GameUtils.ToUpperCulture(iText);
@@ -1608,27 +1608,27 @@ public class GuiManager : MonoBehaviour
 					// 150, the X scale is 0.7275.
 					GUIUtility.ScaleAroundPivot(new Vector2(iMaxWidthInPixel * 0.97f / iTextSize.x, 1f), pivot);
 					MeasureWrappedText(out iTextSize, iText);
-					flag = true;
+					squeezed = true;
 				}
 			}
 			else if (m_AutoShrinkText && m_ShrinkLx < m_ShrinkRx && (x < m_ShrinkLx || x + iTextSize.x > m_ShrinkRx))
 			{
 				// The overflow is the total amount past both edges. With x 10, width 100 and band
 				// 20..100, it is 10 + 10 = 20. The scale is then (100 - 20 - 4 px margin) / 100.
-				float num = Mathf.Max(m_ShrinkLx - x, 0f) + Mathf.Max(x + iTextSize.x - m_ShrinkRx, 0f);
-				float x2 = (iTextSize.x - num - UnscaleX(4f)) / iTextSize.x;
+				float overflow = Mathf.Max(m_ShrinkLx - x, 0f) + Mathf.Max(x + iTextSize.x - m_ShrinkRx, 0f);
+				float scaleX = (iTextSize.x - overflow - UnscaleX(4f)) / iTextSize.x;
 				m_TextMatBak = GUI.matrix;
-				Vector2 pivot2 = ProjectPoint(new Vector2(m_TextPos.x + MenuEntry.ScaleForAlignment(iTextSize.x, m_Font.TopEdge), m_TextPos.y));
-				GUIUtility.ScaleAroundPivot(new Vector2(x2, 1f), pivot2);
-				flag = true;
+				Vector2 pivot = ProjectPoint(new Vector2(m_TextPos.x + MenuEntry.ScaleForAlignment(iTextSize.x, m_Font.TopEdge), m_TextPos.y));
+				GUIUtility.ScaleAroundPivot(new Vector2(scaleX, 1f), pivot);
+				squeezed = true;
 			}
 		}
 		m_LastPrintLx = x;
 		m_LastPrintRx = x + iTextSize.x;
 		Rect position = default(Rect);
 		// A background with zero alpha or the Scroll overflow mode draws no panel.
-		bool flag2 = m_Font.BackgroundColor.a > 0f && m_Font.Overflow != TextStyle.OverflowMode.Scroll;
-		if (flag2)
+		bool hasPanel = m_Font.BackgroundColor.a > 0f && m_Font.Overflow != TextStyle.OverflowMode.Scroll;
+		if (hasPanel)
 		{
 			Image shader;
 			if (m_Font.Overflow == TextStyle.OverflowMode.Shrink)
@@ -1660,12 +1660,12 @@ public class GuiManager : MonoBehaviour
 		{
 			Color color = Color.black;
 			color.a = 0.7f * m_Font.TextColor.a;
-			float num2 = m_Font.BaseSize * m_Font.LetterSpacing;
+			float shadowOffset = m_Font.BaseSize * m_Font.LetterSpacing;
 			Color contentColor = GUI.contentColor;
 			GUI.contentColor = color;
 			Rect iRect = m_TextZone;
-			iRect.x += num2;
-			iRect.y += num2;
+			iRect.x += shadowOffset;
+			iRect.y += shadowOffset;
 			iRect = ToPixelRectIfScaled(iRect);
 			iRect.x = Mathf.Round(iRect.x);
 			iRect.y = Mathf.Round(iRect.y);
@@ -1676,7 +1676,7 @@ public class GuiManager : MonoBehaviour
 		GUI.Label(ToPixelRectIfScaled(m_TextZone), iText, m_Label);
 		// After a panel, the cursor moves to the panel's bottom right corner. Otherwise it moves
 		// right by the text width, and wrapped text also moves down a line.
-		if (flag2)
+		if (hasPanel)
 		{
 			m_TextPos.x = position.xMax;
 			m_TextPos.y = position.yMax;
@@ -1693,7 +1693,7 @@ public class GuiManager : MonoBehaviour
 		}
 		// Later callers expect the label left-aligned, so the temporary alignment is reset.
 		m_Label.alignment = TextAnchor.UpperLeft;
-		if (flag)
+		if (squeezed)
 		{
 			GUI.matrix = m_TextMatBak;
 		}
