@@ -726,17 +726,17 @@ public class GuiManager : MonoBehaviour
 	public static Texture2D GetSilhouetteTexture(string sCharType, bool bIsFemale = false, bool bSubstituteForHumanIfMissing = true)
 	{
 		Texture2D value;
-		bool flag = false;
+		bool triedHuman = false;
 		string key = sCharType + " " + (bIsFemale ? "Female" : "Male");
 		if (m_CharSelectDic.TryGetValue(key, out value))
 		{
 			return value;
 		}
-		string text = key;
+		string file = key;
 		while (true)
 		{
-			string text2 = "Gui/CharacterSheet/Silouhettes/" + text;
-			value = (Resources.Load(text2) as Texture2D);
+			string path = "Gui/CharacterSheet/Silouhettes/" + file;
+			value = (Resources.Load(path) as Texture2D);
 			m_CharSelectDic[key] = value;
 			if (value != null || !bSubstituteForHumanIfMissing)
 			{
@@ -744,13 +744,13 @@ public class GuiManager : MonoBehaviour
 			}
 			if (bSubstituteForHumanIfMissing)
 			{
-				if (flag)
+				if (triedHuman)
 				{
-					Debug.LogWarning("Can't Load Texture '" + text2 + "'");
+					Debug.LogWarning("Can't Load Texture '" + path + "'");
 					return null;
 				}
-				text = "Human " + (bIsFemale ? "Female" : "Male");
-				flag = true;
+				file = "Human " + (bIsFemale ? "Female" : "Male");
+				triedHuman = true;
 			}
 		}
 	}
@@ -2009,26 +2009,26 @@ public class GuiManager : MonoBehaviour
 		// slides it back on screen.
 		if (m_ToolTipNextToCursor)
 		{
-			bool flag = false;
+			bool movedRight = false;
 			if (result.y < 0f)
 			{
 				result.y += result.height + ScaleYIfScaled(50f);
-				float num = result.y + result.height;
-				if (num > (float)Screen.height + 5f)
+				float bottom = result.y + result.height;
+				if (bottom > (float)Screen.height + 5f)
 				{
-					result.y -= num - ((float)Screen.height + 5f);
+					result.y -= bottom - ((float)Screen.height + 5f);
 					result.x += ScaleXIfScaled(50f);
-					flag = true;
+					movedRight = true;
 				}
 			}
 			if (result.xMax + 8f > (float)Screen.width)
 			{
-				if (flag)
+				if (movedRight)
 				{
-					float num2 = result.x - ScaleXIfScaled(60f) - result.width;
-					if (num2 >= 0f)
+					float leftX = result.x - ScaleXIfScaled(60f) - result.width;
+					if (leftX >= 0f)
 					{
-						result.x = num2;
+						result.x = leftX;
 					}
 				}
 				else
@@ -2117,16 +2117,16 @@ public class GuiManager : MonoBehaviour
 	/// </summary>
 	public static int DrawDropdownList(Rect lPos, ref bool show, int selected, string defaultReturnText, string[] arrayContentList, out float height, GUIStyle buttonStyle, GUIStyle boxStyle, GUIStyle itemStyle)
 	{
-		bool flag = false;
+		bool released = false;
 		// The hash gives the popup a stable control id, so a MouseDown inside lPos can claim
 		// hotControl.
-		int num = GUIUtility.GetControlID(k_PopupListHash, FocusType.Passive);
-		switch (Event.current.GetTypeForControl(num))
+		int controlId = GUIUtility.GetControlID(k_PopupListHash, FocusType.Passive);
+		switch (Event.current.GetTypeForControl(controlId))
 		{
 		case EventType.MouseDown:
 			if (lPos.Contains(Event.current.mousePosition))
 			{
-				GUIUtility.hotControl = num;
+				GUIUtility.hotControl = controlId;
 				show = true;
 			}
 			break;
@@ -2135,41 +2135,41 @@ public class GuiManager : MonoBehaviour
 		case EventType.MouseUp:
 			if (show)
 			{
-				flag = true;
+				released = true;
 			}
 			break;
 		}
 		if (show)
 		{
-			string text = arrayContentList[selected];
+			string selectedEntry = arrayContentList[selected];
 			for (int i = selected; i > 0; i--)
 			{
 				arrayContentList[i] = arrayContentList[i - 1];
 			}
-			arrayContentList[0] = text;
+			arrayContentList[0] = selectedEntry;
 			// All rows are assumed to share the height of the first row.
 			height = itemStyle.CalcHeight(new GUIContent(arrayContentList[0]), 1f) * (float)arrayContentList.Length;
 			Rect position = new Rect(lPos.x, lPos.y, lPos.width, height);
 			height = UnscaleY(height);
 			GUI.Box(position, string.Empty, boxStyle);
-			int num2 = GUI.SelectionGrid(position, selected, arrayContentList, 1, itemStyle);
+			int clickedRow = GUI.SelectionGrid(position, selected, arrayContentList, 1, itemStyle);
 			for (int j = 0; j < selected; j++)
 			{
 				arrayContentList[j] = arrayContentList[j + 1];
 			}
-			arrayContentList[selected] = text;
+			arrayContentList[selected] = selectedEntry;
 			// Maps the visual row back to the original index. With entries [a,b,c,d] and selected
 			// 2, the list shows [c,a,b,d]. Row 1 (a) gives 0, and row 3 (d) gives 3. Row 0 is the
 			// current item and changes nothing.
-			if (flag && num2 > 0)
+			if (released && clickedRow > 0)
 			{
-				if (num2 > selected)
+				if (clickedRow > selected)
 				{
-					selected = num2;
+					selected = clickedRow;
 				}
 				else
 				{
-					selected = num2 - 1;
+					selected = clickedRow - 1;
 				}
 			}
 		}
@@ -2177,7 +2177,7 @@ public class GuiManager : MonoBehaviour
 		{
 			height = 0f;
 		}
-		if (flag)
+		if (released)
 		{
 			show = false;
 		}
