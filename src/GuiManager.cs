@@ -1453,12 +1453,11 @@ public class GuiManager : MonoBehaviour
 	{
 		Color color = GUI.color;
 		GUI.color = lColor;
-		float num = m_Label.fontSize * 0.075f * lThicknessFactor;
-		float num2 = 0f;
-		Text(lText, lX - num, lY - num2, lBindH, lBindV, lDrawText: false);
-		Text(lText, lX + num + 1f, lY + num2 + 1f, lBindH, lBindV, lDrawText: false);
-		Text(lText, lX - num2, lY + num, lBindH, lBindV, lDrawText: false);
-		Text(lText, lX + num2, lY - num, lBindH, lBindV, lDrawText: false);
+		float thickness = m_Label.fontSize * 0.075f * lThicknessFactor;
+		Text(lText, lX - thickness, lY, lBindH, lBindV, lDrawText: false);
+		Text(lText, lX + thickness + 1f, lY + 1f, lBindH, lBindV, lDrawText: false);
+		Text(lText, lX, lY + thickness, lBindH, lBindV, lDrawText: false);
+		Text(lText, lX, lY - thickness, lBindH, lBindV, lDrawText: false);
 		GUI.color = color;
 		Text(lText, lX, lY, lBindH, lBindV, lDrawText: false);
 	}
