@@ -261,10 +261,10 @@ public class Language
     public static void LoadFile(string pPath, string pFilename, int pAlternate, bool pForceEn,
         bool pForMod = false)
     {
-        string s;
+        string content;
         // Codes is non-null only after the first English load, and several branches depend on
         // this.
-        bool wereBothModified = Codes != null;
+        bool englishLoaded = Codes != null;
         int iAlternate = -1;
         int iStartLineNum;
         string[] lines;
@@ -276,7 +276,7 @@ public class Language
             {
                 // English is loaded first, into DefaultTexts, on the first load or when the
                 // alternate changes.
-                if (!wereBothModified || pAlternate != Alternate)
+                if (!englishLoaded || pAlternate != Alternate)
                     LoadFile(pPath, "English", pAlternate, true, false);
             }
 
@@ -297,18 +297,18 @@ public class Language
         // The name pattern is "<path>/lang_<name>.Txt". An empty or missing file still goes on
         // with no lines.
         string fullFilename = pPath + "/lang_" + pFilename + ".Txt";
-        s = ModFile.ReadAllText(fullFilename, true);
+        content = ModFile.ReadAllText(fullFilename, true);
 
-        if (s.Length == 0)
+        if (content.Length == 0)
         {
             UnityEngine.Debug.LogWarning("Can't find language file '" + fullFilename +
                                             "' ! (or it's empty)");
         }
         else
-            s = GameUtils.StripComments(s, true, true, true, true);
+            content = GameUtils.StripComments(content, true, true, true, true);
 
         iStartLineNum = 0;
-        lines = s.Length > 0 ? s.Split('\n') : new string[0];
+        lines = content.Length > 0 ? content.Split('\n') : new string[0];
 
         int lineCount;
         if (pForceEn)
@@ -321,7 +321,7 @@ public class Language
                 if (GameUtils.StartsWithIgnoreCase(lines[i], "#alternate", 0))
                 {
                     lineCount = i + 1;
-                    if (!wereBothModified || pAlternate <= 0)
+                    if (!englishLoaded || pAlternate <= 0)
                         break;
 
                     // On a reload with an alternate above 0, parsing starts at the "#alternate"
@@ -331,7 +331,7 @@ public class Language
                 }
             }
 
-            if (!wereBothModified)
+            if (!englishLoaded)
             {
                 Codes = ArrayExtensions.CreateSlots(lineCount);
                 for (int i = 0; i < lineCount; ++i)
@@ -343,7 +343,7 @@ public class Language
             }
         }
 
-        if ((!pForceEn || wereBothModified) && !pForMod)
+        if ((!pForceEn || englishLoaded) && !pForMod)
         {
             // We may have some extra String-infos from Mods, so empty them before using them again..
             for (int i = 0; i < Codes.Length; i++)
@@ -357,13 +357,13 @@ public class Language
         strBuilder = new System.Text.StringBuilder();
         for (int L = iStartLineNum; L < lines.Length; L++)
         {
-            int iC = 0;
-            string ss = lines[L].TrimEnd();
-            string code = GameUtils.ReadToken(ss, ref iC, true, false);
+            int pos = 0;
+            string line = lines[L].TrimEnd();
+            string code = GameUtils.ReadToken(line, ref pos, true, false);
 
             if (string.Compare(code, "#Alternate", true) == 0)
             {
-                string sAlt = GameUtils.ReadToken(ss, ref iC, true, false);
+                string sAlt = GameUtils.ReadToken(line, ref pos, true, false);
                 if (pForceEn && iAlternate == -1)
                 {
                     // The index is built when the first alternate block starts, so alternate lines
@@ -416,7 +416,7 @@ public class Language
                     {
                         UnityEngine.Debug.LogWarning("Cannot find code '" + code + "' on " +
                                         (iAlternate == pAlternate ? "alternate" : pFilename) +
-                                        " (InAlt = " + iAlternate + ") ! (full line = " + ss + ")\n");
+                                        " (InAlt = " + iAlternate + ") ! (full line = " + line + ")\n");
                         continue;
                     }
                 }
@@ -434,8 +434,8 @@ public class Language
                 if (pForceEn)
                     text.Code = code;
 
-                iC = GameUtils.SkipBlanks(ss, iC);
-                string str = iC < 0 ? string.Empty : ss.Substring(iC);
+                pos = GameUtils.SkipBlanks(line, pos);
+                string str = pos < 0 ? string.Empty : line.Substring(pos);
 
                 int idx;
                 // Escapes: "\n" gives a newline, "\\" gives a backslash and "\" with digits gives
