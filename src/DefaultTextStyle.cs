@@ -162,57 +162,57 @@ public class LocalizedText : ListNode
     {
         for (int i = 0; i < LanguageCount; ++i)
         {
-            string str_a1 = Texts[i];
-            int codeStart = str_a1.IndexOf("[>");
+            string source = Texts[i];
+            int codeStart = source.IndexOf("[>");
 
             // A slot with no reference is kept as it is, and the next slot is still resolved.
             if (codeStart < 0)
                 continue;
 
-            string str = string.Empty;
+            string result = string.Empty;
             int txtIdx = 0;
-            LocalizedText TextCode = null;
+            LocalizedText reference = null;
             bool closed = true;
 
             do
             {
-                str += str_a1.Substring(txtIdx, codeStart - txtIdx);
-                txtIdx = (codeStart >= str_a1.Length - 2) ? -1 : str_a1.IndexOf(']', codeStart + 2);
+                result += source.Substring(txtIdx, codeStart - txtIdx);
+                txtIdx = (codeStart >= source.Length - 2) ? -1 : source.IndexOf(']', codeStart + 2);
 
                 if (txtIdx < 0)
                 {
                     UnityEngine.Debug.LogWarningFormat(
-                        "Found '[>' but not ']' in '{0}' (in Language file)", str_a1);
+                        "Found '[>' but not ']' in '{0}' (in Language file)", source);
                     // Without a closing ']', the text from the unclosed tag onward is dropped.
                     closed = false;
                     break;
                 }
 
                 codeStart += 2;
-                string s = str_a1.Substring(codeStart, txtIdx - codeStart);
-                TextCode = Language.FindCode(s, true);
-                str += TextCode != null ? TextCode.Texts[i] : s;
-                codeStart = str_a1.IndexOf("[>", txtIdx);
+                string code = source.Substring(codeStart, txtIdx - codeStart);
+                reference = Language.FindCode(code, true);
+                result += reference != null ? reference.Texts[i] : code;
+                codeStart = source.IndexOf("[>", txtIdx);
                 txtIdx++;
                 continue;
             } while (codeStart >= 0);
 
-            if (closed && txtIdx < str_a1.Length)
-                str += str_a1.Substring(txtIdx);
+            if (closed && txtIdx < source.Length)
+                result += source.Substring(txtIdx);
 
             int first = i;
-            if (TextCode != null)
+            if (reference != null)
             {
                 // Make sure the next Alternative(s) is also referenced from it, when it holds the
                 // same text as this slot
-                while (i < (LanguageCount - 1) && ReferenceEquals(str_a1, Texts[i + 1]) && ReferenceEquals(TextCode.Texts[i], TextCode.Texts[i + 1]))
+                while (i < (LanguageCount - 1) && ReferenceEquals(source, Texts[i + 1]) && ReferenceEquals(reference.Texts[i], reference.Texts[i + 1]))
                 {
                     ++i; // Skip next Alternative
-                    Texts[i] = str;
+                    Texts[i] = result;
                 }
             }
 
-            Texts[first] = str;
+            Texts[first] = result;
         }
     }
 
