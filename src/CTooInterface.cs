@@ -272,15 +272,15 @@ public class CTooInterface
 		{
 			if (ControllerName != null)
 			{
-				string text = ControllerName.ToLowerInvariant();
+				string name = ControllerName.ToLowerInvariant();
 				for (int i = 2; i < 40; i++)
 				{
-					string text2 = MenuManager.GetLocalizedText(jtAuto + (i + 1).ToString("D2"), false, false);
-					if (text2 == null)
+					string autoName = MenuManager.GetLocalizedText(jtAuto + (i + 1).ToString("D2"), false, false);
+					if (autoName == null)
 					{
 						break;
 					}
-					if (text.Contains(text2.ToLowerInvariant()))
+					if (name.Contains(autoName.ToLowerInvariant()))
 					{
 						jt = i;
 						break;
@@ -440,7 +440,7 @@ public class CTooInterface
 
 	public void BindDefaultKeys()
 	{
-		KeyCode[] array = new KeyCode[14]
+		KeyCode[] defaultKeys = new KeyCode[14]
 		{
 			KeyCode.Keypad8,
 			KeyCode.Keypad5,
@@ -459,15 +459,15 @@ public class CTooInterface
 		};
 		// Only the first 14 slots get defaults; existing slots keep their flags and only their
 		// keys are replaced.
-		for (int i = 0; i < Mathf.Min(Bindings.Length, array.Length); i++)
+		for (int i = 0; i < Mathf.Min(Bindings.Length, defaultKeys.Length); i++)
 		{
 			if (Bindings[i] != null)
 			{
-				Bindings[i].Binding.Set(array[i]);
+				Bindings[i].Binding.Set(defaultKeys[i]);
 			}
 			else
 			{
-				Bindings[i] = new InputSlot(array[i]);
+				Bindings[i] = new InputSlot(defaultKeys[i]);
 			}
 		}
 	}
