@@ -781,10 +781,10 @@ public class GuiManager : MonoBehaviour
 		// The style's fontSize is used as a border scale in hundredths: fontSize 100 draws the
 		// borders at their texel size, 50 at half.
 		float unit = (float)iStyle.fontSize * 0.01f;
-		float num = ScaleXIfScaled(unit);
-		float num2 = ScaleYIfScaled(unit);
-		float num3 = 1f / (float)background.width;
-		float num4 = 1f / (float)background.height;
+		float borderScaleX = ScaleXIfScaled(unit);
+		float borderScaleY = ScaleYIfScaled(unit);
+		float texelWidth = 1f / (float)background.width;
+		float texelHeight = 1f / (float)background.height;
 		iRect.x = ProjectX(iRect.x);
 		iRect.width = ScaleXIfScaled(iRect.width);
 		iRect.height = ScaleYIfScaled(iRect.height);
@@ -797,16 +797,16 @@ public class GuiManager : MonoBehaviour
 			switch (i)
 			{
 			case 0:
-				position.height = (float)iStyle.border.top * num2;
-				rect.height = (float)iStyle.border.top * num4;
+				position.height = (float)iStyle.border.top * borderScaleY;
+				rect.height = (float)iStyle.border.top * texelHeight;
 				break;
 			case 1:
-				position.height = iRect.height - (float)(iStyle.border.top + iStyle.border.bottom) * num2;
-				rect.height = 1f - (float)(iStyle.border.top + iStyle.border.bottom) * num4;
+				position.height = iRect.height - (float)(iStyle.border.top + iStyle.border.bottom) * borderScaleY;
+				rect.height = 1f - (float)(iStyle.border.top + iStyle.border.bottom) * texelHeight;
 				break;
 			case 2:
-				position.height = (float)iStyle.border.bottom * num2;
-				rect.height = (float)iStyle.border.bottom * num4;
+				position.height = (float)iStyle.border.bottom * borderScaleY;
+				rect.height = (float)iStyle.border.bottom * texelHeight;
 				break;
 			}
 			rect.y -= rect.height;
@@ -821,16 +821,16 @@ public class GuiManager : MonoBehaviour
 					switch (j)
 					{
 					case 0:
-						position.width = (float)iStyle.border.left * num;
-						rect.width = (float)iStyle.border.left * num3;
+						position.width = (float)iStyle.border.left * borderScaleX;
+						rect.width = (float)iStyle.border.left * texelWidth;
 						break;
 					case 1:
-						position.width = iRect.width - (float)(iStyle.border.left + iStyle.border.right) * num;
-						rect.width = 1f - (float)(iStyle.border.left + iStyle.border.right) * num3;
+						position.width = iRect.width - (float)(iStyle.border.left + iStyle.border.right) * borderScaleX;
+						rect.width = 1f - (float)(iStyle.border.left + iStyle.border.right) * texelWidth;
 						break;
 					case 2:
-						position.width = (float)iStyle.border.right * num;
-						rect.width = (float)iStyle.border.right * num3;
+						position.width = (float)iStyle.border.right * borderScaleX;
+						rect.width = (float)iStyle.border.right * texelWidth;
 						break;
 					}
 					if (position.width > 0.1f)
