@@ -783,8 +783,8 @@ public class GuiManager : MonoBehaviour
 		float unit = (float)iStyle.fontSize * 0.01f;
 		float borderScaleX = ScaleXIfScaled(unit);
 		float borderScaleY = ScaleYIfScaled(unit);
-		float texelWidth = 1f / (float)background.width;
-		float texelHeight = 1f / (float)background.height;
+		float texelWidth = 1f / background.width;
+		float texelHeight = 1f / background.height;
 		iRect.x = ProjectX(iRect.x);
 		iRect.width = ScaleXIfScaled(iRect.width);
 		iRect.height = ScaleYIfScaled(iRect.height);
@@ -797,16 +797,16 @@ public class GuiManager : MonoBehaviour
 			switch (i)
 			{
 			case 0:
-				position.height = (float)iStyle.border.top * borderScaleY;
-				rect.height = (float)iStyle.border.top * texelHeight;
+				position.height = iStyle.border.top * borderScaleY;
+				rect.height = iStyle.border.top * texelHeight;
 				break;
 			case 1:
-				position.height = iRect.height - (float)(iStyle.border.top + iStyle.border.bottom) * borderScaleY;
-				rect.height = 1f - (float)(iStyle.border.top + iStyle.border.bottom) * texelHeight;
+				position.height = iRect.height - (iStyle.border.top + iStyle.border.bottom) * borderScaleY;
+				rect.height = 1f - (iStyle.border.top + iStyle.border.bottom) * texelHeight;
 				break;
 			case 2:
-				position.height = (float)iStyle.border.bottom * borderScaleY;
-				rect.height = (float)iStyle.border.bottom * texelHeight;
+				position.height = iStyle.border.bottom * borderScaleY;
+				rect.height = iStyle.border.bottom * texelHeight;
 				break;
 			}
 			rect.y -= rect.height;
@@ -821,16 +821,16 @@ public class GuiManager : MonoBehaviour
 					switch (j)
 					{
 					case 0:
-						position.width = (float)iStyle.border.left * borderScaleX;
-						rect.width = (float)iStyle.border.left * texelWidth;
+						position.width = iStyle.border.left * borderScaleX;
+						rect.width = iStyle.border.left * texelWidth;
 						break;
 					case 1:
-						position.width = iRect.width - (float)(iStyle.border.left + iStyle.border.right) * borderScaleX;
-						rect.width = 1f - (float)(iStyle.border.left + iStyle.border.right) * texelWidth;
+						position.width = iRect.width - (iStyle.border.left + iStyle.border.right) * borderScaleX;
+						rect.width = 1f - (iStyle.border.left + iStyle.border.right) * texelWidth;
 						break;
 					case 2:
-						position.width = (float)iStyle.border.right * borderScaleX;
-						rect.width = (float)iStyle.border.right * texelWidth;
+						position.width = iStyle.border.right * borderScaleX;
+						rect.width = iStyle.border.right * texelWidth;
 						break;
 					}
 					if (position.width > 0.1f)
