@@ -466,9 +466,9 @@ public class GuiManager : MonoBehaviour
 	{
 		m_Font = lFont;
 		float size = lFont.BaseSize;
-		float num = size * m_LocalScale;
+		float scaledSize = size * m_LocalScale;
 		m_Label.font = lFont.GuiStyle.font;
-		m_Label.contentOffset = ScalePointToPixels(lFont.GuiStyle.contentOffset * num * 0.01f * m_FontScale);
+		m_Label.contentOffset = ScalePointToPixels(lFont.GuiStyle.contentOffset * scaledSize * 0.01f * m_FontScale);
 		if (lFont.GuiStyle.fontSize != 0)
 		{
 			size *= (float)lFont.GuiStyle.fontSize * 0.001f;
@@ -1329,12 +1329,12 @@ public class GuiManager : MonoBehaviour
 		float size = lScale * m_LocalScale;
 		if (lFont == JoinStage.Count)
 		{
-			float num = size * m_InvUserScale;
-			if (num >= 12.5f)
+			float userSize = size * m_InvUserScale;
+			if (userSize >= 12.5f)
 			{
 				lFont = JoinStage.Stage02;
 			}
-			else if (num >= 11f)
+			else if (userSize >= 11f)
 			{
 				lFont = JoinStage.Stage01;
 			}
@@ -1393,12 +1393,12 @@ public class GuiManager : MonoBehaviour
 	/// </summary>
 	public static void DrawTextShadow(string iText, GUIStyle iStyle)
 	{
-		float num = ((m_Label.fontSize != 0) ? (0.5f + 0.02f * (float)m_Label.fontSize) : 1.25f);
+		float offset = ((m_Label.fontSize != 0) ? (0.5f + 0.02f * (float)m_Label.fontSize) : 1.25f);
 		Color contentColor = GUI.contentColor;
 		GUI.contentColor = Color.black;
 		m_TextZone.x = Mathf.Round(m_TextZone.x);
 		m_TextZone.y = Mathf.Round(m_TextZone.y);
-		GUI.Label(new Rect(Mathf.Ceil(m_TextZone.x + num * 1.25f + 0.5f), Mathf.Ceil(m_TextZone.y + num), m_TextZone.width, m_TextZone.height), iText, iStyle);
+		GUI.Label(new Rect(Mathf.Ceil(m_TextZone.x + offset * 1.25f + 0.5f), Mathf.Ceil(m_TextZone.y + offset), m_TextZone.width, m_TextZone.height), iText, iStyle);
 		GUI.contentColor = contentColor;
 	}
 
@@ -1875,9 +1875,9 @@ public class GuiManager : MonoBehaviour
 	/// </summary>
 	public static Rect GetSubRect(float x, float y, float w, float h, float iCols, float iRows, ref Rect iBase)
 	{
-		float num = iBase.width / iCols;
-		float num2 = iBase.height / iRows;
-		return new Rect(iBase.x + x * num, iBase.y + y * num2, w * num, h * num2);
+		float cellWidth = iBase.width / iCols;
+		float cellHeight = iBase.height / iRows;
+		return new Rect(iBase.x + x * cellWidth, iBase.y + y * cellHeight, w * cellWidth, h * cellHeight);
 	}
 
 	/// <summary>
@@ -1939,9 +1939,9 @@ public class GuiManager : MonoBehaviour
 	public static Vector2 BeginScrollArea(Rect iPosition, Vector2 iScrollPosition, Rect iViewRect)
 	{
 		iScrollPosition = GUI.BeginScrollView(ToGuiRect(iPosition), iScrollPosition, ToGuiRect(iViewRect));
-		Vector2 vector = UnscalePointIfScaled(iScrollPosition);
-		m_LocalMousePos += vector;
-		m_LocalMouseDownPos += vector;
+		Vector2 scrollOffset = UnscalePointIfScaled(iScrollPosition);
+		m_LocalMousePos += scrollOffset;
+		m_LocalMouseDownPos += scrollOffset;
 		return iScrollPosition;
 	}
 
@@ -2189,17 +2189,17 @@ public class GuiManager : MonoBehaviour
 	/// </summary>
 	public static void DrawLine(Vector2 begin, Vector2 end, Color aColor, float aWidth = 1f)
 	{
-		Matrix4x4 uIMatrix = GUI.matrix;
+		Matrix4x4 savedMatrix = GUI.matrix;
 		if (!m_LineTex)
 		{
 			m_LineTex = new Texture2D(1, 1);
 		}
 		GUI.color = aColor;
-		Vector2 vector = end - begin;
-		float angle = 57.29578f * Mathf.Atan2(vector.y, vector.x);
-		float num = Mathf.Ceil(aWidth * 0.5f);
+		Vector2 delta = end - begin;
+		float angle = 57.29578f * Mathf.Atan2(delta.y, delta.x);
+		float halfWidth = Mathf.Ceil(aWidth * 0.5f);
 		GUIUtility.RotateAroundPivot(angle, begin);
-		GUI.DrawTexture(new Rect(begin.x, begin.y - num, vector.magnitude, aWidth), m_LineTex);
-		GUI.matrix = uIMatrix;
+		GUI.DrawTexture(new Rect(begin.x, begin.y - halfWidth, delta.magnitude, aWidth), m_LineTex);
+		GUI.matrix = savedMatrix;
 	}
 }
