@@ -471,7 +471,7 @@ public class GuiManager : MonoBehaviour
 		m_Label.contentOffset = ScalePointToPixels(lFont.GuiStyle.contentOffset * scaledSize * 0.01f * m_FontScale);
 		if (lFont.GuiStyle.fontSize != 0)
 		{
-			size *= (float)lFont.GuiStyle.fontSize * 0.001f;
+			size *= lFont.GuiStyle.fontSize * 0.001f;
 		}
 		if (!m_CurrentScreen.IsUnscaled)
 		{
@@ -623,28 +623,28 @@ public class GuiManager : MonoBehaviour
 	public static void ComputeScreenLayout(TemplateMode lMode)
 	{
 		m_CurrentScreen.IsInitialized = true;
-		m_Ratio = (float)Screen.width / (float)Screen.height;
+		m_Ratio = (float)Screen.width / Screen.height;
 		if (lMode == TemplateMode.Mode02)
 		{
 			// Fits the height at 16:9 and centers horizontally. At 1920x1080: scale 1.5, AddX 0.
 			// At 1280x1024: scale about 1.42, and AddX is negative (about -270), so the virtual
 			// area overflows both sides.
-			m_ScaleX = (m_ScaleY = (float)Screen.height / LayoutConstants.ReferenceHeight);
-			m_AddX = ((float)Screen.width - (float)Screen.height * 16f / 9f) * 0.5f;
+			m_ScaleX = (m_ScaleY = Screen.height / LayoutConstants.ReferenceHeight);
+			m_AddX = (Screen.width - Screen.height * 16f / 9f) * 0.5f;
 			m_AddY = 0f;
 		}
 		else if (m_Ratio <= 1.7777778f)
 		{
-			m_ScaleX = (m_ScaleY = (float)Screen.width / LayoutConstants.ReferenceWidth);
-			m_AddY = ((float)Screen.height - (float)Screen.width * 9f / 16f) * 0.5f;
+			m_ScaleX = (m_ScaleY = Screen.width / LayoutConstants.ReferenceWidth);
+			m_AddY = (Screen.height - Screen.width * 9f / 16f) * 0.5f;
 			// Only the 4:3 mode (Mode00) adds a horizontal inset of one eighth of the screen width, e.g. 160
 			// px at 1280, which centres its 960 units.
-			m_AddX = ((lMode != TemplateMode.Mode00) ? 0f : ((float)Screen.width * 0.25f * 0.5f));
+			m_AddX = ((lMode != TemplateMode.Mode00) ? 0f : (Screen.width * 0.25f * 0.5f));
 		}
 		else
 		{
-			m_ScaleX = (m_ScaleY = (float)Screen.height / LayoutConstants.ReferenceHeight);
-			m_AddX = ((float)Screen.width - ((lMode == TemplateMode.Mode01) ? ((float)Screen.height * 16f / 9f) : ((float)Screen.height * 4f / 3f))) * 0.5f;
+			m_ScaleX = (m_ScaleY = Screen.height / LayoutConstants.ReferenceHeight);
+			m_AddX = (Screen.width - ((lMode == TemplateMode.Mode01) ? (Screen.height * 16f / 9f) : (Screen.height * 4f / 3f))) * 0.5f;
 			m_AddY = 0f;
 		}
 		// The matrix maps virtual to screen pixels. Its inverse turns the mouse position into
@@ -679,7 +679,7 @@ public class GuiManager : MonoBehaviour
 		{
 			// Font sizes follow screen height with a reference of 950 px, but never go below 75%
 			// of the skin size.
-			m_FontSize = Mathf.RoundToInt((float)m_GuiSkin.font.fontSize * Mathf.Max((float)Screen.height / 950f, 0.75f));
+			m_FontSize = Mathf.RoundToInt(m_GuiSkin.font.fontSize * Mathf.Max(Screen.height / 950f, 0.75f));
 			m_GuiSkin.button.fontSize = m_FontSize;
 			m_GuiSkin.toggle.fontSize = m_FontSize;
 			m_GuiSkin.label.fontSize = m_FontSize;
@@ -780,7 +780,7 @@ public class GuiManager : MonoBehaviour
 		Rect rect = default(Rect);
 		// The style's fontSize is used as a border scale in hundredths: fontSize 100 draws the
 		// borders at their texel size, 50 at half.
-		float unit = (float)iStyle.fontSize * 0.01f;
+		float unit = iStyle.fontSize * 0.01f;
 		float borderScaleX = ScaleXIfScaled(unit);
 		float borderScaleY = ScaleYIfScaled(unit);
 		float texelWidth = 1f / background.width;
@@ -1056,7 +1056,7 @@ public class GuiManager : MonoBehaviour
 
 	public static float ToFlippedY(float y)
 	{
-		return (float)Screen.height - ToVirtualY(y);
+		return Screen.height - ToVirtualY(y);
 	}
 
 	public static float FromVirtualX(float x)
@@ -1071,7 +1071,7 @@ public class GuiManager : MonoBehaviour
 
 	public static float FromFlippedY(float y)
 	{
-		return ((float)Screen.height - y - m_AddY) / m_ScaleY;
+		return (Screen.height - y - m_AddY) / m_ScaleY;
 	}
 
 	public static float ToPixelsX(float x)
@@ -1349,7 +1349,7 @@ public class GuiManager : MonoBehaviour
 		{
 			// A style fontSize is read as a percentage. With 120 and a base of 12, the size is
 			// 14.4 before screen scaling.
-			lScale *= (float)m_Style[(int)lFont].fontSize * 0.01f;
+			lScale *= m_Style[(int)lFont].fontSize * 0.01f;
 		}
 		if (!m_CurrentScreen.IsUnscaled)
 		{
@@ -1393,7 +1393,7 @@ public class GuiManager : MonoBehaviour
 	/// </summary>
 	public static void DrawTextShadow(string iText, GUIStyle iStyle)
 	{
-		float offset = ((m_Label.fontSize != 0) ? (0.5f + 0.02f * (float)m_Label.fontSize) : 1.25f);
+		float offset = ((m_Label.fontSize != 0) ? (0.5f + 0.02f * m_Label.fontSize) : 1.25f);
 		Color contentColor = GUI.contentColor;
 		GUI.contentColor = Color.black;
 		m_TextZone.x = Mathf.Round(m_TextZone.x);
@@ -1891,7 +1891,7 @@ public class GuiManager : MonoBehaviour
 		{
 			try
 			{
-				m_Ratio = (float)Screen.width / (float)Screen.height;
+				m_Ratio = (float)Screen.width / Screen.height;
 				for (int i = 0; i < m_ScreenConfig.Length; i++)
 				{
 					m_ScreenConfig[i].IsInitialized = false;
@@ -1973,7 +1973,7 @@ public class GuiManager : MonoBehaviour
 	public static void UpdateMousePosition()
 	{
 		m_MousePos = Input.mousePosition;
-		m_MousePos.y = (float)Screen.height - m_MousePos.y;
+		m_MousePos.y = Screen.height - m_MousePos.y;
 		m_VirtualMousePos = m_CurrentScreen.InverseMatrix.MultiplyPoint3x4(m_MousePos);
 	}
 
@@ -2013,14 +2013,14 @@ public class GuiManager : MonoBehaviour
 			{
 				result.y += result.height + ScaleYIfScaled(50f);
 				float bottom = result.y + result.height;
-				if (bottom > (float)Screen.height + 5f)
+				if (bottom > Screen.height + 5f)
 				{
-					result.y -= bottom - ((float)Screen.height + 5f);
+					result.y -= bottom - (Screen.height + 5f);
 					result.x += ScaleXIfScaled(50f);
 					movedRight = true;
 				}
 			}
-			if (result.xMax + 8f > (float)Screen.width)
+			if (result.xMax + 8f > Screen.width)
 			{
 				if (movedRight)
 				{
@@ -2032,7 +2032,7 @@ public class GuiManager : MonoBehaviour
 				}
 				else
 				{
-					result.x -= result.xMax + 8f - (float)Screen.width;
+					result.x -= result.xMax + 8f - Screen.width;
 				}
 			}
 		}
@@ -2147,7 +2147,7 @@ public class GuiManager : MonoBehaviour
 			}
 			arrayContentList[0] = selectedEntry;
 			// All rows are assumed to share the height of the first row.
-			height = itemStyle.CalcHeight(new GUIContent(arrayContentList[0]), 1f) * (float)arrayContentList.Length;
+			height = itemStyle.CalcHeight(new GUIContent(arrayContentList[0]), 1f) * arrayContentList.Length;
 			Rect position = new Rect(lPos.x, lPos.y, lPos.width, height);
 			height = UnscaleY(height);
 			GUI.Box(position, string.Empty, boxStyle);
