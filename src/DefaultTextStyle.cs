@@ -162,57 +162,57 @@ public class LocalizedText : ListNode
     {
         for (int i = 0; i < LanguageCount; ++i)
         {
-            string str_a1 = Texts[i];
-            int codeStart = str_a1.IndexOf("[>");
+            string source = Texts[i];
+            int codeStart = source.IndexOf("[>");
 
             // A slot with no reference is kept as it is, and the next slot is still resolved.
             if (codeStart < 0)
                 continue;
 
-            string str = string.Empty;
+            string result = string.Empty;
             int txtIdx = 0;
-            LocalizedText TextCode = null;
+            LocalizedText reference = null;
             bool closed = true;
 
             do
             {
-                str += str_a1.Substring(txtIdx, codeStart - txtIdx);
-                txtIdx = (codeStart >= str_a1.Length - 2) ? -1 : str_a1.IndexOf(']', codeStart + 2);
+                result += source.Substring(txtIdx, codeStart - txtIdx);
+                txtIdx = (codeStart >= source.Length - 2) ? -1 : source.IndexOf(']', codeStart + 2);
 
                 if (txtIdx < 0)
                 {
                     UnityEngine.Debug.LogWarningFormat(
-                        "Found '[>' but not ']' in '{0}' (in Language file)", str_a1);
+                        "Found '[>' but not ']' in '{0}' (in Language file)", source);
                     // Without a closing ']', the text from the unclosed tag onward is dropped.
                     closed = false;
                     break;
                 }
 
                 codeStart += 2;
-                string s = str_a1.Substring(codeStart, txtIdx - codeStart);
-                TextCode = Language.FindCode(s, true);
-                str += TextCode != null ? TextCode.Texts[i] : s;
-                codeStart = str_a1.IndexOf("[>", txtIdx);
+                string code = source.Substring(codeStart, txtIdx - codeStart);
+                reference = Language.FindCode(code, true);
+                result += reference != null ? reference.Texts[i] : code;
+                codeStart = source.IndexOf("[>", txtIdx);
                 txtIdx++;
                 continue;
             } while (codeStart >= 0);
 
-            if (closed && txtIdx < str_a1.Length)
-                str += str_a1.Substring(txtIdx);
+            if (closed && txtIdx < source.Length)
+                result += source.Substring(txtIdx);
 
             int first = i;
-            if (TextCode != null)
+            if (reference != null)
             {
                 // Make sure the next Alternative(s) is also referenced from it, when it holds the
                 // same text as this slot
-                while (i < (LanguageCount - 1) && ReferenceEquals(str_a1, Texts[i + 1]) && ReferenceEquals(TextCode.Texts[i], TextCode.Texts[i + 1]))
+                while (i < (LanguageCount - 1) && ReferenceEquals(source, Texts[i + 1]) && ReferenceEquals(reference.Texts[i], reference.Texts[i + 1]))
                 {
                     ++i; // Skip next Alternative
-                    Texts[i] = str;
+                    Texts[i] = result;
                 }
             }
 
-            Texts[first] = str;
+            Texts[first] = result;
         }
     }
 
@@ -261,10 +261,10 @@ public class Language
     public static void LoadFile(string pPath, string pFilename, int pAlternate, bool pForceEn,
         bool pForMod = false)
     {
-        string s;
+        string content;
         // Codes is non-null only after the first English load, and several branches depend on
         // this.
-        bool wereBothModified = Codes != null;
+        bool englishLoaded = Codes != null;
         int iAlternate = -1;
         int iStartLineNum;
         string[] lines;
@@ -276,7 +276,7 @@ public class Language
             {
                 // English is loaded first, into DefaultTexts, on the first load or when the
                 // alternate changes.
-                if (!wereBothModified || pAlternate != Alternate)
+                if (!englishLoaded || pAlternate != Alternate)
                     LoadFile(pPath, "English", pAlternate, true, false);
             }
 
@@ -297,18 +297,18 @@ public class Language
         // The name pattern is "<path>/lang_<name>.Txt". An empty or missing file still goes on
         // with no lines.
         string fullFilename = pPath + "/lang_" + pFilename + ".Txt";
-        s = ModFile.ReadAllText(fullFilename, true);
+        content = ModFile.ReadAllText(fullFilename, true);
 
-        if (s.Length == 0)
+        if (content.Length == 0)
         {
             UnityEngine.Debug.LogWarning("Can't find language file '" + fullFilename +
                                             "' ! (or it's empty)");
         }
         else
-            s = GameUtils.StripComments(s, true, true, true, true);
+            content = GameUtils.StripComments(content, true, true, true, true);
 
         iStartLineNum = 0;
-        lines = s.Length > 0 ? s.Split('\n') : new string[0];
+        lines = content.Length > 0 ? content.Split('\n') : new string[0];
 
         int lineCount;
         if (pForceEn)
@@ -321,7 +321,7 @@ public class Language
                 if (GameUtils.StartsWithIgnoreCase(lines[i], "#alternate", 0))
                 {
                     lineCount = i + 1;
-                    if (!wereBothModified || pAlternate <= 0)
+                    if (!englishLoaded || pAlternate <= 0)
                         break;
 
                     // On a reload with an alternate above 0, parsing starts at the "#alternate"
@@ -331,7 +331,7 @@ public class Language
                 }
             }
 
-            if (!wereBothModified)
+            if (!englishLoaded)
             {
                 Codes = ArrayExtensions.CreateLocalizedTexts(lineCount);
                 for (int i = 0; i < lineCount; ++i)
@@ -343,7 +343,7 @@ public class Language
             }
         }
 
-        if ((!pForceEn || wereBothModified) && !pForMod)
+        if ((!pForceEn || englishLoaded) && !pForMod)
         {
             // We may have some extra String-infos from Mods, so empty them before using them again..
             for (int i = 0; i < Codes.Length; i++)
@@ -357,13 +357,13 @@ public class Language
         strBuilder = new System.Text.StringBuilder();
         for (int L = iStartLineNum; L < lines.Length; L++)
         {
-            int iC = 0;
-            string ss = lines[L].TrimEnd();
-            string code = GameUtils.ReadToken(ss, ref iC, true, false);
+            int pos = 0;
+            string line = lines[L].TrimEnd();
+            string code = GameUtils.ReadToken(line, ref pos, true, false);
 
             if (string.Compare(code, "#Alternate", true) == 0)
             {
-                string sAlt = GameUtils.ReadToken(ss, ref iC, true, false);
+                string sAlt = GameUtils.ReadToken(line, ref pos, true, false);
                 if (pForceEn && iAlternate == -1)
                 {
                     // The index is built when the first alternate block starts, so alternate lines
@@ -416,7 +416,7 @@ public class Language
                     {
                         UnityEngine.Debug.LogWarning("Cannot find code '" + code + "' on " +
                                         (iAlternate == pAlternate ? "alternate" : pFilename) +
-                                        " (InAlt = " + iAlternate + ") ! (full line = " + ss + ")\n");
+                                        " (InAlt = " + iAlternate + ") ! (full line = " + line + ")\n");
                         continue;
                     }
                 }
@@ -434,8 +434,8 @@ public class Language
                 if (pForceEn)
                     text.Code = code;
 
-                iC = GameUtils.SkipBlanks(ss, iC);
-                string str = iC < 0 ? string.Empty : ss.Substring(iC);
+                pos = GameUtils.SkipBlanks(line, pos);
+                string str = pos < 0 ? string.Empty : line.Substring(pos);
 
                 int idx;
                 // Escapes: "\n" gives a newline, "\\" gives a backslash and "\" with digits gives

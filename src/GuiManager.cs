@@ -181,27 +181,27 @@ public class GuiManager : MonoBehaviour
 	}
 
 	/// <summary>
-	/// User adjustment for a customizable area. Offset moves it, Scale2 scales it, and a disabled
+	/// User adjustment for a customizable area. Offset moves it, Scale scales it, and a disabled
 	/// entry hides it. Position records where it was last drawn.
 	/// </summary>
 	public class CustomizeEntry
 	{
 		public Vector2 Position;
 		public Vector2 Offset;
-		public float Scale2;
+		public float Scale;
 		public bool Enabled;
 		public bool Touched;
 
 		public CustomizeEntry()
 		{
-			Scale2 = 1f;
+			Scale = 1f;
 			Enabled = true;
 		}
 
 		public CustomizeEntry(Vector2 lShift, float lScale = 1f, bool lShouldUseShift = true)
 		{
 			Offset = lShift;
-			Scale2 = lScale;
+			Scale = lScale;
 			Enabled = lShouldUseShift;
 		}
 
@@ -210,7 +210,7 @@ public class GuiManager : MonoBehaviour
 		/// </summary>
 		public bool IsCustomized()
 		{
-			return !Enabled || !Mathf.Approximately(Scale2, 1f) || !Mathf.Approximately(Offset.x, 0f) || !Mathf.Approximately(Offset.y, 0f);
+			return !Enabled || !Mathf.Approximately(Scale, 1f) || !Mathf.Approximately(Offset.x, 0f) || !Mathf.Approximately(Offset.y, 0f);
 		}
 	}
 
@@ -265,7 +265,7 @@ public class GuiManager : MonoBehaviour
 
 	public static string m_ToolTip = null;
 
-	public static string[] m_HudFile = new string[92]
+	public static string[] m_HudFile = new string[(int)HudIcon.Count]
 	{
 		"Cell", "PadArrowTurnLeft", "PadArrowUp", "PadArrowTurnRight", "PadArrowLeft", "PadArrowDown", "PadArrowRight", "AttackStop", "Attack", "SelectAll",
 		"HealthPotion", "ManaPotion", "Inventory", "TalentTree", "ChatLog", "Map", "Close", "MissingIcon", "Menu", "Crash",
@@ -279,11 +279,11 @@ public class GuiManager : MonoBehaviour
 		"Incompatible", "MainCharacter"
 	};
 
-	public static string[] m_CursorFile = new string[5] { "Default", "TargetToon", "TargetToonNA", "Attack", "Forbidden" };
+	public static string[] m_CursorFile = new string[(int)CursorType.Count] { "Default", "TargetToon", "TargetToonNA", "Attack", "Forbidden" };
 
-	public static bool[] m_CursorCentered = new bool[5] { false, true, true, false, false };
+	public static bool[] m_CursorCentered = new bool[(int)CursorType.Count] { false, true, true, false, false };
 
-	public static string[] m_ButtonStateExt = new string[4] { "", "_H", "_A", "_D" };
+	public static string[] m_ButtonStateExt = new string[(int)ButtonState.Count] { "", "_H", "_A", "_D" };
 
 	public static Rect m_TextZone = default(Rect);
 
@@ -466,12 +466,12 @@ public class GuiManager : MonoBehaviour
 	{
 		m_Font = lFont;
 		float size = lFont.BaseSize;
-		float num = size * m_LocalScale;
+		float scaledSize = size * m_LocalScale;
 		m_Label.font = lFont.GuiStyle.font;
-		m_Label.contentOffset = ScalePointToPixels(lFont.GuiStyle.contentOffset * num * 0.01f * m_FontScale);
+		m_Label.contentOffset = ScalePointToPixels(lFont.GuiStyle.contentOffset * scaledSize * 0.01f * m_FontScale);
 		if (lFont.GuiStyle.fontSize != 0)
 		{
-			size *= (float)lFont.GuiStyle.fontSize * 0.001f;
+			size *= lFont.GuiStyle.fontSize * 0.001f;
 		}
 		if (!m_CurrentScreen.IsUnscaled)
 		{
@@ -487,22 +487,22 @@ public class GuiManager : MonoBehaviour
 
 	public static string WrapColorTag(string lString, bool lGood = true)
 	{
-		return (lGood ? "<color=#60ff60ff>" : "<color=#ff3030ff>") + lString + "</color>";
+		return (lGood ? es_GoodColorTag : es_BadColorTag) + lString + es_ColorTagClose;
 	}
 
 	public static string WrapHexColor(string lString, string lColor)
 	{
-		return "<color=#" + lColor + ">" + lString + "</color>";
+		return "<color=#" + lColor + ">" + lString + es_ColorTagClose;
 	}
 
 	public static string WrapBold(string lString)
 	{
-		return "<b>" + lString + "</b>";
+		return es_BoldTag + lString + es_BoldTagClose;
 	}
 
 	public static string WrapItalic(string lString)
 	{
-		return "<i>" + lString + "</i>";
+		return es_ItalicTag + lString + es_ItalicTagClose;
 	}
 
 	/// <summary>
@@ -515,19 +515,19 @@ public class GuiManager : MonoBehaviour
 		{
 			return;
 		}
-		m_Hud = new Texture2D[92][];
+		m_Hud = new Texture2D[(int)HudIcon.Count][];
 		m_CharSelectDic = new Dictionary<string, Texture2D>();
-		CAssert.Check(m_HudFile.Length == 92, "Incorrect number of Filenames for HUD Icons");
-		for (int i = 0; i < 92; i++)
+		CAssert.Check(m_HudFile.Length == (int)HudIcon.Count, "Incorrect number of Filenames for HUD Icons");
+		for (int i = 0; i < (int)HudIcon.Count; i++)
 		{
-			m_Hud[i] = new Texture2D[4];
-			for (int j = 0; j < 4; j++)
+			m_Hud[i] = new Texture2D[(int)ButtonState.Count];
+			for (int j = 0; j < (int)ButtonState.Count; j++)
 			{
 				m_Hud[i][j] = LoadTexture("Gui/BaseUI/" + m_HudFile[i] + m_ButtonStateExt[j], j == 0);
 			}
 		}
-		m_CursorList = new Texture2D[5];
-		for (int k = 0; k < 5; k++)
+		m_CursorList = new Texture2D[(int)CursorType.Count];
+		for (int k = 0; k < (int)CursorType.Count; k++)
 		{
 			m_CursorList[k] = LoadTexture("Cursors/" + m_CursorFile[k]);
 		}
@@ -623,28 +623,28 @@ public class GuiManager : MonoBehaviour
 	public static void ComputeScreenLayout(ScreenMode lMode)
 	{
 		m_CurrentScreen.IsInitialized = true;
-		m_Ratio = (float)Screen.width / (float)Screen.height;
+		m_Ratio = (float)Screen.width / Screen.height;
 		if (lMode == ScreenMode.Mode02)
 		{
 			// Fits the height at 16:9 and centers horizontally. At 1920x1080: scale 1.5, AddX 0.
 			// At 1280x1024: scale about 1.42, and AddX is negative (about -270), so the virtual
 			// area overflows both sides.
-			m_ScaleX = (m_ScaleY = (float)Screen.height / 720f);
-			m_AddX = ((float)Screen.width - (float)Screen.height * 16f / 9f) * 0.5f;
+			m_ScaleX = (m_ScaleY = Screen.height / LayoutConstants.ReferenceHeight);
+			m_AddX = (Screen.width - Screen.height * 16f / 9f) * 0.5f;
 			m_AddY = 0f;
 		}
 		else if (m_Ratio <= 1.7777778f)
 		{
-			m_ScaleX = (m_ScaleY = (float)Screen.width / 1280f);
-			m_AddY = ((float)Screen.height - (float)Screen.width * 9f / 16f) * 0.5f;
+			m_ScaleX = (m_ScaleY = Screen.width / LayoutConstants.ReferenceWidth);
+			m_AddY = (Screen.height - Screen.width * 9f / 16f) * 0.5f;
 			// Only the 4:3 mode (Mode00) adds a horizontal inset of one eighth of the screen width, e.g. 160
 			// px at 1280, which centres its 960 units.
-			m_AddX = ((lMode != ScreenMode.Mode00) ? 0f : ((float)Screen.width * 0.25f * 0.5f));
+			m_AddX = ((lMode != ScreenMode.Mode00) ? 0f : (Screen.width * 0.25f * 0.5f));
 		}
 		else
 		{
-			m_ScaleX = (m_ScaleY = (float)Screen.height / 720f);
-			m_AddX = ((float)Screen.width - ((lMode == ScreenMode.Mode01) ? ((float)Screen.height * 16f / 9f) : ((float)Screen.height * 4f / 3f))) * 0.5f;
+			m_ScaleX = (m_ScaleY = Screen.height / LayoutConstants.ReferenceHeight);
+			m_AddX = (Screen.width - ((lMode == ScreenMode.Mode01) ? (Screen.height * 16f / 9f) : (Screen.height * 4f / 3f))) * 0.5f;
 			m_AddY = 0f;
 		}
 		// The matrix maps virtual to screen pixels. Its inverse turns the mouse position into
@@ -679,7 +679,7 @@ public class GuiManager : MonoBehaviour
 		{
 			// Font sizes follow screen height with a reference of 950 px, but never go below 75%
 			// of the skin size.
-			m_FontSize = Mathf.RoundToInt((float)m_GuiSkin.font.fontSize * Mathf.Max((float)Screen.height / 950f, 0.75f));
+			m_FontSize = Mathf.RoundToInt(m_GuiSkin.font.fontSize * Mathf.Max(Screen.height / 950f, 0.75f));
 			m_GuiSkin.button.fontSize = m_FontSize;
 			m_GuiSkin.toggle.fontSize = m_FontSize;
 			m_GuiSkin.label.fontSize = m_FontSize;
@@ -726,17 +726,17 @@ public class GuiManager : MonoBehaviour
 	public static Texture2D GetSilhouetteTexture(string sCharType, bool bIsFemale = false, bool bSubstituteForHumanIfMissing = true)
 	{
 		Texture2D value;
-		bool flag = false;
+		bool triedHuman = false;
 		string key = sCharType + " " + (bIsFemale ? "Female" : "Male");
 		if (m_CharSelectDic.TryGetValue(key, out value))
 		{
 			return value;
 		}
-		string text = key;
+		string file = key;
 		while (true)
 		{
-			string text2 = "Gui/CharacterSheet/Silouhettes/" + text;
-			value = (Resources.Load(text2) as Texture2D);
+			string path = "Gui/CharacterSheet/Silouhettes/" + file;
+			value = (Resources.Load(path) as Texture2D);
 			m_CharSelectDic[key] = value;
 			if (value != null || !bSubstituteForHumanIfMissing)
 			{
@@ -744,13 +744,13 @@ public class GuiManager : MonoBehaviour
 			}
 			if (bSubstituteForHumanIfMissing)
 			{
-				if (flag)
+				if (triedHuman)
 				{
-					Debug.LogWarning("Can't Load Texture '" + text2 + "'");
+					Debug.LogWarning("Can't Load Texture '" + path + "'");
 					return null;
 				}
-				text = "Human " + (bIsFemale ? "Female" : "Male");
-				flag = true;
+				file = "Human " + (bIsFemale ? "Female" : "Male");
+				triedHuman = true;
 			}
 		}
 	}
@@ -780,11 +780,11 @@ public class GuiManager : MonoBehaviour
 		Rect rect = default(Rect);
 		// The style's fontSize is used as a border scale in hundredths: fontSize 100 draws the
 		// borders at their texel size, 50 at half.
-		float unit = (float)iStyle.fontSize * 0.01f;
-		float num = ScaleXIfScaled(unit);
-		float num2 = ScaleYIfScaled(unit);
-		float num3 = 1f / (float)background.width;
-		float num4 = 1f / (float)background.height;
+		float unit = iStyle.fontSize * 0.01f;
+		float borderScaleX = ScaleXIfScaled(unit);
+		float borderScaleY = ScaleYIfScaled(unit);
+		float texelWidth = 1f / background.width;
+		float texelHeight = 1f / background.height;
 		iRect.x = ProjectX(iRect.x);
 		iRect.width = ScaleXIfScaled(iRect.width);
 		iRect.height = ScaleYIfScaled(iRect.height);
@@ -797,16 +797,16 @@ public class GuiManager : MonoBehaviour
 			switch (i)
 			{
 			case 0:
-				position.height = (float)iStyle.border.top * num2;
-				rect.height = (float)iStyle.border.top * num4;
+				position.height = iStyle.border.top * borderScaleY;
+				rect.height = iStyle.border.top * texelHeight;
 				break;
 			case 1:
-				position.height = iRect.height - (float)(iStyle.border.top + iStyle.border.bottom) * num2;
-				rect.height = 1f - (float)(iStyle.border.top + iStyle.border.bottom) * num4;
+				position.height = iRect.height - (iStyle.border.top + iStyle.border.bottom) * borderScaleY;
+				rect.height = 1f - (iStyle.border.top + iStyle.border.bottom) * texelHeight;
 				break;
 			case 2:
-				position.height = (float)iStyle.border.bottom * num2;
-				rect.height = (float)iStyle.border.bottom * num4;
+				position.height = iStyle.border.bottom * borderScaleY;
+				rect.height = iStyle.border.bottom * texelHeight;
 				break;
 			}
 			rect.y -= rect.height;
@@ -821,16 +821,16 @@ public class GuiManager : MonoBehaviour
 					switch (j)
 					{
 					case 0:
-						position.width = (float)iStyle.border.left * num;
-						rect.width = (float)iStyle.border.left * num3;
+						position.width = iStyle.border.left * borderScaleX;
+						rect.width = iStyle.border.left * texelWidth;
 						break;
 					case 1:
-						position.width = iRect.width - (float)(iStyle.border.left + iStyle.border.right) * num;
-						rect.width = 1f - (float)(iStyle.border.left + iStyle.border.right) * num3;
+						position.width = iRect.width - (iStyle.border.left + iStyle.border.right) * borderScaleX;
+						rect.width = 1f - (iStyle.border.left + iStyle.border.right) * texelWidth;
 						break;
 					case 2:
-						position.width = (float)iStyle.border.right * num;
-						rect.width = (float)iStyle.border.right * num3;
+						position.width = iStyle.border.right * borderScaleX;
+						rect.width = iStyle.border.right * texelWidth;
 						break;
 					}
 					if (position.width > 0.1f)
@@ -965,7 +965,7 @@ public class GuiManager : MonoBehaviour
 				{
 					return false;
 				}
-				lScale *= value.Scale2;
+				lScale *= value.Scale;
 			}
 			else
 			{
@@ -1056,7 +1056,7 @@ public class GuiManager : MonoBehaviour
 
 	public static float ToFlippedY(float y)
 	{
-		return (float)Screen.height - ToVirtualY(y);
+		return Screen.height - ToVirtualY(y);
 	}
 
 	public static float FromVirtualX(float x)
@@ -1071,7 +1071,7 @@ public class GuiManager : MonoBehaviour
 
 	public static float FromFlippedY(float y)
 	{
-		return ((float)Screen.height - y - m_AddY) / m_ScaleY;
+		return (Screen.height - y - m_AddY) / m_ScaleY;
 	}
 
 	public static float ToPixelsX(float x)
@@ -1324,17 +1324,17 @@ public class GuiManager : MonoBehaviour
 	{
 		if (lScale == 0f)
 		{
-			lScale = 12f;
+			lScale = es_DefaultFontSize;
 		}
 		float size = lScale * m_LocalScale;
 		if (lFont == JoinStage.Count)
 		{
-			float num = size * m_InvUserScale;
-			if (num >= 12.5f)
+			float userSize = size * m_InvUserScale;
+			if (userSize >= 12.5f)
 			{
 				lFont = JoinStage.Stage02;
 			}
-			else if (num >= 11f)
+			else if (userSize >= 11f)
 			{
 				lFont = JoinStage.Stage01;
 			}
@@ -1349,7 +1349,7 @@ public class GuiManager : MonoBehaviour
 		{
 			// A style fontSize is read as a percentage. With 120 and a base of 12, the size is
 			// 14.4 before screen scaling.
-			lScale *= (float)m_Style[(int)lFont].fontSize * 0.01f;
+			lScale *= m_Style[(int)lFont].fontSize * 0.01f;
 		}
 		if (!m_CurrentScreen.IsUnscaled)
 		{
@@ -1393,12 +1393,12 @@ public class GuiManager : MonoBehaviour
 	/// </summary>
 	public static void DrawTextShadow(string iText, GUIStyle iStyle)
 	{
-		float num = ((m_Label.fontSize != 0) ? (0.5f + 0.02f * (float)m_Label.fontSize) : 1.25f);
+		float offset = ((m_Label.fontSize != 0) ? (0.5f + 0.02f * m_Label.fontSize) : 1.25f);
 		Color contentColor = GUI.contentColor;
 		GUI.contentColor = Color.black;
 		m_TextZone.x = Mathf.Round(m_TextZone.x);
 		m_TextZone.y = Mathf.Round(m_TextZone.y);
-		GUI.Label(new Rect(Mathf.Ceil(m_TextZone.x + num * 1.25f + 0.5f), Mathf.Ceil(m_TextZone.y + num), m_TextZone.width, m_TextZone.height), iText, iStyle);
+		GUI.Label(new Rect(Mathf.Ceil(m_TextZone.x + offset * 1.25f + 0.5f), Mathf.Ceil(m_TextZone.y + offset), m_TextZone.width, m_TextZone.height), iText, iStyle);
 		GUI.contentColor = contentColor;
 	}
 
@@ -1453,12 +1453,11 @@ public class GuiManager : MonoBehaviour
 	{
 		Color color = GUI.color;
 		GUI.color = lColor;
-		float num = m_Label.fontSize * 0.075f * lThicknessFactor;
-		float num2 = 0f;
-		Text(lText, lX - num, lY - num2, lBindH, lBindV, lDrawText: false);
-		Text(lText, lX + num + 1f, lY + num2 + 1f, lBindH, lBindV, lDrawText: false);
-		Text(lText, lX - num2, lY + num, lBindH, lBindV, lDrawText: false);
-		Text(lText, lX + num2, lY - num, lBindH, lBindV, lDrawText: false);
+		float thickness = m_Label.fontSize * 0.075f * lThicknessFactor;
+		Text(lText, lX - thickness, lY, lBindH, lBindV, lDrawText: false);
+		Text(lText, lX + thickness + 1f, lY + 1f, lBindH, lBindV, lDrawText: false);
+		Text(lText, lX, lY + thickness, lBindH, lBindV, lDrawText: false);
+		Text(lText, lX, lY - thickness, lBindH, lBindV, lDrawText: false);
 		GUI.color = color;
 		Text(lText, lX, lY, lBindH, lBindV, lDrawText: false);
 	}
@@ -1584,7 +1583,7 @@ public class GuiManager : MonoBehaviour
 	/// </summary>
 	public static void Print(string iText, Vector2 iTextSize, bool iTranslate = false, bool iDrawText = true, float iMaxWidthInPixel = 0f)
 	{
-		bool flag = false;
+		bool squeezed = false;
 		if (iTranslate)
 		{
 			iText = GameUtils.ToUpperCulture(iText);
@@ -1608,27 +1607,27 @@ public class GuiManager : MonoBehaviour
 					// 150, the X scale is 0.7275.
 					GUIUtility.ScaleAroundPivot(new Vector2(iMaxWidthInPixel * 0.97f / iTextSize.x, 1f), pivot);
 					MeasureWrappedText(out iTextSize, iText);
-					flag = true;
+					squeezed = true;
 				}
 			}
 			else if (m_AutoShrinkText && m_ShrinkLx < m_ShrinkRx && (x < m_ShrinkLx || x + iTextSize.x > m_ShrinkRx))
 			{
 				// The overflow is the total amount past both edges. With x 10, width 100 and band
 				// 20..100, it is 10 + 10 = 20. The scale is then (100 - 20 - 4 px margin) / 100.
-				float num = Mathf.Max(m_ShrinkLx - x, 0f) + Mathf.Max(x + iTextSize.x - m_ShrinkRx, 0f);
-				float x2 = (iTextSize.x - num - UnscaleX(4f)) / iTextSize.x;
+				float overflow = Mathf.Max(m_ShrinkLx - x, 0f) + Mathf.Max(x + iTextSize.x - m_ShrinkRx, 0f);
+				float scaleX = (iTextSize.x - overflow - UnscaleX(4f)) / iTextSize.x;
 				m_TextMatBak = GUI.matrix;
-				Vector2 pivot2 = ProjectPoint(new Vector2(m_TextPos.x + MenuEntry.ScaleForAlignment(iTextSize.x, m_Font.TopEdge), m_TextPos.y));
-				GUIUtility.ScaleAroundPivot(new Vector2(x2, 1f), pivot2);
-				flag = true;
+				Vector2 pivot = ProjectPoint(new Vector2(m_TextPos.x + MenuEntry.ScaleForAlignment(iTextSize.x, m_Font.TopEdge), m_TextPos.y));
+				GUIUtility.ScaleAroundPivot(new Vector2(scaleX, 1f), pivot);
+				squeezed = true;
 			}
 		}
 		m_LastPrintLx = x;
 		m_LastPrintRx = x + iTextSize.x;
 		Rect position = default(Rect);
 		// A background with zero alpha or the Scroll overflow mode draws no panel.
-		bool flag2 = m_Font.BackgroundColor.a > 0f && m_Font.Overflow != TextStyle.OverflowMode.Scroll;
-		if (flag2)
+		bool hasPanel = m_Font.BackgroundColor.a > 0f && m_Font.Overflow != TextStyle.OverflowMode.Scroll;
+		if (hasPanel)
 		{
 			Image shader;
 			if (m_Font.Overflow == TextStyle.OverflowMode.Shrink)
@@ -1660,12 +1659,12 @@ public class GuiManager : MonoBehaviour
 		{
 			Color color = Color.black;
 			color.a = 0.7f * m_Font.TextColor.a;
-			float num2 = m_Font.BaseSize * m_Font.LetterSpacing;
+			float shadowOffset = m_Font.BaseSize * m_Font.LetterSpacing;
 			Color contentColor = GUI.contentColor;
 			GUI.contentColor = color;
 			Rect iRect = m_TextZone;
-			iRect.x += num2;
-			iRect.y += num2;
+			iRect.x += shadowOffset;
+			iRect.y += shadowOffset;
 			iRect = ToPixelRectIfScaled(iRect);
 			iRect.x = Mathf.Round(iRect.x);
 			iRect.y = Mathf.Round(iRect.y);
@@ -1676,7 +1675,7 @@ public class GuiManager : MonoBehaviour
 		GUI.Label(ToPixelRectIfScaled(m_TextZone), iText, m_Label);
 		// After a panel, the cursor moves to the panel's bottom right corner. Otherwise it moves
 		// right by the text width, and wrapped text also moves down a line.
-		if (flag2)
+		if (hasPanel)
 		{
 			m_TextPos.x = position.xMax;
 			m_TextPos.y = position.yMax;
@@ -1693,7 +1692,7 @@ public class GuiManager : MonoBehaviour
 		}
 		// Later callers expect the label left-aligned, so the temporary alignment is reset.
 		m_Label.alignment = TextAnchor.UpperLeft;
-		if (flag)
+		if (squeezed)
 		{
 			GUI.matrix = m_TextMatBak;
 		}
@@ -1876,9 +1875,9 @@ public class GuiManager : MonoBehaviour
 	/// </summary>
 	public static Rect GetSubRect(float x, float y, float w, float h, float iCols, float iRows, ref Rect iBase)
 	{
-		float num = iBase.width / iCols;
-		float num2 = iBase.height / iRows;
-		return new Rect(iBase.x + x * num, iBase.y + y * num2, w * num, h * num2);
+		float cellWidth = iBase.width / iCols;
+		float cellHeight = iBase.height / iRows;
+		return new Rect(iBase.x + x * cellWidth, iBase.y + y * cellHeight, w * cellWidth, h * cellHeight);
 	}
 
 	/// <summary>
@@ -1892,7 +1891,7 @@ public class GuiManager : MonoBehaviour
 		{
 			try
 			{
-				m_Ratio = (float)Screen.width / (float)Screen.height;
+				m_Ratio = (float)Screen.width / Screen.height;
 				for (int i = 0; i < m_ScreenConfig.Length; i++)
 				{
 					m_ScreenConfig[i].IsInitialized = false;
@@ -1940,9 +1939,9 @@ public class GuiManager : MonoBehaviour
 	public static Vector2 BeginScrollArea(Rect iPosition, Vector2 iScrollPosition, Rect iViewRect)
 	{
 		iScrollPosition = GUI.BeginScrollView(ToGuiRect(iPosition), iScrollPosition, ToGuiRect(iViewRect));
-		Vector2 vector = UnscalePointIfScaled(iScrollPosition);
-		m_LocalMousePos += vector;
-		m_LocalMouseDownPos += vector;
+		Vector2 scrollOffset = UnscalePointIfScaled(iScrollPosition);
+		m_LocalMousePos += scrollOffset;
+		m_LocalMouseDownPos += scrollOffset;
 		return iScrollPosition;
 	}
 
@@ -1974,7 +1973,7 @@ public class GuiManager : MonoBehaviour
 	public static void UpdateMousePosition()
 	{
 		m_MousePos = Input.mousePosition;
-		m_MousePos.y = (float)Screen.height - m_MousePos.y;
+		m_MousePos.y = Screen.height - m_MousePos.y;
 		m_VirtualMousePos = m_CurrentScreen.InverseMatrix.MultiplyPoint3x4(m_MousePos);
 	}
 
@@ -1985,7 +1984,7 @@ public class GuiManager : MonoBehaviour
 	public static Rect DrawTooltip(string lString, float lX, float lY, float lMinHeight = 0f, TextAlign lBindH = TextAlign.End, TextAlign lBindV = TextAlign.End, bool lDrawText = true)
 	{
 		Rect result = default(Rect);
-		SetLabelFont(12f * m_TooltipFontSizeScale, m_ToolTipFont);
+		SetLabelFont(es_DefaultFontSize * m_TooltipFontSizeScale, m_ToolTipFont);
 		Vector2 v = TextSize(m_Label, new GUIContent(lString));
 		if (lMinHeight > 0f)
 		{
@@ -2009,31 +2008,31 @@ public class GuiManager : MonoBehaviour
 		// slides it back on screen.
 		if (m_ToolTipNextToCursor)
 		{
-			bool flag = false;
+			bool movedRight = false;
 			if (result.y < 0f)
 			{
 				result.y += result.height + ScaleYIfScaled(50f);
-				float num = result.y + result.height;
-				if (num > (float)Screen.height + 5f)
+				float bottom = result.y + result.height;
+				if (bottom > Screen.height + 5f)
 				{
-					result.y -= num - ((float)Screen.height + 5f);
+					result.y -= bottom - (Screen.height + 5f);
 					result.x += ScaleXIfScaled(50f);
-					flag = true;
+					movedRight = true;
 				}
 			}
-			if (result.xMax + 8f > (float)Screen.width)
+			if (result.xMax + 8f > Screen.width)
 			{
-				if (flag)
+				if (movedRight)
 				{
-					float num2 = result.x - ScaleXIfScaled(60f) - result.width;
-					if (num2 >= 0f)
+					float leftX = result.x - ScaleXIfScaled(60f) - result.width;
+					if (leftX >= 0f)
 					{
-						result.x = num2;
+						result.x = leftX;
 					}
 				}
 				else
 				{
-					result.x -= result.xMax + 8f - (float)Screen.width;
+					result.x -= result.xMax + 8f - Screen.width;
 				}
 			}
 		}
@@ -2117,16 +2116,16 @@ public class GuiManager : MonoBehaviour
 	/// </summary>
 	public static int DrawDropdownList(Rect lPos, ref bool show, int selected, string defaultReturnText, string[] arrayContentList, out float height, GUIStyle buttonStyle, GUIStyle boxStyle, GUIStyle itemStyle)
 	{
-		bool flag = false;
+		bool released = false;
 		// The hash gives the popup a stable control id, so a MouseDown inside lPos can claim
 		// hotControl.
-		int num = GUIUtility.GetControlID(k_PopupListHash, FocusType.Passive);
-		switch (Event.current.GetTypeForControl(num))
+		int controlId = GUIUtility.GetControlID(k_PopupListHash, FocusType.Passive);
+		switch (Event.current.GetTypeForControl(controlId))
 		{
 		case EventType.MouseDown:
 			if (lPos.Contains(Event.current.mousePosition))
 			{
-				GUIUtility.hotControl = num;
+				GUIUtility.hotControl = controlId;
 				show = true;
 			}
 			break;
@@ -2135,41 +2134,41 @@ public class GuiManager : MonoBehaviour
 		case EventType.MouseUp:
 			if (show)
 			{
-				flag = true;
+				released = true;
 			}
 			break;
 		}
 		if (show)
 		{
-			string text = arrayContentList[selected];
+			string selectedEntry = arrayContentList[selected];
 			for (int i = selected; i > 0; i--)
 			{
 				arrayContentList[i] = arrayContentList[i - 1];
 			}
-			arrayContentList[0] = text;
+			arrayContentList[0] = selectedEntry;
 			// All rows are assumed to share the height of the first row.
-			height = itemStyle.CalcHeight(new GUIContent(arrayContentList[0]), 1f) * (float)arrayContentList.Length;
+			height = itemStyle.CalcHeight(new GUIContent(arrayContentList[0]), 1f) * arrayContentList.Length;
 			Rect position = new Rect(lPos.x, lPos.y, lPos.width, height);
 			height = UnscaleY(height);
 			GUI.Box(position, string.Empty, boxStyle);
-			int num2 = GUI.SelectionGrid(position, selected, arrayContentList, 1, itemStyle);
+			int clickedRow = GUI.SelectionGrid(position, selected, arrayContentList, 1, itemStyle);
 			for (int j = 0; j < selected; j++)
 			{
 				arrayContentList[j] = arrayContentList[j + 1];
 			}
-			arrayContentList[selected] = text;
+			arrayContentList[selected] = selectedEntry;
 			// Maps the visual row back to the original index. With entries [a,b,c,d] and selected
 			// 2, the list shows [c,a,b,d]. Row 1 (a) gives 0, and row 3 (d) gives 3. Row 0 is the
 			// current item and changes nothing.
-			if (flag && num2 > 0)
+			if (released && clickedRow > 0)
 			{
-				if (num2 > selected)
+				if (clickedRow > selected)
 				{
-					selected = num2;
+					selected = clickedRow;
 				}
 				else
 				{
-					selected = num2 - 1;
+					selected = clickedRow - 1;
 				}
 			}
 		}
@@ -2177,7 +2176,7 @@ public class GuiManager : MonoBehaviour
 		{
 			height = 0f;
 		}
-		if (flag)
+		if (released)
 		{
 			show = false;
 		}
@@ -2190,17 +2189,17 @@ public class GuiManager : MonoBehaviour
 	/// </summary>
 	public static void DrawLine(Vector2 begin, Vector2 end, Color aColor, float aWidth = 1f)
 	{
-		Matrix4x4 uIMatrix = GUI.matrix;
+		Matrix4x4 savedMatrix = GUI.matrix;
 		if (!m_LineTex)
 		{
 			m_LineTex = new Texture2D(1, 1);
 		}
 		GUI.color = aColor;
-		Vector2 vector = end - begin;
-		float angle = 57.29578f * Mathf.Atan2(vector.y, vector.x);
-		float num = Mathf.Ceil(aWidth * 0.5f);
+		Vector2 delta = end - begin;
+		float angle = 57.29578f * Mathf.Atan2(delta.y, delta.x);
+		float halfWidth = Mathf.Ceil(aWidth * 0.5f);
 		GUIUtility.RotateAroundPivot(angle, begin);
-		GUI.DrawTexture(new Rect(begin.x, begin.y - num, vector.magnitude, aWidth), m_LineTex);
-		GUI.matrix = uIMatrix;
+		GUI.DrawTexture(new Rect(begin.x, begin.y - halfWidth, delta.magnitude, aWidth), m_LineTex);
+		GUI.matrix = savedMatrix;
 	}
 }
