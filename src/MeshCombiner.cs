@@ -114,53 +114,53 @@ public class MeshCombiner : MonoBehaviour
 
     private void Combine(GameObject go, bool fromChildren)
     {
-        MeshFilter[] componentsInChildren = go.GetComponentsInChildren<MeshFilter>(m_AddInactiveChildren);
-        Renderer[] array = new Renderer[componentsInChildren.Length];
-        int num = 0;
-        for (int i = 0; i < componentsInChildren.Length; i++)
+        MeshFilter[] meshFilters = go.GetComponentsInChildren<MeshFilter>(m_AddInactiveChildren);
+        Renderer[] renderers = new Renderer[meshFilters.Length];
+        int enabledCount = 0;
+        for (int i = 0; i < meshFilters.Length; i++)
         {
             // Skips go's own filter, which will receive the combined result.
-            if (((Component)componentsInChildren[i]).gameObject == go)
+            if (((Component)meshFilters[i]).gameObject == go)
             {
                 continue;
             }
-            array[i] = componentsInChildren[i].GetComponent<Renderer>();
-            if (array[i] != null && array[i].enabled)
+            renderers[i] = meshFilters[i].GetComponent<Renderer>();
+            if (renderers[i] != null && renderers[i].enabled)
             {
-                num++;
+                enabledCount++;
             }
         }
         // With no enabled child renderers, go's own renderer and filter are removed and nothing is
         // combined.
-        if (num == 0)
+        if (enabledCount == 0)
         {
-            Renderer component = go.GetComponent<Renderer>();
-            if (component != null)
+            Renderer goRenderer = go.GetComponent<Renderer>();
+            if (goRenderer != null)
             {
-                Object.Destroy(component);
+                Object.Destroy(goRenderer);
             }
-            MeshFilter component2 = go.GetComponent<MeshFilter>();
-            if (component2 != null)
+            MeshFilter goFilter = go.GetComponent<MeshFilter>();
+            if (goFilter != null)
             {
-                Object.Destroy(component2);
+                Object.Destroy(goFilter);
             }
             return;
         }
         Matrix4x4 worldToLocalMatrix = go.transform.worldToLocalMatrix;
         Dictionary<Material, NodeList> dictionary = new Dictionary<Material, NodeList>();
-        int num2 = 0;
+        int vertexCount = 0;
         // Objects removed at once go after the loop, so that the mesh-bearing descendants of a
         // combined child are still there when their turn comes.
         List<GameObject> destroyLater = new List<GameObject>();
-        for (int j = 0; j < componentsInChildren.Length; j++)
+        for (int j = 0; j < meshFilters.Length; j++)
         {
-            MeshFilter meshFilter = componentsInChildren[j];
+            MeshFilter meshFilter = meshFilters[j];
             MeshCombiner2.MeshPart part = new MeshCombiner2.MeshPart();
             if (((Component)meshFilter).gameObject == go)
             {
                 continue;
             }
-            Renderer renderer = array[j];
+            Renderer renderer = renderers[j];
             // A filter without a renderer draws nothing: it is left out below.
             if (renderer != null && !renderer.enabled)
             {
@@ -170,15 +170,15 @@ public class MeshCombiner : MonoBehaviour
             part.mesh = meshFilter.sharedMesh;
             if (renderer != null && part.mesh != null)
             {
-                num2 += part.mesh.vertexCount;
+                vertexCount += part.mesh.vertexCount;
                 // Transforms into go's local space, so the result still lines up under go's
                 // transform.
                 part.WorldMatrix = worldToLocalMatrix * ((Component)meshFilter).transform.localToWorldMatrix;
                 // A placement mirrored by its own scale or a parent's has a negative determinant,
                 // so the triangle winding has to be flipped to keep faces pointing outward.
                 part.FlipWinding = (part.WorldMatrix.determinant < 0f);
-                Material[] array2 = (part.Materials = renderer.sharedMaterials);
-                for (int k = 0; k < array2.Length; k++)
+                Material[] materials = (part.Materials = renderer.sharedMaterials);
+                for (int k = 0; k < materials.Length; k++)
                 {
                     if (k > 0)
                     {
@@ -189,7 +189,7 @@ public class MeshCombiner : MonoBehaviour
                     // Clamps to the last submesh when the renderer has more materials than the
                     // mesh has submeshes.
                     part.subMeshIndex = Mathf.Min(k, part.mesh.subMeshCount - 1);
-                    Material key = array2[k];
+                    Material key = materials[k];
                     if (!dictionary.TryGetValue(key, out var value))
                     {
                         value = new NodeList();
@@ -224,58 +224,58 @@ public class MeshCombiner : MonoBehaviour
         // Builds one multi-material mesh only when every part fits 16-bit indices (under 65536
         // vertices). Otherwise it builds one child object per material, or reuses go itself when
         // there is just one material.
-        if (dictionary.Count > 1 && num2 < 65536)
+        if (dictionary.Count > 1 && vertexCount < 65536)
         {
-            MeshFilter meshFilter2 = go.GetComponent<MeshFilter>();
-            if (meshFilter2 == null)
+            MeshFilter goFilter = go.GetComponent<MeshFilter>();
+            if (goFilter == null)
             {
-                meshFilter2 = go.AddComponent<MeshFilter>();
+                goFilter = go.AddComponent<MeshFilter>();
             }
             if (go.GetComponent<MeshRenderer>() == null)
             {
                 go.AddComponent<MeshRenderer>();
             }
-            Material[] array3 = new Material[dictionary.Count];
+            Material[] materials = new Material[dictionary.Count];
             // Material slot order follows the dictionary key order.
-            dictionary.Keys.CopyTo(array3, 0);
+            dictionary.Keys.CopyTo(materials, 0);
             NodeList combined = new NodeList();
             foreach (KeyValuePair<Material, NodeList> item in dictionary)
             {
-                NodeList value2 = item.Value;
+                NodeList value = item.Value;
                 // Each Add prepends a whole group, so the combined list holds the groups in
                 // reverse key order.
-                combined.Add(value2);
+                combined.Add(value);
             }
             // .mesh is used in play mode; edit mode must use sharedMesh to avoid leaking mesh
             // instances.
             if (Application.isPlaying)
             {
-                meshFilter2.mesh = MeshCombiner2.CreateCombinedMesh(combined, ((Object)go).name, array3);
+                goFilter.mesh = MeshCombiner2.CreateCombinedMesh(combined, ((Object)go).name, materials);
             }
             else
             {
-                meshFilter2.sharedMesh = MeshCombiner2.CreateCombinedMesh(combined, ((Object)go).name, array3);
+                goFilter.sharedMesh = MeshCombiner2.CreateCombinedMesh(combined, ((Object)go).name, materials);
             }
-            Renderer component3 = go.GetComponent<Renderer>();
-            component3.materials = array3;
-            component3.enabled = true;
+            Renderer goRenderer = go.GetComponent<Renderer>();
+            goRenderer.materials = materials;
+            goRenderer.enabled = true;
             if (addMeshCollider)
             {
                 go.AddComponent<MeshCollider>();
             }
-            ApplyRendererSettings(component3);
+            ApplyRendererSettings(goRenderer);
             SaveCombinedMesh(go);
             return;
         }
-        MeshFilter meshFilter3 = go.GetComponent<MeshFilter>();
-        foreach (KeyValuePair<Material, NodeList> item2 in dictionary)
+        MeshFilter singleMaterialFilter = go.GetComponent<MeshFilter>();
+        foreach (KeyValuePair<Material, NodeList> item in dictionary)
         {
-            NodeList value3 = item2.Value;
+            NodeList value = item.Value;
             if (dictionary.Count == 1)
             {
-                if (meshFilter3 == null)
+                if (singleMaterialFilter == null)
                 {
-                    meshFilter3 = go.AddComponent<MeshFilter>();
+                    singleMaterialFilter = go.AddComponent<MeshFilter>();
                 }
                 if (go.GetComponent<MeshRenderer>() == null)
                 {
@@ -283,40 +283,40 @@ public class MeshCombiner : MonoBehaviour
                 }
                 if (Application.isPlaying)
                 {
-                    meshFilter3.mesh = MeshCombiner2.CreateCombinedMesh(value3, "Mesh", null);
+                    singleMaterialFilter.mesh = MeshCombiner2.CreateCombinedMesh(value, "Mesh", null);
                 }
                 else
                 {
-                    meshFilter3.sharedMesh = MeshCombiner2.CreateCombinedMesh(value3, "Mesh", null);
+                    singleMaterialFilter.sharedMesh = MeshCombiner2.CreateCombinedMesh(value, "Mesh", null);
                 }
-                Renderer component4 = go.GetComponent<Renderer>();
-                component4.material = item2.Key;
-                component4.enabled = true;
+                Renderer goRenderer = go.GetComponent<Renderer>();
+                goRenderer.material = item.Key;
+                goRenderer.enabled = true;
                 if (addMeshCollider)
                 {
                     go.AddComponent<MeshCollider>();
                 }
-                ApplyRendererSettings(component4);
+                ApplyRendererSettings(goRenderer);
                 SaveCombinedMesh(go);
                 continue;
             }
-            Material key2 = item2.Key;
-            GameObject gameObject = new GameObject(((Object)go).name + "." + ((Object)key2).name);
+            Material key = item.Key;
+            GameObject gameObject = new GameObject(((Object)go).name + "." + ((Object)key).name);
             if (keepLayer)
             {
                 gameObject.layer = go.layer;
             }
             gameObject.transform.SetParent(go.transform, false);
             gameObject.AddComponent<MeshRenderer>();
-            gameObject.GetComponent<Renderer>().material = key2;
-            MeshFilter meshFilter4 = gameObject.AddComponent<MeshFilter>();
+            gameObject.GetComponent<Renderer>().material = key;
+            MeshFilter childFilter = gameObject.AddComponent<MeshFilter>();
             if (Application.isPlaying)
             {
-                meshFilter4.mesh = MeshCombiner2.CreateCombinedMesh(value3, ((Object)key2).name, null);
+                childFilter.mesh = MeshCombiner2.CreateCombinedMesh(value, ((Object)key).name, null);
             }
             else
             {
-                meshFilter4.sharedMesh = MeshCombiner2.CreateCombinedMesh(value3, ((Object)key2).name, null);
+                childFilter.sharedMesh = MeshCombiner2.CreateCombinedMesh(value, ((Object)key).name, null);
             }
             ApplyRendererSettings(gameObject.GetComponent<Renderer>());
             if (addMeshCollider)
