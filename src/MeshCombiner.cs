@@ -120,7 +120,7 @@ public class MeshCombiner : MonoBehaviour
         for (int i = 0; i < meshFilters.Length; i++)
         {
             // Skips go's own filter, which will receive the combined result.
-            if (((Component)meshFilters[i]).gameObject == go)
+            if (meshFilters[i].gameObject == go)
             {
                 continue;
             }
@@ -156,7 +156,7 @@ public class MeshCombiner : MonoBehaviour
         {
             MeshFilter meshFilter = meshFilters[j];
             MeshCombiner2.MeshPart part = new MeshCombiner2.MeshPart();
-            if (((Component)meshFilter).gameObject == go)
+            if (meshFilter.gameObject == go)
             {
                 continue;
             }
@@ -164,7 +164,7 @@ public class MeshCombiner : MonoBehaviour
             // A filter without a renderer draws nothing: it is left out below.
             if (renderer != null && !renderer.enabled)
             {
-                ((Component)meshFilter).gameObject.SetActive(value: false);
+                meshFilter.gameObject.SetActive(value: false);
                 continue;
             }
             part.mesh = meshFilter.sharedMesh;
@@ -173,7 +173,7 @@ public class MeshCombiner : MonoBehaviour
                 vertexCount += part.mesh.vertexCount;
                 // Transforms into go's local space, so the result still lines up under go's
                 // transform.
-                part.WorldMatrix = worldToLocalMatrix * ((Component)meshFilter).transform.localToWorldMatrix;
+                part.WorldMatrix = worldToLocalMatrix * meshFilter.transform.localToWorldMatrix;
                 // A placement mirrored by its own scale or a parent's has a negative determinant,
                 // so the triangle winding has to be flipped to keep faces pointing outward.
                 part.FlipWinding = (part.WorldMatrix.determinant < 0f);
@@ -212,7 +212,7 @@ public class MeshCombiner : MonoBehaviour
                 }
                 else if (m_DesactivateCombinedGameObject)
                 {
-                    ((Component)renderer).gameObject.SetActive(value: false);
+                    renderer.gameObject.SetActive(value: false);
                 }
             }
         }
@@ -250,11 +250,11 @@ public class MeshCombiner : MonoBehaviour
             // instances.
             if (Application.isPlaying)
             {
-                goFilter.mesh = MeshCombiner2.CreateCombinedMesh(combined, ((Object)go).name, materials);
+                goFilter.mesh = MeshCombiner2.CreateCombinedMesh(combined, go.name, materials);
             }
             else
             {
-                goFilter.sharedMesh = MeshCombiner2.CreateCombinedMesh(combined, ((Object)go).name, materials);
+                goFilter.sharedMesh = MeshCombiner2.CreateCombinedMesh(combined, go.name, materials);
             }
             Renderer goRenderer = go.GetComponent<Renderer>();
             goRenderer.materials = materials;
@@ -301,7 +301,7 @@ public class MeshCombiner : MonoBehaviour
                 continue;
             }
             Material key = item.Key;
-            GameObject gameObject = new GameObject(((Object)go).name + "." + ((Object)key).name);
+            GameObject gameObject = new GameObject(go.name + "." + key.name);
             if (keepLayer)
             {
                 gameObject.layer = go.layer;
@@ -312,11 +312,11 @@ public class MeshCombiner : MonoBehaviour
             MeshFilter childFilter = gameObject.AddComponent<MeshFilter>();
             if (Application.isPlaying)
             {
-                childFilter.mesh = MeshCombiner2.CreateCombinedMesh(value, ((Object)key).name, null);
+                childFilter.mesh = MeshCombiner2.CreateCombinedMesh(value, key.name, null);
             }
             else
             {
-                childFilter.sharedMesh = MeshCombiner2.CreateCombinedMesh(value, ((Object)key).name, null);
+                childFilter.sharedMesh = MeshCombiner2.CreateCombinedMesh(value, key.name, null);
             }
             ApplyRendererSettings(gameObject.GetComponent<Renderer>());
             if (addMeshCollider)
@@ -341,7 +341,7 @@ public class MeshCombiner : MonoBehaviour
     {
         if (!string.IsNullOrEmpty(m_SaveMeshPath))
         {
-            SaveMeshAsset(go, ModFile.EnsureTrailingSlash(m_SaveMeshPath) + ((Object)go).name);
+            SaveMeshAsset(go, ModFile.EnsureTrailingSlash(m_SaveMeshPath) + go.name);
         }
     }
 
