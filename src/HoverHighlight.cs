@@ -67,15 +67,15 @@ public class HoverHighlight : MonoBehaviour
             }
             OnDestroy();
         }
-        Renderer[] componentsInChildren = GetComponentsInChildren<Renderer>();
-        m_Renderer = ArrayExtensions.NewArray<RendererState>(componentsInChildren.Length, true);
+        Renderer[] renderers = GetComponentsInChildren<Renderer>();
+        m_Renderer = ArrayExtensions.NewArray<RendererState>(renderers.Length, true);
         for (int i = 0; i < m_Renderer.Length; i++)
         {
             RendererState state = m_Renderer[i];
-            state.Renderer = componentsInChildren[i];
+            state.Renderer = renderers[i];
             // Renderer.materials returns per-renderer instances; these are kept and restored on
             // DisableHighlight.
-            state.OriginalMaterials = componentsInChildren[i].materials;
+            state.OriginalMaterials = renderers[i].materials;
             state.HighlightMaterials = new Material[state.OriginalMaterials.Length];
             state.BlinkEnabled = new bool[state.HighlightMaterials.Length];
             for (int j = 0; j < state.HighlightMaterials.Length; j++)
@@ -130,7 +130,7 @@ public class HoverHighlight : MonoBehaviour
         // Pulse factor swings between 0.5 and 1 about every 1.26 s (2π/5); unscaled time keeps it
         // pulsing while the game is paused. At sin = 0 it is 0.75, so a white colour shows as
         // (0.75, 0.75, 0.75).
-        float num = Mathf.Lerp(0.5f, 1f, (Mathf.Sin(Time.unscaledTime * 5f) + 1f) * 0.5f);
+        float pulse = Mathf.Lerp(0.5f, 1f, (Mathf.Sin(Time.unscaledTime * 5f) + 1f) * 0.5f);
         if (m_Renderer != null)
         {
             for (int i = 0; i < m_Renderer.Length; i++)
@@ -146,7 +146,7 @@ public class HoverHighlight : MonoBehaviour
                         // Only the RGB channels (0..2) are scaled; alpha stays as it was.
                         for (int k = 0; k < 3; k++)
                         {
-                            color[k] *= num;
+                            color[k] *= pulse;
                         }
                         state.HighlightMaterials[j].color = color;
                     }
