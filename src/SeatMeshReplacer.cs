@@ -113,9 +113,9 @@ public Material m_NewMaterial;
 public string   m_IfMaterialContains = "ChairFake-";
 public int      m_NbChairPerRow = 6;
 
-public void     Normalize2()
+public void     Normalize()
 {
-    // Match relies on these lowercase values, so callers must run Normalize2 first and pass
+    // Match relies on these lowercase values, so callers must run Normalize first and pass
     // lowercase parent and object names.
     m_IfParentNameContains = m_IfParentNameContains.ToLowerInvariant();
     m_IfNameContains = m_IfNameContains.ToLowerInvariant();
