@@ -60,7 +60,7 @@ public class SineTable
 
 	public const int QuarterOffset = 1024;
 
-	public static float[] SineValues = new float[4096];
+	public static float[] SineValues = new float[TableSize];
 
 	/// <summary>
 	/// This is an instance method, but it fills the shared static array. Until it has run, every
@@ -68,11 +68,11 @@ public class SineTable
 	/// </summary>
 	public void FillSineTable()
 	{
-		for (int i = 0; i < 4096; i++)
+		for (int i = 0; i < TableSize; i++)
 		{
 			// Each index i stands for the angle i * π / 2048, so the 4096 entries cover one full
 			// turn. For example, index 1024 gives π/2, whose sine is 1, and index 2048 gives π.
-			SineValues[i] = Mathf.Sin((float)Math.PI * (float)i / 2048f);
+			SineValues[i] = Mathf.Sin(Mathf.PI * i / HalfTableSize);
 		}
 	}
 }
@@ -602,7 +602,7 @@ public class Matrix3F
 		// Addition binds tighter than &, so this is (index + 1024) & 0xFFF. The shift of 1024 is a
 		// quarter turn, and cos(a) = sin(a + π/2). For example, index 0 reads entry 1024, which
 		// holds 1.
-		return SineTable.SineValues[index + 1024 & 0xFFF];
+		return SineTable.SineValues[index + SineTable.QuarterOffset & 0xFFF];
 	}
 
 	public void SetAxisRotation(Vector3F axis, int angle)
