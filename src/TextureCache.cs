@@ -10,7 +10,7 @@ public class TextureCache
 		public Texture2D Texture;
 		public string Key;
 		public int LastUsed;
-		public bool Pinned;
+		public bool IsAsset;
 	}
 
 	public CacheSlot[] Entries;
@@ -29,7 +29,7 @@ public class TextureCache
 			for (int i = 0; i < Entries.Length; i++)
 			{
 				CacheSlot slot = Entries[i];
-				GameUtils.Free(ref slot.Texture, slot.Pinned);
+				GameUtils.Free(ref slot.Texture, slot.IsAsset);
 			}
 			Entries = null;
 		}
@@ -56,10 +56,10 @@ public class TextureCache
 			}
 		}
 		CacheSlot target = Entries[oldest];
-		// The old texture is freed with its stored Pinned flag before the slot is reused.
-		GameUtils.Free(ref target.Texture, target.Pinned);
+		// The old texture is freed with its stored IsAsset flag before the slot is reused.
+		GameUtils.Free(ref target.Texture, target.IsAsset);
 		target.Texture = ModFile.LoadTexture(name, isReadBack, false, true, false);
-		target.Pinned = ModFile.LastLoadSucceeded;
+		target.IsAsset = ModFile.LastLoadSucceeded;
 		target.Key = name;
 		target.LastUsed = ++AccessCounter;
 		return target.Texture;
