@@ -222,7 +222,7 @@ IsValid=false;
 }
 public static class LoopMonitor
 {
-public static ProgressStage LastLoop;
+public static LoopId LastLoop;
 public static LoopMonitor.LoopExitMode ExitMode;
 static readonly string[] LoopNames=new string[]
 {
@@ -234,7 +234,7 @@ static readonly string[] LoopNames=new string[]
 "LoopNetwork"
 };
 /// <summary>
-/// These arrays are indexed by ProgressStage, so its values must stay below 6, in the same order as
+/// These arrays are indexed by LoopId, so its values must stay below 6, in the same order as
 /// LoopNames.
 /// </summary>
 static readonly bool[] InLoop=new bool[6];
@@ -242,7 +242,7 @@ static readonly int[] LoopCounts=new int[6];
 static readonly double[] LoopTimes=new double[6];
 public static double LastTime=-99999.0;
 public static bool IsFirstFailure=true;
-public static void Enter(ProgressStage Name)
+public static void Enter(LoopId Name)
 {
 if (!CheckLoopExit(Name))
 {
@@ -250,7 +250,7 @@ Debug.LogError("CLoop.Enter() called while still in loop ! Forgot to call CLoop.
 }
 InLoop[(int)Name]=true;
 }
-public static void ExitLoop(ProgressStage Name)
+public static void ExitLoop(LoopId Name)
 {
 CAssert.Check(InLoop[(int)Name],"");
 InLoop[(int)Name]=false;
@@ -259,7 +259,7 @@ InLoop[(int)Name]=false;
 /// Returns true when the loop is not marked active. Otherwise it records the loop count and time,
 /// clears the flag, and returns false.
 /// </summary>
-public static bool CheckLoopExit(ProgressStage Name,Exception exception=null)
+public static bool CheckLoopExit(LoopId Name,Exception exception=null)
 {
 int loopIndex=(int)Name;
 if (InLoop[loopIndex])

@@ -661,26 +661,26 @@ public class GraphicsTests
 				LoopMonitor.IsFirstFailure = true;
 				LoopMonitor.ExitMode = LoopMonitor.LoopExitMode.None;
 
-				LoopMonitor.Enter(ProgressStage.Step01);
-				LoopMonitor.ExitLoop(ProgressStage.Step01);
-				LoopMonitor.Enter(ProgressStage.Step01);
-				LoopMonitor.ExitLoop(ProgressStage.Step01);
+				LoopMonitor.Enter(LoopId.Step01);
+				LoopMonitor.ExitLoop(LoopId.Step01);
+				LoopMonitor.Enter(LoopId.Step01);
+				LoopMonitor.ExitLoop(LoopId.Step01);
 				Assert.Equal(0, game.Screenshots);
 
-				LoopMonitor.Enter(ProgressStage.Step02);
-				LoopMonitor.Enter(ProgressStage.Step02);
-				LoopMonitor.ExitLoop(ProgressStage.Step02);
+				LoopMonitor.Enter(LoopId.Step02);
+				LoopMonitor.Enter(LoopId.Step02);
+				LoopMonitor.ExitLoop(LoopId.Step02);
 				Assert.Contains("called while still in loop", env.Log);
 				Assert.Equal(1, GameUtils.IniConfig.GetInt("Intern", "LoopGuiProcess", 0));
 				Assert.Equal(12.5, GameUtils.IniConfig.GetDouble("Intern", "LoopGuiProcessTime", 0));
 				Assert.Equal(LoopMonitor.LoopExitMode.Game, LoopMonitor.ExitMode);
-				Assert.Equal(ProgressStage.Step02, LoopMonitor.LastLoop);
+				Assert.Equal(LoopId.Step02, LoopMonitor.LastLoop);
 				Assert.Equal(1, game.Screenshots);
 
-				LoopMonitor.Enter(ProgressStage.Step04);
-				Assert.False(LoopMonitor.CheckLoopExit(ProgressStage.Step04, new OutOfMemoryException()));
+				LoopMonitor.Enter(LoopId.Step04);
+				Assert.False(LoopMonitor.CheckLoopExit(LoopId.Step04, new OutOfMemoryException()));
 				Assert.Equal(LoopMonitor.LoopExitMode.OutOfMemory, LoopMonitor.ExitMode);
-				Assert.Equal(ProgressStage.Step02, LoopMonitor.LastLoop);
+				Assert.Equal(LoopId.Step02, LoopMonitor.LastLoop);
 				Assert.Equal(1, game.Screenshots);
 			}
 			finally

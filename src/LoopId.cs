@@ -1,4 +1,4 @@
-public enum ProgressStage : int
+public enum LoopId : int
 {
 	Step00 = 0,
 	Step01 = 1,
