@@ -9,9 +9,9 @@ public class FloatRect {
 	public float Left, Bottom, Right, Top;
 	public FloatRect() {}
 
-	public FloatRect(float left, float bottom = (float) 0,
-			float right = (float) 0,
-			float top = (float) 0) {
+	public FloatRect(float left, float bottom = 0f,
+			float right = 0f,
+			float top = 0f) {
 		Left = left;
 		Bottom = bottom;
 		Right = right;
@@ -30,7 +30,7 @@ public class FloatRect {
 	}
 	
 	public void SetZero() {
-		Left = Bottom = Right = Top = (float) 0;
+		Left = Bottom = Right = Top = 0f;
 	}
 
 	/// <summary>

@@ -31,7 +31,7 @@ public class XorShiftRandom {
 		file.WriteUInt(SavedStateB);
 		file.WriteUInt(SavedStateC);
 		file.WriteInt(Counter);
-		return (int) 0;
+		return 0;
 	}
 	
 	public void Load(ModFile file, int version) {
@@ -89,7 +89,7 @@ public class XorShiftRandom {
 		shifted = StateA ^ StateB ^ StateC;
 		// Keeps the top 22 bits and divides by 2^22, giving [0, 1); for example 0xFFFFFFFF yields
 		// 4194303/4194304.
-		return (float) (shifted >> (int) 10) / 4.194304e+06f;
+		return (shifted >> 10) / 4.194304e+06f;
 	}
 	
 	public uint NextUInt() {
@@ -115,10 +115,10 @@ public class XorShiftRandom {
 	/// Uses two draws; the sign is random even here, and the exponent is chosen so a sample of 0.5
 	/// lands at limit.
 	/// </summary>
-	public float NextPowerDistributed(float scale, float limit, float offset = (float) 0) {
-		float exponent = Mathf.Log(limit / scale) / Mathf.Log((float) 0.5);
+	public float NextPowerDistributed(float scale, float limit, float offset = 0f) {
+		float exponent = Mathf.Log(limit / scale) / Mathf.Log(0.5f);
 		float sample = NextFloat();
-		float result = (float) scale * Mathf.Pow(sample, exponent);
+		float result = scale * Mathf.Pow(sample, exponent);
 		if (NextFloat() < 0.5F) {
 			result = -result;
 		}
@@ -129,8 +129,8 @@ public class XorShiftRandom {
 	/// Applies a second random sign on top of the already signed result, so each call uses three
 	/// draws.
 	/// </summary>
-	public float NextSymmetricPowerDistributed(float scale, float limit, float offset = (float) 0) {
-		float result = NextPowerDistributed(scale, limit, (float) 0);
+	public float NextSymmetricPowerDistributed(float scale, float limit, float offset = 0f) {
+		float result = NextPowerDistributed(scale, limit, 0f);
 		if (NextFloat() < 0.5F) {
 			result = -result;
 		}
@@ -140,14 +140,14 @@ public class XorShiftRandom {
 	/// <summary>
 	/// Also resets the shared static masks and tail shifts that every instance uses.
 	/// </summary>
-	public void Seed(uint seedA = (uint) 390451501,
-			uint seedB = (uint) 613566701,
-			uint seedC = (uint) 858993401) {
-		uint allBits = 4294967295U;
+	public void Seed(uint seedA = 390451501U,
+			uint seedB = 613566701U,
+			uint seedC = 858993401U) {
+		uint allBits = uint.MaxValue;
 		int widthA = 31, widthB = 29, widthC = 28;
-		TailShiftA = (int) (widthA - MaskShiftA);
-		TailShiftB = (int) (widthB - MaskShiftB);
-		TailShiftC = (int) (widthC - MaskShiftC);
+		TailShiftA = widthA - MaskShiftA;
+		TailShiftB = widthB - MaskShiftB;
+		TailShiftC = widthC - MaskShiftC;
 		// Keeps the top width bits, for example 31 bits gives 0xFFFFFFFE.
 		MaskA = allBits << 32 - widthA;
 		MaskB = allBits << 32 - widthB;
@@ -155,13 +155,13 @@ public class XorShiftRandom {
 		// Small seeds are doubled plus one until above 2^tail shift, because a state with too few
 		// high bits can collapse; zero becomes 1, 3, 7, and so on.
 		while (seedA <= 1 << TailShiftA) {
-			seedA = (uint) (seedA << (int) 1) + 1U;
+			seedA = (seedA << 1) + 1U;
 		}
 		while (seedB <= 1 << TailShiftB) {
-			seedB = (uint) (seedB << (int) 1) + 1U;
+			seedB = (seedB << 1) + 1U;
 		}
 		while (seedC <= 1 << TailShiftC) {
-			seedC = (uint) (seedC << (int) 1) + 1U;
+			seedC = (seedC << 1) + 1U;
 		}
 
 		CAssert.Check(seedA > 1 << TailShiftA, "");
