@@ -13,11 +13,9 @@ public class RefCountedObject
     public void Release()
     {
         CAssert.Check(RefCount > 0, "");
-        RefCountedObject self = this;
-        int newCount = RefCount - 1;
-        self.RefCount = newCount;
+        RefCount--;
         // Only the transition to exactly zero fires the hook, so it runs once per reach.
-        if (newCount == 0)
+        if (RefCount == 0)
         {
             OnZeroReferences();
         }
