@@ -143,16 +143,16 @@ public struct FixedPoint
             RawValue = -RawValue;
     }
 
-    public void SetFromHundredths(int range)
+    public void SetFromHundredths(int hundredths)
     {
-        RawValue = (FixedMath.ToRaw(range) + 50L) / 100L;
+        RawValue = (FixedMath.ToRaw(hundredths) + 50L) / 100L;
     }
 
-    public static FixedPoint FromFloat(float range)
+    public static FixedPoint FromFloat(float value)
     {
         // The float is truncated toward zero after scaling, and the float's 24-bit mantissa limits
         // precision.
-        return new FixedPoint() { RawValue = (long)(range * 4.294967296e+9) };
+        return new FixedPoint() { RawValue = (long)(value * 4.294967296e+9) };
     }
 
     public static FixedPoint FromHundredths(int r)
@@ -162,10 +162,10 @@ public struct FixedPoint
         return a;
     }
 
-    public void SetFromThousandths(int range)
+    public void SetFromThousandths(int thousandths)
     {
         // Rounds half up. Example: 735 gives raw round(0.735 * 2^32).
-        RawValue = (FixedMath.ToRaw(range) + 500L) / 1000L;
+        RawValue = (FixedMath.ToRaw(thousandths) + 500L) / 1000L;
     }
 
     public static FixedPoint FromThousandths(int r)
@@ -175,9 +175,9 @@ public struct FixedPoint
         return a;
     }
 
-    public void SetFromMillionths(int range)
+    public void SetFromMillionths(int millionths)
     {
-        RawValue = (FixedMath.ToRaw(range) + 500000L) / 1000000L;
+        RawValue = (FixedMath.ToRaw(millionths) + 500000L) / 1000000L;
     }
 
     public static FixedPoint FromMillionths(int r)
