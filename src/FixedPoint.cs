@@ -17,7 +17,7 @@ public struct FixedPoint
 
     public override string ToString()
     {
-        return (RawValue / 4.294967296e+9).ToString();
+        return (RawValue / (double)OneUnit).ToString();
     }
 
     public static int SizeInBytes()
@@ -152,7 +152,7 @@ public struct FixedPoint
     {
         // The float is truncated toward zero after scaling, and the float's 24-bit mantissa limits
         // precision.
-        return new FixedPoint() { RawValue = (long)(value * 4.294967296e+9) };
+        return new FixedPoint() { RawValue = (long)(value * (double)OneUnit) };
     }
 
     public static FixedPoint FromHundredths(int r)
@@ -209,7 +209,7 @@ public struct FixedPoint
 
     public float ToFloat()
     {
-        return (float)(RawValue / 4.294967296e+9);
+        return (float)(RawValue / (double)OneUnit);
     }
 
     public static FixedPoint Negate(FixedPoint _value)
