@@ -572,7 +572,7 @@ public static class MathUtils
     {
         FixedPoint absA = MathUtils.AbsFixed(a);
 
-        FixedPoint absQuotient;
+        FixedPoint absAngle;
         // If |a| is at most |b|/65536, the angle is treated as exactly 0 or pi, depending on the
         // sign of b.
         if (absA.RawValue <= (MathUtils.AbsFixed(b).RawValue >> 16))
@@ -584,25 +584,25 @@ public static class MathUtils
         }
         else
         {
-            absQuotient = FixedPoint.DivideByInt(FixedMath.Pi, 4);
+            absAngle = FixedPoint.DivideByInt(FixedMath.Pi, 4);
             if (FixedPoint.GreaterOrEqualInt(b, 0))
             {
                 // Cubic fit 0.1963 r^3 - 0.9817 r added to pi/4, with r = (b-|a|)/(b+|a|). The b<0
                 // branch uses 3pi/4 as the base instead.
-                FixedPoint sq = FixedPoint.Divide(FixedPoint.Subtract(b, absA), FixedPoint.Add(b, absA));
-                absQuotient = FixedPoint.Add(FixedPoint.Subtract(FixedPoint.Multiply(FixedPoint.Multiply(FixedPoint.Multiply(FixedMath.FromMillionths(196300), sq), sq), sq), FixedPoint.Multiply(FixedMath.FromMillionths(981700), sq)), absQuotient);
+                FixedPoint ratio = FixedPoint.Divide(FixedPoint.Subtract(b, absA), FixedPoint.Add(b, absA));
+                absAngle = FixedPoint.Add(FixedPoint.Subtract(FixedPoint.Multiply(FixedPoint.Multiply(FixedPoint.Multiply(FixedMath.FromMillionths(196300), ratio), ratio), ratio), FixedPoint.Multiply(FixedMath.FromMillionths(981700), ratio)), absAngle);
             }
             else
             {
-                FixedPoint sq = FixedPoint.Divide(FixedPoint.Add(b, absA), FixedPoint.Subtract(absA, b));
-                absQuotient = FixedPoint.Add(FixedPoint.Subtract(FixedPoint.Multiply(FixedPoint.Multiply(FixedPoint.Multiply(FixedMath.FromMillionths(196300), sq), sq), sq), FixedPoint.Multiply(FixedMath.FromMillionths(981700), sq)), FixedPoint.MultiplyInt(absQuotient, 3));
+                FixedPoint ratio = FixedPoint.Divide(FixedPoint.Add(b, absA), FixedPoint.Subtract(absA, b));
+                absAngle = FixedPoint.Add(FixedPoint.Subtract(FixedPoint.Multiply(FixedPoint.Multiply(FixedPoint.Multiply(FixedMath.FromMillionths(196300), ratio), ratio), ratio), FixedPoint.Multiply(FixedMath.FromMillionths(981700), ratio)), FixedPoint.MultiplyInt(absAngle, 3));
             }
         }
 
         if (FixedPoint.LessThanInt(a, 0))
-            return FixedPoint.Negate(absQuotient);
+            return FixedPoint.Negate(absAngle);
         else
-            return absQuotient;
+            return absAngle;
     }
 
     /// <summary>
