@@ -292,21 +292,21 @@ public struct FixedPoint
         // Larger numerators get a smaller pre-shift, ia, to stay inside 64 bits. The remaining
         // scale comes from shifting the divisor right, and the final << i covers what is left.
         int ia = HalfFractionBits;
-        int lz = absV.ToInt();
-        if ((lz & 0xFFFFFFC0) == 0)
+        int integerPart = absV.ToInt();
+        if ((integerPart & 0xFFFFFFC0) == 0)
             ia = 8;
-        else if ((lz & 0xFFFFC000) == 0)
+        else if ((integerPart & 0xFFFFC000) == 0)
             ia = HalfFractionBits;
-        else if ((lz & 0xFFC00000) == 0)
+        else if ((integerPart & 0xFFC00000) == 0)
             ia = 24;
         else
             ia = FractionBits;
         q <<= FractionBits - ia;
         int i;
-        int lzb = UnityEngine.Mathf.Abs(_right.ToInt());
-        if (lzb == 0)
+        int divisorIntegerPart = UnityEngine.Mathf.Abs(_right.ToInt());
+        if (divisorIntegerPart == 0)
             i = ia;
-        else if (lzb < 1 << (ia >> 1))
+        else if (divisorIntegerPart < 1 << (ia >> 1))
             i = ia >> 1;
         else
             i = 0;

@@ -535,14 +535,14 @@ public static class MathUtils
         // The shift grows with the integer part, so the shift into the 64-bit index never drops
         // high bits. Example: 4.0 has integer part 4, so shift=4 and index is 2^58.
         int shift;
-        int lz = value.ToInt();
-        if (lz == 0)
+        int integerPart = value.ToInt();
+        if (integerPart == 0)
             shift = 0;
-        else if ((lz & 0xFFFFFF00) == 0)
+        else if ((integerPart & 0xFFFFFF00) == 0)
             shift = 4;
-        else if ((lz & 0xFFFF0000) == 0)
+        else if ((integerPart & 0xFFFF0000) == 0)
             shift = 8;
-        else if ((lz & 0xFF000000) == 0)
+        else if ((integerPart & 0xFF000000) == 0)
             shift = 12;
         else
             shift = 16;
