@@ -17,7 +17,7 @@ public struct FixedPoint
 
     public override string ToString()
     {
-        return (RawValue / 4.294967296e+9).ToString();
+        return (RawValue / (double)OneUnit).ToString();
     }
 
     public static int SizeInBytes()
@@ -143,16 +143,16 @@ public struct FixedPoint
             RawValue = -RawValue;
     }
 
-    public void SetFromHundredths(int range)
+    public void SetFromHundredths(int hundredths)
     {
-        RawValue = (FixedMath.ToRaw(range) + 50L) / 100L;
+        RawValue = (FixedMath.ToRaw(hundredths) + 50L) / 100L;
     }
 
-    public static FixedPoint FromFloat(float range)
+    public static FixedPoint FromFloat(float value)
     {
         // The float is truncated toward zero after scaling, and the float's 24-bit mantissa limits
         // precision.
-        return new FixedPoint() { RawValue = (long)(range * 4.294967296e+9) };
+        return new FixedPoint() { RawValue = (long)(value * (double)OneUnit) };
     }
 
     public static FixedPoint FromHundredths(int r)
@@ -162,10 +162,10 @@ public struct FixedPoint
         return a;
     }
 
-    public void SetFromThousandths(int range)
+    public void SetFromThousandths(int thousandths)
     {
         // Rounds half up. Example: 735 gives raw round(0.735 * 2^32).
-        RawValue = (FixedMath.ToRaw(range) + 500L) / 1000L;
+        RawValue = (FixedMath.ToRaw(thousandths) + 500L) / 1000L;
     }
 
     public static FixedPoint FromThousandths(int r)
@@ -175,9 +175,9 @@ public struct FixedPoint
         return a;
     }
 
-    public void SetFromMillionths(int range)
+    public void SetFromMillionths(int millionths)
     {
-        RawValue = (FixedMath.ToRaw(range) + 500000L) / 1000000L;
+        RawValue = (FixedMath.ToRaw(millionths) + 500000L) / 1000000L;
     }
 
     public static FixedPoint FromMillionths(int r)
@@ -209,7 +209,7 @@ public struct FixedPoint
 
     public float ToFloat()
     {
-        return (float)(RawValue / 4.294967296e+9);
+        return (float)(RawValue / (double)OneUnit);
     }
 
     public static FixedPoint Negate(FixedPoint _value)
@@ -292,21 +292,21 @@ public struct FixedPoint
         // Larger numerators get a smaller pre-shift, ia, to stay inside 64 bits. The remaining
         // scale comes from shifting the divisor right, and the final << i covers what is left.
         int ia = HalfFractionBits;
-        int lz = absV.ToInt();
-        if ((lz & 0xFFFFFFC0) == 0)
+        int integerPart = absV.ToInt();
+        if ((integerPart & 0xFFFFFFC0) == 0)
             ia = 8;
-        else if ((lz & 0xFFFFC000) == 0)
+        else if ((integerPart & 0xFFFFC000) == 0)
             ia = HalfFractionBits;
-        else if ((lz & 0xFFC00000) == 0)
+        else if ((integerPart & 0xFFC00000) == 0)
             ia = 24;
         else
             ia = FractionBits;
         q <<= FractionBits - ia;
         int i;
-        int lzb = UnityEngine.Mathf.Abs(_right.ToInt());
-        if (lzb == 0)
+        int divisorIntegerPart = UnityEngine.Mathf.Abs(_right.ToInt());
+        if (divisorIntegerPart == 0)
             i = ia;
-        else if (lzb < 1 << (ia >> 1))
+        else if (divisorIntegerPart < 1 << (ia >> 1))
             i = ia >> 1;
         else
             i = 0;
