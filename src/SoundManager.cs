@@ -478,7 +478,7 @@ public static class SoundManager
         UnityEngine.Object.DontDestroyOnLoad(EngineRoot);
         // Two channels are added beyond channelCount: one for music/ambience and one for fading
         // out.
-        Channels = new SoundChannel[channelCount + 2];
+        Channels = new SoundChannel[channelCount + ReservedChannels];
         UnityEngine.Object template = LoadSourceTemplate();
         Debug.Log("Initializing Sound with " + channelCount + " Channels\n");
         for (int i = 0; i < Channels.Length; i++)
@@ -489,7 +489,7 @@ public static class SoundManager
             gameObject.transform.parent = EngineRoot.transform;
             if (i < channelCount)
             {
-                gameObject.name = "Channel#" + i;
+                gameObject.name = ChannelNamePrefix + i;
             }
             else
             {
@@ -501,7 +501,7 @@ public static class SoundManager
         }
         AttachedCount = 0;
         // Effects use every channel except the last two.
-        PlayChannelCount = Channels.Length - 2;
+        PlayChannelCount = Channels.Length - ReservedChannels;
         SoundAttachment.DefaultAttachment = new SoundAttachment();
         AudioListener.volume = GameUtils.IniConfig.GetFloat("Sound", "MasterVol", 1f);
         AmbienceVolume = GameUtils.IniConfig.GetFloat("Sound", "AmbienceVol", 0.6f);
@@ -615,7 +615,7 @@ public static class SoundManager
 
     public static int GetMusicIndex()
     {
-        return Channels.Length - 2;
+        return Channels.Length - ReservedChannels;
     }
 
     public static SoundChannel GetMusicChannel()
@@ -990,7 +990,7 @@ public static class SoundManager
                     clipName = section.GetValue(key, clipName, true);
                     // The value "<None>" marks a key as deliberately silent. Lookup stops without
                     // a warning.
-                    if (clipName == "<None>")
+                    if (clipName == NoneMarker)
                     {
                         break;
                     }
@@ -1029,7 +1029,7 @@ public static class SoundManager
                     if (section != null)
                     {
                         clipName = section.GetValue(key, clipName, true);
-                        if (clipName == "<None>")
+                        if (clipName == NoneMarker)
                         {
                             break;
                         }
@@ -1056,7 +1056,7 @@ public static class SoundManager
             }
             // No warning is logged for keys ending in "Stop" or for "Dot" and "DotEnd". Those keys
             // are expected to be missing.
-            if (clipSet == null && clipName != "<None>" && !GameUtils.EndsWithAt(key, "Stop") && key != "Dot" && key != "DotEnd")
+            if (clipSet == null && clipName != NoneMarker && !GameUtils.EndsWithAt(key, "Stop") && key != "Dot" && key != "DotEnd")
             {
                 Debug.LogWarningFormat("Warning: Can't find AudioClip '{0}' (/{1}/{2})\n", clipName, originalGroup, key);
             }
