@@ -547,12 +547,12 @@ public static class SoundManager
             CDspStereoUpmix component = audioSource.GetComponent<CDspStereoUpmix>();
             if (needsUpmix)
             {
-                if ((UnityEngine.Object)component == (UnityEngine.Object)null)
+                if (component == null)
                 {
                     audioSource.gameObject.AddComponent<CDspStereoUpmix>();
                 }
             }
-            else if ((UnityEngine.Object)component != (UnityEngine.Object)null)
+            else if (component != null)
             {
                 UnityEngine.Object.Destroy(component);
             }
@@ -586,7 +586,7 @@ public static class SoundManager
         }
         for (int i = 0; i < PlayChannelCount; i++)
         {
-            if (!(anchor == null))
+            if (anchor != null)
             {
                 if (Channels[i].Attachment.Anchor != anchor)
                 {
@@ -1151,7 +1151,7 @@ public static class SoundManager
         for (int i = 0; i < count; i++)
         {
             SoundChannel channel = ((i < PlayChannelCount) ? Channels[i] : ExtraChannels[i - PlayChannelCount]);
-            if (!(channel.Source.clip == null) && channel.KeepAlive)
+            if (channel.Source.clip != null && channel.KeepAlive)
             {
                 if (isPaused)
                 {
