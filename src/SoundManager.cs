@@ -608,7 +608,7 @@ public static class SoundManager
         }
     }
 
-    public static void ReleaseUnattached()
+    public static void ReleaseAllAttached()
     {
         ReleaseChannelsOf(null);
     }
