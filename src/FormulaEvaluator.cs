@@ -252,7 +252,7 @@ public class FormulaEvaluator {
          // This handles a unary minus after "*", "/" or "^". For example, "2*-3" splits on "-"
          // into "2*" and "3". The pieces are joined again, so the "*" level later sees "2" and
          // "-3".
-         if (b == 11 && i > 0) {
+         if (b == (int) Operator.Subtract && i > 0) {
             string testCheck = c[i - 1].Trim();
             // A negative group result spliced after "-" gives "5--3", whose empty middle piece
             // is the sign of the piece after it, so it is joined to that piece as "-3".
@@ -455,7 +455,7 @@ public class FormulaEvaluator {
    private static Node BuildBinary(int a, string[] b, int c = -1) {
       if (c == -1) c = b.Length - 1;
 
-      if (a == 11 && c > 0) {
+      if (a == (int) Operator.Subtract && c > 0) {
          string testCheck = b[c - 1].Trim();
          for (int j = a + 1; j < operators.Length; j++) {
             if (GameUtils.EndsWithAt(testCheck, operators[j])) {
