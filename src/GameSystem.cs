@@ -169,7 +169,7 @@ public class GameSystem : MonoBehaviour
 		String	firstPassIni = iniPath;
 		m_pIniDft = iniPath;
 
-		String	steamProfile = ModFile.InitializeMods("Steam->");
+		String	steamProfile = ModFile.InitializeMods(GameUtils.SteamPrefix);
 
 		GameUtils.IniConfig	= CreateIni(firstPassIni);
 
@@ -421,7 +421,7 @@ public class GameSystem : MonoBehaviour
 			ControllerAxisId	input = ( ControllerAxisId ) i;
 
 			if(input == ControllerAxisId.Step02)
-				parent = m_pAttachedInput[ 1 ];
+				parent = m_pAttachedInput[(int)ControllerAxisId.Step01];
 			else
 			if(input > ControllerAxisId.Step03 && i < es_MaxAttachedInterface && (i - (int)ControllerAxisId.Step03) >= pJoyName.Length) {
 				parent = m_pAttachedInput[(int)ControllerAxisId.Step03];
@@ -860,7 +860,7 @@ public class GameSystem : MonoBehaviour
 		string[]	joyNameBlackList	= GameUtils.SplitOn(GameUtils.IniConfig.GetString("Controller", "Ignore", "wheel pedal handbrake throttle").ToLowerInvariant(), ' ');
 		string		noController		= MenuManager.GetLocalizedText("NoController", true, false);
 
-		for(int i = 0; i < 4; i++) {
+		for(int i = 0; i < es_NbJoystick; i++) {
 			CTooInterface	joyInput = m_pAttachedInput[i + (int)ControllerAxisId.Step03];
 			String joyName = CTooInterface.UseJoysticks && joyInput.UsesJoystick
 					? joyInput.Joystick.Device.name
@@ -1833,7 +1833,7 @@ public class GameSystem : MonoBehaviour
 		}
 		volume *= m_FxVolume;
 		// Pan from -256 to 256 is scaled to -1 to 1.
-		return SoundManager.PlaySound(es_FxSection, soundName, null, subPath, volume, true, pan / 256f, channel, allowDuplicate);
+		return SoundManager.PlaySound(es_FxSection, soundName, null, subPath, volume, true, pan / (float)es_MaxPan, channel, allowDuplicate);
 	}
 
 	//-------------------------------------------------------------------------
