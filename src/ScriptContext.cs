@@ -65,16 +65,15 @@ public class ScriptContext : ListNode
         Entry = pLink;
     }
 
-    public ScriptContext(string[] pParams, string pIdx, bool pReadOnly)
+    public ScriptContext(string[] pParams, string pSuffix, bool pWritable)
     {
-        ParseArgs(pParams, pIdx, pReadOnly);
+        ParseArgs(pParams, pSuffix, pWritable);
     }
 
-    public bool ParseArgs(string[] pParams, string pIdx = null, bool pReadOnly = true)
+    public bool ParseArgs(string[] pParams, string pSuffix = null, bool pWritable = true)
     {
-        Suffix = pIdx;
-        // The pReadOnly argument is stored as Writable unchanged.
-        Writable = pReadOnly;
+        Suffix = pSuffix;
+        Writable = pWritable;
 
         string s1 = pParams[0];
 
@@ -355,12 +354,12 @@ public class ScriptContext : ListNode
         while (NodeCount <= pMinSize) AddNode();
     }
 
-    public int Parse(string pTheLine, MenuItem pChars, CMenu pSub = null, int pIdx = -2)
+    public int Parse(string pTheLine, MenuItem pItem, CMenu pMenu = null, int pIdx = -2)
     {
-        return ParseInto(pTheLine, -2, pChars, pSub, pIdx, false);
+        return ParseInto(pTheLine, -2, pItem, pMenu, pIdx, false);
     }
 
-    public int ParseInto(string pCode, int pOffsRead, MenuItem pChars, CMenu pSub = null, int pIdx = -2,
+    public int ParseInto(string pCode, int pOffsRead, MenuItem pItem, CMenu pMenu = null, int pIdx = -2,
         bool pReadFilename = false)
     {
         string str;
