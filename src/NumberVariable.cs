@@ -17,9 +17,9 @@ public class TextVariable : VariableBase
         return Name ?? "--null--";
     }
 
-    public void Apply()
+    public void ResetEntry()
     {
-        // Commits the entry; setting Value alone does not call this.
+        // Clears the entry's key, value and section; the variable's Name stays.
         Entry.Reset();
     }
 }
