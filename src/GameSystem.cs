@@ -1407,7 +1407,7 @@ public class GameSystem : MonoBehaviour
 		// The system language is the fallback. A matching Steam language overrides it, while
 		// English from Steam only overrides when the Steam language changed.
 		foreach (UnityLanguage i in m_LanguagesList) {
-			if (i.UnityLanguage2 == Application.systemLanguage)
+			if (i.Unity == Application.systemLanguage)
 				lang = i.Game;
 			if (steam && i.Steam == curSteamLang)
 				langToSet = i.Game;
@@ -2095,22 +2095,22 @@ public class GameSystem : MonoBehaviour
 
 	private static readonly UnityLanguage[]	m_LanguagesList   = 
 		{
-			new UnityLanguage() { UnityLanguage2 = SystemLanguage.English,    Game = "English",    	Steam = "english"  },
-			new UnityLanguage() { UnityLanguage2 = SystemLanguage.French,     Game = "Fran\u00E7ais", Steam = "french"  },
-			new UnityLanguage() { UnityLanguage2 = SystemLanguage.German,     Game = "Deutsch",    	Steam = "german"  },
-			new UnityLanguage() { UnityLanguage2 = SystemLanguage.Dutch,      Game = "Nederlands", 	Steam = "dutch"  },
-			new UnityLanguage() { UnityLanguage2 = SystemLanguage.Polish,     Game = "Polski",		    Steam = "polish"  },
-			new UnityLanguage() { UnityLanguage2 = SystemLanguage.SerboCroatian,   Game = "Croatian"		    },
-			new UnityLanguage() { UnityLanguage2 = SystemLanguage.Spanish,    Game = "Espa\u00F1ol",	Steam = "spanish"  },
-			new UnityLanguage() { UnityLanguage2 = SystemLanguage.Italian,    Game = "Italiano",   	Steam = "italian"  },
-			new UnityLanguage() { UnityLanguage2 = SystemLanguage.Hungarian,  Game = "Magyar",    		Steam = "hungarian"  },
-			new UnityLanguage() { UnityLanguage2 = SystemLanguage.Portuguese, Game = "Portugu\u00EAs-BR", Steam = "brazilian"  },
-			new UnityLanguage() { UnityLanguage2 = SystemLanguage.Portuguese, Game = "Portugu\u00EAs-BR", Steam = "portuguese"  },
-			new UnityLanguage() { UnityLanguage2 = SystemLanguage.Slovak,     Game = "Slovak"     	    },
-			new UnityLanguage() { UnityLanguage2 = SystemLanguage.Romanian,   Game = "Romanian",	  	Steam = "romanian"  },
-			new UnityLanguage() { UnityLanguage2 = SystemLanguage.Russian, 	 Game = "\u0420\u0443\u0441\u0441\u043A\u0438\u0439", 		Steam = "russian"  },
-			new UnityLanguage() { UnityLanguage2 = SystemLanguage.ChineseSimplified,    Game = "\u7B80\u4F53\u4E2D\u6587",       Steam = "schinese"  },
-			new UnityLanguage() { UnityLanguage2 = SystemLanguage.ChineseTraditional,   Game = "\u7E41\u9AD4\u4E2D\u6587", 	 Steam = "tchinese"  }
+			new UnityLanguage() { Unity = SystemLanguage.English,    Game = "English",    	Steam = "english"  },
+			new UnityLanguage() { Unity = SystemLanguage.French,     Game = "Fran\u00E7ais", Steam = "french"  },
+			new UnityLanguage() { Unity = SystemLanguage.German,     Game = "Deutsch",    	Steam = "german"  },
+			new UnityLanguage() { Unity = SystemLanguage.Dutch,      Game = "Nederlands", 	Steam = "dutch"  },
+			new UnityLanguage() { Unity = SystemLanguage.Polish,     Game = "Polski",		    Steam = "polish"  },
+			new UnityLanguage() { Unity = SystemLanguage.SerboCroatian,   Game = "Croatian"		    },
+			new UnityLanguage() { Unity = SystemLanguage.Spanish,    Game = "Espa\u00F1ol",	Steam = "spanish"  },
+			new UnityLanguage() { Unity = SystemLanguage.Italian,    Game = "Italiano",   	Steam = "italian"  },
+			new UnityLanguage() { Unity = SystemLanguage.Hungarian,  Game = "Magyar",    		Steam = "hungarian"  },
+			new UnityLanguage() { Unity = SystemLanguage.Portuguese, Game = "Portugu\u00EAs-BR", Steam = "brazilian"  },
+			new UnityLanguage() { Unity = SystemLanguage.Portuguese, Game = "Portugu\u00EAs-BR", Steam = "portuguese"  },
+			new UnityLanguage() { Unity = SystemLanguage.Slovak,     Game = "Slovak"     	    },
+			new UnityLanguage() { Unity = SystemLanguage.Romanian,   Game = "Romanian",	  	Steam = "romanian"  },
+			new UnityLanguage() { Unity = SystemLanguage.Russian, 	 Game = "\u0420\u0443\u0441\u0441\u043A\u0438\u0439", 		Steam = "russian"  },
+			new UnityLanguage() { Unity = SystemLanguage.ChineseSimplified,    Game = "\u7B80\u4F53\u4E2D\u6587",       Steam = "schinese"  },
+			new UnityLanguage() { Unity = SystemLanguage.ChineseTraditional,   Game = "\u7E41\u9AD4\u4E2D\u6587", 	 Steam = "tchinese"  }
 		};
 
 	public static bool	m_Quitted					= false;	// Avoid to 'double-quit'
@@ -2238,7 +2238,7 @@ public class GameSystem : MonoBehaviour
 
 	private struct UnityLanguage
 	{
-		public SystemLanguage	UnityLanguage2;
+		public SystemLanguage	Unity;
 		public string			Game;
 		public string			Steam;
 	}
