@@ -164,7 +164,7 @@ public class GameSystem : MonoBehaviour
 		m_DefaultFontParam.CopyFrom(m_DefaultFont);
 
 		// determine and store settings file info
-		bool canBufferInput = false;
+		bool profileStartUp = false;
 
 		String	firstPassIni = iniPath;
 		m_pIniDft = iniPath;
@@ -182,7 +182,7 @@ public class GameSystem : MonoBehaviour
 		else
 			m_Profile += GameUtils.IniConfig.GetString("Game", "Profile", "Default");
 
-		canBufferInput = GameUtils.IniConfig.GetBool("Game", "ProfileStartUp", false);
+		profileStartUp = GameUtils.IniConfig.GetBool("Game", "ProfileStartUp", false);
 		// An empty profile name after the folder, for example from an empty ini value, falls back
 		// to "Default".
 		if(m_Profile.EndsWith("/"))
@@ -206,7 +206,7 @@ public class GameSystem : MonoBehaviour
 		SyncDefaultIni();
 
 		GameUtils.IniConfig.SetValue("Game", "Profile", ModFile.GetFileNameOnly(m_Profile));
-		GameUtils.IniConfig.SetValue("Game", "ProfileStartUp", canBufferInput);
+		GameUtils.IniConfig.SetValue("Game", "ProfileStartUp", profileStartUp);
 		// ----
 		m_pDevMode = CreateTrackedEntry("3dEngine", "DevMode");
 		m_DevModeTest = GameUtils.IniConfig.GetInt("3dEngine", "DevModeTest", 0, true);
@@ -498,18 +498,18 @@ public class GameSystem : MonoBehaviour
 			m_Quad = m_Background3D[0].GetComponent<MeshFilter>().mesh;
 		// Crash guard for the keyboard hook. 0 is first written as 2 and saved before the hook is
 		// installed. If installing crashes, the next launch reads 2 and skips the hook.
-		int kh = GameUtils.IniConfig.GetInt("Controller", "KeyboardHook", 0, true);
-		if(kh == 0) {	// Set to 2 temporarily in case of an unsuccessful start
+		int hookState = GameUtils.IniConfig.GetInt("Controller", "KeyboardHook", 0, true);
+		if(hookState == 0) {	// Set to 2 temporarily in case of an unsuccessful start
 			GameUtils.IniConfig.SetValue("Controller", "KeyboardHook", 2);
 			GameUtils.IniConfig.Save(null);
 		}
-		if(kh != 2)
+		if(hookState != 2)
 			m_KeyboardHook = new KeyboardHook(KeyboardHook.HookCommand.Install);
 		else
 			Debug.Log("KeyboardHook crashed so skipping it this launch. Set [Controller] KeyboardHook to 0 in your Tennis.ini to retry.\n");
 		// Reached only when installing did not crash, so the entry becomes 1 and later launches
 		// install the hook without this guard.
-		if(kh == 0) {	// Set back to 1 if we can reach this line
+		if(hookState == 0) {	// Set back to 1 if we can reach this line
 			GameUtils.IniConfig.SetValue("Controller", "KeyboardHook", 1);
 			GameUtils.IniConfig.Save(null);
 		}
@@ -684,9 +684,9 @@ public class GameSystem : MonoBehaviour
 			}
 			// Three more bindings start right after the game's button count, using mouse buttons
 			// 0-2.
-			int	around = GetButtonCount();
+			int	buttonCount = GetButtonCount();
 			for(int i = 0; i < 3; i++) {
-				ScanCodeKind	entry = ( ScanCodeKind ) ( around + i );
+				ScanCodeKind	entry = ( ScanCodeKind ) ( buttonCount + i );
 				pInputCI.SetBinding(( int ) entry, new InputBinding(i), ButtonInfo(entry) | InputSlot.BindingOptions.Exclusive, 0);
 			}
 			break;
@@ -866,7 +866,7 @@ public class GameSystem : MonoBehaviour
 					? joyInput.Joystick.Device.name
 					: CTooInterface.JoystickCount > 0 ? pJoyName[i < pJoyName.Length ? i : 0] : null;
 			if(joyName != null) {
-				bool	touch = CTooInterface.UseJoysticks ? i < ReInput.controllers.Joysticks.Count : i < pJoyName.Length;
+				bool	connected = CTooInterface.UseJoysticks ? i < ReInput.controllers.Joysticks.Count : i < pJoyName.Length;
 				string joyNameIni = joyName;
 				// Short generic names like "XInput Gamepad #1" are replaced with Unity's device
 				// name when one exists. Under Steam with no name, the slot shows the no-controller
@@ -891,7 +891,7 @@ public class GameSystem : MonoBehaviour
 
 				joyInput.ControllerName = joyName;
 
-				if (touch) {
+				if (connected) {
 					if(i > 0)
 						controllers += " - ";
 					controllers += string.Format("#{0} {1}", i + 1, joyName);
@@ -908,7 +908,7 @@ public class GameSystem : MonoBehaviour
 					if (compareJoyName.Contains(joyNameBlackList[j]))
 					{
 						joyInput.IsActive	= false;
-						if (!touch)
+						if (!connected)
 							break;
 						controllers += " [Ignored]";
 						break;
@@ -941,8 +941,8 @@ public class GameSystem : MonoBehaviour
 			string	iniPlayerKey = "Player" + ( char ) ( '1' + p );
 			// The default maps player N to interface N. The result is clamped to a valid slot, so
 			// a bad ini value picks the mouse or the last joystick.
-			int	pReal = Mathf.Clamp(GameUtils.IniConfig.GetInt("Controller", iniPlayerKey, p + 1, true), 0, es_MaxAttachedInterface - 1);
-			m_pInput[p] = m_pAttachedInput[pReal];
+			int	slot = Mathf.Clamp(GameUtils.IniConfig.GetInt("Controller", iniPlayerKey, p + 1, true), 0, es_MaxAttachedInterface - 1);
+			m_pInput[p] = m_pAttachedInput[slot];
 		}
 
 		// Dead zones are read from the ini only while menus are not running.
@@ -1690,7 +1690,7 @@ public class GameSystem : MonoBehaviour
 			if(hasTimeScaleSave) 
 				UnityEngine.Time.timeScale = timeScaleSaveFocus;
 
-			onApplicationQuitTimeSpent = UnityEngine.Time.unscaledTime;
+			playTimeStart = UnityEngine.Time.unscaledTime;
 			DataPrivacyHelper.OnApplicationFocus();
 		} else {
 			if(m_Active) {
@@ -1792,9 +1792,9 @@ public class GameSystem : MonoBehaviour
 		// months per year so each field has room. For minute 5, hour 2 and day 1 of month 1, the
 		// inner part is 5 + 60*(2 + 24*(1 + 32*(1 + 13*year))). The value grows by 599040 per
 		// year, so it fits an int only for years below about 3585.
-		int		mnt = dt.Minute + 60 * (dt.Hour + 24 * (dt.Day + 32 * (dt.Month + 13 * dt.Year)));
+		int		packedMinutes = dt.Minute + 60 * (dt.Hour + 24 * (dt.Day + 32 * (dt.Month + 13 * dt.Year)));
 
-		SteamAchievementManager.SetIntStat(EAchievementStat.Stat01, mnt, true);
+		SteamAchievementManager.SetIntStat(EAchievementStat.Stat01, packedMinutes, true);
 
 		ComputePlayingTime();
 	}
@@ -1803,8 +1803,8 @@ public class GameSystem : MonoBehaviour
 	private void ComputePlayingTime()
 	{
 		// Adds the whole seconds since the last call, then restarts the interval.
-		SteamAchievementManager.IncrementIntStat(EAchievementStat.Stat04, Mathf.RoundToInt(UnityEngine.Time.unscaledTime - onApplicationQuitTimeSpent), true);
-		onApplicationQuitTimeSpent = UnityEngine.Time.unscaledTime;
+		SteamAchievementManager.IncrementIntStat(EAchievementStat.Stat04, Mathf.RoundToInt(UnityEngine.Time.unscaledTime - playTimeStart), true);
+		playTimeStart = UnityEngine.Time.unscaledTime;
 	}
 
 	//-------------------------------------------------------------------------
@@ -2116,7 +2116,7 @@ public class GameSystem : MonoBehaviour
 	public static bool	m_Quitted					= false;	// Avoid to 'double-quit'
 	public static int	m_DifficultyLevel			= -1;
 	public static int	m_Difficulty3dLevel			= -1;
-	private static float onApplicationQuitTimeSpent = 0;
+	private static float playTimeStart = 0;
 	public static string m_BufferedSound			= null;
 	public static string m_BufferedSoundSubPath		= null;
 	public static CMenu[]	m_BufferedMenu			= new CMenu[5];
