@@ -47,31 +47,31 @@ public class FormulaEvaluator {
    private static List<Node> nodeStack = new List<Node>();
 
    /// <summary>
-   /// Sets the shared variable dictionary and settings file, then evaluates. When c is null,
+   /// Sets the shared variable dictionary and settings file, then evaluates. When ini is null,
    /// GameUtils.IniConfig is used.
    /// </summary>
-   public static double Evaluate(string a, Dictionary<string, double> b, IniFile c = null) {
-      Variables = b;
-      IniSettings = c ?? GameUtils.IniConfig;
-      return EvaluateExpression(a, c);
+   public static double Evaluate(string expression, Dictionary<string, double> variables, IniFile ini = null) {
+      Variables = variables;
+      IniSettings = ini ?? GameUtils.IniConfig;
+      return EvaluateExpression(expression, ini);
    }
 
    /// <summary>
    /// Empty text gives 0. A plain number or a known menu variable is returned without parsing.
    /// Anything else goes through ParseParentheses, which leaves its result in lastResult.
    /// </summary>
-   public static double EvaluateExpression(string a, IniFile b = null) {
-      if (a.Length == 0) return 0.0;
+   public static double EvaluateExpression(string expression, IniFile ini = null) {
+      if (expression.Length == 0) return 0.0;
 
-      IniSettings = b ?? GameUtils.IniConfig;
+      IniSettings = ini ?? GameUtils.IniConfig;
 
-      if (!MathUtils.TryParseDouble(a, out lastResult)) {
-         NumberVariable c = CMenu.FindNumericVariable(a, false);
-         if (c != null) {
-            lastResult = c.Number;
+      if (!MathUtils.TryParseDouble(expression, out lastResult)) {
+         NumberVariable variable = CMenu.FindNumericVariable(expression, false);
+         if (variable != null) {
+            lastResult = variable.Number;
          } else {
-            currentExpression = a;
-            ParseParentheses(a);
+            currentExpression = expression;
+            ParseParentheses(expression);
          }
       }
 
@@ -83,22 +83,22 @@ public class FormulaEvaluator {
    /// number as text. When building a tree, it is a "{{n" placeholder. A leading '@' marks literal
    /// text, so its parentheses are left alone.
    /// </summary>
-   private static string ParseParentheses(string a) {
+   private static string ParseParentheses(string text) {
       int indStart;
-      if ((indStart = a.IndexOf('(')) >= 0 && a[0] != '@') {
+      if ((indStart = text.IndexOf('(')) >= 0 && text[0] != '@') {
          int ind = 0;
-         StringBuilder b = new StringBuilder();
+         StringBuilder result = new StringBuilder();
          do {
             // Copies the text between the previous group and this '(' unchanged.
-            if (indStart - ind > 0) b.Append(a.Substring(ind, indStart - ind));
+            if (indStart - ind > 0) result.Append(text.Substring(ind, indStart - ind));
             ind = indStart + 1;
             
             int start = indStart + 1;
             int depth = 0;
             bool closed = false;
             // A '(' that ends the text leaves nothing to read.
-            while (ind < a.Length) {
-               char chr = a[ind++];
+            while (ind < text.Length) {
+               char chr = text[ind++];
                if (chr == '(') {
                   // Tracks nesting, so only the ')' that matches the opening '(' closes the group.
                   depth++;
@@ -111,16 +111,16 @@ public class FormulaEvaluator {
                   // The function name is whatever follows the last operator before '('. With no
                   // operator before it, nameStartInd is clamped to 0 and the name runs from the
                   // start of the text.
-                  Int32 origStartOfs = GameUtils.LastIndexOfAny(a, operators, start - 1, out nameOfs);
+                  Int32 origStartOfs = GameUtils.LastIndexOfAny(text, operators, start - 1, out nameOfs);
                   Int32 nameStartInd = Mathf.Max(0, origStartOfs);
                   int nameEnd = start - 1 - (nameStartInd + nameOfs);
 
-                  funcName = a.Substring(nameStartInd + nameOfs, nameEnd).Trim();
-                  // The name was already copied into b together with the text before '('. It is
+                  funcName = text.Substring(nameStartInd + nameOfs, nameEnd).Trim();
+                  // The name was already copied into result together with the text before '('. It is
                   // removed again so the group's result stands in its place.
-                  b.Length -= nameEnd;
+                  result.Length -= nameEnd;
 
-                  string innerString = a.Substring(start, ind - 1 - start);
+                  string innerString = text.Substring(start, ind - 1 - start);
                   if (funcName.Length > 0) {
                      if (buildingTree) {
                         // Arguments are split on each ',' of the group's text outside nested
@@ -191,20 +191,20 @@ public class FormulaEvaluator {
                            // The function call is replaced by a placeholder for the node just
                            // pushed. For example, "1+min(a,b)" becomes "1+{{3" when the MinNode is
                            // the third entry.
-                           b.Append("{{" + nodeStack.Count);
+                           result.Append("{{" + nodeStack.Count);
                         } else {
                            Debug.LogWarningFormat("Unknown Function name '{0}' (from '{1}')", funcName, currentExpression);
                            // Unknown or unsupported functions evaluate as 0.
-                           b.Append('0');    
+                           result.Append('0');    
                         }
                      } else {
                         Debug.LogWarningFormat("Functions aren't supported in this script (Name '{0}', from '{1}')", funcName, currentExpression);
-                        b.Append('0');
+                        result.Append('0');
                      }
                   } else {
                      // A bare group is evaluated or built recursively, and its text or placeholder
                      // is spliced in.
-                     b.Append(ParseParentheses(innerString));
+                     result.Append(ParseParentheses(innerString));
                   }
                   
                   closed = true;
@@ -213,72 +213,72 @@ public class FormulaEvaluator {
             }
             
             // A '(' with no matching ')' treats the rest of the text as one group.
-            if (!closed && ind - start > 0) b.Append(ParseParentheses(a.Substring(start, ind - start)));
-            indStart = a.IndexOf('(', ind);
+            if (!closed && ind - start > 0) result.Append(ParseParentheses(text.Substring(start, ind - start)));
+            indStart = text.IndexOf('(', ind);
          } while (indStart >= 0);
-         if (a.Length - ind > 0) b.Append(a.Substring(ind, a.Length - ind));
+         if (text.Length - ind > 0) result.Append(text.Substring(ind, text.Length - ind));
 
          // Appending string.Empty turns the StringBuilder into a string.
-         a = b + string.Empty;
+         text = result + string.Empty;
       }
       
       if (buildingTree) {
          // The whole rewritten level becomes one node. The returned placeholder lets an enclosing
          // level refer to it.
-         nodeStack.Add(BuildLevel(a));
+         nodeStack.Add(BuildLevel(text));
          return "{{" + nodeStack.Count;
       }
 
-      lastResult = EvaluateLevel(a);
+      lastResult = EvaluateLevel(text);
       // The result goes back as text, because the caller splices it into its own expression.
       return lastResult + string.Empty;
    }
 
    /// <summary>
-   /// Splits on operator b and folds the pieces from right to left. Each piece is evaluated at the
+   /// Splits on operators[level] and folds the pieces from right to left. Each piece is evaluated at the
    /// next, higher-precedence level. At the last level a piece is a leaf: a menu variable, "Rd"
    /// (random), a settings entry in '{' or a value.
    /// </summary>
-   private static double EvaluateLevel(string a, int b = 0) {
-      bool lastLevel = b == operators.Length - 1;
+   private static double EvaluateLevel(string text, int level = 0) {
+      bool lastLevel = level == operators.Length - 1;
       // Skips a level when the operator's first character does not occur, which avoids the Split.
-      if (!lastLevel && a.IndexOf(operators[b][0]) < 0) return EvaluateLevel(a, b + 1);
+      if (!lastLevel && text.IndexOf(operators[level][0]) < 0) return EvaluateLevel(text, level + 1);
 
-      splitBuffer[0] = operators[b];
-      string[] c = a.Split(splitBuffer, StringSplitOptions.None);
+      splitBuffer[0] = operators[level];
+      string[] pieces = text.Split(splitBuffer, StringSplitOptions.None);
       double ret = 0.0;
       
-      for (int i = c.Length - 1; i >= 0; i--) {
+      for (int i = pieces.Length - 1; i >= 0; i--) {
          // This handles a unary minus after "*", "/" or "^". For example, "2*-3" splits on "-"
          // into "2*" and "3". The pieces are joined again, so the "*" level later sees "2" and
          // "-3".
-         if (b == (int) Operator.Subtract && i > 0) {
-            string testCheck = c[i - 1].Trim();
+         if (level == (int) Operator.Subtract && i > 0) {
+            string testCheck = pieces[i - 1].Trim();
             // A negative group result spliced after "-" gives "5--3", whose empty middle piece
             // is the sign of the piece after it, so it is joined to that piece as "-3".
             if (testCheck.Length == 0 && i > 1) {
                i--;
-               c[i] = c[i] + "-" + c[i + 1];
+               pieces[i] = pieces[i] + "-" + pieces[i + 1];
             }
-            for (int j = b + 1; j < operators.Length; j++) {
+            for (int j = level + 1; j < operators.Length; j++) {
                if (GameUtils.EndsWithAt(testCheck, operators[j])) {
                   i--;
-                  c[i] = c[i] + "-" + c[i + 1];
+                  pieces[i] = pieces[i] + "-" + pieces[i + 1];
                   break;
                }
             }
          }
          
          double d;
-         string testValue = c[i].Trim();
+         string testValue = pieces[i].Trim();
          if (testValue.Length == 0) {
             d = 0.0;
          } else if (!lastLevel) {
-            d = EvaluateLevel(testValue, b + 1);
+            d = EvaluateLevel(testValue, level + 1);
          } else {
-            NumberVariable e = CMenu.FindNumericVariable(testValue, false);
-            if (e != null) {
-               d = e.Number;
+            NumberVariable variable = CMenu.FindNumericVariable(testValue, false);
+            if (variable != null) {
+               d = variable.Number;
             } else if (testValue == "Rd") {
                d = UnityEngine.Random.value;
             } else if (testValue[0] == '{' && IniSettings != null) {
@@ -290,11 +290,11 @@ public class FormulaEvaluator {
 
          // The rightmost piece seeds the accumulator. Each piece to its left is d, the left
          // operand.
-         if (i == c.Length - 1) {
+         if (i == pieces.Length - 1) {
             ret = d;
             continue;
          }
-         switch ((Operator) b) {
+         switch ((Operator) level) {
             case Operator.Greater:
                ret = d > ret ? 1.0 : 0.0;
                break;
@@ -380,15 +380,15 @@ public class FormulaEvaluator {
          return d;
       } else {
          if (a.Length > 1 && a[0] == '0' && a[1] == 'x') {
-            uint uBar;
-            if (!GameUtils.TryParseHexUInt(a, out uBar, true)) {
+            uint hexValue;
+            if (!GameUtils.TryParseHexUInt(a, out hexValue, true)) {
                Debug.LogWarning("Eval: '" + a + "' can't be parsed as Int (from '" + currentExpression + "')");
                return 0.0;
             }
-            return uBar;
+            return hexValue;
          }
-         double bruh;
-         if (!MathUtils.TryParseDouble(a, out bruh)) {
+         double value;
+         if (!MathUtils.TryParseDouble(a, out value)) {
             if (MenuManager.FocusMenu != null) {
                Debug.LogWarningFormat("Warning: Variable '{0}' is not defined in Menu '{1}'\n", a, MenuManager.FocusMenu.MenuName);
             } else {
@@ -396,7 +396,7 @@ public class FormulaEvaluator {
             }
             return 0.0;
          }
-         return bruh;
+         return value;
       }
    }
 
@@ -405,28 +405,28 @@ public class FormulaEvaluator {
    /// StringNode. A dollar variable, a numeric variable or a plain number returns at once without
    /// parsing. Text starting with '$' is never read as a number.
    /// </summary>
-   public static Node BuildTree(string a, IniFile b = null) {
-      if (a == null) return null;
-      if (a.Length == 0) return new StringNode(string.Empty);
+   public static Node BuildTree(string expression, IniFile ini = null) {
+      if (expression == null) return null;
+      if (expression.Length == 0) return new StringNode(string.Empty);
 
-      string lower = a.ToLowerInvariant();
+      string lower = expression.ToLowerInvariant();
       TextVariable entry = CMenu.FindDollarVariable(lower, true);
       if (entry != null) return new EntryNode(entry.Entry);
 
       NumberVariable numberVar = CMenu.FindNumericVariable(lower, true);
       if (numberVar != null) return new ConstantNode(numberVar.Number);
-      if (a[0] != '$' && MathUtils.TryParseDouble(a, out lastResult)) return new ConstantNode(lastResult);
+      if (expression[0] != '$' && MathUtils.TryParseDouble(expression, out lastResult)) return new ConstantNode(lastResult);
 
-      IniSettings = b ?? GameUtils.IniConfig;
+      IniSettings = ini ?? GameUtils.IniConfig;
       // While this flag is set, ParseParentheses builds nodes instead of numbers. It must be
       // cleared before returning.
       buildingTree = true;
-      currentExpression = a;
+      currentExpression = expression;
       
-      ParseParentheses(a);
+      ParseParentheses(expression);
       buildingTree = false;
       if (nodeStack.Count == 0) {
-         Debug.LogWarningFormat("EvalTree of '{0}' didn't work ?!", a);
+         Debug.LogWarningFormat("EvalTree of '{0}' didn't work ?!", expression);
          return new ConstantNode(0.0);
       }
 
@@ -437,44 +437,44 @@ public class FormulaEvaluator {
       return ret;
    }
 
-   private static Node BuildLevel(string a, int b = 0) {
+   private static Node BuildLevel(string text, int level = 0) {
       // '@' marks literal text, and the rest of the string is taken as is.
-      if (a[0] == '@') return new StringNode(a.Substring(1));
+      if (text[0] == '@') return new StringNode(text.Substring(1));
       // Text starting with "http" is kept whole, so its '/' and ':' are not read as operators.
-      if (GameUtils.StartsWithAt(a, "http", 0)) return new StringNode(a);
+      if (GameUtils.StartsWithAt(text, "http", 0)) return new StringNode(text);
 
-      splitBuffer[0] = operators[b];
-      return BuildBinary(b, a.Split(splitBuffer, StringSplitOptions.None));
+      splitBuffer[0] = operators[level];
+      return BuildBinary(level, text.Split(splitBuffer, StringSplitOptions.None));
    }
 
    /// <summary>
-   /// Builds a left-leaning chain for pieces b[0..c]. The right side is the piece at c, and the
-   /// left side is the recursive build of the pieces before it. When c is -1, it starts at the last
+   /// Builds a left-leaning chain for pieces[0..last]. The right side is the piece at last, and the
+   /// left side is the recursive build of the pieces before it. When last is -1, it starts at the last
    /// piece.
    /// </summary>
-   private static Node BuildBinary(int a, string[] b, int c = -1) {
-      if (c == -1) c = b.Length - 1;
+   private static Node BuildBinary(int level, string[] pieces, int last = -1) {
+      if (last == -1) last = pieces.Length - 1;
 
-      if (a == (int) Operator.Subtract && c > 0) {
-         string testCheck = b[c - 1].Trim();
-         for (int j = a + 1; j < operators.Length; j++) {
+      if (level == (int) Operator.Subtract && last > 0) {
+         string testCheck = pieces[last - 1].Trim();
+         for (int j = level + 1; j < operators.Length; j++) {
             if (GameUtils.EndsWithAt(testCheck, operators[j])) {
-               c--;
-               b[c] = b[c] + "-" + b[c + 1];
+               last--;
+               pieces[last] = pieces[last] + "-" + pieces[last + 1];
                break;
             }
          }
       }
 
-      string text = b[c].Trim();
+      string text = pieces[last].Trim();
       // An empty operand becomes a plain Node. It parses an empty string, so it is worth 0.
       if (text.Length == 0) return new Node();
       // A single piece moves on to the next precedence level. Past the last level it becomes a
       // leaf.
-      if (c == 0) return a == operators.Length - 1 ? BuildLeaf(text) : BuildLevel(text, a + 1);
+      if (last == 0) return level == operators.Length - 1 ? BuildLeaf(text) : BuildLevel(text, level + 1);
 
       BinaryNode d;
-      switch ((Operator) a) {
+      switch ((Operator) level) {
          case Operator.Greater:
             d = new GreaterNode();
             break;
@@ -524,13 +524,13 @@ public class FormulaEvaluator {
             break;
       }
 
-      if (a < operators.Length - 1) {
-         d.Right = BuildLevel(text, a + 1);
+      if (level < operators.Length - 1) {
+         d.Right = BuildLevel(text, level + 1);
       } else {
          d.Right = BuildLeaf(text);
       }
       
-      d.Left = BuildBinary(a, b, c - 1);
+      d.Left = BuildBinary(level, pieces, last - 1);
       // When both sides report Number, the node is folded to a constant at build time and is not
       // re-evaluated later.
       if (d.Left.GetResultType() == ResultType.Number && d.Right.GetResultType() == ResultType.Number) return new ConstantNode(d.Value());
