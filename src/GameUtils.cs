@@ -574,7 +574,7 @@ static public class GameUtils
 		//	b1:color map type
 		int colormaptype = file.ReadByteValue();
 		//	b2:image type (1=uncompressed CLUT, 2=uncompressed true color, 3=grayscale, 9=RLE CLUT, 10=RLE true color)
-		int quality = file.ReadByteValue();
+		int imageType = file.ReadByteValue();
 		//	b3-4:CLUT offset ; b5-6:CLUT number ; b7:CLUT channel depth
 		int CLUT_offset = file.ReadShort();
 		// Cast through ushort so a colour map count above 32767 stays positive instead of wrapping
@@ -604,9 +604,9 @@ static public class GameUtils
 		// mirrored to Unity's bottom-up order.
 		bool flipped = ((descriptor & 32) != 0);
 
-		if (quality == 3)
+		if (imageType == 3)
 		{
-			// grayscale (quality 3)
+			// grayscale (type 3)
 			Color32[] colors = new Color32[width * height];
 
 			tex.Resize(width, height);
@@ -629,7 +629,7 @@ static public class GameUtils
 
 			tex.Resize(width, height);
 
-			if (quality == 10)
+			if (imageType == 10)
 			{
 				int index = 0;
 				while (index < width * height)
@@ -674,7 +674,7 @@ static public class GameUtils
 			}
 			else if (depth == 24 || depth == 32)
 			{
-				// none compressed (quality 2) (true color)
+				// none compressed (type 2) (true color)
 				for (int y = 0; y < height; y++)
 				{
 					int row = ((flipped ? height - 1 - y : y) * width);
@@ -723,9 +723,9 @@ static public class GameUtils
 					Debug.LogWarningFormat("TGA texture '{0}' has non 32/24 bit depth ColorMap", filePath, colormaptype, CLUT_offset);
 				}
 
-				if (quality == 9)
+				if (imageType == 9)
 				{
-					// rle compressed indexed colors (quality 9)
+					// rle compressed indexed colors (type 9)
 					int index = 0;
 					while (index < width * height)
 					{
@@ -973,19 +973,19 @@ static public class GameUtils
 		return sb.ToString();
 	}
 
-	// return number of occurence of c in string that finish before index = opti_d
-	static public int CountChar (this string s, char c, int opti_a = 0, int opti_d = -1)
+	// return number of occurence of c in string that finish before index = last
+	static public int CountChar (this string s, char c, int start = 0, int last = -1)
 	{
 		int count = 0;
-		// opti_d is inclusive: a match exactly at opti_d still counts, and -1 means no limit.
-		while ((opti_a = s.IndexOf(c, opti_a)) != -1)
+		// last is inclusive: a match exactly at last still counts, and -1 means no limit.
+		while ((start = s.IndexOf(c, start)) != -1)
 		{
-			if (opti_d != -1 && opti_a > opti_d)
+			if (last != -1 && start > last)
 			{
 				break;
 			}
 			count++;
-			opti_a++;
+			start++;
 		}
 		return count;
 	}
@@ -1092,20 +1092,20 @@ static public class GameUtils
 		}
 		// A leading quote makes the token run to the closing quote or line end, spaces included;
 		// otherwise it ends at any whitespace.
-		bool sReset = (s[index] == '"');
-		if (sReset)
+		bool quoted = (s[index] == '"');
+		if (quoted)
 		{
 			++index;
 		}
-		int azVirgule = index;
-		index = s.IndexOfAny(sReset ? QuoteOrLineEndChars : WhitespaceChars, azVirgule);
+		int start = index;
+		index = s.IndexOfAny(quoted ? QuoteOrLineEndChars : WhitespaceChars, start);
 		// index is -1 when no terminator is found, so the token runs to the end and the next call
 		// returns empty.
-		int tot = index < 0 ? s.Length : index;
-		param = s.Substring(azVirgule, tot - azVirgule);
+		int end = index < 0 ? s.Length : index;
+		param = s.Substring(start, end - start);
 		// The closing quote is consumed; an unclosed quote leaves index on the line break or at
 		// -1.
-		if (sReset && s.CharAt(tot) == '"')
+		if (quoted && s.CharAt(end) == '"')
 		{
 			++index;
 		}
@@ -1869,13 +1869,13 @@ static public class GameUtils
 	{
 		if (command[0] == '/')
 		{
-			int freq = command.IndexOf('/', 1);
-			if (freq >= 0)
+			int slash = command.IndexOf('/', 1);
+			if (slash >= 0)
 			{
-				int index = command.IndexOf('+', freq);
+				int index = command.IndexOf('+', slash);
 				if (index < 0)
 				{
-					index = command.IndexOf('-', freq);
+					index = command.IndexOf('-', slash);
 				}
 				if (index < 0)
 				{
@@ -1883,7 +1883,7 @@ static public class GameUtils
 				}
 				// Unlike ExpandPathPlus, a missing sign takes the rest of the text: "/a/b" becomes
 				// "{a.b}".
-				command = "{" + command.Substring(1, freq - 1) + "." + command.Substring(freq + 1, index - (freq + 1)) + "}" + command.Substring(index);
+				command = "{" + command.Substring(1, slash - 1) + "." + command.Substring(slash + 1, index - (slash + 1)) + "}" + command.Substring(index);
 			}
 		}
 		return command;
@@ -1966,29 +1966,29 @@ static public class GameUtils
 		return s.FormatKeyValue(v.ToString("0.###", System.Globalization.CultureInfo.InvariantCulture), add);
 	}
 
-	static public string RemoveChars (this string s, params char[] Param)
+	static public string RemoveChars (this string s, params char[] removed)
 	{
-		int sOut = s.Length;
-		int Out = 0;
-		int pLength = Param.Length;
-		char[] Out_c = new char[sOut];
-		for (int i = 0; i < sOut; i++)
+		int length = s.Length;
+		int count = 0;
+		int removedCount = removed.Length;
+		char[] kept = new char[length];
+		for (int i = 0; i < length; i++)
 		{
 			char c = s[i];
 			int j = 0;
-			for (; j < pLength; j++)
+			for (; j < removedCount; j++)
 			{
-				if (c == Param[j])
+				if (c == removed[j])
 				{
 					break;
 				}
 			}
-			if (j == pLength)
+			if (j == removedCount)
 			{
-				Out_c[Out++] = c;
+				kept[count++] = c;
 			}
 		}
-		return new string(Out_c, 0, Out);
+		return new string(kept, 0, count);
 	}
 
 	static public string RemoveChar (this string s, char c)
