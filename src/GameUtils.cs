@@ -659,12 +659,12 @@ static public class GameUtils
 						byte g = file.ReadByteValue();
 						byte r = file.ReadByteValue();
 						byte a = depth == 24 ? (byte)0xFF : file.ReadByteValue();
-						Color c = new Color32(r, g, b, a);
+						Color32 c = new Color32(r, g, b, a);
 						for (int i = 0; i < workingcount; i++)
 						{
 							// FlipIndex works per pixel here because a run can cross row
 							// boundaries, unlike the row loops below.
-							colors[FlipIndex(index++, width, height, flipped)] = (Color32) c;
+							colors[FlipIndex(index++, width, height, flipped)] = c;
 						}
 					}
 				}
