@@ -2115,21 +2115,21 @@ public class CMenu : ListNode
             MenuManager.UpdateScreenMode(this, false);
         }
 
-        float num = GuiManager.m_ShrinkLx;
-        float num2 = GuiManager.m_ShrinkRx;
-        float num3;
+        float savedShrinkLeft = GuiManager.m_ShrinkLx;
+        float savedShrinkRight = GuiManager.m_ShrinkRx;
+        float shrinkOffset;
         // A menu with default shrink bounds that is drawn at an x offset is not moved; any custom
         // bounds move with the offset. The previous bounds are restored after the items.
         if (position.x != 0f && ShrinkLeft == 0f && ShrinkRight == GuiManager.LayoutConstants.ReferenceWidth)
         {
-            num3 = 0f;
+            shrinkOffset = 0f;
         }
         else
         {
-            num3 = position.x;
+            shrinkOffset = position.x;
         }
-        GuiManager.m_ShrinkLx = ShrinkLeft + num3;
-        GuiManager.m_ShrinkRx = ShrinkRight + num3;
+        GuiManager.m_ShrinkLx = ShrinkLeft + shrinkOffset;
+        GuiManager.m_ShrinkRx = ShrinkRight + shrinkOffset;
 
         if ((Options & MenuOptions.ForceRefresh) != 0)
         {
@@ -2161,13 +2161,13 @@ public class CMenu : ListNode
                 }
                 else
                 {
-                    GameObject val = GameSystem.m_pCurrent.m_Background3D[Background3DIndex];
-                    if (!val.activeSelf)
+                    GameObject layerObject = GameSystem.m_pCurrent.m_Background3D[Background3DIndex];
+                    if (!layerObject.activeSelf)
                     {
                         GameSystem.m_pCurrent.m_Background3D[Background3DIndex].SetActive(true);
                     }
 
-                    background.DrawWithMaterial(val.GetComponent<MeshRenderer>().material, BackgroundColor, null);
+                    background.DrawWithMaterial(layerObject.GetComponent<MeshRenderer>().material, BackgroundColor, null);
                 }
                 Background3DIndex++;
             }
@@ -2181,18 +2181,18 @@ public class CMenu : ListNode
             }
         }
 
-        int num4 = 0;
-        for (; num4 < ItemCount; num4++)
+        int itemIndex = 0;
+        for (; itemIndex < ItemCount; itemIndex++)
         {
-            Slots[1] = Items[num4];
+            Slots[1] = Items[itemIndex];
             IsActive = isSelected;
-            bool flag = Items[num4] == Slots[0] & isSelected;
-            if ((MenuManager.RetryFrames > 0 && MenuManager.HelpBoxItem != null) & flag && Items[num4].ButtonType != MenuItem.ButtonKind.SubMenuButton)
+            bool selected = Items[itemIndex] == Slots[0] & isSelected;
+            if ((MenuManager.RetryFrames > 0 && MenuManager.HelpBoxItem != null) & selected && Items[itemIndex].ButtonType != MenuItem.ButtonKind.SubMenuButton)
             {
                 // Walks back up to three items before the selected one, with hidden items not
                 // counted, and stops at the first visible-flagged one, refreshing overlay text
                 // from those that have a value source.
-                for (int l = num4 - 3, m = num4 - 1; m >= 0 && m >= l; m--)
+                for (int l = itemIndex - 3, m = itemIndex - 1; m >= 0 && m >= l; m--)
                 {
                     var previous = Items[m];
                     if ((previous.ItemFlags & MenuItem.ItemFlagBits.Hidden) != 0)
@@ -2216,21 +2216,21 @@ public class CMenu : ListNode
                 }
             }
 
-            if (!Items[num4].Draw(this, position, flag, fullDraw))
+            if (!Items[itemIndex].Draw(this, position, selected, fullDraw))
             {
                 break;
             }
         }
 
         Slots[1] = null;
-        GuiManager.m_ShrinkLx = num;
-        GuiManager.m_ShrinkRx = num2;
-        float num5 = MenuManager.GetMenuWidth();
+        GuiManager.m_ShrinkLx = savedShrinkLeft;
+        GuiManager.m_ShrinkRx = savedShrinkRight;
+        float menuWidth = MenuManager.GetMenuWidth();
         // Overlays are drawn once, only by the root menu and only after every item was drawn.
-        if ((num4 == ItemCount && Previous == null) & fullDraw && !skipOverlays)
+        if ((itemIndex == ItemCount && Previous == null) & fullDraw && !skipOverlays)
         {
             GuiManager.m_ShrinkLx = 0f;
-            GuiManager.m_ShrinkRx = num5;
+            GuiManager.m_ShrinkRx = menuWidth;
             if (MenuManager.SelectionArrowsPending)
             {
                 GUIStyle savedStyle = MenuManager.SelectionArrowFont.GuiStyle;
@@ -2250,23 +2250,23 @@ public class CMenu : ListNode
                 if (MenuManager.HelpBoxItem == MenuManager.TooltipItem)
                 {
                     MenuEntry entry = MenuManager.TooltipItem.Display;
-                    bool flag2 = false;
+                    bool hasText = false;
                     if (entry.CachedText != null)
                     {
                         if (entry.CachedText.Length > 0)
                         {
-                            flag2 = true;
+                            hasText = true;
                         }
                     }
                     else if (entry.TextSource != null)
                     {
                         if (entry.TextSource.Code != null || (entry.TextSource.Texts[0] != null && entry.TextSource.Texts[0].Length > 0))
                         {
-                            flag2 = true;
+                            hasText = true;
                         }
                     }
 
-                    if (flag2)
+                    if (hasText)
                     {
                         Vector2 vec = new Vector2(MenuManager.MenuBounds.width * .5f, MenuManager.MenuBounds.height * .5f);
                         entry.Offset = MenuManager.LastMousePos + vec;
@@ -2289,7 +2289,7 @@ public class CMenu : ListNode
                         Vector2 vecScale = new Vector2(1f, 1f);
                         // A tooltip that would cross the right or bottom edge flips to the other
                         // side of the cursor, and its padding offset is dropped on that axis.
-                        if (entry.Offset.x + vecSize.x > num5)
+                        if (entry.Offset.x + vecSize.x > menuWidth)
                         {
                             entry.Offset.x -= vecSize.x + vec.x;
                             vecScale.x = 0f;
@@ -2336,7 +2336,7 @@ public class CMenu : ListNode
                 MenuManager.InputTipItem.Draw(this, Vector2.zero, false, true);
             }
         }
-        return num4 == ItemCount;
+        return itemIndex == ItemCount;
     }
 
     public bool OnEnter(bool onlyForced = false)
