@@ -1899,8 +1899,8 @@ public class CMenu : ListNode
 
     public void UpdateBackground3D(int layer = 0, bool resetOwners = false)
     {
-        GameObject val = GameSystem.m_pCurrent.m_Background3D[layer];
-        Camera component = GameSystem.m_pCurrent.m_CameraBackground;
+        GameObject layerObject = GameSystem.m_pCurrent.m_Background3D[layer];
+        Camera camera = GameSystem.m_pCurrent.m_CameraBackground;
         if (layer == 0)
         {
             for (int i = 1; i < GameSystem.m_pCurrent.m_Background3D.Length; i++)
@@ -1918,7 +1918,7 @@ public class CMenu : ListNode
             }
         }
 
-        if ((Options & MenuOptions.Background3D) != 0 && val != null && component != null)
+        if ((Options & MenuOptions.Background3D) != 0 && layerObject != null && camera != null)
         {
             Image image = GetActiveBackground();
             if (image != null)
@@ -1927,100 +1927,100 @@ public class CMenu : ListNode
                 Rect rect = GuiManager.ToPixelRect(BackgroundRect);
                 // Everything is scaled to the screen height, so at a distance of one a unit covers
                 // the full view height; x stays in proportion to the aspect ratio.
-                float num = 1f / Screen.height;
+                float pixelScale = 1f / Screen.height;
                 var v = rect.center;
-                v.x = (v.x / Screen.width - 0.5f) * Screen.width * num;
-                v.y = v.y * num - 0.5f;
-                rect.width *= num;
-                rect.height *= num;
-                Transform transform = val.transform;
+                v.x = (v.x / Screen.width - 0.5f) * Screen.width * pixelScale;
+                v.y = v.y * pixelScale - 0.5f;
+                rect.width *= pixelScale;
+                rect.height *= pixelScale;
+                Transform transform = layerObject.transform;
                 // This is the forward distance at which a plane of height 1 fills the vertical
                 // field of view; 0.017453292 is π/180.
-                float num2 = 0.5f / Mathf.Tan(component.fieldOfView * 0.5f * 0.017453292f);
+                float planeDepth = 0.5f / Mathf.Tan(camera.fieldOfView * 0.5f * 0.017453292f);
                 // Each higher layer sits 0.1 nearer and renders later, so stacked layers draw in
                 // order. The 1.001 scale closes gaps at the edges.
                 float distance = 10f - layer * 0.1f;
-                transform.position = component.transform.position + new Vector3(v.x, -v.y, num2) * distance;
+                transform.position = camera.transform.position + new Vector3(v.x, -v.y, planeDepth) * distance;
                 v = rect.size;
                 transform.localScale = new Vector3(v.x, v.y, 1f) * distance * 1.001f;
-                Material material = val.GetComponent<MeshRenderer>().material;
-                Material material2 = image.material;
-                material.shader = material2 != null ? material2.shader : (Resources.Load("Menu/Materials/Blend") as Material).shader;
+                Material material = layerObject.GetComponent<MeshRenderer>().material;
+                Material imageMaterial = image.material;
+                material.shader = imageMaterial != null ? imageMaterial.shader : (Resources.Load("Menu/Materials/Blend") as Material).shader;
                 image.DrawWithMaterial(material, BackgroundColor, null);
-                Texture2D texture2D = image.GetTexture();
-                material.SetTexture(Image.mainTexPropertyIds[0], texture2D);
+                Texture2D texture = image.GetTexture();
+                material.SetTexture(Image.mainTexPropertyIds[0], texture);
                 material.renderQueue = 1000 + layer;
-                MeshFilter component2 = val.GetComponent<MeshFilter>();
+                MeshFilter meshFilter = layerObject.GetComponent<MeshFilter>();
                 if (image.HasRoundSize())
                 {
-                    Mesh mesh = component2.mesh;
-                    Vector3[] array;
-                    Vector2[] array2;
+                    Mesh mesh = meshFilter.mesh;
+                    Vector3[] vertices;
+                    Vector2[] uvs;
                     // The shared quad is swapped for a new nine-cell mesh once, then reused and
                     // only given new positions on later calls.
                     if (GameUtils.StartsWithAt(mesh.name, "Quad", 0))
                     {
                         mesh = new Mesh();
-                        array = new Vector3[16];
-                        array2 = new Vector2[16];
+                        vertices = new Vector3[16];
+                        uvs = new Vector2[16];
                         // A 4×4 vertex grid makes 9 cells, each drawn as 2 triangles: 9 × 6 = 54
-                        // indices. num4 skips one extra vertex at the end of each row of three
+                        // indices. vertex skips one extra vertex at the end of each row of three
                         // cells.
-                        var array3 = new int[54];
+                        var indices = new int[54];
                         int i = 0;
-                        int num3 = 0;
-                        int num4 = 0;
+                        int index = 0;
+                        int vertex = 0;
                         for (i = 0; i < 9; i++)
                         {
-                            array3[num3++] = num4;
-                            array3[num3++] = num4 + 1;
-                            array3[num3++] = num4 + 4;
-                            num4++;
-                            array3[num3++] = num4;
-                            array3[num3++] = num4 + 4;
-                            array3[num3++] = num4 + 3;
+                            indices[index++] = vertex;
+                            indices[index++] = vertex + 1;
+                            indices[index++] = vertex + 4;
+                            vertex++;
+                            indices[index++] = vertex;
+                            indices[index++] = vertex + 4;
+                            indices[index++] = vertex + 3;
                             if ((i + 1) % 3 == 0)
                             {
-                                num4++;
+                                vertex++;
                             }
                         }
 
-                        num3 = 0;
-                        for (; num3 < 4; num3++)
+                        index = 0;
+                        for (; index < 4; index++)
                         {
-                            float num5 = -0.5f + 1f * num3 / 3f;
-                            float num6 = num3 / 3f;
+                            float rowY = -0.5f + 1f * index / 3f;
+                            float rowV = index / 3f;
                             i = 0;
                             for (; i < 4; i++)
                             {
-                                array[num3 * 4 + i] = new Vector3(-0.5f + 1f * i / 3f, num5, 0f);
-                                array2[num3 * 4 + i] = new Vector2(i / 3f, num6);
+                                vertices[index * 4 + i] = new Vector3(-0.5f + 1f * i / 3f, rowY, 0f);
+                                uvs[index * 4 + i] = new Vector2(i / 3f, rowV);
                             }
                         }
 
-                        mesh.vertices = array;
-                        mesh.uv = array2;
-                        mesh.SetIndices(array3, MeshTopology.Triangles, 0);
+                        mesh.vertices = vertices;
+                        mesh.uv = uvs;
+                        mesh.SetIndices(indices, MeshTopology.Triangles, 0);
                         mesh.name = "9-cell-" + layer;
-                        component2.mesh = mesh;
+                        meshFilter.mesh = mesh;
                     }
                     else
                     {
-                        array = mesh.vertices;
-                        array2 = mesh.uv;
+                        vertices = mesh.vertices;
+                        uvs = mesh.uv;
                     }
 
-                    Rect rect2 = default(Rect);
-                    Rect rect3 = default(Rect);
+                    Rect cell = default(Rect);
+                    Rect uvCell = default(Rect);
                     // The corner size is in screen units for the vertices and in texture fractions
                     // for the UVs, so corners keep their size while the middle row and column
                     // stretch.
-                    float num7 = image.roundSize * image.roundScale;
-                    float num8 = image.roundSizeV * image.roundScaleV;
-                    float num9 = image.roundSize / texture2D.width;
-                    float num10 = image.roundSizeV / texture2D.height;
-                    rect2.y = -0.5f;
-                    rect3.y = 0f;
+                    float cornerWidth = image.roundSize * image.roundScale;
+                    float cornerHeight = image.roundSizeV * image.roundScaleV;
+                    float cornerU = image.roundSize / texture.width;
+                    float cornerV = image.roundSizeV / texture.height;
+                    cell.y = -0.5f;
+                    uvCell.y = 0f;
                     // The switch has no case 3; the fourth row and column only take the positions
                     // left after the third step.
                     for (int j = 0; j < 4; j++)
@@ -2028,71 +2028,71 @@ public class CMenu : ListNode
                         switch (j)
                         {
                             case 0:
-                                rect2.height = num8 / BackgroundRect.height;
-                                rect3.height = num10;
+                                cell.height = cornerHeight / BackgroundRect.height;
+                                uvCell.height = cornerV;
                                 break;
 
                             case 1:
-                                rect2.height = 1f - 2f * num8 / BackgroundRect.height;
-                                rect3.height = 1f - 2f * num10;
+                                cell.height = 1f - 2f * cornerHeight / BackgroundRect.height;
+                                uvCell.height = 1f - 2f * cornerV;
                                 break;
 
                             case 2:
-                                rect2.height = num8 / BackgroundRect.height;
-                                rect3.height = num10;
+                                cell.height = cornerHeight / BackgroundRect.height;
+                                uvCell.height = cornerV;
                                 break;
                         }
 
-                        rect2.x = -0.5f;
-                        rect3.x = 0f;
+                        cell.x = -0.5f;
+                        uvCell.x = 0f;
                         for (int k = 0; k < 4; k++)
                         {
                             switch (k)
                             {
                                 case 0:
-                                    rect2.width = num7 / BackgroundRect.width;
-                                    rect3.width = num9;
+                                    cell.width = cornerWidth / BackgroundRect.width;
+                                    uvCell.width = cornerU;
                                     break;
 
                                 case 1:
-                                    rect2.width = 1f - 2f * num7 / BackgroundRect.width;
-                                    rect3.width = 1f - 2f * num9;
+                                    cell.width = 1f - 2f * cornerWidth / BackgroundRect.width;
+                                    uvCell.width = 1f - 2f * cornerU;
                                     break;
 
                                 case 2:
-                                    rect2.width = num7 / BackgroundRect.width;
-                                    rect3.width = num9;
+                                    cell.width = cornerWidth / BackgroundRect.width;
+                                    uvCell.width = cornerU;
                                     break;
                             }
 
-                            array[j * 4 + k] = rect2.position;
-                            array2[j * 4 + k] = rect3.position;
-                            rect2.x += rect2.width;
-                            rect3.x += rect3.width;
+                            vertices[j * 4 + k] = cell.position;
+                            uvs[j * 4 + k] = uvCell.position;
+                            cell.x += cell.width;
+                            uvCell.x += uvCell.width;
                         }
 
-                        rect2.y += rect2.height;
-                        rect3.y += rect3.height;
+                        cell.y += cell.height;
+                        uvCell.y += uvCell.height;
                     }
 
-                    mesh.vertices = array;
-                    mesh.uv = array2;
+                    mesh.vertices = vertices;
+                    mesh.uv = uvs;
                 }
                 else
                 {
-                    component2.mesh = GameSystem.m_Quad;
+                    meshFilter.mesh = GameSystem.m_Quad;
                 }
 
-                val.SetActive(true);
-                component.gameObject.SetActive(true);
+                layerObject.SetActive(true);
+                camera.gameObject.SetActive(true);
                 Background3DActive = true;
                 return;
             }
         }
         if (Background3DActive)
         {
-            val.SetActive(false);
-            component.gameObject.SetActive(false);
+            layerObject.SetActive(false);
+            camera.gameObject.SetActive(false);
             Background3DActive = false;
         }
     }
