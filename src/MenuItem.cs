@@ -373,9 +373,9 @@ public class MenuItem
 
     public bool ParsePosition(string script, ref int pos, CMenu menu, bool alignSet, string keyword = "Pos")
     {
-        string text = GameUtils.ReadToken(script, ref pos, true, false);
-        string text2 = null;
-        if (text.Length == 0)
+        string xText = GameUtils.ReadToken(script, ref pos, true, false);
+        string yText = null;
+        if (xText.Length == 0)
         {
             UnityEngine.Debug.LogWarningFormat("Warning: no Variable/Value specified after 'Pos' {0}\n", new object[]
             {
@@ -384,10 +384,10 @@ public class MenuItem
         }
         else
         {
-            text = GameUtils.ExpandPathSuffix(text);
-            this.Display.Offset.x = menu.ParseFloat(text);
-            text2 = GameUtils.ReadToken(script, ref pos, true, false);
-            if (text2.Length == 0)
+            xText = GameUtils.ExpandPathSuffix(xText);
+            this.Display.Offset.x = menu.ParseFloat(xText);
+            yText = GameUtils.ReadToken(script, ref pos, true, false);
+            if (yText.Length == 0)
             {
                 UnityEngine.Debug.LogWarningFormat("Warning: no Variable/Value specified after 'Pos x' {0}\n", new object[]
                 {
@@ -396,20 +396,20 @@ public class MenuItem
             }
             else
             {
-                text2 = GameUtils.ExpandPathSuffix(text2);
-                this.Display.Offset.y = menu.ParseFloat(text2);
-                string text3 = GameUtils.ReadToken(script, ref pos, true, false);
-                if (text3.Length > 0)
+                yText = GameUtils.ExpandPathSuffix(yText);
+                this.Display.Offset.y = menu.ParseFloat(yText);
+                string align = GameUtils.ReadToken(script, ref pos, true, false);
+                if (align.Length > 0)
                 {
-                    if (text3.Equals("Center", StringComparison.OrdinalIgnoreCase))
+                    if (align.Equals("Center", StringComparison.OrdinalIgnoreCase))
                     {
                         this.Display.DefaultState.TopEdge = GuiManager.TextAlign.Center;
                     }
-                    else if (text3.Equals("Left", StringComparison.OrdinalIgnoreCase))
+                    else if (align.Equals("Left", StringComparison.OrdinalIgnoreCase))
                     {
                         this.Display.DefaultState.TopEdge = GuiManager.TextAlign.Start2;
                     }
-                    else if (text3.Equals("Right", StringComparison.OrdinalIgnoreCase))
+                    else if (align.Equals("Right", StringComparison.OrdinalIgnoreCase))
                     {
                         this.Display.DefaultState.TopEdge = GuiManager.TextAlign.End;
                     }
@@ -417,22 +417,22 @@ public class MenuItem
                     {
                         UnityEngine.Debug.LogWarningFormat("Warning: '{0}' is not a keyword for Pos in Item {1}\n", new object[]
                         {
-                            text3,
+                            align,
                             MenuItem.DescribeLocation()
                         });
                     }
-                    text3 = GameUtils.ReadToken(script, ref pos, true, false);
-                    if (text3.Length > 0)
+                    align = GameUtils.ReadToken(script, ref pos, true, false);
+                    if (align.Length > 0)
                     {
-                        if (text3.Equals("Center", StringComparison.OrdinalIgnoreCase))
+                        if (align.Equals("Center", StringComparison.OrdinalIgnoreCase))
                         {
                             this.Display.DefaultState.BottomEdge = GuiManager.TextAlign.Center;
                         }
-                        else if (text3.Equals("Up", StringComparison.OrdinalIgnoreCase) || text3.Equals("Top", StringComparison.OrdinalIgnoreCase))
+                        else if (align.Equals("Up", StringComparison.OrdinalIgnoreCase) || align.Equals("Top", StringComparison.OrdinalIgnoreCase))
                         {
                             this.Display.DefaultState.BottomEdge = GuiManager.TextAlign.Start2;
                         }
-                        else if (text3.Equals("Down", StringComparison.OrdinalIgnoreCase) || text3.Equals("Bottom", StringComparison.OrdinalIgnoreCase))
+                        else if (align.Equals("Down", StringComparison.OrdinalIgnoreCase) || align.Equals("Bottom", StringComparison.OrdinalIgnoreCase))
                         {
                             this.Display.DefaultState.BottomEdge = GuiManager.TextAlign.End;
                         }
@@ -440,7 +440,7 @@ public class MenuItem
                         {
                             UnityEngine.Debug.LogWarningFormat("Warning: '{0}' is not a keyword for Pos in Item {1}\n", new object[]
                             {
-                                text3,
+                                align,
                                 MenuItem.DescribeLocation()
                             });
                         }
@@ -460,15 +460,15 @@ public class MenuItem
         }
         // When either coordinate starts with a variable prefix, both are stored as expressions and
         // evaluated once now for the initial offset.
-        if ((text.Length > 0 && GameUtils.IsSpecialPrefix(text[0])) || (text2 != null && text2.Length > 0 && GameUtils.IsSpecialPrefix(text2[0])))
+        if ((xText.Length > 0 && GameUtils.IsSpecialPrefix(xText[0])) || (yText != null && yText.Length > 0 && GameUtils.IsSpecialPrefix(yText[0])))
         {
             this.Display.PositionBindings = new ScriptNode[]
             {
                 ScriptNode.Create(null),
                 ScriptNode.Create(null)
             };
-            this.Display.PositionBindings[0].Evaluate(text, this, menu);
-            this.Display.PositionBindings[1].Evaluate(text2, this, menu);
+            this.Display.PositionBindings[0].Evaluate(xText, this, menu);
+            this.Display.PositionBindings[1].Evaluate(yText, this, menu);
             this.Display.Offset.x = (float)this.Display.PositionBindings[0].GetDouble();
             this.Display.Offset.y = (float)this.Display.PositionBindings[1].GetDouble();
             this.Display.LastOffset = this.Display.Offset;
