@@ -3763,7 +3763,7 @@ public class MenuItem
         {
             // A timed item hides itself once LifeTicks milliseconds have passed since the last
             // refresh.
-            if (GameUtils.GameTime > MenuManager.LastRefreshTime + this.LifeTicks * 0.001f)
+            if (GameUtils.GameTime > MenuManager.LifeStartTime + this.LifeTicks * 0.001f)
             {
                 this.ItemFlags |= ItemFlagBits.Hidden;
                 return true;

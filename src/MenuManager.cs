@@ -100,7 +100,7 @@ public class MenuManager
     public static ScreenMode CurrentScreenState;
     public static bool ScreenCovered;
     public static int RetryFrames;
-    public static double LastRefreshTime;
+    public static double LifeStartTime;
     public static Image SelectedImage;
     public static BigFontStyle Font3DFont;
     public static TextStyle Font3DState = new TextStyle();
@@ -583,7 +583,7 @@ public class MenuManager
     {
         CMenu menu = ActiveMenu;
         ResetMenuState();
-        LastRefreshTime = GameUtils.GameTime;
+        LifeStartTime = GameUtils.GameTime;
         RetryFrames = 2;
 
         bool savedExiting = IsExitingSubMenu;
@@ -3417,7 +3417,7 @@ public class MenuManager
     /// </summary>
     private static void ResetTimedItems(CMenu menu)
     {
-        LastRefreshTime = GameUtils.GameTime;
+        LifeStartTime = GameUtils.GameTime;
         for (int i = 0; menu != null && menu.Items != null && i < menu.ItemCount; i++)
         {
             MenuItem item = menu.Items[i];
