@@ -1065,7 +1065,7 @@ public class CMenu : ListNode
                 }
                 else if (key == "cursorzone")
                 {
-                    num = ParseRect(text, num, ref MenuManager.MenuBounds, key, MenuName, false);
+                    num = ParseRect(text, num, ref MenuManager.CursorZone, key, MenuName, false);
                 }
                 else if (key == "imageselected")
                 {
@@ -2268,7 +2268,7 @@ public class CMenu : ListNode
 
                     if (hasText)
                     {
-                        Vector2 vec = new Vector2(MenuManager.MenuBounds.width * .5f, MenuManager.MenuBounds.height * .5f);
+                        Vector2 vec = new Vector2(MenuManager.CursorZone.width * .5f, MenuManager.CursorZone.height * .5f);
                         entry.Offset = MenuManager.LastMousePos + vec;
                         entry.CurrentState.CopyFrom(entry.DefaultState);
                         entry.CurrentState.FontAsset = entry.DefaultBackground;

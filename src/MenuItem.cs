@@ -4296,8 +4296,8 @@ public class MenuItem
                     // The click rectangle is widened by half the menu size on each side. A mouse
                     // still inside it does not re-activate the linked item.
                     Rect clickRect = MenuManager.ClickRect;
-                    float halfWidth = MenuManager.MenuBounds.width * 0.5f;
-                    float halfHeight = MenuManager.MenuBounds.height * 0.5f;
+                    float halfWidth = MenuManager.CursorZone.width * 0.5f;
+                    float halfHeight = MenuManager.CursorZone.height * 0.5f;
                     clickRect.x -= halfWidth;
                     clickRect.width += halfWidth * 2f;
                     clickRect.y -= halfHeight;

@@ -77,7 +77,7 @@ public class MenuManager
     // Input
     public static Vector2 LastMousePos;
     public static float AnalogInput = -1f;
-    public static Rect MenuBounds;
+    public static Rect CursorZone;
     public static bool MouseActive;
     public static int PendingScroll;
     public static bool PressChanged;
