@@ -1809,20 +1809,20 @@ public class CMenu : ListNode
         {
             Items = new MenuItem[ItemCount];
             MenuItem item = ItemChain;
-            int num2 = 0;
-            while (num2 < ItemCount)
+            int itemIndex = 0;
+            while (itemIndex < ItemCount)
             {
-                Items[ItemCount - 1 - num2] = item;
+                Items[ItemCount - 1 - itemIndex] = item;
                 item.Actions = new MenuItem.ActionEntry[item.ActionCount];
                 MenuItem.ActionEntry action = item.LastAction;
-                int num3 = 0;
-                while (num3 < item.ActionCount)
+                int actionIndex = 0;
+                while (actionIndex < item.ActionCount)
                 {
-                    item.Actions[item.ActionCount - 1 - num3] = action;
-                    num3++;
+                    item.Actions[item.ActionCount - 1 - actionIndex] = action;
+                    actionIndex++;
                     action = action.NextAction;
                 }
-                num2++;
+                itemIndex++;
                 item = item.PreviousItem;
             }
         }
@@ -1836,11 +1836,11 @@ public class CMenu : ListNode
                 MenuItem item = Items[i];
                 item.Actions = new MenuItem.ActionEntry[item.ActionCount];
                 MenuItem.ActionEntry action = item.LastAction;
-                int num2 = 0;
-                while (num2 < item.ActionCount)
+                int actionIndex = 0;
+                while (actionIndex < item.ActionCount)
                 {
-                    item.Actions[item.ActionCount - 1 - num2] = action;
-                    num2++;
+                    item.Actions[item.ActionCount - 1 - actionIndex] = action;
+                    actionIndex++;
                     action = action.NextAction;
                 }
             }
