@@ -13,7 +13,7 @@ public class MenuEntry
     public void CopyFrom(MenuEntry source)
     {
         MaxLineWidth = source.MaxLineWidth;
-        ExtraWidth = source.ExtraWidth;
+        ShrinkWidth = source.ShrinkWidth;
         this.Offset = source.Offset;
         CurrentState = source.CurrentState;
         DefaultState.CopyFrom(source.DefaultState);
@@ -680,7 +680,7 @@ public class MenuEntry
         GuiManager.m_Font.TextColor.a = 0f;
         }
         GuiManager.SetTextPos(position);
-        GuiManager.Print(GetFormattedLabel(), (Flags&MenuFlags.Wrapped) != 0, true, ExtraWidth);
+        GuiManager.Print(GetFormattedLabel(), (Flags&MenuFlags.Wrapped) != 0, true, ShrinkWidth);
         var textSize = GuiManager.m_TextZone.size;
         MenuManager.CaretXEntry.SetDouble(GuiManager.m_TextPos.x-origin.x);
         MenuManager.CaretYEntry.SetDouble(GuiManager.m_TextPos.y-origin.y);
@@ -1267,8 +1267,8 @@ public class MenuEntry
         Bounds.height = SizeBindings[1].GetFloat();
         if(DefaultState.Enabled)
         {
-        // ExtraWidth is the bound width minus left and right effect padding.
-        ExtraWidth = Bounds.width-(DefaultState.Effects.Left+DefaultState.Effects.Right);
+        // ShrinkWidth is the bound width minus left and right effect padding.
+        ShrinkWidth = Bounds.width-(DefaultState.Effects.Left+DefaultState.Effects.Right);
         }
         }
     }
@@ -1291,7 +1291,7 @@ public class MenuEntry
 
     public float MaxLineWidth;
 
-    public float ExtraWidth;
+    public float ShrinkWidth;
 
     public float Rotation;
 

@@ -3009,11 +3009,11 @@ public class MenuItem
                 else if (keyword == "shrinktomaxpixel")
                 {
                     keyword = GameUtils.ReadToken(script, ref pos, true, false);
-                    this.Display.ExtraWidth = menu.ParseFloat(keyword);
+                    this.Display.ShrinkWidth = menu.ParseFloat(keyword);
                     keyword = GameUtils.ReadToken(script, ref pos, true, false);
                     if (keyword.Length > 0)
                     {
-                        this.Display.ExtraWidth *= menu.ParseFloat(keyword);
+                        this.Display.ShrinkWidth *= menu.ParseFloat(keyword);
                     }
                     noShrink = true;
                 }
@@ -3448,14 +3448,14 @@ public class MenuItem
         if (noShrink)
         {
             this.Display.DefaultState.Enabled = false;
-            if (this.Display.ExtraWidth != 0f)
+            if (this.Display.ShrinkWidth != 0f)
             {
-                this.Display.ExtraWidth = Mathf.Max(0f, this.Display.ExtraWidth - (this.Display.DefaultState.Effects.Left + this.Display.DefaultState.Effects.Right));
+                this.Display.ShrinkWidth = Mathf.Max(0f, this.Display.ShrinkWidth - (this.Display.DefaultState.Effects.Left + this.Display.DefaultState.Effects.Right));
             }
         }
         else if (this.Display.Background != null && this.Display.DefaultState.Enabled)
         {
-            this.Display.ExtraWidth = this.Display.Bounds.xMax - (this.Display.DefaultState.Effects.Left + this.Display.DefaultState.Effects.Right);
+            this.Display.ShrinkWidth = this.Display.Bounds.xMax - (this.Display.DefaultState.Effects.Left + this.Display.DefaultState.Effects.Right);
         }
         // Without explicit alignment, the "Default" font's edges are applied only when
         // DefaultFontJustifies is set.
@@ -3527,7 +3527,7 @@ public class MenuItem
         this.Display.ValueBinding = (this.Display.SecondaryBinding = null);
         this.Display.CachedText = (this.Display.AlternateText = null);
         this.Display.ShaderTimeOffset = 0f;
-        this.Display.MaxLineWidth = (this.Display.ExtraWidth = (this.Display.Rotation = 0f));
+        this.Display.MaxLineWidth = (this.Display.ShrinkWidth = (this.Display.Rotation = 0f));
         this.Display.ContentSize = (this.Display.Bounds.position = Vector2.zero);
         this.SubMenu = null;
         this.Actions = null;
