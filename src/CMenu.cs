@@ -377,20 +377,20 @@ public class CMenu : ListNode
                 break;
             }
 
-            var num = ParseFloat(token);
+            var value = ParseFloat(token);
             switch (i)
             {
                 case 0:
-                    rect.x = num;
+                    rect.x = value;
                     break;
                 case 1:
-                    rect.y = num;
+                    rect.y = value;
                     break;
                 case 2:
-                    rect.width = num;
+                    rect.width = value;
                     break;
                 case 3:
-                    rect.height = num;
+                    rect.height = value;
                     break;
             }
         }
@@ -2531,10 +2531,10 @@ public class CMenu : ListNode
         {
             for (int i = 0; i < ItemCount; i++)
             {
-                MenuItem item2 = Items[i];
-                if (item2.Display.Label.Equals(name, StringComparison.OrdinalIgnoreCase))
+                MenuItem item = Items[i];
+                if (item.Display.Label.Equals(name, StringComparison.OrdinalIgnoreCase))
                 {
-                    return item2;
+                    return item;
                 }
             }
         }
@@ -2548,10 +2548,10 @@ public class CMenu : ListNode
 
         if (searchAll)
         {
-            MenuItem item3 = MenuManager.FindMenuItemByName(name);
-            if (item3 != null)
+            MenuItem item = MenuManager.FindMenuItemByName(name);
+            if (item != null)
             {
-                return item3;
+                return item;
             }
         }
 
@@ -2624,10 +2624,10 @@ public class CMenu : ListNode
             }
             else
             {
-                var num = node.GetDouble();
-                if (entry.GetValueDouble(false) != num)
+                var number = node.GetDouble();
+                if (entry.GetValueDouble(false) != number)
                 {
-                    entry.SetValue(num);
+                    entry.SetValue(number);
                     return true;
                 }
             }
