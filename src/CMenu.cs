@@ -2141,7 +2141,7 @@ public class CMenu : ListNode
         {
             if ((Options & MenuOptions.Background3D) == 0 || !Background3DActive)
             {
-                if ((Options & MenuOptions.GameBackgroundFlag) != 0 && (Options & MenuOptions.BackgroundSpecified) != 0 && background != GameBackground && MenuManager.CurrentScreenState != ScreenMode.Mode02)
+                if ((Options & MenuOptions.GameBackgroundFlag) != 0 && (Options & MenuOptions.BackgroundSpecified) != 0 && background != GameBackground && MenuManager.CurrentScreenMode != ScreenMode.Mode02)
                 {
                     background.Draw(GuiManager.m_CurrentScreen.ViewRect, BackgroundColor, null, false);
                 }

@@ -3698,7 +3698,7 @@ public class MenuItem
                     this.Display.UpdateBindings();
                     // The screen mode is switched for the submenu only while rendering, and
                     // restored for the parent right after.
-                    bool switchScreen = render && MenuManager.CurrentScreenState != this.SubMenu.GetScreenMode();
+                    bool switchScreen = render && MenuManager.CurrentScreenMode != this.SubMenu.GetScreenMode();
                     if (switchScreen)
                     {
                         MenuManager.UpdateScreenMode(this.SubMenu, false);

@@ -97,7 +97,7 @@ public class MenuManager
 
     //------------------------------------------------------------------------
     // Rendering
-    public static ScreenMode CurrentScreenState;
+    public static ScreenMode CurrentScreenMode;
     public static bool ScreenCovered;
     public static int RetryFrames;
     public static double LifeStartTime;
@@ -1196,13 +1196,13 @@ public class MenuManager
     public static void UpdateScreenMode(CMenu menu, bool force)
     {
         ScreenMode mode = menu.GetScreenMode();
-        if (!force && mode == CurrentScreenState && GuiManager.m_CurrentScreen == GuiManager.m_ScreenConfig[(int)mode])
+        if (!force && mode == CurrentScreenMode && GuiManager.m_CurrentScreen == GuiManager.m_ScreenConfig[(int)mode])
         {
             return;
         }
 
         GuiManager.SelectScreen(mode);
-        CurrentScreenState = mode;
+        CurrentScreenMode = mode;
         GuiManager.UpdateMousePosition();
         LastMousePos = GuiManager.m_VirtualMousePos;
     }
