@@ -377,20 +377,20 @@ public class CMenu : ListNode
                 break;
             }
 
-            var num = ParseFloat(token);
+            var value = ParseFloat(token);
             switch (i)
             {
                 case 0:
-                    rect.x = num;
+                    rect.x = value;
                     break;
                 case 1:
-                    rect.y = num;
+                    rect.y = value;
                     break;
                 case 2:
-                    rect.width = num;
+                    rect.width = value;
                     break;
                 case 3:
-                    rect.height = num;
+                    rect.height = value;
                     break;
             }
         }
@@ -1065,7 +1065,7 @@ public class CMenu : ListNode
                 }
                 else if (key == "cursorzone")
                 {
-                    num = ParseRect(text, num, ref MenuManager.MenuBounds, key, MenuName, false);
+                    num = ParseRect(text, num, ref MenuManager.CursorZone, key, MenuName, false);
                 }
                 else if (key == "imageselected")
                 {
@@ -1809,20 +1809,20 @@ public class CMenu : ListNode
         {
             Items = new MenuItem[ItemCount];
             MenuItem item = ItemChain;
-            int num2 = 0;
-            while (num2 < ItemCount)
+            int itemIndex = 0;
+            while (itemIndex < ItemCount)
             {
-                Items[ItemCount - 1 - num2] = item;
+                Items[ItemCount - 1 - itemIndex] = item;
                 item.Actions = new MenuItem.ActionEntry[item.ActionCount];
                 MenuItem.ActionEntry action = item.LastAction;
-                int num3 = 0;
-                while (num3 < item.ActionCount)
+                int actionIndex = 0;
+                while (actionIndex < item.ActionCount)
                 {
-                    item.Actions[item.ActionCount - 1 - num3] = action;
-                    num3++;
+                    item.Actions[item.ActionCount - 1 - actionIndex] = action;
+                    actionIndex++;
                     action = action.NextAction;
                 }
-                num2++;
+                itemIndex++;
                 item = item.PreviousItem;
             }
         }
@@ -1836,11 +1836,11 @@ public class CMenu : ListNode
                 MenuItem item = Items[i];
                 item.Actions = new MenuItem.ActionEntry[item.ActionCount];
                 MenuItem.ActionEntry action = item.LastAction;
-                int num2 = 0;
-                while (num2 < item.ActionCount)
+                int actionIndex = 0;
+                while (actionIndex < item.ActionCount)
                 {
-                    item.Actions[item.ActionCount - 1 - num2] = action;
-                    num2++;
+                    item.Actions[item.ActionCount - 1 - actionIndex] = action;
+                    actionIndex++;
                     action = action.NextAction;
                 }
             }
@@ -1899,8 +1899,8 @@ public class CMenu : ListNode
 
     public void UpdateBackground3D(int layer = 0, bool resetOwners = false)
     {
-        GameObject val = GameSystem.m_pCurrent.m_Background3D[layer];
-        Camera component = GameSystem.m_pCurrent.m_CameraBackground;
+        GameObject layerObject = GameSystem.m_pCurrent.m_Background3D[layer];
+        Camera camera = GameSystem.m_pCurrent.m_CameraBackground;
         if (layer == 0)
         {
             for (int i = 1; i < GameSystem.m_pCurrent.m_Background3D.Length; i++)
@@ -1918,7 +1918,7 @@ public class CMenu : ListNode
             }
         }
 
-        if ((Options & MenuOptions.Background3D) != 0 && val != null && component != null)
+        if ((Options & MenuOptions.Background3D) != 0 && layerObject != null && camera != null)
         {
             Image image = GetActiveBackground();
             if (image != null)
@@ -1927,100 +1927,100 @@ public class CMenu : ListNode
                 Rect rect = GuiManager.ToPixelRect(BackgroundRect);
                 // Everything is scaled to the screen height, so at a distance of one a unit covers
                 // the full view height; x stays in proportion to the aspect ratio.
-                float num = 1f / Screen.height;
+                float pixelScale = 1f / Screen.height;
                 var v = rect.center;
-                v.x = (v.x / Screen.width - 0.5f) * Screen.width * num;
-                v.y = v.y * num - 0.5f;
-                rect.width *= num;
-                rect.height *= num;
-                Transform transform = val.transform;
+                v.x = (v.x / Screen.width - 0.5f) * Screen.width * pixelScale;
+                v.y = v.y * pixelScale - 0.5f;
+                rect.width *= pixelScale;
+                rect.height *= pixelScale;
+                Transform transform = layerObject.transform;
                 // This is the forward distance at which a plane of height 1 fills the vertical
                 // field of view; 0.017453292 is π/180.
-                float num2 = 0.5f / Mathf.Tan(component.fieldOfView * 0.5f * 0.017453292f);
+                float planeDepth = 0.5f / Mathf.Tan(camera.fieldOfView * 0.5f * 0.017453292f);
                 // Each higher layer sits 0.1 nearer and renders later, so stacked layers draw in
                 // order. The 1.001 scale closes gaps at the edges.
                 float distance = 10f - layer * 0.1f;
-                transform.position = component.transform.position + new Vector3(v.x, -v.y, num2) * distance;
+                transform.position = camera.transform.position + new Vector3(v.x, -v.y, planeDepth) * distance;
                 v = rect.size;
                 transform.localScale = new Vector3(v.x, v.y, 1f) * distance * 1.001f;
-                Material material = val.GetComponent<MeshRenderer>().material;
-                Material material2 = image.material;
-                material.shader = material2 != null ? material2.shader : (Resources.Load("Menu/Materials/Blend") as Material).shader;
+                Material material = layerObject.GetComponent<MeshRenderer>().material;
+                Material imageMaterial = image.material;
+                material.shader = imageMaterial != null ? imageMaterial.shader : (Resources.Load("Menu/Materials/Blend") as Material).shader;
                 image.DrawWithMaterial(material, BackgroundColor, null);
-                Texture2D texture2D = image.GetTexture();
-                material.SetTexture(Image.mainTexPropertyIds[0], texture2D);
+                Texture2D texture = image.GetTexture();
+                material.SetTexture(Image.mainTexPropertyIds[0], texture);
                 material.renderQueue = 1000 + layer;
-                MeshFilter component2 = val.GetComponent<MeshFilter>();
+                MeshFilter meshFilter = layerObject.GetComponent<MeshFilter>();
                 if (image.HasRoundSize())
                 {
-                    Mesh mesh = component2.mesh;
-                    Vector3[] array;
-                    Vector2[] array2;
+                    Mesh mesh = meshFilter.mesh;
+                    Vector3[] vertices;
+                    Vector2[] uvs;
                     // The shared quad is swapped for a new nine-cell mesh once, then reused and
                     // only given new positions on later calls.
                     if (GameUtils.StartsWithAt(mesh.name, "Quad", 0))
                     {
                         mesh = new Mesh();
-                        array = new Vector3[16];
-                        array2 = new Vector2[16];
+                        vertices = new Vector3[16];
+                        uvs = new Vector2[16];
                         // A 4×4 vertex grid makes 9 cells, each drawn as 2 triangles: 9 × 6 = 54
-                        // indices. num4 skips one extra vertex at the end of each row of three
+                        // indices. vertex skips one extra vertex at the end of each row of three
                         // cells.
-                        var array3 = new int[54];
+                        var indices = new int[54];
                         int i = 0;
-                        int num3 = 0;
-                        int num4 = 0;
+                        int index = 0;
+                        int vertex = 0;
                         for (i = 0; i < 9; i++)
                         {
-                            array3[num3++] = num4;
-                            array3[num3++] = num4 + 1;
-                            array3[num3++] = num4 + 4;
-                            num4++;
-                            array3[num3++] = num4;
-                            array3[num3++] = num4 + 4;
-                            array3[num3++] = num4 + 3;
+                            indices[index++] = vertex;
+                            indices[index++] = vertex + 1;
+                            indices[index++] = vertex + 4;
+                            vertex++;
+                            indices[index++] = vertex;
+                            indices[index++] = vertex + 4;
+                            indices[index++] = vertex + 3;
                             if ((i + 1) % 3 == 0)
                             {
-                                num4++;
+                                vertex++;
                             }
                         }
 
-                        num3 = 0;
-                        for (; num3 < 4; num3++)
+                        index = 0;
+                        for (; index < 4; index++)
                         {
-                            float num5 = -0.5f + 1f * num3 / 3f;
-                            float num6 = num3 / 3f;
+                            float rowY = -0.5f + 1f * index / 3f;
+                            float rowV = index / 3f;
                             i = 0;
                             for (; i < 4; i++)
                             {
-                                array[num3 * 4 + i] = new Vector3(-0.5f + 1f * i / 3f, num5, 0f);
-                                array2[num3 * 4 + i] = new Vector2(i / 3f, num6);
+                                vertices[index * 4 + i] = new Vector3(-0.5f + 1f * i / 3f, rowY, 0f);
+                                uvs[index * 4 + i] = new Vector2(i / 3f, rowV);
                             }
                         }
 
-                        mesh.vertices = array;
-                        mesh.uv = array2;
-                        mesh.SetIndices(array3, MeshTopology.Triangles, 0);
+                        mesh.vertices = vertices;
+                        mesh.uv = uvs;
+                        mesh.SetIndices(indices, MeshTopology.Triangles, 0);
                         mesh.name = "9-cell-" + layer;
-                        component2.mesh = mesh;
+                        meshFilter.mesh = mesh;
                     }
                     else
                     {
-                        array = mesh.vertices;
-                        array2 = mesh.uv;
+                        vertices = mesh.vertices;
+                        uvs = mesh.uv;
                     }
 
-                    Rect rect2 = default(Rect);
-                    Rect rect3 = default(Rect);
+                    Rect cell = default(Rect);
+                    Rect uvCell = default(Rect);
                     // The corner size is in screen units for the vertices and in texture fractions
                     // for the UVs, so corners keep their size while the middle row and column
                     // stretch.
-                    float num7 = image.roundSize * image.roundScale;
-                    float num8 = image.roundSizeV * image.roundScaleV;
-                    float num9 = image.roundSize / texture2D.width;
-                    float num10 = image.roundSizeV / texture2D.height;
-                    rect2.y = -0.5f;
-                    rect3.y = 0f;
+                    float cornerWidth = image.roundSize * image.roundScale;
+                    float cornerHeight = image.roundSizeV * image.roundScaleV;
+                    float cornerU = image.roundSize / texture.width;
+                    float cornerV = image.roundSizeV / texture.height;
+                    cell.y = -0.5f;
+                    uvCell.y = 0f;
                     // The switch has no case 3; the fourth row and column only take the positions
                     // left after the third step.
                     for (int j = 0; j < 4; j++)
@@ -2028,71 +2028,71 @@ public class CMenu : ListNode
                         switch (j)
                         {
                             case 0:
-                                rect2.height = num8 / BackgroundRect.height;
-                                rect3.height = num10;
+                                cell.height = cornerHeight / BackgroundRect.height;
+                                uvCell.height = cornerV;
                                 break;
 
                             case 1:
-                                rect2.height = 1f - 2f * num8 / BackgroundRect.height;
-                                rect3.height = 1f - 2f * num10;
+                                cell.height = 1f - 2f * cornerHeight / BackgroundRect.height;
+                                uvCell.height = 1f - 2f * cornerV;
                                 break;
 
                             case 2:
-                                rect2.height = num8 / BackgroundRect.height;
-                                rect3.height = num10;
+                                cell.height = cornerHeight / BackgroundRect.height;
+                                uvCell.height = cornerV;
                                 break;
                         }
 
-                        rect2.x = -0.5f;
-                        rect3.x = 0f;
+                        cell.x = -0.5f;
+                        uvCell.x = 0f;
                         for (int k = 0; k < 4; k++)
                         {
                             switch (k)
                             {
                                 case 0:
-                                    rect2.width = num7 / BackgroundRect.width;
-                                    rect3.width = num9;
+                                    cell.width = cornerWidth / BackgroundRect.width;
+                                    uvCell.width = cornerU;
                                     break;
 
                                 case 1:
-                                    rect2.width = 1f - 2f * num7 / BackgroundRect.width;
-                                    rect3.width = 1f - 2f * num9;
+                                    cell.width = 1f - 2f * cornerWidth / BackgroundRect.width;
+                                    uvCell.width = 1f - 2f * cornerU;
                                     break;
 
                                 case 2:
-                                    rect2.width = num7 / BackgroundRect.width;
-                                    rect3.width = num9;
+                                    cell.width = cornerWidth / BackgroundRect.width;
+                                    uvCell.width = cornerU;
                                     break;
                             }
 
-                            array[j * 4 + k] = rect2.position;
-                            array2[j * 4 + k] = rect3.position;
-                            rect2.x += rect2.width;
-                            rect3.x += rect3.width;
+                            vertices[j * 4 + k] = cell.position;
+                            uvs[j * 4 + k] = uvCell.position;
+                            cell.x += cell.width;
+                            uvCell.x += uvCell.width;
                         }
 
-                        rect2.y += rect2.height;
-                        rect3.y += rect3.height;
+                        cell.y += cell.height;
+                        uvCell.y += uvCell.height;
                     }
 
-                    mesh.vertices = array;
-                    mesh.uv = array2;
+                    mesh.vertices = vertices;
+                    mesh.uv = uvs;
                 }
                 else
                 {
-                    component2.mesh = GameSystem.m_Quad;
+                    meshFilter.mesh = GameSystem.m_Quad;
                 }
 
-                val.SetActive(true);
-                component.gameObject.SetActive(true);
+                layerObject.SetActive(true);
+                camera.gameObject.SetActive(true);
                 Background3DActive = true;
                 return;
             }
         }
         if (Background3DActive)
         {
-            val.SetActive(false);
-            component.gameObject.SetActive(false);
+            layerObject.SetActive(false);
+            camera.gameObject.SetActive(false);
             Background3DActive = false;
         }
     }
@@ -2115,21 +2115,21 @@ public class CMenu : ListNode
             MenuManager.UpdateScreenMode(this, false);
         }
 
-        float num = GuiManager.m_ShrinkLx;
-        float num2 = GuiManager.m_ShrinkRx;
-        float num3;
+        float savedShrinkLeft = GuiManager.m_ShrinkLx;
+        float savedShrinkRight = GuiManager.m_ShrinkRx;
+        float shrinkOffset;
         // A menu with default shrink bounds that is drawn at an x offset is not moved; any custom
         // bounds move with the offset. The previous bounds are restored after the items.
         if (position.x != 0f && ShrinkLeft == 0f && ShrinkRight == GuiManager.LayoutConstants.ReferenceWidth)
         {
-            num3 = 0f;
+            shrinkOffset = 0f;
         }
         else
         {
-            num3 = position.x;
+            shrinkOffset = position.x;
         }
-        GuiManager.m_ShrinkLx = ShrinkLeft + num3;
-        GuiManager.m_ShrinkRx = ShrinkRight + num3;
+        GuiManager.m_ShrinkLx = ShrinkLeft + shrinkOffset;
+        GuiManager.m_ShrinkRx = ShrinkRight + shrinkOffset;
 
         if ((Options & MenuOptions.ForceRefresh) != 0)
         {
@@ -2141,7 +2141,7 @@ public class CMenu : ListNode
         {
             if ((Options & MenuOptions.Background3D) == 0 || !Background3DActive)
             {
-                if ((Options & MenuOptions.GameBackgroundFlag) != 0 && (Options & MenuOptions.BackgroundSpecified) != 0 && background != GameBackground && MenuManager.CurrentScreenState != ScreenMode.Mode02)
+                if ((Options & MenuOptions.GameBackgroundFlag) != 0 && (Options & MenuOptions.BackgroundSpecified) != 0 && background != GameBackground && MenuManager.CurrentScreenMode != ScreenMode.Mode02)
                 {
                     background.Draw(GuiManager.m_CurrentScreen.ViewRect, BackgroundColor, null, false);
                 }
@@ -2161,13 +2161,13 @@ public class CMenu : ListNode
                 }
                 else
                 {
-                    GameObject val = GameSystem.m_pCurrent.m_Background3D[Background3DIndex];
-                    if (!val.activeSelf)
+                    GameObject layerObject = GameSystem.m_pCurrent.m_Background3D[Background3DIndex];
+                    if (!layerObject.activeSelf)
                     {
                         GameSystem.m_pCurrent.m_Background3D[Background3DIndex].SetActive(true);
                     }
 
-                    background.DrawWithMaterial(val.GetComponent<MeshRenderer>().material, BackgroundColor, null);
+                    background.DrawWithMaterial(layerObject.GetComponent<MeshRenderer>().material, BackgroundColor, null);
                 }
                 Background3DIndex++;
             }
@@ -2181,18 +2181,18 @@ public class CMenu : ListNode
             }
         }
 
-        int num4 = 0;
-        for (; num4 < ItemCount; num4++)
+        int itemIndex = 0;
+        for (; itemIndex < ItemCount; itemIndex++)
         {
-            Slots[1] = Items[num4];
+            Slots[1] = Items[itemIndex];
             IsActive = isSelected;
-            bool flag = Items[num4] == Slots[0] & isSelected;
-            if ((MenuManager.RetryFrames > 0 && MenuManager.HelpBoxItem != null) & flag && Items[num4].ButtonType != MenuItem.ButtonKind.SubMenuButton)
+            bool selected = Items[itemIndex] == Slots[0] & isSelected;
+            if ((MenuManager.RetryFrames > 0 && MenuManager.HelpBoxItem != null) & selected && Items[itemIndex].ButtonType != MenuItem.ButtonKind.SubMenuButton)
             {
                 // Walks back up to three items before the selected one, with hidden items not
                 // counted, and stops at the first visible-flagged one, refreshing overlay text
                 // from those that have a value source.
-                for (int l = num4 - 3, m = num4 - 1; m >= 0 && m >= l; m--)
+                for (int l = itemIndex - 3, m = itemIndex - 1; m >= 0 && m >= l; m--)
                 {
                     var previous = Items[m];
                     if ((previous.ItemFlags & MenuItem.ItemFlagBits.Hidden) != 0)
@@ -2216,21 +2216,21 @@ public class CMenu : ListNode
                 }
             }
 
-            if (!Items[num4].Draw(this, position, flag, fullDraw))
+            if (!Items[itemIndex].Draw(this, position, selected, fullDraw))
             {
                 break;
             }
         }
 
         Slots[1] = null;
-        GuiManager.m_ShrinkLx = num;
-        GuiManager.m_ShrinkRx = num2;
-        float num5 = MenuManager.GetMenuWidth();
+        GuiManager.m_ShrinkLx = savedShrinkLeft;
+        GuiManager.m_ShrinkRx = savedShrinkRight;
+        float menuWidth = MenuManager.GetMenuWidth();
         // Overlays are drawn once, only by the root menu and only after every item was drawn.
-        if ((num4 == ItemCount && Previous == null) & fullDraw && !skipOverlays)
+        if ((itemIndex == ItemCount && Previous == null) & fullDraw && !skipOverlays)
         {
             GuiManager.m_ShrinkLx = 0f;
-            GuiManager.m_ShrinkRx = num5;
+            GuiManager.m_ShrinkRx = menuWidth;
             if (MenuManager.SelectionArrowsPending)
             {
                 GUIStyle savedStyle = MenuManager.SelectionArrowFont.GuiStyle;
@@ -2250,25 +2250,25 @@ public class CMenu : ListNode
                 if (MenuManager.HelpBoxItem == MenuManager.TooltipItem)
                 {
                     MenuEntry entry = MenuManager.TooltipItem.Display;
-                    bool flag2 = false;
+                    bool hasText = false;
                     if (entry.CachedText != null)
                     {
                         if (entry.CachedText.Length > 0)
                         {
-                            flag2 = true;
+                            hasText = true;
                         }
                     }
                     else if (entry.TextSource != null)
                     {
                         if (entry.TextSource.Code != null || (entry.TextSource.Texts[0] != null && entry.TextSource.Texts[0].Length > 0))
                         {
-                            flag2 = true;
+                            hasText = true;
                         }
                     }
 
-                    if (flag2)
+                    if (hasText)
                     {
-                        Vector2 vec = new Vector2(MenuManager.MenuBounds.width * .5f, MenuManager.MenuBounds.height * .5f);
+                        Vector2 vec = new Vector2(MenuManager.CursorZone.width * .5f, MenuManager.CursorZone.height * .5f);
                         entry.Offset = MenuManager.LastMousePos + vec;
                         entry.CurrentState.CopyFrom(entry.DefaultState);
                         entry.CurrentState.FontAsset = entry.DefaultBackground;
@@ -2289,7 +2289,7 @@ public class CMenu : ListNode
                         Vector2 vecScale = new Vector2(1f, 1f);
                         // A tooltip that would cross the right or bottom edge flips to the other
                         // side of the cursor, and its padding offset is dropped on that axis.
-                        if (entry.Offset.x + vecSize.x > num5)
+                        if (entry.Offset.x + vecSize.x > menuWidth)
                         {
                             entry.Offset.x -= vecSize.x + vec.x;
                             vecScale.x = 0f;
@@ -2336,7 +2336,7 @@ public class CMenu : ListNode
                 MenuManager.InputTipItem.Draw(this, Vector2.zero, false, true);
             }
         }
-        return num4 == ItemCount;
+        return itemIndex == ItemCount;
     }
 
     public bool OnEnter(bool onlyForced = false)
@@ -2531,10 +2531,10 @@ public class CMenu : ListNode
         {
             for (int i = 0; i < ItemCount; i++)
             {
-                MenuItem item2 = Items[i];
-                if (item2.Display.Label.Equals(name, StringComparison.OrdinalIgnoreCase))
+                MenuItem item = Items[i];
+                if (item.Display.Label.Equals(name, StringComparison.OrdinalIgnoreCase))
                 {
-                    return item2;
+                    return item;
                 }
             }
         }
@@ -2548,10 +2548,10 @@ public class CMenu : ListNode
 
         if (searchAll)
         {
-            MenuItem item3 = MenuManager.FindMenuItemByName(name);
-            if (item3 != null)
+            MenuItem item = MenuManager.FindMenuItemByName(name);
+            if (item != null)
             {
-                return item3;
+                return item;
             }
         }
 
@@ -2624,10 +2624,10 @@ public class CMenu : ListNode
             }
             else
             {
-                var num = node.GetDouble();
-                if (entry.GetValueDouble(false) != num)
+                var number = node.GetDouble();
+                if (entry.GetValueDouble(false) != number)
                 {
-                    entry.SetValue(num);
+                    entry.SetValue(number);
                     return true;
                 }
             }

@@ -373,9 +373,9 @@ public class MenuItem
 
     public bool ParsePosition(string script, ref int pos, CMenu menu, bool alignSet, string keyword = "Pos")
     {
-        string text = GameUtils.ReadToken(script, ref pos, true, false);
-        string text2 = null;
-        if (text.Length == 0)
+        string xText = GameUtils.ReadToken(script, ref pos, true, false);
+        string yText = null;
+        if (xText.Length == 0)
         {
             UnityEngine.Debug.LogWarningFormat("Warning: no Variable/Value specified after 'Pos' {0}\n", new object[]
             {
@@ -384,10 +384,10 @@ public class MenuItem
         }
         else
         {
-            text = GameUtils.ExpandPathSuffix(text);
-            this.Display.Offset.x = menu.ParseFloat(text);
-            text2 = GameUtils.ReadToken(script, ref pos, true, false);
-            if (text2.Length == 0)
+            xText = GameUtils.ExpandPathSuffix(xText);
+            this.Display.Offset.x = menu.ParseFloat(xText);
+            yText = GameUtils.ReadToken(script, ref pos, true, false);
+            if (yText.Length == 0)
             {
                 UnityEngine.Debug.LogWarningFormat("Warning: no Variable/Value specified after 'Pos x' {0}\n", new object[]
                 {
@@ -396,20 +396,20 @@ public class MenuItem
             }
             else
             {
-                text2 = GameUtils.ExpandPathSuffix(text2);
-                this.Display.Offset.y = menu.ParseFloat(text2);
-                string text3 = GameUtils.ReadToken(script, ref pos, true, false);
-                if (text3.Length > 0)
+                yText = GameUtils.ExpandPathSuffix(yText);
+                this.Display.Offset.y = menu.ParseFloat(yText);
+                string align = GameUtils.ReadToken(script, ref pos, true, false);
+                if (align.Length > 0)
                 {
-                    if (text3.Equals("Center", StringComparison.OrdinalIgnoreCase))
+                    if (align.Equals("Center", StringComparison.OrdinalIgnoreCase))
                     {
                         this.Display.DefaultState.TopEdge = GuiManager.TextAlign.Center;
                     }
-                    else if (text3.Equals("Left", StringComparison.OrdinalIgnoreCase))
+                    else if (align.Equals("Left", StringComparison.OrdinalIgnoreCase))
                     {
                         this.Display.DefaultState.TopEdge = GuiManager.TextAlign.Start2;
                     }
-                    else if (text3.Equals("Right", StringComparison.OrdinalIgnoreCase))
+                    else if (align.Equals("Right", StringComparison.OrdinalIgnoreCase))
                     {
                         this.Display.DefaultState.TopEdge = GuiManager.TextAlign.End;
                     }
@@ -417,22 +417,22 @@ public class MenuItem
                     {
                         UnityEngine.Debug.LogWarningFormat("Warning: '{0}' is not a keyword for Pos in Item {1}\n", new object[]
                         {
-                            text3,
+                            align,
                             MenuItem.DescribeLocation()
                         });
                     }
-                    text3 = GameUtils.ReadToken(script, ref pos, true, false);
-                    if (text3.Length > 0)
+                    align = GameUtils.ReadToken(script, ref pos, true, false);
+                    if (align.Length > 0)
                     {
-                        if (text3.Equals("Center", StringComparison.OrdinalIgnoreCase))
+                        if (align.Equals("Center", StringComparison.OrdinalIgnoreCase))
                         {
                             this.Display.DefaultState.BottomEdge = GuiManager.TextAlign.Center;
                         }
-                        else if (text3.Equals("Up", StringComparison.OrdinalIgnoreCase) || text3.Equals("Top", StringComparison.OrdinalIgnoreCase))
+                        else if (align.Equals("Up", StringComparison.OrdinalIgnoreCase) || align.Equals("Top", StringComparison.OrdinalIgnoreCase))
                         {
                             this.Display.DefaultState.BottomEdge = GuiManager.TextAlign.Start2;
                         }
-                        else if (text3.Equals("Down", StringComparison.OrdinalIgnoreCase) || text3.Equals("Bottom", StringComparison.OrdinalIgnoreCase))
+                        else if (align.Equals("Down", StringComparison.OrdinalIgnoreCase) || align.Equals("Bottom", StringComparison.OrdinalIgnoreCase))
                         {
                             this.Display.DefaultState.BottomEdge = GuiManager.TextAlign.End;
                         }
@@ -440,7 +440,7 @@ public class MenuItem
                         {
                             UnityEngine.Debug.LogWarningFormat("Warning: '{0}' is not a keyword for Pos in Item {1}\n", new object[]
                             {
-                                text3,
+                                align,
                                 MenuItem.DescribeLocation()
                             });
                         }
@@ -460,15 +460,15 @@ public class MenuItem
         }
         // When either coordinate starts with a variable prefix, both are stored as expressions and
         // evaluated once now for the initial offset.
-        if ((text.Length > 0 && GameUtils.IsSpecialPrefix(text[0])) || (text2 != null && text2.Length > 0 && GameUtils.IsSpecialPrefix(text2[0])))
+        if ((xText.Length > 0 && GameUtils.IsSpecialPrefix(xText[0])) || (yText != null && yText.Length > 0 && GameUtils.IsSpecialPrefix(yText[0])))
         {
             this.Display.PositionBindings = new ScriptNode[]
             {
                 ScriptNode.Create(null),
                 ScriptNode.Create(null)
             };
-            this.Display.PositionBindings[0].Evaluate(text, this, menu);
-            this.Display.PositionBindings[1].Evaluate(text2, this, menu);
+            this.Display.PositionBindings[0].Evaluate(xText, this, menu);
+            this.Display.PositionBindings[1].Evaluate(yText, this, menu);
             this.Display.Offset.x = (float)this.Display.PositionBindings[0].GetDouble();
             this.Display.Offset.y = (float)this.Display.PositionBindings[1].GetDouble();
             this.Display.LastOffset = this.Display.Offset;
@@ -3009,11 +3009,11 @@ public class MenuItem
                 else if (keyword == "shrinktomaxpixel")
                 {
                     keyword = GameUtils.ReadToken(script, ref pos, true, false);
-                    this.Display.ExtraWidth = menu.ParseFloat(keyword);
+                    this.Display.ShrinkWidth = menu.ParseFloat(keyword);
                     keyword = GameUtils.ReadToken(script, ref pos, true, false);
                     if (keyword.Length > 0)
                     {
-                        this.Display.ExtraWidth *= menu.ParseFloat(keyword);
+                        this.Display.ShrinkWidth *= menu.ParseFloat(keyword);
                     }
                     noShrink = true;
                 }
@@ -3448,14 +3448,14 @@ public class MenuItem
         if (noShrink)
         {
             this.Display.DefaultState.Enabled = false;
-            if (this.Display.ExtraWidth != 0f)
+            if (this.Display.ShrinkWidth != 0f)
             {
-                this.Display.ExtraWidth = Mathf.Max(0f, this.Display.ExtraWidth - (this.Display.DefaultState.Effects.Left + this.Display.DefaultState.Effects.Right));
+                this.Display.ShrinkWidth = Mathf.Max(0f, this.Display.ShrinkWidth - (this.Display.DefaultState.Effects.Left + this.Display.DefaultState.Effects.Right));
             }
         }
         else if (this.Display.Background != null && this.Display.DefaultState.Enabled)
         {
-            this.Display.ExtraWidth = this.Display.Bounds.xMax - (this.Display.DefaultState.Effects.Left + this.Display.DefaultState.Effects.Right);
+            this.Display.ShrinkWidth = this.Display.Bounds.xMax - (this.Display.DefaultState.Effects.Left + this.Display.DefaultState.Effects.Right);
         }
         // Without explicit alignment, the "Default" font's edges are applied only when
         // DefaultFontJustifies is set.
@@ -3527,7 +3527,7 @@ public class MenuItem
         this.Display.ValueBinding = (this.Display.SecondaryBinding = null);
         this.Display.CachedText = (this.Display.AlternateText = null);
         this.Display.ShaderTimeOffset = 0f;
-        this.Display.MaxLineWidth = (this.Display.ExtraWidth = (this.Display.Rotation = 0f));
+        this.Display.MaxLineWidth = (this.Display.ShrinkWidth = (this.Display.Rotation = 0f));
         this.Display.ContentSize = (this.Display.Bounds.position = Vector2.zero);
         this.SubMenu = null;
         this.Actions = null;
@@ -3698,7 +3698,7 @@ public class MenuItem
                     this.Display.UpdateBindings();
                     // The screen mode is switched for the submenu only while rendering, and
                     // restored for the parent right after.
-                    bool switchScreen = render && MenuManager.CurrentScreenState != this.SubMenu.GetScreenMode();
+                    bool switchScreen = render && MenuManager.CurrentScreenMode != this.SubMenu.GetScreenMode();
                     if (switchScreen)
                     {
                         MenuManager.UpdateScreenMode(this.SubMenu, false);
@@ -3763,7 +3763,7 @@ public class MenuItem
         {
             // A timed item hides itself once LifeTicks milliseconds have passed since the last
             // refresh.
-            if (GameUtils.GameTime > MenuManager.LastRefreshTime + this.LifeTicks * 0.001f)
+            if (GameUtils.GameTime > MenuManager.LifeStartTime + this.LifeTicks * 0.001f)
             {
                 this.ItemFlags |= ItemFlagBits.Hidden;
                 return true;
@@ -4296,8 +4296,8 @@ public class MenuItem
                     // The click rectangle is widened by half the menu size on each side. A mouse
                     // still inside it does not re-activate the linked item.
                     Rect clickRect = MenuManager.ClickRect;
-                    float halfWidth = MenuManager.MenuBounds.width * 0.5f;
-                    float halfHeight = MenuManager.MenuBounds.height * 0.5f;
+                    float halfWidth = MenuManager.CursorZone.width * 0.5f;
+                    float halfHeight = MenuManager.CursorZone.height * 0.5f;
                     clickRect.x -= halfWidth;
                     clickRect.width += halfWidth * 2f;
                     clickRect.y -= halfHeight;

@@ -77,7 +77,7 @@ public class MenuManager
     // Input
     public static Vector2 LastMousePos;
     public static float AnalogInput = -1f;
-    public static Rect MenuBounds;
+    public static Rect CursorZone;
     public static bool MouseActive;
     public static int PendingScroll;
     public static bool PressChanged;
@@ -97,10 +97,10 @@ public class MenuManager
 
     //------------------------------------------------------------------------
     // Rendering
-    public static ScreenMode CurrentScreenState;
+    public static ScreenMode CurrentScreenMode;
     public static bool ScreenCovered;
     public static int RetryFrames;
-    public static double LastRefreshTime;
+    public static double LifeStartTime;
     public static Image SelectedImage;
     public static BigFontStyle Font3DFont;
     public static TextStyle Font3DState = new TextStyle();
@@ -583,7 +583,7 @@ public class MenuManager
     {
         CMenu menu = ActiveMenu;
         ResetMenuState();
-        LastRefreshTime = GameUtils.GameTime;
+        LifeStartTime = GameUtils.GameTime;
         RetryFrames = 2;
 
         bool savedExiting = IsExitingSubMenu;
@@ -1196,13 +1196,13 @@ public class MenuManager
     public static void UpdateScreenMode(CMenu menu, bool force)
     {
         ScreenMode mode = menu.GetScreenMode();
-        if (!force && mode == CurrentScreenState && GuiManager.m_CurrentScreen == GuiManager.m_ScreenConfig[(int)mode])
+        if (!force && mode == CurrentScreenMode && GuiManager.m_CurrentScreen == GuiManager.m_ScreenConfig[(int)mode])
         {
             return;
         }
 
         GuiManager.SelectScreen(mode);
-        CurrentScreenState = mode;
+        CurrentScreenMode = mode;
         GuiManager.UpdateMousePosition();
         LastMousePos = GuiManager.m_VirtualMousePos;
     }
@@ -3417,7 +3417,7 @@ public class MenuManager
     /// </summary>
     private static void ResetTimedItems(CMenu menu)
     {
-        LastRefreshTime = GameUtils.GameTime;
+        LifeStartTime = GameUtils.GameTime;
         for (int i = 0; menu != null && menu.Items != null && i < menu.ItemCount; i++)
         {
             MenuItem item = menu.Items[i];
