@@ -480,12 +480,12 @@ static public class GameUtils
 
 	static public Color GetMipColor (this TextureInfo ti, NativeArray<Color32> a, int x, int y, int mipmapLevel = 0)
 	{
-		return (Color) (a[(y * (ti.Width >> mipmapLevel)) + x]);
+		return a[(y * (ti.Width >> mipmapLevel)) + x];
 	}
 
 	static public Color GetMipColorSlice (this TextureInfo ti, NativeSlice<Color32> a, int x, int y, int mipmapLevel = 0)
 	{
-		return (Color) (a[(y * (ti.Width >> mipmapLevel)) + x]);
+		return a[(y * (ti.Width >> mipmapLevel)) + x];
 	}
 
 	static public Color GetColorFromByteSlice (this TextureInfo ti, NativeSlice<byte> a, int x, int y, int mipmapLevel = 0)

@@ -312,9 +312,7 @@ public class ScriptContext : ListNode
             CAssert.Check(Entry != MenuItem.DefaultEntry, "");
             ResolveVariables();
             Entry.SetValue(pValue);
-            float x = (float)pValue;
-
-            MenuManager.SetIniEntryValue(Entry, null, x);
+            MenuManager.SetIniEntryValue(Entry, null, (float)pValue);
             return;
         }
 
