@@ -11,15 +11,15 @@ using Debug = UnityEngine.Debug;
 /// </summary>
 public class StringLookupBenchmark {
 	private static int IndexOf(string text, char character,
-			int start = (int) 0) {
+			int start = 0) {
 		// Scans from start to the end of the string and returns the first matching index, or -1
 		// when the character is absent or start is past the end.
-		for (int length = (int) text.Length; start < length; start++) {
+		for (int length = text.Length; start < length; start++) {
 			if (text[start] == character) {
 				return start;
 			}
 		}
-		return (int) -1;
+		return -1;
 	}
 
 	private static void Swap(ref int first, ref int second) {
@@ -33,11 +33,11 @@ public class StringLookupBenchmark {
 	/// wrap without error.
 	/// </summary>
 	private static bool TryParseUInt(string text, out uint value) {
-		value = (uint) 0;
-		if (text.Length == (int) 0) {
+		value = 0;
+		if (text.Length == 0) {
 			return false;
 		}
-		int position = (int) 0;
+		int position = 0;
 		uint digit;
 		int next;
 		do {
@@ -61,17 +61,17 @@ public class StringLookupBenchmark {
 	/// A lone "-" fails, and overflow wraps silently just as in the unsigned parser.
 	/// </summary>
 	private static bool TryParseInt(string text, out int value) {
-		value = (int) 0;
-		if (text.Length == (int) 0) {
+		value = 0;
+		if (text.Length == 0) {
 			return false;
 		}
-		int position = (int) 0;
+		int position = 0;
 		bool negative = false;
 		if (text[0] == '-') {
-			if (text.Length == (int) 1) {
+			if (text.Length == 1) {
 				return false;
 			}
-			position = (int) 1;
+			position = 1;
 			negative = true;
 		}
 		uint digit;
@@ -114,27 +114,27 @@ public class StringLookupBenchmark {
 				// Character codes run from '0' up to '0'+73, so keys mix digits, punctuation and
 				// letters and may repeat; a duplicate key makes Dictionary.Add throw.
 				key += ((char)
-						('0' + (char) (GameUtils.NextRandomInt((int) 0x4a)))).ToString();
+						('0' + GameUtils.NextRandomInt(0x4a))).ToString();
 				++charIndex;
 			}
 			keys[keyIndex] = key;
 			dictionary.Add(key, key);
 			var node = new LookupNode(key);
-			list.Add((ListNode) node);
+			list.Add(node);
 		}
 
 		// Ordinal sort is required because the binary search below compares with
 		// string.CompareOrdinal; any other ordering would make it miss keys.
 		Array.Sort(keys, StringComparer.Ordinal);
 
-		for (int run = (int) 0; run < 4; ++run) {
+		for (int run = 0; run < 4; ++run) {
 			timer.Reset();
 			timer.Start();
-			int found = (int) 0;
+			int found = 0;
 			switch (run) {
 			  case 0: {
 					for (int i = 0; i < 0x186a0; ++i) {
-						string target = keys[i % (int) 80];
+						string target = keys[i % 80];
 
 						// Linear search.
 
@@ -148,8 +148,8 @@ public class StringLookupBenchmark {
 					break;
 				}
 			  case 1: {
-					for (int i = (int) 0; i < 0x186a0; ++i) {
-						string target = keys[i % (int) 80];
+					for (int i = 0; i < 0x186a0; ++i) {
+						string target = keys[i % 80];
 
 						// Linear search.
 						
@@ -166,8 +166,8 @@ public class StringLookupBenchmark {
 					break;
 				}
 			  case 2: {
-					for (int i = (int) 0; i < 0x186a0; ++i) {
-						string target = keys[i % (int) 80];
+					for (int i = 0; i < 0x186a0; ++i) {
+						string target = keys[i % 80];
 						if (dictionary.TryGetValue(target, out target)) {
 							++found;
 						} else {
@@ -178,9 +178,9 @@ public class StringLookupBenchmark {
 					break;
 				}
 			  case 3: {
-					for (int i = (int) 0; i < 0x186a0; ++i) {
-						string target = keys[i % (int) 80];
-						int low = (int) 0, high = keys.Length - 1;
+					for (int i = 0; i < 0x186a0; ++i) {
+						string target = keys[i % 80];
+						int low = 0, high = keys.Length - 1;
 
 						// Binary search.
 
