@@ -1295,67 +1295,67 @@ static public class GameUtils
 		return (c >= '0' && c <= '9') || c == '-';
 	}
 
-	static public bool TryParseHexUInt (this string s, out uint v, bool reset = true)
+	static public bool TryParseHexUInt (this string s, out uint v, bool requirePrefix = true)
 	{
 		long v_;
-		bool result = s.TryParseHex(out v_, reset);
+		bool result = s.TryParseHex(out v_, requirePrefix);
 		// Each narrowing cast keeps the low bits only, so "0x1FF" gives 255 as a byte.
 		v = (uint)v_;
 		return result;
 	}
 
-	static public bool TryParseHexInt (this string s, out int v, bool reset = true)
+	static public bool TryParseHexInt (this string s, out int v, bool requirePrefix = true)
 	{
 		long v_;
-		bool result = s.TryParseHex(out v_, reset);
+		bool result = s.TryParseHex(out v_, requirePrefix);
 		v = (int)v_;
 		return result;
 	}
 
-	static public bool TryParseHexUShort (this string s, out ushort v, bool reset = true)
+	static public bool TryParseHexUShort (this string s, out ushort v, bool requirePrefix = true)
 	{
 		long v_;
-		bool result = s.TryParseHex(out v_, reset);
+		bool result = s.TryParseHex(out v_, requirePrefix);
 		v = (ushort)v_;
 		return result;
 	}
 
-	static public bool TryParseHexShort (this string s, out short v, bool reset = true)
+	static public bool TryParseHexShort (this string s, out short v, bool requirePrefix = true)
 	{
 		long v_;
-		bool result = s.TryParseHex(out v_, reset);
+		bool result = s.TryParseHex(out v_, requirePrefix);
 		v = (short)v_;
 		return result;
 	}
 
-	static public bool TryParseHexSByte (this string s, out sbyte v, bool reset = true)
+	static public bool TryParseHexSByte (this string s, out sbyte v, bool requirePrefix = true)
 	{
 		long v_;
-		bool result = s.TryParseHex(out v_, reset);
+		bool result = s.TryParseHex(out v_, requirePrefix);
 		v = (sbyte)v_;
 		return result;
 	}
 
-	static public bool TryParseHexByte (this string s, out byte v, bool reset = true)
+	static public bool TryParseHexByte (this string s, out byte v, bool requirePrefix = true)
 	{
 		long v_;
-		bool result = s.TryParseHex(out v_, reset);
+		bool result = s.TryParseHex(out v_, requirePrefix);
 		v = (byte)v_;
 		return result;
 	}
 
-	static public bool TryParseHex (this string s, out long v, bool reset = true)
+	static public bool TryParseHex (this string s, out long v, bool requirePrefix = true)
 	{
 		v = 0;
-		if (reset)
+		if (requirePrefix)
 		{
-			// With reset, a lowercase "0x" prefix is required; "0X" is rejected.
+			// The prefix must be a lowercase "0x"; "0X" is rejected.
 			if (s.Length < 2 || s[0] != '0' || s[1] != 'x')
 			{
 				return false;
 			}
 		}
-		int i = reset ? 2 : 0;
+		int i = requirePrefix ? 2 : 0;
 		while (i < s.Length)
 		{
 			uint c = (uint)s[i++];
