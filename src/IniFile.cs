@@ -781,8 +781,8 @@ public class IniFile
 		if (ModFile.IsAbsolutePath(filename))
 			filename = ModFile.GetPersistentDataPath() + filename;
 		string tempFilename = filename + "-new";
-		ModFile Manip = ModFile.CreateTextWriter(tempFilename, false);
-		if (Manip == null)
+		ModFile writer = ModFile.CreateTextWriter(tempFilename, false);
+		if (writer == null)
 		{
 			Debug.LogWarning("Warning: can't create '" + tempFilename + "' (read only file ?)\n");
 			return false;
@@ -823,7 +823,7 @@ public class IniFile
 					CAssert.Check(remaining >= 0 || m_iTotalBytes < 0);
 					if (remaining > 0)
 					{
-						Manip.WriteStringValue(m_strContent.Substring(pos, remaining));
+						writer.WriteStringValue(m_strContent.Substring(pos, remaining));
 					}
 				}
 
@@ -846,8 +846,8 @@ public class IniFile
 				{
 					if (m_iTotalBytes > 0)
 					{
-						Manip.WriteStringValue(newLine);
-						Manip.WriteStringValue(newLine);
+						writer.WriteStringValue(newLine);
+						writer.WriteStringValue(newLine);
 					}
 					modSeparatorWritten = true;
 				}
@@ -867,7 +867,7 @@ public class IniFile
 				{
 					if (skipCopy == false)
 					{
-						Manip.WriteStringValue(m_strContent.Substring(pos, section.m_posBracket - pos - 1));
+						writer.WriteStringValue(m_strContent.Substring(pos, section.m_posBracket - pos - 1));
 					}
 
 					pos = section.m_posBracket + section.m_key.Length + 1;
@@ -878,25 +878,25 @@ public class IniFile
 
 			if (section.m_IsMod == true)
 			{
-				Manip.WriteChar(openBracket);
+				writer.WriteChar(openBracket);
 			}
 			else
 			{
 				if (skipCopy == false)
 				{
-					Manip.WriteStringValue(m_strContent.Substring(pos, section.m_posBracket - pos));
+					writer.WriteStringValue(m_strContent.Substring(pos, section.m_posBracket - pos));
 				}
 				else
 				{
-					Manip.WriteChar(openBracket);
+					writer.WriteChar(openBracket);
 				}
 
 				pos = section.m_posBracket + section.m_key.Length + 1;
 				skipCopy = false;
 			}
 
-			Manip.WriteStringValue(section.m_key);
-			Manip.WriteChar(closeBracket);
+			writer.WriteStringValue(section.m_key);
+			writer.WriteChar(closeBracket);
 			CEntry newEntry = section.m_headEntry;
 
 			bool first = true, fromHead = true;
@@ -955,30 +955,30 @@ public class IniFile
 					{
 						if (found != null)
 						{
-							Manip.WriteStringValue(m_strContent.Substring(pos, found.m_posKey - pos));
+							writer.WriteStringValue(m_strContent.Substring(pos, found.m_posKey - pos));
 							pos = found.m_posKey;
 						}
 						else
 						{
-							Manip.WriteStringValue(newLine);
+							writer.WriteStringValue(newLine);
 						}
 						first = false;
 					}
 
 					entry = newEntry;
 					int keyLength = entry.m_key.Length;
-					Manip.WriteStringValue(entry.m_key);
+					writer.WriteStringValue(entry.m_key);
 					// Pads new keys with tabs up to column 16, using one tab per 8 characters: a
 					// 5-character key gets two tabs.
 					for (; keyLength < 16; keyLength += 8)
-						Manip.WriteChar(tab);
+						writer.WriteChar(tab);
 
-					Manip.WriteChar(equals);
-					Manip.WriteChar(tab);
+					writer.WriteChar(equals);
+					writer.WriteChar(tab);
 
-					entry.WriteValue(Manip);
+					entry.WriteValue(writer);
 
-					Manip.WriteStringValue(newLine);
+					writer.WriteStringValue(newLine);
 					continue;
 				}
 				else
@@ -989,7 +989,7 @@ public class IniFile
 
 					if (entry.m_posKey > pos)
 					{
-						Manip.WriteStringValue(m_strContent.Substring(pos, entry.m_posKey - pos));
+						writer.WriteStringValue(m_strContent.Substring(pos, entry.m_posKey - pos));
 						pos = entry.m_posKey;
 					}
 					else
@@ -999,17 +999,17 @@ public class IniFile
 
 					int keyLength = entry.m_key.Length;
 					int separatorLength = entry.m_posValue - entry.m_posKey - keyLength;
-					Manip.WriteStringValue(entry.m_key);
+					writer.WriteStringValue(entry.m_key);
 					if (separatorLength > 0)
 					{
-						Manip.WriteStringValue(m_strContent.Substring(entry.m_posKey + keyLength, separatorLength));
+						writer.WriteStringValue(m_strContent.Substring(entry.m_posKey + keyLength, separatorLength));
 					}
 					else if (separatorLength < 0)
 					{
 						Debug.LogErrorFormat("Ini entry mismatch for entry '/{0}/{1}", entry.m_section != null ? entry.m_section.m_key : "<NoSection>", entry.m_key);
 					}
 
-					entry.WriteValue(Manip);
+					entry.WriteValue(writer);
 
 					CAssert.Check(entry.m_origStrValue != null);
 
@@ -1028,12 +1028,12 @@ public class IniFile
 
 			if (section.m_IsMod == true)
 			{
-				Manip.WriteStringValue(newLine);
-				Manip.WriteStringValue(newLine);
+				writer.WriteStringValue(newLine);
+				writer.WriteStringValue(newLine);
 			}
 		}
 
-		ModFile.Close(ref Manip);
+		ModFile.Close(ref writer);
 		ModFile.SafeRenameFile(tempFilename, filename);
 
 		return true;
