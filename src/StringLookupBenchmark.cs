@@ -138,8 +138,8 @@ public class StringLookupBenchmark {
 
 						// Linear search.
 
-						for (charIndex = 0; charIndex < keys.Length; ++charIndex) {
-							if (keys[charIndex] == target) {
+						for (int k = 0; k < keys.Length; ++k) {
+							if (keys[k] == target) {
 								++found;
 								break;
 							}
