@@ -323,22 +323,22 @@ public static class ArrayExtensions
     }
 
     /// <summary>
-    /// Copies src into this array starting at offset num; it throws if the data does not fit.
+    /// Copies src into this array starting at offset; it throws if the data does not fit.
     /// </summary>
-    public static void CopyInto<T>(this T[] array, T[] src, int num = 0)
+    public static void CopyInto<T>(this T[] array, T[] src, int offset = 0)
     {
-        src.CopyTo(array, num);
+        src.CopyTo(array, offset);
     }
 
     /// <summary>
     /// Row i of src is copied into row i; src needs at least as many rows as this array.
     /// </summary>
-    public static void CopyInto<T>(this T[][] array, T[][] src, int num = 0)
+    public static void CopyInto<T>(this T[][] array, T[][] src, int offset = 0)
     {
-        int num2 = array.Length;
-        for (int i = 0; i < num2; i++)
+        int rows = array.Length;
+        for (int i = 0; i < rows; i++)
         {
-            src[i].CopyTo(array[i], num);
+            src[i].CopyTo(array[i], offset);
         }
     }
 
