@@ -649,13 +649,13 @@ public static class SoundManager
         return false;
     }
 
-    public static void PlayMusic(string text = "MainMenu", MusicMode mode = MusicMode.Music, bool isLooping = true, bool useFading = true, bool isForceLoading = false)
+    public static void PlayMusic(string musicName = "MainMenu", MusicMode mode = MusicMode.Music, bool isLooping = true, bool useFading = true, bool isForceLoading = false)
     {
         SoundChannel channel = GetMusicChannel();
         CurrentMusicMode = mode;
         // If the same key is requested while it is already playing, nothing happens unless a
         // reload is forced.
-        if (text == channel.Key && !isForceLoading && IsMusicPlaying())
+        if (musicName == channel.Key && !isForceLoading && IsMusicPlaying())
         {
             return;
         }
@@ -665,7 +665,7 @@ public static class SoundManager
             // track starts at full volume.
             useFading = IsMusicPlaying();
         }
-        channel.Key = text;
+        channel.Key = musicName;
         float targetVolume = GetMusicVolume();
         // At zero target volume the clip is dropped instead of playing silently. The key is still
         // stored so that a later call can compare against it.
@@ -681,7 +681,7 @@ public static class SoundManager
             fadeChannel = GetFadeChannel();
             // If the fade channel is still fading out this same track, the new one resumes from
             // that channel's volume. This avoids a dip in level.
-            if (fadeChannel.Source.clip != null && System.IO.Path.ChangeExtension(fadeChannel.Source.clip.name, null).EndsWith(MusicFolder + text))
+            if (fadeChannel.Source.clip != null && System.IO.Path.ChangeExtension(fadeChannel.Source.clip.name, null).EndsWith(MusicFolder + musicName))
             {
                 volume = fadeChannel.Source.volume;
             }
@@ -693,10 +693,10 @@ public static class SoundManager
             fadeChannel.Source.name = channel.Source.name;
             channel.Source.name = name;
         }
-        channel.Source.clip = LoadClip(text, null, isLooping: true);
+        channel.Source.clip = LoadClip(musicName, null, isLooping: true);
         if (channel.Source.clip == null)
         {
-            Debug.LogWarningFormat("Couldn't load music '{0}'", text);
+            Debug.LogWarningFormat("Couldn't load music '{0}'", musicName);
         }
         else
         {
