@@ -708,10 +708,10 @@ public class IniFile
 				WorkshopItem2 folder = ModFile.ModPaths.GetLast() as WorkshopItem2;
 				while (folder != null)
 				{
-					string Mod = folder.FolderPath + modFilename;
-					if (ModFile.FileExists(Mod, false))
+					string modPath = folder.FolderPath + modFilename;
+					if (ModFile.FileExists(modPath, false))
 					{
-						Load(Mod, true, true, allowDuplicates);
+						Load(modPath, true, true, allowDuplicates);
 					}
 					folder = folder.Previous as WorkshopItem2;
 				}
