@@ -2108,24 +2108,24 @@ static public class GameUtils
 	}
 
 	/// <summary>
-	/// setAcessExcept is a comma list of member names to skip. Fields are read from the source by
+	/// skippedNames is a comma list of member names to skip. Fields are read from the source by
 	/// public name only; properties use the given flags.
 	/// </summary>
-	static public void CopyMembersFiltered (object source, object destination, string setAcessExcept, BindingFlags forPresentAndParentClasses)
+	static public void CopyMembersFiltered (object source, object destination, string skippedNames, BindingFlags forPresentAndParentClasses)
 	{
-		string[] exception = null;
-		if (!string.IsNullOrEmpty(setAcessExcept))
+		string[] skipped = null;
+		if (!string.IsNullOrEmpty(skippedNames))
 		{
-			exception = setAcessExcept.Split(new char[] { ',' }, StringSplitOptions.RemoveEmptyEntries);
+			skipped = skippedNames.Split(new char[] { ',' }, StringSplitOptions.RemoveEmptyEntries);
 		}
 
 		foreach (MemberInfo dstMemberInfo in destination.GetType().GetMembers(forPresentAndParentClasses))
 		{
 			string field_name = dstMemberInfo.Name;
-			if (!string.IsNullOrEmpty(setAcessExcept))
+			if (!string.IsNullOrEmpty(skippedNames))
 			{
 				bool skip = false;
-				foreach (string s in exception)
+				foreach (string s in skipped)
 				{
 					if (s == field_name)
 					{
