@@ -480,12 +480,12 @@ static public class GameUtils
 
 	static public Color GetMipColor (this TextureInfo ti, NativeArray<Color32> a, int x, int y, int mipmapLevel = 0)
 	{
-		return (Color) (a[(y * (ti.Width >> mipmapLevel)) + x]);
+		return a[(y * (ti.Width >> mipmapLevel)) + x];
 	}
 
 	static public Color GetMipColorSlice (this TextureInfo ti, NativeSlice<Color32> a, int x, int y, int mipmapLevel = 0)
 	{
-		return (Color) (a[(y * (ti.Width >> mipmapLevel)) + x]);
+		return a[(y * (ti.Width >> mipmapLevel)) + x];
 	}
 
 	static public Color GetColorFromByteSlice (this TextureInfo ti, NativeSlice<byte> a, int x, int y, int mipmapLevel = 0)
@@ -1295,67 +1295,67 @@ static public class GameUtils
 		return (c >= '0' && c <= '9') || c == '-';
 	}
 
-	static public bool TryParseHexUInt (this string s, out uint v, bool reset = true)
+	static public bool TryParseHexUInt (this string s, out uint v, bool requirePrefix = true)
 	{
 		long v_;
-		bool result = s.TryParseHex(out v_, reset);
+		bool result = s.TryParseHex(out v_, requirePrefix);
 		// Each narrowing cast keeps the low bits only, so "0x1FF" gives 255 as a byte.
 		v = (uint)v_;
 		return result;
 	}
 
-	static public bool TryParseHexInt (this string s, out int v, bool reset = true)
+	static public bool TryParseHexInt (this string s, out int v, bool requirePrefix = true)
 	{
 		long v_;
-		bool result = s.TryParseHex(out v_, reset);
+		bool result = s.TryParseHex(out v_, requirePrefix);
 		v = (int)v_;
 		return result;
 	}
 
-	static public bool TryParseHexUShort (this string s, out ushort v, bool reset = true)
+	static public bool TryParseHexUShort (this string s, out ushort v, bool requirePrefix = true)
 	{
 		long v_;
-		bool result = s.TryParseHex(out v_, reset);
+		bool result = s.TryParseHex(out v_, requirePrefix);
 		v = (ushort)v_;
 		return result;
 	}
 
-	static public bool TryParseHexShort (this string s, out short v, bool reset = true)
+	static public bool TryParseHexShort (this string s, out short v, bool requirePrefix = true)
 	{
 		long v_;
-		bool result = s.TryParseHex(out v_, reset);
+		bool result = s.TryParseHex(out v_, requirePrefix);
 		v = (short)v_;
 		return result;
 	}
 
-	static public bool TryParseHexSByte (this string s, out sbyte v, bool reset = true)
+	static public bool TryParseHexSByte (this string s, out sbyte v, bool requirePrefix = true)
 	{
 		long v_;
-		bool result = s.TryParseHex(out v_, reset);
+		bool result = s.TryParseHex(out v_, requirePrefix);
 		v = (sbyte)v_;
 		return result;
 	}
 
-	static public bool TryParseHexByte (this string s, out byte v, bool reset = true)
+	static public bool TryParseHexByte (this string s, out byte v, bool requirePrefix = true)
 	{
 		long v_;
-		bool result = s.TryParseHex(out v_, reset);
+		bool result = s.TryParseHex(out v_, requirePrefix);
 		v = (byte)v_;
 		return result;
 	}
 
-	static public bool TryParseHex (this string s, out long v, bool reset = true)
+	static public bool TryParseHex (this string s, out long v, bool requirePrefix = true)
 	{
 		v = 0;
-		if (reset)
+		if (requirePrefix)
 		{
-			// With reset, a lowercase "0x" prefix is required; "0X" is rejected.
+			// The prefix must be a lowercase "0x"; "0X" is rejected.
 			if (s.Length < 2 || s[0] != '0' || s[1] != 'x')
 			{
 				return false;
 			}
 		}
-		int i = reset ? 2 : 0;
+		int i = requirePrefix ? 2 : 0;
 		while (i < s.Length)
 		{
 			uint c = (uint)s[i++];
@@ -2108,24 +2108,24 @@ static public class GameUtils
 	}
 
 	/// <summary>
-	/// setAcessExcept is a comma list of member names to skip. Fields are read from the source by
+	/// skippedNames is a comma list of member names to skip. Fields are read from the source by
 	/// public name only; properties use the given flags.
 	/// </summary>
-	static public void CopyMembersFiltered (object source, object destination, string setAcessExcept, BindingFlags forPresentAndParentClasses)
+	static public void CopyMembersFiltered (object source, object destination, string skippedNames, BindingFlags forPresentAndParentClasses)
 	{
-		string[] exception = null;
-		if (!string.IsNullOrEmpty(setAcessExcept))
+		string[] skipped = null;
+		if (!string.IsNullOrEmpty(skippedNames))
 		{
-			exception = setAcessExcept.Split(new char[] { ',' }, StringSplitOptions.RemoveEmptyEntries);
+			skipped = skippedNames.Split(new char[] { ',' }, StringSplitOptions.RemoveEmptyEntries);
 		}
 
 		foreach (MemberInfo dstMemberInfo in destination.GetType().GetMembers(forPresentAndParentClasses))
 		{
 			string field_name = dstMemberInfo.Name;
-			if (!string.IsNullOrEmpty(setAcessExcept))
+			if (!string.IsNullOrEmpty(skippedNames))
 			{
 				bool skip = false;
-				foreach (string s in exception)
+				foreach (string s in skipped)
 				{
 					if (s == field_name)
 					{
