@@ -1650,7 +1650,7 @@ public class GuiManager : MonoBehaviour
 			position.y = m_TextPos.y - m_Font.Effects.Bottom;
 			position.width = iTextSize.x + m_Font.Effects.Left + m_Font.Effects.Right;
 			position.height = iTextSize.y + m_Font.Effects.Bottom + m_Font.Effects.Top;
-			shader.Draw(position, m_Font.BackgroundColor, (MenuEntry)null, false);
+			shader.Draw(position, m_Font.BackgroundColor, null, false);
 		}
 		m_TextZone = new Rect(x, m_TextPos.y, iTextSize.x, iTextSize.y);
 		// A positive letter spacing here draws a black drop shadow at 70% of the text alpha,

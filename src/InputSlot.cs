@@ -73,7 +73,7 @@ public class InputSlot
 
 	public void RemoveFlag(BindingOptions flag)
 	{
-		Flags = (BindingOptions)((int)Flags & ~(int)flag);
+		Flags &= ~flag;
 	}
 
 	public InputSlot(BindingOptions flag = (BindingOptions)0)
