@@ -161,7 +161,7 @@ public class CTooInterface
 
 	public InterfaceKind Kind;
 
-	public InputInterfaceId Layout;
+	public InputInterfaceId Id;
 
 	public bool NeedsRetry;
 
@@ -173,23 +173,23 @@ public class CTooInterface
 
 	public float Sensitivity = 0.5f;
 
-	public CTooInterface(InputInterfaceId layout, int bindingCount = 14, int stateCount = 1, CTooInterface source = null)
+	public CTooInterface(InputInterfaceId id, int bindingCount = 14, int stateCount = 1, CTooInterface source = null)
 	{
-		Layout = layout;
+		Id = id;
 		Bindings = new InputSlot[bindingCount];
 		BindingStates = ArrayExtensions.NewArray<BindingState>(stateCount, true);
 		InheritFrom(source);
 	}
 
 	/// <summary>
-	/// Layout 0 is the mouse, 1 and 2 the keyboard, and 3 upward joystick slots (slot = Layout -
-	/// 3). A child built from a source shares the source's button and axis arrays, so only the
-	/// parent reads devices.
+	/// Id 0 is the mouse, 1 and 2 the keyboard, and 3 upward joystick slots (slot = Id - 3). A
+	/// child built from a source shares the source's button and axis arrays, so only the parent reads
+	/// devices.
 	/// </summary>
 	public void InheritFrom(CTooInterface source)
 	{
 		parent = source;
-		switch ((int)Layout)
+		switch ((int)Id)
 		{
 		case 0:
 			Kind = InterfaceKind.Default;
@@ -207,7 +207,7 @@ public class CTooInterface
 			break;
 		default:
 		{
-			int index = (int)Layout - 3;
+			int index = (int)Id - 3;
 			Kind = InterfaceKind.Joystick;
 			if (UseJoysticks && ReInput.controllers.Joysticks.Count > 0)
 			{
@@ -479,7 +479,7 @@ public class CTooInterface
 	{
 		if (AxisNames == null)
 		{
-			Debug.LogWarningFormat("Interface {0} doesn't have any axis (asked for '{1}')\n", Layout, axis);
+			Debug.LogWarningFormat("Interface {0} doesn't have any axis (asked for '{1}')\n", Id, axis);
 			return 0;
 		}
 		for (int i = 0; i < AxisNames.Length; i++)
@@ -489,7 +489,7 @@ public class CTooInterface
 				return i;
 			}
 		}
-		Debug.LogWarningFormat("Interface {0} doesn't have the axis '{1}'\n", Layout, axis);
+		Debug.LogWarningFormat("Interface {0} doesn't have the axis '{1}'\n", Id, axis);
 		return 0;
 	}
 
