@@ -1240,15 +1240,15 @@ public class CMenu : ListNode
                                                     {
                                                         if (key.Equals("Center", StringComparison.OrdinalIgnoreCase))
                                                         {
-                                                            font.TopEdge = GuiManager.TextAlign.Center;
+                                                            font.HorizontalAlign = GuiManager.TextAlign.Center;
                                                         }
                                                         else if (key.Equals("Left", StringComparison.OrdinalIgnoreCase))
                                                         {
-                                                            font.TopEdge = GuiManager.TextAlign.Start2;
+                                                            font.HorizontalAlign = GuiManager.TextAlign.Start2;
                                                         }
                                                         else if (key.Equals("Right", StringComparison.OrdinalIgnoreCase))
                                                         {
-                                                            font.TopEdge = GuiManager.TextAlign.End;
+                                                            font.HorizontalAlign = GuiManager.TextAlign.End;
                                                         }
                                                         else
                                                         {
@@ -1261,15 +1261,15 @@ public class CMenu : ListNode
                                                     }
                                                     else if (key.Equals("Center", StringComparison.OrdinalIgnoreCase))
                                                     {
-                                                        font.BottomEdge = GuiManager.TextAlign.Center;
+                                                        font.VerticalAlign = GuiManager.TextAlign.Center;
                                                     }
                                                     else if (key.Equals("Up", StringComparison.OrdinalIgnoreCase) || key.Equals("Top", StringComparison.OrdinalIgnoreCase))
                                                     {
-                                                        font.BottomEdge = GuiManager.TextAlign.Start2;
+                                                        font.VerticalAlign = GuiManager.TextAlign.Start2;
                                                     }
                                                     else if (key.Equals("Down", StringComparison.OrdinalIgnoreCase) || key.Equals("Bottom", StringComparison.OrdinalIgnoreCase))
                                                     {
-                                                        font.BottomEdge = GuiManager.TextAlign.End;
+                                                        font.VerticalAlign = GuiManager.TextAlign.End;
                                                     }
                                                     else
                                                     {
@@ -1771,8 +1771,8 @@ public class CMenu : ListNode
         // next line with a transparent background.
         laFonts[0].TextColor = laFonts[0].ShadowColor = laFonts[0].BackgroundColor = Color.white;
         laFonts[0].BackgroundColor = GuiManager.es_Color_Transparent;
-        laFonts[0].TopEdge = GuiManager.TextAlign.Center;
-        laFonts[0].BottomEdge = GuiManager.TextAlign.Start2;
+        laFonts[0].HorizontalAlign = GuiManager.TextAlign.Center;
+        laFonts[0].VerticalAlign = GuiManager.TextAlign.Start2;
         laFonts[0].Font = GameSystem.m_DefaultFont;
         laFonts[0].FontPath = "#white";
 

@@ -10,8 +10,8 @@ public class DefaultTextStyle : TextStyle
         TextColor = Color.white;
         BackgroundColor = Color.black;
         Alignment = TextStyle.TextAlignment.Center;
-        TopEdge = GuiManager.TextAlign.Start2;
-        BottomEdge = GuiManager.TextAlign.Start2;
+        HorizontalAlign = GuiManager.TextAlign.Start2;
+        VerticalAlign = GuiManager.TextAlign.Start2;
         FontSize = 32;
         BaseSize = 32;
         // Line height is 5% above the base size: 32 gives 33.6.
@@ -58,8 +58,8 @@ public class TextStyle : ListNode
     public Color BackgroundColor;
     public Color TextColor;
     public Color ShadowColor;
-    public GuiManager.TextAlign TopEdge;
-    public GuiManager.TextAlign BottomEdge;
+    public GuiManager.TextAlign HorizontalAlign;
+    public GuiManager.TextAlign VerticalAlign;
     public OverflowMode Overflow;
     public float LetterSpacing;
     public bool Enabled;
@@ -86,8 +86,8 @@ public class TextStyle : ListNode
         BackgroundColor = pSource.BackgroundColor;
         TextColor = pSource.TextColor;
         ShadowColor = pSource.ShadowColor;
-        TopEdge = pSource.TopEdge;
-        BottomEdge = pSource.BottomEdge;
+        HorizontalAlign = pSource.HorizontalAlign;
+        VerticalAlign = pSource.VerticalAlign;
         Overflow = pSource.Overflow;
         LetterSpacing = pSource.LetterSpacing;
         // Effects is copied field by field into this style's own rectangle, not shared.

@@ -158,7 +158,7 @@ public class GameSystem : MonoBehaviour
 		m_DefaultFont.FontSize = 8.0f;
 		m_DefaultFont.BaseSize = 12.0f;
 		m_DefaultFont.LineHeight = 10.4f;
-		m_DefaultFont.TopEdge = GuiManager.TextAlign.Start2;
+		m_DefaultFont.HorizontalAlign = GuiManager.TextAlign.Start2;
 		m_DefaultFont.Overflow = TextStyle.OverflowMode.Clip;
 		m_DefaultFontParam = new TextStyle();
 		m_DefaultFontParam.CopyFrom(m_DefaultFont);

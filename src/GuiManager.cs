@@ -1588,9 +1588,9 @@ public class GuiManager : MonoBehaviour
 		{
 			iText = GameUtils.ToUpperCulture(iText);
 		}
-		if (m_Font.TopEdge != TextAlign.Start2)
+		if (m_Font.HorizontalAlign != TextAlign.Start2)
 		{
-			m_Label.alignment = ((m_Font.TopEdge == TextAlign.Center) ? TextAnchor.UpperCenter : TextAnchor.UpperRight);
+			m_Label.alignment = ((m_Font.HorizontalAlign == TextAlign.Center) ? TextAnchor.UpperCenter : TextAnchor.UpperRight);
 		}
 		float x = m_TextPos.x;
 		// Shrinking applies only to single-line text. Wrapped text (m_MaxPixelPerLine > 0) is
@@ -1602,7 +1602,7 @@ public class GuiManager : MonoBehaviour
 				if (iTextSize.x > iMaxWidthInPixel)
 				{
 					m_TextMatBak = GUI.matrix;
-					Vector2 pivot = ProjectPoint(new Vector2(m_TextPos.x + MenuEntry.ScaleForAlignment(iTextSize.x, m_Font.TopEdge), m_TextPos.y));
+					Vector2 pivot = ProjectPoint(new Vector2(m_TextPos.x + MenuEntry.ScaleForAlignment(iTextSize.x, m_Font.HorizontalAlign), m_TextPos.y));
 					// Squeezes to 97% of the allowed width. With text 200 wide and a maximum of
 					// 150, the X scale is 0.7275.
 					GUIUtility.ScaleAroundPivot(new Vector2(iMaxWidthInPixel * 0.97f / iTextSize.x, 1f), pivot);
@@ -1617,7 +1617,7 @@ public class GuiManager : MonoBehaviour
 				float overflow = Mathf.Max(m_ShrinkLx - x, 0f) + Mathf.Max(x + iTextSize.x - m_ShrinkRx, 0f);
 				float scaleX = (iTextSize.x - overflow - UnscaleX(4f)) / iTextSize.x;
 				m_TextMatBak = GUI.matrix;
-				Vector2 pivot = ProjectPoint(new Vector2(m_TextPos.x + MenuEntry.ScaleForAlignment(iTextSize.x, m_Font.TopEdge), m_TextPos.y));
+				Vector2 pivot = ProjectPoint(new Vector2(m_TextPos.x + MenuEntry.ScaleForAlignment(iTextSize.x, m_Font.HorizontalAlign), m_TextPos.y));
 				GUIUtility.ScaleAroundPivot(new Vector2(scaleX, 1f), pivot);
 				squeezed = true;
 			}

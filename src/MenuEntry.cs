@@ -87,24 +87,24 @@ public class MenuEntry
         {
         RightSlot.Size = ContentSize;
         }
-        // TopEdge and BottomEdge double as horizontal and vertical alignment. Start keeps 0,
+        // HorizontalAlign and VerticalAlign scale the size: Start keeps 0,
         // Center keeps half, and End or any other value keeps the full size.
-        ContentSize.x = ScaleForAlignment(ContentSize.x, GuiManager.m_Font.TopEdge);
-        ContentSize.y = ScaleForAlignment(ContentSize.y, GuiManager.m_Font.BottomEdge);
+        ContentSize.x = ScaleForAlignment(ContentSize.x, GuiManager.m_Font.HorizontalAlign);
+        ContentSize.y = ScaleForAlignment(ContentSize.y, GuiManager.m_Font.VerticalAlign);
         // With both text and an image, the image is re-anchored from the image-based size to the
         // text-based size, so Bounds follow the text alignment.
         if(hasText&hasImage && text == null)
         {
         Bounds.position = -ContentSize;
         GuiManager.WrapText(out ContentSize, (Flags&MenuFlags.Wrapped) != 0, GetFormattedLabel());
-        ContentSize.x = ScaleForAlignment(ContentSize.x, GuiManager.m_Font.TopEdge);
-        ContentSize.y = ScaleForAlignment(ContentSize.y, GuiManager.m_Font.BottomEdge);
+        ContentSize.x = ScaleForAlignment(ContentSize.x, GuiManager.m_Font.HorizontalAlign);
+        ContentSize.y = ScaleForAlignment(ContentSize.y, GuiManager.m_Font.VerticalAlign);
         Bounds.position += ContentSize;
         }
         if(hasText)
         {
         var padding = Vector2.zero;
-        switch(GuiManager.m_Font.TopEdge)
+        switch(GuiManager.m_Font.HorizontalAlign)
         {
         case GuiManager.TextAlign.Start2:
             {
@@ -117,7 +117,7 @@ public class MenuEntry
             break;
             }
         }
-        switch(GuiManager.m_Font.BottomEdge)
+        switch(GuiManager.m_Font.VerticalAlign)
         {
         case GuiManager.TextAlign.Start2:
             {
@@ -533,8 +533,8 @@ public class MenuEntry
         style.Font.MaxWidth = DefaultState.MaxWidth;
         }
         GuiManager.SetFont(style.Font);
-        GuiManager.m_Font.TopEdge = DefaultState.TopEdge;
-        GuiManager.m_Font.BottomEdge = DefaultState.BottomEdge;
+        GuiManager.m_Font.HorizontalAlign = DefaultState.HorizontalAlign;
+        GuiManager.m_Font.VerticalAlign = DefaultState.VerticalAlign;
         style.Font.GuiStyle = savedGuiStyle;
         Layout(null, false);
         restoreStyle = true;
@@ -551,7 +551,7 @@ public class MenuEntry
         CurrentState.FontAsset = DefaultBackground;
         }
         GuiManager.SetFont(CurrentState);
-        if(ValueBinding != null && GuiManager.m_Font.TopEdge != GuiManager.TextAlign.Start2 || (flags&MenuFlags.Bordered) != 0)
+        if(ValueBinding != null && GuiManager.m_Font.HorizontalAlign != GuiManager.TextAlign.Start2 || (flags&MenuFlags.Bordered) != 0)
         {
         Layout(null, false);
         }

@@ -403,15 +403,15 @@ public class MenuItem
                 {
                     if (text3.Equals("Center", StringComparison.OrdinalIgnoreCase))
                     {
-                        this.Display.DefaultState.TopEdge = GuiManager.TextAlign.Center;
+                        this.Display.DefaultState.HorizontalAlign = GuiManager.TextAlign.Center;
                     }
                     else if (text3.Equals("Left", StringComparison.OrdinalIgnoreCase))
                     {
-                        this.Display.DefaultState.TopEdge = GuiManager.TextAlign.Start2;
+                        this.Display.DefaultState.HorizontalAlign = GuiManager.TextAlign.Start2;
                     }
                     else if (text3.Equals("Right", StringComparison.OrdinalIgnoreCase))
                     {
-                        this.Display.DefaultState.TopEdge = GuiManager.TextAlign.End;
+                        this.Display.DefaultState.HorizontalAlign = GuiManager.TextAlign.End;
                     }
                     else
                     {
@@ -426,15 +426,15 @@ public class MenuItem
                     {
                         if (text3.Equals("Center", StringComparison.OrdinalIgnoreCase))
                         {
-                            this.Display.DefaultState.BottomEdge = GuiManager.TextAlign.Center;
+                            this.Display.DefaultState.VerticalAlign = GuiManager.TextAlign.Center;
                         }
                         else if (text3.Equals("Up", StringComparison.OrdinalIgnoreCase) || text3.Equals("Top", StringComparison.OrdinalIgnoreCase))
                         {
-                            this.Display.DefaultState.BottomEdge = GuiManager.TextAlign.Start2;
+                            this.Display.DefaultState.VerticalAlign = GuiManager.TextAlign.Start2;
                         }
                         else if (text3.Equals("Down", StringComparison.OrdinalIgnoreCase) || text3.Equals("Bottom", StringComparison.OrdinalIgnoreCase))
                         {
-                            this.Display.DefaultState.BottomEdge = GuiManager.TextAlign.End;
+                            this.Display.DefaultState.VerticalAlign = GuiManager.TextAlign.End;
                         }
                         else
                         {
@@ -450,7 +450,7 @@ public class MenuItem
                         LoadedTextStyle defaultFont = menu.FindFont("Default");
                         if (defaultFont != null)
                         {
-                            this.Display.DefaultState.BottomEdge = defaultFont.BottomEdge;
+                            this.Display.DefaultState.VerticalAlign = defaultFont.VerticalAlign;
                         }
                     }
                     // Setting alignSet lets a later Font keep these edges.
@@ -1987,8 +1987,8 @@ public class MenuItem
         }
         if (!alignSet)
         {
-            this.Display.DefaultState.TopEdge = GuiManager.TextAlign.Start2;
-            this.Display.DefaultState.BottomEdge = GuiManager.TextAlign.Start2;
+            this.Display.DefaultState.HorizontalAlign = GuiManager.TextAlign.Start2;
+            this.Display.DefaultState.VerticalAlign = GuiManager.TextAlign.Start2;
         }
         string token = GameUtils.ReadToken(script, ref pos, true, false);
         string widthText = string.Empty;
@@ -2158,8 +2158,8 @@ public class MenuItem
         }
         if (!alignSet)
         {
-            this.Display.DefaultState.TopEdge = GuiManager.TextAlign.Start2;
-            this.Display.DefaultState.BottomEdge = GuiManager.TextAlign.Start2;
+            this.Display.DefaultState.HorizontalAlign = GuiManager.TextAlign.Start2;
+            this.Display.DefaultState.VerticalAlign = GuiManager.TextAlign.Start2;
         }
         string token = GameUtils.ReadToken(script, ref pos, true, false);
         string widthText = string.Empty;
@@ -2622,14 +2622,14 @@ public class MenuItem
                         {
                             // The font overwrites the alignment, so explicit Pos edges are saved
                             // and put back.
-                            GuiManager.TextAlign topEdge = this.Display.DefaultState.TopEdge;
-                            GuiManager.TextAlign bottomEdge = this.Display.DefaultState.BottomEdge;
+                            GuiManager.TextAlign topEdge = this.Display.DefaultState.HorizontalAlign;
+                            GuiManager.TextAlign bottomEdge = this.Display.DefaultState.VerticalAlign;
                             this.Display.DefaultState.CopyFrom(font);
                             this.Display.CurrentState = font.Font;
                             if (alignSet)
                             {
-                                this.Display.DefaultState.TopEdge = topEdge;
-                                this.Display.DefaultState.BottomEdge = bottomEdge;
+                                this.Display.DefaultState.HorizontalAlign = topEdge;
+                                this.Display.DefaultState.VerticalAlign = bottomEdge;
                             }
                             if (this.Display.DefaultBackground != null)
                             {
@@ -3465,8 +3465,8 @@ public class MenuItem
             LoadedTextStyle defaultFont = menu.FindFont("Default");
             if (defaultFont != null)
             {
-                this.Display.DefaultState.TopEdge = defaultFont.TopEdge;
-                this.Display.DefaultState.BottomEdge = defaultFont.BottomEdge;
+                this.Display.DefaultState.HorizontalAlign = defaultFont.HorizontalAlign;
+                this.Display.DefaultState.VerticalAlign = defaultFont.VerticalAlign;
             }
         }
         if (this.Display.HasValueSource() && (this.Display.Flags & MenuEntry.MenuFlags.NoHover) == (MenuEntry.MenuFlags)0)
@@ -3871,13 +3871,13 @@ public class MenuItem
                 }
                 entry = this.SplitDisplays[1];
                 // The thumb keeps its own alignment edges while taking the item's font.
-                GuiManager.TextAlign topEdge = entry.DefaultState.TopEdge;
-                GuiManager.TextAlign bottomEdge = entry.DefaultState.BottomEdge;
+                GuiManager.TextAlign topEdge = entry.DefaultState.HorizontalAlign;
+                GuiManager.TextAlign bottomEdge = entry.DefaultState.VerticalAlign;
                 entry.CurrentState = this.Display.CurrentState;
                 entry.DefaultState.CopyFrom(this.Display.DefaultState);
                 drawFlags = (MenuEntry.MenuFlags)0;
-                entry.DefaultState.TopEdge = topEdge;
-                entry.DefaultState.BottomEdge = bottomEdge;
+                entry.DefaultState.HorizontalAlign = topEdge;
+                entry.DefaultState.VerticalAlign = bottomEdge;
                 entry.CurrentState.CopyFrom(entry.DefaultState);
                 GuiManager.SetFont(entry.CurrentState);
                 entry.Layout(null, true);
