@@ -1186,7 +1186,7 @@ public class CMenu : ListNode
                                                     }
                                                     else if (key.Equals("NoAutoShrink", StringComparison.OrdinalIgnoreCase))
                                                     {
-                                                        font.Enabled = false;
+                                                        font.AutoShrink = false;
                                                     }
                                                     else if (key.Equals("#NoBg", StringComparison.OrdinalIgnoreCase))
                                                     {

@@ -62,7 +62,7 @@ public class TextStyle : ListNode
     public GuiManager.TextAlign VerticalAlign;
     public OverflowMode Overflow;
     public float LetterSpacing;
-    public bool Enabled;
+    public bool AutoShrink;
     public bool AutoSize;
 
     public FloatRect Effects = new FloatRect();
@@ -92,7 +92,7 @@ public class TextStyle : ListNode
         LetterSpacing = pSource.LetterSpacing;
         // Effects is copied field by field into this style's own rectangle, not shared.
         Effects.CopyFrom(pSource.Effects);
-        Enabled = pSource.Enabled;
+        AutoShrink = pSource.AutoShrink;
         AutoSize = pSource.AutoSize;
     }
 
@@ -103,7 +103,7 @@ public class TextStyle : ListNode
         Flags = (StyleFlags)0;
         LetterSpacing = 0f;
         Margin = 2f;
-        Enabled = true;
+        AutoShrink = true;
         AutoSize = false;
         MaxWidth = 99999f;
     }

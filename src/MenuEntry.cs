@@ -1264,7 +1264,7 @@ public class MenuEntry
         {
         Bounds.width = SizeBindings[0].GetFloat();
         Bounds.height = SizeBindings[1].GetFloat();
-        if(DefaultState.Enabled)
+        if(DefaultState.AutoShrink)
         {
         // ExtraWidth is the bound width minus left and right effect padding.
         ExtraWidth = Bounds.width-(DefaultState.Effects.Left+DefaultState.Effects.Right);

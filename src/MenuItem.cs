@@ -3448,13 +3448,13 @@ public class MenuItem
         // below 0.
         if (noShrink)
         {
-            this.Display.DefaultState.Enabled = false;
+            this.Display.DefaultState.AutoShrink = false;
             if (this.Display.ExtraWidth != 0f)
             {
                 this.Display.ExtraWidth = Mathf.Max(0f, this.Display.ExtraWidth - (this.Display.DefaultState.Effects.Left + this.Display.DefaultState.Effects.Right));
             }
         }
-        else if (this.Display.Background != null && this.Display.DefaultState.Enabled)
+        else if (this.Display.Background != null && this.Display.DefaultState.AutoShrink)
         {
             this.Display.ExtraWidth = this.Display.Bounds.xMax - (this.Display.DefaultState.Effects.Left + this.Display.DefaultState.Effects.Right);
         }
