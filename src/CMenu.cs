@@ -1229,11 +1229,11 @@ public class CMenu : ListNode
                                                     }
                                                     else if (GameUtils.StartsWithIgnoreCase(key, "Shadow", 0))
                                                     {
-                                                        font.LetterSpacing = 0.085f;
+                                                        font.ShadowOffset = 0.085f;
                                                         if (key.Length > 6)
                                                         {
                                                             // For example, "Shadow2" gives 0.085 × 2 = 0.17.
-                                                            font.LetterSpacing *= ParseFloat(key.Substring(6));
+                                                            font.ShadowOffset *= ParseFloat(key.Substring(6));
                                                         }
                                                     }
                                                     else if (alignSet == false)

@@ -61,7 +61,7 @@ public class TextStyle : ListNode
     public GuiManager.TextAlign HorizontalAlign;
     public GuiManager.TextAlign VerticalAlign;
     public OverflowMode Overflow;
-    public float LetterSpacing;
+    public float ShadowOffset;
     public bool AutoShrink;
     public bool AutoSize;
 
@@ -89,7 +89,7 @@ public class TextStyle : ListNode
         HorizontalAlign = pSource.HorizontalAlign;
         VerticalAlign = pSource.VerticalAlign;
         Overflow = pSource.Overflow;
-        LetterSpacing = pSource.LetterSpacing;
+        ShadowOffset = pSource.ShadowOffset;
         // Effects is copied field by field into this style's own rectangle, not shared.
         Effects.CopyFrom(pSource.Effects);
         AutoShrink = pSource.AutoShrink;
@@ -101,7 +101,7 @@ public class TextStyle : ListNode
         Indent = 0f;
         Alignment = TextAlignment.Left;
         Flags = (StyleFlags)0;
-        LetterSpacing = 0f;
+        ShadowOffset = 0f;
         Margin = 2f;
         AutoShrink = true;
         AutoSize = false;

@@ -1653,13 +1653,13 @@ public class GuiManager : MonoBehaviour
 			shader.Draw(position, m_Font.BackgroundColor, null, false);
 		}
 		m_TextZone = new Rect(x, m_TextPos.y, iTextSize.x, iTextSize.y);
-		// A positive letter spacing here draws a black drop shadow at 70% of the text alpha,
-		// offset by BaseSize * LetterSpacing.
-		if (m_Font.LetterSpacing > 0f)
+		// A positive ShadowOffset draws a black drop shadow at 70% of the text alpha,
+		// offset by BaseSize * ShadowOffset.
+		if (m_Font.ShadowOffset > 0f)
 		{
 			Color color = Color.black;
 			color.a = 0.7f * m_Font.TextColor.a;
-			float shadowOffset = m_Font.BaseSize * m_Font.LetterSpacing;
+			float shadowOffset = m_Font.BaseSize * m_Font.ShadowOffset;
 			Color contentColor = GUI.contentColor;
 			GUI.contentColor = color;
 			Rect iRect = m_TextZone;
