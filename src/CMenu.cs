@@ -539,16 +539,16 @@ public class CMenu : ListNode
                 switch (count)
                 {
                     case 1:
-                        style.Effects.Left = value;
+                        style.Padding.Left = value;
                         break;
                     case 2:
-                        style.Effects.Bottom = value;
+                        style.Padding.Bottom = value;
                         break;
                     case 3:
-                        style.Effects.Right = value;
+                        style.Padding.Right = value;
                         break;
                     case 4:
-                        style.Effects.Top = value;
+                        style.Padding.Top = value;
                         break;
                 }
             }
@@ -558,17 +558,17 @@ public class CMenu : ListNode
         {
             if (count < 2)
             {
-                style.Effects.Bottom = style.Effects.Left;
+                style.Padding.Bottom = style.Padding.Left;
             }
 
             if (count < 3)
             {
-                style.Effects.Right = style.Effects.Left;
+                style.Padding.Right = style.Padding.Left;
             }
 
             if (count < 4)
             {
-                style.Effects.Top = style.Effects.Bottom;
+                style.Padding.Top = style.Padding.Bottom;
             }
         }
         else
@@ -2283,8 +2283,8 @@ public class CMenu : ListNode
                         }
                         else
                         {
-                            vecSize.x += entry.DefaultState.Effects.Left;
-                            vecSize.y += entry.DefaultState.Effects.Bottom;
+                            vecSize.x += entry.DefaultState.Padding.Left;
+                            vecSize.y += entry.DefaultState.Padding.Bottom;
                         }
 
                         Vector2 vecScale = new Vector2(1f, 1f);
@@ -2309,8 +2309,8 @@ public class CMenu : ListNode
                         }
                         else
                         {
-                            entry.Offset.x += entry.DefaultState.Effects.Left * vecScale.x;
-                            entry.Offset.y += entry.DefaultState.Effects.Bottom * vecScale.y;
+                            entry.Offset.x += entry.DefaultState.Padding.Left * vecScale.x;
+                            entry.Offset.y += entry.DefaultState.Padding.Bottom * vecScale.y;
                         }
 
                         if (MenuManager.TouchTimeout < GameUtils.TotalSeconds)

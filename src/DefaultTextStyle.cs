@@ -65,7 +65,7 @@ public class TextStyle : ListNode
     public bool AutoShrink;
     public bool AutoSize;
 
-    public FloatRect Effects = new FloatRect();
+    public FloatRect Padding = new FloatRect();
 
     public TextStyle()
     {
@@ -90,8 +90,8 @@ public class TextStyle : ListNode
         VerticalAlign = pSource.VerticalAlign;
         Overflow = pSource.Overflow;
         ShadowOffset = pSource.ShadowOffset;
-        // Effects is copied field by field into this style's own rectangle, not shared.
-        Effects.CopyFrom(pSource.Effects);
+        // Padding is copied field by field into this style's own rectangle, not shared.
+        Padding.CopyFrom(pSource.Padding);
         AutoShrink = pSource.AutoShrink;
         AutoSize = pSource.AutoSize;
     }

@@ -1646,10 +1646,10 @@ public class GuiManager : MonoBehaviour
 			{
 				shader = m_pRectangleShader;
 			}
-			position.x = x - m_Font.Effects.Left;
-			position.y = m_TextPos.y - m_Font.Effects.Bottom;
-			position.width = iTextSize.x + m_Font.Effects.Left + m_Font.Effects.Right;
-			position.height = iTextSize.y + m_Font.Effects.Bottom + m_Font.Effects.Top;
+			position.x = x - m_Font.Padding.Left;
+			position.y = m_TextPos.y - m_Font.Padding.Bottom;
+			position.width = iTextSize.x + m_Font.Padding.Left + m_Font.Padding.Right;
+			position.height = iTextSize.y + m_Font.Padding.Bottom + m_Font.Padding.Top;
 			shader.Draw(position, m_Font.BackgroundColor, null, false);
 		}
 		m_TextZone = new Rect(x, m_TextPos.y, iTextSize.x, iTextSize.y);

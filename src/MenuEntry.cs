@@ -108,12 +108,12 @@ public class MenuEntry
         {
         case GuiManager.TextAlign.Start2:
             {
-            padding.x = DefaultState.Effects.Left;
+            padding.x = DefaultState.Padding.Left;
             break;
             }
         case GuiManager.TextAlign.End:
             {
-            padding.x = -DefaultState.Effects.Right;
+            padding.x = -DefaultState.Padding.Right;
             break;
             }
         }
@@ -121,12 +121,12 @@ public class MenuEntry
         {
         case GuiManager.TextAlign.Start2:
             {
-            padding.y = DefaultState.Effects.Bottom;
+            padding.y = DefaultState.Padding.Bottom;
             break;
             }
         case GuiManager.TextAlign.End:
             {
-            padding.y = -DefaultState.Effects.Top;
+            padding.y = -DefaultState.Padding.Top;
             break;
             }
         }
@@ -685,15 +685,15 @@ public class MenuEntry
         MenuManager.CaretYEntry.SetDouble(GuiManager.m_TextPos.y-origin.y);
         if(slot == null && Background == null && (Flags&MenuFlags.NoStats) == 0)
         {
-        MenuManager.ItemXrEntry.SetDouble(position.x+textSize.x+GuiManager.m_Font.Effects.Right-origin.x);
-        MenuManager.ItemYdEntry.SetDouble(position.y+textSize.y+GuiManager.m_Font.Effects.Top-origin.y);
+        MenuManager.ItemXrEntry.SetDouble(position.x+textSize.x+GuiManager.m_Font.Padding.Right-origin.x);
+        MenuManager.ItemYdEntry.SetDouble(position.y+textSize.y+GuiManager.m_Font.Padding.Top-origin.y);
         }
         if(image == null)
         {
-        rect.x = GuiManager.m_LastPrintLx-GuiManager.m_Font.Effects.Left;
-        rect.xMax = GuiManager.m_LastPrintRx+GuiManager.m_Font.Effects.Right;
-        rect.y = position.y-GuiManager.m_Font.Effects.Bottom;
-        rect.yMax = position.y+textSize.y+GuiManager.m_Font.Effects.Top;
+        rect.x = GuiManager.m_LastPrintLx-GuiManager.m_Font.Padding.Left;
+        rect.xMax = GuiManager.m_LastPrintRx+GuiManager.m_Font.Padding.Right;
+        rect.y = position.y-GuiManager.m_Font.Padding.Bottom;
+        rect.yMax = position.y+textSize.y+GuiManager.m_Font.Padding.Top;
         }
         }
         if((flags&MenuFlags.Focused) != 0)
@@ -1267,7 +1267,7 @@ public class MenuEntry
         if(DefaultState.AutoShrink)
         {
         // ExtraWidth is the bound width minus left and right effect padding.
-        ExtraWidth = Bounds.width-(DefaultState.Effects.Left+DefaultState.Effects.Right);
+        ExtraWidth = Bounds.width-(DefaultState.Padding.Left+DefaultState.Padding.Right);
         }
         }
     }

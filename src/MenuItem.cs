@@ -3451,12 +3451,12 @@ public class MenuItem
             this.Display.DefaultState.AutoShrink = false;
             if (this.Display.ExtraWidth != 0f)
             {
-                this.Display.ExtraWidth = Mathf.Max(0f, this.Display.ExtraWidth - (this.Display.DefaultState.Effects.Left + this.Display.DefaultState.Effects.Right));
+                this.Display.ExtraWidth = Mathf.Max(0f, this.Display.ExtraWidth - (this.Display.DefaultState.Padding.Left + this.Display.DefaultState.Padding.Right));
             }
         }
         else if (this.Display.Background != null && this.Display.DefaultState.AutoShrink)
         {
-            this.Display.ExtraWidth = this.Display.Bounds.xMax - (this.Display.DefaultState.Effects.Left + this.Display.DefaultState.Effects.Right);
+            this.Display.ExtraWidth = this.Display.Bounds.xMax - (this.Display.DefaultState.Padding.Left + this.Display.DefaultState.Padding.Right);
         }
         // Without explicit alignment, the "Default" font's edges are applied only when
         // ReservedFlagC is set.
@@ -3475,7 +3475,7 @@ public class MenuItem
         }
         if (this.Display.MaxLineWidth != 0f)
         {
-            this.Display.MaxLineWidth = Mathf.Max(0f, this.Display.MaxLineWidth - (this.Display.DefaultState.Effects.Left + this.Display.DefaultState.Effects.Right));
+            this.Display.MaxLineWidth = Mathf.Max(0f, this.Display.MaxLineWidth - (this.Display.DefaultState.Padding.Left + this.Display.DefaultState.Padding.Right));
         }
         this.FinishDisplay(layout);
         return pos;
