@@ -1165,7 +1165,7 @@ public class CMenu : ListNode
                                         key = GameUtils.ReadToken(text, ref num, true, false);
                                         if (key.Length > 0)
                                         {
-                                            font.ShadowColor = font.TextColor = ParseColorNumber(key);
+                                            font.ImageColor = font.TextColor = ParseColorNumber(key);
                                             key = GameUtils.ReadToken(text, ref num, true, false);
                                             if (key.Length > 0)
                                             {
@@ -1190,7 +1190,7 @@ public class CMenu : ListNode
                                                     }
                                                     else if (key.Equals("#NoBg", StringComparison.OrdinalIgnoreCase))
                                                     {
-                                                        font.ShadowColor = font.BackgroundColor;
+                                                        font.ImageColor = font.BackgroundColor;
                                                         font.BackgroundColor = GuiManager.es_Color_Transparent;
                                                         font.FontPath = string.Empty;
                                                         font.Overflow = TextStyle.OverflowMode.Scroll;
@@ -1202,7 +1202,7 @@ public class CMenu : ListNode
                                                     else if (key.Equals("ImgColor", StringComparison.OrdinalIgnoreCase))
                                                     {
                                                         key = GameUtils.ReadToken(text, ref num, true, false);
-                                                        font.ShadowColor = ParseColorNumber(key);
+                                                        font.ImageColor = ParseColorNumber(key);
                                                     }
                                                     else if (key.Equals("PropWidth", StringComparison.OrdinalIgnoreCase))
                                                     {
@@ -1430,16 +1430,16 @@ public class CMenu : ListNode
                                 {
                                     if (key != ".")
                                     {
-                                        font3.ShadowColor = ParseColorNumber(key);
+                                        font3.ImageColor = ParseColorNumber(key);
                                     }
                                     shadowSet = true;
                                 }
                             }
-                            // With fewer than three colours given, the shadow follows the text
+                            // With fewer than three colours given, the image colour follows the text
                             // colour.
                             if (shadowSet == false)
                             {
-                                font3.ShadowColor = font3.TextColor;
+                                font3.ImageColor = font3.TextColor;
                             }
                         }
                         else
@@ -1769,7 +1769,7 @@ public class CMenu : ListNode
         laFonts[0].BaseSize = 32f;
         // BackgroundColor is first set to white by the chained assignment, then overwritten by the
         // next line with a transparent background.
-        laFonts[0].TextColor = laFonts[0].ShadowColor = laFonts[0].BackgroundColor = Color.white;
+        laFonts[0].TextColor = laFonts[0].ImageColor = laFonts[0].BackgroundColor = Color.white;
         laFonts[0].BackgroundColor = GuiManager.es_Color_Transparent;
         laFonts[0].HorizontalAlign = GuiManager.TextAlign.Center;
         laFonts[0].VerticalAlign = GuiManager.TextAlign.Start2;

@@ -57,7 +57,7 @@ public class TextStyle : ListNode
     public StyleFlags Flags;
     public Color BackgroundColor;
     public Color TextColor;
-    public Color ShadowColor;
+    public Color ImageColor;
     public GuiManager.TextAlign HorizontalAlign;
     public GuiManager.TextAlign VerticalAlign;
     public OverflowMode Overflow;
@@ -85,7 +85,7 @@ public class TextStyle : ListNode
         Flags = pSource.Flags;
         BackgroundColor = pSource.BackgroundColor;
         TextColor = pSource.TextColor;
-        ShadowColor = pSource.ShadowColor;
+        ImageColor = pSource.ImageColor;
         HorizontalAlign = pSource.HorizontalAlign;
         VerticalAlign = pSource.VerticalAlign;
         Overflow = pSource.Overflow;

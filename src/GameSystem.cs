@@ -154,7 +154,7 @@ public class GameSystem : MonoBehaviour
 		// DefaultFont
 		m_DefaultFont = new BigFontStyle("HugeChars");
 		m_DefaultFont.TextColor = Color.white;
-		m_DefaultFont.ShadowColor = GuiManager.MakeColor(0.0f, 0.0f, 0.0f, 0.5f);
+		m_DefaultFont.ImageColor = GuiManager.MakeColor(0.0f, 0.0f, 0.0f, 0.5f);
 		m_DefaultFont.FontSize = 8.0f;
 		m_DefaultFont.BaseSize = 12.0f;
 		m_DefaultFont.LineHeight = 10.4f;

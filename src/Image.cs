@@ -401,10 +401,10 @@ public class Image : RefCountedObject {
         stages[0].Texture = texture;
     }
     public void Draw(Rect rect, bool useFontColor = false) {
-        Draw(rect, useFontColor ? GuiManager.m_Font.ShadowColor : Color.white);
+        Draw(rect, useFontColor ? GuiManager.m_Font.ImageColor : Color.white);
     }
     public void Draw(Rect rect, MenuEntry entry) {
-        Draw(rect, GuiManager.m_Font.ShadowColor, entry);
+        Draw(rect, GuiManager.m_Font.ImageColor, entry);
     }
     public void DrawWithMaterial(Material mat, Color color, MenuEntry entry = null) {
         Material previous = material;

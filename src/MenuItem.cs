@@ -2750,16 +2750,16 @@ public class MenuItem
                             {
                                 if (keyword != ".")
                                 {
-                                    style.ShadowColor = CMenu.ParseColorNumber(keyword);
+                                    style.ImageColor = CMenu.ParseColorNumber(keyword);
                                 }
                                 shadowSet = true;
                             }
                         }
-                        // Without a third color, the shadow takes the text color. "." keeps a
+                        // Without a third color, the image color is the text color. "." keeps a
                         // component unchanged.
                         if (!shadowSet)
                         {
-                            style.ShadowColor = style.TextColor;
+                            style.ImageColor = style.TextColor;
                         }
                     }
                     else

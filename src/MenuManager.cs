@@ -2098,14 +2098,14 @@ public class MenuManager
             {
                 return true;
             }
-            // As the item keyword Color: text, outline, then shadow (the text colour if none).
+            // As the item keyword Color: text, outline, then image colour (the text colour if none).
             TextStyle style = item.Display.DefaultState;
             style.TextColor = parameters.NodeAt(0).Value.ToColor();
             if (parameters.NodeCount > 1)
             {
                 style.BackgroundColor = parameters.NodeAt(1).Value.ToColor();
             }
-            style.ShadowColor = parameters.NodeCount > 2 ? parameters.NodeAt(2).Value.ToColor() : style.TextColor;
+            style.ImageColor = parameters.NodeCount > 2 ? parameters.NodeAt(2).Value.ToColor() : style.TextColor;
             return true;
         }
         case MenuItem.ActionKind.SetColorBg:
@@ -2115,10 +2115,10 @@ public class MenuManager
             }
             return true;
         case MenuItem.ActionKind.SetColorImg:
-            // The item's images are drawn with its font's shadow colour.
+            // The item's images are drawn with its font's image colour.
             if (parameters.NodeCount > 0)
             {
-                item.Display.DefaultState.ShadowColor = parameters.NodeAt(0).Value.ToColor();
+                item.Display.DefaultState.ImageColor = parameters.NodeAt(0).Value.ToColor();
             }
             return true;
         case MenuItem.ActionKind.SetImage:
