@@ -546,7 +546,7 @@ public class GuiManager : MonoBehaviour
 		m_Orange = new Color(1f, 0.65f, 0.15f);
 		m_Pink = new Color(1f, 0.5f, 0.75f);
 		m_LightGrey = new Color(0.85f, 0.85f, 0.85f);
-		InitTooltipStyle();
+		InitItemTextStyle();
 	}
 
 	public static void InitRenderState()
@@ -2076,7 +2076,7 @@ public class GuiManager : MonoBehaviour
 		}
 	}
 
-	public static void InitTooltipStyle()
+	public static void InitItemTextStyle()
 	{
 		if (m_ItemTextStyle != null)
 		{
