@@ -541,16 +541,16 @@ public class CMenu : ListNode
                 switch (count)
                 {
                     case 1:
-                        style.Effects.Left = value;
+                        style.Padding.Left = value;
                         break;
                     case 2:
-                        style.Effects.Bottom = value;
+                        style.Padding.Bottom = value;
                         break;
                     case 3:
-                        style.Effects.Right = value;
+                        style.Padding.Right = value;
                         break;
                     case 4:
-                        style.Effects.Top = value;
+                        style.Padding.Top = value;
                         break;
                 }
             }
@@ -560,17 +560,17 @@ public class CMenu : ListNode
         {
             if (count < 2)
             {
-                style.Effects.Bottom = style.Effects.Left;
+                style.Padding.Bottom = style.Padding.Left;
             }
 
             if (count < 3)
             {
-                style.Effects.Right = style.Effects.Left;
+                style.Padding.Right = style.Padding.Left;
             }
 
             if (count < 4)
             {
-                style.Effects.Top = style.Effects.Bottom;
+                style.Padding.Top = style.Padding.Bottom;
             }
         }
         else
@@ -1167,7 +1167,7 @@ public class CMenu : ListNode
                                         key = GameUtils.ReadToken(text, ref num, true, false);
                                         if (key.Length > 0)
                                         {
-                                            font.ShadowColor = font.TextColor = ParseColorNumber(key);
+                                            font.ImageColor = font.TextColor = ParseColorNumber(key);
                                             key = GameUtils.ReadToken(text, ref num, true, false);
                                             if (key.Length > 0)
                                             {
@@ -1188,11 +1188,11 @@ public class CMenu : ListNode
                                                     }
                                                     else if (key.Equals("NoAutoShrink", StringComparison.OrdinalIgnoreCase))
                                                     {
-                                                        font.Enabled = false;
+                                                        font.AutoShrink = false;
                                                     }
                                                     else if (key.Equals("#NoBg", StringComparison.OrdinalIgnoreCase))
                                                     {
-                                                        font.ShadowColor = font.BackgroundColor;
+                                                        font.ImageColor = font.BackgroundColor;
                                                         font.BackgroundColor = GuiManager.es_Color_Transparent;
                                                         font.FontPath = string.Empty;
                                                         font.Overflow = TextStyle.OverflowMode.Scroll;
@@ -1204,7 +1204,7 @@ public class CMenu : ListNode
                                                     else if (key.Equals("ImgColor", StringComparison.OrdinalIgnoreCase))
                                                     {
                                                         key = GameUtils.ReadToken(text, ref num, true, false);
-                                                        font.ShadowColor = ParseColorNumber(key);
+                                                        font.ImageColor = ParseColorNumber(key);
                                                     }
                                                     else if (key.Equals("PropWidth", StringComparison.OrdinalIgnoreCase))
                                                     {
@@ -1231,26 +1231,26 @@ public class CMenu : ListNode
                                                     }
                                                     else if (GameUtils.StartsWithIgnoreCase(key, "Shadow", 0))
                                                     {
-                                                        font.LetterSpacing = 0.085f;
+                                                        font.ShadowOffset = 0.085f;
                                                         if (key.Length > 6)
                                                         {
                                                             // For example, "Shadow2" gives 0.085 × 2 = 0.17.
-                                                            font.LetterSpacing *= ParseFloat(key.Substring(6));
+                                                            font.ShadowOffset *= ParseFloat(key.Substring(6));
                                                         }
                                                     }
                                                     else if (alignSet == false)
                                                     {
                                                         if (key.Equals("Center", StringComparison.OrdinalIgnoreCase))
                                                         {
-                                                            font.TopEdge = GuiManager.TextAlign.Center;
+                                                            font.HorizontalAlign = GuiManager.TextAlign.Center;
                                                         }
                                                         else if (key.Equals("Left", StringComparison.OrdinalIgnoreCase))
                                                         {
-                                                            font.TopEdge = GuiManager.TextAlign.Start2;
+                                                            font.HorizontalAlign = GuiManager.TextAlign.Start2;
                                                         }
                                                         else if (key.Equals("Right", StringComparison.OrdinalIgnoreCase))
                                                         {
-                                                            font.TopEdge = GuiManager.TextAlign.End;
+                                                            font.HorizontalAlign = GuiManager.TextAlign.End;
                                                         }
                                                         else
                                                         {
@@ -1263,15 +1263,15 @@ public class CMenu : ListNode
                                                     }
                                                     else if (key.Equals("Center", StringComparison.OrdinalIgnoreCase))
                                                     {
-                                                        font.BottomEdge = GuiManager.TextAlign.Center;
+                                                        font.VerticalAlign = GuiManager.TextAlign.Center;
                                                     }
                                                     else if (key.Equals("Up", StringComparison.OrdinalIgnoreCase) || key.Equals("Top", StringComparison.OrdinalIgnoreCase))
                                                     {
-                                                        font.BottomEdge = GuiManager.TextAlign.Start2;
+                                                        font.VerticalAlign = GuiManager.TextAlign.Start2;
                                                     }
                                                     else if (key.Equals("Down", StringComparison.OrdinalIgnoreCase) || key.Equals("Bottom", StringComparison.OrdinalIgnoreCase))
                                                     {
-                                                        font.BottomEdge = GuiManager.TextAlign.End;
+                                                        font.VerticalAlign = GuiManager.TextAlign.End;
                                                     }
                                                     else
                                                     {
@@ -1432,16 +1432,16 @@ public class CMenu : ListNode
                                 {
                                     if (key != ".")
                                     {
-                                        font3.ShadowColor = ParseColorNumber(key);
+                                        font3.ImageColor = ParseColorNumber(key);
                                     }
                                     shadowSet = true;
                                 }
                             }
-                            // With fewer than three colours given, the shadow follows the text
+                            // With fewer than three colours given, the image colour follows the text
                             // colour.
                             if (shadowSet == false)
                             {
-                                font3.ShadowColor = font3.TextColor;
+                                font3.ImageColor = font3.TextColor;
                             }
                         }
                         else
@@ -1770,10 +1770,10 @@ public class CMenu : ListNode
         Fonts[0].BaseSize = 32f;
         // BackgroundColor is first set to white by the chained assignment, then overwritten by the
         // next line with a transparent background.
-        Fonts[0].TextColor = Fonts[0].ShadowColor = Fonts[0].BackgroundColor = Color.white;
+        Fonts[0].TextColor = Fonts[0].ImageColor = Fonts[0].BackgroundColor = Color.white;
         Fonts[0].BackgroundColor = GuiManager.es_Color_Transparent;
-        Fonts[0].TopEdge = GuiManager.TextAlign.Center;
-        Fonts[0].BottomEdge = GuiManager.TextAlign.Start2;
+        Fonts[0].HorizontalAlign = GuiManager.TextAlign.Center;
+        Fonts[0].VerticalAlign = GuiManager.TextAlign.Start2;
         Fonts[0].Font = GameSystem.m_DefaultFont;
         Fonts[0].FontPath = "#white";
 
@@ -2282,8 +2282,8 @@ public class CMenu : ListNode
                         }
                         else
                         {
-                            vecSize.x += entry.DefaultState.Effects.Left;
-                            vecSize.y += entry.DefaultState.Effects.Bottom;
+                            vecSize.x += entry.DefaultState.Padding.Left;
+                            vecSize.y += entry.DefaultState.Padding.Bottom;
                         }
 
                         Vector2 vecScale = new Vector2(1f, 1f);
@@ -2308,8 +2308,8 @@ public class CMenu : ListNode
                         }
                         else
                         {
-                            entry.Offset.x += entry.DefaultState.Effects.Left * vecScale.x;
-                            entry.Offset.y += entry.DefaultState.Effects.Bottom * vecScale.y;
+                            entry.Offset.x += entry.DefaultState.Padding.Left * vecScale.x;
+                            entry.Offset.y += entry.DefaultState.Padding.Bottom * vecScale.y;
                         }
 
                         if (MenuManager.TooltipShowTime < GameUtils.TotalSeconds)

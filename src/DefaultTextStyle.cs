@@ -10,8 +10,8 @@ public class DefaultTextStyle : TextStyle
         TextColor = Color.white;
         BackgroundColor = Color.black;
         Alignment = TextStyle.TextAlignment.Center;
-        TopEdge = GuiManager.TextAlign.Start2;
-        BottomEdge = GuiManager.TextAlign.Start2;
+        HorizontalAlign = GuiManager.TextAlign.Start2;
+        VerticalAlign = GuiManager.TextAlign.Start2;
         FontSize = 32;
         BaseSize = 32;
         // Line height is 5% above the base size: 32 gives 33.6.
@@ -57,15 +57,15 @@ public class TextStyle : ListNode
     public StyleFlags Flags;
     public Color BackgroundColor;
     public Color TextColor;
-    public Color ShadowColor;
-    public GuiManager.TextAlign TopEdge;
-    public GuiManager.TextAlign BottomEdge;
+    public Color ImageColor;
+    public GuiManager.TextAlign HorizontalAlign;
+    public GuiManager.TextAlign VerticalAlign;
     public OverflowMode Overflow;
-    public float LetterSpacing;
-    public bool Enabled;
+    public float ShadowOffset;
+    public bool AutoShrink;
     public bool AutoSize;
 
-    public FloatRect Effects = new FloatRect();
+    public FloatRect Padding = new FloatRect();
 
     public TextStyle()
     {
@@ -85,14 +85,14 @@ public class TextStyle : ListNode
         Flags = pSource.Flags;
         BackgroundColor = pSource.BackgroundColor;
         TextColor = pSource.TextColor;
-        ShadowColor = pSource.ShadowColor;
-        TopEdge = pSource.TopEdge;
-        BottomEdge = pSource.BottomEdge;
+        ImageColor = pSource.ImageColor;
+        HorizontalAlign = pSource.HorizontalAlign;
+        VerticalAlign = pSource.VerticalAlign;
         Overflow = pSource.Overflow;
-        LetterSpacing = pSource.LetterSpacing;
-        // Effects is copied field by field into this style's own rectangle, not shared.
-        Effects.CopyFrom(pSource.Effects);
-        Enabled = pSource.Enabled;
+        ShadowOffset = pSource.ShadowOffset;
+        // Padding is copied field by field into this style's own rectangle, not shared.
+        Padding.CopyFrom(pSource.Padding);
+        AutoShrink = pSource.AutoShrink;
         AutoSize = pSource.AutoSize;
     }
 
@@ -101,9 +101,9 @@ public class TextStyle : ListNode
         Indent = 0f;
         Alignment = TextAlignment.Left;
         Flags = (StyleFlags)0;
-        LetterSpacing = 0f;
+        ShadowOffset = 0f;
         Margin = 2f;
-        Enabled = true;
+        AutoShrink = true;
         AutoSize = false;
         MaxWidth = 99999f;
     }

@@ -154,11 +154,11 @@ public class GameSystem : MonoBehaviour
 		// DefaultFont
 		m_DefaultFont = new BigFontStyle("HugeChars");
 		m_DefaultFont.TextColor = Color.white;
-		m_DefaultFont.ShadowColor = GuiManager.MakeColor(0.0f, 0.0f, 0.0f, 0.5f);
+		m_DefaultFont.ImageColor = GuiManager.MakeColor(0.0f, 0.0f, 0.0f, 0.5f);
 		m_DefaultFont.FontSize = 8.0f;
 		m_DefaultFont.BaseSize = 12.0f;
 		m_DefaultFont.LineHeight = 10.4f;
-		m_DefaultFont.TopEdge = GuiManager.TextAlign.Start2;
+		m_DefaultFont.HorizontalAlign = GuiManager.TextAlign.Start2;
 		m_DefaultFont.Overflow = TextStyle.OverflowMode.Clip;
 		m_DefaultFontParam = new TextStyle();
 		m_DefaultFontParam.CopyFrom(m_DefaultFont);

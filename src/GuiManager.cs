@@ -546,7 +546,7 @@ public class GuiManager : MonoBehaviour
 		m_Orange = new Color(1f, 0.65f, 0.15f);
 		m_Pink = new Color(1f, 0.5f, 0.75f);
 		m_LightGrey = new Color(0.85f, 0.85f, 0.85f);
-		InitTooltipStyle();
+		InitItemTextStyle();
 	}
 
 	public static void InitRenderState()
@@ -1588,9 +1588,9 @@ public class GuiManager : MonoBehaviour
 		{
 			iText = GameUtils.ToUpperCulture(iText);
 		}
-		if (m_Font.TopEdge != TextAlign.Start2)
+		if (m_Font.HorizontalAlign != TextAlign.Start2)
 		{
-			m_Label.alignment = ((m_Font.TopEdge == TextAlign.Center) ? TextAnchor.UpperCenter : TextAnchor.UpperRight);
+			m_Label.alignment = ((m_Font.HorizontalAlign == TextAlign.Center) ? TextAnchor.UpperCenter : TextAnchor.UpperRight);
 		}
 		float x = m_TextPos.x;
 		// Shrinking applies only to single-line text. Wrapped text (m_MaxPixelPerLine > 0) is
@@ -1602,7 +1602,7 @@ public class GuiManager : MonoBehaviour
 				if (iTextSize.x > iMaxWidthInPixel)
 				{
 					m_TextMatBak = GUI.matrix;
-					Vector2 pivot = ProjectPoint(new Vector2(m_TextPos.x + MenuEntry.ScaleForAlignment(iTextSize.x, m_Font.TopEdge), m_TextPos.y));
+					Vector2 pivot = ProjectPoint(new Vector2(m_TextPos.x + MenuEntry.ScaleForAlignment(iTextSize.x, m_Font.HorizontalAlign), m_TextPos.y));
 					// Squeezes to 97% of the allowed width. With text 200 wide and a maximum of
 					// 150, the X scale is 0.7275.
 					GUIUtility.ScaleAroundPivot(new Vector2(iMaxWidthInPixel * 0.97f / iTextSize.x, 1f), pivot);
@@ -1617,7 +1617,7 @@ public class GuiManager : MonoBehaviour
 				float overflow = Mathf.Max(m_ShrinkLx - x, 0f) + Mathf.Max(x + iTextSize.x - m_ShrinkRx, 0f);
 				float scaleX = (iTextSize.x - overflow - UnscaleX(4f)) / iTextSize.x;
 				m_TextMatBak = GUI.matrix;
-				Vector2 pivot = ProjectPoint(new Vector2(m_TextPos.x + MenuEntry.ScaleForAlignment(iTextSize.x, m_Font.TopEdge), m_TextPos.y));
+				Vector2 pivot = ProjectPoint(new Vector2(m_TextPos.x + MenuEntry.ScaleForAlignment(iTextSize.x, m_Font.HorizontalAlign), m_TextPos.y));
 				GUIUtility.ScaleAroundPivot(new Vector2(scaleX, 1f), pivot);
 				squeezed = true;
 			}
@@ -1646,20 +1646,20 @@ public class GuiManager : MonoBehaviour
 			{
 				shader = m_pRectangleShader;
 			}
-			position.x = x - m_Font.Effects.Left;
-			position.y = m_TextPos.y - m_Font.Effects.Bottom;
-			position.width = iTextSize.x + m_Font.Effects.Left + m_Font.Effects.Right;
-			position.height = iTextSize.y + m_Font.Effects.Bottom + m_Font.Effects.Top;
-			shader.Draw(position, m_Font.BackgroundColor, (MenuEntry)null, false);
+			position.x = x - m_Font.Padding.Left;
+			position.y = m_TextPos.y - m_Font.Padding.Bottom;
+			position.width = iTextSize.x + m_Font.Padding.Left + m_Font.Padding.Right;
+			position.height = iTextSize.y + m_Font.Padding.Bottom + m_Font.Padding.Top;
+			shader.Draw(position, m_Font.BackgroundColor, null, false);
 		}
 		m_TextZone = new Rect(x, m_TextPos.y, iTextSize.x, iTextSize.y);
-		// A positive letter spacing here draws a black drop shadow at 70% of the text alpha,
-		// offset by BaseSize * LetterSpacing.
-		if (m_Font.LetterSpacing > 0f)
+		// A positive ShadowOffset draws a black drop shadow at 70% of the text alpha,
+		// offset by BaseSize * ShadowOffset.
+		if (m_Font.ShadowOffset > 0f)
 		{
 			Color color = Color.black;
 			color.a = 0.7f * m_Font.TextColor.a;
-			float shadowOffset = m_Font.BaseSize * m_Font.LetterSpacing;
+			float shadowOffset = m_Font.BaseSize * m_Font.ShadowOffset;
 			Color contentColor = GUI.contentColor;
 			GUI.contentColor = color;
 			Rect iRect = m_TextZone;
@@ -2076,7 +2076,7 @@ public class GuiManager : MonoBehaviour
 		}
 	}
 
-	public static void InitTooltipStyle()
+	public static void InitItemTextStyle()
 	{
 		if (m_ItemTextStyle != null)
 		{

@@ -87,46 +87,46 @@ public class MenuEntry
         {
         RightSlot.Size = ContentSize;
         }
-        // TopEdge and BottomEdge double as horizontal and vertical alignment. Start keeps 0,
+        // HorizontalAlign and VerticalAlign scale the size: Start keeps 0,
         // Center keeps half, and End or any other value keeps the full size.
-        ContentSize.x = ScaleForAlignment(ContentSize.x, GuiManager.m_Font.TopEdge);
-        ContentSize.y = ScaleForAlignment(ContentSize.y, GuiManager.m_Font.BottomEdge);
+        ContentSize.x = ScaleForAlignment(ContentSize.x, GuiManager.m_Font.HorizontalAlign);
+        ContentSize.y = ScaleForAlignment(ContentSize.y, GuiManager.m_Font.VerticalAlign);
         // With both text and an image, the image is re-anchored from the image-based size to the
         // text-based size, so Bounds follow the text alignment.
         if(hasText&hasImage && text == null)
         {
         Bounds.position = -ContentSize;
         GuiManager.WrapText(out ContentSize, (Flags&MenuFlags.Wrapped) != 0, GetFormattedLabel());
-        ContentSize.x = ScaleForAlignment(ContentSize.x, GuiManager.m_Font.TopEdge);
-        ContentSize.y = ScaleForAlignment(ContentSize.y, GuiManager.m_Font.BottomEdge);
+        ContentSize.x = ScaleForAlignment(ContentSize.x, GuiManager.m_Font.HorizontalAlign);
+        ContentSize.y = ScaleForAlignment(ContentSize.y, GuiManager.m_Font.VerticalAlign);
         Bounds.position += ContentSize;
         }
         if(hasText)
         {
         var padding = Vector2.zero;
-        switch(GuiManager.m_Font.TopEdge)
+        switch(GuiManager.m_Font.HorizontalAlign)
         {
         case GuiManager.TextAlign.Start2:
             {
-            padding.x = DefaultState.Effects.Left;
+            padding.x = DefaultState.Padding.Left;
             break;
             }
         case GuiManager.TextAlign.End:
             {
-            padding.x = -DefaultState.Effects.Right;
+            padding.x = -DefaultState.Padding.Right;
             break;
             }
         }
-        switch(GuiManager.m_Font.BottomEdge)
+        switch(GuiManager.m_Font.VerticalAlign)
         {
         case GuiManager.TextAlign.Start2:
             {
-            padding.y = DefaultState.Effects.Bottom;
+            padding.y = DefaultState.Padding.Bottom;
             break;
             }
         case GuiManager.TextAlign.End:
             {
-            padding.y = -DefaultState.Effects.Top;
+            padding.y = -DefaultState.Padding.Top;
             break;
             }
         }
@@ -534,8 +534,8 @@ public class MenuEntry
         style.Font.MaxWidth = DefaultState.MaxWidth;
         }
         GuiManager.SetFont(style.Font);
-        GuiManager.m_Font.TopEdge = DefaultState.TopEdge;
-        GuiManager.m_Font.BottomEdge = DefaultState.BottomEdge;
+        GuiManager.m_Font.HorizontalAlign = DefaultState.HorizontalAlign;
+        GuiManager.m_Font.VerticalAlign = DefaultState.VerticalAlign;
         style.Font.GuiStyle = savedGuiStyle;
         Layout(null, false);
         restoreStyle = true;
@@ -552,7 +552,7 @@ public class MenuEntry
         CurrentState.FontAsset = DefaultBackground;
         }
         GuiManager.SetFont(CurrentState);
-        if(ValueBinding != null && GuiManager.m_Font.TopEdge != GuiManager.TextAlign.Start2 || (flags&MenuFlags.Bordered) != 0)
+        if(ValueBinding != null && GuiManager.m_Font.HorizontalAlign != GuiManager.TextAlign.Start2 || (flags&MenuFlags.Bordered) != 0)
         {
         Layout(null, false);
         }
@@ -686,15 +686,15 @@ public class MenuEntry
         MenuManager.CaretYEntry.SetDouble(GuiManager.m_TextPos.y-origin.y);
         if(slot == null && Background == null && (Flags&MenuFlags.NoStats) == 0)
         {
-        MenuManager.ItemXrEntry.SetDouble(position.x+textSize.x+GuiManager.m_Font.Effects.Right-origin.x);
-        MenuManager.ItemYdEntry.SetDouble(position.y+textSize.y+GuiManager.m_Font.Effects.Top-origin.y);
+        MenuManager.ItemXrEntry.SetDouble(position.x+textSize.x+GuiManager.m_Font.Padding.Right-origin.x);
+        MenuManager.ItemYdEntry.SetDouble(position.y+textSize.y+GuiManager.m_Font.Padding.Top-origin.y);
         }
         if(image == null)
         {
-        rect.x = GuiManager.m_LastPrintLx-GuiManager.m_Font.Effects.Left;
-        rect.xMax = GuiManager.m_LastPrintRx+GuiManager.m_Font.Effects.Right;
-        rect.y = position.y-GuiManager.m_Font.Effects.Bottom;
-        rect.yMax = position.y+textSize.y+GuiManager.m_Font.Effects.Top;
+        rect.x = GuiManager.m_LastPrintLx-GuiManager.m_Font.Padding.Left;
+        rect.xMax = GuiManager.m_LastPrintRx+GuiManager.m_Font.Padding.Right;
+        rect.y = position.y-GuiManager.m_Font.Padding.Bottom;
+        rect.yMax = position.y+textSize.y+GuiManager.m_Font.Padding.Top;
         }
         }
         if((flags&MenuFlags.Focused) != 0)
@@ -1265,10 +1265,10 @@ public class MenuEntry
         {
         Bounds.width = SizeBindings[0].GetFloat();
         Bounds.height = SizeBindings[1].GetFloat();
-        if(DefaultState.Enabled)
+        if(DefaultState.AutoShrink)
         {
         // ShrinkWidth is the bound width minus left and right effect padding.
-        ShrinkWidth = Bounds.width-(DefaultState.Effects.Left+DefaultState.Effects.Right);
+        ShrinkWidth = Bounds.width-(DefaultState.Padding.Left+DefaultState.Padding.Right);
         }
         }
     }

@@ -403,15 +403,15 @@ public class MenuItem
                 {
                     if (align.Equals("Center", StringComparison.OrdinalIgnoreCase))
                     {
-                        this.Display.DefaultState.TopEdge = GuiManager.TextAlign.Center;
+                        this.Display.DefaultState.HorizontalAlign = GuiManager.TextAlign.Center;
                     }
                     else if (align.Equals("Left", StringComparison.OrdinalIgnoreCase))
                     {
-                        this.Display.DefaultState.TopEdge = GuiManager.TextAlign.Start2;
+                        this.Display.DefaultState.HorizontalAlign = GuiManager.TextAlign.Start2;
                     }
                     else if (align.Equals("Right", StringComparison.OrdinalIgnoreCase))
                     {
-                        this.Display.DefaultState.TopEdge = GuiManager.TextAlign.End;
+                        this.Display.DefaultState.HorizontalAlign = GuiManager.TextAlign.End;
                     }
                     else
                     {
@@ -426,15 +426,15 @@ public class MenuItem
                     {
                         if (align.Equals("Center", StringComparison.OrdinalIgnoreCase))
                         {
-                            this.Display.DefaultState.BottomEdge = GuiManager.TextAlign.Center;
+                            this.Display.DefaultState.VerticalAlign = GuiManager.TextAlign.Center;
                         }
                         else if (align.Equals("Up", StringComparison.OrdinalIgnoreCase) || align.Equals("Top", StringComparison.OrdinalIgnoreCase))
                         {
-                            this.Display.DefaultState.BottomEdge = GuiManager.TextAlign.Start2;
+                            this.Display.DefaultState.VerticalAlign = GuiManager.TextAlign.Start2;
                         }
                         else if (align.Equals("Down", StringComparison.OrdinalIgnoreCase) || align.Equals("Bottom", StringComparison.OrdinalIgnoreCase))
                         {
-                            this.Display.DefaultState.BottomEdge = GuiManager.TextAlign.End;
+                            this.Display.DefaultState.VerticalAlign = GuiManager.TextAlign.End;
                         }
                         else
                         {
@@ -450,7 +450,7 @@ public class MenuItem
                         LoadedTextStyle defaultFont = menu.FindFont("Default");
                         if (defaultFont != null)
                         {
-                            this.Display.DefaultState.BottomEdge = defaultFont.BottomEdge;
+                            this.Display.DefaultState.VerticalAlign = defaultFont.VerticalAlign;
                         }
                     }
                     // Setting alignSet lets a later Font keep these edges.
@@ -1986,8 +1986,8 @@ public class MenuItem
         }
         if (!alignSet)
         {
-            this.Display.DefaultState.TopEdge = GuiManager.TextAlign.Start2;
-            this.Display.DefaultState.BottomEdge = GuiManager.TextAlign.Start2;
+            this.Display.DefaultState.HorizontalAlign = GuiManager.TextAlign.Start2;
+            this.Display.DefaultState.VerticalAlign = GuiManager.TextAlign.Start2;
         }
         string token = GameUtils.ReadToken(script, ref pos, true, false);
         string widthText = string.Empty;
@@ -2157,8 +2157,8 @@ public class MenuItem
         }
         if (!alignSet)
         {
-            this.Display.DefaultState.TopEdge = GuiManager.TextAlign.Start2;
-            this.Display.DefaultState.BottomEdge = GuiManager.TextAlign.Start2;
+            this.Display.DefaultState.HorizontalAlign = GuiManager.TextAlign.Start2;
+            this.Display.DefaultState.VerticalAlign = GuiManager.TextAlign.Start2;
         }
         string token = GameUtils.ReadToken(script, ref pos, true, false);
         string widthText = string.Empty;
@@ -2621,14 +2621,14 @@ public class MenuItem
                         {
                             // The font overwrites the alignment, so explicit Pos edges are saved
                             // and put back.
-                            GuiManager.TextAlign topEdge = this.Display.DefaultState.TopEdge;
-                            GuiManager.TextAlign bottomEdge = this.Display.DefaultState.BottomEdge;
+                            GuiManager.TextAlign topEdge = this.Display.DefaultState.HorizontalAlign;
+                            GuiManager.TextAlign bottomEdge = this.Display.DefaultState.VerticalAlign;
                             this.Display.DefaultState.CopyFrom(font);
                             this.Display.CurrentState = font.Font;
                             if (alignSet)
                             {
-                                this.Display.DefaultState.TopEdge = topEdge;
-                                this.Display.DefaultState.BottomEdge = bottomEdge;
+                                this.Display.DefaultState.HorizontalAlign = topEdge;
+                                this.Display.DefaultState.VerticalAlign = bottomEdge;
                             }
                             if (this.Display.DefaultBackground != null)
                             {
@@ -2749,16 +2749,16 @@ public class MenuItem
                             {
                                 if (keyword != ".")
                                 {
-                                    style.ShadowColor = CMenu.ParseColorNumber(keyword);
+                                    style.ImageColor = CMenu.ParseColorNumber(keyword);
                                 }
                                 shadowSet = true;
                             }
                         }
-                        // Without a third color, the shadow takes the text color. "." keeps a
+                        // Without a third color, the image color is the text color. "." keeps a
                         // component unchanged.
                         if (!shadowSet)
                         {
-                            style.ShadowColor = style.TextColor;
+                            style.ImageColor = style.TextColor;
                         }
                     }
                     else
@@ -3447,15 +3447,15 @@ public class MenuItem
         // below 0.
         if (noShrink)
         {
-            this.Display.DefaultState.Enabled = false;
+            this.Display.DefaultState.AutoShrink = false;
             if (this.Display.ShrinkWidth != 0f)
             {
-                this.Display.ShrinkWidth = Mathf.Max(0f, this.Display.ShrinkWidth - (this.Display.DefaultState.Effects.Left + this.Display.DefaultState.Effects.Right));
+                this.Display.ShrinkWidth = Mathf.Max(0f, this.Display.ShrinkWidth - (this.Display.DefaultState.Padding.Left + this.Display.DefaultState.Padding.Right));
             }
         }
-        else if (this.Display.Background != null && this.Display.DefaultState.Enabled)
+        else if (this.Display.Background != null && this.Display.DefaultState.AutoShrink)
         {
-            this.Display.ShrinkWidth = this.Display.Bounds.xMax - (this.Display.DefaultState.Effects.Left + this.Display.DefaultState.Effects.Right);
+            this.Display.ShrinkWidth = this.Display.Bounds.xMax - (this.Display.DefaultState.Padding.Left + this.Display.DefaultState.Padding.Right);
         }
         // Without explicit alignment, the "Default" font's edges are applied only when
         // DefaultFontJustifies is set.
@@ -3464,8 +3464,8 @@ public class MenuItem
             LoadedTextStyle defaultFont = menu.FindFont("Default");
             if (defaultFont != null)
             {
-                this.Display.DefaultState.TopEdge = defaultFont.TopEdge;
-                this.Display.DefaultState.BottomEdge = defaultFont.BottomEdge;
+                this.Display.DefaultState.HorizontalAlign = defaultFont.HorizontalAlign;
+                this.Display.DefaultState.VerticalAlign = defaultFont.VerticalAlign;
             }
         }
         if (this.Display.HasValueSource() && (this.Display.Flags & MenuEntry.MenuFlags.NoHover) == (MenuEntry.MenuFlags)0)
@@ -3474,7 +3474,7 @@ public class MenuItem
         }
         if (this.Display.MaxLineWidth != 0f)
         {
-            this.Display.MaxLineWidth = Mathf.Max(0f, this.Display.MaxLineWidth - (this.Display.DefaultState.Effects.Left + this.Display.DefaultState.Effects.Right));
+            this.Display.MaxLineWidth = Mathf.Max(0f, this.Display.MaxLineWidth - (this.Display.DefaultState.Padding.Left + this.Display.DefaultState.Padding.Right));
         }
         this.FinishDisplay(layout);
         return pos;
@@ -3870,13 +3870,13 @@ public class MenuItem
                 }
                 entry = this.SplitDisplays[1];
                 // The thumb keeps its own alignment edges while taking the item's font.
-                GuiManager.TextAlign topEdge = entry.DefaultState.TopEdge;
-                GuiManager.TextAlign bottomEdge = entry.DefaultState.BottomEdge;
+                GuiManager.TextAlign topEdge = entry.DefaultState.HorizontalAlign;
+                GuiManager.TextAlign bottomEdge = entry.DefaultState.VerticalAlign;
                 entry.CurrentState = this.Display.CurrentState;
                 entry.DefaultState.CopyFrom(this.Display.DefaultState);
                 drawFlags = (MenuEntry.MenuFlags)0;
-                entry.DefaultState.TopEdge = topEdge;
-                entry.DefaultState.BottomEdge = bottomEdge;
+                entry.DefaultState.HorizontalAlign = topEdge;
+                entry.DefaultState.VerticalAlign = bottomEdge;
                 entry.CurrentState.CopyFrom(entry.DefaultState);
                 GuiManager.SetFont(entry.CurrentState);
                 entry.Layout(null, true);
