@@ -85,9 +85,9 @@ public struct FixedPoint
     /// </summary>
     public FixedPoint(string a)
     {
-        uint ws = 0;
-        uint wb = 0;
-        uint n = 0;
+        uint integerValue = 0;
+        uint fractionValue = 0;
+        uint fractionScale = 0;
         int i = 0;
         bool neg = false;
         RawValue = 0;
@@ -107,37 +107,37 @@ public struct FixedPoint
             char c = a[i];
             if (c == '.')
             {
-                n = 1;
+                fractionScale = 1;
             }
             else
             {
                 uint d = (uint)(c - '0');
                 if (d > 9)
                     break;
-                if (n != 0)
+                if (fractionScale != 0)
                 {
-                    // x*8 + x*2 is x*10. n tracks 10^(fraction digits).
-                    wb = wb * 8 + wb * 2;
-                    n = n * 8 + n * 2;
-                    wb += d;
-                    // Stops after nine fraction digits, because a tenth would take n past the uint
+                    // x*8 + x*2 is x*10. fractionScale tracks 10^(fraction digits).
+                    fractionValue = fractionValue * 8 + fractionValue * 2;
+                    fractionScale = fractionScale * 8 + fractionScale * 2;
+                    fractionValue += d;
+                    // Stops after nine fraction digits: a tenth would take fractionScale past the uint
                     // range.
-                    if (n >= 1000000000)
+                    if (fractionScale >= 1000000000)
                         break;
                 }
                 else
                 {
-                    ws = ws * 8 + ws * 2;
-                    ws += d;
+                    integerValue = integerValue * 8 + integerValue * 2;
+                    integerValue += d;
                 }
             }
 
             i++;
         } while (i < a.Length);
 
-        SetIntegerPart((int)ws);
-        if (n != 0)
-            SetFractionalPart((int)((FixedMath.ToRaw(wb) + n / 2) / n));
+        SetIntegerPart((int)integerValue);
+        if (fractionScale != 0)
+            SetFractionalPart((int)((FixedMath.ToRaw(fractionValue) + fractionScale / 2) / fractionScale));
         // The sign is applied last, to the whole value, so "-1.25" yields -1.25.
         if (neg)
             RawValue = -RawValue;
