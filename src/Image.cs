@@ -651,29 +651,29 @@ public class Image : RefCountedObject {
     public static float EvaluateWave(WaveKind wave, float phase, float frequency, float baseValue, float amplitude) {
         // Wrapped into one cycle first: '%' below keeps the sign, so a negative phase would leave the range.
         float cycles = phase + shaderTime * frequency;
-        float angle = (cycles - Mathf.Floor(cycles)) * 2f * Mathf.PI;
+        float angle = (cycles - Mathf.Floor(cycles)) * MathUtils.TwoPi;
         float value = 0f;
         switch (wave) {
         case WaveKind.Sin: {
-                value = (Mathf.Sin(angle - Mathf.PI / 2f) + 1f) * 0.5f;
+                value = (Mathf.Sin(angle - MathUtils.HalfPi) + 1f) * 0.5f;
                 break;
             }
         case WaveKind.Triangle: {
-                angle %= 2f * Mathf.PI;
+                angle %= MathUtils.TwoPi;
                 value = angle < Mathf.PI ? angle / Mathf.PI : (1f - (angle - Mathf.PI) / Mathf.PI);
                 break;
             }
         case WaveKind.Square: {
-                angle %= 2f * Mathf.PI;
+                angle %= MathUtils.TwoPi;
                 value = angle < Mathf.PI ? 0f : 1f;
                 break;
             }
         case WaveKind.Sawtooth: {
-                value = (angle % (2f * Mathf.PI)) / (2f * Mathf.PI);
+                value = (angle % MathUtils.TwoPi) / MathUtils.TwoPi;
                 break;
             }
         case WaveKind.InverseSawtooth: {
-                value = 1f - ((angle % (2f * Mathf.PI)) / (2f * Mathf.PI));
+                value = 1f - ((angle % MathUtils.TwoPi) / MathUtils.TwoPi);
                 break;
             }
         default: {
@@ -1097,7 +1097,7 @@ public class Image : RefCountedObject {
                         break;
                     }
                 case TcModKind.Turb: {
-                        angle = (op.Params[2] + Image.shaderTime * op.Params[3]) * 2f * Mathf.PI;
+                        angle = (op.Params[2] + Image.shaderTime * op.Params[3]) * MathUtils.TwoPi;
                         tcWork[0][0] = op.Params[1] * Mathf.Sin(angle) + op.Params[0];
                         tcWork[1][1] = op.Params[1] * Mathf.Cos(angle) + op.Params[0];
                         tcWork[0][3] = op.Params[1] * Mathf.Cos(angle);
