@@ -36,11 +36,11 @@ return;
 int startY=pixelIndex/dstWidth;
 int startX=pixelIndex%dstWidth;
 int endIndex=pixelIndex+ChunkSize;
-float stepX=(float)srcWidth/(float)dstWidth;
+float stepX=(float)srcWidth/dstWidth;
 bool isRgb=(Source.Channels==3);
 for (int y=startY;y<dstHeight;y++)
 {
-float srcY=(float)(srcHeight*y)/(float)dstHeight;
+float srcY=(float)(srcHeight*y)/dstHeight;
 int y1=(int)srcY;
 // The four taps are clamped to the image, so edge pixels repeat instead of reading outside it.
 int y0=Unity.Mathematics.math.max(y1-1,0);
@@ -223,7 +223,7 @@ IsValid=false;
 public static class LoopMonitor
 {
 public static LoopId LastLoop;
-public static LoopMonitor.LoopExitMode ExitMode;
+public static LoopExitMode ExitMode;
 static readonly string[] LoopNames=new string[]
 {
 "LoopGame",
@@ -275,30 +275,30 @@ InLoop[(int)Name]=false;
 // Out-of-memory sets the exit mode without spending the first-failure slot or taking a screenshot.
 if (exception!=null&&typeof(OutOfMemoryException).IsAssignableFrom(exception.GetType()))
 {
-ExitMode=LoopMonitor.LoopExitMode.OutOfMemory;
+ExitMode=LoopExitMode.OutOfMemory;
 }
 else if (IsFirstFailure)
 {
 IsFirstFailure=false;
 LastLoop=Name;
-SetExitMode(LoopMonitor.LoopExitMode.Game);
+SetExitMode(LoopExitMode.Game);
 }
 return false;
 }
 return true;
 }
-public static void SetExitMode(LoopMonitor.LoopExitMode mode=LoopMonitor.LoopExitMode.Game)
+public static void SetExitMode(LoopExitMode mode=LoopExitMode.Game)
 {
 ExitMode=mode;
 // A screenshot is taken for every mode except None.
-if (mode!=LoopMonitor.LoopExitMode.None)
+if (mode!=LoopExitMode.None)
 {
 GameSystem.m_pCurrent.CaptureCrashScreenshot();
 }
 }
 public static void Log(string Msg,Exception Exp,string Stack)
 {
-Debug.LogError(Msg+" : "+GameUtils.ReplaceFirst(((object)Exp).ToString(),"\n",Stack+"\n").Replace("D:\\Unity - All Versions\\Projects\\Tennis Elbow 4\\Assets\\Plugins\\LibBase\\","Assets/Plugins/LibBase/"));
+Debug.LogError(Msg+" : "+GameUtils.ReplaceFirst(Exp.ToString(),"\n",Stack+"\n").Replace("D:\\Unity - All Versions\\Projects\\Tennis Elbow 4\\Assets\\Plugins\\LibBase\\","Assets/Plugins/LibBase/"));
 }
 public enum LoopExitMode
 {
