@@ -234,12 +234,12 @@ static readonly string[] LoopNames=new string[]
 "LoopNetwork"
 };
 /// <summary>
-/// These arrays are indexed by LoopId, so its values must stay below 6, in the same order as
+/// These arrays are indexed by LoopId, so its values must stay below Count, in the same order as
 /// LoopNames.
 /// </summary>
-static readonly bool[] InLoop=new bool[6];
-static readonly int[] LoopCounts=new int[6];
-static readonly double[] LoopTimes=new double[6];
+static readonly bool[] InLoop=new bool[(int)LoopId.Count];
+static readonly int[] LoopCounts=new int[(int)LoopId.Count];
+static readonly double[] LoopTimes=new double[(int)LoopId.Count];
 public static double LastTime=-99999.0;
 public static bool IsFirstFailure=true;
 public static void Enter(LoopId Name)
