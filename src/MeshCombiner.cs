@@ -66,38 +66,38 @@ public class MeshCombiner : MonoBehaviour
 
     private GameObject[] GetChildren(bool includeSelf = false)
     {
-        GameObject[] array = new GameObject[base.transform.childCount + (includeSelf ? 1 : 0)];
+        GameObject[] children = new GameObject[base.transform.childCount + (includeSelf ? 1 : 0)];
         for (int i = 0; i < base.transform.childCount; i++)
         {
-            array[i] = base.transform.GetChild(i).gameObject;
+            children[i] = base.transform.GetChild(i).gameObject;
         }
         if (includeSelf)
         {
-            array[base.transform.childCount] = base.gameObject;
+            children[base.transform.childCount] = base.gameObject;
         }
-        return array;
+        return children;
     }
 
     [ContextMenu("Combine Now on Children")]
     [ManualOnly]
     public void CombineChildren()
     {
-        GameObject[] array = GetChildren();
+        GameObject[] children = GetChildren();
         int i = 0;
-        for (int num = array.Length; i < num; i++)
+        for (int count = children.Length; i < count; i++)
         {
-            GameObject gameObject = array[i];
-            if (gameObject != base.gameObject)
+            GameObject child = children[i];
+            if (child != base.gameObject)
             {
                 // Prefers an enabled MeshCombiner on this object so that its settings are used.
-                MeshCombiner component = base.gameObject.GetComponent<MeshCombiner>();
-                if (component != null && component.enabled)
+                MeshCombiner combiner = base.gameObject.GetComponent<MeshCombiner>();
+                if (combiner != null && combiner.enabled)
                 {
-                    component.Combine(gameObject, true);
+                    combiner.Combine(child, true);
                 }
                 else
                 {
-                    Combine(gameObject, true);
+                    Combine(child, true);
                 }
             }
         }
