@@ -351,12 +351,12 @@ public class MeshCombiner : MonoBehaviour
         SaveMeshAsset(base.gameObject);
     }
 
-    public static void SaveMeshAsset(GameObject go, string sceneName = null)
+    public static void SaveMeshAsset(GameObject go, string assetPath = null)
     {
-        WriteAsset(go.GetComponent<MeshFilter>().sharedMesh, sceneName);
+        WriteAsset(go.GetComponent<MeshFilter>().sharedMesh, assetPath);
     }
 
-    public static void WriteAsset(Object obj, string sceneName = null, string ext = "asset")
+    public static void WriteAsset(Object obj, string assetPath = null, string ext = "asset")
     {
     }
 }
