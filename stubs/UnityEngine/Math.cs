@@ -631,7 +631,7 @@ namespace UnityEngine
 	}
 
 	//---------------------------------------------------------------------------
-	public static partial class Mathf
+	public static class Mathf
 	{
 		public const float PI = 3.14159274F;
 		public const float Deg2Rad = PI / 180f;
