@@ -609,7 +609,7 @@ public static class MathUtils
     /// Adds one raw unit less than 1 before flooring, which gives the ceiling: 2.25 gives 3 and
     /// exactly 2 gives 2.
     /// </summary>
-    public static int StepDownToInt(FixedPoint value)
+    public static int CeilToInt(FixedPoint value)
     {
         value.RawValue += 0xFFFFFFFFL;
         return value.ToInt();

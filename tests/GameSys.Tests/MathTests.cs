@@ -42,7 +42,7 @@ public class MathTests
 		Assert.Equal(3, Fx("2.5").RoundToInt());
 		Assert.Equal(-2, Fx("-2.5").RoundToInt());
 		Assert.Equal(-3, Fx("-2.25").ToInt());
-		Assert.Equal(3, MathUtils.StepDownToInt(Fx("2.25")));
+		Assert.Equal(3, MathUtils.CeilToInt(Fx("2.25")));
 	}
 
 	// Division rounds to the nearest raw unit whatever the signs: 5 raw units / 4 is 1.25 units,
