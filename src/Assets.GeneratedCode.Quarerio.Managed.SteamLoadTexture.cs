@@ -89,7 +89,7 @@ public static class TextureScaler
             totalWidth += width;
 
             var jobData = new TextureScaleJob()
-            { Scale = 0.5f, Tension = pk, SourcePixels = prevTexRaw, SourceBytes = prevTexRawd, OutputPixels = curTexRaw, OutputBytes = curTexRawd, Stride = i - 1, OutputWidth = mipWidth, OutputHeight = mipHeight };
+            { Scale = 0.5f, Tension = pk, SourcePixels = prevTexRaw, SourceBytes = prevTexRawd, OutputPixels = curTexRaw, OutputBytes = curTexRawd, SourceMipLevel = i - 1, OutputWidth = mipWidth, OutputHeight = mipHeight };
             jobData.Source.Set(tex, i - 1);
             jobData.Source.Channels = channels;
             int jobCount = (jobData.Source.Width * jobData.Source.Height + (SIMD_LENGTH - 1)) / SIMD_LENGTH;

@@ -12,7 +12,7 @@ internal struct TextureScaleJob : IJobParallelFor
 [ReadOnly][NoAlias] public TextureInfo Source;
 [NativeDisableContainerSafetyRestriction][NoAlias] public NativeSlice<Color32> OutputPixels;
 [NativeDisableContainerSafetyRestriction][NoAlias] public NativeSlice<byte> OutputBytes;
-[ReadOnly] public int Stride;
+[ReadOnly] public int SourceMipLevel;
 [ReadOnly] public float Scale;
 [ReadOnly] public float Tension;
 // The size of the output, which the caller has allocated: the scaled size, or the next mip level.
