@@ -134,8 +134,8 @@ public class Image : RefCountedObject {
             roundScaleV = section.GetValueFloat("RoundScaleV", roundScale, true);
             ParseDeformVertexes(section.GetValue("DeformVertexes", null, true));
             int stageCount = 1;
-            for (int o = 2; o <= MaxTextures; ++o) {
-                if (section.GetValue("Texture" + o, null, true) == null) {
+            for (int textureNumber = 2; textureNumber <= MaxTextures; ++textureNumber) {
+                if (section.GetValue("Texture" + textureNumber, null, true) == null) {
                     break;
                 }
                 ++stageCount;
@@ -145,14 +145,14 @@ public class Image : RefCountedObject {
             stages = new Stage[1];
         }
         wrapMode = ((TextureWrapMode)(-1));
-        for (int p = 0; p < stages.Length; ++p) {
+        for (int stageIndex = 0; stageIndex < stages.Length; ++stageIndex) {
             string texturePath = name;
             string stageTexturePath = null;
             Texture2D texture;
             if (section != null) {
                 string key = "Texture";
-                if (p > 0) {
-                    key += (p + 1);
+                if (stageIndex > 0) {
+                    key += (stageIndex + 1);
                 }
                 string value = section.GetValue(key, null, true);
                 if (value != null && value.Length > 0) {
@@ -198,9 +198,9 @@ public class Image : RefCountedObject {
                     }
                 }
             }
-            stages[p] = new Stage(ImageName, stageTexturePath, texture, section, p);
+            stages[stageIndex] = new Stage(ImageName, stageTexturePath, texture, section, stageIndex);
             if (!HasFlag(ImageFlags.UsesWhiteTexture | ImageFlags.UsesLoadedTexture) && texture != null) {
-                Stage.TcModOp[] tcMods = stages[p].TcMods;
+                Stage.TcModOp[] tcMods = stages[stageIndex].TcMods;
                 if (tcMods != null && ((int)wrapMode == (-1))) {
                     wrapMode = TextureWrapMode.Clamp;
                     for (int w = 0; w < tcMods.Length; ++w) {
