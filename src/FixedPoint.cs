@@ -204,7 +204,7 @@ public struct FixedPoint
 
     public double ToDouble()
     {
-        return RawValue / (double)(1L << FractionBits);
+        return RawValue / (double)OneUnit;
     }
 
     public float ToFloat()

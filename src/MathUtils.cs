@@ -549,7 +549,7 @@ public static class MathUtils
 
         // Raw holds v*2^32, so index holds v*2^(64-2*shift). Its integer square root is
         // sqrt(v)*2^(32-shift), and the final << shift restores the 32.32 scale.
-        ulong index = (ulong)value.RawValue << (32 - 2 * shift);
+        ulong index = (ulong)value.RawValue << (FixedPoint.FractionBits - 2 * shift);
 
         // guess
         ulong guess = (index >> 1) + 1;
@@ -611,7 +611,7 @@ public static class MathUtils
     /// </summary>
     public static int CeilToInt(FixedPoint value)
     {
-        value.RawValue += 0xFFFFFFFFL;
+        value.RawValue += FixedPoint.FractionMask;
         return value.ToInt();
     }
 
@@ -686,17 +686,17 @@ public static class MathUtils
         int exp = 0;
         // Each shift by 2 divides x by 4, which doubles its inverse square root and is counted in
         // exp. This brings x into [0.25, 1) before the bitwise search.
-        if ((x.RawValue & ~0xFFFFFFFFL) != 0)
+        if ((x.RawValue & FixedPoint.IntegerMask) != 0)
         {
             do
             {
                 x.RawValue >>= 2;
                 exp++;
-            } while ((x.RawValue & ~0xFFFFFFFFL) != 0);
+            } while ((x.RawValue & FixedPoint.IntegerMask) != 0);
         }
         else
         {
-            while ((x.RawValue & 0xFFFFFFFFL) < (1L << 30))
+            while ((x.RawValue & FixedPoint.FractionMask) < (1L << 30))
             {
                 x.RawValue <<= 2;
                 exp--;
