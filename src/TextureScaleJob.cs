@@ -242,26 +242,26 @@ static readonly int[] LoopCounts=new int[(int)LoopId.Count];
 static readonly double[] LoopTimes=new double[(int)LoopId.Count];
 public static double LastTime=-99999.0;
 public static bool IsFirstFailure=true;
-public static void Enter(LoopId Name)
+public static void Enter(LoopId loop)
 {
-if (!CheckLoopExit(Name))
+if (!CheckLoopExit(loop))
 {
 Debug.LogError("CLoop.Enter() called while still in loop ! Forgot to call CLoop.Exit() ?");
 }
-InLoop[(int)Name]=true;
+InLoop[(int)loop]=true;
 }
-public static void ExitLoop(LoopId Name)
+public static void ExitLoop(LoopId loop)
 {
-CAssert.Check(InLoop[(int)Name],"");
-InLoop[(int)Name]=false;
+CAssert.Check(InLoop[(int)loop],"");
+InLoop[(int)loop]=false;
 }
 /// <summary>
 /// Returns true when the loop is not marked active. Otherwise it records the loop count and time,
 /// clears the flag, and returns false.
 /// </summary>
-public static bool CheckLoopExit(LoopId Name,Exception exception=null)
+public static bool CheckLoopExit(LoopId loop,Exception exception=null)
 {
-int loopIndex=(int)Name;
+int loopIndex=(int)loop;
 if (InLoop[loopIndex])
 {
 LastTime=(LoopTimes[loopIndex]=GameUtils.GameTime);
@@ -271,7 +271,7 @@ if (GameUtils.IniConfig!=null)
 GameUtils.IniConfig.SetValue("Intern",LoopNames[loopIndex],LoopCounts[loopIndex]);
 GameUtils.IniConfig.SetValue("Intern",LoopNames[loopIndex]+"Time",LoopTimes[loopIndex]);
 }
-InLoop[(int)Name]=false;
+InLoop[(int)loop]=false;
 // Out-of-memory sets the exit mode without spending the first-failure slot or taking a screenshot.
 if (exception!=null&&typeof(OutOfMemoryException).IsAssignableFrom(exception.GetType()))
 {
@@ -280,7 +280,7 @@ ExitMode=LoopExitMode.OutOfMemory;
 else if (IsFirstFailure)
 {
 IsFirstFailure=false;
-LastLoop=Name;
+LastLoop=loop;
 SetExitMode(LoopExitMode.Game);
 }
 return false;
