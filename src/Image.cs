@@ -134,8 +134,8 @@ public class Image : RefCountedObject {
             roundScaleV = section.GetValueFloat("RoundScaleV", roundScale, true);
             ParseDeformVertexes(section.GetValue("DeformVertexes", null, true));
             int stageCount = 1;
-            for (int o = 2; o <= MaxTextures; ++o) {
-                if (section.GetValue("Texture" + o, null, true) == null) {
+            for (int textureNumber = 2; textureNumber <= MaxTextures; ++textureNumber) {
+                if (section.GetValue("Texture" + textureNumber, null, true) == null) {
                     break;
                 }
                 ++stageCount;
@@ -145,14 +145,14 @@ public class Image : RefCountedObject {
             stages = new Stage[1];
         }
         wrapMode = ((TextureWrapMode)(-1));
-        for (int p = 0; p < stages.Length; ++p) {
+        for (int stageIndex = 0; stageIndex < stages.Length; ++stageIndex) {
             string texturePath = name;
             string stageTexturePath = null;
             Texture2D texture;
             if (section != null) {
                 string key = "Texture";
-                if (p > 0) {
-                    key += (p + 1);
+                if (stageIndex > 0) {
+                    key += (stageIndex + 1);
                 }
                 string value = section.GetValue(key, null, true);
                 if (value != null && value.Length > 0) {
@@ -198,9 +198,9 @@ public class Image : RefCountedObject {
                     }
                 }
             }
-            stages[p] = new Stage(ImageName, stageTexturePath, texture, section, p);
+            stages[stageIndex] = new Stage(ImageName, stageTexturePath, texture, section, stageIndex);
             if (!HasFlag(ImageFlags.UsesWhiteTexture | ImageFlags.UsesLoadedTexture) && texture != null) {
-                Stage.TcModOp[] tcMods = stages[p].TcMods;
+                Stage.TcModOp[] tcMods = stages[stageIndex].TcMods;
                 if (tcMods != null && ((int)wrapMode == (-1))) {
                     wrapMode = TextureWrapMode.Clamp;
                     for (int w = 0; w < tcMods.Length; ++w) {
@@ -651,29 +651,29 @@ public class Image : RefCountedObject {
     public static float EvaluateWave(WaveKind wave, float phase, float frequency, float baseValue, float amplitude) {
         // Wrapped into one cycle first: '%' below keeps the sign, so a negative phase would leave the range.
         float cycles = phase + shaderTime * frequency;
-        float angle = (cycles - Mathf.Floor(cycles)) * 2f * Mathf.PI;
+        float angle = (cycles - Mathf.Floor(cycles)) * MathUtils.TwoPi;
         float value = 0f;
         switch (wave) {
         case WaveKind.Sin: {
-                value = (Mathf.Sin(angle - Mathf.PI / 2f) + 1f) * 0.5f;
+                value = (Mathf.Sin(angle - MathUtils.HalfPi) + 1f) * 0.5f;
                 break;
             }
         case WaveKind.Triangle: {
-                angle %= 2f * Mathf.PI;
+                angle %= MathUtils.TwoPi;
                 value = angle < Mathf.PI ? angle / Mathf.PI : (1f - (angle - Mathf.PI) / Mathf.PI);
                 break;
             }
         case WaveKind.Square: {
-                angle %= 2f * Mathf.PI;
+                angle %= MathUtils.TwoPi;
                 value = angle < Mathf.PI ? 0f : 1f;
                 break;
             }
         case WaveKind.Sawtooth: {
-                value = (angle % (2f * Mathf.PI)) / (2f * Mathf.PI);
+                value = (angle % MathUtils.TwoPi) / MathUtils.TwoPi;
                 break;
             }
         case WaveKind.InverseSawtooth: {
-                value = 1f - ((angle % (2f * Mathf.PI)) / (2f * Mathf.PI));
+                value = 1f - ((angle % MathUtils.TwoPi) / MathUtils.TwoPi);
                 break;
             }
         default: {
@@ -1097,7 +1097,7 @@ public class Image : RefCountedObject {
                         break;
                     }
                 case TcModKind.Turb: {
-                        angle = (op.Params[2] + Image.shaderTime * op.Params[3]) * 2f * Mathf.PI;
+                        angle = (op.Params[2] + Image.shaderTime * op.Params[3]) * MathUtils.TwoPi;
                         tcWork[0][0] = op.Params[1] * Mathf.Sin(angle) + op.Params[0];
                         tcWork[1][1] = op.Params[1] * Mathf.Cos(angle) + op.Params[0];
                         tcWork[0][3] = op.Params[1] * Mathf.Cos(angle);

@@ -12,7 +12,7 @@ internal struct TextureScaleJob : IJobParallelFor
 [ReadOnly][NoAlias] public TextureInfo Source;
 [NativeDisableContainerSafetyRestriction][NoAlias] public NativeSlice<Color32> OutputPixels;
 [NativeDisableContainerSafetyRestriction][NoAlias] public NativeSlice<byte> OutputBytes;
-[ReadOnly] public int Stride;
+[ReadOnly] public int SourceMipLevel;
 [ReadOnly] public float Scale;
 [ReadOnly] public float Tension;
 // The size of the output, which the caller has allocated: the scaled size, or the next mip level.
@@ -36,11 +36,11 @@ return;
 int startY=pixelIndex/dstWidth;
 int startX=pixelIndex%dstWidth;
 int endIndex=pixelIndex+ChunkSize;
-float stepX=(float)srcWidth/(float)dstWidth;
+float stepX=(float)srcWidth/dstWidth;
 bool isRgb=(Source.Channels==3);
 for (int y=startY;y<dstHeight;y++)
 {
-float srcY=(float)(srcHeight*y)/(float)dstHeight;
+float srcY=(float)(srcHeight*y)/dstHeight;
 int y1=(int)srcY;
 // The four taps are clamped to the image, so edge pixels repeat instead of reading outside it.
 int y0=Unity.Mathematics.math.max(y1-1,0);
@@ -223,7 +223,7 @@ IsValid=false;
 public static class LoopMonitor
 {
 public static LoopId LastLoop;
-public static LoopMonitor.LoopExitMode ExitMode;
+public static LoopExitMode ExitMode;
 static readonly string[] LoopNames=new string[]
 {
 "LoopGame",
@@ -234,34 +234,34 @@ static readonly string[] LoopNames=new string[]
 "LoopNetwork"
 };
 /// <summary>
-/// These arrays are indexed by LoopId, so its values must stay below 6, in the same order as
+/// These arrays are indexed by LoopId, so its values must stay below Count, in the same order as
 /// LoopNames.
 /// </summary>
-static readonly bool[] InLoop=new bool[6];
-static readonly int[] LoopCounts=new int[6];
-static readonly double[] LoopTimes=new double[6];
+static readonly bool[] InLoop=new bool[(int)LoopId.Count];
+static readonly int[] LoopCounts=new int[(int)LoopId.Count];
+static readonly double[] LoopTimes=new double[(int)LoopId.Count];
 public static double LastTime=-99999.0;
 public static bool IsFirstFailure=true;
-public static void Enter(LoopId Name)
+public static void Enter(LoopId loop)
 {
-if (!CheckLoopExit(Name))
+if (!CheckLoopExit(loop))
 {
 Debug.LogError("CLoop.Enter() called while still in loop ! Forgot to call CLoop.Exit() ?");
 }
-InLoop[(int)Name]=true;
+InLoop[(int)loop]=true;
 }
-public static void ExitLoop(LoopId Name)
+public static void ExitLoop(LoopId loop)
 {
-CAssert.Check(InLoop[(int)Name],"");
-InLoop[(int)Name]=false;
+CAssert.Check(InLoop[(int)loop],"");
+InLoop[(int)loop]=false;
 }
 /// <summary>
 /// Returns true when the loop is not marked active. Otherwise it records the loop count and time,
 /// clears the flag, and returns false.
 /// </summary>
-public static bool CheckLoopExit(LoopId Name,Exception exception=null)
+public static bool CheckLoopExit(LoopId loop,Exception exception=null)
 {
-int loopIndex=(int)Name;
+int loopIndex=(int)loop;
 if (InLoop[loopIndex])
 {
 LastTime=(LoopTimes[loopIndex]=GameUtils.GameTime);
@@ -271,34 +271,34 @@ if (GameUtils.IniConfig!=null)
 GameUtils.IniConfig.SetValue("Intern",LoopNames[loopIndex],LoopCounts[loopIndex]);
 GameUtils.IniConfig.SetValue("Intern",LoopNames[loopIndex]+"Time",LoopTimes[loopIndex]);
 }
-InLoop[(int)Name]=false;
+InLoop[(int)loop]=false;
 // Out-of-memory sets the exit mode without spending the first-failure slot or taking a screenshot.
 if (exception!=null&&typeof(OutOfMemoryException).IsAssignableFrom(exception.GetType()))
 {
-ExitMode=LoopMonitor.LoopExitMode.OutOfMemory;
+ExitMode=LoopExitMode.OutOfMemory;
 }
 else if (IsFirstFailure)
 {
 IsFirstFailure=false;
-LastLoop=Name;
-SetExitMode(LoopMonitor.LoopExitMode.Game);
+LastLoop=loop;
+SetExitMode(LoopExitMode.Game);
 }
 return false;
 }
 return true;
 }
-public static void SetExitMode(LoopMonitor.LoopExitMode mode=LoopMonitor.LoopExitMode.Game)
+public static void SetExitMode(LoopExitMode mode=LoopExitMode.Game)
 {
 ExitMode=mode;
 // A screenshot is taken for every mode except None.
-if (mode!=LoopMonitor.LoopExitMode.None)
+if (mode!=LoopExitMode.None)
 {
 GameSystem.m_pCurrent.CaptureCrashScreenshot();
 }
 }
 public static void Log(string Msg,Exception Exp,string Stack)
 {
-Debug.LogError(Msg+" : "+GameUtils.ReplaceFirst(((object)Exp).ToString(),"\n",Stack+"\n").Replace("D:\\Unity - All Versions\\Projects\\Tennis Elbow 4\\Assets\\Plugins\\LibBase\\","Assets/Plugins/LibBase/"));
+Debug.LogError(Msg+" : "+GameUtils.ReplaceFirst(Exp.ToString(),"\n",Stack+"\n").Replace("D:\\Unity - All Versions\\Projects\\Tennis Elbow 4\\Assets\\Plugins\\LibBase\\","Assets/Plugins/LibBase/"));
 }
 public enum LoopExitMode
 {
