@@ -367,7 +367,7 @@ public class GuiManager : MonoBehaviour
 
 	public static Material m_MatMobPortrait;
 
-	public static JoinStage m_ToolTipFont;
+	public static GuiFontSize m_ToolTipFont;
 
 	public static int m_NbClearToolTipFrame;
 
@@ -863,10 +863,10 @@ public class GuiManager : MonoBehaviour
 		m_ToolTip = ((lTooltip != null) ? Language.GetText(lTooltip, true, 0) : null);
 		m_NbClearToolTipFrame = 0;
 		m_ToolTipForGui = true;
-		m_ToolTipFont = JoinStage.Stage01;
+		m_ToolTipFont = GuiFontSize.Stage01;
 	}
 
-	public static void ShowTooltip(string lTooltip, JoinStage lFont = JoinStage.Stage01, bool lForGui = true, TooltipPlacement lSpot = TooltipPlacement.Default)
+	public static void ShowTooltip(string lTooltip, GuiFontSize lFont = GuiFontSize.Stage01, bool lForGui = true, TooltipPlacement lSpot = TooltipPlacement.Default)
 	{
 		m_ToolTip = lTooltip;
 		m_NbClearToolTipFrame = 0;
@@ -1320,27 +1320,27 @@ public class GuiManager : MonoBehaviour
 	/// of 12.5 or more selects Stage02, 11 or more Stage01, and anything smaller Stage00. A scale
 	/// of 0 means 12.
 	/// </summary>
-	public static void SetLabelFont(float lScale = 0f, JoinStage lFont = JoinStage.Count)
+	public static void SetLabelFont(float lScale = 0f, GuiFontSize lFont = GuiFontSize.Count)
 	{
 		if (lScale == 0f)
 		{
 			lScale = 12f;
 		}
 		float size = lScale * m_LocalScale;
-		if (lFont == JoinStage.Count)
+		if (lFont == GuiFontSize.Count)
 		{
 			float num = size * m_InvUserScale;
 			if (num >= 12.5f)
 			{
-				lFont = JoinStage.Stage02;
+				lFont = GuiFontSize.Stage02;
 			}
 			else if (num >= 11f)
 			{
-				lFont = JoinStage.Stage01;
+				lFont = GuiFontSize.Stage01;
 			}
 			else
 			{
-				lFont = JoinStage.Stage00;
+				lFont = GuiFontSize.Stage00;
 			}
 		}
 		m_Label.font = m_UnityFont[(int)lFont];
@@ -1957,7 +1957,7 @@ public class GuiManager : MonoBehaviour
 	{
 		SelectScreen(lMode);
 		GUI.skin = m_GuiSkin;
-		SetLabelFont(0f, JoinStage.Count);
+		SetLabelFont(0f, GuiFontSize.Count);
 	}
 
 	public static void ClearTooltip()

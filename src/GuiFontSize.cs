@@ -1,4 +1,4 @@
-public enum JoinStage : int
+public enum GuiFontSize : int
 {
 	Stage00 = 0,
 	Stage01 = 1,
