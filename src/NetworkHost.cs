@@ -81,21 +81,21 @@ public class NetworkHost : NetworkSession {
 
         public NetworkHost.MessageType MessageType {
             get {
-                return (NetworkHost.MessageType)(this.Value & 7);
+                return (NetworkHost.MessageType)(this.Value & (int)TypeMask.Mask);
             }
             set {
-                this.Value &= 65528;
-                this.Value |= (ushort)((int)value & 7);
+                this.Value &= (int)TypeMask.CountMask;
+                this.Value |= (ushort)((int)value & (int)TypeMask.Mask);
             }
         }
 
         public int Attempt {
             get {
-                return ((int)this.Value & 65528) >> 3;
+                return ((int)this.Value & (int)TypeMask.CountMask) >> (int)CountShift.Shift;
             }
             set {
-                this.Value &= 7;
-                this.Value |= (ushort)((ushort)(value << 3) & 65528);
+                this.Value &= (int)TypeMask.Mask;
+                this.Value |= (ushort)((ushort)(value << (int)CountShift.Shift) & (int)TypeMask.CountMask);
             }
         }
 
@@ -234,8 +234,8 @@ public class NetworkHost : NetworkSession {
 
         public HostStats(uint flags = 0U) {
             if (NetworkHost.HostStats.Layout == null) {
-                NetworkHost.HostStats.Layout = new NetworkHost.BitLayout(10);
-                CAssert.Check(NetworkHost.HostStats.FieldWidths.Length == 10, "");
+                NetworkHost.HostStats.Layout = new NetworkHost.BitLayout((int)HostStat.Count);
+                CAssert.Check(NetworkHost.HostStats.FieldWidths.Length == (int)HostStat.Count, "");
                 for (int i = 0; i < NetworkHost.HostStats.FieldWidths.Length; i++) {
                     NetworkHost.HostStats.Layout.SetField(i, NetworkHost.HostStats.FieldWidths[i]);
                 }
@@ -595,9 +595,9 @@ public class NetworkHost : NetworkSession {
 
     private static WaitForSeconds OneSecondWait = new WaitForSeconds(1f);
 
-    public static int[] PingSamples = new int[200];
+    public static int[] PingSamples = new int[PingSampleCapacity];
 
-    public static int[] SortedPingSamples = new int[200];
+    public static int[] SortedPingSamples = new int[PingSampleCapacity];
 
     private static NetworkHost.DescendingComparer PingComparer = new NetworkHost.DescendingComparer();
 
@@ -1034,7 +1034,7 @@ public class NetworkHost : NetworkSession {
         NetworkHost.NatDiscoveryState = NetworkHost.NatState.Searching;
         try {
             NatDiscoverer natDiscoverer = new NatDiscoverer();
-            CancellationTokenSource cancellationTokenSource = new CancellationTokenSource(5000);
+            CancellationTokenSource cancellationTokenSource = new CancellationTokenSource(NetworkHost.NatTimeoutSeconds * 1000);
             NetworkHost.NatRouter = await natDiscoverer.DiscoverDeviceAsync(PortMapper.Pmp | PortMapper.Upnp, cancellationTokenSource);
         }
         catch (Exception ex) {
