@@ -1754,7 +1754,7 @@ public class NetworkHost : NetworkSession {
     }
 
     public static void StopServerList() {
-        CAssert.Check(NetworkHost.PeerCount == -1 || (long)((ulong)((uint)NetworkHost.PeerCount)) < (long)NetworkHost.PeerEntries.Length, "");
+        CAssert.Check(NetworkHost.PeerCount == -1 || (uint)NetworkHost.PeerCount < NetworkHost.PeerEntries.Length, "");
         NetworkHost.PeerCount = Mathf.Min(NetworkHost.PeerCount, NetworkHost.PeerEntries.Length);
         if (NetworkHost.ServerListCoroutine != null) {
             GameUtils.StopRoutine(NetworkHost.ServerListCoroutine);
@@ -2026,7 +2026,7 @@ public class NetworkHost : NetworkSession {
     public static void ShowHostInfo(MenuItem.ActionEntry action) {
         int slotIndex = action.Parameters.GetInt(0);
         string sectionName = action.Parameters.GetString(1);
-        if ((long)((ulong)((uint)slotIndex)) >= NetworkHost.HostSlotCount || !NetworkHost.HostSlots[slotIndex].Info.IsValid()) {
+        if ((uint)slotIndex >= NetworkHost.HostSlotCount || !NetworkHost.HostSlots[slotIndex].Info.IsValid()) {
             GameUtils.IniConfig.SetValue(sectionName, "GameBuild", -1.0);
             return;
         }
@@ -2100,10 +2100,9 @@ public class NetworkHost : NetworkSession {
 
     public static void ResetPeerState() {
         NetworkHost.IsPingUpdating = false;
-        int zero = 0;
-        NetworkHost.EstimatedPing = zero;
-        NetworkHost.AveragePing = zero;
-        NetworkHost.LastPing = zero;
+        NetworkHost.EstimatedPing = 0;
+        NetworkHost.AveragePing = 0;
+        NetworkHost.LastPing = 0;
         ArrayExtensions.Fill<int>(NetworkHost.PingSamples, -1, -1);
         NetworkHost.ByteBaseline = -1L;
     }
