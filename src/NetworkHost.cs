@@ -351,7 +351,7 @@ public class NetworkHost : NetworkSession {
     public class PeerSlot {
         public string Address;
 
-        public string Name2;
+        public string Name;
 
         public object Connection;
 
