@@ -146,7 +146,7 @@ public static class SteamAchievementManager
             achievement.Unlocked = true;
 
             // mark it down
-            SteamUserStats.SetAchievement(achievement.ApiName.ToString());
+            SteamUserStats.SetAchievement(achievement.ApiName);
 
             StoreStats();
         }
@@ -405,10 +405,10 @@ public static class SteamAchievementManager
                 // load achievements
                 foreach (AchievementEntry ach in m_Achievement ?? new AchievementEntry[0])
                 {
-                    if (SteamUserStats.GetAchievement(ach.ApiName.ToString(), out ach.Unlocked))
+                    if (SteamUserStats.GetAchievement(ach.ApiName, out ach.Unlocked))
                     {
-                        ach.Name = SteamUserStats.GetAchievementDisplayAttribute(ach.ApiName.ToString(), "name");
-                        ach.Description = SteamUserStats.GetAchievementDisplayAttribute(ach.ApiName.ToString(), "desc");
+                        ach.Name = SteamUserStats.GetAchievementDisplayAttribute(ach.ApiName, "name");
+                        ach.Description = SteamUserStats.GetAchievementDisplayAttribute(ach.ApiName, "desc");
                     }
                     else
                     {
