@@ -393,9 +393,9 @@ public static class SteamAchievementManager
         {
             if (EResult.k_EResultOK == pCallback.m_eResult)
             {
-                // earliestAchievementIndex actually holds the index of the "StatsVersion" stat
-                // whose stored value differs from m_StatsVersion.
-                int earliestAchievementIndex = -1, earliestStatsVersion = -1;
+                // The index and stored value of the "StatsVersion" stat, when that value differs
+                // from m_StatsVersion.
+                int statsVersionIndex = -1, storedStatsVersion = -1;
                 Debug.Log("Received stats and achievements from Steam\n");
 
                 // Marked valid before loading so the repair path below can call SetIntStat and
@@ -428,8 +428,8 @@ public static class SteamAchievementManager
                             // callback with the old version before the new one is written.
                             if (m_StatsVersion != 0 && stat.ApiName == "StatsVersion" && stat.IntValue != m_StatsVersion)
                             {
-                                earliestStatsVersion = stat.IntValue;
-                                earliestAchievementIndex = iStat;
+                                storedStatsVersion = stat.IntValue;
+                                statsVersionIndex = iStat;
                             }
                             break;
                         case StatType.Float:
@@ -438,14 +438,14 @@ public static class SteamAchievementManager
                             break;
                     }
                 }
-                if (earliestAchievementIndex >= 0)
+                if (statsVersionIndex >= 0)
                 {
                     if (m_StatsRepairCallback != null)
-                        m_StatsRepairCallback.Invoke(earliestStatsVersion);
+                        m_StatsRepairCallback.Invoke(storedStatsVersion);
 
                     // The stat index is cast to the stat enum, which only works because m_Stat
                     // follows EAchievementStat order.
-                    SetIntStat((EAchievementStat)earliestAchievementIndex, m_StatsVersion, true);
+                    SetIntStat((EAchievementStat)statsVersionIndex, m_StatsVersion, true);
 
                     // m_bStatsValid is still true here, so this RequestStats call returns without
                     // re-requesting.
