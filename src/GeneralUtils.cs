@@ -733,7 +733,7 @@ public class NetworkSession : NetworkBase, LiteNetLib.INetEventListener, LiteNet
     public static string ServerAddress = string.Empty;
     static int Count = 0;
 
-    static NetworkMessage[] freeptr;
+    static NetworkMessage[] MessageRing;
     public static void CloseSession()
     {
         if (IsRunning() == false)
@@ -772,7 +772,7 @@ public class NetworkSession : NetworkBase, LiteNetLib.INetEventListener, LiteNet
 
         // This is a ring of 64 message slots reused in arrival order. A slot still held when its
         // turn comes 64 packets later hits the overrun check, and that packet is not handled.
-        freeptr = ArrayExtensions.NewArray<NetworkMessage>(64, false);
+        MessageRing = ArrayExtensions.NewArray<NetworkMessage>(64, false);
     }
 
     public static void ResetNetwork()
@@ -898,7 +898,7 @@ public class NetworkSession : NetworkBase, LiteNetLib.INetEventListener, LiteNet
         // Increment gives each packet the next slot. A modulo on the counter picks the slot, and
         // the lock guards a slot against another thread reaching it at the same time.
         int n = System.Threading.Interlocked.Increment(ref Count);
-        var ptr = freeptr[n % freeptr.Length];
+        var ptr = MessageRing[n % MessageRing.Length];
         lock (ptr)
         {
             CAssert.Check(ptr.Reader == null, "Free Packet Overrun !");
@@ -916,7 +916,7 @@ public class NetworkSession : NetworkBase, LiteNetLib.INetEventListener, LiteNet
     public void OnNetworkReceive(NetPeer peer, NetPacketReader reader, byte channelNumber, DeliveryMethod deliveryMethod)
     {
         int n = System.Threading.Interlocked.Increment(ref Count);
-        var ptr = freeptr[n % freeptr.Length];
+        var ptr = MessageRing[n % MessageRing.Length];
         lock (ptr)
         {
             CAssert.Check(ptr.Reader == null, "Packet Overrun !");
