@@ -731,7 +731,7 @@ public class NetworkSession : NetworkBase, LiteNetLib.INetEventListener, LiteNet
     public static LiteNetLib.NetManager Manager;
     public static LiteNetLib.NetPeer ServerPeer;
     public static string ServerAddress = string.Empty;
-    static int Count = 0;
+    static int ReceivedCount = 0;
 
     static NetworkMessage[] MessageRing;
     public static void CloseSession()
@@ -897,7 +897,7 @@ public class NetworkSession : NetworkBase, LiteNetLib.INetEventListener, LiteNet
     {
         // Increment gives each packet the next slot. A modulo on the counter picks the slot, and
         // the lock guards a slot against another thread reaching it at the same time.
-        int n = System.Threading.Interlocked.Increment(ref Count);
+        int n = System.Threading.Interlocked.Increment(ref ReceivedCount);
         var ptr = MessageRing[n % MessageRing.Length];
         lock (ptr)
         {
@@ -915,7 +915,7 @@ public class NetworkSession : NetworkBase, LiteNetLib.INetEventListener, LiteNet
     }
     public void OnNetworkReceive(NetPeer peer, NetPacketReader reader, byte channelNumber, DeliveryMethod deliveryMethod)
     {
-        int n = System.Threading.Interlocked.Increment(ref Count);
+        int n = System.Threading.Interlocked.Increment(ref ReceivedCount);
         var ptr = MessageRing[n % MessageRing.Length];
         lock (ptr)
         {
