@@ -6,7 +6,7 @@ using UnityEngine;
 public class BinaryBuffer {
 	public static int BaseOffset, RepeatCount, LastOffset;
 	public byte[] Data;
-	private const float ShortScale = (float) 0x7FFF;
+	private const float ShortScale = 0x7FFF;
 	private const float InverseShortScale = (float) 1.0 / BinaryBuffer.ShortScale;
 	
 	public BinaryBuffer(int size) {
@@ -19,7 +19,7 @@ public class BinaryBuffer {
 	
 	public static void ResetBase(int offset) {
 		BaseOffset = offset;
-		RepeatCount = (int) 0;
+		RepeatCount = 0;
 		LastOffset = offset;
 	}
 	
@@ -36,7 +36,7 @@ public class BinaryBuffer {
 		offset += BaseOffset;
 		if (sequential) {
 			if (offset != LastOffset) {
-				RepeatCount = (int) 0;
+				RepeatCount = 0;
 				LastOffset = offset;
 			} else {
 				offset += RepeatCount;
@@ -47,7 +47,7 @@ public class BinaryBuffer {
 	}
 
 	public short ReadShort(int offset = 0, bool sequential = true) {
-		offset = AdjustOffset(offset, sequential, (int) 2);
+		offset = AdjustOffset(offset, sequential, 2);
 		// Low byte first; the cast to short turns values above 32767 into negatives.
 		return (short) (Data[offset] + (Data[offset + 1] << 8));
 	}
@@ -56,11 +56,11 @@ public class BinaryBuffer {
 		return ReadShort(offset + index * 2, false);
 	}
 
-	public void WriteShort(int value, int offset = (int) 0,
+	public void WriteShort(int value, int offset = 0,
 			bool sequential = true) {
-		offset = AdjustOffset(offset, sequential, (int) 2);
+		offset = AdjustOffset(offset, sequential, 2);
 		Data[offset] = (byte) (value);
-		Data[offset + 1] = (byte) (value >> (int) 8);
+		Data[offset + 1] = (byte) (value >> 8);
 	}
 
 	public void WriteShortAt(int value, int offset, int index) {
@@ -82,8 +82,8 @@ public class BinaryBuffer {
 	public Vector3 ReadVector3(float scale, int offset = 0,
 			bool sequential = true) {
 		// C# evaluates arguments left to right, so sequential reads come back in x, y, z order.
-		return new Vector3((float) ReadShort(offset, sequential), (float) ReadShort(offset, sequential),
-				(float) ReadShort(offset, sequential)) * scale;
+		return new Vector3(ReadShort(offset, sequential), ReadShort(offset, sequential),
+				ReadShort(offset, sequential)) * scale;
 	}
 
 	public void WriteQuaternion(Quaternion value, int offset = 0,
@@ -111,7 +111,7 @@ public class BinaryBuffer {
 	}
 
 	public void WriteByte(int value, int offset = 0, bool sequential = true) {
-		offset = AdjustOffset(offset, sequential, (int) 1);
+		offset = AdjustOffset(offset, sequential, 1);
 		Data[offset] = (byte) (value);
 	}
 
