@@ -245,7 +245,7 @@ public class ModFolder : ListNode
 
 	public string ItemName;
 
-	public string ResolvedPath;
+	public string DisplayName;
 
 	public static string[] BundleFolders = new string[1] { "AnimationBundles" };
 
@@ -314,26 +314,26 @@ public class ModFolder : ListNode
 		}
 	}
 
-	public string GetResolvedPath(string prefix)
+	public string GetDisplayName(string prefix)
 	{
-		if (ResolvedPath == null)
+		if (DisplayName == null)
 		{
 			if (ParentSource == null)
 			{
-				ResolvedPath = ModFile.GetFileNameOnly(FolderPath);
-				if (GameUtils.EndsWithAt(ResolvedPath, "/"))
+				DisplayName = ModFile.GetFileNameOnly(FolderPath);
+				if (GameUtils.EndsWithAt(DisplayName, "/"))
 				{
-					ResolvedPath = ResolvedPath.Substring(0, ResolvedPath.Length - 1);
+					DisplayName = DisplayName.Substring(0, DisplayName.Length - 1);
 				}
 			}
 			else
 			{
 				// Titled parents use their title, and parents without a title fall back to their
 				// file id. The result is cached, so later calls ignore a different prefix.
-				ResolvedPath = prefix + ((ParentSource.Title != null && ParentSource.Title.Length > 0) ? ParentSource.Title : ParentSource.FileId.ToString());
+				DisplayName = prefix + ((ParentSource.Title != null && ParentSource.Title.Length > 0) ? ParentSource.Title : ParentSource.FileId.ToString());
 			}
 		}
-		return ResolvedPath;
+		return DisplayName;
 	}
 
 	public void LoadDescription(bool createNew = false)

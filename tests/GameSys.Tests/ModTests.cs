@@ -195,7 +195,7 @@ public class ModTests
 				ModFolder mod = ModFile.ModPaths.Head as ModFolder;
 				Assert.Equal(1, ModFile.ModPaths.ItemCount);
 				Assert.Equal(Path.GetFullPath(Path.Combine(workshop, "2000000001")) + "/", mod.FolderPath);
-				Assert.Equal("Steam->Court Pack", mod.GetResolvedPath("Steam->"));
+				Assert.Equal("Steam->Court Pack", mod.GetDisplayName("Steam->"));
 				Assert.Equal("workshop credits", ModFile.ReadAllText("Text/Credits.txt"));
 
 				// A subscribed item not on disk, as LoadSubscribedItems leaves it: Idle, no folder.
