@@ -132,7 +132,7 @@ public static class StateCopyGenerator {
 			string assignment = string.Format(
 					"\t\tDst.{0} = Src.{0};\n", field.Name);
 
-			string memberName = fieldType.Name;
+			string fieldTypeName = fieldType.Name;
 			bool normalMem = true;
 			if (fieldType.IsArray) {
 				System.Type elementType = GetInnermostElementType(fieldType);
@@ -182,7 +182,7 @@ public static class StateCopyGenerator {
 					}
 					fieldType = item;
 				} else {
-					if (memberName != "String" && !IsCopyableType(fieldItem)) {
+					if (fieldTypeName != "String" && !IsCopyableType(fieldItem)) {
 						builder += string.Format(
 								"\t\tArray.Copy(Src.{0}, " +
 								"Dst.{0}, Dst.{0}.Length);\n",
@@ -267,7 +267,7 @@ public static class StateCopyGenerator {
 
 		foreach (var field in fields) {
 			System.Type fieldType = field.FieldType;
-			string fieldName = fieldType.Name;
+			string fieldTypeName = fieldType.Name;
 			object fieldValue = field.GetValue(obj);
 
 			if (fieldType.IsArray) {
@@ -303,7 +303,7 @@ public static class StateCopyGenerator {
 							}
 						}
 					} else {
-						if (fieldName != "String") {
+						if (fieldTypeName != "String") {
 							bool isArrayLast =
 									IsCopyableType(fieldType);
 							for (int i = 0; objArray != null && i < objArray.Length; ++i) {
