@@ -121,15 +121,15 @@ public class SteamWorkshopManager : MonoBehaviour
         PublishedFileId_t[] fileIds = new PublishedFileId_t[itemsCount];
         m_WorkshopItem = new WorkshopItem[itemsCount];
         SteamUGC.GetSubscribedItems(fileIds, (uint)fileIds.Length);
-        int resNone = 0;
+        int pendingCount = 0;
         for (int i = 0; i < itemsCount; i++)
         {
             m_WorkshopItem[i] = new WorkshopItem() { FileId = fileIds[i] };
-            ulong a;
-            uint b;
+            ulong sizeOnDisk;
+            uint timeStamp;
             // The install folder is capped at 1024 characters; it may be null for
             // items not yet on disk.
-            SteamUGC.GetItemInstallInfo(fileIds[i], out a, out m_WorkshopItem[i].InstallFolder, 1024, out b);
+            SteamUGC.GetItemInstallInfo(fileIds[i], out sizeOnDisk, out m_WorkshopItem[i].InstallFolder, 1024, out timeStamp);
             if (m_WorkshopItem[i].InstallFolder != null)
             {
                 // Backslashes become forward slashes so the path can be joined with "/Desc.ini" on
@@ -140,7 +140,7 @@ public class SteamWorkshopManager : MonoBehaviour
                     if (ModFile.FileExists(m_WorkshopItem[i].InstallFolder + "/Desc.ini", true))
                     {
                         m_WorkshopItem[i].State = WorkshopItem.WorkshopItemState.Pending;
-                        resNone++;
+                        pendingCount++;
                     }
                     else
                         m_WorkshopItem[i].State = WorkshopItem.WorkshopItemState.Loaded;
@@ -164,7 +164,7 @@ public class SteamWorkshopManager : MonoBehaviour
         UGCQueryHandle_t handle = SteamUGC.CreateQueryUGCDetailsRequest(fileIds, itemsCount);
         SteamUGC.SetReturnKeyValueTags(handle, true);
         m_SteamUGCQueryCompleted.Set(SteamUGC.SendQueryUGCRequest(handle), null);
-        return resNone;
+        return pendingCount;
     }
 
     /// <summary>
