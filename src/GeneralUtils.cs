@@ -368,11 +368,11 @@ public class CombinedMeshBuilder
         for (int i = 0; i < source.Length; i++)
         {
             Vector4 vector = source[i];
-            Vector3 vector2 = new Vector3(vector.x, vector.y, vector.z);
-            vector2 = matrix.MultiplyVector(vector2).normalized;
+            Vector3 direction = new Vector3(vector.x, vector.y, vector.z);
+            direction = matrix.MultiplyVector(direction).normalized;
             // Only the xyz direction of the tangent is transformed and renormalised. The w sign
             // that orients the binormal is carried over unchanged.
-            res[i + offset] = new Vector4(vector2.x, vector2.y, vector2.z, vector.w);
+            res[i + offset] = new Vector4(direction.x, direction.y, direction.z, vector.w);
         }
         offset += count;
     }

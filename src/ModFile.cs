@@ -1940,12 +1940,12 @@ public class ModFile
     #region Convenient Array
     public FixedPoint[] ReadUniqueIds(int count)
 	{
-		FixedPoint[] ps2 = new FixedPoint[count];
+		FixedPoint[] ids = new FixedPoint[count];
 		for(int i=0;i<count;i++)
 		{
-			ps2[i].RawValue = Reader.ReadInt64();
+			ids[i].RawValue = Reader.ReadInt64();
 		}
-		return ps2;
+		return ids;
 	}
 
     public void WriteUniqueIds(FixedPoint[] array)

@@ -256,10 +256,10 @@ public class NodeList : IEnumerable
     /// </summary>
     public ListNode GetAt(int i)
     {
-        int num = 0;
+        int index = 0;
         foreach (ListNode item in this)
         {
-            if (num++ == i)
+            if (index++ == i)
             {
                 return item;
             }
@@ -274,14 +274,14 @@ public class NodeList : IEnumerable
         {
             return -1;
         }
-        int num = 0;
+        int index = 0;
         foreach (ListNode item in this)
         {
             if (item == obj)
             {
-                return num;
+                return index;
             }
-            num++;
+            index++;
         }
         Debug.LogWarning("Element isn't in this list!");
         return -1;
