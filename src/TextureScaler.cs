@@ -54,7 +54,7 @@ public static class TextureScaler
 
         Unity.Collections.NativeArray<byte> texRaw = tex.GetRawTextureData<byte>();
         JobHandle dependency = new JobHandle();
-        int totalWidth = tex.width * tex.height;
+        int pixelOffset = tex.width * tex.height;
         int pixelCount = GameUtils.GetTotalPixelCount(tex);
         // Example: an RGBA32 texture with all mips has 4 bytes per pixel, so 4 channels; RGB24
         // gives 3.
@@ -80,13 +80,13 @@ public static class TextureScaler
             // Pixel count of mip i, as Unity sizes it: a side never goes below 1, so 256x64 at
             // i = 7 is 2x1.
             int mipWidth = Mathf.Max(1, tex.width >> i), mipHeight = Mathf.Max(1, tex.height >> i);
-            int width = mipWidth * mipHeight;
+            int mipPixelCount = mipWidth * mipHeight;
 
             var curTexRaw = channels == 3 ? new NativeSlice<Color32>() :
-                new NativeSlice<Color32>(texData, totalWidth, width);
-            var curTexRawd = channels == 3 ? new NativeSlice<byte>(texRaw, totalWidth * 3, width * 3) :
+                new NativeSlice<Color32>(texData, pixelOffset, mipPixelCount);
+            var curTexRawd = channels == 3 ? new NativeSlice<byte>(texRaw, pixelOffset * 3, mipPixelCount * 3) :
                 new NativeSlice<byte>();
-            totalWidth += width;
+            pixelOffset += mipPixelCount;
 
             var jobData = new TextureScaleJob()
             { Scale = 0.5f, Tension = pk, SourcePixels = prevTexRaw, SourceBytes = prevTexRawd, OutputPixels = curTexRaw, OutputBytes = curTexRawd, Stride = i - 1, OutputWidth = mipWidth, OutputHeight = mipHeight };
