@@ -135,14 +135,14 @@ public static class TextureScaler
         Unity.Collections.NativeArray<Color32> buf = res.GetRawTextureData<Color32>();
 
         // Start the scaling job
-        TextureScaleJob prevTexDesc = new TextureScaleJob()
+        TextureScaleJob scaleJob = new TextureScaleJob()
         { Scale = scale, Tension = k, SourcePixels = oldTextureData, SourceBytes = tex.GetRawTextureData<byte>(), OutputPixels = buf, OutputWidth = width, OutputHeight = height };
 
-        prevTexDesc.Source.Set(tex, 0);
+        scaleJob.Source.Set(tex, 0);
 
         int jobCount = (width * height + (SIMD_LENGTH - 1)) / SIMD_LENGTH;
 
-        JobHandle dependency = prevTexDesc.Schedule(jobCount, 1);
+        JobHandle dependency = scaleJob.Schedule(jobCount, 1);
         dependency.Complete();
         res.LoadRawTextureData(buf);
         res.Apply(false, false);
