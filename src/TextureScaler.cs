@@ -40,16 +40,16 @@ public static class TextureScaler
     }
 
     // This scales a texture by the given factor
-    public static Texture2D Scale(this Texture2D tex, float scale, bool MipMap = false, float pk = DefaultTension, int MipMapBias = 0, Color[] buf0 = null, Color[] buf1 = null)
+    public static Texture2D Scale(this Texture2D tex, float scale, bool MipMap = false, float tension = DefaultTension, int MipMapBias = 0, Color[] buf0 = null, Color[] buf1 = null)
     {
-        return ScaleTexture(tex, scale, MipMap, pk, null);
+        return ScaleTexture(tex, scale, MipMap, tension, null);
     }
-    public static Texture2D GenerateMipMaps(this Texture2D tex, bool modifyData, float pk = DefaultTension, bool applyData = false)
+    public static Texture2D GenerateMipMaps(this Texture2D tex, bool modifyData, float tension = DefaultTension, bool applyData = false)
     {
-        return GenerateMipMapsFromData(tex, tex.GetRawTextureData<Color32>(), modifyData, pk, applyData);
+        return GenerateMipMapsFromData(tex, tex.GetRawTextureData<Color32>(), modifyData, tension, applyData);
     }
 
-    public static Texture2D GenerateMipMapsFromData(this Texture2D tex, Unity.Collections.NativeArray<Color32> texData, bool modifyData, float pk = DefaultTension, bool applyData = false)
+    public static Texture2D GenerateMipMapsFromData(this Texture2D tex, Unity.Collections.NativeArray<Color32> texData, bool modifyData, float tension = DefaultTension, bool applyData = false)
     {
 
         Unity.Collections.NativeArray<byte> texRaw = tex.GetRawTextureData<byte>();
@@ -89,7 +89,7 @@ public static class TextureScaler
             pixelOffset += mipPixelCount;
 
             var jobData = new TextureScaleJob()
-            { Scale = 0.5f, Tension = pk, SourcePixels = prevTexRaw, SourceBytes = prevTexRawd, OutputPixels = curTexRaw, OutputBytes = curTexRawd, Stride = i - 1, OutputWidth = mipWidth, OutputHeight = mipHeight };
+            { Scale = 0.5f, Tension = tension, SourcePixels = prevTexRaw, SourceBytes = prevTexRawd, OutputPixels = curTexRaw, OutputBytes = curTexRawd, Stride = i - 1, OutputWidth = mipWidth, OutputHeight = mipHeight };
             jobData.Source.Set(tex, i - 1);
             jobData.Source.Channels = channels;
             int jobCount = (jobData.Source.Width * jobData.Source.Height + (SIMD_LENGTH - 1)) / SIMD_LENGTH;
@@ -118,7 +118,7 @@ public static class TextureScaler
 
 
     // This scales a texture using the Jobs Backend
-    public static Texture2D ScaleTexture(this Texture2D tex, float scale, bool MipMap = false, float k = DefaultTension, Texture2D res = null)
+    public static Texture2D ScaleTexture(this Texture2D tex, float scale, bool MipMap = false, float tension = DefaultTension, Texture2D res = null)
     {
         Unity.Collections.NativeArray<Color32> oldTextureData = tex.GetRawTextureData<Color32>();
 
@@ -136,7 +136,7 @@ public static class TextureScaler
 
         // Start the scaling job
         TextureScaleJob scaleJob = new TextureScaleJob()
-        { Scale = scale, Tension = k, SourcePixels = oldTextureData, SourceBytes = tex.GetRawTextureData<byte>(), OutputPixels = buf, OutputWidth = width, OutputHeight = height };
+        { Scale = scale, Tension = tension, SourcePixels = oldTextureData, SourceBytes = tex.GetRawTextureData<byte>(), OutputPixels = buf, OutputWidth = width, OutputHeight = height };
 
         scaleJob.Source.Set(tex, 0);
 
