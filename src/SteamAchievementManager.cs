@@ -29,24 +29,24 @@ public static class SteamAchievementManager
     static StatEntry[] m_Stat;
 
     /// <summary>
-    /// staType must be at least as long as stat. The local arrays are built even without Steam so
+    /// statTypes must be at least as long as statNames. The local arrays are built even without Steam so
     /// that later calls find them; callbacks and the first request need Steam.
     /// </summary>
-    public static void Initialize(int statversion, string[] res, string[] stat, StatType[] staType, StatsVersionHandler action = null)
+    public static void Initialize(int statversion, string[] achievementNames, string[] statNames, StatType[] statTypes, StatsVersionHandler action = null)
     {
         m_StatsVersion = statversion;
         m_StatsRepairCallback = action;
-        if (res != null)
+        if (achievementNames != null)
         {
-            m_Achievement = new AchievementEntry[res.Length];
-            for (int i = 0; i < res.Length; i++)
-                m_Achievement[i] = new AchievementEntry(res[i]);
+            m_Achievement = new AchievementEntry[achievementNames.Length];
+            for (int i = 0; i < achievementNames.Length; i++)
+                m_Achievement[i] = new AchievementEntry(achievementNames[i]);
         }
-        if (stat != null)
+        if (statNames != null)
         {
-            m_Stat = new StatEntry[stat.Length];
-            for (int i = 0; i < stat.Length; i++)
-                m_Stat[i] = new StatEntry(stat[i], staType[i]);
+            m_Stat = new StatEntry[statNames.Length];
+            for (int i = 0; i < statNames.Length; i++)
+                m_Stat[i] = new StatEntry(statNames[i], statTypes[i]);
         }
 
         if (!SteamManager.Initialized)
