@@ -40,9 +40,9 @@ public class CombinedMeshBuilder
         Matrix4x4 fast = Matrix4x4.zero;
 
 
-        // This point is reached only when materials is non-null, so current is always false here.
+        // This point is reached only when materials is non-null, so noMaterials is always false here.
         // Every channel below therefore takes only parts with subMeshIndex 0.
-        bool current = materials == null;
+        bool noMaterials = materials == null;
 
 
         // Merge mesh
@@ -71,7 +71,7 @@ public class CombinedMeshBuilder
         node = parts.Head as MeshPart;
         while (node != null)
         {
-            if (node.mesh != null && (node.subMeshIndex == 0 || current))
+            if (node.mesh != null && (node.subMeshIndex == 0 || noMaterials))
             {
                 ConcatArray(node.mesh.vertexCount, node.mesh.vertices, vertices, ref written, node.WorldMatrix);
             }
@@ -82,7 +82,7 @@ public class CombinedMeshBuilder
         node = parts.Head as MeshPart;
         while (node != null)
         {
-            if ((bool)node.mesh && (node.subMeshIndex == 0 || current))
+            if ((bool)node.mesh && (node.subMeshIndex == 0 || noMaterials))
             {
                 Matrix4x4 matrix = node.WorldMatrix;
 
@@ -101,7 +101,7 @@ public class CombinedMeshBuilder
         written = 0;
         foreach (MeshPart part in parts)
         {
-            if (part.mesh != null && (part.subMeshIndex == 0 || current))
+            if (part.mesh != null && (part.subMeshIndex == 0 || noMaterials))
             {
                 Matrix4x4 matrix = part.WorldMatrix;
                 fast = matrix;
@@ -114,7 +114,7 @@ public class CombinedMeshBuilder
         written = 0;
         foreach (MeshPart part in parts)
         {
-            if (part.mesh != null && (part.subMeshIndex == 0 || current))
+            if (part.mesh != null && (part.subMeshIndex == 0 || noMaterials))
             {
                 ConcatArray(part.mesh.vertexCount, part.mesh.uv, uv, ref written);
             }
@@ -123,7 +123,7 @@ public class CombinedMeshBuilder
         node = parts.Head as MeshPart;
         while (node != null)
         {
-            if (node.mesh != null && (node.subMeshIndex == 0 || current))
+            if (node.mesh != null && (node.subMeshIndex == 0 || noMaterials))
             {
                 ConcatArray(node.mesh.vertexCount, node.mesh.uv2, uv2, ref written);
             }
@@ -134,7 +134,7 @@ public class CombinedMeshBuilder
         node = parts.Head as MeshPart;
         while (node != null)
         {
-            if (node.mesh != null && (node.subMeshIndex == 0 || current))
+            if (node.mesh != null && (node.subMeshIndex == 0 || noMaterials))
             {
                 ConcatArray(node.mesh.vertexCount, node.mesh.colors, colors, ref written);
             }
