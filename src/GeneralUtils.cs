@@ -40,9 +40,9 @@ public class CombinedMeshBuilder
         Matrix4x4 fast = Matrix4x4.zero;
 
 
-        // This point is reached only when materials is non-null, so current is always false here.
+        // This point is reached only when materials is non-null, so noMaterials is always false here.
         // Every channel below therefore takes only parts with subMeshIndex 0.
-        bool current = materials == null;
+        bool noMaterials = materials == null;
 
 
         // Merge mesh
@@ -71,7 +71,7 @@ public class CombinedMeshBuilder
         node = parts.Head as MeshPart;
         while (node != null)
         {
-            if (node.mesh != null && (node.subMeshIndex == 0 || current))
+            if (node.mesh != null && (node.subMeshIndex == 0 || noMaterials))
             {
                 ConcatArray(node.mesh.vertexCount, node.mesh.vertices, vertices, ref written, node.WorldMatrix);
             }
@@ -82,7 +82,7 @@ public class CombinedMeshBuilder
         node = parts.Head as MeshPart;
         while (node != null)
         {
-            if ((bool)node.mesh && (node.subMeshIndex == 0 || current))
+            if ((bool)node.mesh && (node.subMeshIndex == 0 || noMaterials))
             {
                 Matrix4x4 matrix = node.WorldMatrix;
 
@@ -101,7 +101,7 @@ public class CombinedMeshBuilder
         written = 0;
         foreach (MeshPart part in parts)
         {
-            if (part.mesh != null && (part.subMeshIndex == 0 || current))
+            if (part.mesh != null && (part.subMeshIndex == 0 || noMaterials))
             {
                 Matrix4x4 matrix = part.WorldMatrix;
                 fast = matrix;
@@ -114,7 +114,7 @@ public class CombinedMeshBuilder
         written = 0;
         foreach (MeshPart part in parts)
         {
-            if (part.mesh != null && (part.subMeshIndex == 0 || current))
+            if (part.mesh != null && (part.subMeshIndex == 0 || noMaterials))
             {
                 ConcatArray(part.mesh.vertexCount, part.mesh.uv, uv, ref written);
             }
@@ -123,7 +123,7 @@ public class CombinedMeshBuilder
         node = parts.Head as MeshPart;
         while (node != null)
         {
-            if (node.mesh != null && (node.subMeshIndex == 0 || current))
+            if (node.mesh != null && (node.subMeshIndex == 0 || noMaterials))
             {
                 ConcatArray(node.mesh.vertexCount, node.mesh.uv2, uv2, ref written);
             }
@@ -134,7 +134,7 @@ public class CombinedMeshBuilder
         node = parts.Head as MeshPart;
         while (node != null)
         {
-            if (node.mesh != null && (node.subMeshIndex == 0 || current))
+            if (node.mesh != null && (node.subMeshIndex == 0 || noMaterials))
             {
                 ConcatArray(node.mesh.vertexCount, node.mesh.colors, colors, ref written);
             }
@@ -368,11 +368,11 @@ public class CombinedMeshBuilder
         for (int i = 0; i < source.Length; i++)
         {
             Vector4 vector = source[i];
-            Vector3 vector2 = new Vector3(vector.x, vector.y, vector.z);
-            vector2 = matrix.MultiplyVector(vector2).normalized;
+            Vector3 direction = new Vector3(vector.x, vector.y, vector.z);
+            direction = matrix.MultiplyVector(direction).normalized;
             // Only the xyz direction of the tangent is transformed and renormalised. The w sign
             // that orients the binormal is carried over unchanged.
-            res[i + offset] = new Vector4(vector2.x, vector2.y, vector2.z, vector.w);
+            res[i + offset] = new Vector4(direction.x, direction.y, direction.z, vector.w);
         }
         offset += count;
     }
@@ -730,9 +730,9 @@ public class NetworkSession : NetworkBase, LiteNetLib.INetEventListener, LiteNet
     public static LiteNetLib.NetManager Manager;
     public static LiteNetLib.NetPeer ServerPeer;
     public static string ServerAddress = string.Empty;
-    static int Count = 0;
+    static int ReceivedCount = 0;
 
-    static NetworkMessage[] freeptr;
+    static NetworkMessage[] MessageRing;
     public static void CloseSession()
     {
         if (IsRunning() == false)
@@ -771,7 +771,7 @@ public class NetworkSession : NetworkBase, LiteNetLib.INetEventListener, LiteNet
 
         // This is a ring of 64 message slots reused in arrival order. A slot still held when its
         // turn comes 64 packets later hits the overrun check, and that packet is not handled.
-        freeptr = ArrayExtensions.NewArray<NetworkMessage>(64, false);
+        MessageRing = ArrayExtensions.NewArray<NetworkMessage>(64, false);
     }
 
     public static void ResetNetwork()
@@ -896,8 +896,8 @@ public class NetworkSession : NetworkBase, LiteNetLib.INetEventListener, LiteNet
     {
         // Increment gives each packet the next slot. A modulo on the counter picks the slot, and
         // the lock guards a slot against another thread reaching it at the same time.
-        int n = System.Threading.Interlocked.Increment(ref Count);
-        var ptr = freeptr[n % freeptr.Length];
+        int n = System.Threading.Interlocked.Increment(ref ReceivedCount);
+        var ptr = MessageRing[n % MessageRing.Length];
         lock (ptr)
         {
             CAssert.Check(ptr.Reader == null, "Free Packet Overrun !");
@@ -914,8 +914,8 @@ public class NetworkSession : NetworkBase, LiteNetLib.INetEventListener, LiteNet
     }
     public void OnNetworkReceive(NetPeer peer, NetPacketReader reader, byte channelNumber, DeliveryMethod deliveryMethod)
     {
-        int n = System.Threading.Interlocked.Increment(ref Count);
-        var ptr = freeptr[n % freeptr.Length];
+        int n = System.Threading.Interlocked.Increment(ref ReceivedCount);
+        var ptr = MessageRing[n % MessageRing.Length];
         lock (ptr)
         {
             CAssert.Check(ptr.Reader == null, "Packet Overrun !");

@@ -81,21 +81,21 @@ public class NetworkHost : NetworkSession {
 
         public NetworkHost.MessageType MessageType {
             get {
-                return (NetworkHost.MessageType)(this.Value & 7);
+                return (NetworkHost.MessageType)(this.Value & (int)TypeMask.Mask);
             }
             set {
-                this.Value &= 65528;
-                this.Value |= (ushort)((int)value & 7);
+                this.Value &= (int)TypeMask.CountMask;
+                this.Value |= (ushort)((int)value & (int)TypeMask.Mask);
             }
         }
 
         public int Attempt {
             get {
-                return ((int)this.Value & 65528) >> 3;
+                return ((int)this.Value & (int)TypeMask.CountMask) >> (int)CountShift.Shift;
             }
             set {
-                this.Value &= 7;
-                this.Value |= (ushort)((ushort)(value << 3) & 65528);
+                this.Value &= (int)TypeMask.Mask;
+                this.Value |= (ushort)((ushort)(value << (int)CountShift.Shift) & (int)TypeMask.CountMask);
             }
         }
 
@@ -234,8 +234,8 @@ public class NetworkHost : NetworkSession {
 
         public HostStats(uint flags = 0U) {
             if (NetworkHost.HostStats.Layout == null) {
-                NetworkHost.HostStats.Layout = new NetworkHost.BitLayout(10);
-                CAssert.Check(NetworkHost.HostStats.FieldWidths.Length == 10, "");
+                NetworkHost.HostStats.Layout = new NetworkHost.BitLayout((int)HostStat.Count);
+                CAssert.Check(NetworkHost.HostStats.FieldWidths.Length == (int)HostStat.Count, "");
                 for (int i = 0; i < NetworkHost.HostStats.FieldWidths.Length; i++) {
                     NetworkHost.HostStats.Layout.SetField(i, NetworkHost.HostStats.FieldWidths[i]);
                 }
@@ -351,7 +351,7 @@ public class NetworkHost : NetworkSession {
     public class PeerSlot {
         public string Address;
 
-        public string Name2;
+        public string Name;
 
         public object Connection;
 
@@ -595,9 +595,9 @@ public class NetworkHost : NetworkSession {
 
     private static WaitForSeconds OneSecondWait = new WaitForSeconds(1f);
 
-    public static int[] PingSamples = new int[200];
+    public static int[] PingSamples = new int[PingSampleCapacity];
 
-    public static int[] SortedPingSamples = new int[200];
+    public static int[] SortedPingSamples = new int[PingSampleCapacity];
 
     private static NetworkHost.DescendingComparer PingComparer = new NetworkHost.DescendingComparer();
 
@@ -1034,7 +1034,7 @@ public class NetworkHost : NetworkSession {
         NetworkHost.NatDiscoveryState = NetworkHost.NatState.Searching;
         try {
             NatDiscoverer natDiscoverer = new NatDiscoverer();
-            CancellationTokenSource cancellationTokenSource = new CancellationTokenSource(5000);
+            CancellationTokenSource cancellationTokenSource = new CancellationTokenSource(NetworkHost.NatTimeoutSeconds * 1000);
             NetworkHost.NatRouter = await natDiscoverer.DiscoverDeviceAsync(PortMapper.Pmp | PortMapper.Upnp, cancellationTokenSource);
         }
         catch (Exception ex) {
@@ -1754,7 +1754,7 @@ public class NetworkHost : NetworkSession {
     }
 
     public static void StopServerList() {
-        CAssert.Check(NetworkHost.PeerCount == -1 || (long)((ulong)((uint)NetworkHost.PeerCount)) < (long)NetworkHost.PeerEntries.Length, "");
+        CAssert.Check(NetworkHost.PeerCount == -1 || (uint)NetworkHost.PeerCount < NetworkHost.PeerEntries.Length, "");
         NetworkHost.PeerCount = Mathf.Min(NetworkHost.PeerCount, NetworkHost.PeerEntries.Length);
         if (NetworkHost.ServerListCoroutine != null) {
             GameUtils.StopRoutine(NetworkHost.ServerListCoroutine);
@@ -2026,7 +2026,7 @@ public class NetworkHost : NetworkSession {
     public static void ShowHostInfo(MenuItem.ActionEntry action) {
         int slotIndex = action.Parameters.GetInt(0);
         string sectionName = action.Parameters.GetString(1);
-        if ((long)((ulong)((uint)slotIndex)) >= NetworkHost.HostSlotCount || !NetworkHost.HostSlots[slotIndex].Info.IsValid()) {
+        if ((uint)slotIndex >= NetworkHost.HostSlotCount || !NetworkHost.HostSlots[slotIndex].Info.IsValid()) {
             GameUtils.IniConfig.SetValue(sectionName, "GameBuild", -1.0);
             return;
         }
@@ -2100,10 +2100,9 @@ public class NetworkHost : NetworkSession {
 
     public static void ResetPeerState() {
         NetworkHost.IsPingUpdating = false;
-        int zero = 0;
-        NetworkHost.EstimatedPing = zero;
-        NetworkHost.AveragePing = zero;
-        NetworkHost.LastPing = zero;
+        NetworkHost.EstimatedPing = 0;
+        NetworkHost.AveragePing = 0;
+        NetworkHost.LastPing = 0;
         ArrayExtensions.Fill<int>(NetworkHost.PingSamples, -1, -1);
         NetworkHost.ByteBaseline = -1L;
     }

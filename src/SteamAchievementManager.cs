@@ -29,24 +29,24 @@ public static class SteamAchievementManager
     static StatEntry[] m_Stat;
 
     /// <summary>
-    /// staType must be at least as long as stat. The local arrays are built even without Steam so
+    /// statTypes must be at least as long as statNames. The local arrays are built even without Steam so
     /// that later calls find them; callbacks and the first request need Steam.
     /// </summary>
-    public static void Initialize(int statversion, string[] res, string[] stat, StatType[] staType, StatsVersionHandler action = null)
+    public static void Initialize(int statversion, string[] achievementNames, string[] statNames, StatType[] statTypes, StatsVersionHandler action = null)
     {
         m_StatsVersion = statversion;
         m_StatsRepairCallback = action;
-        if (res != null)
+        if (achievementNames != null)
         {
-            m_Achievement = new AchievementEntry[res.Length];
-            for (int i = 0; i < res.Length; i++)
-                m_Achievement[i] = new AchievementEntry(res[i]);
+            m_Achievement = new AchievementEntry[achievementNames.Length];
+            for (int i = 0; i < achievementNames.Length; i++)
+                m_Achievement[i] = new AchievementEntry(achievementNames[i]);
         }
-        if (stat != null)
+        if (statNames != null)
         {
-            m_Stat = new StatEntry[stat.Length];
-            for (int i = 0; i < stat.Length; i++)
-                m_Stat[i] = new StatEntry(stat[i], staType[i]);
+            m_Stat = new StatEntry[statNames.Length];
+            for (int i = 0; i < statNames.Length; i++)
+                m_Stat[i] = new StatEntry(statNames[i], statTypes[i]);
         }
 
         if (!SteamManager.Initialized)
@@ -146,7 +146,7 @@ public static class SteamAchievementManager
             achievement.Unlocked = true;
 
             // mark it down
-            SteamUserStats.SetAchievement(achievement.ApiName.ToString());
+            SteamUserStats.SetAchievement(achievement.ApiName);
 
             StoreStats();
         }
@@ -393,9 +393,9 @@ public static class SteamAchievementManager
         {
             if (EResult.k_EResultOK == pCallback.m_eResult)
             {
-                // earliestAchievementIndex actually holds the index of the "StatsVersion" stat
-                // whose stored value differs from m_StatsVersion.
-                int earliestAchievementIndex = -1, earliestStatsVersion = -1;
+                // The index and stored value of the "StatsVersion" stat, when that value differs
+                // from m_StatsVersion.
+                int statsVersionIndex = -1, storedStatsVersion = -1;
                 Debug.Log("Received stats and achievements from Steam\n");
 
                 // Marked valid before loading so the repair path below can call SetIntStat and
@@ -405,10 +405,10 @@ public static class SteamAchievementManager
                 // load achievements
                 foreach (AchievementEntry ach in m_Achievement ?? new AchievementEntry[0])
                 {
-                    if (SteamUserStats.GetAchievement(ach.ApiName.ToString(), out ach.Unlocked))
+                    if (SteamUserStats.GetAchievement(ach.ApiName, out ach.Unlocked))
                     {
-                        ach.Name = SteamUserStats.GetAchievementDisplayAttribute(ach.ApiName.ToString(), "name");
-                        ach.Description = SteamUserStats.GetAchievementDisplayAttribute(ach.ApiName.ToString(), "desc");
+                        ach.Name = SteamUserStats.GetAchievementDisplayAttribute(ach.ApiName, "name");
+                        ach.Description = SteamUserStats.GetAchievementDisplayAttribute(ach.ApiName, "desc");
                     }
                     else
                     {
@@ -428,8 +428,8 @@ public static class SteamAchievementManager
                             // callback with the old version before the new one is written.
                             if (m_StatsVersion != 0 && stat.ApiName == "StatsVersion" && stat.IntValue != m_StatsVersion)
                             {
-                                earliestStatsVersion = stat.IntValue;
-                                earliestAchievementIndex = iStat;
+                                storedStatsVersion = stat.IntValue;
+                                statsVersionIndex = iStat;
                             }
                             break;
                         case StatType.Float:
@@ -438,14 +438,14 @@ public static class SteamAchievementManager
                             break;
                     }
                 }
-                if (earliestAchievementIndex >= 0)
+                if (statsVersionIndex >= 0)
                 {
                     if (m_StatsRepairCallback != null)
-                        m_StatsRepairCallback.Invoke(earliestStatsVersion);
+                        m_StatsRepairCallback.Invoke(storedStatsVersion);
 
                     // The stat index is cast to the stat enum, which only works because m_Stat
                     // follows EAchievementStat order.
-                    SetIntStat((EAchievementStat)earliestAchievementIndex, m_StatsVersion, true);
+                    SetIntStat((EAchievementStat)statsVersionIndex, m_StatsVersion, true);
 
                     // m_bStatsValid is still true here, so this RequestStats call returns without
                     // re-requesting.

@@ -40,21 +40,21 @@ public static class TextureScaler
     }
 
     // This scales a texture by the given factor
-    public static Texture2D Scale(this Texture2D tex, float scale, bool MipMap = false, float pk = DefaultTension, int MipMapBias = 0, Color[] buf0 = null, Color[] buf1 = null)
+    public static Texture2D Scale(this Texture2D tex, float scale, bool MipMap = false, float tension = DefaultTension, int MipMapBias = 0, Color[] buf0 = null, Color[] buf1 = null)
     {
-        return ScaleTexture(tex, scale, MipMap, pk, null);
+        return ScaleTexture(tex, scale, MipMap, tension, null);
     }
-    public static Texture2D GenerateMipMaps(this Texture2D tex, bool modifyData, float pk = DefaultTension, bool applyData = false)
+    public static Texture2D GenerateMipMaps(this Texture2D tex, bool modifyData, float tension = DefaultTension, bool applyData = false)
     {
-        return GenerateMipMapsFromData(tex, tex.GetRawTextureData<Color32>(), modifyData, pk, applyData);
+        return GenerateMipMapsFromData(tex, tex.GetRawTextureData<Color32>(), modifyData, tension, applyData);
     }
 
-    public static Texture2D GenerateMipMapsFromData(this Texture2D tex, Unity.Collections.NativeArray<Color32> texData, bool modifyData, float pk = DefaultTension, bool applyData = false)
+    public static Texture2D GenerateMipMapsFromData(this Texture2D tex, Unity.Collections.NativeArray<Color32> texData, bool modifyData, float tension = DefaultTension, bool applyData = false)
     {
 
         Unity.Collections.NativeArray<byte> texRaw = tex.GetRawTextureData<byte>();
         JobHandle dependency = new JobHandle();
-        int totalWidth = tex.width * tex.height;
+        int pixelOffset = tex.width * tex.height;
         int pixelCount = GameUtils.GetTotalPixelCount(tex);
         // Example: an RGBA32 texture with all mips has 4 bytes per pixel, so 4 channels; RGB24
         // gives 3.
@@ -80,16 +80,16 @@ public static class TextureScaler
             // Pixel count of mip i, as Unity sizes it: a side never goes below 1, so 256x64 at
             // i = 7 is 2x1.
             int mipWidth = Mathf.Max(1, tex.width >> i), mipHeight = Mathf.Max(1, tex.height >> i);
-            int width = mipWidth * mipHeight;
+            int mipPixelCount = mipWidth * mipHeight;
 
             var curTexRaw = channels == 3 ? new NativeSlice<Color32>() :
-                new NativeSlice<Color32>(texData, totalWidth, width);
-            var curTexRawd = channels == 3 ? new NativeSlice<byte>(texRaw, totalWidth * 3, width * 3) :
+                new NativeSlice<Color32>(texData, pixelOffset, mipPixelCount);
+            var curTexRawd = channels == 3 ? new NativeSlice<byte>(texRaw, pixelOffset * 3, mipPixelCount * 3) :
                 new NativeSlice<byte>();
-            totalWidth += width;
+            pixelOffset += mipPixelCount;
 
             var jobData = new TextureScaleJob()
-            { Scale = 0.5f, Tension = pk, SourcePixels = prevTexRaw, SourceBytes = prevTexRawd, OutputPixels = curTexRaw, OutputBytes = curTexRawd, SourceMipLevel = i - 1, OutputWidth = mipWidth, OutputHeight = mipHeight };
+            { Scale = 0.5f, Tension = tension, SourcePixels = prevTexRaw, SourceBytes = prevTexRawd, OutputPixels = curTexRaw, OutputBytes = curTexRawd, SourceMipLevel = i - 1, OutputWidth = mipWidth, OutputHeight = mipHeight };
             jobData.Source.Set(tex, i - 1);
             jobData.Source.Channels = channels;
             int jobCount = (jobData.Source.Width * jobData.Source.Height + (SIMD_LENGTH - 1)) / SIMD_LENGTH;
@@ -118,7 +118,7 @@ public static class TextureScaler
 
 
     // This scales a texture using the Jobs Backend
-    public static Texture2D ScaleTexture(this Texture2D tex, float scale, bool MipMap = false, float k = DefaultTension, Texture2D res = null)
+    public static Texture2D ScaleTexture(this Texture2D tex, float scale, bool MipMap = false, float tension = DefaultTension, Texture2D res = null)
     {
         Unity.Collections.NativeArray<Color32> oldTextureData = tex.GetRawTextureData<Color32>();
 
@@ -135,14 +135,14 @@ public static class TextureScaler
         Unity.Collections.NativeArray<Color32> buf = res.GetRawTextureData<Color32>();
 
         // Start the scaling job
-        TextureScaleJob prevTexDesc = new TextureScaleJob()
-        { Scale = scale, Tension = k, SourcePixels = oldTextureData, SourceBytes = tex.GetRawTextureData<byte>(), OutputPixels = buf, OutputWidth = width, OutputHeight = height };
+        TextureScaleJob scaleJob = new TextureScaleJob()
+        { Scale = scale, Tension = tension, SourcePixels = oldTextureData, SourceBytes = tex.GetRawTextureData<byte>(), OutputPixels = buf, OutputWidth = width, OutputHeight = height };
 
-        prevTexDesc.Source.Set(tex, 0);
+        scaleJob.Source.Set(tex, 0);
 
         int jobCount = (width * height + (SIMD_LENGTH - 1)) / SIMD_LENGTH;
 
-        JobHandle dependency = prevTexDesc.Schedule(jobCount, 1);
+        JobHandle dependency = scaleJob.Schedule(jobCount, 1);
         dependency.Complete();
         res.LoadRawTextureData(buf);
         res.Apply(false, false);
