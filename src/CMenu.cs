@@ -830,16 +830,16 @@ public class CMenu : ListNode
         int idxLine = start;
         while (true)
         {
-            int num = idxLine;
-            idxLine = GameUtils.NextLineStart(text, num);
+            int pos = idxLine;
+            idxLine = GameUtils.NextLineStart(text, pos);
             // The loop ends when the previous step produced a negative position, either from
             // NextLineStart running off the text or from a preprocessor or macro returning -1.
-            if (num < 0)
+            if (pos < 0)
                 break;
 
             // The preprocessor may move idxLine to skip a conditional block; a null key means the
             // line was consumed that way.
-            string key = ParsePreprocessor(text, ref num, ref idxLine);
+            string key = ParsePreprocessor(text, ref pos, ref idxLine);
             if (key == null)
             {
                 continue;
@@ -851,7 +851,7 @@ public class CMenu : ListNode
                 {
                     if (depth < 10)
                     {
-                        key = GameUtils.ReadToken(text, ref num, true, false);
+                        key = GameUtils.ReadToken(text, ref pos, true, false);
                         if (key.Length > 0)
                         {
                             // Each include replaces path, so later includes in the same file
@@ -887,11 +887,11 @@ public class CMenu : ListNode
                 }
                 else if (key == "def")
                 {
-                    num = ParseVariableCommand(text, num, false);
+                    pos = ParseVariableCommand(text, pos, false);
                 }
                 else if (key == "add")
                 {
-                    num = ParseVariableCommand(text, num, true);
+                    pos = ParseVariableCommand(text, pos, true);
                 }
                 else if (key == "rungame")
                 {
@@ -925,20 +925,20 @@ public class CMenu : ListNode
 
                     ScenePath = null;
 
-                    key = GameUtils.ReadToken(text, ref num, true, false);
+                    key = GameUtils.ReadToken(text, ref pos, true, false);
                     string lowerKey = key.ToLower();
                     BackgroundColor = Color.white;
 
                     if (lowerKey == "#3d")
                     {
                         Options |= MenuOptions.Background3D;
-                        key = GameUtils.ReadToken(text, ref num, true, false);
+                        key = GameUtils.ReadToken(text, ref pos, true, false);
                         lowerKey = key.ToLower();
                     }
                     else if (lowerKey == "#scene")
                     {
-                        ScenePath = GameUtils.ReadToken(text, ref num, true, false);
-                        key = GameUtils.ReadToken(text, ref num, true, false);
+                        ScenePath = GameUtils.ReadToken(text, ref pos, true, false);
+                        key = GameUtils.ReadToken(text, ref pos, true, false);
                         lowerKey = key.ToLower();
                     }
 
@@ -956,7 +956,7 @@ public class CMenu : ListNode
                             HidesBackground = false;
                             Options |= MenuOptions.BackgroundSet | MenuOptions.GameBackgroundFlag;
                             isGame = true;
-                            key = GameUtils.ReadToken(text, ref num, true, false);
+                            key = GameUtils.ReadToken(text, ref pos, true, false);
                             hasImage = key.Length != 0;
                         }
                         else if (lowerKey == "#none")
@@ -974,22 +974,22 @@ public class CMenu : ListNode
                             string imageName = key;
                             // The next token is peeked; a rectangle is parsed only when it is not
                             // '.', which keeps the default rectangle.
-                            int idxLineSav = num;
+                            int idxLineSav = pos;
                             key = GameUtils.ReadToken(text, ref idxLineSav, true, false);
                             if (key.Length > 0)
                             {
                                 Options |= MenuOptions.BackgroundSet;
                                 if (key != ".")
                                 {
-                                    num = ParseRect(text, num, ref BackgroundRect, "Background", MenuName, true);
+                                    pos = ParseRect(text, pos, ref BackgroundRect, "Background", MenuName, true);
                                     HidesBackground = false;
                                 }
                                 else
                                 {
-                                    num = idxLineSav;
+                                    pos = idxLineSav;
                                 }
 
-                                key = GameUtils.ReadToken(text, ref num, true, false);
+                                key = GameUtils.ReadToken(text, ref pos, true, false);
                                 if (key.Length > 0)
                                 {
                                     if (key != ".")
@@ -997,7 +997,7 @@ public class CMenu : ListNode
                                         BackgroundColor = ParseHexColor(key);
                                     }
 
-                                    key = GameUtils.ReadToken(text, ref num, true, false);
+                                    key = GameUtils.ReadToken(text, ref pos, true, false);
                                     if (key.Length > 0)
                                     {
                                         if (key != ".")
@@ -1017,7 +1017,7 @@ public class CMenu : ListNode
 
                                         if (isGame)
                                         {
-                                            key = GameUtils.ReadToken(text, ref num, true, false);
+                                            key = GameUtils.ReadToken(text, ref pos, true, false);
                                             if (key.Length > 0)
                                             {
                                                 GameBackground = Image.GetOrCreate(key, true, false);
@@ -1065,7 +1065,7 @@ public class CMenu : ListNode
                 }
                 else if (key == "cursorzone")
                 {
-                    num = ParseRect(text, num, ref MenuManager.CursorZone, key, MenuName, false);
+                    pos = ParseRect(text, pos, ref MenuManager.CursorZone, key, MenuName, false);
                 }
                 else if (key == "imageselected")
                 {
@@ -1078,7 +1078,7 @@ public class CMenu : ListNode
                     }
                     else
                     {
-                        key = GameUtils.ReadToken(text, ref num, true, false);
+                        key = GameUtils.ReadToken(text, ref pos, true, false);
                         MenuManager.SelectedImage = Image.GetOrCreate(key, true, false);
                     }
                 }
@@ -1092,11 +1092,11 @@ public class CMenu : ListNode
                     item.Display.CurrentState = Fonts[0].Font;
 
                     item.Display.DefaultBackground = Fonts[0].FontPath.Length > 0 ? Image.GetOrCreate(Fonts[0].FontPath, true, false) : null;
-                    item.Display.Label = GameUtils.ReadToken(text, ref num, true, false);
+                    item.Display.Label = GameUtils.ReadToken(text, ref pos, true, false);
 
                     // ParseItem may consume more lines, so the outer line cursor moves to where it
                     // stopped.
-                    idxLine = num = item.ParseItem(text, num, this);
+                    idxLine = pos = item.ParseItem(text, pos, this);
 
                     // The first item that has actions becomes the initial selection.
                     if ((Slots[0] == null) && (item.ActionCount != 0))
@@ -1111,7 +1111,7 @@ public class CMenu : ListNode
                 }
                 else if (key == "font")
                 {
-                    key = GameUtils.ReadToken(text, ref num, true, false);
+                    key = GameUtils.ReadToken(text, ref pos, true, false);
                     if (key.Length > 0)
                     {
                         LoadedTextStyle font = FindFont(key);
@@ -1152,30 +1152,30 @@ public class CMenu : ListNode
                             }
 
                             font.Key = key;
-                            key = GameUtils.ReadToken(text, ref num, true, false);
+                            key = GameUtils.ReadToken(text, ref pos, true, false);
                             if (key.Length > 0)
                             {
                                 font.Font = MenuManager.GetOrCreateStyle(key);
-                                key = GameUtils.ReadToken(text, ref num, true, false);
+                                key = GameUtils.ReadToken(text, ref pos, true, false);
                                 if (key.Length > 0)
                                 {
                                     font.FontSize = ParseFloat(key);
-                                    key = GameUtils.ReadToken(text, ref num, true, false);
+                                    key = GameUtils.ReadToken(text, ref pos, true, false);
                                     if (key.Length > 0)
                                     {
                                         font.BaseSize = ParseFloat(key);
-                                        key = GameUtils.ReadToken(text, ref num, true, false);
+                                        key = GameUtils.ReadToken(text, ref pos, true, false);
                                         if (key.Length > 0)
                                         {
                                             font.ImageColor = font.TextColor = ParseColorNumber(key);
-                                            key = GameUtils.ReadToken(text, ref num, true, false);
+                                            key = GameUtils.ReadToken(text, ref pos, true, false);
                                             if (key.Length > 0)
                                             {
                                                 var alignSet = false;
                                                 font.BackgroundColor = ParseColorNumber(key);
                                                 while (true)
                                                 {
-                                                    key = GameUtils.ReadToken(text, ref num, true, false);
+                                                    key = GameUtils.ReadToken(text, ref pos, true, false);
                                                     if (key.Length == 0)
                                                     {
                                                         break;
@@ -1199,11 +1199,11 @@ public class CMenu : ListNode
                                                     }
                                                     else if (key.Equals("Pad", StringComparison.OrdinalIgnoreCase))
                                                     {
-                                                        num = ParsePadding(text, num, font, font.Key);
+                                                        pos = ParsePadding(text, pos, font, font.Key);
                                                     }
                                                     else if (key.Equals("ImgColor", StringComparison.OrdinalIgnoreCase))
                                                     {
-                                                        key = GameUtils.ReadToken(text, ref num, true, false);
+                                                        key = GameUtils.ReadToken(text, ref pos, true, false);
                                                         font.ImageColor = ParseColorNumber(key);
                                                     }
                                                     else if (key.Equals("PropWidth", StringComparison.OrdinalIgnoreCase))
@@ -1360,7 +1360,7 @@ public class CMenu : ListNode
                 }
                 else if (key == "fontsize")
                 {
-                    key = GameUtils.ReadToken(text, ref num, true, false);
+                    key = GameUtils.ReadToken(text, ref pos, true, false);
                     if (key.Length <= 0)
                     {
                         Debug.LogWarningFormat(
@@ -1373,7 +1373,7 @@ public class CMenu : ListNode
                         LoadedTextStyle font2 = FindFont(key);
                         if (font2 != null)
                         {
-                            key = GameUtils.ReadToken(text, ref num, true, false);
+                            key = GameUtils.ReadToken(text, ref pos, true, false);
                             if (key.Length == 0)
                             {
                                 Debug.LogWarningFormat("Warning: no width specified for 'Font {0}' in menu '{1}'\n", font2.Key, MenuName);
@@ -1381,7 +1381,7 @@ public class CMenu : ListNode
                             else
                             {
                                 font2.FontSize = ParseFloat(key);
-                                key = GameUtils.ReadToken(text, ref num, true, false);
+                                key = GameUtils.ReadToken(text, ref pos, true, false);
                                 if (key.Length == 0)
                                 {
                                     Debug.LogWarningFormat("Warning: no height specified for 'Font {0}' in menu '{1}'\n", font2.Key, MenuName);
@@ -1389,7 +1389,7 @@ public class CMenu : ListNode
                                 else
                                 {
                                     font2.BaseSize = ParseFloat(key);
-                                    key = GameUtils.ReadToken(text, ref num, true, false);
+                                    key = GameUtils.ReadToken(text, ref pos, true, false);
                                 }
                             }
                         }
@@ -1404,7 +1404,7 @@ public class CMenu : ListNode
                 }
                 else if (key == "fontcolor")
                 {
-                    key = GameUtils.ReadToken(text, ref num, true, false);
+                    key = GameUtils.ReadToken(text, ref pos, true, false);
                     if (key.Length <= 0)
                     {
                         Debug.LogWarningFormat("Warning: no name specified after keyword 'FontColor' in menu '{0}'\n", MenuName);
@@ -1415,19 +1415,19 @@ public class CMenu : ListNode
                         if (font3 != null)
                         {
                             bool shadowSet = false;
-                            key = GameUtils.ReadToken(text, ref num, true, false);
+                            key = GameUtils.ReadToken(text, ref pos, true, false);
                             if (key != ".")
                             {
                                 font3.TextColor = ParseColorNumber(key);
                             }
-                            key = GameUtils.ReadToken(text, ref num, true, false);
+                            key = GameUtils.ReadToken(text, ref pos, true, false);
                             if (key.Length > 0)
                             {
                                 if (key != ".")
                                 {
                                     font3.BackgroundColor = ParseColorNumber(key);
                                 }
-                                key = GameUtils.ReadToken(text, ref num, true, false);
+                                key = GameUtils.ReadToken(text, ref pos, true, false);
                                 if (key.Length > 0)
                                 {
                                     if (key != ".")
@@ -1471,7 +1471,7 @@ public class CMenu : ListNode
                 }
                 else if (key == "getfullversion")
                 {
-                    num = ParseGetFullVersion(flags, path, depth, text, num);
+                    pos = ParseGetFullVersion(flags, path, depth, text, pos);
                     Options |= MenuOptions.BackgroundSet;
                 }
                 else if (key == "nogetfullversion")
@@ -1480,7 +1480,7 @@ public class CMenu : ListNode
                 }
                 else if (key == "selectsymbolscale")
                 {
-                    key = GameUtils.ReadToken(text, ref num, true, false);
+                    key = GameUtils.ReadToken(text, ref pos, true, false);
                     SymbolScale = ParseFloat(key);
                 }
                 else if (key == "silentmode")
@@ -1489,15 +1489,15 @@ public class CMenu : ListNode
                 }
                 else if (key == "shrinkto")
                 {
-                    key = GameUtils.ReadToken(text, ref num, true, false);
+                    key = GameUtils.ReadToken(text, ref pos, true, false);
                     if (key.Length > 0)
                     {
                         ShrinkLeft = ParseFloat(key);
-                        key = GameUtils.ReadToken(text, ref num, true, false);
+                        key = GameUtils.ReadToken(text, ref pos, true, false);
                         if (key.Length > 0)
                         {
                             ShrinkRight = ParseFloat(key);
-                            key = GameUtils.ReadToken(text, ref num, true, false);
+                            key = GameUtils.ReadToken(text, ref pos, true, false);
                         }
                         else
                         {
@@ -1511,7 +1511,7 @@ public class CMenu : ListNode
                 }
                 else if (key == "loopmacro")
                 {
-                    key = GameUtils.ReadToken(text, ref num, true, false);
+                    key = GameUtils.ReadToken(text, ref pos, true, false);
                     int count = (int)ParseDouble(key);
 
                     // Every pass re-parses the same body from the line after LoopMacro; idxLine
@@ -1547,7 +1547,7 @@ public class CMenu : ListNode
                 }
                 else if (key == "menuenterparam")
                 {
-                    key = GameUtils.ReadToken(text, ref num, true, false);
+                    key = GameUtils.ReadToken(text, ref pos, true, false);
                     if (key.Length > 0)
                     {
                         EnterParam = GameUtils.ParseIntFast(key, 0);
@@ -1574,14 +1574,14 @@ public class CMenu : ListNode
                 }
                 else if (key == "forcemusic")
                 {
-                    key = GameUtils.ReadToken(text, ref num, true, false);
+                    key = GameUtils.ReadToken(text, ref pos, true, false);
                     Music = (MusicCategory)GameUtils.ParseIntFast(key, 0);
                 }
                 else
                 {
                     Debug.LogWarningFormat(
                         "Warning: Unknown global keyword '{0}' in menu '{1}' (line = '{2}')\n",
-                        key, MenuName, GameUtils.ReadLine(text, ref num, true, '\uFFFF', false)
+                        key, MenuName, GameUtils.ReadLine(text, ref pos, true, '\uFFFF', false)
                     );
                 }
             }
