@@ -974,8 +974,8 @@ public class CMenu : ListNode
                             string imageName = key;
                             // The next token is peeked; a rectangle is parsed only when it is not
                             // '.', which keeps the default rectangle.
-                            int idxLineSav = pos;
-                            key = GameUtils.ReadToken(text, ref idxLineSav, true, false);
+                            int peekPos = pos;
+                            key = GameUtils.ReadToken(text, ref peekPos, true, false);
                             if (key.Length > 0)
                             {
                                 Options |= MenuOptions.BackgroundSet;
@@ -986,7 +986,7 @@ public class CMenu : ListNode
                                 }
                                 else
                                 {
-                                    pos = idxLineSav;
+                                    pos = peekPos;
                                 }
 
                                 key = GameUtils.ReadToken(text, ref pos, true, false);
