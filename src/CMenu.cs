@@ -406,12 +406,12 @@ public class CMenu : ListNode
 
     /// <summary>
     /// Def creates missing variables; Add needs an existing one. A text variable only takes a new
-    /// value by Def when it already existed, which is when index was moved to num.
+    /// value by Def when it already existed, which is when index was moved to valueStart.
     /// </summary>
     public int ParseVariableCommand(string text, int index = 0, bool isAdd = false)
     {
-        int num = index;
-        string name = GameUtils.ReadToken(text, ref num, true, false);
+        int valueStart = index;
+        string name = GameUtils.ReadToken(text, ref valueStart, true, false);
 
         VariableBase variable = FindVariable(name);
         if (variable == null && isAdd == false)
@@ -420,7 +420,7 @@ public class CMenu : ListNode
         }
         else
         {
-            index = num;
+            index = valueStart;
         }
 
         if (variable == null)
@@ -441,7 +441,7 @@ public class CMenu : ListNode
 
         if (variable is TextVariable textVariable)
         {
-            if (isAdd == false && index == num)
+            if (isAdd == false && index == valueStart)
             {
                 name = GameUtils.ReadToken(text, ref index, true, false);
                 textVariable.Entry.SetValue(name);
@@ -451,7 +451,7 @@ public class CMenu : ListNode
         }
 
         index = GameUtils.SkipBlanks(text, index);
-        num = index;
+        valueStart = index;
         string value = GameUtils.ReadToken(text, ref index, false, false);
         if (value.Length == 0)
         {
@@ -502,7 +502,7 @@ public class CMenu : ListNode
                 index--;
             }
 
-            result = FormulaEvaluator.EvaluateExpression(text.Substring(num, index - num), null);
+            result = FormulaEvaluator.EvaluateExpression(text.Substring(valueStart, index - valueStart), null);
         }
 
         NumberVariable number = variable as NumberVariable;
