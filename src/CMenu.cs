@@ -528,12 +528,12 @@ public class CMenu : ListNode
 
         while (true)
         {
-            int num = index;
-            string token = GameUtils.ReadToken(text, ref num, true, false);
+            int tokenEnd = index;
+            string token = GameUtils.ReadToken(text, ref tokenEnd, true, false);
             if (token.Length == 0)
                 break;
 
-            index = num;
+            index = tokenEnd;
             count++;
             if (token != ".")
             {
