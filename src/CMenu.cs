@@ -1370,25 +1370,25 @@ public class CMenu : ListNode
                     }
                     else
                     {
-                        LoadedTextStyle font2 = FindFont(key);
-                        if (font2 != null)
+                        LoadedTextStyle font = FindFont(key);
+                        if (font != null)
                         {
                             key = GameUtils.ReadToken(text, ref pos, true, false);
                             if (key.Length == 0)
                             {
-                                Debug.LogWarningFormat("Warning: no width specified for 'Font {0}' in menu '{1}'\n", font2.Key, MenuName);
+                                Debug.LogWarningFormat("Warning: no width specified for 'Font {0}' in menu '{1}'\n", font.Key, MenuName);
                             }
                             else
                             {
-                                font2.FontSize = ParseFloat(key);
+                                font.FontSize = ParseFloat(key);
                                 key = GameUtils.ReadToken(text, ref pos, true, false);
                                 if (key.Length == 0)
                                 {
-                                    Debug.LogWarningFormat("Warning: no height specified for 'Font {0}' in menu '{1}'\n", font2.Key, MenuName);
+                                    Debug.LogWarningFormat("Warning: no height specified for 'Font {0}' in menu '{1}'\n", font.Key, MenuName);
                                 }
                                 else
                                 {
-                                    font2.BaseSize = ParseFloat(key);
+                                    font.BaseSize = ParseFloat(key);
                                     key = GameUtils.ReadToken(text, ref pos, true, false);
                                 }
                             }
