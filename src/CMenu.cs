@@ -1411,28 +1411,28 @@ public class CMenu : ListNode
                     }
                     else
                     {
-                        LoadedTextStyle font3 = FindFont(key);
-                        if (font3 != null)
+                        LoadedTextStyle font = FindFont(key);
+                        if (font != null)
                         {
                             bool shadowSet = false;
                             key = GameUtils.ReadToken(text, ref pos, true, false);
                             if (key != ".")
                             {
-                                font3.TextColor = ParseColorNumber(key);
+                                font.TextColor = ParseColorNumber(key);
                             }
                             key = GameUtils.ReadToken(text, ref pos, true, false);
                             if (key.Length > 0)
                             {
                                 if (key != ".")
                                 {
-                                    font3.BackgroundColor = ParseColorNumber(key);
+                                    font.BackgroundColor = ParseColorNumber(key);
                                 }
                                 key = GameUtils.ReadToken(text, ref pos, true, false);
                                 if (key.Length > 0)
                                 {
                                     if (key != ".")
                                     {
-                                        font3.ImageColor = ParseColorNumber(key);
+                                        font.ImageColor = ParseColorNumber(key);
                                     }
                                     shadowSet = true;
                                 }
@@ -1441,7 +1441,7 @@ public class CMenu : ListNode
                             // colour.
                             if (shadowSet == false)
                             {
-                                font3.ImageColor = font3.TextColor;
+                                font.ImageColor = font.TextColor;
                             }
                         }
                         else
