@@ -2268,8 +2268,8 @@ public class CMenu : ListNode
 
                     if (hasText)
                     {
-                        Vector2 vec = new Vector2(MenuManager.CursorZone.width * .5f, MenuManager.CursorZone.height * .5f);
-                        entry.Offset = MenuManager.LastMousePos + vec;
+                        Vector2 halfCursor = new Vector2(MenuManager.CursorZone.width * .5f, MenuManager.CursorZone.height * .5f);
+                        entry.Offset = MenuManager.LastMousePos + halfCursor;
                         entry.CurrentState.CopyFrom(entry.DefaultState);
                         entry.CurrentState.FontAsset = entry.DefaultBackground;
                         GuiManager.SetFont(entry.CurrentState);
@@ -2291,13 +2291,13 @@ public class CMenu : ListNode
                         // side of the cursor, and its padding offset is dropped on that axis.
                         if (entry.Offset.x + vecSize.x > menuWidth)
                         {
-                            entry.Offset.x -= vecSize.x + vec.x;
+                            entry.Offset.x -= vecSize.x + halfCursor.x;
                             vecScale.x = 0f;
                         }
 
                         if (entry.Offset.y + vecSize.y > GuiManager.LayoutConstants.ReferenceHeight)
                         {
-                            entry.Offset.y -= vecSize.y + vec.y;
+                            entry.Offset.y -= vecSize.y + halfCursor.y;
                             vecScale.y = 0f;
                         }
 
