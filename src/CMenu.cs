@@ -2286,30 +2286,30 @@ public class CMenu : ListNode
                             vecSize.y += entry.DefaultState.Padding.Bottom;
                         }
 
-                        Vector2 vecScale = new Vector2(1f, 1f);
+                        Vector2 paddingScale = new Vector2(1f, 1f);
                         // A tooltip that would cross the right or bottom edge flips to the other
                         // side of the cursor, and its padding offset is dropped on that axis.
                         if (entry.Offset.x + vecSize.x > menuWidth)
                         {
                             entry.Offset.x -= vecSize.x + halfCursor.x;
-                            vecScale.x = 0f;
+                            paddingScale.x = 0f;
                         }
 
                         if (entry.Offset.y + vecSize.y > GuiManager.LayoutConstants.ReferenceHeight)
                         {
                             entry.Offset.y -= vecSize.y + halfCursor.y;
-                            vecScale.y = 0f;
+                            paddingScale.y = 0f;
                         }
 
                         if (entry.LeftSlot != null)
                         {
-                            entry.Offset.x += entry.LeftSlot.Padding.x * vecScale.x;
-                            entry.Offset.y += entry.LeftSlot.Padding.y * vecScale.y;
+                            entry.Offset.x += entry.LeftSlot.Padding.x * paddingScale.x;
+                            entry.Offset.y += entry.LeftSlot.Padding.y * paddingScale.y;
                         }
                         else
                         {
-                            entry.Offset.x += entry.DefaultState.Padding.Left * vecScale.x;
-                            entry.Offset.y += entry.DefaultState.Padding.Bottom * vecScale.y;
+                            entry.Offset.x += entry.DefaultState.Padding.Left * paddingScale.x;
+                            entry.Offset.y += entry.DefaultState.Padding.Bottom * paddingScale.y;
                         }
 
                         if (MenuManager.TooltipShowTime < GameUtils.TotalSeconds)
