@@ -2350,7 +2350,7 @@ public class CMenu : ListNode
         }
 
         Options |= MenuOptions.Entered;
-        bool savedFlag = MenuManager.IsRunningEnterExit;
+        bool wasRunningEnterExit = MenuManager.IsRunningEnterExit;
         MenuManager.SetFocusMenu(this);
         if (EnterItem != null)
         {
@@ -2388,7 +2388,7 @@ public class CMenu : ListNode
         }
 
         Slots[1] = null;
-        MenuManager.IsRunningEnterExit = savedFlag;
+        MenuManager.IsRunningEnterExit = wasRunningEnterExit;
         Options &= ~MenuOptions.Entered;
 
         return result;
@@ -2396,7 +2396,7 @@ public class CMenu : ListNode
 
     public void OnExit(bool force = false)
     {
-        bool savedFlag = MenuManager.IsRunningEnterExit;
+        bool wasRunningEnterExit = MenuManager.IsRunningEnterExit;
         MenuManager.SetFocusMenu(this);
         MenuManager.IsRunningEnterExit = true;
         for (int i = 0; i < ItemCount; i++)
@@ -2425,7 +2425,7 @@ public class CMenu : ListNode
         }
 
         Slots[1] = null;
-        MenuManager.IsRunningEnterExit = savedFlag;
+        MenuManager.IsRunningEnterExit = wasRunningEnterExit;
         if (ScenePath != null & force)
         {
             GameSystem.m_pCurrent.OnSceneLoaded(ScenePath);
