@@ -262,13 +262,13 @@ public class CTooInterface
 	}
 
 	/// <summary>
-	/// With jt 0 the controller name is matched against localized auto-detect strings from suffix
+	/// With joyType 0 the controller name is matched against localized auto-detect strings from suffix
 	/// 03 to 40; the first missing string ends the search. The returned type picks the TypeTag
 	/// string, which gets a trailing underscore when present.
 	/// </summary>
-	public int DetectJoyType(int jt, string jtTag = "JoyTypeTag", string jtAuto = "JoyTypeAuto")
+	public int DetectJoyType(int joyType, string jtTag = "JoyTypeTag", string jtAuto = "JoyTypeAuto")
 	{
-		if (jt == 0)
+		if (joyType == 0)
 		{
 			if (ControllerName != null)
 			{
@@ -282,22 +282,22 @@ public class CTooInterface
 					}
 					if (name.Contains(autoName.ToLowerInvariant()))
 					{
-						jt = i;
+						joyType = i;
 						break;
 					}
 				}
 			}
-			if (jt == 0 && JoystickCount > 0)
+			if (joyType == 0 && JoystickCount > 0)
 			{
-				jt = 1;
+				joyType = 1;
 			}
 		}
-		TypeTag = MenuManager.GetLocalizedText(jtTag + (jt + 1).ToString("D2"), false, false);
+		TypeTag = MenuManager.GetLocalizedText(jtTag + (joyType + 1).ToString("D2"), false, false);
 		if (TypeTag != null)
 		{
 			TypeTag += "_";
 		}
-		return jt;
+		return joyType;
 	}
 
 	/// <summary>
