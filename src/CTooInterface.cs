@@ -266,7 +266,7 @@ public class CTooInterface
 	/// 03 to 40; the first missing string ends the search. The returned type picks the TypeTag
 	/// string, which gets a trailing underscore when present.
 	/// </summary>
-	public int DetectJoyType(int joyType, string jtTag = "JoyTypeTag", string jtAuto = "JoyTypeAuto")
+	public int DetectJoyType(int joyType, string tagPrefix = "JoyTypeTag", string autoPrefix = "JoyTypeAuto")
 	{
 		if (joyType == 0)
 		{
@@ -275,7 +275,7 @@ public class CTooInterface
 				string name = ControllerName.ToLowerInvariant();
 				for (int i = 2; i < 40; i++)
 				{
-					string autoName = MenuManager.GetLocalizedText(jtAuto + (i + 1).ToString("D2"), false, false);
+					string autoName = MenuManager.GetLocalizedText(autoPrefix + (i + 1).ToString("D2"), false, false);
 					if (autoName == null)
 					{
 						break;
@@ -292,7 +292,7 @@ public class CTooInterface
 				joyType = 1;
 			}
 		}
-		TypeTag = MenuManager.GetLocalizedText(jtTag + (joyType + 1).ToString("D2"), false, false);
+		TypeTag = MenuManager.GetLocalizedText(tagPrefix + (joyType + 1).ToString("D2"), false, false);
 		if (TypeTag != null)
 		{
 			TypeTag += "_";
