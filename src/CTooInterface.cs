@@ -497,7 +497,7 @@ public class CTooInterface
 	/// Key codes in the given binding are offset by BaseKey in place, so passing the same
 	/// InputBinding twice offsets it twice.
 	/// </summary>
-	public void SetBinding(int i, InputBinding key, InputSlot.BindingOptions flag = (InputSlot.BindingOptions)0, int bindGroup = 0)
+	public void SetBinding(int i, InputBinding key, InputSlot.BindingOptions flags = (InputSlot.BindingOptions)0, int bindGroup = 0)
 	{
 		if ((uint)i >= (uint)Bindings.Length)
 		{
@@ -508,11 +508,11 @@ public class CTooInterface
 			Bindings[i] = new InputSlot();
 		}
 		// Toggle always implies Analog, in both binding setters.
-		if ((flag & InputSlot.BindingOptions.Toggle) != 0)
+		if ((flags & InputSlot.BindingOptions.Toggle) != 0)
 		{
-			flag |= InputSlot.BindingOptions.Analog;
+			flags |= InputSlot.BindingOptions.Analog;
 		}
-		Bindings[i].Set(flag);
+		Bindings[i].Set(flags);
 		Bindings[i].Binding = key;
 		Bindings[i].StateIndex = bindGroup;
 		if (key.Keys == null)
