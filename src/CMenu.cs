@@ -1685,7 +1685,7 @@ public class CMenu : ListNode
             MenuName = ModFile.EnsureExtension(fileName, string.Empty);
         }
 
-        string text = MenuManager.MenuRootPath + fileName;
+        string menuPath = MenuManager.MenuRootPath + fileName;
 
         if ((flags & MenuLoadFlags.ReloadParents) != 0)
         {
@@ -1795,11 +1795,11 @@ public class CMenu : ListNode
         // Slot 0 is the default font, so new fonts are numbered from 1.
         FontCount = 1;
 
-        if (ParseScript(text, 0, false, flags, 0) == 0)
+        if (ParseScript(menuPath, 0, false, flags, 0) == 0)
         {
             Debug.LogWarningFormat(
                 "Warning: can't open menu file '{0}' ?!?\n",
-                text
+                menuPath
             );
         }
 
