@@ -75,53 +75,53 @@ public class ScriptContext : ListNode
         Suffix = pSuffix;
         Writable = pWritable;
 
-        string s1 = pParams[0];
+        string section = pParams[0];
 
         // With a single parameter it binds to an existing dollar variable, and falls back to the
         // first pool variable after a warning. It returns false because no section/key pair was
         // given.
         if (pParams.Length == 1)
         {
-            TextVariable Var1 = CMenu.FindDollarVariable(s1, false);
+            TextVariable variable = CMenu.FindDollarVariable(section, false);
 
-            if (Var1 != null)
-                Entry = Var1.Entry;
+            if (variable != null)
+                Entry = variable.Entry;
             else
             {
                 Entry = CMenu.DollarPool[0].Entry;
-                UnityEngine.Debug.LogWarningFormat("Warning: unknown Variable '{0}' {1}\n", s1,
+                UnityEngine.Debug.LogWarningFormat("Warning: unknown Variable '{0}' {1}\n", section,
                     MenuItem.DescribeLocation());
             }
 
             return false;
         }
 
-        string s2 = pParams[1];
+        string entryName = pParams[1];
 
         // Parameters that start with '$' are read through variables here, and the variables are
         // kept so ResolveVariables can look them up again later.
-        if (s1[0] == '$')
+        if (section[0] == '$')
         {
-            KeyVariable = CMenu.FindDollarVariable(s1, false);
+            KeyVariable = CMenu.FindDollarVariable(section, false);
             if (KeyVariable == null)
-                UnityEngine.Debug.LogWarningFormat("Warning: unknown Variable '{0}' {1}\n", s1,
+                UnityEngine.Debug.LogWarningFormat("Warning: unknown Variable '{0}' {1}\n", section,
                     MenuItem.DescribeLocation());
         }
 
-        if (s2[0] == '$')
+        if (entryName[0] == '$')
         {
-            ValueVariable = CMenu.FindDollarVariable(s2, false);
+            ValueVariable = CMenu.FindDollarVariable(entryName, false);
             if (ValueVariable == null)
-                UnityEngine.Debug.LogWarningFormat("Warning: unknown Variable '{0}' {1}\n", s2,
+                UnityEngine.Debug.LogWarningFormat("Warning: unknown Variable '{0}' {1}\n", entryName,
                     MenuItem.DescribeLocation());
         }
 
         // The variables' current text replaces the names, so the entry is chosen by their values
         // at this moment.
-        if (KeyVariable != null) s1 = KeyVariable.Value;
-        if (ValueVariable != null) s2 = ValueVariable.Value;
+        if (KeyVariable != null) section = KeyVariable.Value;
+        if (ValueVariable != null) entryName = ValueVariable.Value;
 
-        Entry = GameSystem.GetOrCreateEntry(s1, s2, 0, Writable);
+        Entry = GameSystem.GetOrCreateEntry(section, entryName, 0, Writable);
 
         return true;
     }
@@ -132,19 +132,19 @@ public class ScriptContext : ListNode
         // variable moves it to another entry.
         if (KeyVariable != null || ValueVariable != null)
         {
-            string s1 = KeyVariable != null ? KeyVariable.Value : Entry.m_section.m_key;
-            string s2 = ValueVariable != null ? ValueVariable.Value : Entry.m_key;
-            CAssert.Check(s1 != null, "");
-            CAssert.Check(s2 != null, "");
+            string section = KeyVariable != null ? KeyVariable.Value : Entry.m_section.m_key;
+            string entryName = ValueVariable != null ? ValueVariable.Value : Entry.m_key;
+            CAssert.Check(section != null, "");
+            CAssert.Check(entryName != null, "");
             // These fallbacks only come into play after a failed assert, so a missing name still
             // yields some entry.
-            if (s1 == null)
-                s1 = "Intern";
+            if (section == null)
+                section = "Intern";
 
-            if (s2 == null)
-                s2 = "Bug";
+            if (entryName == null)
+                entryName = "Bug";
 
-            Entry = GameSystem.GetOrCreateEntry(MenuManager.PassThroughKey(s1), MenuManager.PassThroughKey(s2), 0, true);
+            Entry = GameSystem.GetOrCreateEntry(MenuManager.PassThroughKey(section), MenuManager.PassThroughKey(entryName), 0, true);
         }
     }
 
@@ -252,10 +252,10 @@ public class ScriptContext : ListNode
 
         CAssert.Check(Writable, "Trying to write a string to a read-only CCfg !");
 
-        ScriptNode Var1 = this.NodeAt(pIdx);
-        FormulaEvaluator.StringNode node = Var1.Value as FormulaEvaluator.StringNode;
+        ScriptNode slot = this.NodeAt(pIdx);
+        FormulaEvaluator.StringNode node = slot.Value as FormulaEvaluator.StringNode;
         // An existing string node is edited in place, and any other kind of node is replaced.
-        if (node == null) Var1.Value = new FormulaEvaluator.StringNode(pValue);
+        if (node == null) slot.Value = new FormulaEvaluator.StringNode(pValue);
         else node.Text = pValue;
     }
 
@@ -264,9 +264,9 @@ public class ScriptContext : ListNode
         CAssert.Check(Writable, "Trying to write a CodeText to a read-only CCfg !");
         CAssert.Check(pIdx != -1, "");
 
-        ScriptNode Var1 = this.NodeAt(pIdx);
-        FormulaEvaluator.TextNode node = Var1.Value as FormulaEvaluator.TextNode;
-        if (node == null) Var1.Value = new FormulaEvaluator.TextNode(pCode);
+        ScriptNode slot = this.NodeAt(pIdx);
+        FormulaEvaluator.TextNode node = slot.Value as FormulaEvaluator.TextNode;
+        if (node == null) slot.Value = new FormulaEvaluator.TextNode(pCode);
         else node.Key = pCode;
     }
 
@@ -318,9 +318,9 @@ public class ScriptContext : ListNode
 
         CAssert.Check(Writable, "Trying to write to a read-only CCfg !");
 
-        ScriptNode Var1 = this.NodeAt(pIdx);
-        FormulaEvaluator.ConstantNode node = Var1.Value as FormulaEvaluator.ConstantNode;
-        if (node == null) Var1.Value = new FormulaEvaluator.ConstantNode(pValue);
+        ScriptNode slot = this.NodeAt(pIdx);
+        FormulaEvaluator.ConstantNode node = slot.Value as FormulaEvaluator.ConstantNode;
+        if (node == null) slot.Value = new FormulaEvaluator.ConstantNode(pValue);
         else node.Number = pValue;
     }
 
@@ -388,7 +388,7 @@ public class ScriptContext : ListNode
         CAssert.Check(pIdx >= -2 && pIdx < NodeCount, "");
         // The slots must exist before NodeAt, which asserts on an out-of-range index.
         if (pIdx != -2) EnsureNodes(pIdx);
-        ScriptNode Var = this.NodeAt(pIdx);
+        ScriptNode slot = this.NodeAt(pIdx);
         // After an append, pIdx names the new last slot.
         if (pIdx == -2) pIdx = NodeCount - 1;
         ParseOk = true;
@@ -397,7 +397,7 @@ public class ScriptContext : ListNode
 
         if (first == '{')
         {
-            Var.Value = FormulaEvaluator.BuildTree(str, null);
+            slot.Value = FormulaEvaluator.BuildTree(str, null);
         }
         else if (first == '/')
         {
@@ -407,7 +407,7 @@ public class ScriptContext : ListNode
             // again.
             if (str[0] == '{')
             {
-                Var.Value = FormulaEvaluator.BuildTree(str, null);
+                slot.Value = FormulaEvaluator.BuildTree(str, null);
             }
             else
             {
@@ -419,11 +419,11 @@ public class ScriptContext : ListNode
                     UnityEngine.Debug.LogWarningFormat("Warning: wrong format for '{0}' {1}\n", str,
                         MenuItem.DescribeLocation());
                     ParseOk = false;
-                    Var.Value = new FormulaEvaluator.ConstantNode(0);
+                    slot.Value = new FormulaEvaluator.ConstantNode(0);
                 }
                 else
                 {
-                    Var.Value = new FormulaEvaluator.EntryNode(sParams, null);
+                    slot.Value = new FormulaEvaluator.EntryNode(sParams, null);
                 }
             }
         }
@@ -437,7 +437,7 @@ public class ScriptContext : ListNode
                     str = str.Substring(1, firstSpaceIdx - 1) + " : " + str.Substring(firstSpaceIdx);
             }
 
-            Var.Value = FormulaEvaluator.BuildTree(str, null);
+            slot.Value = FormulaEvaluator.BuildTree(str, null);
 
         }
         // This returns the offset after the consumed token, or -2 when the whole string was used.
