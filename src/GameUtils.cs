@@ -374,9 +374,9 @@ static public class GameUtils
 		Bounds bounds = new Bounds(Vector3.zero, Vector3.zero);
 		int Count = renderers.Length;
 
-		for (int n = 0; n < Count; n++)
+		for (int i = 0; i < Count; i++)
 		{
-			Renderer child = renderers[n];
+			Renderer child = renderers[i];
 			if (first)
 			{
 				bounds.Encapsulate(child.bounds);
@@ -1247,17 +1247,17 @@ static public class GameUtils
 	static public int[] ParseIntArray (this string s, char parameterSeparator = ' ')
 	{
 		string[] ss = s.SplitOn(parameterSeparator);
-		int[] n = new int[ss.Length];
+		int[] values = new int[ss.Length];
 		for (int i = 0; i < ss.Length; i++)
 		{
 			// A token that fails to parse leaves 0 in its slot and logs a warning, so the array
 			// always has one entry per token.
-			if (!int.TryParse(ss[i], out n[i]))
+			if (!int.TryParse(ss[i], out values[i]))
 			{
 				Debug.LogWarningFormat("Token #{0} '{1}' in '{2}' isn't a number", i, ss[i], s);
 			}
 		}
-		return n;
+		return values;
 	}
 
 	static public string[] LowerCopy (this string[] sa)
@@ -1599,33 +1599,33 @@ static public class GameUtils
 		{
 			return false;
 		}
-		int lDeb = s.Length - rLength;
-		for (int ssPtr = 0; ssPtr < rLength; ssPtr++)
+		int index = s.Length - rLength;
+		for (int i = 0; i < rLength; i++)
 		{
-			if (s[lDeb] != rvalue[ssPtr])
+			if (s[index] != rvalue[i])
 			{
 				return false;
 			}
-			lDeb++;
+			index++;
 		}
 		return true;
 	}
 
-	static public bool StartsWithAt (string s, string rvalue, int ssPtr = 0)
+	static public bool StartsWithAt (string s, string rvalue, int index = 0)
 	{
 		int rLength = rvalue.Length;
-		// ssPtr is the start offset in s, so the text only has to fit after it.
-		if (rLength > s.Length - ssPtr)
+		// index is the start offset in s, so the text only has to fit after it.
+		if (rLength > s.Length - index)
 		{
 			return false;
 		}
 		for (int i = 0; i < rLength; i++)
 		{
-			if (s[ssPtr] != rvalue[i])
+			if (s[index] != rvalue[i])
 			{
 				return false;
 			}
-			ssPtr++;
+			index++;
 		}
 		return true;
 	}
@@ -1660,37 +1660,37 @@ static public class GameUtils
 		{
 			return false;
 		}
-		int lDeb = s.Length - rLength;
-		for (int ssPtr = 0; ssPtr < rLength; ssPtr++)
+		int index = s.Length - rLength;
+		for (int i = 0; i < rLength; i++)
 		{
-			char c = s[lDeb];
-			char cr = rvalue[ssPtr];
+			char c = s[index];
+			char cr = rvalue[i];
 			// Only ASCII letters are folded; other characters must match exactly.
 			if (c != cr && c.ToLowerAscii() != cr.ToLowerAscii())
 			{
 				return false;
 			}
-			lDeb++;
+			index++;
 		}
 		return true;
 	}
 
-	static public bool StartsWithIgnoreCase (string s, string rvalue, int ssPtr = 0)
+	static public bool StartsWithIgnoreCase (string s, string rvalue, int index = 0)
 	{
 		int rLength = rvalue.Length;
-		if (rLength > s.Length - ssPtr)
+		if (rLength > s.Length - index)
 		{
 			return false;
 		}
 		for (int i = 0; i < rLength; i++)
 		{
-			char c = s[ssPtr];
+			char c = s[index];
 			char cr = rvalue[i];
 			if (c != cr && c.ToLowerAscii() != cr.ToLowerAscii())
 			{
 				return false;
 			}
-			ssPtr++;
+			index++;
 		}
 		return true;
 	}
@@ -1845,19 +1845,19 @@ static public class GameUtils
 		// changes. Empty text throws.
 		if (command[0] == '/')
 		{
-			int n = command.IndexOf('/', 1);
-			if (n >= 0)
+			int slash = command.IndexOf('/', 1);
+			if (slash >= 0)
 			{
-				int n2 = command.IndexOf('+', n);
-				if (n2 < 0)
+				int sign = command.IndexOf('+', slash);
+				if (sign < 0)
 				{
-					n2 = command.IndexOf('-', n);
+					sign = command.IndexOf('-', slash);
 				}
-				if (n2 >= 0)
+				if (sign >= 0)
 				{
-					if (n2 > n)
+					if (sign > slash)
 					{
-						command = "{" + command.Substring(1, n - 1) + "." + command.Substring(n + 1, n2 - (n + 1)) + "}" + command.Substring(n2);
+						command = "{" + command.Substring(1, slash - 1) + "." + command.Substring(slash + 1, sign - (slash + 1)) + "}" + command.Substring(sign);
 					}
 				}
 			}
@@ -1907,7 +1907,7 @@ static public class GameUtils
 			return s;
 
 		// One tab per 8 columns needed, rounded up: 10 short of size gives 2 tabs.
-		for (int i = (size - s.Length + 7) / 8, n = 0; n < i; n++)
+		for (int tabs = (size - s.Length + 7) / 8, i = 0; i < tabs; i++)
 		{
 			s += "\t";
 		}
@@ -2037,23 +2037,23 @@ static public class GameUtils
 	}
 
 	// search offset of end of substring
-	static public int IndexAfter (this string s, string s2, int index = 0)
+	static public int IndexAfter (this string s, string substring, int index = 0)
 	{
-		int index2 = s.IndexOf(s2, index);
-		if (index2 >= 0)
+		int end = s.IndexOf(substring, index);
+		if (end >= 0)
 		{
-			index2 += s2.Length;
+			end += substring.Length;
 		}
-		return index2;
+		return end;
 	}
 
-	static public int IndexOfNth (this string s, string s2, int iMax, int index = 0)
+	static public int IndexOfNth (this string s, string substring, int iMax, int index = 0)
 	{
 		// Returns the index one past the iMax-th match, or -1 once a match is missing; iMax of 0
 		// returns index unchanged.
 		for (int i = 0; i < iMax; i++)
 		{
-			index = s.IndexOf(s2, index);
+			index = s.IndexOf(substring, index);
 			if (index < 0)
 			{
 				break;
