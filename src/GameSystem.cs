@@ -693,9 +693,9 @@ public class GameSystem : MonoBehaviour
 		case InputInterfaceId.Step01:
 		case InputInterfaceId.Step02:
 			// Keyboard
-			int	gKey;
-			for(gKey = 0; gKey < m_NbInputButtons; gKey++) {
-				string[]	spl = GameUtils.SplitOn(GameUtils.IniConfig.GetString(iniCfgName, m_pKeyIniString[gKey * 2], m_pKeyIniString[gKey * 2 + 1]), '+');
+			int	keyButton;
+			for(keyButton = 0; keyButton < m_NbInputButtons; keyButton++) {
+				string[]	spl = GameUtils.SplitOn(GameUtils.IniConfig.GetString(iniCfgName, m_pKeyIniString[keyButton * 2], m_pKeyIniString[keyButton * 2 + 1]), '+');
 				InputBinding	button = new InputBinding();
 				// Two passes over the combo: the first counts valid key names to size the array,
 				// the second fills it. Unknown names are warned about only once.
@@ -708,7 +708,7 @@ public class GameSystem : MonoBehaviour
 						KeyCode key;
 						if (!KeyboardInput.KeyNameToCode.TryGetValue (keyString, out key))
 						{
-							if (step == 0) Debug.LogWarningFormat ("Warning: '{0}' isn't a key name (for [{1}]->{2})", keyString, iniCfgName, m_pKeyIniString [gKey * 2]);
+							if (step == 0) Debug.LogWarningFormat ("Warning: '{0}' isn't a key name (for [{1}]->{2})", keyString, iniCfgName, m_pKeyIniString [keyButton * 2]);
 							continue;
 						}
 						if(step == 1)
@@ -724,23 +724,23 @@ public class GameSystem : MonoBehaviour
 						else
 						{
 							KeyCode key;
-							KeyboardInput.KeyNameToCode.TryGetValue (m_pKeyIniString [gKey * 2 + 1], out key);
+							KeyboardInput.KeyNameToCode.TryGetValue (m_pKeyIniString [keyButton * 2 + 1], out key);
 							button.Set (key);
 							break;
 						}
 					}
 				}
-				pInputCI.SetBinding(gKey, button, ButtonInfo((GameButton)gKey), GetButtonExtra((GameButton)gKey));
+				pInputCI.SetBinding(keyButton, button, ButtonInfo((GameButton)keyButton), GetButtonExtra((GameButton)keyButton));
 			}
 			break;
 		case InputInterfaceId.Step03:
 		default:
 			pInputCI.IsActive = true;
-			for(int gjoyKey = 0; gjoyKey < m_NbInputButtons; gjoyKey++) {
-				string	keyName = m_pJoyIniString[gjoyKey * 2];
-				string	keyValue = GameUtils.IniConfig.GetString(iniCfgName, keyName, m_pJoyIniString[gjoyKey * 2 + 1]);
+			for(int joyButton = 0; joyButton < m_NbInputButtons; joyButton++) {
+				string	keyName = m_pJoyIniString[joyButton * 2];
+				string	keyValue = GameUtils.IniConfig.GetString(iniCfgName, keyName, m_pJoyIniString[joyButton * 2 + 1]);
 				// "0" in the ini means unset, so the table default is used.
-				if (keyValue == "0") keyValue = m_pJoyIniString [gjoyKey * 2 + 1];
+				if (keyValue == "0") keyValue = m_pJoyIniString [joyButton * 2 + 1];
 				string[]				spl = GameUtils.SplitOn (keyValue, '+');
 				InputBinding		button = new InputBinding();
 				for (int step = 0; step < 2; ++step)
@@ -788,7 +788,7 @@ public class GameSystem : MonoBehaviour
 							button.Axes = new int[axisIndex];
 					}
 				}
-				pInputCI.SetBinding(gjoyKey, button, ButtonInfo((GameButton)gjoyKey), GetButtonExtra((GameButton)gjoyKey));
+				pInputCI.SetBinding(joyButton, button, ButtonInfo((GameButton)joyButton), GetButtonExtra((GameButton)joyButton));
 			}
 			break;
 		}
