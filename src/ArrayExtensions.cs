@@ -13,9 +13,9 @@ public static class ArrayExtensions
         {
             return null;
         }
-        T[] array2 = new T[array.Length];
-        array.CopyTo(array2, 0);
-        return array2;
+        T[] copy = new T[array.Length];
+        array.CopyTo(copy, 0);
+        return copy;
     }
 
     /// <summary>
@@ -253,8 +253,8 @@ public static class ArrayExtensions
     /// </summary>
     public static void Fill<T>(this T[][] array, T val)
     {
-        int num = array.Length;
-        for (int i = 0; i < num; i++)
+        int length = array.Length;
+        for (int i = 0; i < length; i++)
         {
             array[i].Fill<T>(val);
         }
@@ -265,8 +265,8 @@ public static class ArrayExtensions
     /// </summary>
     public static void Fill<T>(this T[][][] array, T val)
     {
-        int num = array.Length;
-        for (int i = 0; i < num; i++)
+        int length = array.Length;
+        for (int i = 0; i < length; i++)
         {
             array[i].Fill<T>(val);
         }
@@ -285,8 +285,8 @@ public static class ArrayExtensions
     /// </summary>
     public static void Clear<T>(this T[][] array)
     {
-        int num = array.Length;
-        for (int i = 0; i < num; i++)
+        int length = array.Length;
+        for (int i = 0; i < length; i++)
         {
             Array.Clear(array[i], 0, array[i].Length);
         }
@@ -297,8 +297,8 @@ public static class ArrayExtensions
     /// </summary>
     public static void Clear<T>(this T[][][] array)
     {
-        int num = array.Length;
-        for (int i = 0; i < num; i++)
+        int length = array.Length;
+        for (int i = 0; i < length; i++)
         {
             array[i].Clear<T>();
         }
