@@ -269,92 +269,92 @@ public class FormulaEvaluator {
             }
          }
          
-         double d;
+         double pieceValue;
          string testValue = pieces[i].Trim();
          if (testValue.Length == 0) {
-            d = 0.0;
+            pieceValue = 0.0;
          } else if (!lastLevel) {
-            d = EvaluateLevel(testValue, level + 1);
+            pieceValue = EvaluateLevel(testValue, level + 1);
          } else {
             NumberVariable variable = CMenu.FindNumericVariable(testValue, false);
             if (variable != null) {
-               d = variable.Number;
+               pieceValue = variable.Number;
             } else if (testValue == "Rd") {
-               d = UnityEngine.Random.value;
+               pieceValue = UnityEngine.Random.value;
             } else if (testValue[0] == '{' && IniSettings != null) {
-               d = IniSettings.GetDoubleByPath(testValue, 0.0);
+               pieceValue = IniSettings.GetDoubleByPath(testValue, 0.0);
             } else {
-               d = ParseValue(testValue);
+               pieceValue = ParseValue(testValue);
             }
          }
 
-         // The rightmost piece seeds the accumulator. Each piece to its left is d, the left
+         // The rightmost piece seeds the accumulator. Each piece to its left gives pieceValue, the left
          // operand.
          if (i == pieces.Length - 1) {
-            ret = d;
+            ret = pieceValue;
             continue;
          }
          switch ((Operator) level) {
             case Operator.Greater:
-               ret = d > ret ? 1.0 : 0.0;
+               ret = pieceValue > ret ? 1.0 : 0.0;
                break;
             case Operator.GreaterOrEqual:
-               ret = d >= ret ? 1.0 : 0.0;
+               ret = pieceValue >= ret ? 1.0 : 0.0;
                break;
             case Operator.LessThan:
-               ret = d < ret ? 1.0 : 0.0;
+               ret = pieceValue < ret ? 1.0 : 0.0;
                break;
             case Operator.LessOrEqual:
-               ret = d <= ret ? 1.0 : 0.0;
+               ret = pieceValue <= ret ? 1.0 : 0.0;
                break;
             case Operator.Sum:
-               ret += d;
+               ret += pieceValue;
                break;
             // Pieces to the right of the first are summed, then subtracted once from the first.
             // For example, "10-2-3" gives 3+2=5, then 10-5=5, which keeps left associativity.
             case Operator.Subtract:
                if (i > 0) {
-                  ret += d;
+                  ret += pieceValue;
                } else {
-                  ret = d - ret;
+                  ret = pieceValue - ret;
                }
                break;
             case Operator.Multiply:
-               ret *= d;
+               ret *= pieceValue;
                break;
             // Divisors are multiplied together, then the first piece is divided by them. For
             // example, "24/2/3" gives 6, then 24/6=4.
             case Operator.Divide:
                if (i > 0) {
-                  ret *= d;
+                  ret *= pieceValue;
                } else {
-                  ret = d / ret;
+                  ret = pieceValue / ret;
                }
                break;
             // Folding from the right makes "^" right-associative. For example, "2^3^2" is 2^9=512.
             case Operator.Power:
-               ret = System.Math.Pow(d, ret);
+               ret = System.Math.Pow(pieceValue, ret);
                break;
             // The ":" operator (enum value Add) adds numerically here. In a built tree it
             // concatenates text instead.
             case Operator.Add:
-               ret += d;
+               ret += pieceValue;
                break;
             case Operator.LogicalAnd:
-               ret = d != 0.0 && ret != 0.0 ? 1.0 : 0.0;
+               ret = pieceValue != 0.0 && ret != 0.0 ? 1.0 : 0.0;
                break;
             case Operator.LogicalOr:
-               ret = d != 0.0 || ret != 0.0 ? 1.0 : 0.0;
+               ret = pieceValue != 0.0 || ret != 0.0 ? 1.0 : 0.0;
                break;
             case Operator.LogicalXor:
                // Reports 1 when exactly one side is zero.
-               ret = d == 0.0 ^ ret == 0.0 ? 1.0 : 0.0;
+               ret = pieceValue == 0.0 ^ ret == 0.0 ? 1.0 : 0.0;
                break;
             case Operator.Equal:
-               ret = d == ret ? 1.0 : 0.0;
+               ret = pieceValue == ret ? 1.0 : 0.0;
                break;
             case Operator.NotEqual:
-               ret = d != ret ? 1.0 : 0.0;
+               ret = pieceValue != ret ? 1.0 : 0.0;
                break;
          }
       }
@@ -473,69 +473,69 @@ public class FormulaEvaluator {
       // leaf.
       if (last == 0) return level == operators.Length - 1 ? BuildLeaf(text) : BuildLevel(text, level + 1);
 
-      BinaryNode d;
+      BinaryNode node;
       switch ((Operator) level) {
          case Operator.Greater:
-            d = new GreaterNode();
+            node = new GreaterNode();
             break;
          case Operator.GreaterOrEqual:
-            d = new GreaterOrEqualNode();
+            node = new GreaterOrEqualNode();
             break;
          case Operator.LessThan:
-            d = new LessThanNode();
+            node = new LessThanNode();
             break;
          case Operator.LessOrEqual:
-            d = new LessOrEqualNode();
+            node = new LessOrEqualNode();
             break;
          // ":" (enum value Add) is handled by the explicit ConcatNode case below. The default is
          // reached only by Sum ("+").
          default:
-            d = new AddNode();
+            node = new AddNode();
             break;
          case Operator.Subtract:
-            d = new SubtractNode();
+            node = new SubtractNode();
             break;
          case Operator.Multiply:
-            d = new MultiplyNode();
+            node = new MultiplyNode();
             break;
          case Operator.Divide:
-            d = new DivideNode();
+            node = new DivideNode();
             break;
          case Operator.Power:
-            d = new PowerNode();
+            node = new PowerNode();
             break;
          case Operator.Add:
-            d = new ConcatNode();
+            node = new ConcatNode();
             break;
          case Operator.LogicalAnd:
-            d = new AndNode();
+            node = new AndNode();
             break;
          case Operator.LogicalOr:
-            d = new OrNode();
+            node = new OrNode();
             break;
          case Operator.LogicalXor:
-            d = new XorNode();
+            node = new XorNode();
             break;
          case Operator.Equal:
-            d = new EqualNode();
+            node = new EqualNode();
             break;
          case Operator.NotEqual:
-            d = new NotEqualNode();
+            node = new NotEqualNode();
             break;
       }
 
       if (level < operators.Length - 1) {
-         d.Right = BuildLevel(text, level + 1);
+         node.Right = BuildLevel(text, level + 1);
       } else {
-         d.Right = BuildLeaf(text);
+         node.Right = BuildLeaf(text);
       }
       
-      d.Left = BuildBinary(level, pieces, last - 1);
+      node.Left = BuildBinary(level, pieces, last - 1);
       // When both sides report Number, the node is folded to a constant at build time and is not
       // re-evaluated later.
-      if (d.Left.GetResultType() == ResultType.Number && d.Right.GetResultType() == ResultType.Number) return new ConstantNode(d.Value());
+      if (node.Left.GetResultType() == ResultType.Number && node.Right.GetResultType() == ResultType.Number) return new ConstantNode(node.Value());
 
-      return d;
+      return node;
    }
 
    /// <summary>
