@@ -367,32 +367,32 @@ public class FormulaEvaluator {
    /// missing name gives 0, and the warning is left out for names with the "TV_" prefix. Otherwise
    /// "0x" text is read as unsigned hex and anything else as a double. A failed parse gives 0.
    /// </summary>
-   public static double ParseValue(string a) {
+   public static double ParseValue(string text) {
       // Callers pass only non-empty, trimmed text.
-      char chr = a[0];
+      char chr = text[0];
       if ((chr < '0' || chr > '9') && chr != '-' && Variables != null) {
          double d;
-         if (!Variables.TryGetValue(a, out d)) {
-            if (!GameUtils.StartsWithAt(a, "TV_", 0)) Debug.LogWarning("Eval: Couldn't find '" + a + "' in dictionary (from '" + currentExpression + "')");
+         if (!Variables.TryGetValue(text, out d)) {
+            if (!GameUtils.StartsWithAt(text, "TV_", 0)) Debug.LogWarning("Eval: Couldn't find '" + text + "' in dictionary (from '" + currentExpression + "')");
             return 0.0;
          }
          
          return d;
       } else {
-         if (a.Length > 1 && a[0] == '0' && a[1] == 'x') {
+         if (text.Length > 1 && text[0] == '0' && text[1] == 'x') {
             uint hexValue;
-            if (!GameUtils.TryParseHexUInt(a, out hexValue, true)) {
-               Debug.LogWarning("Eval: '" + a + "' can't be parsed as Int (from '" + currentExpression + "')");
+            if (!GameUtils.TryParseHexUInt(text, out hexValue, true)) {
+               Debug.LogWarning("Eval: '" + text + "' can't be parsed as Int (from '" + currentExpression + "')");
                return 0.0;
             }
             return hexValue;
          }
          double value;
-         if (!MathUtils.TryParseDouble(a, out value)) {
+         if (!MathUtils.TryParseDouble(text, out value)) {
             if (MenuManager.FocusMenu != null) {
-               Debug.LogWarningFormat("Warning: Variable '{0}' is not defined in Menu '{1}'\n", a, MenuManager.FocusMenu.MenuName);
+               Debug.LogWarningFormat("Warning: Variable '{0}' is not defined in Menu '{1}'\n", text, MenuManager.FocusMenu.MenuName);
             } else {
-               Debug.LogWarning("Eval: '" + a + "' can't be parsed as Double (from '" + currentExpression + "')");
+               Debug.LogWarning("Eval: '" + text + "' can't be parsed as Double (from '" + currentExpression + "')");
             }
             return 0.0;
          }
@@ -542,8 +542,8 @@ public class FormulaEvaluator {
    /// Resolution order: dollar variable, numeric variable, "Rd", "{{n" placeholder, settings entry
    /// in '{', numeric or hex literal, dictionary variable, quoted text, then raw text.
    /// </summary>
-   private static Node BuildLeaf(string a) {
-      string lower = a.ToLowerInvariant();
+   private static Node BuildLeaf(string text) {
+      string lower = text.ToLowerInvariant();
       TextVariable textVar = CMenu.FindDollarVariable(lower, true);
       Node result;
       if (textVar != null) {
@@ -551,17 +551,17 @@ public class FormulaEvaluator {
       } else {
          NumberVariable numberVar = CMenu.FindNumericVariable(lower, true);
          if (numberVar == null) {
-            if (a == "Rd") {
+            if (text == "Rd") {
                result = new RandomNode();
             } else {
-               char chr = a[0];
+               char chr = text[0];
                if (chr == '{') {
-                  if (a.Length > 1 && a[1] == '{') {
+                  if (text.Length > 1 && text[1] == '{') {
                      // The placeholder index is 1-based.
-                     return nodeStack[int.Parse(a.Substring(2)) - 1];
+                     return nodeStack[int.Parse(text.Substring(2)) - 1];
                   } else {
                      string entryInfo;
-                     string[] parts = IniSettings.SplitPathWithPrefix(a, out entryInfo);
+                     string[] parts = IniSettings.SplitPathWithPrefix(text, out entryInfo);
                      // Several parts, or one part starting with '$', give an entry. A single plain
                      // part is a translation key. An empty one ("{}", or "{1" cut off by an operator) warns.
                      if (parts.Length >= 2 || parts.Length == 1 && GameUtils.CharAt(parts[0], 0) == '$') {
@@ -574,29 +574,29 @@ public class FormulaEvaluator {
                      }
                   }
                } else if ((chr >= '0' && chr <= '9') || chr == '-') {
-                  if (a.Length > 1 && a[0] == '0' && a[1] == 'x') {
+                  if (text.Length > 1 && text[0] == '0' && text[1] == 'x') {
                      uint hexValue;
-                     if (!GameUtils.TryParseHexUInt(a, out hexValue, true)) {
-                        Debug.LogWarning("Eval: '" + a + "' can't be parsed as Int (from '" + currentExpression + "')");
+                     if (!GameUtils.TryParseHexUInt(text, out hexValue, true)) {
+                        Debug.LogWarning("Eval: '" + text + "' can't be parsed as Int (from '" + currentExpression + "')");
                         return new ConstantNode(0.0);
                      }
 
                      return new ConstantNode(hexValue);
                   } else {
                      double value;
-                     if (!MathUtils.TryParseDouble(a, out value)) {
-                        Debug.LogWarning("Eval: '" + a + "' can't be parsed as Double (from '" + currentExpression + "')");
+                     if (!MathUtils.TryParseDouble(text, out value)) {
+                        Debug.LogWarning("Eval: '" + text + "' can't be parsed as Double (from '" + currentExpression + "')");
                         return new ConstantNode(0.0);
                      }
 
                      return new ConstantNode(value);
                   }
-               } else if (Variables != null && Variables.ContainsKey(a)) {
-                  result = new VariableNode(a);
-               } else if (a.Length > 1 && a[0] == '"' && a[a.Length - 1] == '"') {
-                  result = new StringNode(a.Substring(1, a.Length - 2));
+               } else if (Variables != null && Variables.ContainsKey(text)) {
+                  result = new VariableNode(text);
+               } else if (text.Length > 1 && text[0] == '"' && text[text.Length - 1] == '"') {
+                  result = new StringNode(text.Substring(1, text.Length - 2));
                } else {
-                  result = new StringNode(a);
+                  result = new StringNode(text);
                }
             }
          } else {
