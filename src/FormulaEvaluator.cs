@@ -640,9 +640,9 @@ public class FormulaEvaluator {
       /// Sets the shared Variables and settings before evaluating, so nodes that read them see
       /// these values.
       /// </summary>
-      public double EvaluateWith(Dictionary<string, double> a, IniFile b = null) {
-         Variables = a;
-         IniSettings = b ?? GameUtils.IniConfig;
+      public double EvaluateWith(Dictionary<string, double> variables, IniFile ini = null) {
+         Variables = variables;
+         IniSettings = ini ?? GameUtils.IniConfig;
          return this.Value();
       }
 
@@ -652,11 +652,11 @@ public class FormulaEvaluator {
       /// negative int rather than overflowing.
       /// </summary>
       public int ToInt() {
-         double a = this.Value();
-         if (a > 1.6777216E7) {
-            return (int)(uint)Math.Round(a);
+         double value = this.Value();
+         if (value > 1.6777216E7) {
+            return (int)(uint)Math.Round(value);
          }
-         return a < -1.6777216E7 ? (int)Math.Round(a) : Mathf.RoundToInt((float)a);
+         return value < -1.6777216E7 ? (int)Math.Round(value) : Mathf.RoundToInt((float)value);
       }
 
       /// <summary>
@@ -666,27 +666,27 @@ public class FormulaEvaluator {
          return Mathf.RoundToInt((float)this.Value());
       }
 
-      public int ToRoundedIntWith(Dictionary<string, double> a, IniFile b = null) {
-         return Mathf.RoundToInt((float)this.EvaluateWith(a, b));
+      public int ToRoundedIntWith(Dictionary<string, double> variables, IniFile ini = null) {
+         return Mathf.RoundToInt((float)this.EvaluateWith(variables, ini));
       }
 
       public Color ToColor() {
-         ColorNode a = this as ColorNode;
+         ColorNode colorNode = this as ColorNode;
          // A ColorNode returns its colour directly. Other nodes are read as a packed uint colour.
-         return a != null ? a.Color : CMenu.ColorFromUInt((uint) this.ToInt());
+         return colorNode != null ? colorNode.Color : CMenu.ColorFromUInt((uint) this.ToInt());
       }
 
       public virtual ResultType GetResultType() => ResultType.Number;
 
-      public virtual bool ContainsVariable(string a) => false;
+      public virtual bool ContainsVariable(string name) => false;
 
       public virtual void Invert() {}
    }
    public class ConstantNode : Node {
       public double Number;
 
-      public ConstantNode(double a = 0.0) {
-         this.Number = a;
+      public ConstantNode(double number = 0.0) {
+         this.Number = number;
       }
 
       public override string StringValue() => this.Number.ToString();
@@ -701,8 +701,8 @@ public class FormulaEvaluator {
    public class ColorNode : Node {
       public Color Color;
 
-      public ColorNode(Color a) {
-         this.Color = a;
+      public ColorNode(Color color) {
+         this.Color = color;
       }
 
       public override string StringValue() => this.Color.ToString();
@@ -711,8 +711,8 @@ public class FormulaEvaluator {
    public class ObjectNode : Node {
       public object Payload;
 
-      public ObjectNode(object a) {
-         this.Payload = a;
+      public ObjectNode(object payload) {
+         this.Payload = payload;
       }
 
       public override string StringValue() {
@@ -723,8 +723,8 @@ public class FormulaEvaluator {
    public class StringNode : Node {
       public string Text;
 
-      public StringNode(string a) {
-         this.Text = a;
+      public StringNode(string text) {
+         this.Text = text;
       }
 
       public override string StringValue() => this.Text;
@@ -759,8 +759,8 @@ public class FormulaEvaluator {
    public class VariableNode : EmptyNode {
       public string VariableName;
 
-      public VariableNode(string a) {
-         this.VariableName = a;
+      public VariableNode(string variableName) {
+         this.VariableName = variableName;
       }
 
       public override double Value() {
@@ -778,8 +778,8 @@ public class FormulaEvaluator {
          return FormulaEvaluator.Variables != null && FormulaEvaluator.Variables.TryGetValue(this.VariableName, out d) ? d.ToString() : this.VariableName;
       }
 
-      public override bool ContainsVariable(string a) {
-         return a == this.VariableName;
+      public override bool ContainsVariable(string name) {
+         return name == this.VariableName;
       }
    }
 
@@ -796,9 +796,9 @@ public class FormulaEvaluator {
          return ResultType.Entry;
       }
 
-      public EntryNode(string[] a, string b = null) => this.Entry = new ScriptContext(a, b, false);
+      public EntryNode(string[] parts, string suffix = null) => this.Entry = new ScriptContext(parts, suffix, false);
 
-      public EntryNode(IniFile.CEntry a) => this.Entry = new ScriptContext(a);
+      public EntryNode(IniFile.CEntry entry) => this.Entry = new ScriptContext(entry);
 
       public override double Value() {
          return Entry.GetDouble(-1);
@@ -831,7 +831,7 @@ public class FormulaEvaluator {
    public class TextNode : EmptyNode {
       public string Key;
 
-      public TextNode(string a) => this.Key = a;
+      public TextNode(string key) => this.Key = key;
 
       public override double Value() {
          // Parses the translated text, so its value depends on the current language.
@@ -857,8 +857,8 @@ public class FormulaEvaluator {
          return FormulaEvaluator.ResultType.Binary;
       }
 
-      public override bool ContainsVariable(string a) {
-         return this.Left.ContainsVariable(a) || this.Right.ContainsVariable(a);
+      public override bool ContainsVariable(string name) {
+         return this.Left.ContainsVariable(name) || this.Right.ContainsVariable(name);
       }
 
       public override void Refresh() {
@@ -970,17 +970,17 @@ public class FormulaEvaluator {
    public class FunctionNode : Node {
       public Node[] Arguments;
 
-      public void SetArgumentCount(int a) {
-         this.Arguments = new Node[a];
+      public void SetArgumentCount(int count) {
+         this.Arguments = new Node[count];
       }
 
       public override ResultType GetResultType() {
          return ResultType.Function;
       }
 
-      public override bool ContainsVariable(string a) {
+      public override bool ContainsVariable(string name) {
          for (int i = 0; i < this.Arguments.Length; i++) {
-            if (this.Arguments[i].ContainsVariable(a)) return true;
+            if (this.Arguments[i].ContainsVariable(name)) return true;
          }
          return false;
       }
