@@ -342,60 +342,60 @@ public static class ArrayExtensions
         }
     }
 
-    public static LocalizedText[] CreateLocalizedTexts(int a)
+    public static LocalizedText[] CreateLocalizedTexts(int count)
     {
-        LocalizedText[] array = new LocalizedText[a];
-        for (int i = 0; i < a; i++)
+        LocalizedText[] array = new LocalizedText[count];
+        for (int i = 0; i < count; i++)
         {
             array[i] = new LocalizedText();
         }
         return array;
     }
 
-    public static CMenu[] CreateMenus(int a)
+    public static CMenu[] CreateMenus(int count)
     {
-        CMenu[] array = new CMenu[a];
-        for (int i = 0; i < a; i++)
+        CMenu[] array = new CMenu[count];
+        for (int i = 0; i < count; i++)
         {
             array[i] = new CMenu();
         }
         return array;
     }
 
-    public static LoadedTextStyle[] CreateTextStyles(int a)
+    public static LoadedTextStyle[] CreateTextStyles(int count)
     {
-        LoadedTextStyle[] array = new LoadedTextStyle[a];
-        for (int i = 0; i < a; i++)
+        LoadedTextStyle[] array = new LoadedTextStyle[count];
+        for (int i = 0; i < count; i++)
         {
             array[i] = new LoadedTextStyle();
         }
         return array;
     }
 
-    public static MenuEntry[] CreateMenuEntries(int a)
+    public static MenuEntry[] CreateMenuEntries(int count)
     {
-        MenuEntry[] array = new MenuEntry[a];
-        for (int i = 0; i < a; i++)
+        MenuEntry[] array = new MenuEntry[count];
+        for (int i = 0; i < count; i++)
         {
             array[i] = new MenuEntry();
         }
         return array;
     }
 
-    public static GuiManager.ScreenConfig[] CreateScreenConfigs(int a)
+    public static GuiManager.ScreenConfig[] CreateScreenConfigs(int count)
     {
-        GuiManager.ScreenConfig[] array = new GuiManager.ScreenConfig[a];
-        for (int i = 0; i < a; i++)
+        GuiManager.ScreenConfig[] array = new GuiManager.ScreenConfig[count];
+        for (int i = 0; i < count; i++)
         {
             array[i] = new GuiManager.ScreenConfig();
         }
         return array;
     }
 
-    public static ObjectCache.CacheEntry[] CreateCacheEntries(int a)
+    public static ObjectCache.CacheEntry[] CreateCacheEntries(int count)
     {
-        ObjectCache.CacheEntry[] array = new ObjectCache.CacheEntry[a];
-        for (int i = 0; i < a; i++)
+        ObjectCache.CacheEntry[] array = new ObjectCache.CacheEntry[count];
+        for (int i = 0; i < count; i++)
         {
             array[i] = new ObjectCache.CacheEntry();
         }
@@ -405,12 +405,12 @@ public static class ArrayExtensions
     /// <summary>
     /// Each inner array is allocated, but its strings stay null.
     /// </summary>
-    public static string[][] NewStringGrid(int a, int b)
+    public static string[][] NewStringGrid(int rows, int columns)
     {
-        string[][] array = new string[a][];
-        for (int i = 0; i < a; i++)
+        string[][] array = new string[rows][];
+        for (int i = 0; i < rows; i++)
         {
-            array[i] = new string[b];
+            array[i] = new string[columns];
         }
         return array;
     }
