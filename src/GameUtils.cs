@@ -492,40 +492,40 @@ static public class GameUtils
 	{
 		// Byte offset of the pixel in a tightly packed buffer; Width is used as the row width at mip
 		// 0 and halved once per mip level.
-		int b = ((y * (ti.Width >> mipmapLevel)) + x) * ti.Channels;
+		int offset = ((y * (ti.Width >> mipmapLevel)) + x) * ti.Channels;
 		if (ti.Channels == 1)
 		{
-			float f = a[b] / 255f;
+			float f = a[offset] / 255f;
 			return new Color(f, f, f, f);
 		}
 		// ARGB32 stores alpha first, so channels shift by one compared with RGBA order.
 		if (ti.Format == TextureFormat.ARGB32)
 		{
-			return new Color(a[b + 1] / 255f, a[b + 2] / 255f, a[b + 3] / 255f, a[b] / 255f);
+			return new Color(a[offset + 1] / 255f, a[offset + 2] / 255f, a[offset + 3] / 255f, a[offset] / 255f);
 		}
-		Color result = new Color(a[b] / 255f, a[b + 1] / 255f, a[b + 2] / 255f);
+		Color result = new Color(a[offset] / 255f, a[offset + 1] / 255f, a[offset + 2] / 255f);
 		if (ti.Channels >= 4)
 		{
-			result.a = a[b + 3] / 255f;
+			result.a = a[offset + 3] / 255f;
 		}
 		return result;
 	}
 
 	static public Color32 GetColor32FromBytes (this TextureInfo ti, NativeArray<byte> a, int x, int y, int mipmapLevel = 0)
 	{
-		int b = ((y * (ti.Width >> mipmapLevel)) + x) * ti.Channels;
+		int offset = ((y * (ti.Width >> mipmapLevel)) + x) * ti.Channels;
 		if (ti.Channels == 1)
 		{
-			byte b0 = a[b];
-			return new Color32(b0, b0, b0, b0);
+			byte gray = a[offset];
+			return new Color32(gray, gray, gray, gray);
 		}
 		if (ti.Format == TextureFormat.ARGB32)
 		{
-			return new Color32(a[b + 1], a[b + 2], a[b + 3], a[b]);
+			return new Color32(a[offset + 1], a[offset + 2], a[offset + 3], a[offset]);
 		}
 		// Three-channel data has no alpha, so it is treated as fully opaque.
-		byte b3 = ti.Channels >= 4 ? a[b + 3] : (byte)0xFF;
-		return new Color32(a[b], a[b + 1], a[b + 2], b3);
+		byte alpha = ti.Channels >= 4 ? a[offset + 3] : (byte)0xFF;
+		return new Color32(a[offset], a[offset + 1], a[offset + 2], alpha);
 	}
 
 	static public Color32 GetPixel32Native (this TextureInfo ti, NativeArray<Color32> a, int x, int y)
