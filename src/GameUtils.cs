@@ -1069,9 +1069,9 @@ static public class GameUtils
 
 	static public int ParseInt (this string s)
 	{
-		int tmp = 0;
-		int.TryParse(s, out tmp);
-		return tmp;
+		int value = 0;
+		int.TryParse(s, out value);
+		return value;
 	}
 
 	static public string ReadTokenLower (this string s, ref int index, bool bIgnoreHeadingSpaces = true, bool warnIfMissing = false)
