@@ -269,92 +269,92 @@ public class FormulaEvaluator {
             }
          }
          
-         double d;
+         double pieceValue;
          string testValue = pieces[i].Trim();
          if (testValue.Length == 0) {
-            d = 0.0;
+            pieceValue = 0.0;
          } else if (!lastLevel) {
-            d = EvaluateLevel(testValue, level + 1);
+            pieceValue = EvaluateLevel(testValue, level + 1);
          } else {
             NumberVariable variable = CMenu.FindNumericVariable(testValue, false);
             if (variable != null) {
-               d = variable.Number;
+               pieceValue = variable.Number;
             } else if (testValue == "Rd") {
-               d = UnityEngine.Random.value;
+               pieceValue = UnityEngine.Random.value;
             } else if (testValue[0] == '{' && IniSettings != null) {
-               d = IniSettings.GetDoubleByPath(testValue, 0.0);
+               pieceValue = IniSettings.GetDoubleByPath(testValue, 0.0);
             } else {
-               d = ParseValue(testValue);
+               pieceValue = ParseValue(testValue);
             }
          }
 
-         // The rightmost piece seeds the accumulator. Each piece to its left is d, the left
+         // The rightmost piece seeds the accumulator. Each piece to its left gives pieceValue, the left
          // operand.
          if (i == pieces.Length - 1) {
-            ret = d;
+            ret = pieceValue;
             continue;
          }
          switch ((Operator) level) {
             case Operator.Greater:
-               ret = d > ret ? 1.0 : 0.0;
+               ret = pieceValue > ret ? 1.0 : 0.0;
                break;
             case Operator.GreaterOrEqual:
-               ret = d >= ret ? 1.0 : 0.0;
+               ret = pieceValue >= ret ? 1.0 : 0.0;
                break;
             case Operator.LessThan:
-               ret = d < ret ? 1.0 : 0.0;
+               ret = pieceValue < ret ? 1.0 : 0.0;
                break;
             case Operator.LessOrEqual:
-               ret = d <= ret ? 1.0 : 0.0;
+               ret = pieceValue <= ret ? 1.0 : 0.0;
                break;
             case Operator.Sum:
-               ret += d;
+               ret += pieceValue;
                break;
             // Pieces to the right of the first are summed, then subtracted once from the first.
             // For example, "10-2-3" gives 3+2=5, then 10-5=5, which keeps left associativity.
             case Operator.Subtract:
                if (i > 0) {
-                  ret += d;
+                  ret += pieceValue;
                } else {
-                  ret = d - ret;
+                  ret = pieceValue - ret;
                }
                break;
             case Operator.Multiply:
-               ret *= d;
+               ret *= pieceValue;
                break;
             // Divisors are multiplied together, then the first piece is divided by them. For
             // example, "24/2/3" gives 6, then 24/6=4.
             case Operator.Divide:
                if (i > 0) {
-                  ret *= d;
+                  ret *= pieceValue;
                } else {
-                  ret = d / ret;
+                  ret = pieceValue / ret;
                }
                break;
             // Folding from the right makes "^" right-associative. For example, "2^3^2" is 2^9=512.
             case Operator.Power:
-               ret = System.Math.Pow(d, ret);
+               ret = System.Math.Pow(pieceValue, ret);
                break;
             // The ":" operator (enum value Add) adds numerically here. In a built tree it
             // concatenates text instead.
             case Operator.Add:
-               ret += d;
+               ret += pieceValue;
                break;
             case Operator.LogicalAnd:
-               ret = d != 0.0 && ret != 0.0 ? 1.0 : 0.0;
+               ret = pieceValue != 0.0 && ret != 0.0 ? 1.0 : 0.0;
                break;
             case Operator.LogicalOr:
-               ret = d != 0.0 || ret != 0.0 ? 1.0 : 0.0;
+               ret = pieceValue != 0.0 || ret != 0.0 ? 1.0 : 0.0;
                break;
             case Operator.LogicalXor:
                // Reports 1 when exactly one side is zero.
-               ret = d == 0.0 ^ ret == 0.0 ? 1.0 : 0.0;
+               ret = pieceValue == 0.0 ^ ret == 0.0 ? 1.0 : 0.0;
                break;
             case Operator.Equal:
-               ret = d == ret ? 1.0 : 0.0;
+               ret = pieceValue == ret ? 1.0 : 0.0;
                break;
             case Operator.NotEqual:
-               ret = d != ret ? 1.0 : 0.0;
+               ret = pieceValue != ret ? 1.0 : 0.0;
                break;
          }
       }
@@ -367,32 +367,32 @@ public class FormulaEvaluator {
    /// missing name gives 0, and the warning is left out for names with the "TV_" prefix. Otherwise
    /// "0x" text is read as unsigned hex and anything else as a double. A failed parse gives 0.
    /// </summary>
-   public static double ParseValue(string a) {
+   public static double ParseValue(string text) {
       // Callers pass only non-empty, trimmed text.
-      char chr = a[0];
+      char chr = text[0];
       if ((chr < '0' || chr > '9') && chr != '-' && Variables != null) {
          double d;
-         if (!Variables.TryGetValue(a, out d)) {
-            if (!GameUtils.StartsWithAt(a, "TV_", 0)) Debug.LogWarning("Eval: Couldn't find '" + a + "' in dictionary (from '" + currentExpression + "')");
+         if (!Variables.TryGetValue(text, out d)) {
+            if (!GameUtils.StartsWithAt(text, "TV_", 0)) Debug.LogWarning("Eval: Couldn't find '" + text + "' in dictionary (from '" + currentExpression + "')");
             return 0.0;
          }
          
          return d;
       } else {
-         if (a.Length > 1 && a[0] == '0' && a[1] == 'x') {
+         if (text.Length > 1 && text[0] == '0' && text[1] == 'x') {
             uint hexValue;
-            if (!GameUtils.TryParseHexUInt(a, out hexValue, true)) {
-               Debug.LogWarning("Eval: '" + a + "' can't be parsed as Int (from '" + currentExpression + "')");
+            if (!GameUtils.TryParseHexUInt(text, out hexValue, true)) {
+               Debug.LogWarning("Eval: '" + text + "' can't be parsed as Int (from '" + currentExpression + "')");
                return 0.0;
             }
             return hexValue;
          }
          double value;
-         if (!MathUtils.TryParseDouble(a, out value)) {
+         if (!MathUtils.TryParseDouble(text, out value)) {
             if (MenuManager.FocusMenu != null) {
-               Debug.LogWarningFormat("Warning: Variable '{0}' is not defined in Menu '{1}'\n", a, MenuManager.FocusMenu.MenuName);
+               Debug.LogWarningFormat("Warning: Variable '{0}' is not defined in Menu '{1}'\n", text, MenuManager.FocusMenu.MenuName);
             } else {
-               Debug.LogWarning("Eval: '" + a + "' can't be parsed as Double (from '" + currentExpression + "')");
+               Debug.LogWarning("Eval: '" + text + "' can't be parsed as Double (from '" + currentExpression + "')");
             }
             return 0.0;
          }
@@ -473,77 +473,77 @@ public class FormulaEvaluator {
       // leaf.
       if (last == 0) return level == operators.Length - 1 ? BuildLeaf(text) : BuildLevel(text, level + 1);
 
-      BinaryNode d;
+      BinaryNode node;
       switch ((Operator) level) {
          case Operator.Greater:
-            d = new GreaterNode();
+            node = new GreaterNode();
             break;
          case Operator.GreaterOrEqual:
-            d = new GreaterOrEqualNode();
+            node = new GreaterOrEqualNode();
             break;
          case Operator.LessThan:
-            d = new LessThanNode();
+            node = new LessThanNode();
             break;
          case Operator.LessOrEqual:
-            d = new LessOrEqualNode();
+            node = new LessOrEqualNode();
             break;
          // ":" (enum value Add) is handled by the explicit ConcatNode case below. The default is
          // reached only by Sum ("+").
          default:
-            d = new AddNode();
+            node = new AddNode();
             break;
          case Operator.Subtract:
-            d = new SubtractNode();
+            node = new SubtractNode();
             break;
          case Operator.Multiply:
-            d = new MultiplyNode();
+            node = new MultiplyNode();
             break;
          case Operator.Divide:
-            d = new DivideNode();
+            node = new DivideNode();
             break;
          case Operator.Power:
-            d = new PowerNode();
+            node = new PowerNode();
             break;
          case Operator.Add:
-            d = new ConcatNode();
+            node = new ConcatNode();
             break;
          case Operator.LogicalAnd:
-            d = new AndNode();
+            node = new AndNode();
             break;
          case Operator.LogicalOr:
-            d = new OrNode();
+            node = new OrNode();
             break;
          case Operator.LogicalXor:
-            d = new XorNode();
+            node = new XorNode();
             break;
          case Operator.Equal:
-            d = new EqualNode();
+            node = new EqualNode();
             break;
          case Operator.NotEqual:
-            d = new NotEqualNode();
+            node = new NotEqualNode();
             break;
       }
 
       if (level < operators.Length - 1) {
-         d.Right = BuildLevel(text, level + 1);
+         node.Right = BuildLevel(text, level + 1);
       } else {
-         d.Right = BuildLeaf(text);
+         node.Right = BuildLeaf(text);
       }
       
-      d.Left = BuildBinary(level, pieces, last - 1);
+      node.Left = BuildBinary(level, pieces, last - 1);
       // When both sides report Number, the node is folded to a constant at build time and is not
       // re-evaluated later.
-      if (d.Left.GetResultType() == ResultType.Number && d.Right.GetResultType() == ResultType.Number) return new ConstantNode(d.Value());
+      if (node.Left.GetResultType() == ResultType.Number && node.Right.GetResultType() == ResultType.Number) return new ConstantNode(node.Value());
 
-      return d;
+      return node;
    }
 
    /// <summary>
    /// Resolution order: dollar variable, numeric variable, "Rd", "{{n" placeholder, settings entry
    /// in '{', numeric or hex literal, dictionary variable, quoted text, then raw text.
    /// </summary>
-   private static Node BuildLeaf(string a) {
-      string lower = a.ToLowerInvariant();
+   private static Node BuildLeaf(string text) {
+      string lower = text.ToLowerInvariant();
       TextVariable textVar = CMenu.FindDollarVariable(lower, true);
       Node result;
       if (textVar != null) {
@@ -551,17 +551,17 @@ public class FormulaEvaluator {
       } else {
          NumberVariable numberVar = CMenu.FindNumericVariable(lower, true);
          if (numberVar == null) {
-            if (a == "Rd") {
+            if (text == "Rd") {
                result = new RandomNode();
             } else {
-               char chr = a[0];
+               char chr = text[0];
                if (chr == '{') {
-                  if (a.Length > 1 && a[1] == '{') {
+                  if (text.Length > 1 && text[1] == '{') {
                      // The placeholder index is 1-based.
-                     return nodeStack[int.Parse(a.Substring(2)) - 1];
+                     return nodeStack[int.Parse(text.Substring(2)) - 1];
                   } else {
                      string entryInfo;
-                     string[] parts = IniSettings.SplitPathWithPrefix(a, out entryInfo);
+                     string[] parts = IniSettings.SplitPathWithPrefix(text, out entryInfo);
                      // Several parts, or one part starting with '$', give an entry. A single plain
                      // part is a translation key. An empty one ("{}", or "{1" cut off by an operator) warns.
                      if (parts.Length >= 2 || parts.Length == 1 && GameUtils.CharAt(parts[0], 0) == '$') {
@@ -574,29 +574,29 @@ public class FormulaEvaluator {
                      }
                   }
                } else if ((chr >= '0' && chr <= '9') || chr == '-') {
-                  if (a.Length > 1 && a[0] == '0' && a[1] == 'x') {
+                  if (text.Length > 1 && text[0] == '0' && text[1] == 'x') {
                      uint hexValue;
-                     if (!GameUtils.TryParseHexUInt(a, out hexValue, true)) {
-                        Debug.LogWarning("Eval: '" + a + "' can't be parsed as Int (from '" + currentExpression + "')");
+                     if (!GameUtils.TryParseHexUInt(text, out hexValue, true)) {
+                        Debug.LogWarning("Eval: '" + text + "' can't be parsed as Int (from '" + currentExpression + "')");
                         return new ConstantNode(0.0);
                      }
 
                      return new ConstantNode(hexValue);
                   } else {
                      double value;
-                     if (!MathUtils.TryParseDouble(a, out value)) {
-                        Debug.LogWarning("Eval: '" + a + "' can't be parsed as Double (from '" + currentExpression + "')");
+                     if (!MathUtils.TryParseDouble(text, out value)) {
+                        Debug.LogWarning("Eval: '" + text + "' can't be parsed as Double (from '" + currentExpression + "')");
                         return new ConstantNode(0.0);
                      }
 
                      return new ConstantNode(value);
                   }
-               } else if (Variables != null && Variables.ContainsKey(a)) {
-                  result = new VariableNode(a);
-               } else if (a.Length > 1 && a[0] == '"' && a[a.Length - 1] == '"') {
-                  result = new StringNode(a.Substring(1, a.Length - 2));
+               } else if (Variables != null && Variables.ContainsKey(text)) {
+                  result = new VariableNode(text);
+               } else if (text.Length > 1 && text[0] == '"' && text[text.Length - 1] == '"') {
+                  result = new StringNode(text.Substring(1, text.Length - 2));
                } else {
-                  result = new StringNode(a);
+                  result = new StringNode(text);
                }
             }
          } else {
@@ -640,9 +640,9 @@ public class FormulaEvaluator {
       /// Sets the shared Variables and settings before evaluating, so nodes that read them see
       /// these values.
       /// </summary>
-      public double EvaluateWith(Dictionary<string, double> a, IniFile b = null) {
-         Variables = a;
-         IniSettings = b ?? GameUtils.IniConfig;
+      public double EvaluateWith(Dictionary<string, double> variables, IniFile ini = null) {
+         Variables = variables;
+         IniSettings = ini ?? GameUtils.IniConfig;
          return this.Value();
       }
 
@@ -652,11 +652,11 @@ public class FormulaEvaluator {
       /// negative int rather than overflowing.
       /// </summary>
       public int ToInt() {
-         double a = this.Value();
-         if (a > 1.6777216E7) {
-            return (int)(uint)Math.Round(a);
+         double value = this.Value();
+         if (value > 1.6777216E7) {
+            return (int)(uint)Math.Round(value);
          }
-         return a < -1.6777216E7 ? (int)Math.Round(a) : Mathf.RoundToInt((float)a);
+         return value < -1.6777216E7 ? (int)Math.Round(value) : Mathf.RoundToInt((float)value);
       }
 
       /// <summary>
@@ -666,27 +666,27 @@ public class FormulaEvaluator {
          return Mathf.RoundToInt((float)this.Value());
       }
 
-      public int ToRoundedIntWith(Dictionary<string, double> a, IniFile b = null) {
-         return Mathf.RoundToInt((float)this.EvaluateWith(a, b));
+      public int ToRoundedIntWith(Dictionary<string, double> variables, IniFile ini = null) {
+         return Mathf.RoundToInt((float)this.EvaluateWith(variables, ini));
       }
 
       public Color ToColor() {
-         ColorNode a = this as ColorNode;
+         ColorNode colorNode = this as ColorNode;
          // A ColorNode returns its colour directly. Other nodes are read as a packed uint colour.
-         return a != null ? a.Color : CMenu.ColorFromUInt((uint) this.ToInt());
+         return colorNode != null ? colorNode.Color : CMenu.ColorFromUInt((uint) this.ToInt());
       }
 
       public virtual ResultType GetResultType() => ResultType.Number;
 
-      public virtual bool ContainsVariable(string a) => false;
+      public virtual bool ContainsVariable(string name) => false;
 
       public virtual void Invert() {}
    }
    public class ConstantNode : Node {
       public double Number;
 
-      public ConstantNode(double a = 0.0) {
-         this.Number = a;
+      public ConstantNode(double number = 0.0) {
+         this.Number = number;
       }
 
       public override string StringValue() => this.Number.ToString();
@@ -701,8 +701,8 @@ public class FormulaEvaluator {
    public class ColorNode : Node {
       public Color Color;
 
-      public ColorNode(Color a) {
-         this.Color = a;
+      public ColorNode(Color color) {
+         this.Color = color;
       }
 
       public override string StringValue() => this.Color.ToString();
@@ -711,8 +711,8 @@ public class FormulaEvaluator {
    public class ObjectNode : Node {
       public object Payload;
 
-      public ObjectNode(object a) {
-         this.Payload = a;
+      public ObjectNode(object payload) {
+         this.Payload = payload;
       }
 
       public override string StringValue() {
@@ -723,8 +723,8 @@ public class FormulaEvaluator {
    public class StringNode : Node {
       public string Text;
 
-      public StringNode(string a) {
-         this.Text = a;
+      public StringNode(string text) {
+         this.Text = text;
       }
 
       public override string StringValue() => this.Text;
@@ -759,8 +759,8 @@ public class FormulaEvaluator {
    public class VariableNode : EmptyNode {
       public string VariableName;
 
-      public VariableNode(string a) {
-         this.VariableName = a;
+      public VariableNode(string variableName) {
+         this.VariableName = variableName;
       }
 
       public override double Value() {
@@ -778,8 +778,8 @@ public class FormulaEvaluator {
          return FormulaEvaluator.Variables != null && FormulaEvaluator.Variables.TryGetValue(this.VariableName, out d) ? d.ToString() : this.VariableName;
       }
 
-      public override bool ContainsVariable(string a) {
-         return a == this.VariableName;
+      public override bool ContainsVariable(string name) {
+         return name == this.VariableName;
       }
    }
 
@@ -796,9 +796,9 @@ public class FormulaEvaluator {
          return ResultType.Entry;
       }
 
-      public EntryNode(string[] a, string b = null) => this.Entry = new ScriptContext(a, b, false);
+      public EntryNode(string[] parts, string suffix = null) => this.Entry = new ScriptContext(parts, suffix, false);
 
-      public EntryNode(IniFile.CEntry a) => this.Entry = new ScriptContext(a);
+      public EntryNode(IniFile.CEntry entry) => this.Entry = new ScriptContext(entry);
 
       public override double Value() {
          return Entry.GetDouble(-1);
@@ -831,7 +831,7 @@ public class FormulaEvaluator {
    public class TextNode : EmptyNode {
       public string Key;
 
-      public TextNode(string a) => this.Key = a;
+      public TextNode(string key) => this.Key = key;
 
       public override double Value() {
          // Parses the translated text, so its value depends on the current language.
@@ -857,8 +857,8 @@ public class FormulaEvaluator {
          return FormulaEvaluator.ResultType.Binary;
       }
 
-      public override bool ContainsVariable(string a) {
-         return this.Left.ContainsVariable(a) || this.Right.ContainsVariable(a);
+      public override bool ContainsVariable(string name) {
+         return this.Left.ContainsVariable(name) || this.Right.ContainsVariable(name);
       }
 
       public override void Refresh() {
@@ -970,17 +970,17 @@ public class FormulaEvaluator {
    public class FunctionNode : Node {
       public Node[] Arguments;
 
-      public void SetArgumentCount(int a) {
-         this.Arguments = new Node[a];
+      public void SetArgumentCount(int count) {
+         this.Arguments = new Node[count];
       }
 
       public override ResultType GetResultType() {
          return ResultType.Function;
       }
 
-      public override bool ContainsVariable(string a) {
+      public override bool ContainsVariable(string name) {
          for (int i = 0; i < this.Arguments.Length; i++) {
-            if (this.Arguments[i].ContainsVariable(a)) return true;
+            if (this.Arguments[i].ContainsVariable(name)) return true;
          }
          return false;
       }
